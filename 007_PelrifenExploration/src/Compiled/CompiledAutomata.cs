@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Reflection.Emit;
+using Lokad.ILPack;
+
+namespace Pelrifen.Exploration.Compiled;
+
+internal class CompiledAutomata
+{
+    private static readonly Random random = new();
+
+    public readonly System.Reflection.AssemblyName AssemblyName;
+    public readonly AssemblyBuilder AssemblyBuilder;
+    public readonly ModuleBuilder ModuleBuilder;
+
+    private readonly string name;
+
+    public CompiledAutomata()
+    {
+        // Random is not thread-safe, so constructors running concurrently take this lock.
+        lock (random)
+        {
+            // The random suffix keeps names distinct when two instances are created within the
+            // same second.
+            name = FormattableString.Invariant($"CompiledAutomata-{DateTime.Now:yyyyMMddHHmmss}-{random.Next()}");
+        }
+
+        AssemblyName = new System.Reflection.AssemblyName(name);
+        AssemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(AssemblyName, AssemblyBuilderAccess.Run);
+        ModuleBuilder = AssemblyBuilder.DefineDynamicModule(name);
+    }
+
+    public void Save(string path = null)
+    {
+        // A null path means nothing is written.
+        if (path == null)
+        {
+            return;
+        }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        new AssemblyGenerator().GenerateAssembly(AssemblyBuilder, path);
+    }
+
+    public byte[] GetBytes()
+    {
+        return new AssemblyGenerator().GenerateAssemblyBytes(AssemblyBuilder);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Pelrifen.Exploration.Compiled
+{
+	public sealed partial class CompiledState
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Pelrifen.ModelChecking {
+	
+	/// <summary>
+	/// Carries no message or data; only its type signals an iteration error.
+	/// </summary>
+	sealed class IterationErrorException : Exception {
+		public IterationErrorException() {}
+	}
+}

@@ -1,0 +1,17 @@
+using Pelrifen.Collections;
+using Pelrifen.Modularity;
+
+namespace Pelrifen.Simulation {
+    /// <summary>
+    /// Callbacks from workers. Worker.Stop calls OnWorkerStopped after clearing IsActive.
+    /// </summary>
+    internal interface IWorkerHost {
+        void ProcessResult(Worker worker, int thread, BatchResult result);
+
+        void ProcessDiagnostics(Worker worker, int thread, ThreadJobDiagnostics diagnostics);
+
+        void ProcessError(Worker worker, int thread, string identifier, string message, Severity severity);
+
+        void OnWorkerStopped(Worker worker);
+    }
+}

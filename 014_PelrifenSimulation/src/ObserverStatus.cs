@@ -1,0 +1,8 @@
+namespace Pelrifen.Simulation {
+    /// <summary>
+    /// TraceEnded also serves as the state before any trace starts.
+    /// </summary>
+    internal enum ObserverStatus {
+        TraceEnded, TraceInProgress
+    }
+}

@@ -1,0 +1,14 @@
+using Pelrifen.Expressions;
+
+namespace Pelrifen.Automaton
+{
+    /// <summary>
+    /// Classes of differential equations that analyses can tell apart.
+    /// </summary>
+    public enum DifferentialEquationClass
+    {
+        Singular,
+        FirstOrder,
+        DontCare
+    }
+}

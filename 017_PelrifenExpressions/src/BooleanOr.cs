@@ -1,0 +1,79 @@
+using System;
+using Pelrifen.Modularity;
+
+namespace Pelrifen.Expressions
+{
+    public sealed class BooleanOr : BooleanBinaryOperator
+    {
+		public BooleanOr(Expression left, Expression right, ILocation? location)
+			: base(left, right, location)
+        {
+        }
+
+        /// <summary>
+        /// Folds constants. false ∨ x and x ∨ true return right; true ∨ x and x ∨ false return
+        /// left. Constants match by value, whatever their location. Otherwise a new node is built
+        /// over the merged operand locations.
+        /// </summary>
+        public static Expression Combine(Expression left, Expression right)
+        {
+            if (left == null)
+            {
+                throw new ArgumentNullException(nameof(left));
+            }
+
+            if (right == null)
+            {
+                throw new ArgumentNullException(nameof(right));
+            }
+
+            if (BooleanValue.False.Equals(left) || BooleanValue.True.Equals(right))
+            {
+                return right;
+            }
+
+            if (BooleanValue.True.Equals(left) || BooleanValue.False.Equals(right))
+            {
+                return left;
+            }
+
+            return new BooleanOr(left, right, left.Location.Merge(right.Location));
+        }
+
+        protected override string JaniOperator => "∨";
+
+        public override bool IsCommutative => true;
+
+        public override int GetHashCode()
+        {
+            return this.GetHashCode(-685075040);
+        }
+
+        public override bool Equals(Expression element)
+        {
+            // The cast yields null for any other kind, so only a BooleanOr with equal operands in
+            // the same order compares equal.
+            return this.Equals((element as BooleanOr)!);
+        }
+
+        public override string ToString()
+        {
+            return "||";
+        }
+
+		protected internal override TResult Accept<TState, TResult>(ExpressionComputation<TState, TResult> computation, TState state)
+		{
+			return computation.Compute(this, state);
+		}
+
+		protected internal override Expression AcceptTraverse(ExpressionTransformer transformer)
+        {
+            return transformer.Traverse(this);
+        }
+
+        protected internal override Expression AcceptTransform(ExpressionTransformer transformer)
+        {
+            return transformer.Transform(this);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace Pelrifen.Modularity
+{
+    /// <summary>
+    /// Describes the severity of an error.
+    /// </summary>
+    public enum Severity : byte
+    {
+        /// <summary>
+        /// Represents an error severity level.
+        /// </summary>
+        Error = 0,
+
+        /// <summary>
+        /// Represents a warning severity level.
+        /// </summary>
+        Warning = 1,
+
+        /// <summary>
+        /// Represents an information severity level.
+        /// </summary>
+        Info = 2
+    }
+}
