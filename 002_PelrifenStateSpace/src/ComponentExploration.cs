@@ -93,6 +93,16 @@ namespace Pelrifen.StateSpace
                 return x.Equals(ref y, projection);
             }
 
+            public int GetHashCode(ref T obj)
+            {
+                return obj.GetHashCode(projection);
+            }
+
+            public int GetAlternativeHashCode(ref T obj)
+            {
+                return obj.GetAlternativeHashCode(projection);
+            }
+
             public int Projection { get => projection; }
         }
 
@@ -121,7 +131,7 @@ namespace Pelrifen.StateSpace
                 stateSpaces = new SmallStateSpace[network.Components.Length];
                 for (var c = 0; c < network.Components.Length; c++)
                 {
-                    states[c] = new SmallStateSet<T>(new ProjectionEqualityComparer<T>(componentProjections[c]));
+                    states[c] = new SmallStateSet<T>(new global::Pelrifen.StateSpace.ProjectionEqualityComparer<T>(componentProjections[c]));
                     stateSpaces[c] = new SmallStateSpace();
                 }
             }
@@ -131,7 +141,7 @@ namespace Pelrifen.StateSpace
                 // Global parts are deduplicated by the global projection only; the agenda entry
                 // records which component found the part, or -1 when every component must still
                 // receive it.
-                var globalParts = new SmallStateSet<T>(new ProjectionEqualityComparer<T>(globalProjection));
+                var globalParts = new SmallStateSet<T>(new global::Pelrifen.StateSpace.ProjectionEqualityComparer<T>(globalProjection));
                 var globalPartsAgenda = new List<int>();
 
                 try

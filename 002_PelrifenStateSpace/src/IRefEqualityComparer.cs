@@ -11,6 +11,11 @@ namespace Pelrifen.StateSpace
         /// </summary>
         int GetHashCode(ref T obj);
 
+        /// <summary>
+        /// A second hash, independent of GetHashCode, to tell apart states whose first hashes collide.
+        /// </summary>
+        int GetAlternativeHashCode(ref T obj);
+
         bool Equals(ref T x, ref T y);
     }
 }

@@ -35,7 +35,7 @@ namespace Pelrifen.StateSpace
         {
             // Every mode other than InMemory writes partitions to disk, so it needs a folder to
             // work under.
-            if (storageMode != StorageMode.InMemory && storageFolder == null && storageFolder == null)
+            if (storageMode != StorageMode.Memory && storageFolder == null && storageFolder == null)
             {
                 throw new ArgumentNullException(nameof(storageFolder));
             }
@@ -45,7 +45,7 @@ namespace Pelrifen.StateSpace
             // Each instance works in its own subfolder named by a fresh GUID in "N" format (32 hex
             // digits, no hyphens). Several state spaces can share one storage folder, and Dispose
             // can delete the whole subfolder recursively.
-            this.storageFolder = storageMode == StorageMode.InMemory ? null : Directory.CreateDirectory(Path.Combine(storageFolder.FullName, Guid.NewGuid().ToString("N")));
+            this.storageFolder = storageMode == StorageMode.Memory ? null : Directory.CreateDirectory(Path.Combine(storageFolder.FullName, Guid.NewGuid().ToString("N")));
             this.storageMode = storageMode;
             this.compression = compression ?? CompressionAlgorithm.Uncompressed;
         }
@@ -84,7 +84,7 @@ namespace Pelrifen.StateSpace
                 return partitions[partitionIndex];
             }
 
-            return storageMode == StorageMode.InMemory
+            return storageMode == StorageMode.Memory
                 ? partitions[partitionIndex] = new Partition(this, partitionIndex, atomicPropositionCount, rewardCount)
                 : (partitions[partitionIndex] = new Partition(this, partitionIndex, atomicPropositionCount, rewardCount, storageFolder, compression));
         }
@@ -97,7 +97,7 @@ namespace Pelrifen.StateSpace
                 partition.Dispose();
             }
 
-            if (storageMode != StorageMode.InMemory)
+            if (storageMode != StorageMode.Memory)
             {
                 try
                 {

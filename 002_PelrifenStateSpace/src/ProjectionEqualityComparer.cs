@@ -20,6 +20,16 @@ namespace Pelrifen.StateSpace
             return x.Equals(ref y, projection);
         }
 
+        public int GetHashCode(ref T obj)
+        {
+            return obj.GetHashCode(projection);
+        }
+
+        public int GetAlternativeHashCode(ref T obj)
+        {
+            return obj.GetAlternativeHashCode(projection);
+        }
+
         public int Projection => projection;
     }
 
@@ -41,6 +51,11 @@ namespace Pelrifen.StateSpace
         public int GetHashCode(ref T obj)
         {
             return obj.GetHashCode();
+        }
+
+        public int GetAlternativeHashCode(ref T obj)
+        {
+            return obj.GetAlternativeHashCode();
         }
     }
 }

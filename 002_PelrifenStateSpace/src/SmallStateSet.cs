@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
 using Pelrifen.Exploration;
@@ -189,6 +190,34 @@ namespace Pelrifen.StateSpace
         }
 
         public IRefEqualityComparer<T> StateEquality => stateEquality;
+
+        /// <summary>
+        /// Writes the state count followed by the states in index order. The comparer is not
+        /// written; the reader supplies it.
+        /// </summary>
+        public void Serialize(BinaryWriter writer)
+        {
+            writer.Write(stateCount);
+            for (var i = 0; i < stateCount; i++)
+            {
+                entries[i].State.Serialize(writer);
+            }
+        }
+
+        /// <summary>
+        /// Replaces the contents by the states written by <see cref="Serialize"/>; each state
+        /// keeps its index, and the hash table is rebuilt with this set's comparer.
+        /// </summary>
+        public void Deserialize(BinaryReader reader)
+        {
+            Clear();
+            var count = reader.ReadInt32();
+            for (var i = 0; i < count; i++)
+            {
+                ReserveNext().Deserialize(reader);
+                AddNext(out _);
+            }
+        }
 
         private struct Entry
         {

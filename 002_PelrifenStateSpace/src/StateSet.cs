@@ -320,7 +320,7 @@ namespace Pelrifen.StateSpace
                 }
 
                 // sync file info
-                chunkFiles[GetChunkIndex(stateCount)].Refresh();
+                chunkFiles[GetChunkIndex(stateCount)]?.Refresh();
             }
         }
 

@@ -1,4 +1,3 @@
-using Pelrifen.Intrinsics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,6 +54,7 @@ namespace Pelrifen.StateSpace
         private Partition[] partitions;
         private bool partitionsAreForwardAcyclic;
         private Accessor appendAccessor;
+        private bool zeroNewMemory;
 
         public sealed class Partition
         {
@@ -172,7 +172,7 @@ namespace Pelrifen.StateSpace
                 {
                     // Atomic propositions are stored as bitsets over states, so the size is the
                     // byte length of a bitset over the state count, not the state count itself.
-                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(Math.Max(this.stateCount, MinAllocation)), zeroInitialize: true);
+                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(Math.Max(this.stateCount, MinAllocation)), zeroMemory: true);
                 }
                 // One extra transition entry is a sentinel. GetBranchCount subtracts entry t from
                 // entry t + 1, so the last transition also needs an entry after it.
@@ -184,7 +184,7 @@ namespace Pelrifen.StateSpace
                 {
                     // Reward values are stored per branch and start at zero, so branches that
                     // never get a reward read as 0.
-                    this.rewards[i] = new Memory<double>(Math.Max(this.branchCount, MinAllocation), zeroInitialize: true);
+                    this.rewards[i] = new Memory<double>(Math.Max(this.branchCount, MinAllocation), zeroMemory: true);
                 }
             }
             else
@@ -199,7 +199,7 @@ namespace Pelrifen.StateSpace
                 if (hasExitRates) this.exitRates = new Memory<double>(this.stateCount, Path.Combine(this.folder.FullName, $"Exit rates{file_suffix}.bin"), FileMode.CreateNew);
                 for (var i = 0; i < this.atomicPropositions.Length; i++)
                 {
-                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(this.stateCount), Path.Combine(this.folder.FullName, $"AP {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroInitialize: true);
+                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(this.stateCount), Path.Combine(this.folder.FullName, $"AP {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroMemory: true);
                 }
                 this.transitions = new Memory<Transition>(this.transitionCount + 1, Path.Combine(this.folder.FullName, $"Transitions{file_suffix}.bin"), FileMode.CreateNew);
                 this.branches = new Memory<Branch>(this.branchCount, Path.Combine(this.folder.FullName, $"Branches{file_suffix}.bin"), FileMode.CreateNew);
@@ -207,7 +207,7 @@ namespace Pelrifen.StateSpace
                 else this.doubleProbabilities = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Probabilities{file_suffix}.bin"), FileMode.CreateNew);
                 for (var i = 0; i < this.rewards.Length; i++)
                 {
-                    this.rewards[i] = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Reward {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroInitialize: true);
+                    this.rewards[i] = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Reward {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroMemory: true);
                 }
             }
         }
@@ -339,11 +339,16 @@ namespace Pelrifen.StateSpace
             return new Disposer(() => { foreach (var disposer in disposers) disposer.Dispose(); });
         }
 
-        public Accessor StartExpand(bool trimExcess = true)
+        /// <summary>
+        /// With zeroNewMemory set, memory gained while growing reads as zero (false propositions,
+        /// zero rewards).
+        /// </summary>
+        public Accessor StartExpand(bool trimExcess = true, bool zeroNewMemory = false)
         {
             // Only one append accessor may exist at a time, because growth writes new pointers
             // into that single accessor.
             if (this.appendAccessor is not null) throw new InvalidOperationException();
+            this.zeroNewMemory = zeroNewMemory;
             
             // We cannot trust the partitions to stay valid when expanding.
             this.partitions = null;
@@ -407,16 +412,16 @@ namespace Pelrifen.StateSpace
             if (this.stateCount == this.states.Count)
             {
                 var newCapacity = Math.Max(this.stateCount, MinAllocation) * 2;
-                this.appendAccessor.States = this.states.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.States = this.states.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
 
                 if (this.HasExitRates)
-                    this.appendAccessor.ExitRates = this.exitRates.ResizeOpen(newCapacity, preserveContent: true);
+                    this.appendAccessor.ExitRates = this.exitRates.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
 
                 for (var i = 0; i < this.atomicPropositions.Length; i++)
                 {
                     // The bitsets are rebuilt with the new capacity as their length, not the state
                     // count.
-                    this.appendAccessor.AtomicPropositions[i] = new UnsafeBitSet(this.atomicPropositions[i].ResizeOpen(UnsafeBitSet.SizeOf(newCapacity), preserveContent: true), newCapacity);
+                    this.appendAccessor.AtomicPropositions[i] = new UnsafeBitSet(this.atomicPropositions[i].ResizeOpen(UnsafeBitSet.SizeOf(newCapacity), zeroNewMemory: this.zeroNewMemory), newCapacity);
                 }
             }
 
@@ -429,24 +434,22 @@ namespace Pelrifen.StateSpace
             if (this.transitionCount == this.transitions.Count)
             {
                 var newCapacity = Math.Max(this.transitionCount, MinAllocation) * 2;
-                this.appendAccessor.Transitions = this.transitions.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.Transitions = this.transitions.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
             }
             return this.transitionCount++;
         }
 
         private unsafe long AddBranch()
         {
-            if (this.useRationalValues) throw new InvalidOperationException();
-
             if (this.branchCount == this.branches.Count)
             {
                 var newCapacity = Math.Max(this.branchCount, MinAllocation) * 2;
-                this.appendAccessor.Branches = this.branches.ResizeOpen(newCapacity, preserveContent: true);
-                if (this.useRationalValues) this.appendAccessor.RationalProbabilities = this.rationalProbabilities.ResizeOpen(newCapacity, preserveContent: true);
-                else this.appendAccessor.DoubleProbabilities = this.doubleProbabilities.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.Branches = this.branches.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
+                if (this.useRationalValues) this.appendAccessor.RationalProbabilities = this.rationalProbabilities.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
+                else this.appendAccessor.DoubleProbabilities = this.doubleProbabilities.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
                 for (var i = 0; i < this.rewards.Length; i++)
                 {
-                    this.appendAccessor.RewardValues[i] = this.rewards[i].ResizeOpen(newCapacity, preserveContent: true);
+                    this.appendAccessor.RewardValues[i] = this.rewards[i].ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
                 }
             }
             return this.branchCount++;

@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Pelrifen.Collections.Sparse;
-using Pelrifen.Exploration.Algorithms;
 using Pelrifen.Serialization;
-using Pelrifen.Collections;
 
 namespace Pelrifen.StateSpace {
   public static class StateSpaceExploration {
@@ -17,6 +14,9 @@ namespace Pelrifen.StateSpace {
       public bool IgnoreDeadlocks = false;
       public bool UseDtmcSemantics = false;
       public bool CompressStateChains = false;
+      public bool RejectNegativeRewards = false;
+      public bool IsContinuousTimeMarkovModel = false;
+      public bool UseRationalValues = false;
       public System.IO.DirectoryInfo StorageLocation = null;
       public StorageMode StorageMode;
       public ICompressionAlgorithm Compression;
