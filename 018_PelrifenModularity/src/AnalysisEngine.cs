@@ -29,6 +29,11 @@ namespace Pelrifen.Modularity
 		public abstract string Description { get; }
 		
 		/// <summary>
+		/// Gets the engine parameters; engines of this kind have none.
+		/// </summary>
+		public IParameterObject EngineParameters => ParameterObject.Empty;
+
+		/// <summary>
 		/// Gets the default analysis parameters.
 		/// </summary>
 		/// <returns>A new object of type<see cref="IParameterObject"/>. If there are no parameters,
@@ -205,6 +210,27 @@ namespace Pelrifen.Modularity
 			{
 				operationState.MarkCompleted();
 			}
+		}
+
+		/// <summary>
+		/// Analyzes a single model for the given experiments; no experiments means one default experiment.
+		/// </summary>
+		public AnalysisDataSet Analyze(IParameterObject analysisParameters, IModel model, IEnumerable<IExperiment> experiments, OperationState operationState, IErrorHandler errors)
+		{
+			if (model == null)
+			{
+				throw new ArgumentNullException(nameof(model));
+			}
+			if (experiments == null)
+			{
+				throw new ArgumentNullException(nameof(experiments));
+			}
+			IExperiment[] modelExperiments = experiments.ToArray();
+			if (modelExperiments.Length == 0)
+			{
+				modelExperiments = new IExperiment[] { new Experiment() };
+			}
+			return Analyze(analysisParameters, new[] { model }, new[] { modelExperiments }, operationState, errors);
 		}
 
 		/// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 
 
 
@@ -138,6 +140,79 @@ namespace Pelrifen.Modularity
 					return components.Values.ToArray();
 				}
 			}
+		}
+
+
+		/// <summary>
+		///   Loads the plugin files listed under "components" in the "Components" configuration.
+		/// </summary>
+		public static void Initialize()
+		{
+			string[] files;
+			using (Configuration configuration = Configuration.Get("Components"))
+			{
+				files = configuration["components"] as string[];
+			}
+
+			if (files != null)
+			{
+				foreach (string file in files)
+					Instance.LoadPlugin(file);
+			}
+		}
+
+
+		/// <summary>
+		///   Gets the instance-style view of the collection of available components.
+		/// </summary>
+		public static Registry Instance { get; } = new Registry();
+
+
+		/// <summary>
+		///   Instance-style access to the collection of available components.
+		/// </summary>
+		public sealed class Registry
+		{
+			internal Registry()
+			{
+			}
+
+
+			/// <summary>
+			///   Loads an assembly and makes the components of each plugin it holds available.
+			///   Relative names resolve against the directory of the program.
+			/// </summary>
+			/// <returns>
+			///   The number of new components that were made available.
+			/// </returns>
+			public int LoadPlugin(string filename)
+			{
+				if (!Path.IsPathRooted(filename))
+					filename = Path.Combine(AppContext.BaseDirectory, filename);
+
+				int count = 0;
+				foreach (Type type in Assembly.LoadFrom(filename).GetTypes())
+				{
+					if (typeof(IPlugin).IsAssignableFrom(type) && type.GetField("Plugin", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is IPlugin plugin)
+						count += Components.LoadPlugin(plugin);
+				}
+
+				return count;
+			}
+
+
+			public IComponent? this[Guid id] => Get(id);
+
+
+			public IComponent GetRequired(Guid id) => Components.GetRequired(id);
+
+
+			public T GetRequired<T>(Guid id)
+				where T : class, IComponent
+				=> Components.GetRequired<T>(id);
+
+
+			public IEnumerable<IComponent> AvailableComponents => Components.AvailableComponents;
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using Pelrifen.Configuration;
 
 namespace Pelrifen.Modularity
 {

@@ -44,6 +44,16 @@ public abstract class Model : IModel {
 
 	protected abstract IModel RemoveProperties(Predicate<IProperty> removeProperty);
 
+	public virtual IModel RemoveProperties(IEnumerable<IProperty> propertiesToRemove) {
+		if (propertiesToRemove == null) throw new ArgumentNullException("propertiesToRemove");
+
+		// As IModel specifies: the original reference is returned when no property would remain.
+		HashSet<IProperty> remove = new HashSet<IProperty>(propertiesToRemove);
+		if (!Properties.Any(p => !remove.Contains(p)))
+			return this;
+		return RemoveProperties(p => remove.Contains(p));
+	}
+
 	public virtual IModel RemoveProperties(Predicate<IProperty> removeProperty, OperationState operationState, IErrorHandler errors) {
 		if (removeProperty == null) throw new ArgumentNullException("removeProperty");
 		if (operationState == null) throw new ArgumentNullException("operationState");

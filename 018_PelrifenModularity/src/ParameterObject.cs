@@ -108,7 +108,7 @@ namespace Pelrifen.Modularity
         }
     }
 
-	internal sealed class EmptyParameterObject : IParameterObject
+	public sealed class EmptyParameterObject : IParameterObject
 	{
         public EmptyParameterObject()
         {

@@ -80,7 +80,7 @@ namespace Pelrifen.Modularity
 
 
 		public static bool CheckRestrictions(
-			IEnumerable<Guid> restrictions,
+			this IEnumerable<Guid> restrictions,
 			IModel input,
 			OperationState operationState,
 			IErrorHandler errors)
@@ -88,7 +88,7 @@ namespace Pelrifen.Modularity
 
 
 		public static bool CheckRestrictions(
-			IEnumerable<Guid> restrictions,
+			this IEnumerable<Guid> restrictions,
 			IModel[] input,
 			OperationState operationState,
 			IErrorHandler errors)
