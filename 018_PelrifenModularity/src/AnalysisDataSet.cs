@@ -176,16 +176,51 @@ namespace Pelrifen.Modularity
 		/// <summary>
 		/// Specifies the position of an added item.
 		/// </summary>
-		public enum Position
+		public readonly struct Position
 		{
+			/// <summary>
+			/// 0 (the default) adds at the end of a list, n &gt; 0 inserts at index n - 1, and -1
+			/// inserts directly after the primary result of a property data set.
+			/// </summary>
+			private readonly int value;
+
+			/// <summary>
+			/// The item is inserted at the given index of a list, or at its end if the list is shorter.
+			/// </summary>
+			public Position(int index)
+			{
+				if (index < 0)
+				{
+					throw new ArgumentOutOfRangeException(nameof(index));
+				}
+				value = index + 1;
+			}
+
+			private Position(int value, bool raw)
+			{
+				this.value = value;
+			}
+
 			/// <summary>
 			/// The item is added at the end of a list.
 			/// </summary>
-			Back,
+			public static readonly Position Back = default, Append = default, Post = default, Default = default;
+
 			/// <summary>
 			/// The item is added at the front of a list.
 			/// </summary>
-			Front
+			public static readonly Position Front = new Position(0), First = Front, Prepend = Front, Start = Front, BeforeDataSets = Front;
+
+			/// <summary>
+			/// The result is inserted directly after the primary result of a property data set, and
+			/// anything else at the front of its list.
+			/// </summary>
+			public static readonly Position AfterProperty = new Position(-1, true);
+
+			internal int GetIndex(int count, int afterProperty)
+			{
+				return value == 0 ? count : value < 0 ? afterProperty : Math.Min(value - 1, count);
+			}
 		}
 		
 		/// <summary>
@@ -193,18 +228,11 @@ namespace Pelrifen.Modularity
 		/// </summary>
 		/// <param name="result">The result to add.</param>
 		/// <param name="position">Specifies the position of the result that is being added.</param>
-		public void AddResult(AnalysisResult result, Position position = Position.Back)
+		public void AddResult(AnalysisResult result, Position position = default)
 		{
 			// On a property set, inserting at the front makes the new result the one
 			// PropertyResult returns.
-			if (position == Position.Front)
-			{
-				results.Insert(0, result);
-			}
-			else
-			{
-				results.Add(result);
-			}
+			results.Insert(position.GetIndex(results.Count, property != null && results.Count != 0 ? 1 : 0), result);
 		}
 
 		/// <summary>
@@ -212,16 +240,9 @@ namespace Pelrifen.Modularity
 		/// </summary>
 		/// <param name="dataSet">The data set to add.</param>
 		/// <param name="position">Specifies the position of the data set that is being added.</param>
-		public void AddDataSet(AnalysisDataSet dataSet, Position position = Position.Back)
+		public void AddDataSet(AnalysisDataSet dataSet, Position position = default)
 		{
-			if (position == Position.Front)
-			{
-				dataSets.Insert(0, dataSet);
-			}
-			else
-			{
-				dataSets.Add(dataSet);
-			}
+			dataSets.Insert(position.GetIndex(dataSets.Count, 0), dataSet);
 		}
 
 		/// <summary>

@@ -34,7 +34,7 @@ namespace Pelrifen.Modularity
 		/// <summary>
 		///   Initialises a new <see cref="AnalysisResult" />.
 		/// </summary>
-		/// <param name="label">
+		/// <param name="name">
 		///   The result's label.
 		/// </param>
 		/// <param name="value">
@@ -47,14 +47,14 @@ namespace Pelrifen.Modularity
 		///   An optional pre-formatted version of the scalar <paramref name="value" /> for presentation purposes only.
 		/// </param>
 		/// <exception cref="ArgumentNullException">
-		///   <paramref name="label" /> is <see langword="null" />.
+		///   <paramref name="name" /> is <see langword="null" />.
 		/// </exception>
 		/// <exception cref="ArgumentException">
 		///   <paramref name="value" /> is not convertible to one of the allowed (scalar) types.
 		/// </exception>
-		public AnalysisResult(string label, object value, string unit = null, string formattedValue = null)
+		public AnalysisResult(string name, object value, string unit = null, string formattedValue = null)
 		{
-			this.label = label ?? throw new ArgumentNullException(nameof(label));
+			this.label = name ?? throw new ArgumentNullException(nameof(name));
 			this.value = value;
 			this.unit = unit;
 			this.formattedValue = formattedValue;

@@ -18,6 +18,11 @@ namespace Pelrifen.Modularity
         /// <summary>
         /// Represents an information severity level.
         /// </summary>
-        Info = 2
+        Info = 2,
+
+        // Other names that callers use for the three levels.
+        Fatal = Error, Critical = Error, CriticalError = Error, ModelError = Error, Unsupported = Error, FourStars = Error,
+        Major = Warning,
+        Information = Info, Informational = Info, Debug = Info, Remark = Info, Message = Info, MessageHint = Info, Minor = Info
     }
 }
