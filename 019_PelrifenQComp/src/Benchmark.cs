@@ -322,7 +322,7 @@ namespace Pelrifen.QComp
 				// benchmark.url ends in a slash, so "dtmc/example/" + "model.jani" gives the path
 				// from the set root. LoadOne builds the same string when preloading, so both use
 				// the same cache entry.
-				Stream fileStream = benchmark.BenchmarkSet.SourceObject.OpenFile(benchmark.url + FileName);
+				Stream fileStream = new MemoryStream(benchmark.BenchmarkSet.SourceObject.LoadBytes(benchmark.url + FileName).GetAwaiter().GetResult());
 				// .gz files are decompressed here, after the source and any cache have served the
 				// compressed bytes. The GZipStream owns the inner stream and closes it. The suffix
 				// check is case-sensitive.

@@ -10,6 +10,10 @@ namespace Pelrifen.QComp
   internal sealed class HttpBenchmarkSetSource
     : BenchmarkSetSource
   {
+    public HttpBenchmarkSetSource(string url) : base(url)
+    {
+    }
+
     public override Disposer StartBatch()
     {
       lock (this.clientLock)
