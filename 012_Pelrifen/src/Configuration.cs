@@ -46,6 +46,11 @@ namespace Pelrifen
 			Configuration.defaultBase = defaultBase;
 		}
 
+		/// <summary>
+		/// The folder of the toolset, which holds the shipped defaults files.
+		/// </summary>
+		public static string RootPath => AppContext.BaseDirectory;
+
 		public static Configuration Default
 		{
 			get
@@ -189,7 +194,7 @@ namespace Pelrifen
 
 					using (FileStream stream = File.Open(this.userFile, FileMode.Create, FileAccess.Write, FileShare.None))
 					{
-						JsonSerializer.Serialize(d, stream, context: null);
+						JsonSerializer.Serialize(d, stream, initialContext: null);
 					}
 				}
 			}

@@ -36,6 +36,9 @@ namespace Pelrifen.Serialization
 		long GetInt64(string name);
 		bool TryGetInt64(string name, out long result);
 
+		System.Numerics.BigInteger GetBigInteger(string name);
+		bool TryGetBigInteger(string name, out System.Numerics.BigInteger result);
+
 		string GetString(string name);
 		bool TryGetString(string name, out string result);
 

@@ -1,3 +1,4 @@
+using System.Numerics;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -393,6 +394,28 @@ namespace Pelrifen.Serialization {
 		}
 
 		/// <summary>
+		/// Read a named value which must be an integer of any size, directly under the current object.
+		/// </summary>
+		public BigInteger GetBigInteger(string name) {
+			if (name == null) throw new ArgumentNullException(nameof(name));
+			if (!EnsureCurrentObject()) throw new SerializationException(null);
+			if (!currentObject.ContainsKey(name)) throw new SerializationException(@"Property """ + name + @""" not present.", currentLocation);
+			var pos = currentObject[name];
+			BigInteger result;
+			if (!ReadBigInteger(ref pos, out result)) throw new SerializationException(@"The value for property """ + name + @""" must be an integer number.", currentLocation.PushOnPath(name));
+			return result;
+		}
+
+		public bool TryGetBigInteger(string name, out BigInteger result) {
+			result = default(BigInteger);
+			if (name == null) throw new ArgumentNullException(nameof(name));
+			if (!EnsureCurrentObject()) return false;
+			if (!currentObject.ContainsKey(name)) return false;
+			var pos = currentObject[name];
+			return ReadBigInteger(ref pos, out result);
+		}
+
+		/// <summary>
 		/// Read a named value which must be a nullable string, directly under the current object.
 		/// </summary>
 		/// <param name="name">The name of the value to read.</param>
@@ -730,6 +753,12 @@ namespace Pelrifen.Serialization {
 				result = val;
 				return true;
 			}
+			if (typeof(BigInteger).Equals(type)) {
+				BigInteger val;
+				if (!ReadBigInteger(ref pos, out val)) return false;
+				result = val;
+				return true;
+			}
 			if (typeof(uint).Equals(type)) {
 				uint val;
 				if (!ReadUInt32(ref pos, out val)) return false;
@@ -893,6 +922,10 @@ namespace Pelrifen.Serialization {
 					long val;
 					if (!ReadInt64(ref pos, out val)) continue;
 					return WrapStaticInvoke(kvp.Key, val, this, loc);
+				} else if (typeof(BigInteger).Equals(paramType)) {
+					BigInteger val;
+					if (!ReadBigInteger(ref pos, out val)) continue;
+					return WrapStaticInvoke(kvp.Key, val, this, loc);
 				} else if (typeof(decimal).Equals(paramType)) {
 					decimal val;
 					if (!ReadDecimal(ref pos, out val)) continue;
@@ -956,6 +989,7 @@ namespace Pelrifen.Serialization {
 			if (typeof(bool).Equals(type)) return 0;
 			else if (typeof(int).Equals(type)) return 1;
 			else if (typeof(long).Equals(type)) return 2;
+			else if (typeof(BigInteger).Equals(type)) return 2;
 			else if (typeof(decimal).Equals(type)) return 3;
 			else if (typeof(double).Equals(type)) return 4;
 			else if (typeof(float).Equals(type)) return 5;
@@ -1352,6 +1386,13 @@ namespace Pelrifen.Serialization {
 		private bool ReadInt64(ref int pos, out long result) {
 			long value = default(long);
 			var ret = ReadNumber(ref pos, str => long.TryParse(str, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out value));
+			result = value;
+			return ret;
+		}
+
+		private bool ReadBigInteger(ref int pos, out BigInteger result) {
+			BigInteger value = default(BigInteger);
+			var ret = ReadNumber(ref pos, str => BigInteger.TryParse(str, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value));
 			result = value;
 			return ret;
 		}

@@ -400,6 +400,10 @@ namespace Pelrifen.Serialization
 			{
 				WriteValue((long)value.GetObjectData((ContextHandler)this));
 			}
+			else if (typeof(System.Numerics.BigInteger).Equals(type))
+			{
+				stream.Write(((System.Numerics.BigInteger)value.GetObjectData((ContextHandler)this)).ToString(CultureInfo.InvariantCulture));
+			}
 			else if (typeof(string).Equals(type))
 			{
 				WriteValue((string)value.GetObjectData((ContextHandler)this));
