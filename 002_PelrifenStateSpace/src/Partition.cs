@@ -188,6 +188,27 @@ namespace Pelrifen.StateSpace
             ++fixupCount;
         }
 
+        /// <summary>
+        /// Appends a state to the queue opened by <see cref="OpenQueueWrite"/>. The state's index
+        /// is known only once the queue has been read, so a placeholder is returned: queue entry k
+        /// gives -k-1, which <see cref="FixupCrossBranch"/> later replaces by fixup k.
+        /// </summary>
+        internal int EnqueueState<T>(ref T state) where T : struct, IState<T>
+        {
+            state.Serialize(queueWriter);
+            return -(++queueCount);
+        }
+
+        /// <summary>
+        /// Reads the next state from the queue opened by <see cref="OpenQueueRead"/>, in the order
+        /// in which the states were enqueued.
+        /// </summary>
+        internal void DequeueState<T>(out T state) where T : struct, IState<T>
+        {
+            state = default;
+            state.Deserialize(queueReader);
+        }
+
         private int[] LoadFixups()
         {
             using var input = new FileStream(fixupFile.FullName, FileMode.Open);

@@ -33,14 +33,19 @@ namespace Pelrifen.StateSpace
         private readonly Stack<HashSet<string>> scopes = new Stack<HashSet<string>>(new[] { new HashSet<string>() });
 
         private long stateCount;
-        private readonly int atomicPropositionCount;
+        private int atomicPropositionCount;
         private long transitionCount;
         private long branchCount;
         private readonly int rewardCount;
 
         private readonly Memory<State> states;
         private readonly Memory<double> exitRates;
-        private readonly Memory<byte>[] atomicPropositions;
+        private Memory<byte>[] atomicPropositions;
+        /// <summary>
+        /// Names given by AddAtomicProposition; propositions without a name are known by their
+        /// data key "AP-i" only.
+        /// </summary>
+        private readonly Dictionary<string, int> atomicPropositionIndices = new Dictionary<string, int>();
         private readonly Memory<Transition> transitions;
         private readonly Memory<Branch> branches;
         private readonly Memory<Rational> rationalProbabilities;
@@ -213,6 +218,12 @@ namespace Pelrifen.StateSpace
         }
 
         /// <summary>
+        /// Like the constructor above with no atomic propositions; add them by key with
+        /// AddAtomicProposition.
+        /// </summary>
+        public StateSpace(DirectoryInfo folder, string suffix, long stateCount, bool hasExitRates, long transitionCount, long branchCount, int rewardCount, bool useRationalValues) : this(folder, suffix, stateCount, hasExitRates, 0, transitionCount, branchCount, rewardCount, useRationalValues) {}
+
+        /// <summary>
         /// Creates an empty in-memory space. All counts start at 0, and capacity comes from
         /// MinAllocation.
         /// </summary>
@@ -271,6 +282,101 @@ namespace Pelrifen.StateSpace
             var disposer = this.atomicPropositions[atomicPropositionIndex].GetPointer(out var ptr);
             ap = new UnsafeBitSet(ptr, this.stateCount);
             return disposer;
+        }
+
+        /// <summary>
+        /// Adds an atomic proposition named key, with one bit per state (and per state of the
+        /// reserved capacity), stored beside the others. The name works wherever a bitmap key does.
+        /// </summary>
+        public void AddAtomicProposition(string key, bool zeroMemory = false)
+        {
+            // An open accessor holds pointers for a fixed set of propositions.
+            if (this.appendAccessor is not null) throw new InvalidOperationException();
+
+            // The bitset covers the capacity of the state array, as growth keeps them in step.
+            var size = UnsafeBitSet.SizeOf(this.states.Count);
+            Memory<byte> memory;
+            if (this.folder is null)
+            {
+                memory = new Memory<byte>(size, zeroMemory);
+            }
+            else
+            {
+                var escaped_key = "AP " + RemoveInvalidPathChars(key);
+                var path = escaped_key + ".bin";
+                var i = 0;
+                while (File.Exists(Path.Combine(this.folder.FullName, path)))
+                {
+                    path = escaped_key + " (" + i.ToString(CultureInfo.InvariantCulture) + ").bin"; ++i;
+                }
+                memory = new Memory<byte>(size, Path.Combine(this.folder.FullName, path), FileMode.CreateNew, zeroMemory);
+            }
+
+            Array.Resize(ref this.atomicPropositions, this.atomicPropositionCount + 1);
+            this.atomicPropositions[this.atomicPropositionCount] = memory;
+            this.atomicPropositionIndices.Add(key, this.atomicPropositionCount);
+            ++this.atomicPropositionCount;
+        }
+
+        /// <summary>
+        /// The key of every atomic proposition in index order: its name, or "AP-i" if it has none.
+        /// </summary>
+        public string[] GetAtomicPropositionKeys()
+        {
+            var keys = new string[this.atomicPropositionCount];
+            for (var i = 0; i < keys.Length; i++)
+            {
+                keys[i] = GetAtomicPropositionDataKey(i);
+            }
+            foreach (var entry in this.atomicPropositionIndices)
+            {
+                keys[entry.Value] = entry.Key;
+            }
+            return keys;
+        }
+
+        /// <summary>
+        /// -1 if key names no atomic proposition. Names come first, then keys "AP-i".
+        /// </summary>
+        private int GetAtomicPropositionIndex(string key)
+        {
+            if (this.atomicPropositionIndices.TryGetValue(key, out var index)) return index;
+            if (key.StartsWith(AtomicPropositionDataKeyPrefix)
+           && (int.TryParse(key[(AtomicPropositionDataKeyPrefix.Length)..], NumberStyles.None, CultureInfo.InvariantCulture, out index)
+               && index < this.atomicPropositionCount))
+            {
+                return index;
+            }
+            return -1;
+        }
+
+        public Disposer GetAtomicProposition(string key, out UnsafeBitSet ap)
+        {
+            var index = this.GetAtomicPropositionIndex(key);
+            if (index < 0) throw new KeyNotFoundException(key);
+            return this.GetAtomicProposition(index, out ap);
+        }
+
+        public Disposer GetAtomicPropositions(string[] keys, out UnsafeBitSet[] aps)
+        {
+            var disposers = new Disposer[keys.Length];
+            aps = new UnsafeBitSet[keys.Length];
+            for (var i = 0; i < keys.Length; i++)
+            {
+                disposers[i] = this.GetAtomicProposition(keys[i], out aps[i]);
+            }
+            return new Disposer(() => { foreach (var disposer in disposers) disposer.Dispose(); });
+        }
+
+        /// <summary>
+        /// The value in state index of the atomic proposition or bitmap named key.
+        /// </summary>
+        public bool GetAtomicPropositionValue(string key, long index)
+        {
+            using (this.GetBitmap(key, out var bitmap))
+            {
+                return bitmap[index];
+            }
         }
 
         public unsafe Disposer GetAtomicPropositions(out UnsafeBitSet[] aps)
@@ -455,6 +561,36 @@ namespace Pelrifen.StateSpace
             return this.branchCount++;
         }
 
+        /// <summary>
+        /// The bitsets of an accessor, by index or by key. A key gives the box that always holds
+        /// the current bitset, which growth replaces.
+        /// </summary>
+        public sealed class AtomicPropositionBitSets
+        {
+            private readonly StateSpace stateSpace;
+            private readonly StrongBox<UnsafeBitSet>[] bitSets;
+
+            internal AtomicPropositionBitSets(StateSpace stateSpace)
+            {
+                this.stateSpace = stateSpace;
+                this.bitSets = new StrongBox<UnsafeBitSet>[stateSpace.atomicPropositions.Length];
+                for (var i = 0; i < this.bitSets.Length; i++)
+                {
+                    this.bitSets[i] = new StrongBox<UnsafeBitSet>();
+                }
+            }
+
+            public UnsafeBitSet this[int index]
+            {
+                get => this.bitSets[index].Value;
+                set => this.bitSets[index].Value = value;
+            }
+
+            public StrongBox<UnsafeBitSet> this[string key] => this.bitSets[this.stateSpace.GetAtomicPropositionIndex(key)];
+
+            public int Length => this.bitSets.Length;
+        }
+
         public sealed class Accessor : IDisposable
         {
             private readonly StateSpace stateSpace;
@@ -466,7 +602,7 @@ namespace Pelrifen.StateSpace
             /// The Accessor is a set of pointers held for its whole lifetime. Each pointer is
             /// acquired in the constructor and released in Dispose.
             /// </summary>
-            public UnsafeBitSet[] AtomicPropositions; // We avoid an indirection by not using a pointer.
+            public AtomicPropositionBitSets AtomicPropositions;
             public unsafe Transition* Transitions;
             public unsafe Branch* Branches;
             public unsafe double* DoubleProbabilities;
@@ -484,7 +620,7 @@ namespace Pelrifen.StateSpace
                 {
                     this.ExitRates = stateSpace.exitRates.AcquirePointer();
                 }
-                this.AtomicPropositions = new UnsafeBitSet[stateSpace.atomicPropositions.Length];
+                this.AtomicPropositions = new AtomicPropositionBitSets(stateSpace);
                 for (var i = 0; i < stateSpace.atomicPropositions.Length; i++)
                 {
                     // The bitset length is the current state count, even if the memory behind it
@@ -834,9 +970,8 @@ namespace Pelrifen.StateSpace
             }
             // Keys naming an existing atomic proposition give a view of that proposition, not of
             // the named data.
-            if (key.StartsWith(AtomicPropositionDataKeyPrefix)
-           && (int.TryParse(key[(AtomicPropositionDataKeyPrefix.Length)..], NumberStyles.None, CultureInfo.InvariantCulture, out var index)
-               && index < this.atomicPropositionCount))
+            var index = this.GetAtomicPropositionIndex(key);
+            if (index >= 0)
             {
                 return this.GetAtomicProposition(index, out bitmap);
             }
