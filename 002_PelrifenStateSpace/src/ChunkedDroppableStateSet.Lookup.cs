@@ -98,13 +98,18 @@ namespace Pelrifen.StateSpace
                 isLoadingIntoMemory = false;
             }
 
-            // New states of a partly filled chunk are appended to its file. A full chunk gets its
-            // file from ReserveNext when the next chunk starts.
+            // New states of a partly filled chunk go to its file. A compressed stream cannot be
+            // continued by appending, so the file is written anew with the chunk's states and
+            // stays open. A full chunk gets its file from ReserveNext when the next chunk starts.
             if (GetStateIndex(stateCount) != 0)
             {
-                var chunkFile = chunkFiles[GetChunkIndex(stateCount)];
+                var chunkIndex = GetChunkIndex(stateCount);
                 currentWriter = new BinaryWriter(storageConfig.Compression.WrapWriteStream(
-                    currentWriterStream = chunkFile.Open(FileMode.Append, FileAccess.Write, FileShare.None)));
+                    currentWriterStream = chunkFiles[chunkIndex].Open(FileMode.Create, FileAccess.Write, FileShare.None)));
+                for (var i = 0; i < GetStateIndex(stateCount); ++i)
+                {
+                    states[chunkIndex][i].Serialize(currentWriter);
+                }
             }
 
             return new Disposer(FreeMemory);

@@ -125,6 +125,11 @@ namespace Pelrifen.StateSpace
 
         internal Disposer OpenQueueWrite()
         {
+            // A compressed stream cannot be continued by appending a second one, so the queue
+            // stays open for all writers until OpenQueueRead closes it.
+            if (queueWriter != null)
+                return new Disposer();
+
             queueWriter = new BinaryWriter(compression.WrapWriteStream(queueWriterStream = queueFile.Open(FileMode.Append, FileAccess.Write, FileShare.None)));
             queueFile.Refresh();
 
@@ -145,6 +150,9 @@ namespace Pelrifen.StateSpace
 
         internal Disposer OpenQueueRead()
         {
+            if (queueWriter != null)
+                CloseQueueWrite();
+
             // OpenOrCreate lets a partition that never wrote a queue be read as an empty queue.
             queueReader = new BinaryReader(compression.WrapReadStream(queueReaderStream = new FileStream(queueFile.FullName, FileMode.OpenOrCreate)));
 
@@ -254,7 +262,10 @@ namespace Pelrifen.StateSpace
         public Disposer ResumeStreaming()
         {
             // Determine whether all cross-branch targets already have their actual state index.
-            if (successorIndices.All(si => stateSpace[si].fixupCount == 0))
+            // A compressed matrix is always copied, since appending would start a second
+            // compressed stream that reading does not continue into.
+            if (successorIndices.All(si => stateSpace[si].fixupCount == 0)
+                && (matrixFile == null || !matrixFile.Exists || compression == CompressionAlgorithm.Uncompressed))
             {
                 // Yes: we do not care about state partition indices in branches.
                 if (matrixFile != null)

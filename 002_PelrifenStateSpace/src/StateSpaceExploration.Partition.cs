@@ -54,6 +54,7 @@ namespace Pelrifen.StateSpace {
 			using (operationState.SetStatusCallback(() => StatusCallback(partitionIndex, statusData))) {
 				statusData.partitionStatus = PartitionExplorationStatus.Loading;
 				statusData.partitionReducedStateCount = 0;
+				statusData.totalExploredStateCount = stateSpace.StateCount - partition.StateCount;
 				using (stateSet.LoadIntoMemory())
 				using (partition.ResumeStreaming()) {
 					// States queued by other partitions: each gets its index in this partition,
@@ -193,17 +194,15 @@ namespace Pelrifen.StateSpace {
 							}
 						}
 					} finally {
-						// Closing the queues flushes the states that other partitions read next.
-						foreach (Disposer queue in partitionsWithOpenQueues.Values) {
-							queue.Dispose();
-						}
+						// The queues stay open for later writers; each is closed when its
+						// partition reads it.
+						statusData.partitionStatus = PartitionExplorationStatus.Closing;
 					}
-					statusData.partitionStatus = PartitionExplorationStatus.Closing;
 				}
 
 				partitionDone[partitionIndex] = partitionsWithOpenQueues.Count == 0;
 				statusData.totalStoredStateCount = stateSpace.StateCount;
-				statusData.totalExploredStateCount = statusData.totalStoredStateCount;
+				statusData.totalExploredStateCount = stateSpace.StateCount;
 				statusData.partitionStoredStateCount = 0;
 				statusData.partitionUnexploredCount = 0;
 				if (configuration.CollectDiagnostics) {
