@@ -6,6 +6,8 @@ using Pelrifen.Expressions;
 
 namespace Pelrifen.StateSpace
 {
+    using Automaton = Pelrifen.Automaton.Automaton;
+
     public sealed class StateProjections
     {
         /// <summary>
