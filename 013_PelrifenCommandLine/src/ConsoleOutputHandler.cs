@@ -77,7 +77,7 @@ namespace Pelrifen.CommandLine
 			}
 		}
 
-		public void WriteErrorMessage(String identifier, String message, Severity severity, String location)
+		public void WriteErrorMessage(String identifier, String message, Severity severity = Severity.Error, String location = null)
 		{
 			String str = (location == null ? String.Empty : CleanString(location) + ": ") +
 				(severity.Format(location == null)).ToString() + ": " +
