@@ -16,7 +16,7 @@ namespace Pelrifen.Modularity
 	/// <param name="severity">
 	///   The severity of the error.
 	/// </param>
-	public delegate void LocationErrorHandler(string identifier, string message, Severity severity);
+	public delegate void LocationErrorHandler(string identifier, string message, Severity severity = Severity.Error);
 
 
 	public static class LocationErrorHandlerExtensions

@@ -12,6 +12,8 @@ namespace Pelrifen.Modularity
         String,
         Type,
         Comment,
-        Literal
+        Literal,
+        Number,
+        Operator
     }
 }
