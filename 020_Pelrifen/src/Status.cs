@@ -6,7 +6,7 @@ namespace Pelrifen {
 		/// Rounds half up to three significant digits. For example, 1234 gives "1.23k", 12345 gives
 		/// "12.3k" and 1234567 gives "1.23M". Negative values are printed in full.
 		/// </summary>
-		public static string ShortenNumber(long number) {
+		public static string ShortenNumber(this long number) {
 			if (number < 1000)
 				return number.ToString(CultureInfo.InvariantCulture);
 
