@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Pelrifen.Collections;
-using Pelrifen.IO.Xml;
-using Pelrifen.Linq;
-using Pelrifen.Runtime;
 using Pelrifen.Serialization;
-using Pelrifen.Text.Json;
-using Pelrifen.Diagnostics;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Expressions {

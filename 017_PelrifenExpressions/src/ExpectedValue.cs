@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pelrifen.IO;
 using Pelrifen.Serialization;
 using Pelrifen.Modularity;
 

@@ -1,5 +1,3 @@
-using Pelrifen.CodeAnalysis.Text;
-using Pelrifen.Mathematics;
 using System;
 using System.Globalization;
 

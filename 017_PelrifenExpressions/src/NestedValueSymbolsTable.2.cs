@@ -2,13 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Pelrifen.Collections;
-using Pelrifen.IO.Xml;
-using Pelrifen.Linq;
-using Pelrifen.Runtime;
 using Pelrifen.Serialization;
-using Pelrifen.Text.Json;
-using Pelrifen.Diagnostics;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Expressions {

@@ -1,5 +1,4 @@
 using System;
-using Utilities = Pelrifen.Serialization.Utilities;
 
 namespace Pelrifen.Expressions
 {

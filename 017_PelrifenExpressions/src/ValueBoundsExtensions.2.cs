@@ -455,7 +455,7 @@ namespace Pelrifen.Expressions
                     }
                     else
                     {
-                        var max = new FunctionCall(FunctionSymbol.Max, new[] { new NumericValue(0, element.Location), new Subtraction(new Addition(element.Parameters[2], element.Parameters[1], element.Location), element.Parameters[0], element.Location) }, element.Location);
+                        var max = new FunctionCall(FunctionSymbol.Max, new Expression[] { new NumericValue(0, element.Location), new Subtraction(new Addition(element.Parameters[2], element.Parameters[1], element.Location), element.Parameters[0], element.Location) }, element.Location);
                         return max.DoGetMinimumValueExpression();
                     }
                 }
