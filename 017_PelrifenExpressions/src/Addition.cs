@@ -18,6 +18,39 @@ namespace Pelrifen.Expressions
 			: base(left, right, location)
 		{
 		}
+
+		/// <summary>
+		/// Folds two numeric constants into one, e.g. 2 + 3 gives a NumericValue 5, and drops a
+		/// zero operand, e.g. x + 0 gives x itself. The result may therefore be one of the
+		/// arguments rather than a new node, and a dropped zero's location is lost.
+		/// </summary>
+		public static Expression Combine(Expression left, Expression right)
+		{
+			if (left == null)
+				throw new ArgumentNullException("left");
+			if (right == null)
+				throw new ArgumentNullException("right");
+
+			var lv = left as NumericValue;
+			if (lv != null)
+			{
+				var rv = right as NumericValue;
+				if (rv != null)
+				{
+					return new NumericValue(lv.Value + rv.Value, left.Location.Merge(right.Location));
+				}
+			}
+
+			// Runs after folding, so 0 + 0 has already become a new constant with the merged
+			// location.
+			if (NumericValue.Zero.Equals(left))
+				return right;
+
+			if (NumericValue.Zero.Equals(right))
+				return left;
+
+			return new Addition(left, right, left.Location.Merge(right.Location));
+		}
 		
 		/// <inheritdoc/>
 		protected override string JaniOperator

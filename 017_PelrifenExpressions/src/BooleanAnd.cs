@@ -5,7 +5,7 @@ namespace Pelrifen.Expressions
 {
     public sealed class BooleanAnd : BooleanBinaryOperator
     {
-		public BooleanAnd(Expression left, Expression right, ILocation? location)
+		public BooleanAnd(Expression left, Expression right, ILocation? location = null)
 			: base(left, right, location)
         {
         }

@@ -5,7 +5,7 @@ namespace Pelrifen.Expressions
 {
     public sealed class BooleanOr : BooleanBinaryOperator
     {
-		public BooleanOr(Expression left, Expression right, ILocation? location)
+		public BooleanOr(Expression left, Expression right, ILocation? location = null)
 			: base(left, right, location)
         {
         }

@@ -8,7 +8,7 @@ namespace Pelrifen.Expressions
     /// </summary>
     public sealed class Multiplication : NumericBinaryOperator
     {
-        public Multiplication(Expression left, Expression right, ILocation location)
+        public Multiplication(Expression left, Expression right, ILocation location = null)
             : base(left, right, location)
         {
         }

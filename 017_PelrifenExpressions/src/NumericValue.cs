@@ -26,6 +26,11 @@ namespace Pelrifen.Expressions
         /// Gets the value 1.
         /// </summary>
         public static readonly NumericValue One = new NumericValue((Rational)1, DummyLocation.Instance);
+
+        /// <summary>
+        /// Gets the value -1.
+        /// </summary>
+        public static readonly NumericValue MinusOne = new NumericValue((Rational)(-1), DummyLocation.Instance);
         #endregion
 
         #region Constructors
