@@ -9,12 +9,13 @@ namespace Pelrifen.Expressions {
 		/// Both bounds must be constant expressions and at least one must be present. A missing
 		/// bound leaves that side open.
 		/// </summary>
-		public BoundedType(ValueSymbolType baseType, Expression lowerBound, Expression upperBound) {
+		public BoundedType(ValueSymbolType baseType, Expression lowerBound, Expression upperBound, ILocation location = null) {
 			if(baseType == null)
 				throw new ArgumentNullException("baseType");
 			if(lowerBound == null && upperBound == null)
 				throw new ArgumentException();
 			this.baseType = baseType;
+			this.Location = location;
 			if(lowerBound != null) {
 				if(!lowerBound.IsConstant)
 					throw new ConsistencyException(lowerBound.Location, "Expected constant expression.");
@@ -78,6 +79,11 @@ namespace Pelrifen.Expressions {
 			ValueSymbolType baseType = (baseTypeName == "int" ? (ValueSymbolType)IntegerType.Instance : RealType.Instance);
 			return new BoundedType(baseType, lowerBound, upperBound);
 		}
+
+		/// <summary>
+		/// Gets the location at which this type was written, if known.
+		/// </summary>
+		public ILocation Location { get; }
 
 		/// <summary>
 		/// This is the lower bound if there is one, otherwise the upper bound. It is never null,

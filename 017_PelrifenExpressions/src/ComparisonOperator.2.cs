@@ -11,5 +11,14 @@ namespace Pelrifen.Expressions
         GreaterThanOrEqual,
         Equal,
         NotEqual,
+
+        // Other spellings used by callers; each names the same value as the member above it.
+        Less = LessThan,
+        LessOrEqual = LessThanOrEqual,
+        LessEqual = LessThanOrEqual,
+        Greater = GreaterThan,
+        GreaterOrEqual = GreaterThanOrEqual,
+        GreaterEqual = GreaterThanOrEqual,
+        Unequal = NotEqual,
     }
 }

@@ -7,5 +7,13 @@ namespace Pelrifen.Expressions
     {
         Maximum,
         Minimum,
+
+        // Other spellings used by callers; each names the same value as the member above it.
+        Max = Maximum,
+        Min = Minimum,
+        Maximise = Maximum,
+        Minimise = Minimum,
+        Maximize = Maximum,
+        Minimize = Minimum,
     }
 }

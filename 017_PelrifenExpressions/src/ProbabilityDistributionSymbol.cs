@@ -43,6 +43,11 @@ namespace Pelrifen.Expressions {
         /// </summary>
         public static ProbabilityDistributionSymbol Normal = new ProbabilityDistributionSymbol("Normal", "Norm", RealType.Instance,
             new NamedParameter[] { GetRealParameter(), GetRealParameter() }, false, false, false);
+        /// <summary>
+        /// The absolute value of a normal sample; its parameters are those of the normal.
+        /// </summary>
+        public static ProbabilityDistributionSymbol FoldedNormal = new ProbabilityDistributionSymbol("FoldedNormal", null, RealType.Instance,
+            new NamedParameter[] { GetRealParameter(), GetRealParameter() }, false, false, false);
         public static ProbabilityDistributionSymbol LogNormal = new ProbabilityDistributionSymbol("LogNormal", "LogNorm", RealType.Instance,
             new NamedParameter[] { GetRealParameter(), GetRealParameter() }, false, false, false);
         public static ProbabilityDistributionSymbol Beta = new ProbabilityDistributionSymbol("Beta", null, RealType.Instance,
@@ -132,6 +137,7 @@ namespace Pelrifen.Expressions {
                 yield return Zipf;
                 yield return Uniform;
                 yield return Normal;
+                yield return FoldedNormal;
                 yield return LogNormal;
                 yield return Beta;
                 yield return Cauchy;

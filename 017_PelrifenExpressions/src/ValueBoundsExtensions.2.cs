@@ -414,6 +414,7 @@ namespace Pelrifen.Expressions
                          (element.Distribution == ProbabilityDistributionSymbol.NegativeBinomial) ||
                          (element.Distribution == ProbabilityDistributionSymbol.ConwayMaxwellPoisson) ||
                          (element.Distribution == ProbabilityDistributionSymbol.LogNormal) ||
+                         (element.Distribution == ProbabilityDistributionSymbol.FoldedNormal) ||
                          (element.Distribution == ProbabilityDistributionSymbol.Chi) ||
                          (element.Distribution == ProbabilityDistributionSymbol.ChiSquared) ||
                          (element.Distribution == ProbabilityDistributionSymbol.Erlang) ||

@@ -8,14 +8,20 @@ namespace Pelrifen.Expressions {
     /// </summary>
     public sealed class VariableSymbol : ValueSymbol, ISerializable {
         private readonly bool isTransient;
+        private readonly bool isObservable;
 
         /// <summary>
         /// No null checks of its own beyond the type check in ValueSymbol. Index variables are
         /// created with no comment.
         /// </summary>
         public VariableSymbol(string name, ValueSymbolType type, bool isTransient, ILocation location, string comment = null)
+            : this(name, type, isTransient, false, location, comment) {
+        }
+
+        public VariableSymbol(string name, ValueSymbolType type, bool isTransient, bool isObservable, ILocation location, string comment = null)
             : base(name, type, location, comment) {
             this.isTransient = isTransient;
+            this.isObservable = isObservable;
         }
 
         public Type SerializationType {
@@ -118,6 +124,13 @@ namespace Pelrifen.Expressions {
         /// </summary>
         public bool IsTransient {
             get { return isTransient; }
+        }
+
+        /// <summary>
+        /// Gets a value indicating whether the variable can be observed in a partially observable model.
+        /// </summary>
+        public bool IsObservable {
+            get { return isObservable; }
         }
     }
 }
