@@ -51,7 +51,7 @@ namespace Pelrifen.Expressions
 
             // A string that reads correctly but is not an identifier is still rejected, so no
             // member name comes in that a datatype could never declare.
-            if (!this.member.IsIdentifier())
+            if (!SerializationHelpers.IsIdentifier(this.member))
             {
                 throw new ErrorException(string.Empty, "Invalid identifier.", new SerializationLocation(documentPart, location.PushOnPath("member")));
             }

@@ -69,7 +69,7 @@ namespace Pelrifen.Expressions
                 throw new ErrorException(string.Empty, "Error reading the \"type\" attribute of a datatype value.", new SerializationLocation(documentPart, location.PushOnPath("type")));
             }
 
-            if (!datatypeName.IsIdentifier())
+            if (!SerializationHelpers.IsIdentifier(datatypeName))
             {
                 throw new ErrorException(string.Empty, "Invalid identifier.", new SerializationLocation(documentPart, location.PushOnPath("type")));
             }
