@@ -27,7 +27,7 @@ namespace Pelrifen.Expressions {
                 }
             }
         }
-        public static Expression ImplodeCNF(this IEnumerable<Expression> expressions, ILocation defaultLocation) {
+        public static Expression ImplodeCNF(this IEnumerable<Expression> expressions, ILocation defaultLocation = null) {
             return Implode(
                 expressions,
                 delegate(Expression e1, Expression e2) {
@@ -45,7 +45,7 @@ namespace Pelrifen.Expressions {
                 }
             ) ?? new BooleanValue(true, defaultLocation);
         }
-        public static Expression ImplodeDNF(this IEnumerable<Expression> expressions, ILocation defaultLocation) {
+        public static Expression ImplodeDNF(this IEnumerable<Expression> expressions, ILocation defaultLocation = null) {
             return Implode(
                 expressions,
                 delegate(Expression e1, Expression e2) {
