@@ -1,4 +1,3 @@
-using Pelrifen.Intrinsics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,14 +33,19 @@ namespace Pelrifen.StateSpace
         private readonly Stack<HashSet<string>> scopes = new Stack<HashSet<string>>(new[] { new HashSet<string>() });
 
         private long stateCount;
-        private readonly int atomicPropositionCount;
+        private int atomicPropositionCount;
         private long transitionCount;
         private long branchCount;
         private readonly int rewardCount;
 
         private readonly Memory<State> states;
         private readonly Memory<double> exitRates;
-        private readonly Memory<byte>[] atomicPropositions;
+        private Memory<byte>[] atomicPropositions;
+        /// <summary>
+        /// Names given by AddAtomicProposition; propositions without a name are known by their
+        /// data key "AP-i" only.
+        /// </summary>
+        private readonly Dictionary<string, int> atomicPropositionIndices = new Dictionary<string, int>();
         private readonly Memory<Transition> transitions;
         private readonly Memory<Branch> branches;
         private readonly Memory<Rational> rationalProbabilities;
@@ -55,6 +59,7 @@ namespace Pelrifen.StateSpace
         private Partition[] partitions;
         private bool partitionsAreForwardAcyclic;
         private Accessor appendAccessor;
+        private bool zeroNewMemory;
 
         public sealed class Partition
         {
@@ -172,7 +177,7 @@ namespace Pelrifen.StateSpace
                 {
                     // Atomic propositions are stored as bitsets over states, so the size is the
                     // byte length of a bitset over the state count, not the state count itself.
-                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(Math.Max(this.stateCount, MinAllocation)), zeroInitialize: true);
+                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(Math.Max(this.stateCount, MinAllocation)), zeroMemory: true);
                 }
                 // One extra transition entry is a sentinel. GetBranchCount subtracts entry t from
                 // entry t + 1, so the last transition also needs an entry after it.
@@ -184,7 +189,7 @@ namespace Pelrifen.StateSpace
                 {
                     // Reward values are stored per branch and start at zero, so branches that
                     // never get a reward read as 0.
-                    this.rewards[i] = new Memory<double>(Math.Max(this.branchCount, MinAllocation), zeroInitialize: true);
+                    this.rewards[i] = new Memory<double>(Math.Max(this.branchCount, MinAllocation), zeroMemory: true);
                 }
             }
             else
@@ -199,7 +204,7 @@ namespace Pelrifen.StateSpace
                 if (hasExitRates) this.exitRates = new Memory<double>(this.stateCount, Path.Combine(this.folder.FullName, $"Exit rates{file_suffix}.bin"), FileMode.CreateNew);
                 for (var i = 0; i < this.atomicPropositions.Length; i++)
                 {
-                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(this.stateCount), Path.Combine(this.folder.FullName, $"AP {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroInitialize: true);
+                    this.atomicPropositions[i] = new Memory<byte>(UnsafeBitSet.SizeOf(this.stateCount), Path.Combine(this.folder.FullName, $"AP {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroMemory: true);
                 }
                 this.transitions = new Memory<Transition>(this.transitionCount + 1, Path.Combine(this.folder.FullName, $"Transitions{file_suffix}.bin"), FileMode.CreateNew);
                 this.branches = new Memory<Branch>(this.branchCount, Path.Combine(this.folder.FullName, $"Branches{file_suffix}.bin"), FileMode.CreateNew);
@@ -207,10 +212,16 @@ namespace Pelrifen.StateSpace
                 else this.doubleProbabilities = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Probabilities{file_suffix}.bin"), FileMode.CreateNew);
                 for (var i = 0; i < this.rewards.Length; i++)
                 {
-                    this.rewards[i] = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Reward {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroInitialize: true);
+                    this.rewards[i] = new Memory<double>(this.branchCount, Path.Combine(this.folder.FullName, $"Reward {i.ToString(CultureInfo.InvariantCulture)}{file_suffix}.bin"), FileMode.CreateNew, zeroMemory: true);
                 }
             }
         }
+
+        /// <summary>
+        /// Like the constructor above with no atomic propositions; add them by key with
+        /// AddAtomicProposition.
+        /// </summary>
+        public StateSpace(DirectoryInfo folder, string suffix, long stateCount, bool hasExitRates, long transitionCount, long branchCount, int rewardCount, bool useRationalValues) : this(folder, suffix, stateCount, hasExitRates, 0, transitionCount, branchCount, rewardCount, useRationalValues) {}
 
         /// <summary>
         /// Creates an empty in-memory space. All counts start at 0, and capacity comes from
@@ -271,6 +282,101 @@ namespace Pelrifen.StateSpace
             var disposer = this.atomicPropositions[atomicPropositionIndex].GetPointer(out var ptr);
             ap = new UnsafeBitSet(ptr, this.stateCount);
             return disposer;
+        }
+
+        /// <summary>
+        /// Adds an atomic proposition named key, with one bit per state (and per state of the
+        /// reserved capacity), stored beside the others. The name works wherever a bitmap key does.
+        /// </summary>
+        public void AddAtomicProposition(string key, bool zeroMemory = false)
+        {
+            // An open accessor holds pointers for a fixed set of propositions.
+            if (this.appendAccessor is not null) throw new InvalidOperationException();
+
+            // The bitset covers the capacity of the state array, as growth keeps them in step.
+            var size = UnsafeBitSet.SizeOf(this.states.Count);
+            Memory<byte> memory;
+            if (this.folder is null)
+            {
+                memory = new Memory<byte>(size, zeroMemory);
+            }
+            else
+            {
+                var escaped_key = "AP " + RemoveInvalidPathChars(key);
+                var path = escaped_key + ".bin";
+                var i = 0;
+                while (File.Exists(Path.Combine(this.folder.FullName, path)))
+                {
+                    path = escaped_key + " (" + i.ToString(CultureInfo.InvariantCulture) + ").bin"; ++i;
+                }
+                memory = new Memory<byte>(size, Path.Combine(this.folder.FullName, path), FileMode.CreateNew, zeroMemory);
+            }
+
+            Array.Resize(ref this.atomicPropositions, this.atomicPropositionCount + 1);
+            this.atomicPropositions[this.atomicPropositionCount] = memory;
+            this.atomicPropositionIndices.Add(key, this.atomicPropositionCount);
+            ++this.atomicPropositionCount;
+        }
+
+        /// <summary>
+        /// The key of every atomic proposition in index order: its name, or "AP-i" if it has none.
+        /// </summary>
+        public string[] GetAtomicPropositionKeys()
+        {
+            var keys = new string[this.atomicPropositionCount];
+            for (var i = 0; i < keys.Length; i++)
+            {
+                keys[i] = GetAtomicPropositionDataKey(i);
+            }
+            foreach (var entry in this.atomicPropositionIndices)
+            {
+                keys[entry.Value] = entry.Key;
+            }
+            return keys;
+        }
+
+        /// <summary>
+        /// -1 if key names no atomic proposition. Names come first, then keys "AP-i".
+        /// </summary>
+        private int GetAtomicPropositionIndex(string key)
+        {
+            if (this.atomicPropositionIndices.TryGetValue(key, out var index)) return index;
+            if (key.StartsWith(AtomicPropositionDataKeyPrefix)
+           && (int.TryParse(key[(AtomicPropositionDataKeyPrefix.Length)..], NumberStyles.None, CultureInfo.InvariantCulture, out index)
+               && index < this.atomicPropositionCount))
+            {
+                return index;
+            }
+            return -1;
+        }
+
+        public Disposer GetAtomicProposition(string key, out UnsafeBitSet ap)
+        {
+            var index = this.GetAtomicPropositionIndex(key);
+            if (index < 0) throw new KeyNotFoundException(key);
+            return this.GetAtomicProposition(index, out ap);
+        }
+
+        public Disposer GetAtomicPropositions(string[] keys, out UnsafeBitSet[] aps)
+        {
+            var disposers = new Disposer[keys.Length];
+            aps = new UnsafeBitSet[keys.Length];
+            for (var i = 0; i < keys.Length; i++)
+            {
+                disposers[i] = this.GetAtomicProposition(keys[i], out aps[i]);
+            }
+            return new Disposer(() => { foreach (var disposer in disposers) disposer.Dispose(); });
+        }
+
+        /// <summary>
+        /// The value in state index of the atomic proposition or bitmap named key.
+        /// </summary>
+        public bool GetAtomicPropositionValue(string key, long index)
+        {
+            using (this.GetBitmap(key, out var bitmap))
+            {
+                return bitmap[index];
+            }
         }
 
         public unsafe Disposer GetAtomicPropositions(out UnsafeBitSet[] aps)
@@ -339,11 +445,16 @@ namespace Pelrifen.StateSpace
             return new Disposer(() => { foreach (var disposer in disposers) disposer.Dispose(); });
         }
 
-        public Accessor StartExpand(bool trimExcess = true)
+        /// <summary>
+        /// With zeroNewMemory set, memory gained while growing reads as zero (false propositions,
+        /// zero rewards).
+        /// </summary>
+        public Accessor StartExpand(bool trimExcess = true, bool zeroNewMemory = false)
         {
             // Only one append accessor may exist at a time, because growth writes new pointers
             // into that single accessor.
             if (this.appendAccessor is not null) throw new InvalidOperationException();
+            this.zeroNewMemory = zeroNewMemory;
             
             // We cannot trust the partitions to stay valid when expanding.
             this.partitions = null;
@@ -407,16 +518,16 @@ namespace Pelrifen.StateSpace
             if (this.stateCount == this.states.Count)
             {
                 var newCapacity = Math.Max(this.stateCount, MinAllocation) * 2;
-                this.appendAccessor.States = this.states.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.States = this.states.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
 
                 if (this.HasExitRates)
-                    this.appendAccessor.ExitRates = this.exitRates.ResizeOpen(newCapacity, preserveContent: true);
+                    this.appendAccessor.ExitRates = this.exitRates.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
 
                 for (var i = 0; i < this.atomicPropositions.Length; i++)
                 {
                     // The bitsets are rebuilt with the new capacity as their length, not the state
                     // count.
-                    this.appendAccessor.AtomicPropositions[i] = new UnsafeBitSet(this.atomicPropositions[i].ResizeOpen(UnsafeBitSet.SizeOf(newCapacity), preserveContent: true), newCapacity);
+                    this.appendAccessor.AtomicPropositions[i] = new UnsafeBitSet(this.atomicPropositions[i].ResizeOpen(UnsafeBitSet.SizeOf(newCapacity), zeroNewMemory: this.zeroNewMemory), newCapacity);
                 }
             }
 
@@ -429,27 +540,55 @@ namespace Pelrifen.StateSpace
             if (this.transitionCount == this.transitions.Count)
             {
                 var newCapacity = Math.Max(this.transitionCount, MinAllocation) * 2;
-                this.appendAccessor.Transitions = this.transitions.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.Transitions = this.transitions.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
             }
             return this.transitionCount++;
         }
 
         private unsafe long AddBranch()
         {
-            if (this.useRationalValues) throw new InvalidOperationException();
-
             if (this.branchCount == this.branches.Count)
             {
                 var newCapacity = Math.Max(this.branchCount, MinAllocation) * 2;
-                this.appendAccessor.Branches = this.branches.ResizeOpen(newCapacity, preserveContent: true);
-                if (this.useRationalValues) this.appendAccessor.RationalProbabilities = this.rationalProbabilities.ResizeOpen(newCapacity, preserveContent: true);
-                else this.appendAccessor.DoubleProbabilities = this.doubleProbabilities.ResizeOpen(newCapacity, preserveContent: true);
+                this.appendAccessor.Branches = this.branches.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
+                if (this.useRationalValues) this.appendAccessor.RationalProbabilities = this.rationalProbabilities.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
+                else this.appendAccessor.DoubleProbabilities = this.doubleProbabilities.ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
                 for (var i = 0; i < this.rewards.Length; i++)
                 {
-                    this.appendAccessor.RewardValues[i] = this.rewards[i].ResizeOpen(newCapacity, preserveContent: true);
+                    this.appendAccessor.RewardValues[i] = this.rewards[i].ResizeOpen(newCapacity, zeroNewMemory: this.zeroNewMemory);
                 }
             }
             return this.branchCount++;
+        }
+
+        /// <summary>
+        /// The bitsets of an accessor, by index or by key. A key gives the box that always holds
+        /// the current bitset, which growth replaces.
+        /// </summary>
+        public sealed class AtomicPropositionBitSets
+        {
+            private readonly StateSpace stateSpace;
+            private readonly StrongBox<UnsafeBitSet>[] bitSets;
+
+            internal AtomicPropositionBitSets(StateSpace stateSpace)
+            {
+                this.stateSpace = stateSpace;
+                this.bitSets = new StrongBox<UnsafeBitSet>[stateSpace.atomicPropositions.Length];
+                for (var i = 0; i < this.bitSets.Length; i++)
+                {
+                    this.bitSets[i] = new StrongBox<UnsafeBitSet>();
+                }
+            }
+
+            public UnsafeBitSet this[int index]
+            {
+                get => this.bitSets[index].Value;
+                set => this.bitSets[index].Value = value;
+            }
+
+            public StrongBox<UnsafeBitSet> this[string key] => this.bitSets[this.stateSpace.GetAtomicPropositionIndex(key)];
+
+            public int Length => this.bitSets.Length;
         }
 
         public sealed class Accessor : IDisposable
@@ -463,7 +602,7 @@ namespace Pelrifen.StateSpace
             /// The Accessor is a set of pointers held for its whole lifetime. Each pointer is
             /// acquired in the constructor and released in Dispose.
             /// </summary>
-            public UnsafeBitSet[] AtomicPropositions; // We avoid an indirection by not using a pointer.
+            public AtomicPropositionBitSets AtomicPropositions;
             public unsafe Transition* Transitions;
             public unsafe Branch* Branches;
             public unsafe double* DoubleProbabilities;
@@ -481,7 +620,7 @@ namespace Pelrifen.StateSpace
                 {
                     this.ExitRates = stateSpace.exitRates.AcquirePointer();
                 }
-                this.AtomicPropositions = new UnsafeBitSet[stateSpace.atomicPropositions.Length];
+                this.AtomicPropositions = new AtomicPropositionBitSets(stateSpace);
                 for (var i = 0; i < stateSpace.atomicPropositions.Length; i++)
                 {
                     // The bitset length is the current state count, even if the memory behind it
@@ -831,9 +970,8 @@ namespace Pelrifen.StateSpace
             }
             // Keys naming an existing atomic proposition give a view of that proposition, not of
             // the named data.
-            if (key.StartsWith(AtomicPropositionDataKeyPrefix)
-           && (int.TryParse(key[(AtomicPropositionDataKeyPrefix.Length)..], NumberStyles.None, CultureInfo.InvariantCulture, out var index)
-               && index < this.atomicPropositionCount))
+            var index = this.GetAtomicPropositionIndex(key);
+            if (index >= 0)
             {
                 return this.GetAtomicProposition(index, out bitmap);
             }
