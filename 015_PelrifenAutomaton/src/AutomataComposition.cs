@@ -44,7 +44,7 @@ namespace Pelrifen.Automaton
         /// Each attribute is checked in order: presence, readability, non-null, then no null
         /// elements, so each error points at the path of the attribute that failed.
         /// </summary>
-        public AutomataComposition(IDeserializer deserializer, Location location)
+        public AutomataComposition(IDeserializer deserializer, Serialization.Location location)
         {
             var xmlDataSource = (IDocumentPart)deserializer.GetContextValue("document-part");
             this.location = new SerializationLocation(xmlDataSource, location);
@@ -180,13 +180,13 @@ namespace Pelrifen.Automaton
                     serializer.AddValue("comment", Comment);
             }
 
-            public AutomatonReference(IDeserializer deserializer, Location location)
+            public AutomatonReference(IDeserializer deserializer, Serialization.Location location)
             {
                 var xmlDataSource = (IDocumentPart)deserializer.GetContextValue("document-part");
                 this.location = new SerializationLocation(xmlDataSource, location);
 
-                var automatonLookup = (Func<string, Location, Automaton>)deserializer.GetContextValue("automaton-lookup")!;
-                var actionLookup = (Func<string, Location, EdgeLabel>)deserializer.GetContextValue("action-lookup")!;
+                var automatonLookup = (Func<string, Serialization.Location, Automaton>)deserializer.GetContextValue("automaton-lookup")!;
+                var actionLookup = (Func<string, Serialization.Location, EdgeLabel>)deserializer.GetContextValue("action-lookup")!;
 
                 if (!deserializer.HasValue("automaton"))
                     throw new ErrorException(string.Empty, "An element of an automata composition must have an \"automaton\" attribute.", this.location);

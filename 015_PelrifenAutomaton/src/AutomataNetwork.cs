@@ -780,10 +780,10 @@ namespace Pelrifen.Automaton
             // flag appears in a path operator's reward bounds, in an expected value's accumulation
             // or reward instants, or in a steady-state value's accumulation.
             bool hasExitRewards = Properties.Any(p => p.Expression.Descendants.Any(exp =>
-                exp is PathOperator pathOp && pathOp.RewardBounds.Any(rb => (rb.Accumulation & Modalities.Exit) == Modalities.Exit)
+                exp is PathOperator pathOp && pathOp.RewardBounds.Any(rb => (rb.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit)
                 || exp is ExpectedValue expectedValue
-                   && ((expectedValue.Accumulation & Modalities.Exit) == Modalities.Exit || expectedValue.RewardInstants.Any(ri => (ri.Accumulation & Modalities.Exit) == Modalities.Exit))
-                || exp is SteadyStateValue steadyStateValue && (steadyStateValue.Accumulation & Modalities.Exit) == Modalities.Exit));
+                   && ((expectedValue.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit || expectedValue.RewardInstants.Any(ri => (ri.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit))
+                || exp is SteadyStateValue steadyStateValue && (steadyStateValue.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit));
 
             foreach (var ar in automataComposition.Automata)
             {

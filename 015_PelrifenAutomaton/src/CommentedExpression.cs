@@ -32,7 +32,7 @@ namespace Pelrifen.Automaton
             if (comment != null)
                 serializer.AddValue("comment", comment);
         }
-        public CommentedExpression(IDeserializer deserializer, Location location)
+        public CommentedExpression(IDeserializer deserializer, Serialization.Location location)
         {
 			var document = (IDocumentPart)deserializer.GetContextValue("document-part");
             // The location is set before any check so that every error below can report where the

@@ -1,5 +1,4 @@
 using Pelrifen.Modularity;
-using Pelrifen.Serialization.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -12,7 +12,7 @@ namespace Pelrifen.Automaton {
         /// <param name="eqClass"> Determines whether the expression shall be parsed for an hybrid automaton or a hybrid process algebra.</param>
         /// <returns> A <see cref="Pair{First,Second}"/> instance of an <see cref="Expression"/> for the remainder clauses of the invariant after separation and an array of numbered <see cref="DifferentialEquation"/> clauses.</returns>
         /// <exception cref="ErrorException"> The differential equation clause(s) of the invariant does not obey the rules given to the <see cref="DifferentialEquation"/> constructor.</exception>
-        public static Pair<Expression, DifferentialEquation[]> ExtractDifferentialEquations(this Expression invariant, DifferentialEquationClass eqClass) {
+        public static Pair<Expression, DifferentialEquation[]> ExtractDifferentialEquations(this Expression invariant, DifferentialEquationClass eqClass = DifferentialEquationClass.Automaton) {
             List<DifferentialEquation> clocks = new List<DifferentialEquation>();
             List<Expression> otherClauses = new List<Expression>();
             // Each conjunctive clause either becomes a differential equation or is kept unchanged

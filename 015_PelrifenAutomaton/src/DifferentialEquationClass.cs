@@ -9,6 +9,11 @@ namespace Pelrifen.Automaton
     {
         Singular,
         FirstOrder,
-        DontCare
+        DontCare,
+        // Classes named by the callers of ExtractDifferentialEquations.
+        Automaton,
+        Timed,
+        Clock,
+        None
     }
 }

@@ -79,11 +79,11 @@ namespace Pelrifen.Automaton
 
 				// Each enabled option adds its style bit; a disabled option adds 0.
 				var outputOptions = 
-					(pars.ShowTimeProgressConditions ? DotOutputStyle.ShowTimeProgressConditions : 0) |
-					(pars.ShowTransientValues ? DotOutputStyle.ShowTransientValues : 0) |
-					(pars.ShowLocationLabels ? DotOutputStyle.ShowLocationLabels : 0) |
-					(pars.ShowRates ? DotOutputStyle.ShowRates : 0) |
-					(pars.ShowGuards ? DotOutputStyle.ShowGuards : 0);
+					(pars.ShowTimeProgressConditions ? DotOutputStyle.LocationsShowTimeProgressCondition : 0) |
+					(pars.ShowTransientValues ? DotOutputStyle.LocationsShowTransientValues : 0) |
+					(pars.ShowLocationLabels ? DotOutputStyle.LocationsShowLabel : 0) |
+					(pars.ShowRates ? DotOutputStyle.EdgesShowRate : 0) |
+					(pars.ShowGuards ? DotOutputStyle.EdgesShowGuard : 0);
 
 				var dotCode = model.AutomataNetwork.ToDot(outputOptions);
 				// A null result returns false without adding an error.

@@ -331,9 +331,9 @@ namespace Pelrifen.Automaton
 			{
 				// The action is always shown; rate and guard follow the style flags.
 				return (EdgeLabelFormat)( 
-					(int)EdgeLabelFormat.Action |
-					((style & DotOutputStyle.EdgesShowRate) == 0 ? 0 : (int)EdgeLabelFormat.ActionRate) |
-					((style & DotOutputStyle.EdgesShowGuard) == 0 ? 0 : (int)EdgeLabelFormat.ActionGuard));
+					(int)EdgeLabelFormat.LabelOnly |
+					((style & DotOutputStyle.EdgesShowRate) == 0 ? 0 : (int)EdgeLabelFormat.ShowRate) |
+					((style & DotOutputStyle.EdgesShowGuard) == 0 ? 0 : (int)EdgeLabelFormat.ShowGuard));
 			}
 
 			internal UniqueNameSet UniqueNames => uniqueNames;

@@ -94,7 +94,7 @@ namespace Pelrifen.Automaton
             if (index == -1)
             {
                 index = exitRewards.Count;
-                var exitVar = new VariableSymbol("exit_reward_" + exitRewards.Count.ToString(CultureInfo.InvariantCulture), RealType.Instance, transient: true, privateToSynchronisation: network.IsPartiallyObservable, rExp.Location);
+                var exitVar = new VariableSymbol("exit_reward_" + exitRewards.Count.ToString(CultureInfo.InvariantCulture), RealType.Instance, isTransient: true, isObservable: network.IsPartiallyObservable, rExp.Location);
                 var er = new ExitReward() { Expression = rExp, Accumulation = acc, ExitValueVariable = exitVar };
                 exitRewards.Add(er);
                 extraGlobalVariables.Add(exitVar);

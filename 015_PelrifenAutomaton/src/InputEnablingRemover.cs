@@ -43,10 +43,10 @@ namespace Pelrifen.Automaton
                 var automaton = TransformAutomaton(composition.Automata[i].Automaton);
 
                 newAutomata[i] = new AutomataComposition.AutomatonReference(
-                    Automaton: automaton,
-                    InputEnabledLabels: [],
-                    Location: composition.Automata[i].Location,
-                    Comment: composition.Automata[i].Comment
+                    automaton: automaton,
+                    inputEnabledLabels: [],
+                    location: composition.Automata[i].Location,
+                    comment: composition.Automata[i].Comment
                     );
             }
 

@@ -49,7 +49,7 @@ namespace Pelrifen.Automaton
                     return null;
                 operationState.Progress = 1f;
 
-                return new NSHAModel(model, this, this);
+                return new NSHAModel(model, this, this, new Guid[0], new object[0]);
             }
             finally
             {

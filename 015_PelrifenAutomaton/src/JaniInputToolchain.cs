@@ -15,6 +15,15 @@ namespace Pelrifen.Automaton
 
         public Guid InputFormalism => AutomatonComponents.JaniInputFormalism;
 
+        // JANI input takes no parameters.
+        public IParameterObject GetDefaultInputParameters() => ParameterObject.Empty;
+
+        public IModel? Load(IParameterObject inputParameters, IEnumerable<Stream> streams, IEnumerable<string> fileNames, OperationState operationState, IErrorHandler errors)
+            => Load(streams, fileNames, operationState, errors);
+
+        public IModel? Load(IParameterObject inputParameters, IDocument document, OperationState operationState, IErrorHandler errors)
+            => document.Parse(operationState, errors);
+
         public IModel? Load(IEnumerable<Stream> streams, IEnumerable<string> fileNames, OperationState operationState, IErrorHandler errors)
         {
             if (streams == null)

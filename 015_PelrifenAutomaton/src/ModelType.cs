@@ -56,6 +56,17 @@ namespace Pelrifen.Automaton
         /// <summary>
         /// A network of automata with an uncountable set of control locations, deterministic and stochastically timed nondeterministic transitions and trajectories, and continuous variables.
         /// </summary>
-        SHA
+        SHA,
+        // Other spellings used by callers.
+        Unknown = Invalid,
+        None = Invalid,
+        Dtmc = DTMC,
+        DiscreteTimeMarkovChain = DTMC,
+        Ctmc = CTMC,
+        ContinuousTimeMarkovChain = CTMC,
+        Mdp = MDP,
+        Ma = MA,
+        MarkovAutomaton = MA,
+        Sha = SHA
     }
 }

@@ -1,6 +1,5 @@
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
-using Pelrifen.Numerics;
 using System;
 using System.Linq;
 

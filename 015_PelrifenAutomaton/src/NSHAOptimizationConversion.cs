@@ -1,5 +1,4 @@
 using Pelrifen.Modularity;
-using Pelrifen.Serialization.Json;
 using System.ComponentModel;
 
 namespace Pelrifen.Automaton

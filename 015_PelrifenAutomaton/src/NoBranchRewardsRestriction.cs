@@ -62,13 +62,13 @@ namespace Pelrifen.Automaton {
 						if (e is ExpectedValue ev) {
 							// Accumulation is a flag set, so a value combining Branch with other
 							// kinds is still reported.
-							if ((ev.Accumulation & RewardKind.Branch) == RewardKind.Branch) {
+							if ((ev.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps) {
 								errors.Add(new Error(String.Empty, "Branch rewards are not supported.", Severity.Error, ev.Expression.Location, Id));
 								result = false;
 							}
 							// Only the first matching reward instant is reported per expected
 							// value, so several branch instants give one error.
-							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardKind.Branch) == RewardKind.Branch) is { } ri) {
+							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps) is { } ri) {
 								errors.Add(new Error(String.Empty, "Branch rewards are not supported.", Severity.Error, ri.Location, Id));
 								result = false;
 							}
@@ -77,7 +77,7 @@ namespace Pelrifen.Automaton {
 							continue;
 						}
 						if (e is SteadyStateValue sv) {
-							if ((sv.Accumulation & RewardKind.Branch) == RewardKind.Branch) {
+							if ((sv.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps) {
 								errors.Add(new Error(String.Empty, "Branch rewards are not supported.", Severity.Error, sv.Expression.Location, Id));
 								result = false;
 							}
@@ -86,7 +86,7 @@ namespace Pelrifen.Automaton {
 						if (e is PathOperator po) {
 							// Likewise only the first branch-accumulating reward bound of a path
 							// operator is reported.
-							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardKind.Branch) == RewardKind.Branch) is { } rb) {
+							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps) is { } rb) {
 								errors.Add(new Error(String.Empty, "Branch rewards are not supported.", Severity.Error, rb.Location, Id));
 								result = false;
 							}

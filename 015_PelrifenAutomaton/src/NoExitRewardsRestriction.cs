@@ -60,13 +60,13 @@ namespace Pelrifen.Automaton {
 						if (e is ExpectedValue ev) {
 							// Accumulation is a flag set, so any combination including Exit is
 							// reported.
-							if ((ev.Accumulation & RewardKind.Exit) == RewardKind.Exit) {
+							if ((ev.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit) {
 								errors.Add(new Error(String.Empty, "Exit rewards are not supported.", Severity.Error, ev.Expression.Location, Id));
 								result = false;
 							}
 							// Only the first exit-accumulating reward instant per expected value
 							// produces an error.
-							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardKind.Exit) == RewardKind.Exit) is { } ri) {
+							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit) is { } ri) {
 								errors.Add(new Error(String.Empty, "Exit rewards are not supported.", Severity.Error, ri.Location, Id));
 								result = false;
 							}
@@ -75,7 +75,7 @@ namespace Pelrifen.Automaton {
 							continue;
 						}
 						if (e is SteadyStateValue sv) {
-							if ((sv.Accumulation & RewardKind.Exit) == RewardKind.Exit) {
+							if ((sv.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit) {
 								errors.Add(new Error(String.Empty, "Exit rewards are not supported.", Severity.Error, sv.Expression.Location, Id));
 								result = false;
 							}
@@ -84,7 +84,7 @@ namespace Pelrifen.Automaton {
 						if (e is PathOperator po) {
 							// Only the first exit-accumulating reward bound of a path operator is
 							// reported.
-							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardKind.Exit) == RewardKind.Exit) is { } rb) {
+							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardAccumulations.Exit) == RewardAccumulations.Exit) is { } rb) {
 								errors.Add(new Error(String.Empty, "Exit rewards are not supported.", Severity.Error, rb.Location, Id));
 								result = false;
 							}

@@ -60,13 +60,13 @@ namespace Pelrifen.Automaton {
 						if (e is ExpectedValue ev) {
 							// Accumulation is a flag set, so any combination including Rate is
 							// reported.
-							if ((ev.Accumulation & RewardKind.Rate) == RewardKind.Rate) {
+							if ((ev.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time) {
 								errors.Add(new Error(String.Empty, "Rate rewards are not supported.", Severity.Error, ev.Expression.Location, Id));
 								result = false;
 							}
 							// Only the first rate-accumulating reward instant per expected value
 							// produces an error.
-							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardKind.Rate) == RewardKind.Rate) is { } ri) {
+							if (ev.RewardInstants.FirstOrDefault(ri => (ri.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time) is { } ri) {
 								errors.Add(new Error(String.Empty, "Rate rewards are not supported.", Severity.Error, ri.Location, Id));
 								result = false;
 							}
@@ -75,7 +75,7 @@ namespace Pelrifen.Automaton {
 							continue;
 						}
 						if (e is SteadyStateValue sv) {
-							if ((sv.Accumulation & RewardKind.Rate) == RewardKind.Rate) {
+							if ((sv.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time) {
 								errors.Add(new Error(String.Empty, "Rate rewards are not supported.", Severity.Error, sv.Expression.Location, Id));
 								result = false;
 							}
@@ -84,7 +84,7 @@ namespace Pelrifen.Automaton {
 						if (e is PathOperator po) {
 							// Only the first rate-accumulating reward bound of a path operator is
 							// reported.
-							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardKind.Rate) == RewardKind.Rate) is { } rb) {
+							if (po.RewardBounds.FirstOrDefault(rb => (rb.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time) is { } rb) {
 								errors.Add(new Error(String.Empty, "Rate rewards are not supported.", Severity.Error, rb.Location, Id));
 								result = false;
 							}

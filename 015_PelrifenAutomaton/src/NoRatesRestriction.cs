@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
-using Pelrifen.Automaton.DiscreteTimePCTL;
-using Pelrifen.Automaton.MaximumSatisfaction;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Analyses;
-using Pelrifen.Expressions.Interval;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Automaton

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using Pelrifen.Automaton.DiscreteTimePCTL;
-using Pelrifen.Automaton.MaximumSatisfaction;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Analyses;
-using Pelrifen.Expressions.Interval;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Automaton

@@ -814,7 +814,8 @@ namespace Pelrifen.Automaton
                 {
                     state.UnusedVariables.AddAll(network.GlobalVariables);
 
-                    foreach (var (v, e) in network.GetGlobalInitialValues(out var statesRestriction))
+                    var initialValues = network.GetGlobalInitialValues(out var statesRestriction);
+                    foreach (var (v, e) in initialValues)
                     {
                         CollectVariableValueInfo(v, e, state);
                     }
@@ -850,7 +851,8 @@ namespace Pelrifen.Automaton
                 {
                     state.UnusedVariables.AddAll(automaton.Variables);
 
-                    foreach (var (v, e) in automaton.GetInitialValues(out var statesRestriction))
+                    var initialValues = automaton.GetInitialValues(out var statesRestriction);
+                    foreach (var (v, e) in initialValues)
                     {
                         CollectVariableValueInfo(v, e, state);
                     }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pelrifen.Diagnostics;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
-using Pelrifen.IO;
-using Pelrifen.Collections;
 
 namespace Pelrifen.Automaton
 {

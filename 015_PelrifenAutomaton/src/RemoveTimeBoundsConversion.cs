@@ -408,7 +408,7 @@ namespace Pelrifen.Automaton
                 return null;
 
             // Add global clock, initialise to 0, if required
-            VariableSymbol[] globalVars = needsGlobalClock ? source.AutomataNetwork.GlobalVariables.Append(globalClock) : source.AutomataNetwork.GlobalVariables;
+            VariableSymbol[] globalVars = needsGlobalClock ? source.AutomataNetwork.GlobalVariables.Append(globalClock).ToArray() : source.AutomataNetwork.GlobalVariables;
             // Starting the clock at 0 makes the clock value equal elapsed model time in the
             // rewritten properties.
             var initialState = needsGlobalClock 

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Pelrifen.Diagnostics;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
-using Pelrifen.IO;
-using Pelrifen.Collections;
 using System.ComponentModel;
 
 namespace Pelrifen.Automaton

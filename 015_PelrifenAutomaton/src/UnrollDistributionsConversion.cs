@@ -13,7 +13,7 @@ namespace Pelrifen.Automaton
     /// Exported conversion replacing finite-support distributions in each automaton; its single
     /// parameter controls how unsupported patterns are handled.
     /// </summary>
-    [Export(typeof(IComponent))]
+    [Export(typeof(Pelrifen.Modularity.IComponent))]
     public sealed class UnrollDistributionsConversion
         : ModelConversion<NSHAModel, UnrollDistributionsConversion.ConversionParams>
     {

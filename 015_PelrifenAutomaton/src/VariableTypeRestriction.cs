@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Pelrifen.Automaton.DiscreteTimePCTL;
-using Pelrifen.Automaton.MaximumSatisfaction;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Analyses;
-using Pelrifen.Expressions.Interval;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Automaton
