@@ -19,6 +19,7 @@ public sealed class AutomatonComponents : IPlugin
     public static readonly Guid JaniInputFormalism = new("08D31D85-FC23-4D84-A5C2-3D6658A5820B");
     public static readonly Guid JaniInputToolchain = new("324BD7BC-D521-4683-97A6-F322A880558C");
     public static readonly Guid JaniOutputToolchain = new("5AB4382B-8DE9-416A-97BC-B5CBAC4D1F04");
+    public static readonly Guid PelrifenToNSHAConversion = new("EE9B756F-4AD5-4321-AEE7-A7CE562A73F2");
 
     public static readonly Guid ExperimentInstantiationConversion = new("EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278");
     public static readonly Guid DotExportConversion = new("34F6DA68-FAC7-4984-B419-6D891B85FFB7");

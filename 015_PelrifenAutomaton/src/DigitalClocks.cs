@@ -128,7 +128,8 @@ namespace Pelrifen.Automaton
 
                 // A clock that is never compared with anything only needs to tell 0 from "more".
                 var location = originalVariable.Location;
-                var max = maxClockValues.TryGetValue(originalVariable, out var m) && m != null ? m : Number(0, location);
+                // The maximum may name constants, which are relabelled like everything else.
+                var max = maxClockValues.TryGetValue(originalVariable, out var m) && m != null ? TransformExpression(m) : Number(0, location);
                 var result = new VariableSymbol(originalVariable.Name,
                     new BoundedType(IntegerType.Instance, Number(0, location), new Addition(max, Number(1, location), location)),
                     false, location, originalVariable.Comment);
