@@ -15,6 +15,13 @@ namespace Pelrifen.Automaton
         private readonly string doi;
         private readonly string url;
 
+        /// <summary>
+        /// Metadata with every field absent.
+        /// </summary>
+        public Metadata() : this(null, null, null, null, null)
+        {
+        }
+
         public Metadata(string version, string author, string description, string doi, string url)
         {
             this.version = version;
