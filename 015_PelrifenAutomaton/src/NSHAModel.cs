@@ -41,7 +41,7 @@ namespace Pelrifen.Automaton
             try
             {
                 // Serialises the result of RefineModelTypeAndFeatures, not the network as stored.
-                var janiString = JsonSerializer.Serialize(this.automataNetwork.RefineModelTypeAndFeatures(), true, int.MaxValue, null);
+                var janiString = JsonSerializer.Serialize(this.automataNetwork.RefineModelTypeAndFeatures(), true, null);
                 operationState.Progress = 1.0f;
                 return new JaniDocument(name, janiString);
             }

@@ -9,9 +9,14 @@ namespace Pelrifen
 		/// </summary>
 		public static bool UnsequencedEquals<T>(this IEnumerable<T> first, IEnumerable<T> second)
 		{
+			return UnsequencedEquals(first, second, EqualityComparer<T>.Default);
+		}
+
+		public static bool UnsequencedEquals<T>(this IEnumerable<T> first, IEnumerable<T> second, IEqualityComparer<T> comparer)
+		{
 			if (ReferenceEquals(first, second)) return true;
 			if (first == null || second == null) return false;
-			var counts = new Dictionary<Wrapper<T>, int>();
+			var counts = new Dictionary<Wrapper<T>, int>(new WrapperComparer<T>(comparer));
 			foreach (var item in first)
 			{
 				var key = new Wrapper<T>(item);
@@ -31,13 +36,18 @@ namespace Pelrifen
 		/// <summary>
 		/// Lets null elements be dictionary keys.
 		/// </summary>
-		private readonly struct Wrapper<T> : System.IEquatable<Wrapper<T>>
+		private readonly struct Wrapper<T>
 		{
-			private readonly T value;
-			public Wrapper(T value) { this.value = value; }
-			public bool Equals(Wrapper<T> other) => EqualityComparer<T>.Default.Equals(value, other.value);
-			public override bool Equals(object obj) => obj is Wrapper<T> w && Equals(w);
-			public override int GetHashCode() => value == null ? 0 : value.GetHashCode();
+			public readonly T Value;
+			public Wrapper(T value) { Value = value; }
+		}
+
+		private sealed class WrapperComparer<T> : IEqualityComparer<Wrapper<T>>
+		{
+			private readonly IEqualityComparer<T> comparer;
+			public WrapperComparer(IEqualityComparer<T> comparer) { this.comparer = comparer; }
+			public bool Equals(Wrapper<T> x, Wrapper<T> y) => x.Value == null ? y.Value == null : y.Value != null && comparer.Equals(x.Value, y.Value);
+			public int GetHashCode(Wrapper<T> w) => w.Value == null ? 0 : comparer.GetHashCode(w.Value);
 		}
 	}
 }

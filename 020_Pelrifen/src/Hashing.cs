@@ -41,9 +41,9 @@ namespace Pelrifen
 			return hash;
 		}
 
-		public static int GetHashCodeUnorderedBag(params object[] items)
+		public static int GetHashCodeUnorderedBag<T>(params T[] items)
 		{
-			return GetHashCodeUnorderedBag((IEnumerable<object>)items);
+			return GetHashCodeUnorderedBag((IEnumerable<T>)items);
 		}
 
 		public static int GetHashCodeUnorderedSet<T>(this IEnumerable<T> items)

@@ -62,7 +62,7 @@ namespace Pelrifen
 		/// Steps a combination forward like an odometer, position i counting from 0 to maxValue(i).
 		/// Returns false when all positions have wrapped around to 0.
 		/// </summary>
-		public static bool IncrementCombination(int[] combination, Func<int, int> maxValue)
+		public static bool IncrementCombination(this int[] combination, Func<int, int> maxValue)
 		{
 			for (int i = combination.Length - 1; i >= 0; i--)
 			{
