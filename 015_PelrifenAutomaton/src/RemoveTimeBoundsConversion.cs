@@ -201,7 +201,7 @@ namespace Pelrifen.Automaton
                     // l), so the path must reach the target before the clock exceeds u.
                     if (element.TimeBounds.Upper != null)
                     {
-                        var lower = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive), element.Expression);
+                        var lower = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive, null, false), element.Expression);
                         var upper = this.TransformTimeBound(new ExpressionInterval(null, false, element.TimeBounds.Upper, element.TimeBounds.IsUpperInclusive));
                         var timeBoundConstraint = new Until(upper, lower, element.StepBounds, ExpressionInterval.RealLine, element.RewardBounds, element.Location);
                         try
@@ -331,7 +331,7 @@ namespace Pelrifen.Automaton
                     // Until: the left side holds while clock is below the upper bound, and the
                     // right side must be reached at or after the lower bound.
                     var leftTimeBound = this.TransformTimeBound(new ExpressionInterval(null, false, element.TimeBounds.Upper, element.TimeBounds.IsUpperInclusive), element.Left);
-                    var rightTimeBound = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive), element.Right);
+                    var rightTimeBound = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive, null, false), element.Right);
                     element = new Until(leftTimeBound, rightTimeBound, element.StepBounds, ExpressionInterval.RealLine, element.RewardBounds, element.Location);
                 }
 

@@ -16,4 +16,21 @@ public enum ExpressionClasses : short {
     ContainsPropertyOperator = 1 << 7,
     ContainsFunctionCall = 1 << 8,
     ContainsUserDefinedFunctionCall = 1 << 9,
+
+    // Other spellings that callers use.
+    Derivative = ContainsDerivative,
+    Nondeterministic = ContainsNondeterminism,
+    NonDeterministic = ContainsNondeterminism,
+    Sampling = ContainsSampling,
+    Sample = ContainsSampling,
+    Sampled = ContainsSampling,
+    Distribution = ContainsSampling,
+    Clock = ContainsClockVariable,
+    Clocks = ContainsClockVariable,
+    Clocked = ContainsClockVariable,
+    VariableClock = ContainsClockVariable,
+    Continuous = ContainsContinuousVariable,
+    ClocksAndContinuousVariables = ContainsClockVariable | ContainsContinuousVariable,
+    State = ContainsVariable,
+    Branch = ContainsSampling,
 }

@@ -12,6 +12,9 @@ namespace Pelrifen.Expressions
         Steps = 1,
         Time = 2,
         Exit = 4,
-        All = 1 | 2 | 4
+        All = 1 | 2 | 4,
+        AccumulatesOverSteps = Steps,
+        AccumulatesOverTime = Time,
+        RemovesExitRewards = Exit
     }
 }

@@ -48,6 +48,9 @@ namespace Pelrifen {
 			this.denominator = denominator / gcd;
 		}
 		
+		public static readonly Rational Zero = new Rational(0L);
+		public static readonly Rational One = new Rational(1L);
+
 		public Rational(long integerValue) {
 			this.numerator = integerValue;
 			this.denominator = 1;
