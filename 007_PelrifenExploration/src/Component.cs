@@ -1,7 +1,6 @@
 using System;
 
 using Pelrifen.Exploration.Formulas;
-using Pelrifen.Intrinsics;
 
 using Expression = Pelrifen.Expressions.Expression;
 using Type = System.Type;

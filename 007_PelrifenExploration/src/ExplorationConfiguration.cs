@@ -29,6 +29,11 @@ namespace Pelrifen.Exploration
         public bool GenerateSafeCode { get; }
 
         /// <summary>
+        /// Gets whether to generate the text versions of the generated hash code methods.
+        /// </summary>
+        public bool GenerateHashImplementationStrings { get; }
+
+        /// <summary>
         /// Initializes a new instance of <see cref="ExplorationConfiguration"/>.
         /// </summary>
         /// <param name="samplingType">The sampling type to use.</param>
@@ -37,13 +42,15 @@ namespace Pelrifen.Exploration
         /// <param name="generateSafeCode">
         /// Whether to generate safe code.
         /// </param>
+        /// <param name="generateHashImplementationStrings">Whether to generate the text versions of the hash code methods.</param>
         public ExplorationConfiguration(ExplorationSamplingType samplingType, ExplorationTimeType timeType,
-            Type defaultIntegerType = null, bool generateSafeCode = true)
+            Type defaultIntegerType = null, bool generateSafeCode = true, bool generateHashImplementationStrings = false)
         {
             this.SamplingType = samplingType;
             this.TimeType = timeType;
             this.DefaultIntegerType = defaultIntegerType ?? typeof(int);
             this.GenerateSafeCode = generateSafeCode;
+            this.GenerateHashImplementationStrings = generateHashImplementationStrings;
         }
 
         public string ToRoundtripString()
@@ -61,6 +68,7 @@ namespace Pelrifen.Exploration
                 throw new NotImplementedException();
 
             ret += (GenerateSafeCode ? '1' : '0').ToString();
+            ret += (GenerateHashImplementationStrings ? '1' : '0').ToString();
 
             return ret;
         }
@@ -70,7 +78,7 @@ namespace Pelrifen.Exploration
             if (rts == null)
                 throw new ArgumentNullException("rts");
 
-            if (rts.Length != 4)
+            if (rts.Length != 5)
                 throw new ArgumentException();
 
             if (!byte.TryParse(rts.Substring(0, 1), out byte samplingType))
@@ -99,9 +107,10 @@ namespace Pelrifen.Exploration
             }
 
             bool safeCodeOnly = (rts[3] == '1');
+            bool hashImplementationStrings = (rts[4] == '1');
 
             return new ExplorationConfiguration((ExplorationSamplingType)samplingType, (ExplorationTimeType)timeType,
-                integerType, safeCodeOnly);
+                integerType, safeCodeOnly, hashImplementationStrings);
         }
     }
 }

@@ -9,6 +9,7 @@ namespace Pelrifen.Exploration
         Real,
         Symbolic,
         Regions,
-        Zones
+        Zones,
+        Discrete
     }
 }

@@ -17,9 +17,19 @@ namespace Pelrifen.Exploration
 
 		public abstract string[] EdgeLabels { get; }
 
-		public abstract int[] SymbolicClockVariables { get; }
+		public abstract StateVariableInfo[] StateVariables { get; }
 
-		public abstract int[] SymbolicContinuousVariables { get; }
+		public abstract int[] SymbolicConstantIndices { get; }
+
+		public abstract string[] SymbolicConstantNames { get; }
+
+		public abstract int[] SymbolicClockVariableIndices { get; }
+
+		public abstract string[] SymbolicClockVariableNames { get; }
+
+		public abstract int[] SymbolicContinuousVariableIndices { get; }
+
+		public abstract string[] SymbolicContinuousVariableNames { get; }
 
 		public abstract void GetInitialState(Random rng, out T initialState);
 

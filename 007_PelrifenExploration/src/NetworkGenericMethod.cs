@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
 using Pelrifen.Exploration.Compiled;
-using Pelrifen.Intrinsics;
 
 namespace Pelrifen.Exploration
 {

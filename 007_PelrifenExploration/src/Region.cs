@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Text;
-using Pelrifen.Intrinsics;
 
 namespace Pelrifen.Exploration
 {

@@ -1,4 +1,3 @@
-using Pelrifen.Reflection;
 using System.Linq.Expressions;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -6,8 +5,6 @@ using System.Runtime.ExceptionServices;
 
 namespace Pelrifen.Exploration.Compiled
 {
-    using Math;
-
     /// <summary>
     /// Adds no members of its own. The protected constructor allows only derived types to
     /// instantiate it.

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Pelrifen.Automaton.Structure;
-using Pelrifen.Automaton.ModelState;
 using Pelrifen.Automaton;
 using System.Reflection.Emit;
 using Pelrifen.Expressions;
@@ -56,7 +54,7 @@ namespace Pelrifen.Exploration.Compiled
 
 		private static void Compile(Addition element, CompiledState state, CompilationState compilationState)
 		{
-			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Plus);
+			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Add);
 		}
 		private static void Compile(BooleanAnd element, CompiledState state, CompilationState compilationState)
 		{
@@ -127,7 +125,7 @@ namespace Pelrifen.Exploration.Compiled
 		}
 		private static void Compile(Division element, CompiledState state, CompilationState compilationState)
 		{
-			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Quotient);
+			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Div);
 		}
 		/// <summary>
 		/// Only max and min with two parameters and sqrt with one are supported. Every other
@@ -154,7 +152,7 @@ namespace Pelrifen.Exploration.Compiled
 		}
 		private static void Compile(Multiplication element, CompiledState state, CompilationState compilationState)
 		{
-			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Mult);
+			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Mul);
 		}
 		private static void Compile(Nondeterministic element, CompiledState state, CompilationState compilationState)
 		{
@@ -192,7 +190,7 @@ namespace Pelrifen.Exploration.Compiled
 			}
 			else if (element.Distribution == ProbabilityDistributionSymbol.Uniform)
 			{
-				CompileBinaryOperator(element.Parameters[0], element.Parameters[1], state, compilationState, PelrifenOperator.SampleUD);
+				CompileBinaryOperator(element.Parameters[0], element.Parameters[1], state, compilationState, PelrifenOperator.SampleUni);
 			}
 			else
 			{
@@ -201,12 +199,12 @@ namespace Pelrifen.Exploration.Compiled
 		}
 		private static void Compile(Subtraction element, CompiledState state, CompilationState compilationState)
 		{
-			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Minus);
+			CompileBinaryOperator(element, state, compilationState, PelrifenOperator.Sub);
 		}
 		private static void Compile(UnaryMinus element, CompiledState state, CompilationState compilationState)
 		{
 			// Negation is built as 0 - x, so -x becomes Minus(0, x).
-			CompileBinaryOperator(new Subtraction(new NumericValue(0, element.Location), element.Expression, element.Location), state, compilationState, PelrifenOperator.Minus);
+			CompileBinaryOperator(new Subtraction(new NumericValue(0, element.Location), element.Expression, element.Location), state, compilationState, PelrifenOperator.Sub);
 		}
 		private static void Compile(VariableReference element, CompiledState state, CompilationState compilationState)
 		{

@@ -1,7 +1,5 @@
 using System;
 using System.Reflection;
-using Pelrifen.Automaton.Structure;
-using Pelrifen.Automaton.ModelState;
 using Pelrifen.Automaton;
 using System.Reflection.Emit;
 using Pelrifen.Exploration.Formulas;

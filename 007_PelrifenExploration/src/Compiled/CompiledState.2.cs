@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using MathNet.Numerics;
 using Pelrifen.Automaton;
 using Pelrifen.Expressions;
-using Pelrifen.Intrinsics;
 using Pelrifen.Modularity;
 using Pelrifen.Serialization;
 using FieldInfo = System.Reflection.FieldInfo;

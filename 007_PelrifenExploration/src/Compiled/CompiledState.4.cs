@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra;
-using Lokad.ILPack;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,9 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Reflection.Emit;
 using Pelrifen.Automaton;
-using Pelrifen.Serialization.Automaton;
 using Pelrifen.Expressions;
-using Pelrifen.Intrinsics;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Exploration.Compiled

@@ -1,7 +1,6 @@
 #pragma warning disable 1591
 
 using Pelrifen.Automaton;
-using Pelrifen.Exploration.Compiled.Functions;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Expressions;
 using Pelrifen.Serialization;
@@ -15,6 +14,10 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
 namespace Pelrifen.Exploration.Compiled;
+
+using Automaton = Pelrifen.Automaton.Automaton;
+using Expression = Pelrifen.Expressions.Expression;
+using Location = Pelrifen.Automaton.Location;
 
 public sealed partial class CompiledState {
 

@@ -4,12 +4,9 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
-using Pelrifen.Intrinsics;
 using Pelrifen.Automaton;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Evaluation;
-using Pelrifen.Numerics;
+using Expression = Pelrifen.Expressions.Expression;
 
 namespace Pelrifen.Exploration.Compiled
 {
@@ -18,8 +15,6 @@ namespace Pelrifen.Exploration.Compiled
     /// </summary>
     public sealed partial class CompiledState
     {
-        internal CompiledAutomata CompiledAutomata { get; } 
-
         public StateVariableInfo[] StateVariables => this.stateFieldInfos.Values;
 
         public string CodeForHashCode { get; private set; }

@@ -1,4 +1,3 @@
-using Lokad.ILPack;
 
 using MathNet.Numerics.Distributions;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
 using Pelrifen.Automaton;
-using Pelrifen.Exploration.Collections;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Modularity;
 
@@ -150,7 +149,7 @@ public abstract class NetworkBase<T, TT> : Network<T>
     {
         // With no components the result is True. Folding follows the same rules as
         // GetSymbolicInitialStates.
-        var formula = Boolean.True;
+        Formula formula = Boolean.True;
         foreach (var component in components)
         {
             var componentFormula = component.GetSymbolicInvariant(ref state);
@@ -231,7 +230,7 @@ public abstract class NetworkBase<T, TT> : Network<T>
     /// <inheritdoc/>
     public sealed override Formula GetSymbolicGuard(ref T state, Synchronisation transition)
     {
-        var formula = Boolean.True;
+        Formula formula = Boolean.True;
         for (var i = 0; i < transition.Length; i++)
         {
             if (transition.Transitions[i] != -1)

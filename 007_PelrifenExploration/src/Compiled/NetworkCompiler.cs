@@ -1,7 +1,5 @@
-using Lokad.ILPack;
 using MathNet.Numerics.LinearAlgebra;
 using Pelrifen.Automaton;
-using Pelrifen.Automaton.IO;
 using Pelrifen.Collections.Containers;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Modularity;

@@ -7,7 +7,6 @@ using System.Reflection;
 
 namespace Pelrifen.Exploration.Formulas
 {
-    using Intrinsics;
     using Serialization;
 
     /// <summary>
@@ -23,7 +22,7 @@ namespace Pelrifen.Exploration.Formulas
         /// The operands array is stored as given, not copied, so later writes to it through
         /// Operands or Optimize show up here.
         /// </summary>
-        public Operation(Operator op, Formula[] operands)
+        public Operation(Operator op, params Formula[] operands)
         {
             this.op = op;
             this.operands = operands ?? throw new ArgumentNullException(nameof(operands));
@@ -72,7 +71,7 @@ namespace Pelrifen.Exploration.Formulas
         /// </summary>
         public override void Serialize(BinaryWriter writer)
         {
-            writer.Write((byte)FormulaKind.Operation);
+            writer.Write((byte)FormulaType.Operation);
             writer.Write((byte)op);
             writer.Write(operands.Length);
             foreach (var operand in operands)

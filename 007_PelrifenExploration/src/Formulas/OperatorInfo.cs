@@ -23,7 +23,7 @@ namespace Pelrifen.Exploration.Formulas
         /// Passes a null OperatorInfo to the interval, so interval formatting cannot rely on this
         /// instance's mappings.
         /// </summary>
-        public virtual void FormatInterval(Intrinsics.Interval interval, ITextStream stream, Func<int, string> getVariableName, Func<int, string> getConstantName, IFormatProvider provider)
+        public virtual void FormatInterval(Interval interval, ITextStream stream, Func<int, string> getVariableName, Func<int, string> getConstantName, IFormatProvider provider)
         {
             interval.Format(stream, null, getVariableName, getConstantName, provider);
         }

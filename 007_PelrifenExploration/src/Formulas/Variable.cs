@@ -25,7 +25,7 @@ namespace Pelrifen.Exploration.Formulas
         /// </summary>
         public override void Serialize(BinaryWriter writer)
         {
-            writer.Write((byte)FormulaKind.Variable);
+            writer.Write((byte)FormulaType.Variable);
             writer.Write(index);
         }
 
