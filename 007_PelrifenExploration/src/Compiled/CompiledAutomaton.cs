@@ -1103,7 +1103,7 @@ namespace Pelrifen.Exploration.Compiled
                                             // Clock or continuous targets must be plain variable
                                             // references. They are collected in source order and
                                             // become the elements of the returned array.
-                                            if((assignment.Left.ExpressionClass & ExpressionClasses.ClockOrContinuous) != 0)
+                                            if((assignment.Left.ExpressionClass & (ExpressionClasses.ContainsClockVariable | ExpressionClasses.ContainsContinuousVariable)) != 0)
                                             {
                                                 if(!(assignment.Left is VariableReference))
                                                 {
@@ -1112,7 +1112,7 @@ namespace Pelrifen.Exploration.Compiled
 
                                                 fo.Add(assignment);
                                             }
-                                            else if((assignment.Right.ExpressionClass & ExpressionClasses.ClockOrContinuous) != 0)
+                                            else if((assignment.Right.ExpressionClass & (ExpressionClasses.ContainsClockVariable | ExpressionClasses.ContainsContinuousVariable)) != 0)
                                             {
                                                 throw new ErrorException(String.Empty, "Clocks and continuous variables cannot appear on the right-hand side of an assignment except in assignments to clocks and continuous variables.", assignment.Location);
                                             }

@@ -647,7 +647,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
             return false;
         }
 
-        if ((element.ExpressionClass & ExpressionClass.ClockConstraint) != ExpressionClass.ClockConstraint)
+        if ((element.ExpressionClass & ExpressionClasses.ContainsClockVariable) != ExpressionClasses.ContainsClockVariable)
         {
             return false;
         }
@@ -1032,7 +1032,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
             {
                 il.Emit(OpCodes.Ldc_R8, Math.E);
             }
-            else if (element.Value == MathematicalConstant.PI)
+            else if (element.Value == MathematicalConstant.Pi)
             {
                 il.Emit(OpCodes.Ldc_R8, Math.PI);
             }

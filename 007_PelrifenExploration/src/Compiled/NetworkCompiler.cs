@@ -982,7 +982,7 @@ namespace Pelrifen.Exploration.Compiled
                     // Under symbolic time, an expression with a stochastic clock rate has no
                     // concrete double value. NaN is stored and the expression is not compiled.
                     if (compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic
-                        && (expressions[i].ExpressionClass & Expressions.ExpressionClass.StochasticClockRate) != 0)
+                        && (expressions[i].ExpressionClass & (ExpressionClasses.ContainsClockVariable | ExpressionClasses.ContainsContinuousVariable)) != 0)
                     {
                         ilgen.Emit(OpCodes.Ldc_R8, double.NaN);
                     }

@@ -408,10 +408,10 @@ namespace Pelrifen.Exploration.Compiled {
         switch (acc.Operator) {
           // Less holds iff f - c > 0, so that case branches to the path that leaves the constraint
           // unchanged; the other operators follow the same pattern.
-          case ComparisonOperator.Less: ilgen.Emit(OpCodes.Bgt_S, skipLabel); break;
-          case ComparisonOperator.LessOrEqual: ilgen.Emit(OpCodes.Bge_S, skipLabel); break;
-          case ComparisonOperator.Greater: ilgen.Emit(OpCodes.Blt_S, skipLabel); break;
-          case ComparisonOperator.GreaterOrEqual: ilgen.Emit(OpCodes.Ble_S, skipLabel); break;
+          case ComparisonOperator.LessThan: ilgen.Emit(OpCodes.Bgt_S, skipLabel); break;
+          case ComparisonOperator.LessThanOrEqual: ilgen.Emit(OpCodes.Bge_S, skipLabel); break;
+          case ComparisonOperator.GreaterThan: ilgen.Emit(OpCodes.Blt_S, skipLabel); break;
+          case ComparisonOperator.GreaterThanOrEqual: ilgen.Emit(OpCodes.Ble_S, skipLabel); break;
           case ComparisonOperator.Equal: ilgen.Emit(OpCodes.Beq_S, skipLabel); break;
           case ComparisonOperator.NotEqual: ilgen.Emit(OpCodes.Ceq); ilgen.Emit(OpCodes.Brfalse_S, skipLabel); break;
         }
@@ -428,24 +428,24 @@ namespace Pelrifen.Exploration.Compiled {
       // Generates code that restricts the time constraint by the computed bound.
       void GenerateFinalTimeConstraint(bool negativeRate = false) {
         switch (acc.Operator) {
-          case ComparisonOperator.Less: 
+          case ComparisonOperator.LessThan: 
             ilgen.Emit(OpCodes.Ldc_I4_0);
             // The stack holds target and bound. 0 marks a strict bound and 1 a non-strict one, and
             // a negative rate swaps the lower and upper bound types.
             ilgen.Emit(OpCodes.Newobj, (negativeRate ? lowerBoundType : upperBoundType).GetConstructor(new Type[] { timeValueType, typeof(bool) }));
             ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Restrict", new Type[] { negativeRate ? lowerBoundType : upperBoundType }));
             break;
-          case ComparisonOperator.LessOrEqual: 
+          case ComparisonOperator.LessThanOrEqual: 
             ilgen.Emit(OpCodes.Ldc_I4_1);
             ilgen.Emit(OpCodes.Newobj, (negativeRate ? lowerBoundType : upperBoundType).GetConstructor(new Type[] { timeValueType, typeof(bool) }));
             ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Restrict", new Type[] { negativeRate ? lowerBoundType : upperBoundType }));
             break;
-          case ComparisonOperator.Greater: 
+          case ComparisonOperator.GreaterThan: 
             ilgen.Emit(OpCodes.Ldc_I4_0);
             ilgen.Emit(OpCodes.Newobj, (negativeRate ? upperBoundType : lowerBoundType).GetConstructor(new Type[] { timeValueType, typeof(bool) }));
             ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Restrict", new Type[] { negativeRate ? upperBoundType : lowerBoundType }));
             break;
-          case ComparisonOperator.GreaterOrEqual: 
+          case ComparisonOperator.GreaterThanOrEqual: 
             ilgen.Emit(OpCodes.Ldc_I4_1);
             ilgen.Emit(OpCodes.Newobj, (negativeRate ? upperBoundType : lowerBoundType).GetConstructor(new Type[] { timeValueType, typeof(bool) }));
             ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Restrict", new Type[] { negativeRate ? upperBoundType : lowerBoundType }));
@@ -481,8 +481,8 @@ namespace Pelrifen.Exploration.Compiled {
         // Equality is split into <= and >=, each restricting the same target, so the result is
         // their intersection. The clock-free part is set to false because only the comparison is
         // emitted.
-        CompileComparisonForZone(new AtomicClockConstraint(BooleanValue.False, acc.ClockOne, acc.ClockTwo, ComparisonOperator.LessOrEqual, acc.Value, acc.Location), userState);
-        CompileComparisonForZone(new AtomicClockConstraint(BooleanValue.False, acc.ClockOne, acc.ClockTwo, ComparisonOperator.GreaterOrEqual, acc.Value, acc.Location), userState);
+        CompileComparisonForZone(new AtomicClockConstraint(BooleanValue.False, acc.ClockOne, acc.ClockTwo, ComparisonOperator.LessThanOrEqual, acc.Value, acc.Location), userState);
+        CompileComparisonForZone(new AtomicClockConstraint(BooleanValue.False, acc.ClockOne, acc.ClockTwo, ComparisonOperator.GreaterThanOrEqual, acc.Value, acc.Location), userState);
         return;
       }
       if (acc.ClockTwo == null) {
@@ -494,10 +494,10 @@ namespace Pelrifen.Exploration.Compiled {
         // error.
         if (!typeof(int).Equals(valueType)) throw new ErrorException(String.Empty, "Encountered non-integer clock constraint.", acc.Location);
         // Flag for the bound: 0 for the strict operators < and >, 1 for <= and >=.
-        ilgen.Emit(acc.Operator == ComparisonOperator.Less || acc.Operator == ComparisonOperator.Greater ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1);
-        Type upperLimitType = acc.Operator == ComparisonOperator.Greater || acc.Operator == ComparisonOperator.GreaterOrEqual ? typeof(Int32LowerBound) : typeof(Int32UpperBound);
+        ilgen.Emit(acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.GreaterThan ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1);
+        Type upperLimitType = acc.Operator == ComparisonOperator.GreaterThan || acc.Operator == ComparisonOperator.GreaterThanOrEqual ? typeof(Int32LowerBound) : typeof(Int32UpperBound);
         ilgen.Emit(OpCodes.Newobj, upperLimitType.GetConstructor(new Type[] { typeof(int), typeof(bool) }));
-        string functionName = acc.Operator == ComparisonOperator.Greater || acc.Operator == ComparisonOperator.GreaterOrEqual ? "Lower" : "Upper";
+        string functionName = acc.Operator == ComparisonOperator.GreaterThan || acc.Operator == ComparisonOperator.GreaterThanOrEqual ? "Lower" : "Upper";
         ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + functionName + "Bound", new Type[] { typeof(int), upperLimitType }));
       } else if (acc.ClockOne.Variable == acc.ClockTwo.Variable) {
         // Two-clock constraint where each clock is the same. Valid only for all j, c_j - c_j = f, <=> 0 <= f, also known as c_j = c_j - f. The time constraint must be either totally false or totally true.
@@ -507,10 +507,10 @@ namespace Pelrifen.Exploration.Compiled {
         ilgen.Emit(OpCodes.Ldc_I4_0);
         Type valueType = ExpressionCompiler.Instance.Compile(acc.Value, state, userState.Compilation, typeof(int), true);
         if (!typeof(int).Equals(valueType)) throw new ErrorException(String.Empty, "Encountered non-integer clock constraint.", acc.Location);
-        if (acc.Operator == ComparisonOperator.LessOrEqual) ilgen.Emit(OpCodes.Ble_S, endLabel);
-        else if (acc.Operator == ComparisonOperator.Less) ilgen.Emit(OpCodes.Blt_S, endLabel);
-        else if (acc.Operator == ComparisonOperator.GreaterOrEqual) ilgen.Emit(OpCodes.Bge_S, endLabel);
-        else if (acc.Operator == ComparisonOperator.Greater) ilgen.Emit(OpCodes.Bgt_S, endLabel);
+        if (acc.Operator == ComparisonOperator.LessThanOrEqual) ilgen.Emit(OpCodes.Ble_S, endLabel);
+        else if (acc.Operator == ComparisonOperator.LessThan) ilgen.Emit(OpCodes.Blt_S, endLabel);
+        else if (acc.Operator == ComparisonOperator.GreaterThanOrEqual) ilgen.Emit(OpCodes.Bge_S, endLabel);
+        else if (acc.Operator == ComparisonOperator.GreaterThan) ilgen.Emit(OpCodes.Bgt_S, endLabel);
         else if (acc.Operator == ComparisonOperator.Equal) ilgen.Emit(OpCodes.Beq_S, endLabel);
         else throw new InvalidOperationException();
         // Make the time constraint false otherwise (i.e., if the comparison does not hold).
@@ -526,10 +526,10 @@ namespace Pelrifen.Exploration.Compiled {
         if (!typeof(int).Equals(valueType)) throw new ErrorException(String.Empty, "Encountered non-integer clock constraint.", acc.Location);
         // The strictness flag is the opposite of the one-clock case here: 1 for the strict < and
         // >, 0 for <= and >=.
-        ilgen.Emit(acc.Operator == ComparisonOperator.Less || acc.Operator == ComparisonOperator.Greater ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
+        ilgen.Emit(acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.GreaterThan ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
         // Consumes target, first clock index, second clock index, f and the flag. < and <= map to
         // AddLowerDiagonal, > and >= to AddUpperDiagonal.
-        ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + (acc.Operator == ComparisonOperator.Less || acc.Operator == ComparisonOperator.LessOrEqual ? "Lower" : "Upper") + "Diagonal"));
+        ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + (acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Lower" : "Upper") + "Diagonal"));
       }
     }
 
