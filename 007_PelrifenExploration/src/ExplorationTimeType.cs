@@ -10,6 +10,7 @@ namespace Pelrifen.Exploration
         Symbolic,
         Regions,
         Zones,
-        Discrete
+        Discrete,
+        Stochastic
     }
 }

@@ -454,7 +454,7 @@ namespace Pelrifen.Exploration.Compiled
 			}
 
 			// Sort variable definitions.
-			clockDefinitions = clockDefinitions.OrderBy(pair => pair.Item2.Type.CompiledType.Name.Length).ToList();
+			clockDefinitions = clockDefinitions.OrderBy(pair => GetRuntimeType(pair.Item2.Type).CompiledType.Name.Length).ToList();
 
 			clockVariables = clockDefinitions.Select(cvws => cvws.Item2).ToArray();
 			continuousVariables = continuousDefinitions.Select(cvws => cvws.Item2).ToArray();
@@ -581,12 +581,12 @@ namespace Pelrifen.Exploration.Compiled
 						getRegionIlg.Emit(OpCodes.Ret);
 
 						// Support cloning.
-						CreateCopyTo(copyToIlg, null, regionField);
-						CreateCompareToEquals(compareToIlg, regionField, true, false);
-						CreateCompareToEquals(compareToIlg2, regionField, true, true);
-						CreateCompareToEquals(typedEqualsIlg, regionField, false, false);
-						CreateCompareToEquals(equalsIlg, regionField, false, true);
-						CreateGetHashCode(hashCode, regionField);
+						CreateCopyTo(copyToIlg, null, regionField, null);
+						CreateCompareToEquals(compareToIlg, regionField, true, false, null);
+						CreateCompareToEquals(compareToIlg2, regionField, true, true, null);
+						CreateCompareToEquals(typedEqualsIlg, regionField, false, false, null);
+						CreateCompareToEquals(equalsIlg, regionField, false, true, null);
+						CreateGetHashCode(hashCode, regionField, null);
 						CreateCopyMethod(code, typeof(Region));
 						CreateSerialize(serializeIlg, regionField);
 						CreateDeserialize(deserializeIlg, regionField);
@@ -868,7 +868,10 @@ namespace Pelrifen.Exploration.Compiled
 				ctorIlg.Emit(OpCodes.Stelem, typeof(string));
 			}
 
-			// Set state variable types property.
+			// Set state variable types property. Location fields have no entry in
+			// stateFieldTypeInfos; their type info lists the automaton's location names.
+			Action<ILGenerator> GetTypeInfoGenerator(Pair<Automaton.Automaton, VariableSymbol> p) =>
+				p.Item2 == null ? ilg => EmitLocationTypeInfo(ilg, p.Item1) : stateFieldTypeInfos[p.Item2];
 			Action<ILGenerator>[] stateVariableTypeInfos = stateFieldInfos.Keys.SelectArray<Pair<Automaton.Automaton, VariableSymbol>, Action<ILGenerator>>(GetTypeInfoGenerator);
 			// Each generator pushes one ITypeInfo onto the stack.
 			ctorIlg.Emit(OpCodes.Ldc_I4, stateVariableTypeInfos.Length);

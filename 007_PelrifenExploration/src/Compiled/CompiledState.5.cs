@@ -52,7 +52,7 @@ public sealed partial class CompiledState {
         hc.AlternativeProjectionImpl?.Emit(OpCodes.Mul);
 
         // Int32-sized values and bool serve as their own hash; a bool contributes 0 or 1.
-        if (fieldType.IsInt32StackType() || typeof(bool).Equals(fieldType)) {
+        if (ExpressionCompiler.IsInt32StackType(fieldType) || typeof(bool).Equals(fieldType)) {
             loadField(hc, false);
         }
         else if (fieldType.BaseType.Equals(typeof(DatatypeBase))) {
@@ -370,7 +370,7 @@ public sealed partial class CompiledState {
 
             // Copy methods are created for every member type of the custom type. First throws if
             // no custom type has this .NET name.
-            var ncb = customTypes.Values.First(cb => cb.DotNetName == unwrappedType.Name);
+            var ncb = customTypes.Values.First(cb => cb.CompiledType.Name == unwrappedType.Name);
             foreach (FieldInfo fi in ncb.FieldInfos.Values) {
                 CreateCopyMethod(tb, fi.FieldType);
             }

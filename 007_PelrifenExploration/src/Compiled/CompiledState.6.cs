@@ -46,7 +46,7 @@ namespace Pelrifen.Exploration.Compiled
                     Type desiredType = ExpandStackType(GetRuntimeType(vr.Variable.Type, false).CompiledType);
                     if (generateCode)
                     {
-                        bool IsAssignmentToVariable(Assignment assignment) => assignment.Left.Variable.Equals(vr.Variable);
+                        bool IsAssignmentToVariable(Assignment assignment) => assignment.Left.RootVariable.Equals(vr.Variable);
 
                         TransientVariableInfo info = transientVariableInfos[vr.Variable];
                         // Static selection is possible only without a defining automaton, or when
@@ -344,7 +344,7 @@ namespace Pelrifen.Exploration.Compiled
 
         #region Storing
 
-        public void CompileAssignment(LValue lhs, Expression rhs, ILGenerator ilgen, Automaton.Automaton scope, Location location, Action<ILGenerator> pushSourceStateVariableAddress, Action<ILGenerator> pushSourceTransientVariableAddress, Action<ILGenerator> pushTargetStateVariableAddress, Action<ILGenerator> pushTargetTransientVariableAddress, Action<ILGenerator> pushSamplingExpressionEvaluatorAddress, Action<ILGenerator> pushZoneAddress)
+        public void CompileAssignment(LValue lhs, Expression rhs, ILGenerator ilgen, Automaton.Automaton scope, Location location, Action<ILGenerator> pushSourceStateVariableAddress, Action<ILGenerator> pushSourceTransientVariableAddress, Action<ILGenerator> pushTargetStateVariableAddress, Action<ILGenerator> pushTargetTransientVariableAddress, Action<ILGenerator> pushSamplingExpressionEvaluatorAddress, Action<ILGenerator> pushZoneAddress = null)
         {
             if (!isCompiled)
                 throw new InvalidOperationException();

@@ -14,7 +14,7 @@ namespace Pelrifen.Exploration.Compiled
     /// </summary>
     public sealed partial class CompiledState
     {
-        private static readonly VariableSymbol RegionVariable = new VariableSymbol("clockRegion", RealType.Instance);
+        private static readonly VariableSymbol RegionVariable = new VariableSymbol("clockRegion", RealType.Instance, false, null);
 
         private static int typeCount = 0;
 

@@ -1808,8 +1808,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
     /// <inheritdoc/>
     protected override Type Compute(LValue element, State userState)
     {
-        var prevType = userState.CompiledState.GenerateLoad(element, userState.Compilation, userState.Compilation, userState.GenerateCode,
-            enforceGenerateLoadRegion: false);
+        var prevType = userState.CompiledState.GenerateLoad(element, userState.Compilation, userState.Compilation, userState.GenerateCode);
 
         // Loaded short and byte values are int32 on the stack, so they are reported as int. This
         // keeps arithmetic and comparisons from treating them as narrower types.
@@ -2020,7 +2019,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
 
         // Sampling is rejected up front when the configuration disables it, even if code
         // generation is off.
-        if (state.Configuration.SamplingType == SamplingType.None)
+        if (state.Configuration.SamplingType == ExplorationSamplingType.None)
         {
             throw new ErrorException(string.Empty, "Sampling expressions are not supported in this configuration.", element.Location);
         }

@@ -1,6 +1,5 @@
 using MathNet.Numerics.LinearAlgebra;
 using Pelrifen.Automaton;
-using Pelrifen.Collections.Containers;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Modularity;
 using System.Reflection;
@@ -982,7 +981,7 @@ namespace Pelrifen.Exploration.Compiled
                     // Under symbolic time, an expression with a stochastic clock rate has no
                     // concrete double value. NaN is stored and the expression is not compiled.
                     if (compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic
-                        && (expressions[i].ExpressionClass & (ExpressionClasses.ContainsClockVariable | ExpressionClasses.ContainsContinuousVariable)) != 0)
+                        && (expressions[i].ExpressionClass & (Expressions.ExpressionClasses.ContainsClockVariable | Expressions.ExpressionClasses.ContainsContinuousVariable)) != 0)
                     {
                         ilgen.Emit(OpCodes.Ldc_R8, double.NaN);
                     }

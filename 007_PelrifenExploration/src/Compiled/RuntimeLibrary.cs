@@ -214,7 +214,7 @@ namespace Pelrifen.Exploration.Compiled
 			{
 				return str;
 			}
-			return Json.EscapeString(str, addBounds: true);
+			return Json.EscapeString(str, true);
 		}
 
 		/// <summary>
@@ -361,13 +361,13 @@ namespace Pelrifen.Exploration.Compiled
 
 		public void Serialize(System.IO.BinaryWriter writer)
 		{
-			Serialization.BinarySerializable.Serialize(writer, Object);
+			BinarySerializable.Serialize(writer, Object);
 		}
 		public void Deserialize(System.IO.BinaryReader reader)
 		{
 			// IsShared is not stored, so every deserialized wrapper starts unshared.
 			IsShared = false;
-			Object = (T)Serialization.BinarySerializable.Deserialize(reader, typeof(T));
+			Object = (T)BinarySerializable.Deserialize(reader, typeof(T));
 		}
 	}
 	public sealed class WrappedTypeInfo<T> : TypeInfo<StateObjectWrapper<T>>
