@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection.Emit;
-using Lokad.ILPack;
 
 namespace Pelrifen.Exploration.Compiled;
 
@@ -39,11 +38,15 @@ internal class CompiledAutomata
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        new AssemblyGenerator().GenerateAssembly(AssemblyBuilder, path);
+        File.WriteAllBytes(path, GetBytes());
     }
 
+    /// <summary>
+    /// The assembly is built to run in this process; .NET cannot write such an assembly out
+    /// (Lokad.ILPack, which did, is not available).
+    /// </summary>
     public byte[] GetBytes()
     {
-        return new AssemblyGenerator().GenerateAssemblyBytes(AssemblyBuilder);
+        throw new NotSupportedException("Compiled models cannot be saved: the compiled assembly " + name + " exists only in this process.");
     }
 }

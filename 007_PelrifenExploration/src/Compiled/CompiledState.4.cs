@@ -247,52 +247,24 @@ namespace Pelrifen.Exploration.Compiled
         CompilerHelper.CreateJumpTable(ilgen, variables.Count, (i) =>
         {
           var variable = variables[i].Item2;
-          var de = deDict[variable];
-          ilgen.Emit(OpCodes.Ldarg_0);
-          GenerateLdfld(variables[i].Item1.Variables[variable], ilgen);
-          ilgen.Emit(OpCodes.Ldarg_0);
-          GenerateLdlocs(variables[i].Item1.Locations, ilgen);
-          if (config.AlwaysUseArraysForAutomata)
+          if (variable == null || !deDict.TryGetValue(variable, out var de))
           {
-            ilgen.Emit(OpCodes.Ldarg_0);
-            ilgen.Emit(OpCodes.Ldfld, GetDerivativeNotSupportedField(variables[i].Item1));
-            // This selects the equation by the automaton's current location, indexed in the same
-            // order as Locations.
-            GenerateSwitch(ilgen, "Location", CompilerHelper.CreateEnumeratedArray(de, method: (ilg, item) =>
-            {
-              var checkInput = item.Item2.SizeBounded && item.Item2.DifferentialEquation != null;
-              ilg.Emit(OpCodes.Ldarg_0);
-              if (checkInput)
-              {
-                TimeConstraintCompiler.GenerateCheckedIntegerToDouble(ilgen, assumeNotNull: true);
-              }
-              GenerateDerivative(ilg, variables[i].Item1, item.Item1, item.Item2, asReal: true, item.Item2.SizeBounded, item.Item2.Minimum, item.Item2.Maximum, checkInput, !checkInput, false);
-            }));
-          }
-          else
-          {
-            // Each case ends by jumping here with the derivative on the stack. A location without
-            // a case falls through to the throw below.
-            var switchTarget = ilgen.DefineLabel();
-            GenerateSwitch(ilgen, "Location", CompilerHelper.CreateEnumeratedArray(de, method: (ilg, item) =>
-            {
-              var checkInput = item.Item2.SizeBounded && item.Item2.DifferentialEquation != null;
-              ilg.Emit(OpCodes.Ldarg_0);
-              if (checkInput)
-              {
-                TimeConstraintCompiler.GenerateCheckedIntegerToDouble(ilgen, assumeNotNull: true);
-              }
-              GenerateDerivative(ilg, variables[i].Item1, item.Item1, item.Item2, asReal: true, item.Item2.SizeBounded, item.Item2.Minimum, item.Item2.Maximum, checkInput, !checkInput, false);
-              ilg.Emit(OpCodes.Br, switchTarget);
-            }));
-            // This error is thrown at runtime when the current location has no matching case in
-            // the switch.
-            ilgen.Emit(OpCodes.Ldstr, $"No rule for loading state variable 'de({variables[i].Item1.Name}.{variables[i].Item2.Name})'");
-            ilgen.Emit(OpCodes.Newobj, ExplorationShepherdType.GetConstructor(new[] { typeof(string) }));
+            // Only variables with differential equations have a derivative; asking for any other
+            // variable's derivative throws at runtime.
+            ilgen.Emit(OpCodes.Ldstr, $"No rule for loading state variable 'de({(variables[i].Item1 == null ? string.Empty : variables[i].Item1.Name + ".")}{(variable == null ? LocationVariableName : variable.Name)})'");
+            ilgen.Emit(OpCodes.Newobj, typeof(InvalidOperationException).GetConstructor(new[] { typeof(string) }));
             ilgen.Emit(OpCodes.Throw);
-            ilgen.MarkLabel(switchTarget);
+            return;
           }
-          ilgen.Emit(OpCodes.Ret);
+          // The equation is selected by the current location of the automaton that defines it,
+          // indexed in the same order as Locations.
+          GenerateStateOrTransientVariableLoad(null, ilgen, de.Item1, ilg => ilg.Emit(OpCodes.Ldarg_0), true, false, false);
+          CompilerHelper.CreateJumpTable(ilgen, de.Item2.Length, (l) =>
+          {
+            var cState = new CompilationState(ilgen, de.Item1, de.Item1.Locations[l], ilg => ilg.Emit(OpCodes.Ldarg_0), null, null, null, null, false);
+            CompileExpression(de.Item2[l].Derivative, cState, typeof(double));
+            ilgen.Emit(OpCodes.Ret);
+          });
         }, null);
       }
       else
