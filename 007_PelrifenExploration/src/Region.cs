@@ -277,6 +277,14 @@ namespace Pelrifen.Exploration
 			return 0;
 		}
 
+		/// <summary>
+		/// Same as <see cref="CompareTo(Region)"/>, for generated code that holds the region by address.
+		/// </summary>
+		public readonly int CompareTo(ref Region other)
+		{
+			return CompareTo(other);
+		}
+
 		public readonly override bool Equals(object? obj)
 		{
 			if (obj is Region)
