@@ -31,6 +31,26 @@ namespace Pelrifen.Exploration.Compiled
         }
 
         /// <summary>
+        /// Compiles the state and transient types into a new assembly. Projection i holds the
+        /// automata in automataProjections[i] and the variables in variableProjections[i]; null
+        /// arrays mean no projections.
+        /// </summary>
+        public static NetworkCompilationState CompileStateType(this AutomataNetwork network, ExplorationConfiguration config, Dictionary<Expressions.VariableSymbol, Expressions.Expression>? clockBounds, ICollection<Automaton.Automaton>[]? automataProjections, ICollection<Expressions.VariableSymbol>[]? variableProjections)
+        {
+            StateProjection[] projections = automataProjections == null ? Array.Empty<StateProjection>()
+                : automataProjections.Select((automata, i) => new StateProjection(automata.Contains, variableProjections![i].Contains)).ToArray();
+            return CompileStateType(network, new CompiledAutomata(), config, clockBounds, projections);
+        }
+
+        /// <summary>
+        /// Builds the network type without expressions or time constraints to compute.
+        /// </summary>
+        public static CompiledNetwork CompileNetwork(this NetworkCompilationState compilationState)
+        {
+            return CompileNetwork(compilationState, Array.Empty<Expressions.Expression>(), Array.Empty<Expressions.Expression>());
+        }
+
+        /// <summary>
         /// Builds the network type for a state type produced by CompileStateType. The generated
         /// getters address expressions and timeConstraints by their position in these arrays.
         /// </summary>
