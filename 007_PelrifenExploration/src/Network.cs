@@ -11,6 +11,18 @@ namespace Pelrifen.Exploration
 	public abstract class Network<T>
 		where T : struct, IState<T>
 	{
+		/// <summary>
+		/// The text versions of the state type's generated hash code methods, set by the compiler
+		/// when the configuration asks for them.
+		/// </summary>
+		public static string StateHashImplementation { get; set; }
+
+		public static string StateAlternativeHashImplementation { get; set; }
+
+		public static string StateProjectionHashImplementation { get; set; }
+
+		public static string StateAlternativeProjectionHashImplementation { get; set; }
+
 		public abstract ExplorationConfiguration Configuration { get; }
 
 		public abstract Component<T>[] Components { get; }
