@@ -9,6 +9,8 @@ namespace Pelrifen.Exploration
         Real,
         Symbolic,
         Regions,
-        Zones
+        Zones,
+        Discrete,
+        Stochastic
     }
 }

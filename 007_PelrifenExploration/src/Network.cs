@@ -11,15 +11,37 @@ namespace Pelrifen.Exploration
 	public abstract class Network<T>
 		where T : struct, IState<T>
 	{
+		/// <summary>
+		/// The text versions of the state type's generated hash code methods, set by the compiler
+		/// when the configuration asks for them.
+		/// </summary>
+		public static string StateHashImplementation { get; set; }
+
+		public static string StateAlternativeHashImplementation { get; set; }
+
+		public static string StateProjectionHashImplementation { get; set; }
+
+		public static string StateAlternativeProjectionHashImplementation { get; set; }
+
 		public abstract ExplorationConfiguration Configuration { get; }
 
 		public abstract Component<T>[] Components { get; }
 
 		public abstract string[] EdgeLabels { get; }
 
-		public abstract int[] SymbolicClockVariables { get; }
+		public abstract StateVariableInfo[] StateVariables { get; }
 
-		public abstract int[] SymbolicContinuousVariables { get; }
+		public abstract int[] SymbolicConstantIndices { get; }
+
+		public abstract string[] SymbolicConstantNames { get; }
+
+		public abstract int[] SymbolicClockVariableIndices { get; }
+
+		public abstract string[] SymbolicClockVariableNames { get; }
+
+		public abstract int[] SymbolicContinuousVariableIndices { get; }
+
+		public abstract string[] SymbolicContinuousVariableNames { get; }
 
 		public abstract void GetInitialState(Random rng, out T initialState);
 

@@ -1,8 +1,5 @@
-using Lokad.ILPack;
 using MathNet.Numerics.LinearAlgebra;
 using Pelrifen.Automaton;
-using Pelrifen.Automaton.IO;
-using Pelrifen.Collections.Containers;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Modularity;
 using System.Reflection;
@@ -31,6 +28,26 @@ namespace Pelrifen.Exploration.Compiled
             compiledState.Compile();
 
             return new NetworkCompilationState(network, compiledState);
+        }
+
+        /// <summary>
+        /// Compiles the state and transient types into a new assembly. Projection i holds the
+        /// automata in automataProjections[i] and the variables in variableProjections[i]; null
+        /// arrays mean no projections.
+        /// </summary>
+        public static NetworkCompilationState CompileStateType(this AutomataNetwork network, ExplorationConfiguration config, Dictionary<Expressions.VariableSymbol, Expressions.Expression>? clockBounds, ICollection<Automaton.Automaton>[]? automataProjections, ICollection<Expressions.VariableSymbol>[]? variableProjections)
+        {
+            StateProjection[] projections = automataProjections == null ? Array.Empty<StateProjection>()
+                : automataProjections.Select((automata, i) => new StateProjection(automata.Contains, variableProjections![i].Contains)).ToArray();
+            return CompileStateType(network, new CompiledAutomata(), config, clockBounds, projections);
+        }
+
+        /// <summary>
+        /// Builds the network type without expressions or time constraints to compute.
+        /// </summary>
+        public static CompiledNetwork CompileNetwork(this NetworkCompilationState compilationState)
+        {
+            return CompileNetwork(compilationState, Array.Empty<Expressions.Expression>(), Array.Empty<Expressions.Expression>());
         }
 
         /// <summary>
@@ -984,7 +1001,7 @@ namespace Pelrifen.Exploration.Compiled
                     // Under symbolic time, an expression with a stochastic clock rate has no
                     // concrete double value. NaN is stored and the expression is not compiled.
                     if (compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic
-                        && (expressions[i].ExpressionClass & Expressions.ExpressionClass.StochasticClockRate) != 0)
+                        && (expressions[i].ExpressionClass & (Expressions.ExpressionClasses.ContainsClockVariable | Expressions.ExpressionClasses.ContainsContinuousVariable)) != 0)
                     {
                         ilgen.Emit(OpCodes.Ldc_R8, double.NaN);
                     }
