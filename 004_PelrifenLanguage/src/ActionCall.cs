@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 

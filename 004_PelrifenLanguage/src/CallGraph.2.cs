@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 

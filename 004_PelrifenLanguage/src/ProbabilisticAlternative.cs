@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Pelrifen.Language;
 using Pelrifen.Modularity;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 
 namespace Pelrifen.Language

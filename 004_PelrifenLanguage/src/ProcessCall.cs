@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Pelrifen.Language;
 using Pelrifen.Modularity;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 
 namespace Pelrifen.Language

@@ -1,5 +1,4 @@
 using System;
-using Pelrifen.Collections;
 using System.Collections.Generic;
 using Pelrifen.Modularity;
 using Pelrifen.Expressions;

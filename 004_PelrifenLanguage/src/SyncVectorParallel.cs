@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Pelrifen.Collections;
 using Pelrifen.Modularity;
 using Pelrifen.Expressions;
 

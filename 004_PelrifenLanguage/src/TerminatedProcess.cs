@@ -1,5 +1,4 @@
 using Pelrifen.Modularity;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 
 namespace Pelrifen.Language

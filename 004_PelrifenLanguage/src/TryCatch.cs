@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Transform;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Language

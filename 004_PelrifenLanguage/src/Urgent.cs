@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Pelrifen.Expressions;
-using Pelrifen.Expressions.Transform;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Language
