@@ -57,7 +57,7 @@ namespace Pelrifen.Language
 
     public override bool RefineEdgeLabels(Stack<ProcessSymbol> visitedProcesses)
     {
-      isEdgeLabelsComputed = true;
+      edgeLabels ??= new HashSet<PelrifenEdgeLabel>();
       // The silent action is never added as a label; the result is true only when a new label was
       // added.
       return action != PelrifenEdgeLabel.Silent && edgeLabels.Add(action);

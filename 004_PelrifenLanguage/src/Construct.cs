@@ -69,7 +69,7 @@ namespace Pelrifen.Language
 		public IEnumerable<PelrifenEdgeLabel> Alphabet
 		{
 			// Internal labels are filtered out, so the alphabet is a subset of EdgeLabels.
-			get { return this.EdgeLabels.Where(act => act.SyncMode != EdgeSyncMode.Internal); }
+			get { return this.EdgeLabels.Where(act => act.SyncMode != SyncMode.None); }
 		}
 
 		/// <summary>

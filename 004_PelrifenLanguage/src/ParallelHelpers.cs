@@ -25,7 +25,7 @@ namespace Pelrifen.Language {
             var inputEnabledLabels = new List<EdgeLabel>();
             foreach (EdgeLabel el in alphabet) {
                 var v = reverseEdgeLabels[el];
-                syncVectors.Add(new SyncVector(new[] { el }, v.Item1.SyncMode == SyncMode.Silent ? null : el, location));
+                syncVectors.Add(new SyncVector(new[] { el }, v.Item1.SyncMode == SyncMode.None ? null : el, location));
                 if (v.Item1.SyncMode == SyncMode.Broadcast && v.Item2 == SyncRole.Receive) {
                     inputEnabledLabels.Add(el);
                 }

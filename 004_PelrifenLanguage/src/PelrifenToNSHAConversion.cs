@@ -52,6 +52,21 @@ namespace Pelrifen.Language {
                 get { return this.flattenModel; }
                 set { this.flattenModel = value; }
             }
+
+            [System.ComponentModel.Description("Keep the language constructs as labels of the locations.")]
+            [System.ComponentModel.Category("")]
+            [System.ComponentModel.Browsable(false)]
+            public bool KeepLocationConstructLabels { get; set; }
+        }
+
+        /// <summary>
+        /// Copies a network with the construct labels of its locations removed.
+        /// </summary>
+        private sealed class LocationLabelRemover : AutomatonConverter {
+            public AutomataNetwork RemoveLabels(AutomataNetwork network) => TransformNetwork(network);
+
+            protected override Location TransformLocation(Location location, TransformationState state) =>
+                new Location(location.Name, null, location.SourceLocation, location.Comment);
         }
 
         protected override IModel[] Convert(ConversionParams cParams, PelrifenModel pelrifenModel, OperationState operationState, IErrorHandler errors) {
@@ -66,6 +81,8 @@ namespace Pelrifen.Language {
                 return null;
             if (!SemanticChecks.CheckSemantics(nshaModel, errorHandler))
                 return null;
+            if (!cParams.KeepLocationConstructLabels)
+                nshaModel = new LocationLabelRemover().RemoveLabels(nshaModel);
             bound[1].Progress = 1f;
             bound[1].MarkCompleted();
             
@@ -76,11 +93,11 @@ namespace Pelrifen.Language {
             string name = pelrifenModel.OriginalDocument.Name;
             if (name == null)
                 return "Unnamed model";
-            // This strips the ".pelrifen" suffix (7 characters) only from a bare file name. For
+            // This strips the ".pelrifen" suffix (9 characters) only from a bare file name. For
             // example "queue.PELRIFEN" becomes "queue", but a name holding a path separator is kept
             // whole.
             if (name.ToLowerInvariant().EndsWith(".pelrifen") && !(name.Contains("\\") || name.Contains("/")))
-                return name.Substring(0, name.Length - 7);
+                return name.Substring(0, name.Length - 9);
             return name;
         }
 

@@ -104,18 +104,16 @@ namespace Pelrifen.Language
         /// </summary>
         public ProcessSymbol CreateInstance()
         {
-            return Instantiate(enclosingProcess, new InstanceTransformer(), false);
+            return Instantiate(enclosingProcess, new InstanceTransformer());
         }
 
         /// <summary>
         /// Like <see cref="CreateInstance()"/>, below the given enclosing process and resolving
-        /// through the given transformer (a fresh one if null). An instance without an enclosing
-        /// process is unfolded: the variables, parameters and functions of all descendants are
-        /// declared in it too, so that it holds every variable and function of the hierarchy.
+        /// through the given transformer (a fresh one if null).
         /// </summary>
         public ProcessSymbol CreateInstance(ProcessSymbol enclosingProcess, ITransformer transformer)
         {
-            return Instantiate(enclosingProcess, transformer ?? new InstanceTransformer(), enclosingProcess == null);
+            return Instantiate(enclosingProcess, transformer ?? new InstanceTransformer());
         }
 
         /// <summary>
@@ -130,7 +128,7 @@ namespace Pelrifen.Language
             if (errors == null) throw new ArgumentNullException(nameof(errors));
             try
             {
-                return Instantiate(enclosingProcess, transformer, false);
+                return Instantiate(enclosingProcess, transformer);
             }
             catch (ParsingFailedException ex)
             {
@@ -144,7 +142,7 @@ namespace Pelrifen.Language
             }
         }
 
-        private ProcessSymbol Instantiate(ProcessSymbol newEnclosingProcess, ITransformer transformer, bool unfold)
+        private ProcessSymbol Instantiate(ProcessSymbol newEnclosingProcess, ITransformer transformer)
         {
             var processMap = new Dictionary<ProcessSymbol, ProcessSymbol>();
             var pending = new List<Action>();
@@ -156,51 +154,7 @@ namespace Pelrifen.Language
             foreach (var newProcess in processMap.Values)
                 if (newProcess.Behaviour != null)
                     newProcess.Behaviour = callRelabeling.Relabel(newProcess.Behaviour);
-            if (!unfold)
-                return result;
-
-            // Unfold: the root also declares the variables, parameters and functions of all
-            // descendants. A name taken already gets its process's name as a prefix.
-            var variables = new List<VariableSymbol>(result.variables);
-            var initialValues = new List<Expression>(result.initialValues);
-            var functions = new List<UserDefinedFunctionSymbol>(result.functions);
-            var names = new HashSet<string>(variables.Select(v => v.Name).Concat(result.constants.Select(c => c.Name)));
-            var queue = new Queue<ProcessSymbol>(result.ChildProcesses);
-            while (queue.Count > 0)
-            {
-                var process = queue.Dequeue();
-                foreach (var parameter in process.parameters)
-                {
-                    variables.Add(parameter.Variable);
-                    initialValues.Add(null);
-                }
-                variables.AddRange(process.variables);
-                initialValues.AddRange(process.initialValues);
-                functions.AddRange(process.functions);
-                foreach (var child in process.ChildProcesses)
-                    queue.Enqueue(child);
-            }
-            for (int i = result.variables.Length; i < variables.Count; i++)
-                if (!names.Add(variables[i].Name))
-                    throw new ParsingFailedException("Variable \"" + variables[i].Name + "\" is declared more than once in the process hierarchy.", variables[i].Location);
-            var unfolded = new ProcessSymbol(result.Name, null, result.actions, result.exceptions, result.constants, result.datatypes, result.parameters,
-                variables.ToArray(), functions.ToArray(), initialValues.ToArray(), result.Properties, result.ChildProcesses, result.Behaviour, result.options, result.Location);
-            // The children were built below the first root; point them at the unfolded one.
-            var rootMap = new Dictionary<ProcessSymbol, ProcessSymbol> { { result, unfolded } };
-            unfolded.ChildProcesses = result.ChildProcesses.Select(c => c.Reparent(unfolded, rootMap)).ToArray();
-            var rootRelabeling = new ProcessCallRelabeling(rootMap);
-            foreach (var process in rootMap.Values)
-                process.Behaviour = rootRelabeling.Relabel(process.Behaviour);
-            return unfolded;
-        }
-
-        private ProcessSymbol Reparent(ProcessSymbol newEnclosingProcess, Dictionary<ProcessSymbol, ProcessSymbol> map)
-        {
-            var copy = new ProcessSymbol(Name, newEnclosingProcess, actions, exceptions, constants, datatypes, parameters, variables, functions,
-                initialValues, Properties, null, Behaviour, options, Location);
-            map.Add(this, copy);
-            copy.ChildProcesses = ChildProcesses.Select(c => c.Reparent(copy, map)).ToArray();
-            return copy;
+            return result;
         }
 
         /// <summary>
@@ -451,7 +405,7 @@ namespace Pelrifen.Language
                     if (labels.SequenceEqual(sv.Labels) && ReferenceEquals(result, sv.Result))
                         return sv;
                     changed = true;
-                    return new PelrifenSyncVector(labels, sv.Roles, result, sv.ResultRole, sv.Location, sv.Comment);
+                    return new PelrifenSyncVector(labels, sv.Roles, result, sv.ResultRole, sv.SourceLocation, sv.Comment);
                 });
                 return changed ? new SyncVectorParallel(element.Behaviours, vectors, element.Location) : element;
             }

@@ -207,6 +207,13 @@ namespace Pelrifen.Language
             return DispatchTransform(changed ? new Loop(nalternatives, element.Location) : element);
         }
 
+        protected internal virtual Construct Traverse(NamedBehaviour element)
+        {
+            bool changed = false;
+            Construct nbeh = DispatchTraverse(element.Behaviour, ref changed);
+            return DispatchTransform(changed ? new NamedBehaviour(element.Name, nbeh, element.Location) : element);
+        }
+
         protected internal virtual Construct Traverse(Parallel element)
         {
             bool changed = false;
@@ -430,6 +437,11 @@ namespace Pelrifen.Language
         }
 
         protected internal virtual Construct Transform(Loop element)
+        {
+            return Transform((Construct) element);
+        }
+
+        protected internal virtual Construct Transform(NamedBehaviour element)
         {
             return Transform((Construct) element);
         }
