@@ -244,7 +244,7 @@ public static class PelrifenParser
                     {
                         // end of process
                         if ((state.Process.EnclosingProcess is null && state.Current.Type is TokenType.EOF) ||
-                            (state.Process.EnclosingProcess is not null && state.Current.Type is TokenType.RightCurlyBrace))
+                            (state.Process.EnclosingProcess is not null && state.Current.Type is TokenType.RightCurly))
                         {
                             // Derivative assignments are collected over the whole body and
                             // attached only at the end, so they may appear before the behaviour.
@@ -298,7 +298,7 @@ public static class PelrifenParser
         // Skips to the next ";" and consumes it, so parsing resumes at the next declaration.
         // Reaching EOF or an invalid token aborts the enclosing parse with an empty,
         // already-reported error.
-        if (FindToken(state, TokenType.Semicolon))
+        if (FindToken(state, PelrifenTokenType.Semicolon))
         {
             SkipToken(state, PelrifenTokenType.Semicolon);
         }
@@ -311,7 +311,7 @@ public static class PelrifenParser
     private static void TryErrorRecoveryForCurlkyBracesDeclaration(State state)
     {
         // Skips to the first "}" found and consumes it, without tracking nested braces.
-        if (FindToken(state, TokenType.RightCurlyBrace))
+        if (FindToken(state, TokenType.RightCurly))
         {
             state.Next();
         }
@@ -327,7 +327,7 @@ public static class PelrifenParser
 
         try
         {
-            ExpectToken(TokenType.String, state, ref loc);
+            ExpectToken(TokenType.StringValue, state, ref loc);
             // An unknown option string is reported, but the declaration is still consumed
             // normally.
             if (PelrifenOption.TryParse(state.Current.Text, out var option))
@@ -531,11 +531,11 @@ public static class PelrifenParser
             // Expects "(" name ")" "=" expression ";" after the derivative token, which the caller
             // has already consumed. loc2 is the name alone, while loc spans the whole assignment.
             var loc = state.Current.Location;
-            EatToken(TokenType.LeftParen, state, ref loc);
+            EatToken(TokenType.LeftBrace, state, ref loc);
             var name = state.Current.Text;
             ILocation? loc2 = null;
             EatToken(TokenType.Identifier, state, ref loc2);
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.RightBrace, state, ref loc);
             EatToken(PelrifenTokenType.Assignment, state, ref loc);
             var value = ParseExpression(state);
             EatToken(PelrifenTokenType.Semicolon, state, ref loc);
@@ -583,9 +583,9 @@ public static class PelrifenParser
         EatToken(TokenType.Identifier, state, ref loc);
         var result = new Datatype(name, loc);
         EatToken(PelrifenTokenType.Assignment, state, ref loc);
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
 
-        var members = ParseList(state, ParseDatatypeMemberDeclaration, TokenType.RightCurlyBrace);
+        var members = ParseList(state, ParseDatatypeMemberDeclaration, TokenType.RightCurly);
         if (members.Length == 0)
         {
             // An empty member list is reported, but the datatype is still returned with Members
@@ -597,7 +597,7 @@ public static class PelrifenParser
             result.Members = members;
         }
 
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.RightCurly, state, ref loc);
         return result;
     }
 
@@ -666,7 +666,7 @@ public static class PelrifenParser
             // The child is registered with its parent before its body is parsed.
             state.Process.AddChildProcess(p, state.ReportError);
 
-            EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+            EatToken(TokenType.LeftCurly, state, ref loc);
 
             state.Process = p;
 
@@ -686,7 +686,7 @@ public static class PelrifenParser
                 state.DerivativeAssignments = oldDerivativeAssingments;
             }
             // ParseProcessBody stops at "}" without consuming it, so it is eaten here.
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
         }
         catch (ParsingFailedException ex)
         {
@@ -701,9 +701,9 @@ public static class PelrifenParser
         try
         {
             ILocation? loc = null;
-            EatToken(TokenType.LeftParen, state, ref loc);
-            var result = ParseList(state, ParseFormalParameter, TokenType.RightParen);
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.LeftBrace, state, ref loc);
+            var result = ParseList(state, ParseFormalParameter, TokenType.RightBrace);
+            EatToken(TokenType.RightBrace, state, ref loc);
             // Each later occurrence of a name is reported once for every earlier one. "(int a, int
             // a, int a)" reports the second once and the third twice.
             for (var i = 1; i < result.Length; ++i)
@@ -725,7 +725,7 @@ public static class PelrifenParser
 
             // Recovery skips past the next "{" and yields no parameters. Without a "{", the whole
             // declaration fails.
-            if (!FindToken(state, TokenType.LeftCurlyBrace))
+            if (!FindToken(state, TokenType.LeftCurly))
                 throw new ParsingFailedException();
             state.Next();
 
@@ -799,7 +799,7 @@ public static class PelrifenParser
                 continue;
             }
 
-            if (state.Current.Type is TokenType.LeftParen)
+            if (state.Current.Type is TokenType.LeftBrace)
             {
                 loc = loc.Merge(state.Current.Location);
                 if (!IntegerType.Instance.Equals(type) && !RealType.Instance.Equals(type))
@@ -811,24 +811,24 @@ public static class PelrifenParser
                 // omitted, leaves the type unbounded.
                 var min = state.Current.PelrifenType is PelrifenTokenType.DoubleDot ? null : ParseExpressionUsingConstants(state);
                 EatToken(PelrifenTokenType.DoubleDot, state, ref loc);
-                var max = state.Current.Type is TokenType.RightParen ? null : ParseExpressionUsingConstants(state);
-                EatToken(TokenType.RightParen, state, ref loc);
+                var max = state.Current.Type is TokenType.RightBrace ? null : ParseExpressionUsingConstants(state);
+                EatToken(TokenType.RightBrace, state, ref loc);
                 if (min is not null || max is not null)
                     type = new BoundedType(type, min, max, loc);
                 continue;
             }
 
-            if (state.Current.Type is TokenType.LeftSquareBracket)
+            if (state.Current.Type is TokenType.LeftBracket)
             {
                 loc = loc.Merge(state.Current.Location);
                 state.Next();
-                EatToken(TokenType.RightSquareBracket, state, ref loc);
+                EatToken(TokenType.RightBracket, state, ref loc);
                 type = new ArrayType(type, loc);
                 continue;
             }
 
             // Both "?" and the "option" keyword produce an option type.
-            if (state.Current.Type is TokenType.QuestionMark || state.Current.PelrifenType is PelrifenTokenType.Option)
+            if (state.Current.Type is TokenType.Question || state.Current.PelrifenType is PelrifenTokenType.Option)
             {
                 loc = loc.Merge(state.Current.Location);
                 state.Next();
@@ -850,7 +850,7 @@ public static class PelrifenParser
             string? name = null;
 
             // if it's an identifier or string literal, it's a property with a name
-            if (state.Current.Type is TokenType.Identifier or TokenType.String)
+            if (state.Current.Type is TokenType.Identifier or TokenType.StringValue)
             {
                 loc = state.Current.Location;
                 name = state.Current.Text;
@@ -887,12 +887,12 @@ public static class PelrifenParser
             state.Next();
             return ParseProcessCall(state, name, loc2);
         }
-        else if (state.Current.Type is TokenType.LeftCurlyBrace)
+        else if (state.Current.Type is TokenType.LeftCurly)
         {
             state.Next();
             var result = ParseBehaviour(state);
             ILocation? loc = null;
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
             return result;
         }
         else
@@ -908,7 +908,7 @@ public static class PelrifenParser
 
             // A ";" directly before "}" or "::" is reported, but parsing continues with the
             // behaviour parsed before it.
-            if (state.Current.Type is TokenType.RightCurlyBrace || state.Current.PelrifenType is PelrifenTokenType.DoubleColon)
+            if (state.Current.Type is TokenType.RightCurly || state.Current.PelrifenType is PelrifenTokenType.DoubleColon)
             {
                 state.ReportError(string.Empty, """Unexpected ";".""", Severity.Error, state.Current.Location);
             }
@@ -1022,7 +1022,7 @@ public static class PelrifenParser
                     state.Next();
                     return ParseIdentifierConstruct(state, name, loc, returnNullOnVariableDeclaration);
                 }
-                else if (state.Current.Type is TokenType.String)
+                else if (state.Current.Type is TokenType.StringValue)
                 {
                     // A string followed by ":" names the single behaviour that comes after it.
                     string name = state.Current.Text;
@@ -1041,15 +1041,15 @@ public static class PelrifenParser
 
     private static Construct ParseIdentifierConstruct(State state, string name, ILocation loc, bool returnNullOnVariableDeclaration = false)
     {
-        if (state.Current.Type is TokenType.LeftParen)
+        if (state.Current.Type is TokenType.LeftBrace)
             return ParseProcessCall(state, name, loc);
 
         var role = SyncRole.Sync;
         var label = GetDummyAction(state, name, loc);
 
-        if (state.Current.Type is TokenType.ExclamationMark or TokenType.QuestionMark)
+        if (state.Current.Type is TokenType.Not or TokenType.Question)
         {
-            role = state.Current.Type is TokenType.QuestionMark ? SyncRole.Receive : SyncRole.Send;
+            role = state.Current.Type is TokenType.Question ? SyncRole.Receive : SyncRole.Send;
             loc = loc.Merge(state.Current.Location);
             state.Next();
             // "t? x" is ambiguous. The "?" is taken as a receive role here, but if the construct
@@ -1078,7 +1078,7 @@ public static class PelrifenParser
             state.JustAteQuestion = false;
             return ParseLonelyAssignmentBlock(state, actionPrefix, loc);
         }
-        else if (returnNullOnVariableDeclaration && (state.Current.Type is TokenType.LeftSquareBracket or TokenType.QuestionMark
+        else if (returnNullOnVariableDeclaration && (state.Current.Type is TokenType.LeftBracket or TokenType.Question
             || state.Current.PelrifenType is PelrifenTokenType.Option || state.Current.Type is TokenType.Identifier)) // this is not especially nice, but we know that we can only parse the next symbol as part of a variable declaration if one of these conditions hold and we had a failure in the previous semantic checks
         {
             // Null is returned despite the non-nullable return type. Only the ParseProcessBody
@@ -1096,10 +1096,10 @@ public static class PelrifenParser
     {
         // The process is a placeholder resolved later, and the argument count is not checked here.
         var p = GetDummyProcess(state, name, loc);
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
 
-        var args = ParseList(state, ParseExpression, TokenType.RightParen);
-        EatToken(TokenType.RightParen, state, ref loc);
+        var args = ParseList(state, ParseExpression, TokenType.RightBrace);
+        EatToken(TokenType.RightBrace, state, ref loc);
 
         return new ProcessCall(p, args, loc);
     }
@@ -1109,14 +1109,14 @@ public static class PelrifenParser
         if (actionPrefix.Action == ActionSymbol.BreakAction)
             state.ReportError(string.Empty, "The action prefix of a probabilistic alternative cannot be \"break\".", Severity.Error, actionPrefix.Location);
 
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
 
         var alt = new List<WeightedAlternative>();
         WeightedAlternative? w;
         while ((w = TryParseWeightedAlternative(state)) is not null)
             alt.Add(w);
 
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.RightCurly, state, ref loc);
         return new ProbabilisticAlternative(actionPrefix, [.. alt], loc);
     }
 
@@ -1144,7 +1144,7 @@ public static class PelrifenParser
                 state.Next();
                 // A trailing ";" is reported here too, and a terminated continuation is used in
                 // place of a behaviour.
-                if (state.Current.Type is TokenType.RightCurlyBrace || state.Current.PelrifenType is PelrifenTokenType.DoubleColon)
+                if (state.Current.Type is TokenType.RightCurly || state.Current.PelrifenType is PelrifenTokenType.DoubleColon)
                 {
                     state.ReportError(string.Empty, "Unexpected \";\"", Severity.Error, state.Current.Location);
                     continuation = new TerminatedProcess(loc);
@@ -1169,9 +1169,9 @@ public static class PelrifenParser
 
     private static Alternative ParseIfElse(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var cond = ParseExpression(state);
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
 
         var left = ParseBracedBehaviour(state);
         EatToken(TokenType.Else, state, ref loc);
@@ -1198,12 +1198,12 @@ public static class PelrifenParser
 
     private static Guard ParseGuard(State state, ILocation loc)
     {
-        if (state.Current.Type is TokenType.LeftParen)
+        if (state.Current.Type is TokenType.LeftBrace)
         {
             state.Next();
 
             var cond = ParseExpression(state);
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.RightBrace, state, ref loc);
             var inner = ParseSingleBehaviour(state);
             loc = loc.Merge(inner.Location);
             return new Guard(cond, inner, loc);
@@ -1211,9 +1211,9 @@ public static class PelrifenParser
         else if (state.Current.PelrifenType is PelrifenTokenType.Urgent)
         {
             state.Next();
-            EatToken(TokenType.LeftParen, state, ref loc);
+            EatToken(TokenType.LeftBrace, state, ref loc);
             var cond = ParseExpression(state);
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.RightBrace, state, ref loc);
 
             var inner = ParseSingleBehaviour(state);
             loc = loc.Merge(inner.Location);
@@ -1230,11 +1230,11 @@ public static class PelrifenParser
     private static Urgent ParseUrgent(State state, ILocation loc)
     {
         Expression cond;
-        if (state.Current.Type is TokenType.LeftParen)
+        if (state.Current.Type is TokenType.LeftBrace)
         {
             state.Next();
             cond = ParseExpression(state);
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.RightBrace, state, ref loc);
         }
         else
         {
@@ -1249,16 +1249,16 @@ public static class PelrifenParser
 
     private static Construct ParseConstraint(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var cond = ParseExpression(state);
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
         // The braced form yields a StaticInvariant, and a single unbraced behaviour yields a plain
         // Invariant. "constrain" and "invariant" are parsed identically.
-        if (state.Current.Type is TokenType.LeftCurlyBrace)
+        if (state.Current.Type is TokenType.LeftCurly)
         {
             state.Next();
             var body = ParseBehaviour(state);
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
             loc = loc.Merge(body.Location);
             return new StaticInvariant(cond, body, loc);
         }
@@ -1272,15 +1272,15 @@ public static class PelrifenParser
 
     private static Construct ParseWith(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var cond = ParseExpression(state);
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
         // This uses the same braced versus unbraced split as ParseConstraint.
-        if (state.Current.Type is TokenType.LeftCurlyBrace)
+        if (state.Current.Type is TokenType.LeftCurly)
         {
             state.Next();
             var body = ParseBehaviour(state);
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
             loc = loc.Merge(body.Location);
             return new StaticWith(cond, body, loc);
         }
@@ -1295,7 +1295,7 @@ public static class PelrifenParser
     private static Delay ParseDelay(State state, ILocation loc)
     {
         var startLoc = loc;
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var delayExpr = ParseExpression(state);
 
         Expression cond;
@@ -1311,7 +1311,7 @@ public static class PelrifenParser
             cond = new BooleanValue(true, startLoc);
         }
 
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
         var inner = ParseSingleBehaviour(state);
         loc = loc.Merge(inner.Location);
         // Each delay gets two fresh variables of its own in the enclosing process: a clock and a
@@ -1323,9 +1323,9 @@ public static class PelrifenParser
 
     private static Rate ParseRate(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var expr = ParseExpression(state);
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
         var inner = ParseSingleBehaviour(state);
         loc = loc.Merge(inner.Location);
         return new Rate(expr, inner, loc);
@@ -1333,10 +1333,10 @@ public static class PelrifenParser
 
     private static Relabeling ParseHide(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         // hide is represented as a Relabeling built from the hidden actions alone.
-        var names = ParseIdentifierList(state, TokenType.RightCurlyBrace).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        var names = ParseIdentifierList(state, TokenType.RightCurly).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
+        EatToken(TokenType.RightCurly, state, ref loc);
         var behaviour = ParseBracedBehaviour(state);
         loc = loc.Merge(behaviour.Location);
         return new Relabeling(names, behaviour, loc);
@@ -1344,9 +1344,9 @@ public static class PelrifenParser
 
     private static Extend ParseExtend(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
-        var names = ParseIdentifierList(state, TokenType.RightCurlyBrace).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
+        var names = ParseIdentifierList(state, TokenType.RightCurly).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
+        EatToken(TokenType.RightCurly, state, ref loc);
         var behaviour = ParseBracedBehaviour(state);
         loc = loc.Merge(behaviour.Location);
         return new Extend(names, behaviour, loc);
@@ -1354,14 +1354,14 @@ public static class PelrifenParser
 
     private static Relabeling ParseRelabel(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
-        var oldNames = ParseIdentifierList(state, TokenType.RightCurlyBrace).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
+        var oldNames = ParseIdentifierList(state, TokenType.RightCurly).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
+        EatToken(TokenType.RightCurly, state, ref loc);
         EatToken(PelrifenTokenType.By, state, ref loc);
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         // The lengths of the two lists are not compared here.
-        var newNames = ParseIdentifierList(state, TokenType.RightCurlyBrace).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        var newNames = ParseIdentifierList(state, TokenType.RightCurly).SelectArray(e => GetDummyAction(state, e.Item1, e.Item2));
+        EatToken(TokenType.RightCurly, state, ref loc);
         var behaviour = ParseBracedBehaviour(state);
         loc = loc.Merge(behaviour.Location);
         return new Relabeling(oldNames, newNames, behaviour, loc);
@@ -1369,10 +1369,10 @@ public static class PelrifenParser
 
     private static Restrict ParseRestrict(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         // Restriction entries may carry "?" or "!" roles, but "-" is not accepted.
-        var actions = ParseActionList(state, TokenType.RightCurlyBrace, false).SelectArray(e => Pair.Create(GetDummyAction(state, e.Item1!, e.Item3)!, e.Item2));
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        var actions = ParseActionList(state, TokenType.RightCurly, false).SelectArray(e => Pair.Create(GetDummyAction(state, e.Item1!, e.Item3)!, e.Item2));
+        EatToken(TokenType.RightCurly, state, ref loc);
         var behaviour = ParseBracedBehaviour(state);
         loc = loc.Merge(behaviour.Location);
         return new Restrict(behaviour, actions.SelectArray(rac => rac.Item1), actions.SelectArray(rac => rac.Item2), loc);
@@ -1380,9 +1380,9 @@ public static class PelrifenParser
 
     private static Loop ParseLoop(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         var bodies = state.Current.PelrifenType is PelrifenTokenType.DoubleColon ? ParseAlternatives(state) : [ParseBehaviour(state)];
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.RightCurly, state, ref loc);
         if (bodies.Length == 0)
             throw new ParsingFailedException("\"do\" cannot be empty.", loc);
 
@@ -1392,9 +1392,9 @@ public static class PelrifenParser
     private static Loop ParseWhile(State state, ILocation loc)
     {
         var startLoc = loc;
-        EatToken(TokenType.LeftParen, state, ref loc);
+        EatToken(TokenType.LeftBrace, state, ref loc);
         var cond = ParseExpression(state);
-        EatToken(TokenType.RightParen, state, ref loc);
+        EatToken(TokenType.RightBrace, state, ref loc);
         var inner = ParseBracedBehaviour(state);
         loc = loc.Merge(inner.Location);
         var notCond = new BooleanNot(cond, cond.Location.Merge(startLoc));
@@ -1409,9 +1409,9 @@ public static class PelrifenParser
 
     private static Alternative ParseAlternative(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         var alts = ParseAlternatives(state);
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.RightCurly, state, ref loc);
         // "alt" requires at least two branches. A single "::" branch is rejected only after the
         // braces have been consumed.
         if (alts.Length <= 1)
@@ -1422,11 +1422,11 @@ public static class PelrifenParser
 
     private static Construct ParseParallel(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         if (state.Current.PelrifenType is PelrifenTokenType.DoubleColon)
         {
             var pars = ParseAlternatives(state);
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
             if (pars.Length <= 1)
                 throw new ParsingFailedException("\"par\" needs at least two parallel processes.", loc);
 
@@ -1440,13 +1440,13 @@ public static class PelrifenParser
         }
         else
         {
-            var resultLabels = ParseActionList(state, TokenType.RightCurlyBrace, false)
+            var resultLabels = ParseActionList(state, TokenType.RightCurly, false)
                 .SelectArray(e => Pair.Create(GetDummyAction(state, e.Item1!, e.Item3)!, e.Item2));
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
-            EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
+            EatToken(TokenType.LeftCurly, state, ref loc);
             var syncs = ParseSyncVectorBehaviours(state)
                 .SelectArray(e => Pair.Create(e.Item1.SelectArray(e2 => Pair.Create(e2.Item1 is null ? null : GetDummyAction(state, e2.Item1, e2.Item3), e2.Item2)), e.Item2));
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
 
             // Every process must list exactly one entry per result label, so that every column
             // below has an entry from each process.
@@ -1520,7 +1520,7 @@ public static class PelrifenParser
     private static Throw ParseThrow(State state, ILocation loc)
     {
         // Parentheses around the exception name are optional.
-        var hasParentheses = state.Current.Type is TokenType.LeftParen;
+        var hasParentheses = state.Current.Type is TokenType.LeftBrace;
         if (hasParentheses)
             state.Next();
 
@@ -1529,16 +1529,16 @@ public static class PelrifenParser
         EatToken(TokenType.Identifier, state, ref loc);
 
         if (hasParentheses)
-            EatToken(TokenType.RightParen, state, ref loc);
+            EatToken(TokenType.RightBrace, state, ref loc);
 
         return new Throw(GetDummyException(state, name, loc2), loc);
     }
 
     private static TryCatch ParseTryCatch(State state, ILocation loc)
     {
-        EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+        EatToken(TokenType.LeftCurly, state, ref loc);
         var body = ParseBehaviour(state);
-        EatToken(TokenType.RightCurlyBrace, state, ref loc);
+        EatToken(TokenType.RightCurly, state, ref loc);
 
         var exceptions = new List<ExceptionSymbol>();
         var handlers = new List<Construct>();
@@ -1547,7 +1547,7 @@ public static class PelrifenParser
         while (state.Current.PelrifenType is PelrifenTokenType.Catch)
         {
             state.Next();
-            var hasParentheses = state.Current.Type is TokenType.LeftParen;
+            var hasParentheses = state.Current.Type is TokenType.LeftBrace;
             if (hasParentheses)
                 state.Next();
 
@@ -1556,13 +1556,13 @@ public static class PelrifenParser
             EatToken(TokenType.Identifier, state, ref loc);
 
             if (hasParentheses)
-                EatToken(TokenType.RightParen, state, ref loc);
+                EatToken(TokenType.RightBrace, state, ref loc);
 
             exceptions.Add(GetDummyException(state, name, loc2));
 
-            EatToken(TokenType.LeftCurlyBrace, state, ref loc);
+            EatToken(TokenType.LeftCurly, state, ref loc);
             handlers.Add(ParseBehaviour(state));
-            EatToken(TokenType.RightCurlyBrace, state, ref loc);
+            EatToken(TokenType.RightCurly, state, ref loc);
         }
 
         return new TryCatch(body, [.. exceptions], [.. handlers], loc);
@@ -1599,7 +1599,7 @@ public static class PelrifenParser
             state.Next();
         }
 
-        if (state.Current.Type is TokenType.Number)
+        if (state.Current.Type is TokenType.NumericValue)
         {
             ++index;
             loc = loc is null ? state.Current.Location : loc.Merge(state.Current.Location);
@@ -1742,13 +1742,13 @@ public static class PelrifenParser
             SyncRole role;
             switch (s.Current.Type)
             {
-                case TokenType.QuestionMark:
+                case TokenType.Question:
                     role = SyncRole.Receive;
                     loc = loc.Merge(s.Current.Location);
                     s.Next();
                     break;
 
-                case TokenType.ExclamationMark:
+                case TokenType.Not:
                     role = SyncRole.Send;
                     loc = loc.Merge(s.Current.Location);
                     s.Next();
@@ -1842,7 +1842,7 @@ public static class PelrifenParser
         if (state.Current.PelrifenType != expectedType)
         {
             // Invalid tokens get no message here.
-            if (state.Current.Type is not TokenType.Invalid)
+            if (state.Current.Type is not TokenType.Error)
                 state.ReportError(string.Empty, $"Expected \"{PelrifenToken.TypeToString(expectedType)}\".", Severity.Error, state.Current.Location);
             return false;
         }
@@ -1864,8 +1864,8 @@ public static class PelrifenParser
     {
         if (state.Current.Type != expectedType)
         {
-            if (state.Current.Type is not TokenType.Invalid)
-                state.ReportError(string.Empty, $"Expected {Token.TypeToString(expectedType, addQuotes: true)}.", Severity.Error, state.Current.Location);
+            if (state.Current.Type is not TokenType.Error)
+                state.ReportError(string.Empty, $"Expected {Token.TypeToString(expectedType, quoteSymbols: true)}.", Severity.Error, state.Current.Location);
             return false;
         }
 
@@ -1887,7 +1887,19 @@ public static class PelrifenParser
         // left at the EOF or invalid token.
         while (state.Current.Type != expectedType)
         {
-            if (state.Current.Type is TokenType.EOF or TokenType.Invalid)
+            if (state.Current.Type is TokenType.EOF or TokenType.Error)
+                return false;
+            state.Next();
+        }
+
+        return true;
+    }
+
+    private static bool FindToken(State state, PelrifenTokenType expectedType)
+    {
+        while (state.Current.PelrifenType != expectedType)
+        {
+            if (state.Current.Type is TokenType.EOF or TokenType.Error)
                 return false;
             state.Next();
         }
