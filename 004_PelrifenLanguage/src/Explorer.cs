@@ -530,8 +530,7 @@ namespace Pelrifen.Language
             CommentedExpression rate = null;
             // For Markov automata every action edge carries rate 1, so that the Rate construct can
             // tell "no explicit rate" apart from a nested rate.
-            if (this.modelType == ModelType.MarkovAutomaton ||
-                this.modelType == ModelType.MarkovAutomatonWithUrgentEdges)
+            if (this.modelType == ModelType.MarkovAutomaton)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }
@@ -631,8 +630,7 @@ namespace Pelrifen.Language
                 };
 
             CommentedExpression rate = null;
-            if (this.modelType == ModelType.MarkovAutomaton ||
-                this.modelType == ModelType.MarkovAutomatonWithUrgentEdges)
+            if (this.modelType == ModelType.MarkovAutomaton)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }
@@ -1424,8 +1422,7 @@ namespace Pelrifen.Language
                 };
 
             CommentedExpression rate = null;
-            if (this.modelType == ModelType.MarkovAutomaton ||
-                this.modelType == ModelType.MarkovAutomatonWithUrgentEdges)
+            if (this.modelType == ModelType.MarkovAutomaton)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }

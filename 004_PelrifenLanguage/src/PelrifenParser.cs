@@ -87,7 +87,7 @@ public static class PelrifenParser
 
     private static ConstantSymbol GetDummyConstant(State state, string name, ILocation loc)
     {
-        var result = new ConstantSymbol(name, RealType.Instance, value: null, loc);
+        var result = new ConstantSymbol(name, RealType.Instance, val: null, loc);
         state.DummySymbols.Add(result);
         return result;
     }
@@ -1316,8 +1316,8 @@ public static class PelrifenParser
         loc = loc.Merge(inner.Location);
         // Each delay gets two fresh variables of its own in the enclosing process: a clock and a
         // real.
-        var clockVar = state.Process.AddFreshVariable(ClockType.Instance, isTransient: false, isObservable: false, init: null, startLoc);
-        var globClockVar = state.Process.AddFreshVariable(RealType.Instance, isTransient: false, isObservable: false, init: null, startLoc);
+        var clockVar = state.Process.AddFreshVariable(ClockType.Instance, isTransient: false, isObservable: false, initialValue: null, startLoc);
+        var globClockVar = state.Process.AddFreshVariable(RealType.Instance, isTransient: false, isObservable: false, initialValue: null, startLoc);
         return new Delay(delayExpr, cond, inner, new VariableReference(clockVar, startLoc), new VariableReference(globClockVar, startLoc), loc);
     }
 

@@ -184,7 +184,7 @@ namespace Pelrifen.Language
         /// The variable and its initial value are appended together, keeping the variables and
         /// initialValues lists index-aligned; the initial value may be null.
         /// </summary>
-        public bool AddVariable(string name, ValueSymbolType type, bool isTransient, Expression initialValue, ILocation location, ComponentErrorHandler ceh)
+        public bool AddVariable(string name, ValueSymbolType type, bool isTransient, bool isObservable, Expression initialValue, ILocation location, ComponentErrorHandler ceh)
         {
             if (name == null) throw new ArgumentNullException(nameof(name));
             if (type == null) throw new ArgumentNullException(nameof(type));
@@ -206,7 +206,7 @@ namespace Pelrifen.Language
                 return false;
             }
 
-            var variable = new VariableSymbol(name, type, isTransient, location);
+            var variable = new VariableSymbol(name, type, isTransient, isObservable, location);
             variables.Add(variable);
             initialValues.Add(initialValue);
 
@@ -218,7 +218,7 @@ namespace Pelrifen.Language
         /// Constants are not checked, and the variable is always created non-transient whatever
         /// isTransient says.
         /// </summary>
-        public VariableSymbol AddFreshVariable(ValueSymbolType type, bool isTransient, Expression initialValue, ILocation location)
+        public VariableSymbol AddFreshVariable(ValueSymbolType type, bool isTransient, bool isObservable, Expression initialValue, ILocation location)
         {
             if (type == null) throw new ArgumentNullException(nameof(type));
             if (location == null) throw new ArgumentNullException(nameof(location));
@@ -231,7 +231,7 @@ namespace Pelrifen.Language
                 name = "__" + (++count).ToString(CultureInfo.InvariantCulture);
             } while (variables.Exists(vsym => vsym.Name == name));
 
-            var variable = new VariableSymbol(name, type, false, location);
+            var variable = new VariableSymbol(name, type, false, isObservable, location);
             variables.Add(variable);
             initialValues.Add(initialValue);
 
