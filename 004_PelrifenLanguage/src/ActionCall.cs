@@ -101,7 +101,7 @@ namespace Pelrifen.Language
     // See base.
     protected override int GetSyntaxHashCodeValue()
     {
-      return Hashing.ExtendHashCode(base.GetSyntaxHashCodeValue(), action, syncRole);
+      return Hashing.ExtendHashCode(base.GetSyntaxHashCodeValue(), action).ExtendHashCode(syncRole);
     }
 
     protected internal override Construct AcceptTraverse(SyntaxTransformer transformer)

@@ -37,13 +37,13 @@ namespace Pelrifen.Language {
 					// conjoined unchanged.
 					if (admittedLessThanConstraint.ClockTwo == null) {
 						switch (admittedLessThanConstraint.Operator) {
-							case ComparisonOperator.Greater: {
+							case ComparisonOperator.GreaterThan: {
 								// A strict greater-than becomes a strict less-than with the same
 								// bound and clock. For example, x > 5 becomes x < 5.
-								var newAdmittedLessThanConstraint = new AtomicClockConstraint(admittedLessThanConstraint.ClockFreeConstraint, admittedLessThanConstraint.ClockOne, admittedLessThanConstraint.ClockTwo, ComparisonOperator.Less, admittedLessThanConstraint.Value, admittedLessThanConstraint.Location);
+								var newAdmittedLessThanConstraint = new AtomicClockConstraint(admittedLessThanConstraint.ClockFreeConstraint, admittedLessThanConstraint.ClockOne, admittedLessThanConstraint.ClockTwo, ComparisonOperator.LessThan, admittedLessThanConstraint.Value, admittedLessThanConstraint.Location);
 								cnfClause = BooleanAnd.Combine(cnfClause, newAdmittedLessThanConstraint.ToExpression());
 							} break;
-							case ComparisonOperator.LessOrEqual:
+							case ComparisonOperator.LessThanOrEqual:
 								errors(string.Empty, "Less-than-or-equal clock comparisons in deadlines are not allowed.", Severity.Error, admittedLessThanConstraint.Location);
 								return null;
 							case ComparisonOperator.Equal:

@@ -796,7 +796,7 @@ namespace Pelrifen.Language
                                 // appended so they run on re-entry.
                                 if (d.TargetNode.IsSuccessfullyTerminated())
                                 {
-                                    return new Destination(elementState, d.Probability, d.Assignments.Concat(element.GetAssignments(this.targetAssignmentsIndex).ToList()), d.SourceLocation, d.Comment);
+                                    return new Destination(elementState, d.Probability, d.Assignments.Concat(element.GetAssignments(this.targetAssignmentsIndex)).ToArray(), d.SourceLocation, d.Comment);
                                 }
                                 // A body that has not finished yet continues inside an AuxDo that
                                 // remembers the loop, so its later termination still returns to
@@ -852,7 +852,7 @@ namespace Pelrifen.Language
                             if (d.TargetNode.IsSuccessfullyTerminated())
                             {
                                 var lep = element.LoopBehaviour;
-                                return new Destination(this.GetLocation(lep), d.Probability, d.Assignments.Concat(lep.GetAssignments(this.targetAssignmentsIndex).ToList()), d.SourceLocation, d.Comment);
+                                return new Destination(this.GetLocation(lep), d.Probability, d.Assignments.Concat(lep.GetAssignments(this.targetAssignmentsIndex)).ToArray(), d.SourceLocation, d.Comment);
                             }
                             // The AuxDo is re-created around each non-terminated successor, always
                             // pointing at the original loop and never at this AuxDo.
@@ -1093,7 +1093,7 @@ namespace Pelrifen.Language
                     // Only a newly created destination gets the target-index assignments of the
                     // alternative's behaviour appended.
                     var resultingAssignments = wAlt.Behaviour.GetAssignments(this.targetAssignmentsIndex).ToList();
-                    successors.Add(new Destination(awl, new CommentedExpression(wAltProb, null), assignments.Concat(resultingAssignments), wAlt.Location));
+                    successors.Add(new Destination(awl, new CommentedExpression(wAltProb, null), assignments.Concat(resultingAssignments).ToArray(), wAlt.Location));
                 }
             }
 

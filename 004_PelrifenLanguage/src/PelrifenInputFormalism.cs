@@ -85,7 +85,7 @@ namespace Pelrifen.Language
                 // A span from "property" to the next semicolon; inside it the plain keywords, the
                 // property keywords and the base syntax all apply, so words such as Pmax are
                 // highlighted only inside property definitions.
-                yield return new SyntaxSpan(@"\b(property)\b", SyntaxCategory.Keyword, ";", left:SyntaxCategory.None, right:SyntaxCategory.None, blocked:this.Keywords.Concat(this.PropertyKeywords).Concat(this.BaseSyntax));
+                yield return new SyntaxSpan(@"\b(property)\b", SyntaxCategory.Keyword, ";", SyntaxCategory.None, SyntaxCategory.None, this.Keywords.Concat(this.PropertyKeywords).Concat(this.BaseSyntax));
                 foreach (var item in this.BaseSyntax)
                     yield return item;
             }
@@ -103,11 +103,11 @@ namespace Pelrifen.Language
                 yield return new SyntaxSpan(@"/\*", @"\*/", SyntaxCategory.Comment);
                 // Matches whole integers or decimals such as 42 or 3.5; a leading sign or exponent
                 // is not part of the number.
-                yield return new SyntaxSpan(@"\b(\d+(\.\d+)?)\b", SyntaxCategory.Number, regex: false);
+                yield return new SyntaxSpan(@"\b(\d+(\.\d+)?)\b", SyntaxCategory.Literal);
                 // An identifier starts with a letter or underscore followed by letters,
                 // underscores or digits, so "x_1" matches but "1x" does not.
-                yield return new SyntaxSpan(@"\b((\p{L}|_)((\p{L}|_)|\d)*)\b", SyntaxCategory.Identifier, regex: false);
-                yield return new SyntaxSpan(@"\$", SyntaxCategory.Operator, regex: false);
+                yield return new SyntaxSpan(@"\b((\p{L}|_)((\p{L}|_)|\d)*)\b", SyntaxCategory.Identifier);
+                yield return new SyntaxSpan(@"\$", SyntaxCategory.Keyword);
             }
         }
 

@@ -129,8 +129,8 @@ namespace Pelrifen.Language
                         "User-defined functions cannot contain derivatives.")
                         &&
                         this.Assert(
-                        (function.Body.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                        ExpressionClasses.ContainsNondeterministic,
+                        (function.Body.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                        ExpressionClasses.ContainsNondeterminism,
                         function.Body.Location,
                         "User-defined functions cannot be nondeterministic.")
                         &&
@@ -186,8 +186,8 @@ namespace Pelrifen.Language
                             bound.LowerBound.Location,
                             "The bounds of a bounded type cannot depend on a derivative.") &&
                             this.Assert(
-                            (bound.LowerBound.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                            ExpressionClasses.ContainsNondeterministic,
+                            (bound.LowerBound.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                            ExpressionClasses.ContainsNondeterminism,
                             bound.LowerBound.Location,
                             "The bounds of a bounded type cannot be nondeterministic.") &&
                             this.Assert(
@@ -211,8 +211,8 @@ namespace Pelrifen.Language
                             bound.UpperBound.Location,
                             "The bounds of a bounded type cannot depend on a derivative.") &&
                             this.Assert(
-                            (bound.UpperBound.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                            ExpressionClasses.ContainsNondeterministic,
+                            (bound.UpperBound.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                            ExpressionClasses.ContainsNondeterminism,
                             bound.UpperBound.Location,
                             "The bounds of a bounded type cannot be nondeterministic.") &&
                             this.Assert(
@@ -278,8 +278,8 @@ namespace Pelrifen.Language
                         "Derivatives are not allowed in properties.")
                         &&
                         this.Assert(
-                        (element.Expression.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                        ExpressionClasses.ContainsNondeterministic,
+                        (element.Expression.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                        ExpressionClasses.ContainsNondeterminism,
                         element.Expression.Location,
                         "Properties must be deterministic."))
                     {
@@ -369,8 +369,8 @@ namespace Pelrifen.Language
                             expression.Location,
                             "Derivatives are not allowed here.")
                     && this.Assert(
-                            (expression.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                            ExpressionClasses.ContainsNondeterministic,
+                            (expression.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                            ExpressionClasses.ContainsNondeterminism,
                             expression.Location,
                             "Nondeterministic expressions are not allowed here.")
                     && this.Assert(
@@ -434,8 +434,8 @@ namespace Pelrifen.Language
                             expression.Location,
                             "Derivatives are not allowed here.")
                     && this.Assert(
-                            (expression.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                            ExpressionClasses.ContainsNondeterministic,
+                            (expression.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                            ExpressionClasses.ContainsNondeterminism,
                             expression.Location,
                             "Nondeterministic expressions are not allowed here.")
                     && this.Assert(
@@ -623,8 +623,8 @@ namespace Pelrifen.Language
                               element.Left.Location,
                               "Derivatives are not allowed on the left-hand side of an assignment.")
                        && this.Assert(
-                              (element.Left.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                              ExpressionClasses.ContainsNondeterministic,
+                              (element.Left.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                              ExpressionClasses.ContainsNondeterminism,
                               element.Left.Location,
                               "The left-hand side of an assignment must be deterministic.")
                        && this.Assert(
@@ -655,14 +655,14 @@ namespace Pelrifen.Language
                             RealType.Instance, element.Expression.Type, element.Expression.Location)
                        && this.CheckSxp(element.Expression)
                        && this.Assert(
-                            (element.Expression.ExpressionClass & ExpressionClasses.ContainsNondeterministic) !=
-                            ExpressionClasses.ContainsNondeterministic,
+                            (element.Expression.ExpressionClass & ExpressionClasses.ContainsNondeterminism) !=
+                            ExpressionClasses.ContainsNondeterminism,
                             element.Condition.Location,
                             "Delay expressions cannot be nondeterministic.")
                        && this.CheckBxp(element.Condition)
                        && this.Assert(
-                            (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuous) !=
-                            ExpressionClasses.ContainsContinuous,
+                            (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuousVariable) !=
+                            ExpressionClasses.ContainsContinuousVariable,
                             element.Condition.Location,
                             "Continuous variables are not allowed in delay conditions.");
             }
@@ -786,13 +786,13 @@ namespace Pelrifen.Language
                            RealType.Instance, element.RateExpression.Type, element.RateExpression.Location)
                        && this.CheckAxp(element.RateExpression)
                        && this.Assert(
-                              (element.RateExpression.ExpressionClass & ExpressionClasses.ContainsClock) !=
-                              ExpressionClasses.ContainsClock,
+                              (element.RateExpression.ExpressionClass & ExpressionClasses.ContainsClockVariable) !=
+                              ExpressionClasses.ContainsClockVariable,
                               element.RateExpression.Location,
                               "Clock variables are not allowed in rate expressions.")
                        && this.Assert(
-                              (element.RateExpression.ExpressionClass & ExpressionClasses.ContainsContinuous) !=
-                              ExpressionClasses.ContainsContinuous,
+                              (element.RateExpression.ExpressionClass & ExpressionClasses.ContainsContinuousVariable) !=
+                              ExpressionClasses.ContainsContinuousVariable,
                               element.RateExpression.Location,
                               "Continuous variables are not allowed in rate expressions.");
             }
@@ -827,13 +827,13 @@ namespace Pelrifen.Language
                 return this.CheckChildren(element)
                        && this.CheckBxp(element.Condition)
                        && this.Assert(
-                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsClock) !=
-                              ExpressionClasses.ContainsClock,
+                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsClockVariable) !=
+                              ExpressionClasses.ContainsClockVariable,
                               element.Condition.Location,
                               "Clock variables are not allowed in the condition of a \"with\" construct.")
                        && this.Assert(
-                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuous) !=
-                              ExpressionClasses.ContainsContinuous,
+                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuousVariable) !=
+                              ExpressionClasses.ContainsContinuousVariable,
                               element.Condition.Location,
                               "Continuous variables are not allowed in the condition of a \"with\" construct.");
             }
@@ -872,13 +872,13 @@ namespace Pelrifen.Language
                 return this.CheckChildren(element)
                        && this.CheckBxp(element.Condition)
                        && this.Assert(
-                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsClock) !=
-                              ExpressionClasses.ContainsClock,
+                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsClockVariable) !=
+                              ExpressionClasses.ContainsClockVariable,
                               element.Condition.Location,
                               "Clock variables are not allowed in the condition of a \"with\" construct.")
                        && this.Assert(
-                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuous) !=
-                              ExpressionClasses.ContainsContinuous,
+                              (element.Condition.ExpressionClass & ExpressionClasses.ContainsContinuousVariable) !=
+                              ExpressionClasses.ContainsContinuousVariable,
                               element.Condition.Location,
                               "Continuous variables are not allowed in the condition of a \"with\" construct.");
             }
