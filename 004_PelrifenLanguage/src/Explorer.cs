@@ -1368,7 +1368,7 @@ namespace Pelrifen.Language
                     // the source location becomes that of the next part.
                     if (d.TargetNode.IsSuccessfullyTerminated())
                     {
-                        var combinedAssignments = d.Assignments.Concat(element.Next.GetAssignments(this.targetAssignmentsIndex).ToList());
+                        var combinedAssignments = d.Assignments.Concat(element.Next.GetAssignments(this.targetAssignmentsIndex)).ToArray();
                         dsts[j] = new Destination(this.GetLocation(element.Next), d.Probability, combinedAssignments, element.Next.Location, d.Comment);
                     }
                     else
