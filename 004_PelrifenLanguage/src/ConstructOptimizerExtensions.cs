@@ -56,7 +56,7 @@ namespace Pelrifen.Language {
             /// <summary>
             /// Every expression is simplified through its own Optimize.
             /// </summary>
-            protected internal override Expression Transform(Expression element) {
+            protected override Expression Transform(Expression element) {
                 return element.Optimize();
             }
 

@@ -36,7 +36,7 @@ namespace Pelrifen.Language
                 return DoTransform(element);
             }
 
-            protected internal override Expression Transform(Expression element)
+            protected override Expression Transform(Expression element)
             {
                 return eReplacement(element);
             }

@@ -310,7 +310,7 @@ namespace Pelrifen.Language
                 return symbols.ContainsKey(symbol) ? symbols[symbol] : null;
             }
 
-            protected internal override Expression Transform(VariableReference element)
+            protected override Expression Transform(VariableReference element)
             {
                 // A name read as a variable may turn out to be a constant.
                 switch (Lookup(element.Variable))
@@ -321,7 +321,7 @@ namespace Pelrifen.Language
                 }
             }
 
-            protected internal override Expression Transform(ConstantReference element)
+            protected override Expression Transform(ConstantReference element)
             {
                 switch (Lookup(element.Constant))
                 {
@@ -331,13 +331,13 @@ namespace Pelrifen.Language
                 }
             }
 
-            protected internal override Expression Transform(FunctionCall element)
+            protected override Expression Transform(FunctionCall element)
             {
                 var function = Lookup(element.Function) as FunctionSymbol;
                 return function != null ? new FunctionCall(function, element.Parameters, element.Location) : element;
             }
 
-            protected internal override Expression Transform(DatatypeValue element)
+            protected override Expression Transform(DatatypeValue element)
             {
                 var datatype = Relabel(element.Datatype);
                 return !ReferenceEquals(datatype, element.Datatype) ? new DatatypeValue(datatype, element.MemberValues, element.Location) : element;
