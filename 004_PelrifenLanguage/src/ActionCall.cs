@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 
@@ -58,7 +57,7 @@ namespace Pelrifen.Language
 
     public override bool RefineEdgeLabels(Stack<ProcessSymbol> visitedProcesses)
     {
-      isEdgeLabelsComputed = true;
+      edgeLabels ??= new HashSet<PelrifenEdgeLabel>();
       // The silent action is never added as a label; the result is true only when a new label was
       // added.
       return action != PelrifenEdgeLabel.Silent && edgeLabels.Add(action);
@@ -102,7 +101,7 @@ namespace Pelrifen.Language
     // See base.
     protected override int GetSyntaxHashCodeValue()
     {
-      return Hashing.ExtendHashCode(base.GetSyntaxHashCodeValue(), action, syncRole);
+      return Hashing.ExtendHashCode(base.GetSyntaxHashCodeValue(), action).ExtendHashCode(syncRole);
     }
 
     protected internal override Construct AcceptTraverse(SyntaxTransformer transformer)
