@@ -1,7 +1,6 @@
 using Pelrifen.Expressions;
 using Pelrifen.Exploration;
 using Pelrifen.Modularity;
-using Pelrifen.Random;
 using Pelrifen.Serialization;
 using System;
 using System.IO;

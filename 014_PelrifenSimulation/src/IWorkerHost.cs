@@ -1,4 +1,3 @@
-using Pelrifen.Collections;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Simulation {

@@ -1,4 +1,3 @@
-using Pelrifen.Collections;
 using System.Collections.Generic;
 
 namespace Pelrifen.Simulation

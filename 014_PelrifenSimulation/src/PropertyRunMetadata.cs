@@ -1,6 +1,4 @@
-using Pelrifen.Analysis;
 using Pelrifen.Modularity;
-using Pelrifen.Numeric;
 using System.Collections.Generic;
 using System.Linq;
 

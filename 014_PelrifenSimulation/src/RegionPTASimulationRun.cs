@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Pelrifen.Diagnostics;
 
 namespace Pelrifen.Simulation
 {

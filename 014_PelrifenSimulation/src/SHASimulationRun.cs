@@ -7,7 +7,6 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Pelrifen.Diagnostics;
 
 namespace Pelrifen.Simulation
 {

@@ -1,8 +1,5 @@
 using Pelrifen.Expressions;
 using Pelrifen.Exploration;
-using Pelrifen.Numerics;
-using Pelrifen.StateSpace.Serialization.Trc;
-using Pelrifen.StandardLibrary;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

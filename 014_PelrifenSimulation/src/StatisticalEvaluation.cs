@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MathNet.Numerics.Distributions;
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text;
 
 using Pelrifen.Exploration;
-using Pelrifen.Formats.Prism;
 using Pelrifen.Modularity;
 using Pelrifen.Schedulers;
 

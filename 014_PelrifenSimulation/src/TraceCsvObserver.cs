@@ -1,5 +1,4 @@
 using Pelrifen.Exploration;
-using Pelrifen.Formats.Prism;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.Simulation;

@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra.Double;
-using Pelrifen.Collections;
 using Pelrifen.Exploration;
 using Pelrifen.Modularity;
 using System;

@@ -1,5 +1,4 @@
 using Pelrifen.Exploration;
-using Pelrifen.Random;
 using System;
 using System.IO;
 
