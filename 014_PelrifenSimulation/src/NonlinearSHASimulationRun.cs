@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Pelrifen.Exploration;
 using Pelrifen.Exploration.Formulas;
+using Formulas = Pelrifen.Exploration.Formulas;
 using Pelrifen.Schedulers;
 using Pelrifen.StateSpace;
 using org.apache.commons.math3.analysis.solvers;
@@ -452,12 +453,12 @@ namespace Pelrifen.Simulation
 							continuousInitialState[var.Index] = (double) num.Value;
 						else if (op.Operands[1] is Operation op2)
 						{
-							if (op2.Operator == Operator.DistExponential && op2.Operands[0] is Number rate)
+							if (op2.Operator == Operator.SampleExp && op2.Operands[0] is Number rate)
 							{
 								continuousInitialState[var.Index] = MathNet.Numerics.Distributions.Exponential.Sample(rng, (double) rate.Value);
 								containsRandomSyntax = true;
 							}
-							else if (op2.Operator == Operator.DistUniform && op2.Operands[0] is Number min && op2.Operands[1] is Number max)
+							else if (op2.Operator == Operator.SampleUni && op2.Operands[0] is Number min && op2.Operands[1] is Number max)
 							{
 								continuousInitialState[var.Index] = MathNet.Numerics.Distributions.ContinuousUniform.Sample(rng, (double) min.Value, (double) max.Value);
 								containsRandomSyntax = true;
@@ -1165,13 +1166,13 @@ namespace Pelrifen.Simulation
 					// conjuncts without derivatives form the invariant, and any derivative
 					// elsewhere is rejected.
 					if (conj is Formulas.Operation eq && eq.Operator == Operator.Eq &&
-						eq.Operands[0] is Formulas.Operation der && der.Operator == Operator.Dx &&
+						eq.Operands[0] is Formulas.Operation der && der.Operator == Operator.Der &&
 						der.Operands[0] is Formulas.Variable var &&
-						!eq.Operands[1].Contains(Operator.Dx))
+						!eq.Operands[1].Contains(Operator.Der))
 						flows[var.Index] = eq.Operands[1];
 					else
 					{
-						if (conj.Contains(Operator.Dx))
+						if (conj.Contains(Operator.Der))
 							throw new ExplorationException("Unsupported time progress condition.", null);
 						else
 							invariant = (invariant == null) ? conj : new Operation(Operator.And, invariant, conj);
