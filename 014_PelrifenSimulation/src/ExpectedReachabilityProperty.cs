@@ -384,7 +384,7 @@ namespace Pelrifen.Simulation
                 // With timed targets or self-timed bounds, a stop state counts as a dead end only
                 // if MaximumDelay is also flagged.
                 this.terminationStatePredicate = data.HasTimedExpression || isSelfTimed ? 
-                    StatePredicates.MaximumDelay | StatePredicates.StopState : StatePredicates.StopState;
+                    StatePredicates.DeadlockAndTimelock : StatePredicates.Deadlock;
             }
 
             public override PropertyRunEvaluatorState ConstructState()

@@ -127,7 +127,7 @@ namespace Pelrifen.Simulation {
 			ArgumentNullException.ThrowIfNull(threads);
 			// SetModel must come first, since the state type comes from the model. The factory is
 			// stored on the job, so every child receives the same one.
-			if (job is not null && job.LearningMethod != LearningMethod.Disabled && job.LearnerFactory is null) {
+			if (job is not null && job.LearningMethod != LearningMethod.None && job.LearnerFactory is null) {
 				job.LearnerFactory = this.GetType()
 					.GetMethod(nameof(this.CreateMultithreadedLearner), BindingFlags.NonPublic | BindingFlags.Instance)!
 					.MakeGenericMethod(this.modelConfig!.CompiledNetwork.StateType)

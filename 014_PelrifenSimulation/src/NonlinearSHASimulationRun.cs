@@ -906,7 +906,7 @@ namespace Pelrifen.Simulation
 						}
 					}
 				}
-				else if (scheduler == Scheduler.Prophetic)
+				else if (scheduler == Scheduler.Strict)
 				{
 					// The prophetic scheduler requires every enabled guard to be a single point in
 					// time, all at the same time. Any other case is reported as temporal
@@ -1028,7 +1028,7 @@ namespace Pelrifen.Simulation
 							selectedConstraintInterval = rng.Next(firstSelectedConstraintInterval, lastSelectedConstraintInterval + 1);
 							selectionIsNonProbabilistic = false;
 						}
-						else if (resolver == Resolver.Prophetic)
+						else if (resolver == Resolver.Strict)
 						{
 							HashSet<Synchronisation> syncs = new HashSet<Synchronisation>();
 							for (int n = firstSelectedConstraintInterval; n <= lastSelectedConstraintInterval; ++n)

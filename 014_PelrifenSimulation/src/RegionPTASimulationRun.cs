@@ -116,7 +116,7 @@ namespace Pelrifen.Simulation
                         chosenTransition = enabledTransitions[index];
                         nondeterministicDecision = false;
                     }
-                    else if (this.resolver == Resolver.Normal)
+                    else if (this.resolver == Resolver.Strict)
                     {
                         var labels = network.GetSynchronisingEdgeLabels(ref state, enabledTransitions.ToArray());
                         throw new StructuralNondeterminismException(labels);

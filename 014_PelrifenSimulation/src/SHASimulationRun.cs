@@ -259,7 +259,7 @@ namespace Pelrifen.Simulation
                     chosenTransition = enabledTransitions[index];
                     nondeterministicDecision = false;
                 }
-                else if (this.resolver == Resolver.Normal)
+                else if (this.resolver == Resolver.Strict)
                 {
                     var labels = network.GetSynchronisingEdgeLabels(ref state, enabledTransitions.Take(j).ToArray());
                     throw new StructuralNondeterminismException(labels);
@@ -460,7 +460,7 @@ namespace Pelrifen.Simulation
 
                 return next;
             }
-            else if (scheduler == Scheduler.Normal)
+            else if (scheduler == Scheduler.Strict)
             {
                 // Normal requires every guard to be one point and all points to match; otherwise
                 // it reports the first offending transition, plus those before it on a mismatch.

@@ -211,7 +211,7 @@ namespace Pelrifen.Simulation
                     // Exceptions have not reached the catch clauses below yet, so an unfinished
                     // observer is closed first: canceled if the token fired, otherwise ended as an
                     // error.
-                    if (observer is not null && observer.Status != ObserverStatus.Finished)
+                    if (observer is not null && observer.Status != ObserverStatus.TraceEnded)
                     {
                         if (ct.IsCancellationRequested)
                             observer.Cancel();

@@ -10,6 +10,7 @@ namespace Pelrifen.Simulation {
         Initial = 0x1,
         Deadlock = 0x2,
         DeadlockAndTimelock = 0x6,
-        CycleDetected = 0x8
+        CycleDetected = 0x8,
+        RestartIntermediate = 0x10
     }
 }
