@@ -1,4 +1,5 @@
 using System;
+using Pelrifen.Exploration;
 using Pelrifen.Exploration.Formulas;
 using Formulas = Pelrifen.Exploration.Formulas;
 

@@ -130,15 +130,15 @@ namespace Pelrifen.Simulation {
                     // With scheduler sampling the estimate can only understate a maximum or
                     // overstate a minimum. Verdicts that rely on the other direction are therefore
                     // dropped to undecided.
-                    if ((ndRes.Value == NondeterminismResolution.Maximise && res.Value == (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)) ||
-                        (ndRes.Value == NondeterminismResolution.Minimise && res.Value != (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)))
+                    if ((ndRes.Value == NondeterminismResolution.Maximum && res.Value == (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)) ||
+                        (ndRes.Value == NondeterminismResolution.Minimum && res.Value != (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)))
 
                         res = null;
                 }
                 return new AnalysisResult("Decision", res.HasValue ? (object)res.Value : "undecided");
             }
             else
-                return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximise ? "max. " : "min. ") : String.Empty) + "value",
+                return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "max. " : "min. ") : String.Empty) + "value",
                                              SampleDistribution.Mean.ToString(CultureInfo.InvariantCulture));
         }
 
@@ -146,7 +146,7 @@ namespace Pelrifen.Simulation {
             if(ObservationCount != 0) {
                 var ci = this.GetCurrentInterval();
                 var interval = ci.Item1;
-                yield return new AnalysisResult((ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximise ? "Max. c" : "Min. c") : "C") +
+                yield return new AnalysisResult((ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "Max. c" : "Min. c") : "C") +
                                                 "onfidence interval", interval.ToString(CultureInfo.InvariantCulture));
                 // Taken from the bounds so that it also covers the unbounded and fixed-width
                 // cases.
@@ -163,7 +163,7 @@ namespace Pelrifen.Simulation {
             if (ObservationCount != 0) {
                 var list = new List<AnalysisResult>();
                 if (ndRes.HasValue)
-                    list.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (ndRes.Value == NondeterminismResolution.Maximise ? " lower" : "n upper") + " bound for the true " + (ndRes.Value == NondeterminismResolution.Maximise ? "max." : "min.") + " value."));
+                    list.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (ndRes.Value == NondeterminismResolution.Maximum ? " lower" : "n upper") + " bound for the true " + (ndRes.Value == NondeterminismResolution.Maximum ? "max." : "min.") + " value."));
                 var ci = GetCurrentInterval();
                 list.Add(new AnalysisResult("Statement", "CI: 100(1 - α)% of intervals contain true value (CLT and large number of samples assumptions)"));
                 list.Add(new AnalysisResult("α", ci.Item2));

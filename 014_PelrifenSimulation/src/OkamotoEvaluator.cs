@@ -81,20 +81,20 @@ namespace Pelrifen.Simulation {
                 // Undecided while the threshold lies within ±ε of the estimate.
                 bool? res = threshold >= est - epsilon && threshold <= est + epsilon ? null : (bool?)EvaluateComparison(est);
                 if (res.HasValue && ndRes.HasValue) {
-                    if ((ndRes.Value == NondeterminismResolution.Maximise && res.Value == (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)) ||
-                        (ndRes.Value == NondeterminismResolution.Minimise && res.Value != (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)))
+                    if ((ndRes.Value == NondeterminismResolution.Maximum && res.Value == (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)) ||
+                        (ndRes.Value == NondeterminismResolution.Minimum && res.Value != (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)))
 
                         res = null;
                 }
                 return new AnalysisResult("Decision", res.HasValue ? (object)res.Value : "undecided");
             } else
-                return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximise ? "max. " : "min. ") : String.Empty) + "probability", est);
+                return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "max. " : "min. ") : String.Empty) + "probability", est);
         }
         
         public override IEnumerable<AnalysisResult> GetResults() {
             if(ObservationCount != 0) {
                 if (isComparison)
-                    yield return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximise ? "max. " : "min. ") : String.Empty) + "probability", ProbabilityEstimate);
+                    yield return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "max. " : "min. ") : String.Empty) + "probability", ProbabilityEstimate);
             }
             foreach (var r in base.GetResults())
                 yield return r;
@@ -107,7 +107,7 @@ namespace Pelrifen.Simulation {
             if (ObservationCount != 0) {
                 var list = new List<AnalysisResult>();
                 if(ndRes.HasValue)
-                    list.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (ndRes.Value == NondeterminismResolution.Maximise ? " lower" : "n upper") + " bound for the true " + (ndRes.Value == NondeterminismResolution.Maximise ? "max." : "min.") + " probability."));
+                    list.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (ndRes.Value == NondeterminismResolution.Maximum ? " lower" : "n upper") + " bound for the true " + (ndRes.Value == NondeterminismResolution.Maximum ? "max." : "min.") + " probability."));
                 // ε and δ hold only once all planned runs are done.
                 if(IsFinished) {
                     list.Add(new AnalysisResult("Statement", "Okamoto bound: P(error > ε) < δ"));

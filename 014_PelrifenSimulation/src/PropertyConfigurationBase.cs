@@ -41,6 +41,17 @@ namespace Pelrifen.Simulation
     public bool PerSchedulerLevels;
     public int? ImportanceExpressionInitialValue;
     public int? ImportanceExpressionTargetValue;
+    public int RareEventSimulationEffort;
+    /// <summary>Manual splitting: from importance Item1 on, Item2 splits.</summary>
+    public (int, double)[] ManualSplittingLevels;
+    public bool UsePartiallyObservingSchedulers;
+    public string SchedulerTracingFolder;
+    public LearningMethod LearningMethod;
+    public LearningConfiguration LearningConfiguration;
+    public NonlinearIntegrationMethod Integrator;
+    public string IntegrationSpec;
+    public RootFindingMethod RootFinding;
+    public string RootFindingSpec;
 
     protected PropertyConfigurationBase(string name, ILocation location)
     {
@@ -92,6 +103,16 @@ namespace Pelrifen.Simulation
       this.PerSchedulerLevels = baseConfig.PerSchedulerLevels;
       this.ImportanceExpressionInitialValue = baseConfig.ImportanceExpressionInitialValue;
       this.ImportanceExpressionTargetValue = baseConfig.ImportanceExpressionTargetValue;
+      this.RareEventSimulationEffort = baseConfig.RareEventSimulationEffort;
+      this.ManualSplittingLevels = baseConfig.ManualSplittingLevels;
+      this.UsePartiallyObservingSchedulers = baseConfig.UsePartiallyObservingSchedulers;
+      this.SchedulerTracingFolder = baseConfig.SchedulerTracingFolder;
+      this.LearningMethod = baseConfig.LearningMethod;
+      this.LearningConfiguration = baseConfig.LearningConfiguration;
+      this.Integrator = baseConfig.Integrator;
+      this.IntegrationSpec = baseConfig.IntegrationSpec;
+      this.RootFinding = baseConfig.RootFinding;
+      this.RootFindingSpec = baseConfig.RootFindingSpec;
     }
   }
 }

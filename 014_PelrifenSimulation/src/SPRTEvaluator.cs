@@ -24,6 +24,26 @@ namespace Pelrifen.Simulation {
 
         private bool isDecided;
 
+        /// <summary>
+        /// Tests p &gt; threshold + indifference against p &lt; threshold - indifference, both errors
+        /// bounded by alpha. The statistic is the log likelihood ratio of the lower hypothesis.
+        /// </summary>
+        public SPRTEvaluator(int numberOfSchedulers, double indifference, double alpha, NondeterminismResolution? ndRes, bool isComparison, Rational comparisonBound, ComparisonOperator comparisonOperator)
+            : base(ndRes, numberOfSchedulers, isComparison, comparisonBound, comparisonOperator) {
+            if (!(indifference > 0))
+                throw new ArgumentOutOfRangeException(nameof(indifference));
+            if (!(alpha > 0 && alpha < 0.5))
+                throw new ArgumentOutOfRangeException(nameof(alpha));
+            this.indifference = indifference;
+            this.alpha = alpha;
+            double pHigh = Math.Min(threshold + indifference, 1);
+            double pLow = Math.Max(threshold - indifference, 0);
+            this.successIncrement = Math.Log(pLow / pHigh);
+            this.failureIncrement = Math.Log((1 - pLow) / (1 - pHigh));
+            this.A = Math.Log((1 - alpha) / alpha);
+            this.B = Math.Log(alpha / (1 - alpha));
+        }
+
         protected override bool Evaluate(bool observation, bool moreObservationsReady) {
             if (isDecided)
                 return false;
@@ -45,13 +65,13 @@ namespace Pelrifen.Simulation {
             // Crossing B gives true exactly for > and >=; under minimisation with several
             // schedulers it is not trusted.
             if(proportion < B) {
-                if(numberOfSchedulers > 1 && ndRes.Value == NondeterminismResolution.Minimise)
+                if(numberOfSchedulers > 1 && ndRes.Value == NondeterminismResolution.Minimum)
                     return null;
                 return comparisonOperator == ComparisonOperator.Greater || comparisonOperator == ComparisonOperator.GreaterEqual;
             } else if(proportion > A) {
                 // Crossing A gives true exactly for < and <=; under maximisation with several
                 // schedulers it is not trusted.
-                if(numberOfSchedulers > 1 && ndRes.Value == NondeterminismResolution.Maximise)
+                if(numberOfSchedulers > 1 && ndRes.Value == NondeterminismResolution.Maximum)
                     return null;
                 return comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual;
             } else {
