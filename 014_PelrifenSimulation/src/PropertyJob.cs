@@ -1800,7 +1800,7 @@ namespace Pelrifen.Simulation
                 break;
               case EvaluationMethod.CI:
                 if ((property.PropertyKind & SimulationPropertyKinds.Probability) == SimulationPropertyKinds.Probability)
-                  batchEvaluators[i] = new BinomialConfidenceIntervalEvaluator(schedulerCount, property.RunCount, property.Confidence, property.Width, property.IsRelativeWidth, nr, isq, property.ComparisonBound, property.ComparisonOperator);
+                  batchEvaluators[i] = new ConfidenceIntervalProbabilityEvaluator(schedulerCount, property.RunCount, property.Confidence, property.Width, property.IsRelativeWidth, nr, isq, property.ComparisonBound, property.ComparisonOperator);
                 else
                   batchEvaluators[i] = new NormalConfidenceIntervalEvaluator(schedulerCount, property.RunCount, property.Confidence, property.Width, property.IsRelativeWidth, false, nr, isq, property.ComparisonBound, property.ComparisonOperator);
                 break;

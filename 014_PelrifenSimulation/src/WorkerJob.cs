@@ -134,8 +134,8 @@ namespace Pelrifen.Simulation {
             // ImportanceFunction<T>.Deserialize. modelConfig must be of that constructed type, or
             // GetValue throws.
             var componentStates = typeof(CompiledModelConfiguration<>).MakeGenericType(modelConfig.CompiledNetwork.StateType).GetField("ComponentStates").GetValue(modelConfig);
-            if (reader.ReadBoolean()) IncompleteImportanceFunction = (ImportanceFunction) typeof(ImportanceFunction<>).MakeGenericType(modelConfig.CompiledNetwork.StateType).GetMethod(nameof(ImportanceFunction.Deserialize), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public).Invoke(null, new object[] { reader, componentStates });
-            if (reader.ReadBoolean()) FinalImportanceFunction = (ImportanceFunction) typeof(ImportanceFunction<>).MakeGenericType(modelConfig.CompiledNetwork.StateType).GetMethod(nameof(ImportanceFunction.Deserialize), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public).Invoke(null, new object[] { reader, componentStates });
+            if (reader.ReadBoolean()) IncompleteImportanceFunction = (ImportanceFunction) typeof(ImportanceFunction<>).MakeGenericType(modelConfig.CompiledNetwork.StateType).GetMethod("Deserialize", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public).Invoke(null, new object[] { reader, componentStates });
+            if (reader.ReadBoolean()) FinalImportanceFunction = (ImportanceFunction) typeof(ImportanceFunction<>).MakeGenericType(modelConfig.CompiledNetwork.StateType).GetMethod("Deserialize", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public).Invoke(null, new object[] { reader, componentStates });
             SequentialMonteCarloN = reader.ReadInt32();
             SequentialMonteCarloK = reader.ReadInt32();
             ImportanceFunctionMaxValue = reader.ReadInt32();
