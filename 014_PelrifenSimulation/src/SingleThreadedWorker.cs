@@ -75,7 +75,7 @@ namespace Pelrifen.Simulation
                 else
                 {
                     string[] componentNames = network.Components.SelectArray(c => c.Name);
-                    observer = TraceStreamObserver<T>.Create(traceConfig.TraceStream, traceConfig.TraceStreamFormat, componentNames, symbolicVariableNames, traceConfig.TraceTransitionFilter, traceConfig.TraceVariableFilter, traceConfig.TraceIncludeInitialState, traceConfig.TraceIncludeTraceEnd, traceConfig.TraceIntermediateDelays, sortVariableNames: false);
+                    observer = TraceStreamObserver<T>.Create(traceConfig.TraceStream, traceConfig.TraceStreamFormat, componentNames, symbolicVariableNames, traceConfig.TraceTransitionFilter, traceConfig.TraceVariableFilter, traceConfig.TraceIncludeInitialState, traceConfig.TraceIncludeTraceEnd, traceConfig.TraceIntermediateDelays);
                 }
             }
 
@@ -150,7 +150,7 @@ namespace Pelrifen.Simulation
             // Learner RNGs are seeded from the same job and worker seeds as the run RNG, shifted
             // by a fixed offset plus learnerSeed.
             if (job.LearningMethod != LearningMethod.None)
-                learnerFactory = (ILearnerFactory<T>?)job.LearnerFactory ?? ILearnerFactory<T>.Create(job.LearningMethod, job.LearningConfiguration, (int learnerSeed) => Worker.GetRNG(job.RNGType, job.Seed + seed + 774192215 + learnerSeed), learnStateSeparateListSchedulers: false, job.LearningConfiguration.LearnDistributedScheduler ? modelConfig!.ComponentProjections : null, learnerObservableProjection: job.LearningConfiguration.LearnPartiallyObservingScheduler ? modelConfig!.ObservableProjection : null);
+                learnerFactory = (ILearnerFactory<T>?)job.LearnerFactory ?? ILearnerFactory<T>.Create(job.LearningMethod, job.LearningConfiguration, (int learnerSeed) => Worker.GetRNG(job.RNGType, job.Seed + seed + 774192215 + learnerSeed), useMultithreading: false, job.LearningConfiguration.LearnDistributedScheduler ? modelConfig!.ComponentProjections : null, observableProjection: job.LearningConfiguration.LearnPartiallyObservingScheduler ? modelConfig!.ObservableProjection : null);
             Learner<T>? learner = learnerFactory?.CreateLearner(strategyObserver);
 
             // Setup properties and rare event simulation [SPECIAL CASES].
@@ -316,7 +316,7 @@ namespace Pelrifen.Simulation
                 // Phase 0: First get the initial state.
                 run.Start();
                 sims[0].RunState = run.CurrentState;
-                sims[0].Importance = importanceFunction.GetImportanceValue(in sims[0].RunState.State);
+                sims[0].Importance = importanceFunction.GetImportanceValue(ref sims[0].RunState.State);
                 for (int i = 1; i < sims.Length; i++)
                 {
                     sims[i].RunState = sims[0].RunState.Clone();
@@ -337,7 +337,7 @@ namespace Pelrifen.Simulation
                         while (!run.IsDone)
                         {
                             run.Step();
-                            int newImportance = importanceFunction.GetImportanceValue(in run.CurrentState.State);
+                            int newImportance = importanceFunction.GetImportanceValue(ref run.CurrentState.State);
                             if (newImportance > sims[s].Importance)
                             {
                                 sims[s].RunState = run.CurrentState.Clone();
@@ -348,7 +348,7 @@ namespace Pelrifen.Simulation
                     // s equals ensembleSize here: one run per entry.
                     runCount += s;
                     // Progress report carrying only the run count so far.
-                    host!.ProcessResult(this, 0, new ImportanceLevelsBatchResult(job.Id, importanceBounds: null, partSizes: null, runCount));
+                    host!.ProcessResult(this, 0, new ImportanceLevelsBatchResult(job.Id, levels: null, splits: null, runCount));
 
                     // Phase 2: Add a level.
                     // Sort by importance.
@@ -386,7 +386,7 @@ namespace Pelrifen.Simulation
                             while (!run.IsDone)
                             {
                                 run.Step();
-                                int newImportance = importanceFunction.GetImportanceValue(in run.CurrentState.State);
+                                int newImportance = importanceFunction.GetImportanceValue(ref run.CurrentState.State);
                                 // Reaching exactly the new level suffices. The entry keeps the
                                 // first state at or above it, not the run's peak.
                                 if (newImportance >= levels[^1])
@@ -655,7 +655,7 @@ namespace Pelrifen.Simulation
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.Restart)
                 return new RestartRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationMethodParameter, collectDiagnostics);
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.FixedEffort)
-                return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, checkRunWeights: false, collectDiagnostics);
+                return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, weighBySplittingFactor: false, collectDiagnostics);
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.WeightedFixedEffort)
                 return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, checkRunWeights: true, collectDiagnostics);
             else
