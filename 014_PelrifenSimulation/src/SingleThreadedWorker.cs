@@ -657,7 +657,7 @@ namespace Pelrifen.Simulation
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.FixedEffort)
                 return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, weighBySplittingFactor: false, collectDiagnostics);
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.WeightedFixedEffort)
-                return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, checkRunWeights: true, collectDiagnostics);
+                return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, weighBySplittingFactor: true, collectDiagnostics);
             else
                 throw new NotImplementedException();
         }
