@@ -125,6 +125,11 @@ namespace Pelrifen.StateSpace
 
         internal Disposer OpenQueueWrite()
         {
+            // A compressed stream cannot be continued by appending a second one, so the queue
+            // stays open for all writers until OpenQueueRead closes it.
+            if (queueWriter != null)
+                return new Disposer();
+
             queueWriter = new BinaryWriter(compression.WrapWriteStream(queueWriterStream = queueFile.Open(FileMode.Append, FileAccess.Write, FileShare.None)));
             queueFile.Refresh();
 
@@ -145,6 +150,9 @@ namespace Pelrifen.StateSpace
 
         internal Disposer OpenQueueRead()
         {
+            if (queueWriter != null)
+                CloseQueueWrite();
+
             // OpenOrCreate lets a partition that never wrote a queue be read as an empty queue.
             queueReader = new BinaryReader(compression.WrapReadStream(queueReaderStream = new FileStream(queueFile.FullName, FileMode.OpenOrCreate)));
 
@@ -186,6 +194,27 @@ namespace Pelrifen.StateSpace
         {
             fixupsWriter.Write(newIndex);
             ++fixupCount;
+        }
+
+        /// <summary>
+        /// Appends a state to the queue opened by <see cref="OpenQueueWrite"/>. The state's index
+        /// is known only once the queue has been read, so a placeholder is returned: queue entry k
+        /// gives -k-1, which <see cref="FixupCrossBranch"/> later replaces by fixup k.
+        /// </summary>
+        internal int EnqueueState<T>(ref T state) where T : struct, IState<T>
+        {
+            state.Serialize(queueWriter);
+            return -(++queueCount);
+        }
+
+        /// <summary>
+        /// Reads the next state from the queue opened by <see cref="OpenQueueRead"/>, in the order
+        /// in which the states were enqueued.
+        /// </summary>
+        internal void DequeueState<T>(out T state) where T : struct, IState<T>
+        {
+            state = default;
+            state.Deserialize(queueReader);
         }
 
         private int[] LoadFixups()
@@ -233,7 +262,10 @@ namespace Pelrifen.StateSpace
         public Disposer ResumeStreaming()
         {
             // Determine whether all cross-branch targets already have their actual state index.
-            if (successorIndices.All(si => stateSpace[si].fixupCount == 0))
+            // A compressed matrix is always copied, since appending would start a second
+            // compressed stream that reading does not continue into.
+            if (successorIndices.All(si => stateSpace[si].fixupCount == 0)
+                && (matrixFile == null || !matrixFile.Exists || compression == CompressionAlgorithm.Uncompressed))
             {
                 // Yes: we do not care about state partition indices in branches.
                 if (matrixFile != null)
