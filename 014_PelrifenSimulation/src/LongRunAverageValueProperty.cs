@@ -74,7 +74,7 @@ namespace Pelrifen.Simulation
 
 			// Each reward kind is a single expression, so its index into the expression arrays is
 			// 0; -1 marks that kind as absent.
-			if ((ssv.Accumulation & Accumulation.Jump) != Accumulation.Jump)
+			if ((ssv.Accumulation & RewardAccumulations.Steps) != RewardAccumulations.Steps)
 			{
 				data.JumpRewardIndex = -1;
 			}
@@ -83,7 +83,7 @@ namespace Pelrifen.Simulation
 				data.JumpRewardIndex = 0;
 				jumpExpression = ssv.Expression;
 			}
-			if ((ssv.Accumulation & Accumulation.Rate) != Accumulation.Rate)
+			if ((ssv.Accumulation & RewardAccumulations.Time) != RewardAccumulations.Time)
 			{
 				data.RateRewardIndex = -1;
 			}
