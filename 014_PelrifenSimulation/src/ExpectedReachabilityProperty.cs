@@ -171,7 +171,7 @@ namespace Pelrifen.Simulation
                 data.ReachExpressionIndex = 0;
             }
 
-            if ((expectedValue.Accumulation & ExpectedValue.Accumulate.Jump) == ExpectedValue.Accumulate.Jump)
+            if ((expectedValue.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps)
             {
                 data.JumpRewardIndex = jumpExpressions.Count;
                 jumpExpressions.Add(expectedValue.Expression, jumpExpressions.Count);
@@ -181,7 +181,7 @@ namespace Pelrifen.Simulation
                 data.JumpRewardIndex = -1;
             }
 
-            if ((expectedValue.Accumulation & ExpectedValue.Accumulate.State) == ExpectedValue.Accumulate.State)
+            if ((expectedValue.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time)
             {
                 data.RateRewardIndex = stateExpressions.Count;
                 stateExpressions.Add(expectedValue.Expression, stateExpressions.Count);
@@ -193,17 +193,17 @@ namespace Pelrifen.Simulation
 
             // Clock-dependent CNF clauses of the target become time bounds. The run then needs
             // timed handling (HasTimedExpression).
-            propertyInfo.TimeBounds = data.ReachExpression == null ? Array.Empty<Expression>() : data.ReachExpression.ToCNFClauses(ExpressionClasses.Clock)
-                .Where(clause => (clause.ExpressionClass & ExpressionClasses.Clock) != 0)
+            propertyInfo.TimeBounds = data.ReachExpression == null ? Array.Empty<Expression>() : data.ReachExpression.ToCNFClauses(ExpressionClasses.ContainsClockVariable)
+                .Where(clause => (clause.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0)
                 .ToArray();
 
             data.HasTimedExpression = propertyInfo.TimeBounds.Length > 0;
 
             // Rejects a reward that depends on clocks, and any reward bound that is accumulated
             // over state (rate rewards).
-            if ((expectedValue.Expression.ExpressionClass & ExpressionClasses.Clock) != 0 ||
-                expectedValue.RewardInstants.Any(ri =>(ri.Expression.ExpressionClass & ExpressionClasses.Clock) != 0 ||
-                    (ri.Accumulation & ExpectedValue.Accumulate.State) == ExpectedValue.Accumulate.State))
+            if ((expectedValue.Expression.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0 ||
+                expectedValue.RewardInstants.Any(ri =>(ri.Expression.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0 ||
+                    (ri.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time))
             {
                 return null;
             }
@@ -243,7 +243,7 @@ namespace Pelrifen.Simulation
             data.RewardInstants = Array.ConvertAll(expectedValue.RewardInstants, ri =>
             {
                 int rateRewardIndex = -1;
-                if ((ri.Accumulation & ExpectedValue.Accumulate.State) == ExpectedValue.Accumulate.State)
+                if ((ri.Accumulation & RewardAccumulations.Time) == RewardAccumulations.Time)
                 {
                     if (!stateExpressions.ContainsKey(ri.Expression))
                     {
@@ -253,7 +253,7 @@ namespace Pelrifen.Simulation
                     propertyInfo.Kind |= SimulationPropertyKinds.NeedsRateRewardAwareScheduler;
                 }
                 int jumpRewardIndex = -1;
-                if ((ri.Accumulation & ExpectedValue.Accumulate.Jump) == ExpectedValue.Accumulate.Jump)
+                if ((ri.Accumulation & RewardAccumulations.Steps) == RewardAccumulations.Steps)
                 {
                     if (!jumpExpressions.ContainsKey(ri.Expression))
                     {

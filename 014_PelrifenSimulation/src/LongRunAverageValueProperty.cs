@@ -96,7 +96,7 @@ namespace Pelrifen.Simulation
 			data.JumpRewardExpression = jumpExpression;
 
 			// Rewards that depend on clocks are rejected.
-			if ((ssv.Expression.ExpressionClass & ExpressionClasses.Clock) != 0)
+			if ((ssv.Expression.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0)
 			{
 				return null;
 			}
