@@ -1,5 +1,4 @@
 using Pelrifen.Automaton;
-using Pelrifen.Configuration;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 using System.Runtime.InteropServices;

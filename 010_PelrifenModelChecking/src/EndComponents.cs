@@ -1,6 +1,5 @@
 using System.Globalization;
 
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;

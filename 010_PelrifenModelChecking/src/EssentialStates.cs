@@ -1,4 +1,3 @@
-using Pelrifen.Configuration;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 

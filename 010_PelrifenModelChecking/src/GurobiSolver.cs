@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Pelrifen.Configuration;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.ModelChecking;

@@ -51,8 +51,8 @@ internal sealed class HighsSolver : LinearProgrammingSolver
     private int[]? aIndex;
     private double[]? aValue;
 
-    [DllImport("highs", CallingConvention = CallingConvention.Winapi)]
-    private static extern int Highs_passLp(
+    // The stand-in wrapper (stubs/highs) has no native library; its entry point takes the LP.
+    private static int Highs_passLp(
         nint highs,
         int numcol,
         int numrow,
@@ -67,7 +67,8 @@ internal sealed class HighsSolver : LinearProgrammingSolver
         double[]? rowupper,
         int[]? astart,
         int[]? aindex,
-        double[]? avalue);
+        double[]? avalue) => HighsLpSolver.Highs_passLp(highs, numcol, numrow, numnz, aformat, sense, offset,
+        colcost, collower, colupper, rowlower, rowupper, astart, aindex, avalue);
 
     /// <summary>
     /// Initializes a new instance of the <see cref="HighsSolver"/> class.

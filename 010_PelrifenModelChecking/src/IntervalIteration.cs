@@ -1,4 +1,3 @@
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;

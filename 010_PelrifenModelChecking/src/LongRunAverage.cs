@@ -7,7 +7,6 @@ using System.Threading;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
-using Pelrifen.DecisionDiagrams;
 using System.Globalization;
 
 namespace Pelrifen.ModelChecking

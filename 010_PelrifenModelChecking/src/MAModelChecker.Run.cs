@@ -3,19 +3,11 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 
 using Pelrifen.Automaton;
-using Pelrifen.Basics;
-using Pelrifen.Configuration;
-using Pelrifen.Diagnostics;
 using Pelrifen.Expressions;
 using Pelrifen.Exploration;
-using Pelrifen.Indexing;
-using Pelrifen.IO;
-using Pelrifen.Math;
-using Pelrifen.McScE;
 using Pelrifen.Modularity;
 using Pelrifen.Serialization;
 using Pelrifen.StateSpace;
-using Pelrifen.Threading;
 
 namespace Pelrifen.ModelChecking;
 

@@ -6,16 +6,11 @@ using System.IO;
 using System.Linq;
 
 using Pelrifen.Automaton;
-using Pelrifen.Basics;
-using Pelrifen.Configuration;
-using Pelrifen.DecisionDiagrams;
-using Pelrifen.Diagnostics;
 using Pelrifen.Expressions;
 using Pelrifen.Exploration;
 using Pelrifen.Modularity;
 using Pelrifen.Serialization;
 using Pelrifen.StateSpace;
-using Pelrifen.Threading;
 
 using Google.OrTools.LinearSolver;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Pelrifen.Configuration;
 using Pelrifen.Modularity;
 
 namespace Pelrifen.ModelChecking;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Globalization;
 using Pelrifen.StateSpace;
 using Pelrifen.Expressions;
-using Pelrifen.Collections;
 using Pelrifen.Modularity;
 using UnsafeBitSet = Pelrifen.StateSpace.UnsafeBitSet;
 

@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Pelrifen.Collections;
 using Pelrifen.Exploration;
 using Pelrifen.Expressions;
-using Pelrifen.IO;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 using System.Diagnostics;
-using Pelrifen.Serialization.GrammarTree;
 using System.Globalization;
-using Pelrifen.Components;
 
 namespace Pelrifen.ModelChecking
 {

@@ -2,7 +2,6 @@
 
 using System;
 
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
 
 #endregion

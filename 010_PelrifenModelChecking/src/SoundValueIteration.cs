@@ -1,4 +1,3 @@
-using Pelrifen.MathUtil;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 using System.Diagnostics;

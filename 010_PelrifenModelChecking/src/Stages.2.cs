@@ -1,14 +1,10 @@
-using Pelrifen.Collections;
 using Pelrifen.Expressions;
-using Pelrifen.Generics;
-using Pelrifen.Probabilities;
 using Pelrifen.StateSpace;
 using Pelrifen.Serialization;
 using System;
 using Pelrifen.Modularity;
 using MathNet.Numerics.Random;
 using MathNet.Numerics.Distributions;
-using Pelrifen.Runtime;
 
 namespace Pelrifen.ModelChecking
 {

@@ -1,5 +1,3 @@
-using Pelrifen.Configuration;
-using Pelrifen.Diagnostics;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;

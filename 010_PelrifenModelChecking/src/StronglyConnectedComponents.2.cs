@@ -1,4 +1,3 @@
-using Pelrifen.Base;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 using System;

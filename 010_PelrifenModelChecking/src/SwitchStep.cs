@@ -15,8 +15,6 @@ using State = Pelrifen.StateSpace.State;
 using Transition = Pelrifen.StateSpace.Transition;
 using Branch = Pelrifen.StateSpace.Branch;
 using UnsafeBitSet = Pelrifen.StateSpace.UnsafeBitSet;
-using PropertyDeclaration = Pelrifen.Expressions.PropertyDeclaration;
-using MathNet.Numerics.Special;
 using MathNet.Numerics.Distributions;
 
 namespace Pelrifen.ModelChecking

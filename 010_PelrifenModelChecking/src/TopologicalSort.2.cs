@@ -12,7 +12,7 @@ namespace Pelrifen.ModelChecking
     /// Copies a state space into a new one laid out in SCC order and returns it together with
     /// timing results.
     /// </summary>
-    public static unsafe class TopologicalSort
+    public static unsafe partial class TopologicalSort
     {
         public static (StateSpace.StateSpace SortedStateSpace, AnalysisDataSet Results) SortTopologically(PropertyAnalysisTask task, Pelrifen.StateSpace.StateSpace stateSpace, bool collectDiagnostics, string statusFormat, LocationErrorHandler leh, OperationState operationState)
         {

@@ -4,7 +4,7 @@ using static System.FormattableString;
 
 namespace Pelrifen.ModelChecking
 {
-	public static class TopologicalSort
+	public static partial class TopologicalSort
 	{
 		/// <summary>
 		/// Packs a state index in bits 0 to 61 with two flags in bits 62 and 63. Indices must be

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using Pelrifen.Configuration;
 using Pelrifen.Exploration;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using Pelrifen.Exploration;
 using Pelrifen.Expressions;
-using Pelrifen.Linq;
 using Pelrifen.StateSpace;
 
 namespace Pelrifen.ModelChecking.Symblicit

@@ -4,12 +4,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Pelrifen.Analysis;
 using Pelrifen.Automaton;
-using Pelrifen.DecisionDiagrams;
 using Pelrifen.Exploration;
 using Pelrifen.Expressions;
-using Pelrifen.Linq;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
 

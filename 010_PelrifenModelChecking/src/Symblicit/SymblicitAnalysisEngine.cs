@@ -7,13 +7,11 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.ExceptionServices;
 using System.Security;
-using Pelrifen.Analysis;
 using Pelrifen.Automaton;
 using Pelrifen.Exploration;
 using Pelrifen.Expressions;
-using Pelrifen.Linq;
 using Pelrifen.Modularity;
-using Pair = Pelrifen.Linq.Pair;
+using Pair = Pelrifen.Pair;
 
 namespace Pelrifen.ModelChecking.Symblicit
 {
