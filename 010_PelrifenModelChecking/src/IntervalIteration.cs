@@ -161,7 +161,7 @@ internal static partial class IntervalIteration
                     out iterationCount, out error);
                 // Progress is set to complete only on success, but the state is marked completed
                 // on every path.
-                if (result.Status == IterationStatus.Success)
+                if (result.Status == IterationStatus.Finished)
                 {
                     states[1].Progress = 1;
                 }
@@ -192,7 +192,7 @@ internal static partial class IntervalIteration
             }
 
             // we may have a result even if the reference iteration failed with an error, so we check for that here
-            return result.Status == IterationStatus.Success || configuration.ReturnPartialResults ? result.Interval! : Interval.None;
+            return result.Status == IterationStatus.Finished || configuration.ReturnPartialResults ? result.Interval! : Interval.None;
         }
         finally
         {
@@ -272,7 +272,7 @@ internal static partial class IntervalIteration
                         }
                         // An earlier bound that fails ends the loop with a status-only result,
                         // which carries no interval.
-                        if (result.Status != IterationStatus.Success)
+                        if (result.Status != IterationStatus.Finished)
                         {
                             result = new IterationResult(result.Status);
                             break;
@@ -319,7 +319,7 @@ internal static partial class IntervalIteration
             }
             
             // we may have a result even if the reference iteration failed with an error, so we check for that here
-            return result.Status == IterationStatus.Success || configuration.ReturnPartialResults ? result.Interval : Interval.None;
+            return result.Status == IterationStatus.Finished || configuration.ReturnPartialResults ? result.Interval : Interval.None;
         }
         finally
         { 

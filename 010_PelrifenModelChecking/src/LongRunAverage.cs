@@ -367,11 +367,11 @@ namespace Pelrifen.ModelChecking
 				// Optimum stays null for any resolution other than Max or Min. NotOptimum and
 				// IsStrictlyBetter may only be called when it is set, or they throw
 				// NullReferenceException.
-				if (task.NondeterminismResolution == NondeterminismResolution.Max)
+				if (task.NondeterminismResolution == NondeterminismResolution.Maximum)
 				{
 					Optimum = Math.Max;
 				}
-				else if (task.NondeterminismResolution == NondeterminismResolution.Min)
+				else if (task.NondeterminismResolution == NondeterminismResolution.Minimum)
 				{
 					Optimum = Math.Min;
 				}

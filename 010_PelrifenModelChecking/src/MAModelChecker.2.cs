@@ -545,7 +545,7 @@ namespace Pelrifen.ModelChecking
                     // Minimum expected rewards can be wrong when zero-reward end components are
                     // left in place, so the missing end-component stage is reported.
                     if (prop.PropertyType == PropertyType.ExpectedAccumulatedReward &&
-                        prop.MaxMin == NondeterminismResolution.Minimal &&
+                        prop.MaxMin == NondeterminismResolution.Minimum &&
                         !analysisStages.DoEndComponents)
                     {
                         ceh(string.Empty, $"Computing minimum expected reward in property \"{prop.Property.Name}\" without checking for zero-reward end components.", Severity.Major, prop.Property.Location);
@@ -785,7 +785,7 @@ namespace Pelrifen.ModelChecking
                                 {
                                     // Only the Unif and SwitchStep time-bounded techniques are
                                     // handled; anything else throws.
-                                    if (this.parameters.TimeBoundedTechnique == TimeBoundedTechnique.Unif)
+                                    if (this.parameters.TimeBoundedTechnique == TimeBoundedTechnique.UnifPlus)
                                     {
                                         UnifPlus.AddUnifPlus(analysisTask, prop.TimeBoundValue, this.parameters.HalfWidth,
                                             this.parameters.IsRelativeWidth, this.parameters.UnifPlusKappa,

@@ -63,8 +63,8 @@ public static partial class MAModelChecker
     {
       info.PropertyType = PropertyType.ProbabilisticReachability;
       info.MaxMin = probabilityValue is MaximumProbabilityValue
-                      ? NondeterminismResolution.Maximise
-                      : NondeterminismResolution.Minimise;
+                      ? NondeterminismResolution.Maximum
+                      : NondeterminismResolution.Minimum;
       value = probabilityValue.Expression;
       // "a U b" is handled as "eventually b" with the same bounds, avoiding states where a is
       // false. A literal true left side needs no avoid set. Nested property operators are
@@ -93,7 +93,7 @@ public static partial class MAModelChecker
         // step, time or reward bound.
         if (eventuallyExpression.StepBounds.Lower is not null
             || eventuallyExpression.TimeBounds.Lower is not null
-            || eventuallyExpression.RewardBounds.Any(rb => rb.Bounds.Lower is not null || rb.Bounds.Upper is null || !rb.Bounds.IsUpperInclusive || rb.Accumulation != RewardAccumulations.Branching)
+            || eventuallyExpression.RewardBounds.Any(rb => rb.Bounds.Lower is not null || rb.Bounds.Upper is null || !rb.Bounds.IsUpperInclusive || rb.Accumulation != RewardAccumulations.Steps)
             || (eventuallyExpression.StepBounds.Upper != null ? 1 : 0) + (eventuallyExpression.TimeBounds.Upper != null ? 1 : 0) + eventuallyExpression.RewardBounds.Length > 1)
         {
           return null;
@@ -129,7 +129,7 @@ public static partial class MAModelChecker
             else
             {
               // Any other reward bound is kept as "accumulated reward <= bound".
-              info.BranchRewardBoundOperator = ComparisonOperator.LessEqualThan;
+              info.BranchRewardBoundOperator = ComparisonOperator.LessThanOrEqual;
               info.BranchRewardBoundRewardExpression = rewardBound0.Expression;
               info.BranchRewardBoundValueExpression = rewardBound0.Bounds.Upper;
             }
@@ -143,17 +143,17 @@ public static partial class MAModelChecker
     {
       info.PropertyType = PropertyType.ExpectedAccumulatedReward;
       info.MaxMin = expectedValue is MaximumExpectedValue
-                      ? NondeterminismResolution.Maximise
-                      : NondeterminismResolution.Minimise;
+                      ? NondeterminismResolution.Maximum
+                      : NondeterminismResolution.Minimum;
       // An expected reward needs target states and branching or cost accumulation. It also needs
       // no step or time instant and at most one reward instant, which must be branching.
       if (expectedValue.TargetStates is null
-          || (expectedValue.Accumulation != RewardAccumulations.Branching
-              && expectedValue.Accumulation != RewardAccumulations.Cost)
+          || (expectedValue.Accumulation != RewardAccumulations.Steps
+              && expectedValue.Accumulation != RewardAccumulations.Time)
           || expectedValue.StepInstant is not null
           || expectedValue.TimeInstant is not null
           || expectedValue.RewardInstants.Length > 1
-          || expectedValue.RewardInstants.Any(re => re.Accumulation != RewardAccumulations.Branching)
+          || expectedValue.RewardInstants.Any(re => re.Accumulation != RewardAccumulations.Steps)
           || expectedValue.TargetStates.ContainsPropertyOperator())
       {
         return null;
@@ -161,7 +161,7 @@ public static partial class MAModelChecker
       info.StateProperty = expectedValue.TargetStates;
       info.RewardExpression = expectedValue.Expression;
       // Cost accumulation is what marks the reward as a rate reward.
-      info.RewardIsRateReward = expectedValue.Accumulation == RewardAccumulations.Cost;
+      info.RewardIsRateReward = expectedValue.Accumulation == RewardAccumulations.Time;
       if (expectedValue.TimeInstant is not null)
       {
         info.TimeBoundValueExpression = expectedValue.TimeInstant;
@@ -183,15 +183,15 @@ public static partial class MAModelChecker
       // Long-run averages have no target or bounds; only the accumulation kind is checked.
       info.PropertyType = PropertyType.LongRunAverageReward;
       info.MaxMin = steadyStateValue is MaximumSteadyStateValue
-                      ? NondeterminismResolution.Maximise
-                      : NondeterminismResolution.Minimise;
-      if (steadyStateValue.Accumulation != RewardAccumulations.Branching
-          && steadyStateValue.Accumulation != RewardAccumulations.Cost)
+                      ? NondeterminismResolution.Maximum
+                      : NondeterminismResolution.Minimum;
+      if (steadyStateValue.Accumulation != RewardAccumulations.Steps
+          && steadyStateValue.Accumulation != RewardAccumulations.Time)
       {
         return null;
       }
       info.RewardExpression = steadyStateValue.Expression;
-      info.RewardIsRateReward = steadyStateValue.Accumulation == RewardAccumulations.Cost;
+      info.RewardIsRateReward = steadyStateValue.Accumulation == RewardAccumulations.Time;
       return info;
     }
     return null;

@@ -104,7 +104,7 @@ namespace Pelrifen.ModelChecking
                 // Without basic native support, interval iteration still runs, but only with
                 // default floating-point settings, and hawatEnabled stays false.
                 if (!support.HasFlag(NativeSupport.Basic)) {
-                    if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Default) {
+                    if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double) {
                         errors.Add(new Error(string.Empty, "Accelerated algorithms library unavailable: Non-default floating-point precision, instruction sets, and rounding behaviours are not supported.", Severity.Error, new DocumentLocation(models[0].OriginalDocument), this.Id));
                         return null;
                     }
@@ -117,11 +117,11 @@ namespace Pelrifen.ModelChecking
 
                     // Both flags take a value only when basic native support is present, and they
                     // are read only when hawatEnabled is true.
-                    nativeLibraryInconsistent = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Default;
-                    nativeLibraryUnsupported = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Default || parameters.AnalysisTechnique == MDPAnalysisTechnique.SequentialIntervalIteration;
+                    nativeLibraryInconsistent = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double;
+                    nativeLibraryUnsupported = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double || parameters.AnalysisTechnique == MDPAnalysisTechnique.SequentialIntervalIteration;
                     hawatEnabled = true;
                 }
-            } else if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Default) {
+            } else if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double) {
                 // Without interval iteration, any non-default floating-point setting is an error
                 // rather than a fallback.
                 errors.Add(new Error(string.Empty, "Non-default floating-point precision, instruction sets, and rounding behaviours are only available with interval iteration and sequential interval iteration.", Severity.Error, new DocumentLocation(models[0].OriginalDocument), this.Id));
@@ -321,7 +321,7 @@ namespace Pelrifen.ModelChecking
                     }
                     // The expression may contain nothing beyond the state class once a filter is
                     // unwrapped.
-                    if ((expression.ExpressionClass & ~ExpressionClasses.State) != 0) {
+                    if ((expression.ExpressionClass & ~(ExpressionClasses.ContainsVariable | ExpressionClasses.ContainsClockVariable | ExpressionClasses.ContainsFunctionCall | ExpressionClasses.ContainsUserDefinedFunctionCall)) != 0) {
                         errors.Add(new Error(string.Empty, "The property that determines the partitions must be a state property.", Severity.Error, expression.Location, this.Id));
                         return null;
                     }
@@ -347,8 +347,8 @@ namespace Pelrifen.ModelChecking
                 switch (modelType) {
                     // Rate rewards are accepted only for MA and CTMC. Every other model type skips
                     // such properties.
-                    case ModelType.Ma:
-                    case ModelType.Ctmc:
+                    case ModelType.MA:
+                    case ModelType.CTMC:
                         break;
                     default:
                         if (info.RewardIsRateReward) {
@@ -359,7 +359,7 @@ namespace Pelrifen.ModelChecking
                 }
                 
                 // Check the time bound
-                if (info.TimeBoundValueExpression != null && modelType != ModelType.Ctmc && modelType != ModelType.Ma && modelType != ModelType.DtmcWithRewards) {
+                if (info.TimeBoundValueExpression != null && modelType != ModelType.CTMC && modelType != ModelType.MA) {
                     if (info.TimeBoundValueExpression is NumericValue nv && nv.Value >= 0) {
                         errors.Add(new Error(string.Empty, "Ignoring time bound in property \"" + property.Name + "\" because the model is untimed.", Severity.Remark, property.Location, this.Id));
                         info.TimeBoundValueExpression = null;
@@ -378,22 +378,23 @@ namespace Pelrifen.ModelChecking
                     // reuses 0, and the next new expression gets 1.
                     if (!dictionary.ContainsKey(info.StateProperty)) dictionary.Add(info.StateProperty, dictionary.Count);
                     info.StatePropertyIndex = dictionary[info.StateProperty];
-                    apset.Add(info.StatePropertyIndex.Value);
+                    apset.Add(info.StatePropertyIndex);
                 }
                 if (info.AvoidProperty != null) {
                     if (!dictionary.ContainsKey(info.AvoidProperty)) dictionary.Add(info.AvoidProperty, dictionary.Count);
                     info.AvoidPropertyIndex = dictionary[info.AvoidProperty];
-                    apset.Add(info.AvoidPropertyIndex.Value);
+                    apset.Add(info.AvoidPropertyIndex);
                 }
                 properties.Add(info);
 
                 // The model's type determines whether the task is minimisation or maximisation
                 switch (modelType) {
-                    // Only MDP and MA set the direction: maximise for reward properties, minimise
-                    // otherwise. Other model types leave MaxMin as returned by IsCompatible.
-                    case ModelType.Mdp:
-                    case ModelType.Ma:
-                        info.MaxMin = info.RewardExpression != null ? NondeterminismResolution.Max : NondeterminismResolution.Min;
+                    // Only DTMC and CTMC, which have no nondeterminism, set the direction: maximise
+                    // for reward properties, minimise otherwise. Other model types leave MaxMin as
+                    // returned by IsCompatible.
+                    case ModelType.DTMC:
+                    case ModelType.CTMC:
+                        info.MaxMin = info.RewardExpression != null ? NondeterminismResolution.Maximum : NondeterminismResolution.Minimum;
                         break;
                 }
             }
@@ -408,13 +409,13 @@ namespace Pelrifen.ModelChecking
             {
                 if (info.RewardExpression != null) {
                     if (!dictionary.ContainsKey(info.RewardExpression)) dictionary.Add(info.RewardExpression, dictionary.Count);
-                    (info.RewardIsRateReward ? rateset : rewardset).Add((info.RewardExpressionIndex = dictionary[info.RewardExpression]).Value);
+                    (info.RewardIsRateReward ? rateset : rewardset).Add(info.RewardExpressionIndex = dictionary[info.RewardExpression]);
                 }
                 // Branch reward bounds always go into the branch reward set, even when the
                 // property's main reward is a rate reward.
                 if (info.BranchRewardBoundRewardExpression != null) {
                     if (!dictionary.ContainsKey(info.BranchRewardBoundRewardExpression)) dictionary.Add(info.BranchRewardBoundRewardExpression, dictionary.Count);
-                    rewardset.Add((info.BranchRewardBoundRewardExpressionIndex = dictionary[info.BranchRewardBoundRewardExpression]).Value);
+                    rewardset.Add(info.BranchRewardBoundRewardExpressionIndex = dictionary[info.BranchRewardBoundRewardExpression]);
                 }
             }
 
@@ -622,8 +623,8 @@ namespace Pelrifen.ModelChecking
             public FileInfo SchedulerFile { get; set; } = null;
 
             [Browsable(true), Category("Output"), DisplayName("Scheduler information"), Description("Specifies the level of information about the optimal scheduler's decisions to write to file.")]
-            [DefaultValue(null)]
-            public SchedulerInformation SchedulerInfo { get; set; } = null;
+            [DefaultValue(SchedulerInformation.Labels)]
+            public SchedulerInformation SchedulerInfo { get; set; } = SchedulerInformation.Labels;
             
             [Browsable(true), Category("Output"), DisplayName("dtControl metadata file"), Description("When writing optimal schedulers to file, specifies the file to write additional metadata about the state variables in dtControl .json format to.")]
             [DefaultValue(null)]

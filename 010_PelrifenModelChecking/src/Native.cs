@@ -205,7 +205,7 @@ namespace Pelrifen.ModelChecking
                 vendor = vendorString switch
                 {
                     "GenuineIntel" => CpuVendor.Intel,
-                    "AuthenticAMD" => CpuVendor.Amd,
+                    "AuthenticAMD" => CpuVendor.AMD,
                     _ => CpuVendor.Other
                 };
                 // UIntPtr parameters stand in for the native size type. If its width differs from
@@ -297,7 +297,7 @@ namespace Pelrifen.ModelChecking
 
                 // Progress is completed only for Success and Stuck. A cancelled or failed run
                 // leaves progress where it was.
-                if (result.Status == IterationStatus.Success || result.Status == IterationStatus.Stuck)
+                if (result.Status == IterationStatus.Finished || result.Status == IterationStatus.Stuck)
                     operationState.Progress = 1;
                 sw.Stop();
 
@@ -405,7 +405,7 @@ namespace Pelrifen.ModelChecking
                     throw new ArgumentNullException(nameof(taskConfig));
                 this.HalfWidth = taskConfig.HalfWidth;
                 this.MaximumIterationCount = (taskConfig.MaximumIterationCount);
-                this.Maximize = (Byte)(task.NondeterminismResolution == NondeterminismResolution.Minimize ? 1 : 0);
+                this.Maximize = (Byte)(task.NondeterminismResolution == NondeterminismResolution.Minimum ? 1 : 0);
                 this.IsRelativeWidth = (Byte)(taskConfig.IsRelativeWidth ? 1 : 0);
                 this.ReportCancellation = (Byte)(taskConfig.ReportCancellation ? 1 : 0);
                 this.ReturnPartialResults = (Byte)(taskConfig.ReturnPartialResults ? 1 : 0);
@@ -510,13 +510,13 @@ namespace Pelrifen.ModelChecking
                             ecNumbers, out Int32 ecCount, GetErrorHandlerCallback(leh), ref cancelFlag);
                         // Progress is completed only on success, but the sub-state is always
                         // marked completed before a possible throw.
-                        if (result == NativeResult.Success)
+                        if (result == NativeResult.Finished)
                             subStates[0].Progress = 1;
                         subStates[0].MarkCompleted();
                         // A requested cancellation surfaces as OperationCanceledException rather
                         // than false, even if the native call finished.
                         operationState.CancellationToken.ThrowIfCancellationRequested();
-                        if (result != NativeResult.Success)
+                        if (result != NativeResult.Finished)
                             return false;
                         if (ecfg.ReportEndComponentNumber)
                             leh?.Invoke(String.Empty, "Identified " + ecCount.ToString(CultureInfo.InvariantCulture) + " maximal end components.", Severity.Info);

@@ -178,7 +178,7 @@ internal static partial class OptimisticValueIteration
                         out currentVerificationEpsilon, out currentGuessValue);
                     // Progress is set to full only on completion. A cancelled or failed run keeps
                     // whatever progress was last reported.
-                    if (iterationResult == IterationStatus.Done)
+                    if (iterationResult == IterationStatus.Finished)
                         operationStates[1].Progress = 1.0f;
                 }
             }
@@ -223,8 +223,8 @@ internal static partial class OptimisticValueIteration
             // The interval is returned when iteration finished, or when partial results are
             // allowed. The second value is true only for an unfinished run whose partial interval
             // is being returned.
-            return (iterationResult == IterationStatus.Done || optimisticValueIteration.ReturnPartialResults ? interval : Interval.None,
-                iterationResult != IterationStatus.Done && optimisticValueIteration.ReturnPartialResults);
+            return (iterationResult == IterationStatus.Finished || optimisticValueIteration.ReturnPartialResults ? interval : Interval.None,
+                iterationResult != IterationStatus.Finished && optimisticValueIteration.ReturnPartialResults);
         }
         finally
         {
@@ -277,7 +277,7 @@ internal static partial class OptimisticValueIteration
     {
         // The comparison is strict, so equal values never count as better under either
         // minimisation or maximisation.
-        return nd == NondeterminismResolution.Minimise ? a < b : a > b;
+        return nd == NondeterminismResolution.Minimum ? a < b : a > b;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(

@@ -37,14 +37,14 @@ namespace Pelrifen.ModelChecking
             {
                 var s0States = new UnsafeBitSet(s0Pointer, stateSpace.StateCount);
 
-                Helpers.IteratePartitions(stateSpace, init: (partitionIndex, stepOperationState) =>
+                Helpers.IteratePartitions(stateSpace, preProcess: (partitionIndex, stepOperationState) =>
                 {
                     var partition = stateSpace.Partitions[partitionIndex];
 
                     // The set seeded with the target states is the complement of the result.
                     // Finalize inverts it once the helper is done.
                     targetStates.CopyTo(s0States, partition.StateOffset, partition.StateCount);
-                }, execute: (partitionIndex, iteration, stepOperationState) =>
+                }, fixpointStep: (partitionIndex, iteration, stepOperationState) =>
                 {
                     // This local is passed as an out argument below, so the status callback sees
                     // every write the call makes. While it is 0, no count suffix is shown.
@@ -62,7 +62,7 @@ namespace Pelrifen.ModelChecking
                        
                     using (stepOperationState.SetStatusCallback(idFunc))
                         return ComputeSMin0(stateSpace.Partitions[partitionIndex], s0States, avoidStates, stepOperationState.CancellationToken, out iterationCount, out stateCounts[partitionIndex]);
-                }, finalize: (partitionIndex, stepOperationState) =>
+                }, postProcess: (partitionIndex, stepOperationState) =>
                 {
                     var partition = stateSpace.Partitions[partitionIndex];
 
@@ -108,7 +108,7 @@ namespace Pelrifen.ModelChecking
             {
                 var s1States = new UnsafeBitSet(s1Pointer, stateSpace.StateCount);
 
-                Helpers.IteratePartitions(stateSpace, init: (partitionIndex, stepOperationState) =>
+                Helpers.IteratePartitions(stateSpace, preProcess: (partitionIndex, stepOperationState) =>
                 {
                     var partition = stateSpace.Partitions[partitionIndex];
 
@@ -118,7 +118,7 @@ namespace Pelrifen.ModelChecking
                     // The seed is every state that is not to be avoided: the avoid bits are
                     // copied, then the range is inverted.
                     s1States.Not(partition.StateOffset, partition.StateCount);
-                }, execute: (partitionIndex, iteration, stepOperationState) =>
+                }, fixpointStep: (partitionIndex, iteration, stepOperationState) =>
                 {
                     long iterationCount = 0;
 
@@ -130,7 +130,7 @@ namespace Pelrifen.ModelChecking
 
                     using (stepOperationState.SetStatusCallback(idFunc))
                         return ComputeSMin1(stateSpace.Partitions[partitionIndex], s1States, targetStates, stepOperationState.CancellationToken, out iterationCount, out stateCounts[partitionIndex]);
-                }, finalize: null, operationState: operationState);
+                }, postProcess: null, operationState: operationState);
             }
 
             stopwatch.Stop();
@@ -165,12 +165,12 @@ namespace Pelrifen.ModelChecking
             {
                 var s0States = new UnsafeBitSet(s0Pointer, stateSpace.StateCount);
 
-                Helpers.IteratePartitions(stateSpace, init: (partitionIndex, stepOperationState) =>
+                Helpers.IteratePartitions(stateSpace, preProcess: (partitionIndex, stepOperationState) =>
                 {
                     var partition = stateSpace.Partitions[partitionIndex];
 
                     targetStates.CopyTo(s0States, partition.StateOffset, partition.StateCount);
-                }, execute: (partitionIndex, iteration, stepOperationState) =>
+                }, fixpointStep: (partitionIndex, iteration, stepOperationState) =>
                 {
                     long iterationCount = 0;
 
@@ -183,7 +183,7 @@ namespace Pelrifen.ModelChecking
 
                     using (stepOperationState.SetStatusCallback(idFunc))
                         return ComputeSMax0(stateSpace.Partitions[partitionIndex], s0States, avoidStates, stepOperationState.CancellationToken, out iterationCount, out stateCounts[partitionIndex]);
-                }, finalize: (partitionIndex, stepOperationState) =>
+                }, postProcess: (partitionIndex, stepOperationState) =>
                 {
                     var partition = stateSpace.Partitions[partitionIndex];
 
@@ -237,7 +237,7 @@ namespace Pelrifen.ModelChecking
                     var rpStates = new UnsafeBitSet(rpPointer, stateSpace.StateCount);
                     var rppStates = new UnsafeBitSet(rppPointer, stateSpace.StateCount);
 
-                    Helpers.IteratePartitions(stateSpace, init: (partitionIndex, stepOperationState) =>
+                    Helpers.IteratePartitions(stateSpace, preProcess: (partitionIndex, stepOperationState) =>
                     {
                         var partition = stateSpace.Partitions[partitionIndex];
                         
@@ -254,7 +254,7 @@ namespace Pelrifen.ModelChecking
                         // Target states are always part of the seed, even when they are also
                         // marked to be avoided.
                         s1States.Or(targetStates, partition.StateOffset, partition.StateCount);
-                    }, execute: (partitionIndex, iteration, stepOperationState) =>
+                    }, fixpointStep: (partitionIndex, iteration, stepOperationState) =>
                     {
                         long iterationCount = 0;
 
@@ -266,7 +266,7 @@ namespace Pelrifen.ModelChecking
 
                         using (stepOperationState.SetStatusCallback(idFunc))
                             return ComputeSMax1(stateSpace.Partitions[partitionIndex], targetStates, s1States, rpStates, rppStates, avoidStates, stepOperationState.CancellationToken, out iterationCount, out stateCounts[partitionIndex]);
-                    }, finalize: null, operationState: operationState);
+                    }, postProcess: null, operationState: operationState);
                 }
             }
 

@@ -56,7 +56,7 @@ internal sealed class ReachabilityPropertyInfo
              : this.PropertyType == PropertyType.LongRunAverageReward
                ? 911336677
                : 683449992)) * 31
-           + (this.MaxMin == NondeterminismResolution.Maximise
+           + (this.MaxMin == NondeterminismResolution.Maximum
              ? 794513916
              : 340894923)) * 31
            + (this.StateProperty?.GetHashCode() ?? 0)) * 31

@@ -121,7 +121,7 @@ internal static unsafe partial class SoundValueIteration
 						cfg.ReportCancellation, out iterationCount, out error);
 					// Progress is forced to complete only on a normal stop; cancellation or error
 					// leaves it where the iteration left it.
-					if (status == IterationStatus.NormalStop)
+					if (status == IterationStatus.Finished)
 						subOps[1].Progress = 1.0f;
 				}
 			}
@@ -153,7 +153,7 @@ internal static unsafe partial class SoundValueIteration
 
 			// The conditional binds looser than ||, so the interval is returned on a normal stop,
 			// or for any status when partial results are enabled; otherwise Interval.None.
-			return status is IterationStatus.NormalStop || cfg.ReturnPartialResults ? result : Interval.None;
+			return status is IterationStatus.Finished || cfg.ReturnPartialResults ? result : Interval.None;
 		}
 		finally
 		{
@@ -207,7 +207,7 @@ internal static unsafe partial class SoundValueIteration
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private static bool IsBetter(NondeterminismResolution nd, double a, double b)
 	{
-		return nd == NondeterminismResolution.Maximise ? a > b : a < b;
+		return nd == NondeterminismResolution.Maximum ? a > b : a < b;
 	}
 
 	/// <summary>

@@ -40,7 +40,7 @@ internal sealed class Stages
 		Stages result = new Stages();
 
 		/* Most rewards are computed via expectation, not probability. The precomputation Prob0Max is generally not useful for such rewards. */
-		result.DoPrecompMax = nd == NondeterminismResolution.Maximise;
+		result.DoPrecompMax = nd == NondeterminismResolution.Maximum;
 
 		/* Bounded properties do not use the results of precomputations.
 		 * */
@@ -162,7 +162,7 @@ internal sealed class Stages
 					result.DoS0 = true; // maximal step count requires S0
 					// | on bools evaluates both sides but gives the same result as ||. Maximise
 					// always enables end components here.
-					result.DoEndComponents = (nd == NondeterminismResolution.Maximise) | requestEndComponents; // collapsing maximal end components has no influence on maximum probabilities
+					result.DoEndComponents = (nd == NondeterminismResolution.Maximum) | requestEndComponents; // collapsing maximal end components has no influence on maximum probabilities
 					result.DoTopological = false;
 					if (requestTopological && leh != null) leh(string.Empty, $"No topological algorithms are available for time-bounded properties. Property \"{propertyName}\" will be checked with a non-topological algorithm.", Severity.Info);
 					result.DoComputeScheduler = false;
@@ -191,7 +191,7 @@ internal sealed class Stages
 								case MDPAnalysisTechnique.IntervalIteration:
 								case MDPAnalysisTechnique.SequentialIntervalIteration:
 									result.DoS0 = true; // maximal rewards require S0
-									result.DoEndComponents = (nd == NondeterminismResolution.Maximise) | requestEndComponents;
+									result.DoEndComponents = (nd == NondeterminismResolution.Maximum) | requestEndComponents;
 									result.DoComputeScheduler = !result.DoEndComponents && !result.DoEssentialStates && requestScheduler;
 									if (result.DoEndComponents && requestScheduler)
 									{
@@ -245,7 +245,7 @@ internal sealed class Stages
 							result.DoS0 =  true;
 							// == binds tighter than |, so this is (nd == Maximise) |
 							// requestEndComponents.
-							result.DoEndComponents = nd == NondeterminismResolution.Maximise | requestEndComponents;
+							result.DoEndComponents = nd == NondeterminismResolution.Maximum | requestEndComponents;
 							result.DoTopological = false;
 							if (requestTopological && leh != null) leh(string.Empty, $"Topological sound value iteration is not yet implemented, will use regular sound value iteration for property \"{propertyName}\".", Severity.Info);
 							result.DoComputeScheduler = false;
@@ -256,7 +256,7 @@ internal sealed class Stages
 						case MDPAnalysisTechnique.SequentialIntervalIteration:
 							result.DoS1 = (!double.IsNaN(comparisonValue) && comparisonValue == 1) | requestS1;
 							result.DoS0 = true; // maximal probabilities require S0
-							result.DoEndComponents = (nd == NondeterminismResolution.Maximise) | requestEndComponents; // collapsing maximal end components has no influence on maximum probabilities
+							result.DoEndComponents = (nd == NondeterminismResolution.Maximum) | requestEndComponents; // collapsing maximal end components has no influence on maximum probabilities
 							result.DoTopological = false;
 							if (requestTopological && leh != null) leh(string.Empty, $"Topological {(mdpAlg == MDPAnalysisTechnique.SequentialIntervalIteration ? "sequential " : string.Empty)}interval iteration is not yet implemented, will use regular {(mdpAlg == MDPAnalysisTechnique.SequentialIntervalIteration ? "sequential " : string.Empty)}interval iteration for property \"{propertyName}\".", Severity.Info);
 							result.DoComputeScheduler = !result.DoEndComponents && !result.DoEssentialStates && requestScheduler;
@@ -292,7 +292,7 @@ internal sealed class Stages
 							result.DoS1 = requestS1;
 							// Minimisation always computes S0 for linear programming; maximisation
 							// only on request.
-							result.DoS0 = nd == NondeterminismResolution.Minimise | requestS0;
+							result.DoS0 = nd == NondeterminismResolution.Minimum | requestS0;
 							result.DoEndComponents = requestEndComponents;
 							// As for expected rewards, linear programming is the only technique
 							// that honours the topological request.

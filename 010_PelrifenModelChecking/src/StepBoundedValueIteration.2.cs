@@ -509,7 +509,7 @@ namespace Pelrifen.ModelChecking
         {
             switch (nd)
             {
-                case NondeterminismResolution.Maximize:
+                case NondeterminismResolution.Maximum:
                     return a > b;
                 default:
                     return a < b;

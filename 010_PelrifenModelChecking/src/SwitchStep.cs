@@ -314,11 +314,11 @@ namespace Pelrifen.ModelChecking
                 isPSAcyclic = null;
                 computeTotalReward = null;
 
-                if ( task.NondeterminismResolution == NondeterminismResolution.Maximal )
+                if ( task.NondeterminismResolution == NondeterminismResolution.Maximum )
                 {
                     Optimum = Math.Max;
                 }
-                else if ( task.NondeterminismResolution == NondeterminismResolution.Minimal )
+                else if ( task.NondeterminismResolution == NondeterminismResolution.Minimum )
                 {
                     Optimum = Math.Min;
                 }
@@ -815,7 +815,7 @@ namespace Pelrifen.ModelChecking
                     tb[idx] = 0;
                 }
                 diffMax = 0;
-                if ( task.NondeterminismResolution == NondeterminismResolution.Maximal )
+                if ( task.NondeterminismResolution == NondeterminismResolution.Maximum )
                 {
                     diffMax += this.markovianError;
                 }
@@ -992,7 +992,7 @@ namespace Pelrifen.ModelChecking
                 long nmax;
                 double upE;
                 double lowE;
-                if (task.NondeterminismResolution == NondeterminismResolution.Maximal)
+                if (task.NondeterminismResolution == NondeterminismResolution.Maximum)
                 {
                     upE = maxExitRate;
                     lowE = maxStratExitRate;
@@ -1314,8 +1314,8 @@ namespace Pelrifen.ModelChecking
 
                                 // Starting values for a running maximum or minimum. A value stays
                                 // at its start when no state qualifies.
-                                double concrVal = task.NondeterminismResolution == NondeterminismResolution.Maximal ? -1 : 1;
-                                double abstrVal = task.NondeterminismResolution == NondeterminismResolution.Maximal ? 1 : -1;
+                                double concrVal = task.NondeterminismResolution == NondeterminismResolution.Maximum ? -1 : 1;
+                                double abstrVal = task.NondeterminismResolution == NondeterminismResolution.Maximum ? 1 : -1;
                                 int minI;
                                 for (int i = 0; i < N; i++)
                                 {
@@ -1371,7 +1371,7 @@ namespace Pelrifen.ModelChecking
                         // the lower end; when minimising it is the upper end. The accumulated
                         // error is added or subtracted and clipped to [0, 1].
                         double res1 = -1, res2 = -1;
-                        if (task.NondeterminismResolution == NondeterminismResolution.Maximal)
+                        if (task.NondeterminismResolution == NondeterminismResolution.Maximum)
                         {
                             res1 = reachVal[0];
                             res2 = Math.Min(res1 + factAccErr, 1);

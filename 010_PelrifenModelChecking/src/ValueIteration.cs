@@ -259,7 +259,7 @@ namespace Pelrifen.ModelChecking
                     // Otherwise only the computed value is a proven lower bound. The upper bound
                     // is 1 for probabilities, inclusive only when there is no S1 precomputation,
                     // and an exclusive +infinity for rewards.
-                    if (data.lastUnboundedValueIterationError == 0 && !(task.IsExpectedReward && task.NondeterminismResolution == NondeterminismResolution.Minimise && task.GetEndComponents() == null))    // comparison vs. NaN is false!
+                    if (data.lastUnboundedValueIterationError == 0 && !(task.IsExpectedReward && task.NondeterminismResolution == NondeterminismResolution.Minimum && task.GetEndComponents() == null))    // comparison vs. NaN is false!
                         resultInterval = new DoubleInterval(finalValue);
                     else
                         resultInterval = new DoubleInterval(
@@ -634,7 +634,7 @@ namespace Pelrifen.ModelChecking
                         ssDataScope = transformedSS.OpenDataScope();
                         // The bound-0 values come from whichever array matches the resolution, and
                         // they seed both the CDF and OldValues.
-                        string valsKey = (task.NondeterminismResolution == NondeterminismResolution.Minimise ?
+                        string valsKey = (task.NondeterminismResolution == NondeterminismResolution.Minimum ?
                             r.MinInitialValuesKey : r.MaxInitialValuesKey);
                         unsafe
                         {
@@ -947,7 +947,7 @@ namespace Pelrifen.ModelChecking
         private static bool IsBetter(NondeterminismResolution nd, double a, double b)
         {
             // Any resolution other than Maximise is treated as minimising.
-            return nd == NondeterminismResolution.Maximise ? a > b : a < b;
+            return nd == NondeterminismResolution.Maximum ? a > b : a < b;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

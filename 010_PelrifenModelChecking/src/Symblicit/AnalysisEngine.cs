@@ -112,8 +112,8 @@ namespace Pelrifen.ModelChecking.Symblicit
 				switch (modelType)
 				{
 					// Only models with rates can carry rate rewards.
-					case ModelType.ContinuousTimeMarkovChain:
-					case ModelType.MarkovAutomaton:
+					case ModelType.CTMC:
+					case ModelType.MA:
 						break;
 					default:
 						// Check whether rate reward is possible
@@ -151,11 +151,11 @@ namespace Pelrifen.ModelChecking.Symblicit
 				}
 
 				// Adjust nondeterminism resolution according to PRISM semantics
-				if (modelType == ModelType.DiscreteTimeMarkovChain || modelType == ModelType.ContinuousTimeMarkovChain)
+				if (modelType == ModelType.DTMC || modelType == ModelType.CTMC)
 				{
 					// Chains have no nondeterminism, so the choice is fixed: Min for
 					// probabilities, Max when a reward is present.
-					propInfo.MaxMin = propInfo.RewardExpression == null ? NondeterminismResolution.Min : NondeterminismResolution.Max;
+					propInfo.MaxMin = propInfo.RewardExpression == null ? NondeterminismResolution.Minimum : NondeterminismResolution.Maximum;
 				}
 			}
 
@@ -302,7 +302,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 			{
 				pi.PropertyType = PropertyType.ProbabilisticReachability;
 				// Any probability operator other than a maximum resolves to Min.
-				pi.MaxMin = probValue is MaximumProbabilityValue ? NondeterminismResolution.Max : NondeterminismResolution.Min;
+				pi.MaxMin = probValue is MaximumProbabilityValue ? NondeterminismResolution.Maximum : NondeterminismResolution.Minimum;
 
 				// Check path formula type
 				Eventually? evtl;

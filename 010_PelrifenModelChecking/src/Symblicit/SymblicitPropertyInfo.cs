@@ -22,7 +22,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 			return ((((((-415251164 +
 				(PropertyType == PropertyType.ExpectedAccumulatedReward ? 10565753 :
 				 PropertyType == PropertyType.LongRunAverageReward ? 911336677 : 683449992)) * 31 +
-				(MaxMin == NondeterminismResolution.Max ? 794513916 : 340894923)) * 31 +
+				(MaxMin == NondeterminismResolution.Maximum ? 794513916 : 340894923)) * 31 +
 				(StateProperty?.GetHashCode() ?? 0)) * 31 +
 				(AvoidProperty?.GetHashCode() ?? 0)) * 31 +
 				(RewardExpression?.GetHashCode() ?? 0)) * 31 +
