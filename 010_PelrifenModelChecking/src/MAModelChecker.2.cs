@@ -66,6 +66,32 @@ namespace Pelrifen.ModelChecking
             private readonly ICompressionAlgorithm compression;
             private readonly Scheduler<T> scheduler;
 
+            /// <summary>
+            /// Takes the exploration settings from the parameters. The partition getter evaluates
+            /// the partitioning expression, if any; the compression follows the storage compression
+            /// mode.
+            /// </summary>
+            public StateSpaceExplorer(Network<T> network, MAModelChecker.ExpressionsInfo expInfo, int[][] terminatingStateExpressions, MAModelChecker.Parameters parameters)
+            {
+                this.network = network;
+                this.expInfo = expInfo;
+                this.terminatingStateExpressions = terminatingStateExpressions;
+                this.fixDeadlocks = parameters.FixDeadlocks;
+                this.useDtmcSemantics = parameters.UseDtmcSemantics;
+                this.compressStateChains = parameters.CompressStateChains;
+                this.isContinuousTimeMarkovModel = parameters.IsContinuousTimeMarkovModel;
+                this.useRationalValues = parameters.FpPrecision != FpPrecision.Double || parameters.FpRounding != FpRounding.Default || parameters.Fpu != Fpu.Default;
+                this.collectDiagnostics = parameters.CollectDiagnostics;
+                this.storageLocation = parameters.EnablePartitioning ? parameters.StorageLocation : null;
+                this.storageMode = parameters.EnablePartitioning ? parameters.StorageMode : StorageMode.Memory;
+                this.compression = parameters.StorageCompressionMode == CompressionMode.None ? null : new LZ4Compression(parameters.StorageCompressionMode == CompressionMode.LZ4HighCompression);
+                if (parameters.EnablePartitioning && expInfo.PartitioningExpressionIndex >= 0)
+                {
+                    var index = expInfo.PartitioningExpressionIndex;
+                    this.getPartition = (ref T state) => network.GetExpressionValue(ref state, index);
+                }
+            }
+
             public Tuple<PartitionedStateSpace, Dictionary<int, StateSet<T>>> ExploreStateSpace(StateSpaceExploration.Diagnostics diagnostics,
                 string experimentString,
                 OperationState operationState,
@@ -295,16 +321,16 @@ namespace Pelrifen.ModelChecking
                    isStepBounded: isStepBounded,
                    isTimeBounded: isTimeBounded,
                    isRewardBounded: isRewardBounded,
-                   maxMin: prop.MaxMin,
+                   nd: prop.MaxMin,
                    comparisonValue: prop.ComparisonValue,
-                   enableProb0Precomputation: this.parameters.EnableProb0Precomputation,
-                   enableProb1Precomputation: this.parameters.EnableProb1Precomputation,
-                   collapseEndComponents: this.parameters.CollapseEndComponents,
-                   reduceToEssentialStates: this.parameters.ReduceToEssentialStates,
-                   useTopologicalAlgorithm: this.parameters.UseTopologicalAlgorithm,
-                   computeScheduler: this.parameters.ComputeScheduler,
-                   technique: technique,
-                   boundedTechnique: this.parameters.BoundedTechnique,
+                   requestS0: this.parameters.EnableProb0Precomputation,
+                   requestS1: this.parameters.EnableProb1Precomputation,
+                   requestEndComponents: this.parameters.CollapseEndComponents,
+                   requestEssentialStates: this.parameters.ReduceToEssentialStates,
+                   requestTopological: this.parameters.UseTopologicalAlgorithm,
+                   requestScheduler: this.parameters.ComputeScheduler,
+                   mdpAlg: technique,
+                   boundedAlg: this.parameters.BoundedTechnique,
                    propertyName: prop.Property.Name,
                    leh: ceh.GetLocationErrorHandler(prop.Property.Location));
 
@@ -488,7 +514,7 @@ namespace Pelrifen.ModelChecking
                         // After this precomputation, an initial state in S0 has probability 0 of
                         // reaching the target. For expected rewards this means the target is
                         // missed with positive probability, which is reported as infinity.
-                        if (stateSpace.GetBitmapValue(s0cfg.S0Key))
+                        if (stateSpace.GetBitmapValue(s0cfg.S0Key, 0))
                         {
                             // early termination; result will mostly be zero
                             operationState.Progress = 1;
@@ -516,7 +542,7 @@ namespace Pelrifen.ModelChecking
                             Precomputations.ComputeSMin1(analysisTask, stateSpace, propertyStatusString + " ({0})...", precomputationDataSet, operationStates[opCounter++]);
                         }
 
-                        var s1Result = stateSpace.GetBitmapValue(s1cfg.S1Key);
+                        var s1Result = stateSpace.GetBitmapValue(s1cfg.S1Key, 0);
 
                         // early termination for this check; initial state will have probability one
                         if (prop.PropertyType != PropertyType.ExpectedAccumulatedReward && s1Result)
@@ -586,8 +612,7 @@ namespace Pelrifen.ModelChecking
                                 EndComponents.AddEndComponents(analysisTask, "EndComponents",
                                     analysisTask.ExpectedRewardIndex,
                                     isRewardBounded ? ValueIteration.GetBranchRewardBound(analysisTask).RewardIndex : -1,
-                                    isTimeBounded,
-                                    reuseExistingData: false);
+                                    isTimeBounded);
 
                                 // The data scope is closed before stateSpace is swapped, so scoped
                                 // data from the old space does not survive into the collapsed one.
@@ -705,7 +730,7 @@ namespace Pelrifen.ModelChecking
 
                         try
                         {
-                            StronglyConnectedComponents.AddStronglyConnectedComponents(analysisTask, "SCCs", reuseExistingData: true);
+                            StronglyConnectedComponents.AddStronglyConnectedComponents(analysisTask, "SCCs", reportSccCount: true);
 
                             // Only Tarjan's algorithm is handled; any other SCC setting throws.
                             if (this.parameters.SccAlgorithm == SccAlgorithm.Tarjan)
@@ -721,12 +746,22 @@ namespace Pelrifen.ModelChecking
 
                                 info.AddDataSet(topData2, AnalysisDataSet.Position.Append);
 
-                                var topData = TopologicalSort.SortTopologically(analysisTask, stateSpace,
+                                var (sortedStateSpace, topData) = TopologicalSort.SortTopologically(analysisTask, stateSpace,
                                     parameters.CollectDiagnostics, propertyStatusString + " ({0})...",
                                     ceh.GetLocationErrorHandler(this.documentLocation), opState[1]);
 
-                                if (topData == null)
+                                if (sortedStateSpace == null || topData == null)
                                     return null;
+
+                                // The sorted copy replaces the current space, which is disposed
+                                // here if it is a temporary one.
+                                var oldSS = stateSpace;
+                                stateSpace = sortedStateSpace;
+                                if (oldSS == temp_newStateSpace) temp_newStateSpace = null;
+                                else if (oldSS == temp_stateSpace) temp_stateSpace = null;
+                                else oldSS = null;
+                                oldSS?.Dispose();
+                                temp_newStateSpace = sortedStateSpace;
 
                                 info.AddDataSet(topData, AnalysisDataSet.Position.Append);
                             }
@@ -776,7 +811,7 @@ namespace Pelrifen.ModelChecking
                                 if (isStepBounded)
                                 {
                                     StepBoundedValueIteration.AddStepBoundedValueIteration(analysisTask, prop.StepBoundValue,
-                                        this.parameters.ReturnPartialResults, reuseExistingData: false, this.parameters.ThreadCount);
+                                        this.parameters.ReturnPartialResults, reportCancellation: false, this.parameters.ThreadCount);
 
                                     result = CheckDoubleStateSpace() ? StepBoundedValueIteration.Solve(analysisTask, stateSpace, info,
                                         propertyStatusString + " ({0})...", operationStates[opCounter++], leh) : null;
@@ -789,14 +824,14 @@ namespace Pelrifen.ModelChecking
                                     {
                                         UnifPlus.AddUnifPlus(analysisTask, prop.TimeBoundValue, this.parameters.HalfWidth,
                                             this.parameters.IsRelativeWidth, this.parameters.UnifPlusKappa,
-                                            this.parameters.ReturnPartialResults, reuseExistingData: true);
+                                            this.parameters.ReturnPartialResults, reportCancellation: true);
 
                                         result = CheckDoubleStateSpace() ? UnifPlus.Calculate(analysisTask, stateSpace, info, propertyStatusString + " ({0})...",
                                             operationStates[opCounter++], leh) : null;
                                     }
                                     else if (this.parameters.TimeBoundedTechnique == TimeBoundedTechnique.SwitchStep)
                                     {
-                                        SwitchStep.AddSwitchStep(analysisTask, prop.TimeBoundValue, this.parameters.HalfWidth, reuseExistingData: true);
+                                        SwitchStep.AddSwitchStep(analysisTask, prop.TimeBoundValue, this.parameters.HalfWidth, reportCancellation: true);
 
                                         result = CheckDoubleStateSpace() ? SwitchStep.Calculate(analysisTask, stateSpace, info, propertyStatusString + " ({0})...",
                                             operationStates[opCounter++], leh) : null;
@@ -836,7 +871,7 @@ namespace Pelrifen.ModelChecking
                                         OptimisticValueIteration.AddOptimisticValueIteration(analysisTask, this.parameters.HalfWidth,
                                             this.parameters.IsRelativeWidth, this.parameters.ConvergenceEpsilon,
                                             this.parameters.IsRelativeEpsilon, this.parameters.MaximumIterationCount,
-                                            this.parameters.ReturnPartialResults, reuseExistingData: false);
+                                            this.parameters.ReturnPartialResults, reportCancellation: false);
 
                                         var tempResult = CheckDoubleStateSpace() ? OptimisticValueIteration.IterateUnbounded(analysisTask, stateSpace, info,
                                             propertyStatusString + " ({0})...", leh, operationStates[opCounter++]) : (Interval.None, false);
@@ -853,7 +888,7 @@ namespace Pelrifen.ModelChecking
                                     {
                                         SoundValueIteration.AddSoundValueIteration(analysisTask, this.parameters.HalfWidth,
                                             this.parameters.IsRelativeWidth, this.parameters.MaximumIterationCount,
-                                            this.parameters.ReturnPartialResults, reuseExistingData: false);
+                                            this.parameters.ReturnPartialResults, reportCancellation: false);
 
                                         result = CheckDoubleStateSpace() ? SoundValueIteration.IterateUnbounded(analysisTask, stateSpace, info,
                                             propertyStatusString + " ({0})...", leh, operationStates[opCounter++]) : null;
@@ -862,7 +897,7 @@ namespace Pelrifen.ModelChecking
                                     {
                                         IntervalIteration.AddIntervalIteration(analysisTask, this.parameters.HalfWidth,
                                             this.parameters.IsRelativeWidth, this.parameters.MaximumIterationCount,
-                                            this.parameters.ReturnPartialResults, reuseExistingData: false,
+                                            this.parameters.ReturnPartialResults, reportCancellation: false,
                                             this.parameters.Fpu, this.parameters.FpPrecision, this.parameters.FpRounding,
                                             technique == MDPAnalysisTechnique.SequentialIntervalIteration);
 
@@ -948,7 +983,7 @@ namespace Pelrifen.ModelChecking
                                     OptimisticValueIteration.AddOptimisticValueIteration(analysisTask, this.parameters.HalfWidth,
                                         this.parameters.IsRelativeWidth, this.parameters.ConvergenceEpsilon,
                                         this.parameters.IsRelativeEpsilon, this.parameters.MaximumIterationCount,
-                                        this.parameters.ReturnPartialResults, reuseExistingData: false);
+                                        this.parameters.ReturnPartialResults, reportCancellation: false);
 
                                     var tempResult = CheckDoubleStateSpace() ? OptimisticValueIteration.IterateUnbounded(analysisTask, stateSpace, info,
                                         propertyStatusString + " ({0})...", leh, operationStates[opCounter++]) : (Interval.None, false);
@@ -962,7 +997,7 @@ namespace Pelrifen.ModelChecking
                                 {
                                     SoundValueIteration.AddSoundValueIteration(analysisTask, this.parameters.HalfWidth,
                                         this.parameters.IsRelativeWidth, this.parameters.MaximumIterationCount,
-                                        this.parameters.ReturnPartialResults, reuseExistingData: false);
+                                        this.parameters.ReturnPartialResults, reportCancellation: false);
 
                                     result = CheckDoubleStateSpace() ? SoundValueIteration.IterateUnbounded(analysisTask, stateSpace, info,
                                         propertyStatusString + " ({0})...", leh, operationStates[opCounter++]) : null;
@@ -971,7 +1006,7 @@ namespace Pelrifen.ModelChecking
                                 {
                                     IntervalIteration.AddIntervalIteration(analysisTask, this.parameters.HalfWidth,
                                         this.parameters.IsRelativeWidth, this.parameters.MaximumIterationCount,
-                                        this.parameters.ReturnPartialResults, reuseExistingData: false,
+                                        this.parameters.ReturnPartialResults, reportCancellation: false,
                                         this.parameters.Fpu, this.parameters.FpPrecision, this.parameters.FpRounding,
                                         technique == MDPAnalysisTechnique.SequentialIntervalIteration);
                                     

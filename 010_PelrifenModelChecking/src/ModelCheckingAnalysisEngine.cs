@@ -482,6 +482,44 @@ namespace Pelrifen.ModelChecking
         }
         
         /// <summary>
+        /// Called through reflection with the compiled network's state type: evaluates the bounds
+        /// and comparison values of the properties, then runs the model checker on the network.
+        /// </summary>
+        private static AnalysisDataSet ModelCheckGeneric<T>(Network<T> network, MAModelChecker.ExpressionsInfo expressionsInfo, string experiments,
+            ReachabilityPropertyInfo[] properties, object parametersObj, ILocation location, OperationState operationState, ComponentErrorHandler ceh)
+            where T : struct, IState<T>
+        {
+            var checkable = new List<ReachabilityPropertyInfo>();
+            foreach (var info in properties)
+            {
+                try
+                {
+                    if (info.StepBoundValueExpression != null)
+                        info.StepBoundValue = (long)MAModelChecker.EvaluateBound(info.StepBoundValueExpression, true);
+                    if (info.TimeBoundValueExpression != null)
+                        info.TimeBoundValue = (double)MAModelChecker.EvaluateBound(info.TimeBoundValueExpression);
+                    if (info.BranchRewardBoundValueExpression != null)
+                        info.BranchRewardBoundValue = (int)MAModelChecker.EvaluateBound(info.BranchRewardBoundValueExpression, true);
+                    if (info.ComparisonValueExpression != null)
+                        info.ComparisonValue = (double)MAModelChecker.EvaluateBound(info.ComparisonValueExpression);
+                    checkable.Add(info);
+                }
+                catch (ErrorException ex)
+                {
+                    ceh(string.Empty, ex.Message + " Skipping property \"" + info.Property.Name + "\".", Severity.Warning, ex.Location ?? info.Property.Location);
+                }
+            }
+            if (checkable.Count == 0)
+            {
+                ceh(string.Empty, "No properties to check.", Severity.Error, location);
+                operationState.MarkCompleted();
+                return null;
+            }
+            var checker = new MAModelChecker<T>(network, expressionsInfo, checkable.ToArray(), (MAModelChecker.Parameters)parametersObj, location);
+            return checker.ModelCheck(experiments, operationState, ceh);
+        }
+
+        /// <summary>
         /// These properties feed a property grid. Each DefaultValue attribute should match its
         /// initializer so the grid shows defaults correctly.
         /// </summary>

@@ -904,28 +904,18 @@ namespace Pelrifen.ModelChecking
                                 // For rewards it is the old value when the epsilon is relative,
                                 // otherwise 0.
                                 var v = task.IsProbability ? 0 : (valueIteration.IsRelativeEpsilon ? oldValues[i] : 0);
-                                long tEnd = s->firstTransitionIndex + s->transitionCount;
-                                for (long t = s->firstTransitionIndex; t < tEnd; t++)
+                                long tEnd = s->TransitionIndex + s->TransitionCount;
+                                for (long t = s->TransitionIndex; t < tEnd; t++)
                                 {
-                                    // When an action label is cached, only transitions carrying
-                                    // that label count.
-                                    if (task.CachedActionLabel != StateSpace.State.InternalActionIndex && transitions[t].actionLabelIndex != task.CachedActionLabel)
-                                        continue;
-                                    if (!task.EvaluateEnabled(transitions[t].enabledLowerResult, transitions[t].enabledUpperResult))
-                                        continue;
-
-                                    long bEnd = transitions[t].firstBranchIndex + transitions[t].branchCount;
-                                    // The transition reward is read from its first branch's reward
-                                    // vector and added once, before the probability-weighted sum
-                                    // over the successors' old values.
-                                    var u = (task.CachedRewardIndex != -1 ? branches[transitions[t].firstBranchIndex].rewardsReference[task.CachedRewardIndex] : 0.0);
-                                    for (long b = transitions[t].firstBranchIndex; b < bEnd; b++)
-                                        u += task.EvaluateProbability(probabilities[b])
-                                            * oldValues[branches[b].targetStateIndex];
+                                    long bEnd = transitions[t + 1].BranchIndex;
+                                    var u = 0.0;
+                                    for (long b = transitions[t].BranchIndex; b < bEnd; b++)
+                                        u += probabilities[b]
+                                            * oldValues[branches[b].TargetStateIndex];
 
                                     // Strict comparison, so on a tie the earlier transition's
                                     // value is kept.
-                                    if (IsBetter(task.NondeterminismResolution, u, v))
+                                    if (t == s->TransitionIndex && task.NondeterminismResolution != NondeterminismResolution.Maximum || IsBetter(task.NondeterminismResolution, u, v))
                                         v = u;
                                 }
 
