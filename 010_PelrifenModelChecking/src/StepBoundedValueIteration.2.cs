@@ -201,7 +201,7 @@ namespace Pelrifen.ModelChecking
         {
             try
             {
-                using (stateSpace.GetAtomicProposition(targetStatesKey, out UnsafeBitSet target))
+                using (stateSpace.GetBitmap(targetStatesKey, out UnsafeBitSet target))
                 {
                     using (Disposer states = stateSpace.GetStates(out State* pStates))
                     using (Disposer values = stateSpace.GetData("Values", out double* pValues))
@@ -214,7 +214,7 @@ namespace Pelrifen.ModelChecking
 
                     operationState.Progress = 0.67f;
 
-                    using (stateSpace.GetAtomicProposition(avoidStatesKey, out UnsafeBitSet avoid))
+                    using (stateSpace.GetBitmap(avoidStatesKey, out UnsafeBitSet avoid))
                     using (Disposer values = stateSpace.GetData("NewValues", out double* pValues))
                     {
                         for (long i = 0; i < stateSpace.StateCount; i++)
@@ -261,8 +261,8 @@ namespace Pelrifen.ModelChecking
             using (stateSpace.GetTransitions(out Transition* transitions))
             using (stateSpace.GetBranches(out Branch* branches))
             using (stateSpace.GetDoubleProbabilities(out double* probabilities))
-            using (stateSpace.GetAtomicProposition(task.AvoidStatesKey, out UnsafeBitSet avoid))
-            using (stateSpace.GetAtomicProposition(task.TargetStatesKey, out UnsafeBitSet target))
+            using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
+            using (stateSpace.GetBitmap(task.TargetStatesKey, out UnsafeBitSet target))
             using (stateSpace.GetData("Values", out double* values))
             using (stateSpace.GetData("NewValues", out double* newValues))
             {
@@ -329,10 +329,10 @@ namespace Pelrifen.ModelChecking
                         if (!target[state] && (avoid == null || !avoid[state]))
                         {
                             // Initialize the value to the first successor.
-                            Multiply(transitions, states[state], branches, probabilities, values, out double value);
+                            Multiply(transitions, states[state].TransitionIndex, branches, probabilities, values, out double value);
 
                             // Determine the new value taking the nondeterministic choice into account.
-                            for (long transition = states[state] + 1, limit = states[state + 1]; transition < limit; transition++)
+                            for (long transition = states[state].TransitionIndex + 1, limit = states[state].TransitionIndex + states[state].TransitionCount; transition < limit; transition++)
                             {
                                 Multiply(transitions, transition, branches, probabilities, values, out double newValue);
                                 if (IsBetter(task.NondeterminismResolution, newValue, value))
@@ -384,8 +384,8 @@ namespace Pelrifen.ModelChecking
             using (stateSpace.GetTransitions(out Transition* transitions))
             using (stateSpace.GetBranches(out Branch* branches))
             using (stateSpace.GetDoubleProbabilities(out double* probabilities))
-            using (stateSpace.GetAtomicProposition(task.AvoidStatesKey, out UnsafeBitSet avoid))
-            using (stateSpace.GetAtomicProposition(task.TargetStatesKey, out UnsafeBitSet target))
+            using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
+            using (stateSpace.GetBitmap(task.TargetStatesKey, out UnsafeBitSet target))
             using (stateSpace.GetData("Values", out double* values))
             using (stateSpace.GetData("NewValues", out double* newValues))
             {
@@ -437,9 +437,9 @@ namespace Pelrifen.ModelChecking
                             if (!target[state] && (avoid == null || !avoid[state]))
                             {
                                 // Initialize the value to the first successor.
-                                Multiply(transitions, states[state], branches, probabilities, values, out double value);
+                                Multiply(transitions, states[state].TransitionIndex, branches, probabilities, values, out double value);
 
-                                for (long transition = states[state] + 1, limit = states[state + 1]; transition < limit; transition++)
+                                for (long transition = states[state].TransitionIndex + 1, limit = states[state].TransitionIndex + states[state].TransitionCount; transition < limit; transition++)
                                 {
                                     // Determine the new value taking the nondeterministic choice into account.
                                     Multiply(transitions, transition, branches, probabilities, values, out double newValue);
