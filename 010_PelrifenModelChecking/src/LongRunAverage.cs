@@ -584,10 +584,10 @@ namespace Pelrifen.ModelChecking
 
 						{
 							// create state and intervals using allocateData
-							stateSpace.AllocateData<double>(key: "OldValues", size: stateSpace.StateCount, clear: true);
-							stateSpace.AllocateData<Interval>(key: "Intervals", size: stateSpace.StateCount);
-							stateSpace.AllocateData<double>(key: "Values", size: stateSpace.StateCount);
-							stateSpace.AllocateData<double>(key: "RelativeValues", size: stateSpace.StateCount, clear: true);
+							stateSpace.AllocateData<double>(key: "OldValues", count: stateSpace.StateCount, zeroMemory: true);
+							stateSpace.AllocateData<Interval>(key: "Intervals", count: stateSpace.StateCount);
+							stateSpace.AllocateData<double>(key: "Values", count: stateSpace.StateCount);
+							stateSpace.AllocateData<double>(key: "RelativeValues", count: stateSpace.StateCount, zeroMemory: true);
 
 
 							long indexOfCurrentMEC = 0;

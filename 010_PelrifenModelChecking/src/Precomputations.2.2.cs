@@ -28,7 +28,7 @@ namespace Pelrifen.ModelChecking
 
             // The bitset has one bit per state across the whole space. Each partition writes only
             // its own range, StateOffset to StateOffset + StateCount.
-            stateSpace.AllocateData(configuration.S0Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
+            stateSpace.AllocateData<byte>(configuration.S0Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
 
             using (stateSpace.OpenDataScope())
             using (stateSpace.GetBitmap(task.AvoidStatesKey, out var avoidStates))
@@ -100,7 +100,7 @@ namespace Pelrifen.ModelChecking
 
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-            stateSpace.AllocateData(configuration.S1Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
+            stateSpace.AllocateData<byte>(configuration.S1Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
 
             using (stateSpace.OpenDataScope())
             using (stateSpace.GetBitmap(task.TargetStatesKey, out var targetStates))
@@ -156,7 +156,7 @@ namespace Pelrifen.ModelChecking
 
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-            stateSpace.AllocateData(configuration.S0Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
+            stateSpace.AllocateData<byte>(configuration.S0Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
 
             using (stateSpace.OpenDataScope())
             using (stateSpace.GetBitmap(task.AvoidStatesKey, out var avoidStates))
@@ -217,7 +217,7 @@ namespace Pelrifen.ModelChecking
 
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-            stateSpace.AllocateData(configuration.S1Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
+            stateSpace.AllocateData<byte>(configuration.S1Key, UnsafeBitSet.SizeOf(stateSpace.StateCount));
 
             using (stateSpace.OpenDataScope())
             using (stateSpace.GetBitmap(task.AvoidStatesKey, out var avoidStates))
@@ -225,8 +225,8 @@ namespace Pelrifen.ModelChecking
             {
                 // These are two full-size working bitsets that the helper uses alongside the
                 // result set.
-                stateSpace.AllocateData("SMax1-RP", UnsafeBitSet.SizeOf(stateSpace.StateCount));
-                stateSpace.AllocateData("SMax1-RPP", UnsafeBitSet.SizeOf(stateSpace.StateCount));
+                stateSpace.AllocateData<byte>("SMax1-RP", UnsafeBitSet.SizeOf(stateSpace.StateCount));
+                stateSpace.AllocateData<byte>("SMax1-RPP", UnsafeBitSet.SizeOf(stateSpace.StateCount));
 
                 using (stateSpace.GetData(configuration.S1Key, out var s1Pointer))
                 using (stateSpace.GetData("SMax1-RP", out var rpPointer))

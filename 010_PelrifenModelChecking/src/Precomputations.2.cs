@@ -28,7 +28,7 @@ namespace Pelrifen.ModelChecking
 
       var configuration = new S1PrecomputationConfiguration(s1Key);
 
-      task.AddConfiguration<S1PrecomputationConfiguration>("S1", configuration);
+      task.AddConfiguration("S1", configuration);
 
       return configuration;
     }

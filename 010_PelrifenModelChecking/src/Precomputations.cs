@@ -28,7 +28,7 @@ namespace Pelrifen.ModelChecking
 
       var configuration = new S0PrecomputationConfiguration(s0Key);
 
-      task.AddConfiguration<S0PrecomputationConfiguration>("S0", configuration);
+      task.AddConfiguration("S0", configuration);
 
       return configuration;
     }
