@@ -3,7 +3,7 @@ using System;
 
 namespace Pelrifen.ModelChecking
 {
-    public static class StronglyConnectedComponents
+    public static partial class StronglyConnectedComponents
     {
         /// <summary>
         /// Holds where the components are stored, whether they are topologically sorted, and a
@@ -12,6 +12,11 @@ namespace Pelrifen.ModelChecking
         public sealed class StronglyConnectedComponentsConfiguration
         {
             public string SccStatesKey { get; }
+            /// <summary>
+            /// Key of the atomic proposition marking, by position in SCC order, the first state of
+            /// each component.
+            /// </summary>
+            public string SccStartIndicesKey => SccStatesKey + " start indices";
             public bool IsTopologicallySorted { get; internal set; }
             public bool ReportSccCount { get; }
 

@@ -121,7 +121,7 @@ namespace Pelrifen.ModelChecking
                                     newToOldArray[j] = i;
                                     // This is a CSR-style offset: state i owns transitions [k,
                                     // next state's offset).
-                                    targetStateArray[i] = (State)k;
+                                    targetStateArray[i] = new State(sourceStateArray[j].TransitionCount, k);
                                     if (sourceExitRatesArray != null)
                                     {
                                         targetExitRatesArray[i] = sourceExitRatesArray[j];
@@ -131,7 +131,7 @@ namespace Pelrifen.ModelChecking
                                         targetAtomicPropositionsArray[l][i] = sourceAtomicPropositionsArray[l][j];
                                     }
                                     for (long
-                                            m = (long)sourceStateArray[j], n = (long)sourceStateArray[j + 1L]; m < n; ++m)
+                                            m = sourceStateArray[j].TransitionIndex, n = m + sourceStateArray[j].TransitionCount; m < n; ++m)
                                     {
                                         // Each transition points at its first branch, and the next
                                         // transition's offset marks where its branches end.
@@ -157,10 +157,9 @@ namespace Pelrifen.ModelChecking
                                     }
                                     ++counter;
                                 }
-                                // Closing sentinels let the last state and the last transition
-                                // compute their ranges from entry [index + 1], as the source loop
-                                // above does.
-                                targetStateArray[stateSpace.StateCount] = (State)(stateSpace.TransitionCount);
+                                // The closing sentinel lets the last transition compute its
+                                // range from entry [index + 1], as the source loop above does;
+                                // states carry their own transition count.
                                 targetTransitionArray[stateSpace.TransitionCount] = (Transition)stateSpace.BranchCount;
                             }
                             // Measured after every source and target view has been released, so
@@ -178,7 +177,7 @@ namespace Pelrifen.ModelChecking
                             // the whole map.
                             for (long i = 0L; i < stateSpace.BranchCount; ++i)
                             {
-                                targetBranchArray[i] = (Branch)newToOldArray[(long)targetBranchArray[i]];
+                                targetBranchArray[i] = new Branch(newToOldArray[targetBranchArray[i].TargetStateIndex]);
                                 ++counter;
                             }
                             fixTime = stopwatch.Elapsed.TotalSeconds;
