@@ -236,7 +236,7 @@ public static partial class EndComponents
                                                         // Checked once per search root, not once per state
                                                         // visited.
                                                         operationState.CancellationToken.ThrowIfCancellationRequested();
-                                                        StrongConnect(i, ecNumbersHandle[i], ref ecCount, statesHandle, transitionsHandle, branchesHandle, ecNumbersHandle, tarjanDataHandle, s, ref tarjanIndex, subSccCounts);
+                                                        StrongConnect(i, ecNumbersHandle[i], ref ecCount, statesHandle, transitionsHandle, branchesHandle, ecNumbersHandle, tarjanDataHandle, s, ref tarjanIndex, subSccCounts, expectedRewardValues, boundRewardValues);
                                                     }
                                                 }
 
