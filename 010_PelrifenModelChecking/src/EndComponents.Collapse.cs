@@ -112,6 +112,27 @@ public static partial class EndComponents
     }
 
     /// <summary>
+    /// The state bitmaps that later stages read from a state space that replaces the current one:
+    /// the task's target and avoid states and the results of precomputations still registered.
+    /// </summary>
+    internal static string[] GetCarriedBitmapKeys(PropertyAnalysisTask task)
+    {
+        var keys = new List<string> { task.TargetStatesKey, task.AvoidStatesKey, Precomputations.GetS0Precomputation(task)?.S0Key, Precomputations.GetS1Precomputation(task)?.S1Key };
+        return keys.Where(key => key != null).Distinct().ToArray();
+    }
+
+    /// <summary>
+    /// Opens the bitmaps named by <paramref name="keys" />.
+    /// </summary>
+    internal static Disposer GetBitmaps(StateSpace.StateSpace stateSpace, string[] keys, out UnsafeBitSet[] bitmaps)
+    {
+        var disposers = new Disposer[keys.Length];
+        bitmaps = new UnsafeBitSet[keys.Length];
+        for (int k = 0; k < keys.Length; k++) disposers[k] = stateSpace.GetBitmap(keys[k], out bitmaps[k]);
+        return new Disposer(() => { foreach (var disposer in disposers) disposer.Dispose(); });
+    }
+
+    /// <summary>
     /// Builds a new state space with one state per end component found by
     /// <see cref="ComputeEndComponents" /> (state i is end component i, so the initial state stays
     /// state 0). Transitions that stay inside their end component (see
@@ -119,8 +140,8 @@ public static partial class EndComponents
     /// redirected to end components, with probabilities and rewards unchanged. Markovian states of
     /// time-bounded analyses keep all their transitions. An end component that had internal
     /// transitions gets a probability-1 self-loop when staying in it is a choice that matters
-    /// (minimum probabilities) or when it has no other transition. The task's target and avoid
-    /// bitmaps are carried over under the same keys. Returns null if the state space is too large.
+    /// (minimum probabilities) or when it has no other transition. The task's target, avoid and
+    /// precomputed bitmaps are carried over under the same keys. Returns null if the state space is too large.
     /// </summary>
     public unsafe static StateSpace.StateSpace CollapseEndComponents(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace, AnalysisDataSet dataSet, string statusFormat, LocationErrorHandler leh, OperationState operationState)
     {
@@ -135,8 +156,9 @@ public static partial class EndComponents
             var info = new EndComponentInfo[ecCount];
             var transitionOffsets = new long[ecCount];
             var branchOffsets = new long[ecCount];
-            var isTarget = new bool[ecCount];
-            var isAvoid = new bool[ecCount];
+            var bitmapKeys = GetCarriedBitmapKeys(task);
+            var bitmapValues = new bool[bitmapKeys.Length][];
+            for (int k = 0; k < bitmapKeys.Length; k++) bitmapValues[k] = new bool[ecCount];
             StateSpace.StateSpace result;
 
             double* expectedRewardValues = null;
@@ -149,8 +171,7 @@ public static partial class EndComponents
             using (stateSpace.GetRewardValues(out double*[] rewardValues))
             using (config.ExpectedRewardIndex != -1 ? stateSpace.GetRewardValues(config.ExpectedRewardIndex, out expectedRewardValues) : default(Disposer))
             using (config.BoundRewardIndex != -1 ? stateSpace.GetRewardValues(config.BoundRewardIndex, out boundRewardValues) : default(Disposer))
-            using (stateSpace.GetBitmap(task.TargetStatesKey, out UnsafeBitSet target))
-            using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
+            using (GetBitmaps(stateSpace, bitmapKeys, out UnsafeBitSet[] bitmaps))
             using (stateSpace.GetData<int>(config.EndComponentsKey, out int* ecNumbers))
             {
                 // Transitions kept verbatim: those of Markovian states in time-bounded analyses.
@@ -163,8 +184,8 @@ public static partial class EndComponents
                     ref var ecInfo = ref info[ec];
                     ecInfo.StateCount++;
                     ecInfo.ExitRate = ecInfo.StateCount == 1 && exitRates != null ? exitRates[s] : double.NaN;
-                    if (target != null && target[s]) isTarget[ec] = true;
-                    if (avoid != null && avoid[s]) isAvoid[ec] = true;
+                    for (int k = 0; k < bitmaps.Length; k++)
+                        if (bitmaps[k][s]) bitmapValues[k][ec] = true;
                     bool keepAll = KeepAll(s);
                     for (long t = states[s].TransitionIndex, tEnd = t + states[s].TransitionCount; t < tEnd; t++)
                     {
@@ -198,8 +219,7 @@ public static partial class EndComponents
                 result = new StateSpace.StateSpace(stateSpace.Folder, "end components collapsed", ecCount, stateSpace.HasExitRates, newTransitionCount, newBranchCount, stateSpace.RewardCount, stateSpace.UseRationalValues);
                 try
                 {
-                    if (task.TargetStatesKey != null) result.AllocateBitmap(task.TargetStatesKey, ecCount, true);
-                    if (task.AvoidStatesKey != null) result.AllocateBitmap(task.AvoidStatesKey, ecCount, true);
+                    foreach (var key in bitmapKeys) result.AllocateBitmap(key, ecCount, true);
 
                     using (result.GetStates(out State* newStates))
                     using (result.GetExitRates(out double* newExitRates))
@@ -207,15 +227,13 @@ public static partial class EndComponents
                     using (result.GetBranches(out Branch* newBranches))
                     using (result.GetProbabilities(out Rational* newRationalProbabilities, out double* newDoubleProbabilities))
                     using (result.GetRewardValues(out double*[] newRewardValues))
-                    using (result.GetBitmap(task.TargetStatesKey, out UnsafeBitSet newTarget))
-                    using (result.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet newAvoid))
+                    using (GetBitmaps(result, bitmapKeys, out UnsafeBitSet[] newBitmaps))
                     {
                         for (int ec = 0; ec < ecCount; ec++)
                         {
                             newStates[ec] = new State(info[ec].TransitionCount, transitionOffsets[ec]);
                             if (newExitRates != null) newExitRates[ec] = info[ec].ExitRate;
-                            if (newTarget != null) newTarget[ec] = isTarget[ec];
-                            if (newAvoid != null) newAvoid[ec] = isAvoid[ec];
+                            for (int k = 0; k < newBitmaps.Length; k++) newBitmaps[k][ec] = bitmapValues[k][ec];
                         }
 
                         // Pass 2: copy the kept transitions; the offsets serve as cursors.

@@ -6,7 +6,7 @@ namespace Pelrifen.ModelChecking;
 /// <summary>
 /// Provides facilities to compute or control essentiality metadata regarding states in models.
 /// </summary>
-public static class EssentialStates
+public static partial class EssentialStates
 {
     private const string Action = "essential states";
 
