@@ -115,7 +115,7 @@ namespace Pelrifen.ModelChecking
                     UnsafeBitSet targetBitmap = null;
                     // There is one slot per accessor. Slots 1 and 2 stay default when no key is
                     // given, and Dispose still visits them.
-                    this.disposers = new Disposer[6];
+                    this.disposers = new Disposer[8];
 
                     State* states;
                     this.disposers[0] = stateSpace.GetStates(out states);
@@ -135,8 +135,8 @@ namespace Pelrifen.ModelChecking
                     this.StateSpaceData = new StateSpaceData(
                             checked((UInt64)stateSpace.StateCount),
                             states,
-                            avoidBitmap == null ? null : avoidBitmap.Blocks,
-                            targetBitmap == null ? null : targetBitmap.Blocks,
+                            avoidBitmap == null ? null : BlocksOf(stateSpace, avoidBitmap, out this.disposers[6]),
+                            targetBitmap == null ? null : BlocksOf(stateSpace, targetBitmap, out this.disposers[7]),
                             checked((UInt64)stateSpace.TransitionCount),
                             transitions,
                             checked((UInt64)stateSpace.BranchCount),
@@ -144,6 +144,17 @@ namespace Pelrifen.ModelChecking
                             stateSpace.UseRationalValues ? rationalProbabilities : (void*)preprocessedProbabilities,
                             stateSpace.UseRationalValues);
                 }
+            }
+
+            /// <summary>
+            /// UnsafeBitSet keeps its blocks private, so native code gets a copy of the bitmap in
+            /// temporary state space data, released with the other accessors (slots 6 and 7).
+            /// </summary>
+            private static unsafe UInt64* BlocksOf(StateSpace.StateSpace stateSpace, UnsafeBitSet bitmap, out Disposer disposer)
+            {
+                disposer = stateSpace.GetTemporaryData<UInt64>(Math.Max((stateSpace.StateCount + 63) / 64, 1), out UInt64* blocks, true);
+                bitmap.CopyTo(new UnsafeBitSet((byte*)blocks, stateSpace.StateCount), 0, stateSpace.StateCount);
+                return blocks;
             }
 
             /// <summary>
