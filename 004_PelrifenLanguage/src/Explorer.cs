@@ -528,9 +528,9 @@ namespace Pelrifen.Language
                 };
 
             CommentedExpression rate = null;
-            // For Markov automata every action edge carries rate 1, so that the Rate construct can
+            // In CTMC and CTMDP every action edge carries rate 1, so that the Rate construct can
             // tell "no explicit rate" apart from a nested rate.
-            if (this.modelType == ModelType.MarkovAutomaton)
+            if (this.modelType == ModelType.CTMC || this.modelType == ModelType.CTMDP)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }
@@ -630,7 +630,7 @@ namespace Pelrifen.Language
                 };
 
             CommentedExpression rate = null;
-            if (this.modelType == ModelType.MarkovAutomaton)
+            if (this.modelType == ModelType.CTMC || this.modelType == ModelType.CTMDP)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }
@@ -1422,7 +1422,7 @@ namespace Pelrifen.Language
                 };
 
             CommentedExpression rate = null;
-            if (this.modelType == ModelType.MarkovAutomaton)
+            if (this.modelType == ModelType.CTMC || this.modelType == ModelType.CTMDP)
             {
                 rate = new CommentedExpression(new NumericValue(new Rational(1), element.Location), null);
             }
