@@ -1,0 +1,75 @@
+using Pelrifen.Automaton;
+using Pelrifen.Language;
+using Pelrifen.Modularity;
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class LanguageTests
+{
+	public const string Model = @"action go, done;
+int(0..2) x = 0;
+property Reach = Pmax(<> (x == 2));
+
+process Coin() {
+  go palt {
+    :1: {= x = 1 =}
+    :3: {= x = 2 =}
+  };
+  done
+}
+
+process Timer() {
+  clock c;
+  invariant(c <= 2) when(c >= 1) go;
+  done
+}
+
+par {
+:: Coin()
+:: Timer()
+}
+";
+
+	[Fact]
+	public void ModelConvertsToAutomataNetwork()
+	{
+		var errors = new Errors();
+		var network = ((NSHAModel)TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "coin.pelrifen", Model, errors)).AutomataNetwork;
+		Assert.Empty(errors.Real);
+		Assert.Equal(ModelType.PTA, network.ModelType);
+		Assert.Equal(new[] { "Coin", "Timer" }, network.AutomataComposition.Automata.Select(a => a.Automaton.Name));
+		var coin = network.AutomataComposition.Automata[0].Automaton;
+		var go = coin.Locations.SelectMany(l => l.Edges).Single(e => e.Label.Name == "go");
+		Assert.Equal(2, go.Destinations.Length);
+		Assert.Equal("Reach", network.Properties.Single().Name);
+		Assert.Contains(network.AutomataComposition.Automata[1].Automaton.Variables, v => v.Type is Pelrifen.Expressions.ClockType);
+	}
+
+	[Fact]
+	public void FormattedModelParsesAgain()
+	{
+		TestSetup.Initialize();
+		var formalism = Components.GetRequired<IInputFormalism>(PelrifenComponents.PelrifenInputFormalism);
+		var errors = new Errors();
+		var document = formalism.LoadDocument(new[] { new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Model)) }, new[] { "coin.pelrifen" }, TestSetup.NewState(), errors);
+		var model = (PelrifenModel)document.Parse(TestSetup.NewState(), errors);
+		var text = TestSetup.Text(model.ToDocument("again.pelrifen", TestSetup.NewState(), errors));
+		Assert.Contains("palt", text);
+		var again = (NSHAModel)TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "again.pelrifen", text, errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(2, again.AutomataNetwork.AutomataComposition.Automata.Length);
+	}
+
+	[Theory]
+	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= y = 1 =}\n}\n\nA()\n", 5, "undefined symbol \"y\"")]
+	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= x = 1\n}\n\nA()\n", 6, "Expected \"=}\"")]
+	public void ErrorsAreReportedAtTheirLine(string text, int line, string message)
+	{
+		var errors = new Errors();
+		Assert.Null(TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "bad.pelrifen", text, errors));
+		var error = errors.Real.First();
+		Assert.Contains(message, error.Message);
+		Assert.Equal(line, ((ITextLocation)error.Location).StartLine);
+	}
+}
