@@ -406,13 +406,22 @@ namespace Pelrifen.Simulation
             if (isNonProbabilistic)
             {
                 if (this.DetectCycle(ref previousState, ref previousZone, ref newState, ref newZone))
-                {
                     newStatePredicates |= StatePredicates.CycleDetected;
-                    return;
-                }
             }
             else if (this.maxCycleLength > 1)
                 cs.cycleStateZones.Clear();
+
+            bool done = true;
+            for (int i = 0; i < this.propertyEvaluators.Length; i++)
+            {
+                if (!this.propertyEvaluators[i].IsDone)
+                {
+                    this.propertyEvaluators[i].OnJump(ref newState, ref newZone, newStatePredicates);
+                    if (!this.propertyEvaluators[i].IsDone)
+                        done = false;
+                }
+            }
+            this.CurrentState.IsDone = done;
         }
 
         /// <summary>
@@ -443,13 +452,13 @@ namespace Pelrifen.Simulation
                 return false;
             // With zones, a cycle needs the same discrete state and an earlier zone that is a
             // superset of the new zone. Equal discrete states with a growing zone are not a cycle.
-            bool result = previousState.Equals(ref newState) && (previousZone.CompareTo(ref newZone) & DifferenceBoundMatrix.RelationshipBits.IsSuperset) == DifferenceBoundMatrix.RelationshipBits.IsSuperset;
+            bool result = previousState.Equals(ref newState) && (previousZone.CompareTo(ref newZone) & PartialOrdering.Subset) == 0;
             if (!result && maxCycleLength > 1)
             {
                 RunState<T> cs = this.CurrentState;
                 foreach (Tuple<T, DifferenceBoundMatrix> s in cs.cycleStateZones)
                     if (s.Item1.Equals(ref newState))
-                        if ((s.Item2.CompareTo(ref newZone) & DifferenceBoundMatrix.RelationshipBits.IsSuperset) == DifferenceBoundMatrix.RelationshipBits.IsSuperset)
+                        if ((s.Item2.CompareTo(ref newZone) & PartialOrdering.Subset) == 0)
                         {
                             result = true;
                             break;

@@ -25,6 +25,18 @@ sealed class StrategyTraceStreamObserver<T> : StrategyObserver<T> where T : stru
         writer = new BinaryWriter(stream, Encoding.Unicode, true);
     }
 
+    /// <summary>
+    /// Each decision is one entry: marker byte 1, the state, then the label of the chosen
+    /// transition (StrategyFile reads them back).
+    /// </summary>
+    public override void OnDecision(ref T state, Synchronisation transition, bool isNonProbabilisticDecision = true, double[]? continuousState = null)
+    {
+        writer.Write((byte)1);
+        state.Serialize(writer);
+        writer.Write(ReferenceEquals(transition, Synchronisation.Delay) ? "𝛿" : (network.EdgeLabels[transition.Label] ?? "τ"));
+        count++;
+    }
+
     public override void Dispose()
     {
         // Closes the stream with a marker byte 2 followed by the entry count as an 8-byte long.
