@@ -180,9 +180,9 @@ namespace Pelrifen.Xsadf
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:
-                        return new MaximumExpectedValue(one, RewardAccumulations.Action, anyScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MaximumExpectedValue(one, RewardAccumulations.Steps, anyScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     case ModelCheckingTypes.Min:
-                        return new MinimumExpectedValue(one, RewardAccumulations.Action, anyScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MinimumExpectedValue(one, RewardAccumulations.Steps, anyScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     default:
                         throw new InvalidOperationException();
                 }
@@ -286,9 +286,9 @@ namespace Pelrifen.Xsadf
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:
-                        return new MaximumExpectedValue(one, RewardAccumulations.Action, selScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MaximumExpectedValue(one, RewardAccumulations.Steps, selScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     case ModelCheckingTypes.Min:
-                        return new MinimumExpectedValue(one, RewardAccumulations.Action, selScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MinimumExpectedValue(one, RewardAccumulations.Steps, selScenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     default:
                         throw new InvalidOperationException();
                 }
@@ -402,9 +402,9 @@ namespace Pelrifen.Xsadf
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:
-                        return new MaximumExpectedValue(one, RewardAccumulations.Action, selSubscenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MaximumExpectedValue(one, RewardAccumulations.Steps, selSubscenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     case ModelCheckingTypes.Min:
-                        return new MinimumExpectedValue(one, RewardAccumulations.Action, selSubscenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MinimumExpectedValue(one, RewardAccumulations.Steps, selSubscenario, null, null, new ExpectedValue.RewardInstant[] { }, Location);
                     default:
                         throw new InvalidOperationException();
                 }
@@ -537,9 +537,9 @@ namespace Pelrifen.Xsadf
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:
-                        return new MaximumExpectedValue(var, RewardAccumulations.Action, null, null, bound, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MaximumExpectedValue(var, RewardAccumulations.Steps, null, null, bound, new ExpectedValue.RewardInstant[] { }, Location);
                     case ModelCheckingTypes.Min:
-                        return new MinimumExpectedValue(var, RewardAccumulations.Action, null, null, bound, new ExpectedValue.RewardInstant[] { }, Location);
+                        return new MinimumExpectedValue(var, RewardAccumulations.Steps, null, null, bound, new ExpectedValue.RewardInstant[] { }, Location);
                     default:
                         throw new InvalidOperationException();
                 }

@@ -114,7 +114,7 @@ namespace Pelrifen.Xsadf
                     // Each destination sets the variable to the id of its target's sub-scenario;
                     // that sub-scenario must be a key in subScenarioIds.
                     Assignment assignment = new Assignment(new VariableReference(symbol, Location), new NumericValue(subScenarioIds[t.Destination.SubScenario], t.Location), 0, Location);
-                        dcs[i] = new Destination(t.Destination.GenerateLocation(label, symbol, subScenarioIds, locations), new CommentedExpression(new NumericValue(t.Weight / totalWeight, t.Location)), new [] { assignment }, t.Location);
+                        dcs[i] = new Destination(t.Destination.GenerateLocation(label, symbol, subScenarioIds, locations), new CommentedExpression(new NumericValue((Rational)(t.Weight / totalWeight), t.Location)), new [] { assignment }, t.Location);
                 }
                 // Each group of transitions becomes one probabilistic edge with the given label
                 // and an always-true guard.

@@ -73,7 +73,7 @@ namespace Pelrifen.Xsadf
             OperationState[] bind = operationState.Bind(2);
             try
             {
-                IModelConversion xsadfConversion = (IModelConversion)Components.Instance.GetRequired(XsadfComponents.XsadfToNSTAConversion);
+                IModelConversion xsadfConversion = Components.GetRequired<IModelConversion>(XsadfComponents.XsadfToNSTAConversion);
                 IParameterObject xsadfConversionParameters = xsadfConversion.GetDefaultConversionParameters();
                 IModel[] xsadfModels = xsadfConversion.ConvertChecked(xsadfConversionParameters, model, bind[1], errors);
                 // The conversion signals failure with null; the errors have already been reported

@@ -127,6 +127,30 @@ namespace Pelrifen.Xsadf
             return model;
         }
 
+        protected override IModel RemoveProperties(Predicate<IProperty> removeProperty)
+        {
+            return RemoveProperties(Properties.Where(p => removeProperty(p)).ToList());
+        }
+
+        public override IEnumerable<IExperimentParameter> GetBindingParameters()
+        {
+            return Enumerable.Empty<IExperimentParameter>();
+        }
+
+        /// <summary>
+        /// Runs the xSADF to NSTA conversion; the model has no parameters, so the binding only
+        /// joins the tags when it is not empty.
+        /// </summary>
+        protected override IModel ToAutomataNetwork(IExperiment binding, OperationState operationState, IErrorHandler errors)
+        {
+            var conversion = Components.GetRequired<IModelConversion>(XsadfComponents.XsadfToNSTAConversion);
+            IModel[] converted = conversion.ConvertChecked(conversion.GetDefaultConversionParameters(), this, operationState, errors);
+            if (converted == null)
+                return null;
+            var nshaModel = (Automaton.NSHAModel)converted[0];
+            return binding.Count == 0 ? nshaModel : new Automaton.NSHAModel(nshaModel.AutomataNetwork, nshaModel.Document, nshaModel.OriginalDocument, nshaModel.Restrictions, nshaModel.Tags.Append(binding));
+        }
+
         #region Add elements
 
         public void AddKernel(Kernel kernel)

@@ -264,14 +264,14 @@ namespace Pelrifen.Xsadf
 
             // Resets the kernel clock to 0 on every edge that enters a new phase, so that elapsed
             // time is measured from that phase's start.
-            var enforceTimeProgress = new Assignment(clockVar, new NumericValue(0, kernel.Location), assignmentOperator: 0, location: kernel.Location);
-            var resetExecTimeAssign = new Assignment(execTimeVar, new NumericValue(0, kernel.Location), assignmentOperator: 0, location: kernel.Location);
+            var enforceTimeProgress = new Assignment(clockVar, new NumericValue(0, kernel.Location), index: 0, location: kernel.Location);
+            var resetExecTimeAssign = new Assignment(execTimeVar, new NumericValue(0, kernel.Location), index: 0, location: kernel.Location);
 
             // Cost rate assignment used in idle and waiting states
             var idleCostAssign = new[]
             {
-                    new Assignment(costVar, new NumericValue(kernel.Idle.CostRate, kernel.Location),
-                        assignmentOperator: 0, location: kernel.Location),
+                    new Assignment(costVar, new NumericValue((Rational)kernel.Idle.CostRate, kernel.Location),
+                        index: 0, location: kernel.Location),
             };
 
             var locations = new List<Location>();
@@ -307,9 +307,9 @@ namespace Pelrifen.Xsadf
                     // Tail drops the head token, which KernelInitToWaiting has already matched
                     // against this scenario's token id.
                     var tailCall = new FunctionCall(conversionData.ChannelDataStructure.TailFunction, new[] { channelReference }, scenario.Location);
-                    costAssignments.Add(new Assignment(channelReference, tailCall, location: scenario.Location));
+                    costAssignments.Add(new Assignment(channelReference, tailCall, index: 0, location: scenario.Location));
                 }
-                costAssignments.Add(new Assignment(costVar, new NumericValue(costRate, scenario.Location), location: scenario.Location));
+                costAssignments.Add(new Assignment(costVar, new NumericValue((Rational)costRate, scenario.Location), index: 0, location: scenario.Location));
 
                 var initDestinations = new[]
                 {
@@ -352,7 +352,7 @@ namespace Pelrifen.Xsadf
                     // destination gets the shared clock reset plus only its own execution time.
                     var execTimeAssign = new Assignment(execTimeVar, execTime.Item1, 0, scenario.Location);
                     costAssignments.Add(execTimeAssign);
-                    processDestinations.Add(new Destination(processingLocation, new CommentedExpression(new NumericValue(execTime.Item2 / totalProb, scenario.Location)), costAssignments.ToArray(), scenario.Location));
+                    processDestinations.Add(new Destination(processingLocation, new CommentedExpression(new NumericValue((Rational)(execTime.Item2 / totalProb), scenario.Location)), costAssignments.ToArray(), scenario.Location));
                     costAssignments.Remove(execTimeAssign);
                 }
 
@@ -384,7 +384,7 @@ namespace Pelrifen.Xsadf
                     costRate += kvp.Value.Item1 * kvp.Value.Item2;
                     var channelReference = new VariableReference(kvp.Key.GetVariable(conversionData.ChannelDataStructure), kvp.Key.Location);
                     var channelAdd = new Addition(channelReference, new NumericValue(kvp.Value.Item1, scenario.Location), scenario.Location);
-                    costAssignments.Add(new Assignment(channelReference, channelAdd, location: scenario.Location));
+                    costAssignments.Add(new Assignment(channelReference, channelAdd, index: 0, location: scenario.Location));
                 }
 
                 // Consumption is applied only on completion. Readiness to start was checked by the
@@ -394,13 +394,13 @@ namespace Pelrifen.Xsadf
                     costRate += kvp.Value.Item1 * kvp.Value.Item2;
                     var channelReference = new VariableReference(kvp.Key.GetVariable(conversionData.ChannelDataStructure), kvp.Key.Location);
                     Expression channelSub = new Subtraction(channelReference, new NumericValue(kvp.Value.Item1, scenario.Location), scenario.Location);
-                    costAssignments.Add(new Assignment(channelReference, channelSub, assignmentOperator: 0, location: scenario.Location));
+                    costAssignments.Add(new Assignment(channelReference, channelSub, index: 0, location: scenario.Location));
                 }
 
                 // Unlike the idle-to-waiting edge, which sets the cost variable, this one adds the
                 // production and consumption cost to it.
-                var costSum = new Addition(costVar, new NumericValue(costRate, scenario.Location), scenario.Location);
-                costAssignments.Add(new Assignment(costVar, costSum, assignmentOperator: 0, location: scenario.Location));
+                var costSum = new Addition(costVar, new NumericValue((Rational)costRate, scenario.Location), scenario.Location);
+                costAssignments.Add(new Assignment(costVar, costSum, index: 0, location: scenario.Location));
 
                 // The completion variable records this scenario's per-kernel id. It is written
                 // only when scenario completion is analysed.
@@ -417,8 +417,8 @@ namespace Pelrifen.Xsadf
                 // The cost rate that applies while the kernel stays in the processing location.
                 var finalCost = new[]
                 {
-                    new Assignment(costVar, new NumericValue(scenario.CostRate, scenario.Location),
-                        assignmentOperator: 0, location: scenario.Location)
+                    new Assignment(costVar, new NumericValue((Rational)scenario.CostRate, scenario.Location),
+                        index: 0, location: scenario.Location)
                 };
                 processingLocation.Finalize(new CommentedExpression(guard), finalCost, new[] { cycleEdge });
             }
@@ -548,17 +548,17 @@ namespace Pelrifen.Xsadf
             var execTimeVar = new VariableReference(detector.ExecutionTime, detector.Location);
             var currentSubScenarioVar = new VariableReference(detector.CurrentSubScenario, detector.Location);
 
-            var enforceTimeProgress = new Assignment(clockVar, new NumericValue(0, detector.Location), assignmentOperator: 0, location: detector.Location);
-            var resetExecTimeAssign = new Assignment(execTimeVar, new NumericValue(0, detector.Location), assignmentOperator: 0, location: detector.Location);
+            var enforceTimeProgress = new Assignment(clockVar, new NumericValue(0, detector.Location), index: 0, location: detector.Location);
+            var resetExecTimeAssign = new Assignment(execTimeVar, new NumericValue(0, detector.Location), index: 0, location: detector.Location);
             // -1 marks that no subscenario is pending. It matches no subscenario id, because those
             // start at 1.
-            var noSubscenarioAssign = new Assignment(currentSubScenarioVar, new NumericValue(-1, detector.Location), assignmentOperator: 0, location: detector.Location);
+            var noSubscenarioAssign = new Assignment(currentSubScenarioVar, new NumericValue(-1, detector.Location), index: 0, location: detector.Location);
 
             // Cost rate assignment used in idle and waiting states
             var idleCostAssign = new[]
             {
-                    new Assignment(costVar, new NumericValue(detector.Idle.CostRate, detector.Location),
-                        assignmentOperator: 0, location: detector.Location),
+                    new Assignment(costVar, new NumericValue((Rational)detector.Idle.CostRate, detector.Location),
+                        index: 0, location: detector.Location),
             };
 
             var locations = new List<Location>();
@@ -588,9 +588,9 @@ namespace Pelrifen.Xsadf
                     costRate += kvp.Value.Item2;
                     var channelReference = new VariableReference(kvp.Key.GetVariable(conversionData.ChannelDataStructure), kvp.Key.Location);
                     var tailCall = new FunctionCall(conversionData.ChannelDataStructure.TailFunction, new[] { channelReference }, scenario.Location);
-                    costAssignments.Add(new Assignment(channelReference, tailCall, location: scenario.Location));
+                    costAssignments.Add(new Assignment(channelReference, tailCall, index: 0, location: scenario.Location));
                 }
-                costAssignments.Add(new Assignment(costVar, new NumericValue(costRate, scenario.Location), location: scenario.Location));
+                costAssignments.Add(new Assignment(costVar, new NumericValue((Rational)costRate, scenario.Location), index: 0, location: scenario.Location));
 
                 var initDestinations = new[]
                 {
@@ -637,7 +637,7 @@ namespace Pelrifen.Xsadf
                     {
                         var execTimeAssign = new Assignment(execTimeVar, execTime.Item1, 0, scenario.Location);
                         costAssignments.Add(execTimeAssign);
-                        processDestinations.Add(new Destination(processingLocation, new CommentedExpression(new NumericValue(execTime.Item2 / totalProb, subscenario.Location)),
+                        processDestinations.Add(new Destination(processingLocation, new CommentedExpression(new NumericValue((Rational)(execTime.Item2 / totalProb), subscenario.Location)),
                             costAssignments.ToArray(), subscenario.Location));
                         costAssignments.Remove(execTimeAssign);
                     }
@@ -675,7 +675,7 @@ namespace Pelrifen.Xsadf
                         costRate += kvp.Value.Item1 * kvp.Value.Item2;
                         var channelReference = new VariableReference(kvp.Key.GetVariable(conversionData.ChannelDataStructure), kvp.Key.Location);
                         var channelAdd = new Addition(channelReference, new NumericValue(kvp.Value.Item1, subscenario.Location), subscenario.Location);
-                        costAssignments.Add(new Assignment(channelReference, channelAdd, location: subscenario.Location));
+                        costAssignments.Add(new Assignment(channelReference, channelAdd, index: 0, location: subscenario.Location));
                     }
 
                     // Control output appends Item1 copies of token Item2, using its global token
@@ -689,10 +689,10 @@ namespace Pelrifen.Xsadf
                             new Expression[] { channelReference, new NumericValue(conversionData.ControlTokenIds[kvp.Value.Item2], subscenario.Location), new NumericValue(kvp.Value.Item1, subscenario.Location) }, subscenario.Location);
 
                         if (channelChange != null)
-                            costAssignments.Add(new Assignment(channelReference, channelChange, location: subscenario.Location));
+                            costAssignments.Add(new Assignment(channelReference, channelChange, index: 0, location: subscenario.Location));
                     }
 
-                    costAssignments.Add(new Assignment(costVar, new NumericValue(costRate, subscenario.Location), location: subscenario.Location));
+                    costAssignments.Add(new Assignment(costVar, new NumericValue((Rational)costRate, subscenario.Location), index: 0, location: subscenario.Location));
 
                     // Scenario completion writes the per-detector scenario id. Subscenario
                     // completion below writes the subscenario id.
@@ -714,8 +714,8 @@ namespace Pelrifen.Xsadf
                     
                     var finalCost = new[]
                     {
-                        new Assignment(costVar, new NumericValue(subscenario.CostRate, subscenario.Location),
-                            assignmentOperator: 0, location: subscenario.Location)
+                        new Assignment(costVar, new NumericValue((Rational)subscenario.CostRate, subscenario.Location),
+                            index: 0, location: subscenario.Location)
                     };
                     processingLocation.Finalize(new CommentedExpression(guard), finalCost, new[] { cycleEdge });
                     costAssignments.Clear();
