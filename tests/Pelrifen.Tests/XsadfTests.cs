@@ -1,0 +1,58 @@
+using Pelrifen.Automaton;
+using Pelrifen.Xsadf;
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class XsadfTests
+{
+	const string TwoProcesses = @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<sdf3 type=""sadf"" version=""1.0"">
+  <sadf name=""two"">
+    <structure>
+      <kernel name=""A""/>
+      <kernel name=""B""/>
+      <channel name=""c"" type=""data"" source=""A"" destination=""B""/>
+    </structure>
+    <properties>
+      <kernel_properties kernel=""A"" cost_rate=""1"">
+        <scenario name=""s"" cost_rate=""2"">
+          <profile execution_time=""det(2)""/>
+          <produce channel=""c"" tokens=""1""/>
+        </scenario>
+      </kernel_properties>
+      <kernel_properties kernel=""B"">
+        <scenario name=""s"">
+          <profile execution_time=""3"" weight=""1""/>
+          <profile execution_time=""4"" weight=""3""/>
+          <consume channel=""c"" tokens=""1""/>
+        </scenario>
+      </kernel_properties>
+      <channel_properties channel=""c"" number_of_initial_tokens=""0"" buffer_size=""2""/>
+    </properties>
+    <model_checking>
+      <firing_prob name=""bFires"" type=""max"" process=""B"" time_bound=""10""/>
+    </model_checking>
+  </sadf>
+</sdf3>";
+
+	[Fact]
+	public void TwoProcessesConvertToAutomata()
+	{
+		var errors = new Errors();
+		var model = (NSHAModel)TestSetup.Load(XsadfComponents.XsadfInputToolchain, "two.xsadf", TwoProcesses, errors);
+		Assert.Empty(errors.Real);
+		var network = model.AutomataNetwork;
+		Assert.Equal(new[] { "A", "B" }, network.AutomataComposition.Automata.Select(a => a.Automaton.Name));
+		Assert.Contains(network.GlobalVariables, v => v.Name == "c");
+		Assert.All(network.Properties, p => Assert.Equal("bFires", p.Name));
+	}
+
+	[Fact]
+	public void SchemaViolationIsReported()
+	{
+		var errors = new Errors();
+		Assert.Null(TestSetup.Load(XsadfComponents.XsadfInputToolchain, "bad.xsadf", TwoProcesses.Replace("<kernel name=\"B\"/>", "<kernel nom=\"B\"/>"), errors));
+		Assert.Contains(errors.Real, e => e.Message.Contains("name"));
+	}
+}
