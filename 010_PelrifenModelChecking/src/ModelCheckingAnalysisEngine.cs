@@ -271,7 +271,8 @@ namespace Pelrifen.ModelChecking
             if (parameters.SchedulerId != null) {
                 if (parameters.UseDistributedSchedulers) {
                     // Compute projections in canonical order
-                    projections = AutomatonStateProjections.Create(model.AutomataNetwork, false, false, false);
+                    var stateProjections = StateProjections.Create(model.AutomataNetwork, false, false);
+                    projections = stateProjections.AutomataProjections.Select((automata, p) => new StateProjection(automata.Contains, stateProjections.VariableProjections[p].Contains)).ToArray();
                     // Projection 0 is left out, so component i maps to projection i + 1. For
                     // example, 4 projections give [1, 2, 3]. The loop below relies on the same
                     // offset when it reads projections[i + 1] for automaton i.
@@ -461,7 +462,7 @@ namespace Pelrifen.ModelChecking
             }
             
             // Compile the model
-            var config = new ExplorationConfiguration(ExplorationSamplingType.Uniform, ExplorationTimeType.None, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
+            var config = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.None, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
             try {
                 // The indices stored in expressionsInfo and in the property infos are positions in
                 // this expressions array, so it must be passed unchanged and in this order.
