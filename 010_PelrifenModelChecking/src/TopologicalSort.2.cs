@@ -200,6 +200,21 @@ namespace Pelrifen.ModelChecking
                         totalTime = stopwatch.Elapsed.TotalSeconds;
                     }
                 }
+                // Target, avoid and precomputed bitmaps that are not atomic propositions are
+                // state data, so they are carried over in the sorted order too.
+                foreach (var key in EndComponents.GetCarriedBitmapKeys(task).Except(stateSpace.GetAtomicPropositionKeys()))
+                {
+                    sortedStateSpace.AllocateBitmap(key, stateSpace.StateCount, true);
+                    using (stateSpace.GetBitmap(key, out UnsafeBitSet sourceBitmap))
+                    using (sortedStateSpace.GetBitmap(key, out UnsafeBitSet targetBitmap))
+                    using (stateSpace.GetData<long>(config.SccStatesKey, out long* order))
+                    {
+                        for (long i = 0L; i < stateSpace.StateCount; ++i)
+                        {
+                            targetBitmap[i] = sourceBitmap[order[i]];
+                        }
+                    }
+                }
                 stopwatch.Stop();
 
                 operationState.Status = String.Format(statusFormat, "topological sort (done)");
