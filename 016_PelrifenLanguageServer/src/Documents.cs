@@ -120,8 +120,8 @@ public partial class Documents
         return new Range( new Position(0,0) , new Position(0,0));
     }
 
-    private static readonly string LeftCurly = Token.TypeToString(TokenType.OpenCurlyBracket);
-    private static readonly string RightCurly = Token.TypeToString(TokenType.CloseCurlyBracket);
+    private static readonly string LeftCurly = Token.TypeToString(TokenType.LeftCurly);
+    private static readonly string RightCurly = Token.TypeToString(TokenType.RightCurly);
     private static readonly string Colon = Token.TypeToString(TokenType.Colon);
 
     public SemanticTokensHandler.IdentifierType GetType(Range range, DocumentUri documentUri)

@@ -524,13 +524,13 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                 var isDelimiter = unknownType switch
                 {
                     UnknownType.VariableDeclaration =>
-                        previous.PelrifenType == PelrifenTokenType.BipartiteOperator || previous.Type == TokenType.Colon,
-                    UnknownType.FunctionType => previous.PelrifenType == PelrifenTokenType.FunctionKeyword,
+                        previous.PelrifenType == PelrifenTokenType.DoubleColon || previous.Type == TokenType.Colon,
+                    UnknownType.FunctionType => previous.PelrifenType == PelrifenTokenType.Function,
                     UnknownType.DatatypeMember or UnknownType.DatatypeMemberType =>
                         previous.Type == TokenType.Colon || previous.Type == TokenType.Comma,
                     UnknownType.FunctionParameter or UnknownType.ProcessParameter =>
-                        previous.Type == TokenType.OpenParenthesis || previous.Type == TokenType.Comma,
-                    UnknownType.Relabeling => previous.PelrifenType == PelrifenTokenType.SemiColon,
+                        previous.Type == TokenType.LeftBrace || previous.Type == TokenType.Comma,
+                    UnknownType.Relabeling => previous.PelrifenType == PelrifenTokenType.Semicolon,
                     _ => throw new ArgumentOutOfRangeException()
                 };
 
@@ -633,71 +633,71 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                         builder.Push(token.Location, semanticToken.Item1);
                     }
                     continue;
-                case TokenType.Operator:
+                case TokenType.Other:
                     switch (token.PelrifenType)
                     {
                         // Operators whose kind is unknown are left uncoloured.
-                        case PelrifenTokenType.Unknown:
+                        case PelrifenTokenType.None:
                             break;
-                        case PelrifenTokenType.InfixProbOperator:
-                        case PelrifenTokenType.ExponentialOperator:
-                        case PelrifenTokenType.MinusOperator:
-                        case PelrifenTokenType.PlusOperator:
-                        case PelrifenTokenType.SynchronisationOperator:
-                            builder.Push(token.Location, SemanticTokenType.Type);
-                            break;
-                        case PelrifenTokenType.OrOperator:
-                        case PelrifenTokenType.AndOperator:
-                        case PelrifenTokenType.GreaterOrEqualOperator:
-                        case PelrifenTokenType.GreaterOperator:
-                        case PelrifenTokenType.IfOperator:
-                        case PelrifenTokenType.LeftMappingOperator:
-                        case PelrifenTokenType.LessOrEqualOperator:
-                        case PelrifenTokenType.LessOperator:
-                        case PelrifenTokenType.NotOperator:
-                        case PelrifenTokenType.NotEqualOperator:
-                        case PelrifenTokenType.RightMappingOperator:
-                        case PelrifenTokenType.ElseOperator:
-                        case PelrifenTokenType.StopOperator:
-                        case PelrifenTokenType.DotOperator:
-                        case PelrifenTokenType.CommaOperator:
-                        case PelrifenTokenType.ConstOperator:
-                        case PelrifenTokenType.DatatypeOperator:
-                        case PelrifenTokenType.EqualOperator:
-                        case PelrifenTokenType.EventuallyOperator:
-                        case PelrifenTokenType.DistributionOperator:
-                        case PelrifenTokenType.HideOperator:
-                        case PelrifenTokenType.HypothesisTestOperator:
-                        case PelrifenTokenType.InvariantlyOperator:
-                        case PelrifenTokenType.MonitorOperator:
-                        case PelrifenTokenType.ParallelismOperator:
-                        case PelrifenTokenType.ProbabilityOperator:
-                        case PelrifenTokenType.ProcessOperator:
-                        case PelrifenTokenType.QuestionOperator:
-                        case PelrifenTokenType.VariableOperator:
-                        case PelrifenTokenType.RelabelOperator:
-                        case PelrifenTokenType.SemiColon:
-                        case PelrifenTokenType.VisibilizeOperator:
-                        case PelrifenTokenType.WeightedAverageOperator:
-                        case PelrifenTokenType.WhileOperator:
-                        case PelrifenTokenType.FunctionKeyword:
+                        case PelrifenTokenType.Abort:
+                        case PelrifenTokenType.Action:
+                        case PelrifenTokenType.Alt:
+                        case PelrifenTokenType.Binary:
+                        case PelrifenTokenType.Boolean:
+                        case PelrifenTokenType.Broadcast:
+                        case PelrifenTokenType.By:
+                        case PelrifenTokenType.Catch:
+                        case PelrifenTokenType.Clock:
+                        case PelrifenTokenType.Const:
+                        case PelrifenTokenType.Constrain:
+                        case PelrifenTokenType.Delay:
+                        case PelrifenTokenType.Do:
+                        case PelrifenTokenType.Exception:
+                        case PelrifenTokenType.Expression:
+                        case PelrifenTokenType.Extend:
+                        case PelrifenTokenType.Function:
+                        case PelrifenTokenType.Hide:
+                        case PelrifenTokenType.Impatient:
+                        case PelrifenTokenType.Integer:
+                        case PelrifenTokenType.Invariant:
+                        case PelrifenTokenType.Observable:
+                        case PelrifenTokenType.Option:
+                        case PelrifenTokenType.Palt:
+                        case PelrifenTokenType.Par:
+                        case PelrifenTokenType.Patient:
+                        case PelrifenTokenType.Process:
+                        case PelrifenTokenType.Property:
+                        case PelrifenTokenType.Rate:
+                        case PelrifenTokenType.Real:
+                        case PelrifenTokenType.Relabel:
+                        case PelrifenTokenType.Restrict:
+                        case PelrifenTokenType.Stop:
+                        case PelrifenTokenType.Struct:
+                        case PelrifenTokenType.Throw:
+                        case PelrifenTokenType.Transient:
+                        case PelrifenTokenType.Try:
+                        case PelrifenTokenType.Urgent:
+                        case PelrifenTokenType.Continuous:
+                        case PelrifenTokenType.When:
+                        case PelrifenTokenType.While:
+                        case PelrifenTokenType.With:
+                        case PelrifenTokenType.Semicolon:
                             builder.Push(token.Location, SemanticTokenType.Keyword);
                             break;
-                        case PelrifenTokenType.BipartiteOperator:
-                        case PelrifenTokenType.ImpliesOperator:
-                        case PelrifenTokenType.MinimumOperator:
-                        case PelrifenTokenType.MaximumOperator:
-                        case PelrifenTokenType.ModuloOperator:
-                        case PelrifenTokenType.MultiplyOperator:
-                        case PelrifenTokenType.PowerOperator:
-                        case PelrifenTokenType.OpenBraces:
-                        case PelrifenTokenType.OpenParenthesis:
-                        case PelrifenTokenType.OpenSquareBracket:
-                        case PelrifenTokenType.CloseParenthesis:
-                        case PelrifenTokenType.DivideOperator:
-                        case PelrifenTokenType.NaturalDivideOperator:
-                        case PelrifenTokenType.CloseBraces:
-                        case PelrifenTokenType.CloseSquareBracket:
+                        case PelrifenTokenType.DoubleDot:
+                        case PelrifenTokenType.DoubleColon:
+                        case PelrifenTokenType.LeftAssignmentBrace:
+                        case PelrifenTokenType.RightAssignmentBrace:
+                        case PelrifenTokenType.Assignment:
+                        case PelrifenTokenType.AssignPlus:
+                        case PelrifenTokenType.AssignMinus:
+                        case PelrifenTokenType.AssignMultiply:
+                        case PelrifenTokenType.AssignDivide:
+                        case PelrifenTokenType.AssignModulo:
+                        case PelrifenTokenType.AssignOr:
+                        case PelrifenTokenType.AssignAnd:
+                        case PelrifenTokenType.Increment:
+                        case PelrifenTokenType.Decrement:
                             builder.Push(token.Location, SemanticTokenType.Operator);
                             break;
                         // Any operator kind not listed here throws, so each new kind must be
@@ -706,78 +706,78 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                             throw new ArgumentOutOfRangeException();
                     }
                     continue;
-                case TokenType.NumberLiteral:
+                case TokenType.NumericValue:
                     builder.Push(token.Location, SemanticTokenType.Number);
                     continue;
-                case TokenType.StringLiteral:
+                case TokenType.StringValue:
                     builder.Push(token.Location, SemanticTokenType.String);
                     continue;
-                case TokenType.Boolean:
-                case TokenType.Infinity:
-                case TokenType.Concat:
-                case TokenType.Nondet:
-                case TokenType.Invariantly:
-                case TokenType.Eventually:
-                case TokenType.Prob:
-                case TokenType.Forall:
-                case TokenType.Some:
-                case TokenType.Trend:
-                case TokenType.Here:
-                case TokenType.Last:
-                case TokenType.Monitor:
-                case TokenType.Conceptualise:
+                case TokenType.True:
+                case TokenType.False:
+                case TokenType.Array:
+                case TokenType.Derivative:
+                case TokenType.EmptyOption:
+                case TokenType.Nondeterministic:
+                case TokenType.OptionValue:
                 case TokenType.If:
-                case TokenType.While:
-                case TokenType.Func:
-                case TokenType.Delay:
-                case TokenType.Stop:
-                case TokenType.Random:
+                case TokenType.Then:
+                case TokenType.Else:
+                case TokenType.ProbabilityMax:
+                case TokenType.ProbabilityMin:
+                case TokenType.SteadyStateMax:
+                case TokenType.SteadyStateMin:
+                case TokenType.ExpectedMax:
+                case TokenType.ExpectedMin:
+                case TokenType.Filter:
+                case TokenType.Release:
+                case TokenType.Until:
+                case TokenType.WeakUntil:
+                case TokenType.Eventually:
+                case TokenType.Always:
+                case TokenType.Exists:
+                case TokenType.ForAll:
+                case TokenType.StepAccumulation:
+                case TokenType.TimeAccumulation:
+                case TokenType.ExitAccumulation:
+                case TokenType.Initial:
+                case TokenType.Deadlock:
+                case TokenType.Timelock:
                     builder.Push(token.Location, SemanticTokenType.Keyword);
                     continue;
                 case TokenType.And:
                 case TokenType.Or:
                 case TokenType.Not:
-                case TokenType.Geq:
-                case TokenType.Leq:
-                case TokenType.Lt:
-                case TokenType.Neq:
+                case TokenType.GreaterOrEqual:
+                case TokenType.LessOrEqual:
+                case TokenType.Less:
+                case TokenType.Greater:
+                case TokenType.NotEqual:
                 case TokenType.Equal:
                 case TokenType.Implies:
-                case TokenType.Eq:
-                case TokenType.Mod:
-                case TokenType.Mul:
-                case TokenType.Div:
-                case TokenType.Pow:
-                case TokenType.IntDiv:
+                case TokenType.Modulo:
+                case TokenType.Multiply:
+                case TokenType.Divide:
                 case TokenType.Plus:
                 case TokenType.Minus:
-                case TokenType.BipartiteMapping:
-                case TokenType.LeftMapping:
-                case TokenType.RightMapping:
-                case TokenType.Assignment:
-                case TokenType.AsynchronousParallelism:
                 case TokenType.Comma:
-                case TokenType.QuotedIdentifier:
                 case TokenType.Colon:
-                case TokenType.DoubleDot:
-                case TokenType.OpenBrace:
-                case TokenType.CloseBrace:
-                case TokenType.OpenSquareBracket:
-                case TokenType.CloseSquareBracket:
-                case TokenType.OpenParenthesis:
-                case TokenType.CloseParenthesis:
-                case TokenType.Question:
-                case TokenType.Semicolon:
                 case TokenType.Dot:
+                case TokenType.LeftCurly:
+                case TokenType.RightCurly:
+                case TokenType.LeftBracket:
+                case TokenType.RightBracket:
+                case TokenType.LeftBrace:
+                case TokenType.RightBrace:
+                case TokenType.Question:
+                case TokenType.IntegerCast:
                     builder.Push(token.Location, SemanticTokenType.Operator);
                     continue;
                 default:
                     throw new ArgumentOutOfRangeException();
-                // Whitespace, comments, end of file and unknown tokens produce no semantic token.
-                case TokenType.EndOfFile:
-                case TokenType.WhiteSpaceOrNewLine:
-                case TokenType.Comment:
-                case TokenType.Unknown:
+                // Start and end of file and error tokens produce no semantic token.
+                case TokenType.EOF:
+                case TokenType.BOF:
+                case TokenType.Error:
                     continue;
             }
         }

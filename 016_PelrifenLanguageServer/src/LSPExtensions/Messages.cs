@@ -12,6 +12,9 @@ namespace Pelrifen.LanguageServer.LSPExtensions
     /// The method string must match what the editor sends. Parallel lets these requests run
     /// alongside others, so no handler may rely on arrival order.
     /// </summary>
+    [Parallel, Method("pelrifen/getTools", Direction.ClientToServer)]
+    public record GetTools : IRequest<PelrifenTools>;
+
     [Parallel, Method("pelrifen/getParameters", Direction.ClientToServer)]
     public record GetParameters : IRequest<Parameters>
     {

@@ -207,3 +207,16 @@ public class ParameterType
         return pt;
     }
 }
+
+public enum ValueType
+{
+    Boolean,
+    Integer,
+    Real,
+    String,
+    Long,
+    Guid,
+    Enum,
+    Array,
+    Path,
+}

@@ -258,17 +258,4 @@ namespace Pelrifen.LanguageServer.LSPExtensions
             },
         };
     }
-
-    public enum ValueType
-    {
-        Boolean,
-        Integer,
-        Real,
-        String,
-        Long,
-        Guid,
-        Enum,
-        Array,
-        Path,
-    }
 }
