@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Pelrifen.Tests;
+
+/// <summary>
+/// Starts a built program of the repository as its users do, with dotnet and its dll.
+/// </summary>
+static class Programs
+{
+	/// <summary>
+	/// The repository root, found from the test's output folder tests/Pelrifen.Tests/bin/CONFIG/TFM.
+	/// </summary>
+	static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+
+	public static string Dll(string projectFolder, string assemblyName)
+	{
+		var config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
+		return Path.Combine(Root, projectFolder, "bin", config, "net10.0", assemblyName + ".dll");
+	}
+
+	public static Process Start(string dll, params string[] args)
+	{
+		var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+		info.ArgumentList.Add(dll);
+		foreach (var a in args) info.ArgumentList.Add(a);
+		var process = Process.Start(info)!;
+		process.ErrorDataReceived += (s, e) => { };
+		process.BeginErrorReadLine();
+		return process;
+	}
+}
+
+/// <summary>
+/// A minimal client of the Language Server Protocol over a process's standard streams.
+/// </summary>
+sealed class LspClient : IDisposable
+{
+	readonly Process process;
+	readonly Stream input, output;
+	int nextId;
+
+	public LspClient(Process process)
+	{
+		this.process = process;
+		input = process.StandardInput.BaseStream;
+		output = process.StandardOutput.BaseStream;
+	}
+
+	public void Send(JsonObject message)
+	{
+		message["jsonrpc"] = "2.0";
+		var body = Encoding.UTF8.GetBytes(message.ToJsonString());
+		input.Write(Encoding.ASCII.GetBytes($"Content-Length: {body.Length}\r\n\r\n"));
+		input.Write(body);
+		input.Flush();
+	}
+
+	public void Notify(string method, JsonNode parameters) => Send(new JsonObject { ["method"] = method, ["params"] = parameters });
+
+	public JsonObject Request(string method, JsonNode parameters)
+	{
+		int id = ++nextId;
+		Send(new JsonObject { ["id"] = id, ["method"] = method, ["params"] = parameters });
+		return WaitFor(m => m["method"] == null && (int?)m["id"] == id);
+	}
+
+	/// <summary>
+	/// Reads messages until one matches, answering the server's own requests on the way.
+	/// </summary>
+	public JsonObject WaitFor(Func<JsonObject, bool> match)
+	{
+		while (true)
+		{
+			var message = Read();
+			if (message["method"] != null && message["id"] != null)
+				Send(new JsonObject { ["id"] = message["id"]!.DeepClone(), ["result"] = message["method"]!.ToString() == "workspace/configuration" ? new JsonArray(true, 4) : null });
+			if (match(message)) return message;
+		}
+	}
+
+	JsonObject Read()
+	{
+		int length = 0;
+		string line;
+		while ((line = ReadLine()).Length > 0)
+			if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+		var buffer = new byte[length];
+		output.ReadExactly(buffer);
+		return JsonNode.Parse(buffer)!.AsObject();
+	}
+
+	string ReadLine()
+	{
+		var sb = new StringBuilder();
+		int c;
+		while ((c = output.ReadByte()) != '\n')
+		{
+			if (c < 0) throw new EndOfStreamException("The server closed its output.");
+			if (c != '\r') sb.Append((char)c);
+		}
+		return sb.ToString();
+	}
+
+	public void Dispose()
+	{
+		if (!process.WaitForExit(20000)) process.Kill(true);
+	}
+}
