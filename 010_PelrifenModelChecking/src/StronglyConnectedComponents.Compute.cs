@@ -29,7 +29,10 @@ namespace Pelrifen.ModelChecking
                 long sccCount = 0;
 
                 stateSpace.AllocateData<long>(config.SccStatesKey, Math.Max(n, 1));
-                stateSpace.AddAtomicProposition(config.SccStartIndicesKey, true);
+                // Atomic propositions outlive data scopes, so a later computation on the same
+                // state space reuses the proposition.
+                bool hasStartIndices = stateSpace.GetAtomicPropositionKeys().Contains(config.SccStartIndicesKey);
+                if (!hasStartIndices) stateSpace.AddAtomicProposition(config.SccStartIndicesKey, true);
 
                 using (stateSpace.GetStates(out State* states))
                 using (stateSpace.GetTransitions(out Transition* transitions))
@@ -43,6 +46,7 @@ namespace Pelrifen.ModelChecking
                     // Positions in finished where a component begins; components are completed in
                     // reverse topological order, each ending with its root.
                     var blockStarts = new UnsafeBitSet(blockStartBytes, n);
+                    if (hasStartIndices) orderStarts.Clear(false, 0, n);
                     var tarjanStack = new Stack<long>((int)Math.Min(n, InitialStackSize));
                     var callStack = new Stack<(long State, long Branch, long BranchEnd)>((int)Math.Min(n, InitialStackSize));
                     long index = 0;
