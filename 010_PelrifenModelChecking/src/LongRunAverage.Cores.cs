@@ -15,21 +15,34 @@ namespace Pelrifen.ModelChecking
 		{
 			/// <summary>
 			/// Time passes in Markovian states (those with an exit rate). In discrete-time models
-			/// (no exit rates) every state takes one time unit per step and counts as Markovian.
+			/// (no exit rates) every state takes one time unit per step and counts as Markovian, as
+			/// do the absorbing states (a single self-loop) that exploration makes of terminal and
+			/// deadlocked states of continuous-time models, where time passes without reward.
 			/// </summary>
 			private unsafe bool IsMarkovian(long i)
 			{
-				return exitRates == null || !double.IsNaN(exitRates[i]);
+				return exitRates == null || !double.IsNaN(exitRates[i]) || IsAbsorbing(i);
+			}
+
+			private unsafe bool IsAbsorbing(long i)
+			{
+				if (states[i].TransitionCount != 1) return false;
+				long t = states[i].TransitionIndex;
+				for (long b = transitions[t].BranchIndex; b < transitions[t + 1].BranchIndex; b++)
+					if (branches[b].TargetStateIndex != i) return false;
+				return true;
 			}
 
 			/// <summary>
 			/// Expected time spent per visit: 1 / exit rate in Markovian states of continuous-time
-			/// models, 1 in discrete-time models, and 0 in probabilistic (immediate) states.
+			/// models, 1 in discrete-time models and in absorbing states, and 0 in probabilistic
+			/// (immediate) states.
 			/// </summary>
 			private unsafe double SojournTime(long i)
 			{
 				if (exitRates == null) return 1;
-				return double.IsNaN(exitRates[i]) ? 0 : 1 / exitRates[i];
+				if (!double.IsNaN(exitRates[i])) return 1 / exitRates[i];
+				return IsAbsorbing(i) ? 1 : 0;
 			}
 
 			/// <summary>

@@ -323,7 +323,7 @@ namespace Pelrifen.ModelChecking
 				for (long i = 0; i < stateSpace.StateCount; i++)
 				{
 					var state = states[i];
-					var exitRate = exitRates != null ? exitRates[i] : 1; // discrete time: one time unit per step
+					var exitRate = exitRates != null && !double.IsNaN(exitRates[i]) ? exitRates[i] : 1; // discrete time and absorbing states: one time unit per step
 					// calculcations for markovian states
 					if (IsMarkovian(i))
 					{
