@@ -14,7 +14,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 	/// <summary>
 	/// Analysis engine to perform symblicit probabilistic model checking.
 	/// </summary>
-	public sealed class SymblicitAnalysisEngine : AnalysisEngine<SymblicitAnalysisParameters>
+	public sealed partial class SymblicitAnalysisEngine : AnalysisEngine<SymblicitAnalysisParameters>
 	{
 		/// <inheritdoc/>
 		protected override AnalysisDataSet? Analyze(SymblicitAnalysisParameters analysisParameters,
@@ -192,7 +192,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 			}
 
 			// Set up exploration and additional expressions
-			var explorationConfiguration = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Stochastic, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
+			var explorationConfiguration = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Real, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
 
 			// Perform exploration
 			var networkMethod = new NetworkGenericMethod(typeof(SymblicitAnalysisEngine).GetMethod("ModelCheckGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!, null, new object?[] { propertyInfos.ToArray(), parameters, experimentString, location, process_opstate[2], errors.GetComponentErrorHandler(Id) });
@@ -201,7 +201,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 				// The expression array is in index order, so each StatePropertyIndex,
 				// AvoidPropertyIndex and RewardExpressionIndex addresses its compiled expression
 				// by position. The lazy query is evaluated here, after all indices are assigned.
-				var networkData = NetworkCompilerHelper.Compile(model.AutomataNetwork, explorationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, null, process_opstate[1], forEx);
+				var networkData = NetworkCompilerHelper.Compile(model.AutomataNetwork, explorationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, Array.Empty<StateProjection>(), process_opstate[1], forEx);
 				// The state type exists only after compilation. ModelCheckGeneric is found by name
 				// through reflection, so renaming it breaks this call.
 				networkMethod.InstantiateGenericParameters(networkData.StateType);

@@ -11,7 +11,7 @@ namespace Pelrifen.ModelChecking.Symblicit
     /// <summary>
     /// Explores the predecessors of states.
     /// </summary>
-    internal static class PredecessorExploration
+    internal static partial class PredecessorExploration
     {
         /// <summary>
         /// Random number generator.

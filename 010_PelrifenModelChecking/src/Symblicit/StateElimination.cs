@@ -15,7 +15,7 @@ namespace Pelrifen.ModelChecking.Symblicit
     /// <summary>
     /// State elimination algorithm.
     /// </summary>
-    internal static class StateElimination
+    internal static partial class StateElimination
     {
         /// <summary>
         /// Eliminate a state.
