@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Threading;
 using Pelrifen.Automaton;
-using Pelrifen.Executable;
 
 namespace Pelrifen.Executables.Motest
 {
