@@ -506,7 +506,7 @@ namespace Pelrifen.Executables.Motest
 				NSHAModel simulationModel = GenerateModel(parameters.InputFormalism, new string[] { parameters.SimulationModelFile }, parameters.FlattenModel, errors, totalOperationState, stepOperationState[2], stepOperationState[3]);
 
 				// configure exploration
-				ExplorationConfiguration ec = new ExplorationConfiguration(ExplorationSamplingType.ExponentialDistribution, ExplorationTimeType.Real, null, true);
+				ExplorationConfiguration ec = new ExplorationConfiguration(ExplorationSamplingType.Concrete, ExplorationTimeType.Real, null, true);
 
 				// The state type is only known after compiling the model, so the generic adapter
 				// factory is bound to it by reflection below.
@@ -559,7 +559,7 @@ namespace Pelrifen.Executables.Motest
 				totalOperationState, stepOperationState[0], stepOperationState[1]);
 
 			// configure exploration
-			ExplorationConfiguration ec = new ExplorationConfiguration(ExplorationSamplingType.ExponentialDistribution, ExplorationTimeType.Real, null, true);
+			ExplorationConfiguration ec = new ExplorationConfiguration(ExplorationSamplingType.Concrete, ExplorationTimeType.Real, null, true);
 
 			// As for the adapter, the compiled state type decides the generic argument of
 			// GenerateGenericPrimer.
