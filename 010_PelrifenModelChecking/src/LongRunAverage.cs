@@ -7,7 +7,6 @@ using System.Threading;
 using Pelrifen.Expressions;
 using Pelrifen.Modularity;
 using Pelrifen.StateSpace;
-using Pelrifen.DecisionDiagrams;
 using System.Globalization;
 
 namespace Pelrifen.ModelChecking
@@ -368,11 +367,11 @@ namespace Pelrifen.ModelChecking
 				// Optimum stays null for any resolution other than Max or Min. NotOptimum and
 				// IsStrictlyBetter may only be called when it is set, or they throw
 				// NullReferenceException.
-				if (task.NondeterminismResolution == NondeterminismResolution.Max)
+				if (task.NondeterminismResolution == NondeterminismResolution.Maximum)
 				{
 					Optimum = Math.Max;
 				}
-				else if (task.NondeterminismResolution == NondeterminismResolution.Min)
+				else if (task.NondeterminismResolution == NondeterminismResolution.Minimum)
 				{
 					Optimum = Math.Min;
 				}
@@ -585,10 +584,10 @@ namespace Pelrifen.ModelChecking
 
 						{
 							// create state and intervals using allocateData
-							stateSpace.AllocateData<double>(key: "OldValues", size: stateSpace.StateCount, clear: true);
-							stateSpace.AllocateData<Interval>(key: "Intervals", size: stateSpace.StateCount);
-							stateSpace.AllocateData<double>(key: "Values", size: stateSpace.StateCount);
-							stateSpace.AllocateData<double>(key: "RelativeValues", size: stateSpace.StateCount, clear: true);
+							stateSpace.AllocateData<double>(key: "OldValues", count: stateSpace.StateCount, zeroMemory: true);
+							stateSpace.AllocateData<Interval>(key: "Intervals", count: stateSpace.StateCount);
+							stateSpace.AllocateData<double>(key: "Values", count: stateSpace.StateCount);
+							stateSpace.AllocateData<double>(key: "RelativeValues", count: stateSpace.StateCount, zeroMemory: true);
 
 
 							long indexOfCurrentMEC = 0;

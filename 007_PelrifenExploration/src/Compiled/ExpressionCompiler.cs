@@ -1,4 +1,3 @@
-using Lokad.ILPack;
 
 using MathNet.Numerics.Distributions;
 
@@ -648,7 +647,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
             return false;
         }
 
-        if ((element.ExpressionClass & ExpressionClass.ClockConstraint) != ExpressionClass.ClockConstraint)
+        if ((element.ExpressionClass & ExpressionClasses.ContainsClockVariable) != ExpressionClasses.ContainsClockVariable)
         {
             return false;
         }
@@ -1033,7 +1032,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
             {
                 il.Emit(OpCodes.Ldc_R8, Math.E);
             }
-            else if (element.Value == MathematicalConstant.PI)
+            else if (element.Value == MathematicalConstant.Pi)
             {
                 il.Emit(OpCodes.Ldc_R8, Math.PI);
             }
@@ -1809,8 +1808,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
     /// <inheritdoc/>
     protected override Type Compute(LValue element, State userState)
     {
-        var prevType = userState.CompiledState.GenerateLoad(element, userState.Compilation, userState.Compilation, userState.GenerateCode,
-            enforceGenerateLoadRegion: false);
+        var prevType = userState.CompiledState.GenerateLoad(element, userState.Compilation, userState.Compilation, userState.GenerateCode);
 
         // Loaded short and byte values are int32 on the stack, so they are reported as int. This
         // keeps arithmetic and comparisons from treating them as narrower types.
@@ -2021,7 +2019,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
 
         // Sampling is rejected up front when the configuration disables it, even if code
         // generation is off.
-        if (state.Configuration.SamplingType == SamplingType.None)
+        if (state.Configuration.SamplingType == ExplorationSamplingType.None)
         {
             throw new ErrorException(string.Empty, "Sampling expressions are not supported in this configuration.", element.Location);
         }
