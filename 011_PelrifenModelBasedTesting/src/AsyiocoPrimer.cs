@@ -180,7 +180,7 @@ namespace Pelrifen.ModelBasedTesting
 
                     // A stable quiescent state stays as it is. This is the same rule as in the
                     // synchronous primer.
-                    if (action is Quiescence && targetStates.Length == 0 && explorer.GetInternalActions(state.State).Length == 0)
+                    if (action is Quiescence && explorer.GetOutputActions(state.State).Length == 0 && explorer.GetInternalActions(state.State).Length == 0)
                     {
                         newStates.Add(state);
                     }
