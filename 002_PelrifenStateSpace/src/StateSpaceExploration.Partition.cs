@@ -90,10 +90,7 @@ namespace Pelrifen.StateSpace {
 							rates.Clear();
 							double exitRate = 0.0;
 							if (!terminal) {
-								foreach (Synchronisation sync in network.GetTransitions(ref currentState, false)) {
-									if (!network.GetGuard(ref currentState, sync)) {
-										continue;
-									}
+								foreach (Synchronisation sync in network.GetTransitions(ref currentState, true)) {
 									double rate = network.GetRate(ref currentState, sync);
 									if (double.IsNaN(rate)) {
 										interactive.Add(sync);
