@@ -462,7 +462,7 @@ namespace Pelrifen.ModelChecking
             }
             
             // Compile the model
-            var config = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Real, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
+            var config = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Stochastic, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
             try {
                 // The indices stored in expressionsInfo and in the property infos are positions in
                 // this expressions array, so it must be passed unchanged and in this order.

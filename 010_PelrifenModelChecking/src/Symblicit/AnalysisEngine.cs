@@ -192,7 +192,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 			}
 
 			// Set up exploration and additional expressions
-			var explorationConfiguration = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Real, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
+			var explorationConfiguration = new ExplorationConfiguration(ExplorationSamplingType.None, ExplorationTimeType.Stochastic, compilationParams.DefaultIntegerType, !compilationParams.GenerateUnsafeCode, false);
 
 			// Perform exploration
 			var networkMethod = new NetworkGenericMethod(typeof(SymblicitAnalysisEngine).GetMethod("ModelCheckGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!, null, new object?[] { propertyInfos.ToArray(), parameters, experimentString, location, process_opstate[2], errors.GetComponentErrorHandler(Id) });

@@ -23,10 +23,8 @@ namespace Pelrifen.ModelChecking.Symblicit
             var markovian = new List<Synchronisation>();
             var rates = new List<double>();
             double exitRate = 0;
-            foreach (var sync in network.GetTransitions(ref state, false))
+            foreach (var sync in network.GetTransitions(ref state, true))
             {
-                if (!network.GetGuard(ref state, sync))
-                    continue;
                 var rate = network.GetRate(ref state, sync);
                 if (double.IsNaN(rate))
                 {
