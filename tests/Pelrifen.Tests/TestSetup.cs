@@ -17,7 +17,7 @@ static class TestSetup
 		{
 			if (initialized) return;
 			Configuration.Initialize("PelrifenTests");
-			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll" })
+			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll", "Pelrifen.ModelChecking.dll" })
 				Components.Instance.LoadPlugin(plugin);
 			initialized = true;
 		}
@@ -43,4 +43,34 @@ sealed class Errors : IErrorHandler
 	public readonly List<IError> List = new();
 	public void Add(IError error) => List.Add(error);
 	public IEnumerable<IError> Real => List.Where(e => e.Severity == Severity.Error);
+}
+
+static class Analysis
+{
+	/// <summary>
+	/// Loads a model in the Pelrifen language and analyses it with the engine, as the programs do.
+	/// </summary>
+	public static AnalysisDataSet Run(Guid engineId, string model, Errors errors, Action<IParameterObject> configure = null)
+	{
+		var loaded = TestSetup.Load(Pelrifen.Language.PelrifenComponents.PelrifenInputToolchain, "model.pelrifen", model, errors);
+		var engine = Components.GetRequired<IAnalysisEngine>(engineId);
+		var parameters = engine.GetDefaultAnalysisParameters();
+		configure?.Invoke(parameters);
+		return engine.Analyze(parameters, loaded, Array.Empty<IExperiment>(), TestSetup.NewState(), errors);
+	}
+
+	/// <summary>
+	/// The first numeric result ("Probability" or "Value") of the named property.
+	/// </summary>
+	public static double Value(AnalysisDataSet results, string property)
+	{
+		var set = Find(results, property) ?? throw new KeyNotFoundException(property);
+		return Convert.ToDouble(set.Results.First(r => r.Label is "Probability" or "Value").Value);
+	}
+
+	static AnalysisDataSet Find(AnalysisDataSet set, string property)
+	{
+		if (set.Label == "Property " + property || set.Property == property) return set;
+		return set.DataSets.Select(d => Find(d, property)).FirstOrDefault(d => d != null);
+	}
 }
