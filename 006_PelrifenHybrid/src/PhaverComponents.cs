@@ -51,7 +51,7 @@ namespace Pelrifen.Hybrid
 
         public const string GoalStatesKey = "Goal";
 
-        private static StateSpace BuildStateSpace(HashSet<int> allStates, HashSet<int> initialStates, HashSet<int> unsafeStates, Dictionary<string, int> branchDistributions, Dictionary<string, double> branchProbabilities, List<Triple<int, int, string>> branches, LocationErrorHandler leh)
+        private static unsafe StateSpace BuildStateSpace(HashSet<int> allStates, HashSet<int> initialStates, HashSet<int> unsafeStates, Dictionary<string, int> branchDistributions, Dictionary<string, double> branchProbabilities, List<Triple<int, int, string>> branches, LocationErrorHandler leh)
         {
             var branchDistributionGroups = new Dictionary<int, List<string>>();
 
@@ -88,7 +88,7 @@ namespace Pelrifen.Hybrid
                 // Index 0 is a synthetic start state whose single transition fans out to every
                 // initial state with probability 1 each, so each initial state becomes its own
                 // nondeterministic choice.
-                var nextState = builder.AddState(result.TransitionCount, Double.NaN);
+                var nextState = builder.AddState(initialStates.Count, result.TransitionCount);
 
                 foreach (var s in initialStates)
                 {
@@ -100,7 +100,7 @@ namespace Pelrifen.Hybrid
                     stateCorrespondence.Add(s, nextState);
 
                     builder.AddTransition(result.BranchCount);
-                    builder.AddBranch(1, nextState);
+                    builder.AddBranch(1.0, nextState);
                 }
 
                 // nextState now equals the number of initial states; the remaining slots are
@@ -116,7 +116,7 @@ namespace Pelrifen.Hybrid
                 while (cacheIx < allStatesCache.Length && allStatesCache[cacheIx] != -1)
                 {
                     var state = allStatesCache[cacheIx++];
-                    var source = builder.AddState(result.TransitionCount, Double.NaN);
+                    var source = builder.AddState(0, result.TransitionCount);
 
                     goalPropCache.Value[source] = unsafeStates.Contains(state);
 
@@ -219,9 +219,13 @@ namespace Pelrifen.Hybrid
                         builder.AddTransition(result.BranchCount);
                         // stateCorrespondence[state] is the builder index of this state, so this
                         // transition is a self-loop.
-                        builder.AddBranch(1, stateCorrespondence[state]);
+                        builder.AddBranch(1.0, stateCorrespondence[state]);
                     }
+                    builder.States[source].TransitionCount = (int)(result.TransitionCount - builder.States[source].TransitionIndex);
                 }
+
+                // The sentinel after the last transition marks where its branches end.
+                builder.AddTransition(result.BranchCount);
             }
 
             return result;

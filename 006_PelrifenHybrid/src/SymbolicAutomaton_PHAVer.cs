@@ -26,7 +26,7 @@ namespace Pelrifen.Hybrid
                 // export. Every other operator uses the base spelling.
                 switch (op)
                 {
-                    case Operator.Differ: throw new SymbolicErrorException(String.Empty, "Inequality comparisons are not supported by PHAVer.");
+                    case Operator.Neq: throw new SymbolicErrorException(String.Empty, "Inequality comparisons are not supported by PHAVer.");
                     case Operator.And: return "&";
                     case Operator.Or: return "|";
                     case Operator.Not: throw new SymbolicErrorException(String.Empty, "The negation operator is not supported by PHAVer.");
@@ -101,7 +101,7 @@ namespace Pelrifen.Hybrid
                 variableNames.Add(timeIndex, "time");
                 variableNames.Add(timeBoundIndex, "time_bound");
                 stream.Write("time");
-                timeWithinBound = new Operation(Operator.LessThanEquals, new Variable(timeIndex), new Variable(timeBoundIndex));
+                timeWithinBound = new Operation(Operator.Lte, new Variable(timeIndex), new Variable(timeBoundIndex));
             }
             // first starts false when "time" has already been written, so the next name gets a
             // comma.
@@ -145,7 +145,7 @@ namespace Pelrifen.Hybrid
                 // the while condition. A derivative conjunct containing a disjunction is rejected
                 // because the dynamics must stay convex.
                 foreach (Formula conjunct in loc.Invariant.GetConjunctiveClauses())
-                    if (conjunct.Contains(Operator.Differentiate))
+                    if (conjunct.Contains(Operator.Der))
                         if (conjunct.Contains(Operator.Or))
                             throw new SymbolicErrorException(String.Empty, "To specify continuous dynamics, PHAVer only supports convex linear formulas over the continuous variables and their derivatives.");
                         else
@@ -154,7 +154,7 @@ namespace Pelrifen.Hybrid
                         flow = new Operation(Operator.And, flow, conjunct);
                 // Every clock advances at rate 1 in every location.
                 foreach (int clock in clockVariables)
-                    invariant = new Operation(Operator.And, invariant, new Operation(Operator.EqualsAssign, new Operation(Operator.Differentiate, new Variable(clock)), Number.One));
+                    invariant = new Operation(Operator.And, invariant, new Operation(Operator.Eq, new Operation(Operator.Der, new Variable(clock)), Number.One));
                 invariant = invariant.Optimize();
                 
                 Formula avoid = loc.ExpressionValues[avoidSetExpressionIndex];
@@ -271,7 +271,7 @@ namespace Pelrifen.Hybrid
                             if (update.ExecutionIndex != 0)
                                 throw new SymbolicErrorException(String.Empty, "Indexed assignments are not supported.");
                             updatedVariables.Add(update.VariableIndex);
-                            Operation variableValue = new Operation(Operator.Differentiate, new Variable(update.VariableIndex));
+                            Operation variableValue = new Operation(Operator.Der, new Variable(update.VariableIndex));
                             // A nondeterministic new value becomes bounds on the variable's new
                             // value, and an infinite side adds no bound. For example, the interval
                             // [0, 5) yields 0 <= x' & x' < 5.
@@ -279,13 +279,13 @@ namespace Pelrifen.Hybrid
                             {
                                 Pelrifen.Exploration.Formulas.Interval interval = (Pelrifen.Exploration.Formulas.Interval)update.NewValue;
                                 if (!interval.LowerBoundIsInfinity)
-                                    doFormula = new Operation(Operator.And, doFormula, new Operation(interval.LowerBoundIsInclusive ? Operator.LessThanEquals : Operator.LessThan, interval.LowerBound, variableValue));
+                                    doFormula = new Operation(Operator.And, doFormula, new Operation(interval.LowerBoundIsInclusive ? Operator.Lte : Operator.Lt, interval.LowerBound, variableValue));
                                 if (!interval.UpperBoundIsInfinity)
-                                    doFormula = new Operation(Operator.And, doFormula, new Operation(interval.UpperBoundIsInclusive ? Operator.LessThanEquals : Operator.LessThan, variableValue, interval.UpperBound));
+                                    doFormula = new Operation(Operator.And, doFormula, new Operation(interval.UpperBoundIsInclusive ? Operator.Lte : Operator.Lt, variableValue, interval.UpperBound));
                             }
                             else
                             {
-                                Operation assignment = new Operation(Operator.EqualsAssign, variableValue, update.NewValue);
+                                Operation assignment = new Operation(Operator.Eq, variableValue, update.NewValue);
                                 doFormula = new Operation(Operator.And, doFormula, assignment);
                             }
                         }
@@ -294,8 +294,8 @@ namespace Pelrifen.Hybrid
                         foreach (int v in EnumerableExtensions.Concat(clockVariables, continuousVariables))
                             if (!updatedVariables.Contains(v))
                             {
-                                Operation variableValue = new Operation(Operator.Differentiate, new Variable(v));
-                                doFormula = new Operation(Operator.And, doFormula, new Operation(Operator.EqualsAssign, variableValue, new Variable(v)));
+                                Operation variableValue = new Operation(Operator.Der, new Variable(v));
+                                doFormula = new Operation(Operator.And, doFormula, new Operation(Operator.Eq, variableValue, new Variable(v)));
                             }
                         // Optimize and output the extended updates
                         doFormula = doFormula.Optimize();
