@@ -291,9 +291,9 @@ namespace Pelrifen.Planning
 			{
 				double value = 0;
 
-				if (this.parameters.AnalysisTechnique == AnalysisTechnique.FRET)
+				if (this.parameters.AnalysisTechnique == MDPAnalysisTechnique.FretLrtdp)
 				{
-					value = FRET<T>.FretMain(this.network, prop.Property.Name, operationState, reachExpIndex, avoidExpIndex, prop.RewardExpressionIndex, this.parameters.ConvergenceEpsilon, prop.MaxMin == NondeterminismResolution.Maximise, expRewards, stepBounded, lowerBoundedSteps, prop.StepBoundOperatorLowerInclusive, prop.StepBoundOperatorUpperInclusive, prop.StepBoundValueLower, prop.StepBoundValueUpper, timeBounded, lowerBoundedTime, prop.TimeBoundOperatorLowerInclusive, prop.TimeBoundOperatorUpperInclusive, prop.TimeBoundValueLower, prop.TimeBoundValueUpper, boundedExactBranchReward, prop.BranchRewardBoundUpperInclusive, prop.BranchRewardBoundValueUpper, lowerBoundedBranchReward, prop.BranchRewardBoundLowerInclusive, prop.BranchRewardBoundValueLower, prop.BranchRewardBoundRewardExpressionIndex, boundedInstantBranchReward, prop.BranchRewardInstantBoundValue);
+					value = FRET<T>.FretMain(this.network, prop.Property.Name, operationState, reachExpIndex, avoidExpIndex, prop.RewardExpressionIndex, this.parameters.ConvergenceEpsilon, prop.MaxMin == NondeterminismResolution.Maximise, expRewards, stepBounded, lowerBoundedSteps, prop.StepBoundOperatorLowerInclusive, prop.StepBoundOperatorUpperInclusive, prop.StepBoundValueLower, prop.StepBoundValueUpper, timeBounded, lowerBoundedTime, prop.TimeBoundOperatorLowerInclusive, prop.TimeBoundOperatorUpperInclusive, prop.TimeBoundValueLower, prop.TimeBoundValueUpper, boundedExactBranchReward, prop.BranchRewardBoundUpperInclusive, prop.BranchRewardBoundValueUpper, lowerBoundedBranchReward, prop.BranchRewardBoundLowerInclusive, prop.BranchRewardBoundValueLower, prop.BranchRewardBoundRewardExpressionIndex, boundedInstantBranchReward, prop.BranchRewardInstantBoundValue, 4); // rewardMax: the reward searches restart from this ceiling anyway
 				}
 				else
 				{

@@ -222,7 +222,7 @@ namespace Pelrifen.Planning
                     @event = probabilityValue.Expression as Eventually;
 
                 // In essence, there should be an eventually operator
-                if (null == @event || @event.RewardBounds.Length > 1 || @event.RewardBounds.Any(rb => rb.Accumulation != RewardAccumulations.Branch) || (@event.TimeBounds.Upper != null && @event.RewardBounds.Length > 0))
+                if (null == @event || @event.RewardBounds.Length > 1 || @event.RewardBounds.Any(rb => rb.Accumulation != RewardAccumulations.Steps) || (@event.TimeBounds.Upper != null && @event.RewardBounds.Length > 0))
                     return null;
 
                 // The state property must contain no P expression either
@@ -274,7 +274,7 @@ namespace Pelrifen.Planning
 
                 // Only branch or rate rewards are accepted, with at most one reward instant, and
                 // that instant must use branch accumulation.
-                if (expectedValue.Accumulation != RewardAccumulations.Branch && expectedValue.Accumulation != RewardAccumulations.Rate || (expectedValue.RewardInstants.Length > 1 || expectedValue.RewardInstants.Any(re => re.Accumulation != RewardAccumulations.Branch)))
+                if (expectedValue.Accumulation != RewardAccumulations.Steps && expectedValue.Accumulation != RewardAccumulations.Time || (expectedValue.RewardInstants.Length > 1 || expectedValue.RewardInstants.Any(re => re.Accumulation != RewardAccumulations.Steps)))
                     return null;
 
                 if (expectedValue.TargetStates != null)
@@ -287,7 +287,7 @@ namespace Pelrifen.Planning
                 }
 
                 rv.RewardExpression = expectedValue.Expression;
-                rv.RewardIsRateReward = expectedValue.Accumulation == RewardAccumulations.Rate;
+                rv.RewardIsRateReward = expectedValue.Accumulation == RewardAccumulations.Time;
 
                 if (expectedValue.TimeInstant != null)
                 {

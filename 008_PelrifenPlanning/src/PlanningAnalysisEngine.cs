@@ -269,7 +269,6 @@ namespace Pelrifen.Planning
 					{
 						case ModelType.Ma:
 						case ModelType.Ctmc:
-						case ModelType.Mrmc:
 							break;
 						default:
 							if (info.TimeBoundValueExpressionUpper is NumericValue number && number.Value >= 0)
@@ -400,14 +399,14 @@ namespace Pelrifen.Planning
 
 			// bind other arguments, invoke generic method
 	        var modelCheckingMethodWrapper = new NetworkGenericMethod(typeof(PlanningAnalysisEngine).GetMethod("ModelCheckGeneric", BindingFlags.NonPublic | BindingFlags.Static), null,
-		        parameters, experimentsString, reachabilityPropertyInfos.ToArray(), parametersObj, location, operationStates[2], errors.GetComponentErrorHandler(Id));
+		        new object[] { parameters, experimentsString, reachabilityPropertyInfos.ToArray(), parametersObj, location, operationStates[2], errors.GetComponentErrorHandler(Id) });
 
 	        // Compilation errors and cancellation both give null, which makes Analyze stop at this
 	        // model.
 	        try
 	        {
 		        // compile the network
-		        var network = NetworkCompilerHelper.Compile(model.AutomataNetwork, compilationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, null, null, operationStates[1], experimentsDisplay);
+		        var network = NetworkCompilerHelper.Compile(model.AutomataNetwork, compilationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, null, operationStates[1], experimentsDisplay);
 
 		        // instantiate the state as a run-time generic type parameter
 		        modelCheckingMethodWrapper.InstantiateGenericParameters(network.StateType);
