@@ -457,8 +457,9 @@ public static class FRET<T> where T : struct, IState<T>
             {
                 return false;
             }
-            // Single nodes are skipped. A self-loop alone is never merged.
-            if (scc.Count() > 1)
+            // A single node is a trap only when its greedy edge loops back to it alone; one
+            // without a greedy edge (goal or dangling) is skipped.
+            if (scc.Count() > 1 || mergeGraph.GetGreedyPolicy()[scc.First()] is not null)
             {
                 bool eliminateTrap = true;
                 //test if node from components has an transition which is not in component

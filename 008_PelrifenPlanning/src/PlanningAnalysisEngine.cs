@@ -424,5 +424,17 @@ namespace Pelrifen.Planning
 		        return null;
 	        }
         }
+
+		/// <summary>
+		/// Called through reflection with the compiled network's state type: runs FRET on each
+		/// property; the planner evaluates the bounds itself.
+		/// </summary>
+		private static AnalysisDataSet ModelCheckGeneric<T>(Network<T> network, MDPPlanner.ExpressionsInfo expressionsInfo, string experiments,
+			ReachabilityPropertyInfo[] properties, object parametersObj, Location location, OperationState operationState, ComponentErrorHandler ceh)
+			where T : struct, IState<T>
+		{
+			var planner = new MDPPlanner<T>(network, expressionsInfo, properties, (MDPPlanner.Parameters)parametersObj, location);
+			return planner.ModelCheckFRET(experiments, operationState, ceh);
+		}
     }
 }
