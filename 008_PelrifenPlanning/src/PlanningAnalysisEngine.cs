@@ -269,7 +269,6 @@ namespace Pelrifen.Planning
 					{
 						case ModelType.Ma:
 						case ModelType.Ctmc:
-						case ModelType.Mrmc:
 							break;
 						default:
 							if (info.TimeBoundValueExpressionUpper is NumericValue number && number.Value >= 0)
@@ -400,14 +399,14 @@ namespace Pelrifen.Planning
 
 			// bind other arguments, invoke generic method
 	        var modelCheckingMethodWrapper = new NetworkGenericMethod(typeof(PlanningAnalysisEngine).GetMethod("ModelCheckGeneric", BindingFlags.NonPublic | BindingFlags.Static), null,
-		        parameters, experimentsString, reachabilityPropertyInfos.ToArray(), parametersObj, location, operationStates[2], errors.GetComponentErrorHandler(Id));
+		        new object[] { parameters, experimentsString, reachabilityPropertyInfos.ToArray(), parametersObj, location, operationStates[2], errors.GetComponentErrorHandler(Id) });
 
 	        // Compilation errors and cancellation both give null, which makes Analyze stop at this
 	        // model.
 	        try
 	        {
 		        // compile the network
-		        var network = NetworkCompilerHelper.Compile(model.AutomataNetwork, compilationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, null, null, operationStates[1], experimentsDisplay);
+		        var network = NetworkCompilerHelper.Compile(model.AutomataNetwork, compilationConfiguration, expressions.ToArray(), Array.Empty<Expression>(), null, null, operationStates[1], experimentsDisplay);
 
 		        // instantiate the state as a run-time generic type parameter
 		        modelCheckingMethodWrapper.InstantiateGenericParameters(network.StateType);
@@ -425,5 +424,17 @@ namespace Pelrifen.Planning
 		        return null;
 	        }
         }
+
+		/// <summary>
+		/// Called through reflection with the compiled network's state type: runs FRET on each
+		/// property; the planner evaluates the bounds itself.
+		/// </summary>
+		private static AnalysisDataSet ModelCheckGeneric<T>(Network<T> network, MDPPlanner.ExpressionsInfo expressionsInfo, string experiments,
+			ReachabilityPropertyInfo[] properties, object parametersObj, Location location, OperationState operationState, ComponentErrorHandler ceh)
+			where T : struct, IState<T>
+		{
+			var planner = new MDPPlanner<T>(network, expressionsInfo, properties, (MDPPlanner.Parameters)parametersObj, location);
+			return planner.ModelCheckFRET(experiments, operationState, ceh);
+		}
     }
 }
