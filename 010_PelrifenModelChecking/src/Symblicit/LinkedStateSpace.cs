@@ -110,7 +110,7 @@ namespace Pelrifen.ModelChecking.Symblicit
             for (int
                      i = stateBuckets[bucket]; i != -1; i = stateBuckets[bucket])
             {
-                if (newState.Equals(ref states[i].ExplicitState))
+                if (states[i].IsLive && newState.Equals(ref states[i].ExplicitState))
                 {
                     // Found existing state.
                     return i;

@@ -58,7 +58,7 @@ namespace Pelrifen.ModelChecking.Symblicit
 							ComputeMax = prop.MaxMin == NondeterminismResolution.Maximum,
 							TargetExpressionIndex = prop.StatePropertyIndex,
 							AvoidExpressionIndex = prop.AvoidPropertyIndex
-						}, eliminationDiagnostics, forEx, phases[1], out var peakStateCount);
+						}, eliminationDiagnostics, forEx, phases[1], ceh.GetLocationErrorHandler(location), out var peakStateCount);
 						phases[1].MarkCompleted();
 
 						if (prop.ComparisonValueExpression != null)
