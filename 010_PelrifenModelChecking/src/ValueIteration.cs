@@ -640,6 +640,8 @@ namespace Pelrifen.ModelChecking
                         {
                             using (transformedSS.GetData(valsKey, out double* vi0))
                                 cdf.Add(Pair.Create(0, *vi0));
+                            // A bound of 0 takes no iteration step: the result is this value.
+                            if (rewardBound.BoundValue == 0) finalValue = cdf[0].Item2;
                         }
 
                         // copy to old values array, create fresh values array
@@ -898,7 +900,7 @@ namespace Pelrifen.ModelChecking
 
                             // For probabilities, avoid and target states are never written and
                             // keep their buffer contents. For rewards, every state is updated.
-                            if (!task.IsProbability || (!avoid[i] && !target[i]))
+                            if (!task.IsProbability || ((avoid == null || !avoid[i]) && (target == null || !target[i])))
                             {
                                 // The starting point for the best choice is 0 for probabilities.
                                 // For rewards it is the old value when the epsilon is relative,
