@@ -12,7 +12,8 @@ public static partial class EssentialStates
     /// <see cref="EssentialStatesConfiguration.EssentialStatesKey" />: the initial state 0, target
     /// and avoid states, states without exactly one transition (nondeterministic or deadlocked),
     /// Markovian states (with an exit rate), states whose transition carries a bound reward, and
-    /// one state of every cycle (each target of a back edge of a depth-first search). All other
+    /// one state of every cycle (each target of a back edge of a depth-first search), and for
+    /// long-run averages in discrete time every state. All other
     /// states are passed through deterministically and can be eliminated. Returns false only
     /// when the state space is too large.
     /// </summary>
@@ -41,9 +42,12 @@ public static partial class EssentialStates
             using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
             using (stateSpace.GetBitmap(config.EssentialStatesKey, out UnsafeBitSet essential))
             {
+                // Long-run averages (the only tasks without target states) count steps in
+                // discrete-time models, so no state may be passed through there.
+                bool everyStepCounts = task.TargetStatesKey == null && !stateSpace.HasExitRates;
                 for (long s = 0; s < n; s++)
                 {
-                    bool isEssential = s == 0
+                    bool isEssential = s == 0 || everyStepCounts
                         || (target != null && target[s])
                         || (avoid != null && avoid[s])
                         || states[s].TransitionCount != 1
