@@ -72,6 +72,17 @@ A()
 	}
 
 	[Fact]
+	public void SymblicitAgreesWithMcsta()
+	{
+		var errors = new Errors();
+		var model = Mdp.Replace("property Step = Pmax(<>[S<=1] (x == 2));\n", "").Replace("property Unsupported = Pmin([] (x == 2));\n", "");
+		var results = Analysis.Run(ModelCheckingComponents.SymblicitAnalysisEngine, model, errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(0.75, Analysis.Value(results, "Max"), 5);
+		Assert.Equal(0.0, Analysis.Value(results, "Min"), 5);
+	}
+
+	[Fact]
 	public void LongRunAverageAndTimeBound()
 	{
 		var errors = new Errors();
