@@ -712,7 +712,7 @@ namespace Pelrifen.Simulation
             where T : struct, IState<T>
         {
             // First we create an instance of the model, i.e., a network, so that we can evaluate expressions on the state space.
-            Network<T> nw = (Network<T>)modelConfig.CompiledNetwork.Instantiate(processImplicitSynchronisation: true);
+            Network<T> nw = (Network<T>)modelConfig.CompiledNetwork.Instantiate(true);
             // Weights: component exploration against computing the importance functions.
             OperationState[] mainOperationSubstates = operationState.Bind(8f, 2f);
             try

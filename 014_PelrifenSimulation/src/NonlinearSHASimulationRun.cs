@@ -918,7 +918,7 @@ namespace Pelrifen.Simulation
 						ref ConstraintInterval ci = ref guardIntervals[n];
 						if (ci.Start != ci.End)
 							throw new TemporalNondeterminismException(
-								network.GetSynchronisingEdgeLabels(ref currentState, currentStateInfo.Transitions[ci.Index]),
+								network.GetSynchronisingEdgeLabels(ref currentState, new[] { currentStateInfo.Transitions[ci.Index] }),
 								new DoubleIntervalSet(new DoubleInterval(
 									new DoubleLowerBound(ci.Start, true),
 									new DoubleUpperBound(ci.End, !double.IsPositiveInfinity(ci.End)))));
@@ -1156,7 +1156,7 @@ namespace Pelrifen.Simulation
 			{
 				invariant = timeProgressCondition;
 				foreach (int n in network.SymbolicContinuousVariableIndices)
-					flows[n] = Number.Zero;
+					flows[n] = new Number(0);
 			}
 			else
 			{

@@ -54,7 +54,8 @@ namespace Pelrifen.Simulation
 
             currentRunLength = other.currentRunLength;
 
-            cycleStates = new OrderedSet<T>(other.cycleStates);
+            cycleStates = new OrderedSet<T>();
+            foreach (var cycleState in other.cycleStates) cycleStates.AddLast(cycleState);
             cycleStateZones = new Queue<Tuple<T, DifferenceBoundMatrix>>(other.cycleStateZones);
         }
 

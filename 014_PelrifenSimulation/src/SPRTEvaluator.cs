@@ -108,11 +108,11 @@ namespace Pelrifen.Simulation {
                 // The α statement applies only to a definite verdict.
                 if (this.EvaluateResult().HasValue) {
                     yield return
-                        new AnalysisDataSet("Error bounds",
+                        new AnalysisDataSet("Error bounds", new[] {
                             new AnalysisResult("Statement", "SPRT: P(error) ≤ α if true value outside indifference"),
                             new AnalysisResult("α", alpha),
                             new AnalysisResult("Indifference", indifferenceInterval.ToString(CultureInfo.InvariantCulture))
-                        );
+                        });
                 }
             }
         }

@@ -119,7 +119,7 @@ namespace Pelrifen.Simulation
 
                         // The leading space is only added when there are names, so an empty list
                         // reads "sees no variables.".
-                        var seenProjectedItemsText = (seenProjectedItemNames.Length == 0 ? string.Empty : " ") + seenProjectedItemNames.Implode(", ", string.Empty, "\"", "\"");
+                        var seenProjectedItemsText = (seenProjectedItemNames.Length == 0 ? string.Empty : " ") + seenProjectedItemNames.Implode(", ", string.Empty, "\"", "\"", string.Empty);
 
                         // One warning per component, listing what its scheduler can still observe,
                         // even when that is nothing.
@@ -194,16 +194,16 @@ namespace Pelrifen.Simulation
                     {
                         // Construct the formula and obtain the literal -> expression and REs
 
-                        var ce = ComponentisedExpression.ComponentiseExpression(pc.PropertyInfo.SimulationProperty.GetTargetSetExpression(pc.PropertyInfo.Data), modelConfig.Model.AutomataComposition, projections, op =>
+                        var ce = ComponentisedExpression.ComponentiseExpression(pc.PropertyInfo.SimulationProperty.GetTargetSetExpression(pc.PropertyInfo.Data), StateProjections.Create(modelConfig.Model, true, true), op =>
                         {
                             // Only disjunction and conjunction map to a configured combining
                             // operator; any other operator, or an unset option, yields null.
-                            var conjunctionOperation = op == Operator.Disjunction ? pc.ImportanceDisjunctionOperation : op == Operator.Conjunction ? pc.ImportanceConjunctionOperation : (ImportanceOperation?)null;
+                            var conjunctionOperation = op == Operator.Or ? pc.ImportanceDisjunctionOperation : op == Operator.And ? pc.ImportanceConjunctionOperation : (ImportanceOperation?)null;
 
                             switch (conjunctionOperation)
                             {
                                 case ImportanceOperation.Add:
-                                    return Operator.Addition;
+                                    return Operator.Add;
 
                                 case ImportanceOperation.Max:
                                     return Operator.Max;
@@ -212,7 +212,7 @@ namespace Pelrifen.Simulation
                                     return Operator.Min;
 
                                 case ImportanceOperation.Mul:
-                                    return Operator.Multiplication;
+                                    return Operator.Mul;
 
                                 default:
                                     return null;
@@ -286,34 +286,34 @@ namespace Pelrifen.Simulation
                 switch (modelConfig.ModelType)
                 {
                     case ModelType.NonlinearSHA:
-                        samplingType = ExplorationSamplingType.Linear;
-                        timeType = ExplorationTimeType.Exponential;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.Real;
                         break;
                     
                     case ModelType.SingularSHA:
-                        samplingType = ExplorationSamplingType.Linear;
-                        timeType = ExplorationTimeType.SolveExponential;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.Real;
                         break;
                     
                     case ModelType.RegionPTA:
                     case ModelType.RepresentativePTA:
-                        samplingType = ExplorationSamplingType.Discrete;
-                        timeType = ExplorationTimeType.PositiveUnitRate;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.Regions;
                         break;
                     
                     case ModelType.ZonePTA:
-                        samplingType = ExplorationSamplingType.Discrete;
-                        timeType = ExplorationTimeType.TimeConstrained;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.Zones;
                         break;
                     
                     case ModelType.MA:
-                        samplingType = ExplorationSamplingType.Discrete;
-                        timeType = ExplorationTimeType.SolveExponential;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.Stochastic;
                         break;
                     
                     case ModelType.MDP:
-                        samplingType = ExplorationSamplingType.Discrete;
-                        timeType = ExplorationTimeType.Discrete;
+                        samplingType = ExplorationSamplingType.Concrete;
+                        timeType = ExplorationTimeType.None;
                         break;
                     
                     default:

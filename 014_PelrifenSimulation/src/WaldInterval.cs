@@ -18,7 +18,7 @@ namespace Pelrifen.Simulation
             double expectation = successes / obsCount;
             // With 0 or all successes the width is zero, giving a single-point interval.
             double error = z / Math.Sqrt(obsCount) * Math.Sqrt(expectation * ((observations - successes) / obsCount));
-            return new(expectation - error, expectation + error);
+            return new(new DoubleLowerBound(expectation - error, true), new DoubleUpperBound(expectation + error, true));
         }
     }
 }

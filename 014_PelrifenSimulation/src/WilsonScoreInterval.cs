@@ -23,7 +23,7 @@ namespace Pelrifen.Simulation
             double upperBound = successes == observations ? 1.0 : Math.Min(1.0,
                 (2.0 * obsCount * expectation + zSquared + (z * Math.Sqrt(zSquared - 1.0 / obsCount + 4.0 * obsCount * expectation * (1.0 - expectation) - (4.0 * expectation - 2.0)) + 1.0)) /
                 (2.0 * obsCount + zSquared));
-            return new(lowerBound, upperBound);
+            return new(new DoubleLowerBound(lowerBound, true), new DoubleUpperBound(upperBound, true));
         }
     }
 }
