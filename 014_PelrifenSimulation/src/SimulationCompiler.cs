@@ -308,12 +308,12 @@ namespace Pelrifen.Simulation
                     
                     case ModelType.MA:
                         samplingType = ExplorationSamplingType.Concrete;
-                        timeType = ExplorationTimeType.Stochastic;
+                        timeType = ExplorationTimeType.Real;
                         break;
                     
                     case ModelType.MDP:
                         samplingType = ExplorationSamplingType.Concrete;
-                        timeType = ExplorationTimeType.None;
+                        timeType = ExplorationTimeType.Real;
                         break;
                     
                     default:
