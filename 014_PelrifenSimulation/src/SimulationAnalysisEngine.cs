@@ -88,8 +88,8 @@ namespace Pelrifen.Simulation
                     return ModelType.MA;
                 case AutomatonModelType.TA:
                 case AutomatonModelType.PTA:
-                    return ModelType.RegionPTA;
                 case AutomatonModelType.STA:
+                    // Clocks as real numbers: the delays are chosen by the scheduler.
                     return ModelType.SingularSHA;
                 case AutomatonModelType.HA:
                 case AutomatonModelType.PHA:
