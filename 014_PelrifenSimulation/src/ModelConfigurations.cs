@@ -34,6 +34,7 @@ namespace Pelrifen.Simulation {
 		public int[]? ComponentProjections = null;
 		public int ObservableProjection = -1;
 		public AnalysisDataSet? CompositionalStateSpaceData = null;
+		public CompiledModelSource? Source = null;
 
 		public virtual void Serialize(BinaryWriter writer) {
 			writer.Write((byte)this.ModelType);
@@ -42,7 +43,12 @@ namespace Pelrifen.Simulation {
 				BinarySerializable.Serialize(writer, this.ComponentProjections);
 			}
 			writer.Write(this.ObservableProjection);
-			this.CompiledNetwork.Serialize(writer);
+			// A compiled network cannot be saved, so the worker gets what it needs to compile it.
+			writer.Write(this.Source != null);
+			if (this.Source != null)
+				this.Source.Serialize(writer);
+			else
+				this.CompiledNetwork.Serialize(writer);
 		}
 
 		public static CompiledModelConfiguration Deserialize(BinaryReader reader) {
@@ -54,7 +60,7 @@ namespace Pelrifen.Simulation {
 			}
 
 			int observableProjection = reader.ReadInt32();
-			var compiledNetwork = CompiledNetwork.Deserialize(reader);
+			var compiledNetwork = reader.ReadBoolean() ? CompiledModelSource.Compile(reader) : CompiledNetwork.Deserialize(reader);
 			var config = new CompiledModelConfiguration(compiledNetwork) {
 				ModelType = modelType,
 				GlobalProjection = globalProjection,
@@ -84,6 +90,7 @@ namespace Pelrifen.Simulation {
 			this.ComponentProjections = baseConfig.ComponentProjections;
 			this.ObservableProjection = baseConfig.ObservableProjection;
 			this.CompositionalStateSpaceData = baseConfig.CompositionalStateSpaceData;
+			this.Source = baseConfig.Source;
 		}
 
 		public override void Serialize(BinaryWriter writer) {

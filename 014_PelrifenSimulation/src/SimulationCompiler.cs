@@ -338,7 +338,16 @@ namespace Pelrifen.Simulation
                 
                     var cmodelConfig = new CompiledModelConfiguration(compiledNetwork)
                     {
-                        ModelType = modelConfig.ModelType
+                        ModelType = modelConfig.ModelType,
+                        Source = new CompiledModelSource
+                        {
+                            Model = modelConfig.Model,
+                            Configuration = ec,
+                            Expressions = otherExpressions,
+                            TimeConstraints = timeExpressions,
+                            ClockBounds = maximumClockValues,
+                            Projections = projections == null ? CompiledModelSource.ProjectionKind.None : usedDistributedSchedulers ? CompiledModelSource.ProjectionKind.Distributed : projections.Length == 1 ? CompiledModelSource.ProjectionKind.Observable : CompiledModelSource.ProjectionKind.Compositional
+                        }
                     };
                 
                     // The indices set here follow the layouts built above: global at 0 with

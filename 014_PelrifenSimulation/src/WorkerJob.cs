@@ -52,7 +52,7 @@ namespace Pelrifen.Simulation {
             writer.Write(id);
             writer.Write(BatchSize);
             writer.Write(MaxNeededRunCount);
-            writer.Write(ExperimentString);
+            writer.Write(ExperimentString ?? string.Empty);
             // Enums go out as single bytes; their underlying types are byte here, so no value is
             // cut off.
             writer.Write((byte) RNGType);
@@ -60,9 +60,9 @@ namespace Pelrifen.Simulation {
             writer.Write(MaxRunLength);
             writer.Write(MaxCycleLength);
             writer.Write((byte) Integrator);
-            writer.Write(IntegrationSpec);
+            writer.Write(IntegrationSpec ?? string.Empty);
             writer.Write((byte) RootFinding);
-            writer.Write(RootFindingSpec);
+            writer.Write(RootFindingSpec ?? string.Empty);
             writer.Write(CollectImportanceBounds);
             writer.Write(GetLevelUpProbabilities);
             // The count comes first so the reader can size its array before reading the elements.
@@ -78,11 +78,13 @@ namespace Pelrifen.Simulation {
             STASchedulerClass?.Serialize(writer);
             writer.Write(UseDistributedSchedulers);
             writer.Write(UsePartiallyObservingSchedulers);
-            writer.Write(SchedulerTracingFolder);
+            writer.Write(SchedulerTracingFolder != null);
+            if (SchedulerTracingFolder != null) writer.Write(SchedulerTracingFolder);
             writer.Write((byte)LearningMethod);
             // Sent as text and rebuilt with LearningConfiguration.FromString on the receiving
             // side.
-            writer.Write(LearningConfiguration.ToString());
+            writer.Write(LearningConfiguration != null);
+            if (LearningConfiguration != null) writer.Write(LearningConfiguration.ToString());
             writer.Write((byte) RareEventSimulationMethod);
             writer.Write(RareEventSimulationMethodParameter);
             writer.Write(RareEventSimulationEffort);
@@ -123,9 +125,9 @@ namespace Pelrifen.Simulation {
             if (reader.ReadBoolean()) STASchedulerClass = STASchedulerClass.Deserialize(reader);
             UseDistributedSchedulers = reader.ReadBoolean();
             UsePartiallyObservingSchedulers = reader.ReadBoolean();
-            SchedulerTracingFolder = reader.ReadString();
+            SchedulerTracingFolder = reader.ReadBoolean() ? reader.ReadString() : null;
             LearningMethod = (LearningMethod) reader.ReadByte();
-            LearningConfiguration = Pelrifen.Simulation.LearningConfiguration.FromString(reader.ReadString(), null);
+            LearningConfiguration = reader.ReadBoolean() ? Pelrifen.Simulation.LearningConfiguration.FromString(reader.ReadString(), null) : null;
             RareEventSimulationMethod = (RareEventSimulationMethod) reader.ReadByte();
             RareEventSimulationMethodParameter = reader.ReadInt32();
             RareEventSimulationEffort = reader.ReadInt32();
