@@ -235,7 +235,7 @@ namespace Pelrifen.Simulation
         {
             var pc = new PropertyConfiguration(property, info)
             {
-                BatchSize = ap.BatchSize,
+                BatchSize = ap.RunCount != 0 && ap.RunCount < ap.BatchSize ? (int)ap.RunCount : ap.BatchSize,
                 RNGType = ap.RNGType,
                 Seed = ap.Seed,
                 MaxRunLength = ap.MaxRunLength,
@@ -279,6 +279,9 @@ namespace Pelrifen.Simulation
                 : isQualitative ? EvaluationMethod.SPRT
                 : isProbability && !ap.IsRelativeWidth ? EvaluationMethod.Okamoto
                 : EvaluationMethod.CI;
+            // A given number of runs fixes the effort, and the interval width follows from it.
+            if (ap.RunCount != 0 && pc.EvaluationMethod is EvaluationMethod.CI or EvaluationMethod.Okamoto)
+                pc.Width = 0;
             if (ap.StrategyFile != null && ap.SchedulerId != null)
                 pc.SchedulerTracingFolder = Path.Combine(Path.GetTempPath(), "modes-strategy-" + Guid.NewGuid().ToString("N"));
             if (pc.SchedulerTracingFolder != null)
