@@ -40,7 +40,8 @@ public static class Program
 			.WithHandler<RenameHandler>()
 			.WithHandler<SemanticTokensHandler>()
 			.WithHandler<CodeActionHandler>()
-			.WithHandler<ClearToolProblemsCommandHandler>());
+			.WithHandler<ClearToolProblemsCommandHandler>()
+			.WithHandler<ToolsHandler>());
 		await server.WaitForExit;
 	}
 }
