@@ -148,11 +148,13 @@ namespace Pelrifen.Simulation
                 return null!;
             if (!TryGetUpperBound(path.StepBounds, out var stepBound, out var stepInclusive) || !TryGetUpperBound(path.TimeBounds, out var timeBound, out var timeInclusive))
                 return null!;
-            // Targets and conditions are checked in states, so they must not depend on clocks or
-            // hold further property operators.
-            foreach (var e in condition == null ? new[] { target } : new[] { target, condition })
-                if (e.ContainsPropertyOperator() || (e.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0)
-                    return null!;
+            // Conditions are checked in states, so they must not depend on clocks; a target that
+            // does is checked where its clock constraints change (the time bounds of the runs).
+            if (target.ContainsPropertyOperator() || (condition != null && (condition.ContainsPropertyOperator() || (condition.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0)))
+                return null!;
+            info.TimeBounds = target.ToCNFClauses(ExpressionClasses.ContainsClockVariable)
+                .Where(clause => (clause.ExpressionClass & ExpressionClasses.ContainsClockVariable) != 0)
+                .ToArray();
 
             if (stepBound != null)
             {
@@ -257,29 +259,40 @@ namespace Pelrifen.Simulation
             /// Decides the run in a state, if it can: the target is reached, the condition fails,
             /// the step or time bound has passed, or the run loops forever.
             /// </summary>
-            private void Check(ref T state, StatePredicates statePredicates)
+            private void Check(ref T state, StatePredicates statePredicates, double[]? continuousState = null)
             {
                 if (myState.Steps > data.StepBound || myState.Time > data.TimeBound)
                     Finish(false);
-                else if (network.GetBooleanExpressionValue(ref state, stateExpressionRefs[0]))
+                else if (Holds(ref state, continuousState, 0))
                     Finish(true);
-                else if (data.HasCondition && !network.GetBooleanExpressionValue(ref state, stateExpressionRefs[1]))
+                else if (data.HasCondition && !Holds(ref state, continuousState, 1))
                     Finish(false);
                 else if (myState.Steps == data.StepBound || (statePredicates & StatePredicates.CycleDetected) == StatePredicates.CycleDetected)
                     Finish(false);
             }
 
-            public override void OnStart(ref T initialState, StatePredicates statePredicates)
+            /// <summary>
+            /// The value of state expression i; with continuous variables, from the symbolic
+            /// value of the expression in the discrete state.
+            /// </summary>
+            private bool Holds(ref T state, double[]? continuousState, int i)
+            {
+                return continuousState == null
+                    ? network.GetBooleanExpressionValue(ref state, stateExpressionRefs[i])
+                    : NonlinerSHASimulationRunHelpers.EvaluateBoolean(network.GetSymbolicExpressionValue(ref state, stateExpressionRefs[i]), continuousState);
+            }
+
+            public override void OnStart(ref T initialState, StatePredicates statePredicates) => OnStart(ref initialState, null, statePredicates);
+
+            public override void OnStart(ref T initialState, double[]? initialContinuousState, StatePredicates statePredicates)
             {
                 myState.IsDone = false;
                 myState.Reached = false;
                 myState.Steps = 0;
                 myState.Time = 0.0;
                 learner?.StartEpisode(ref initialState);
-                Check(ref initialState, statePredicates);
+                Check(ref initialState, statePredicates, initialContinuousState);
             }
-
-            public override void OnStart(ref T initialState, double[] initialContinuousState, StatePredicates statePredicates) => throw new NotSupportedException();
 
             public override void OnStart(ref T initialState, ref DifferenceBoundMatrix initialZone, StatePredicates statePredicates)
             {
@@ -296,11 +309,11 @@ namespace Pelrifen.Simulation
                     Finish(false);
             }
 
-            public override void OnBeforeDelay(ref T state, double[] continuousState, StatePredicates statePredicates, double delay) => throw new NotSupportedException();
+            public override void OnBeforeDelay(ref T state, double[] continuousState, StatePredicates statePredicates, double delay) => OnBeforeDelay(ref state, statePredicates, delay);
 
             public override void OnAfterDelay(ref T state, StatePredicates statePredicates) => Check(ref state, statePredicates);
 
-            public override void OnAfterDelay(ref T state, double[] continuousState, StatePredicates statePredicates) => throw new NotSupportedException();
+            public override void OnAfterDelay(ref T state, double[] continuousState, StatePredicates statePredicates) => Check(ref state, statePredicates, continuousState);
 
             public override void OnPotentialZoneDelay(ref T state, ref DifferenceBoundMatrix zone, StatePredicates statePredicates) => Check(ref state, statePredicates);
 
@@ -313,7 +326,12 @@ namespace Pelrifen.Simulation
                 Check(ref nextState, nextStatePredicates);
             }
 
-            public override void OnJump(ref T nextState, double[] nextContinuousState, StatePredicates nextStatePredicates, double[] expressionValues) => throw new NotSupportedException();
+            public override void OnJump(ref T nextState, double[] nextContinuousState, StatePredicates nextStatePredicates, double[] expressionValues)
+            {
+                myState.Steps++;
+                learner?.MakeStep(ref nextState, 0.0);
+                Check(ref nextState, nextStatePredicates, nextContinuousState);
+            }
 
             public override void OnJump(ref T nextState, ref DifferenceBoundMatrix nextZone, StatePredicates nextStatePredicates)
             {
@@ -328,7 +346,7 @@ namespace Pelrifen.Simulation
                     Finish(false);
             }
 
-            public override void OnEnd(ref T state, double[] continuousState, StatePredicates statePredicates) => throw new NotSupportedException();
+            public override void OnEnd(ref T state, double[] continuousState, StatePredicates statePredicates) => OnEnd(ref state, statePredicates);
 
             public override void OnEnd(ref T state, ref DifferenceBoundMatrix zone, StatePredicates statePredicates) => OnEnd(ref state, statePredicates);
         }

@@ -433,9 +433,10 @@ namespace Pelrifen.Simulation
             public LearningMethod LearningMethod { get; set; }
 
             [Browsable(true), Category("Hybrid"), DisplayName("Integrator")]
-            public NonlinearIntegrationMethod Integrator { get; set; }
+            [DefaultValue(NonlinearIntegrationMethod.DormandPrince54)]
+            public NonlinearIntegrationMethod Integrator { get; set; } = NonlinearIntegrationMethod.DormandPrince54;
 
-            [Browsable(true), Category("Hybrid"), DisplayName("Integrator settings")]
+            [Browsable(true), Category("Hybrid"), DisplayName("Integrator settings"), Description("For example \"infinity=100,max-step=0.1\"; \"infinity\", the time taken as unbounded, is needed for non-linear models.")]
             public string? IntegrationSpec { get; set; }
 
             [Browsable(true), Category("Hybrid"), DisplayName("Root finding")]

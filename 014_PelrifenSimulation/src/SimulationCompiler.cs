@@ -287,7 +287,7 @@ namespace Pelrifen.Simulation
                 {
                     case ModelType.NonlinearSHA:
                         samplingType = ExplorationSamplingType.Concrete;
-                        timeType = ExplorationTimeType.Real;
+                        timeType = ExplorationTimeType.Symbolic;
                         break;
                     
                     case ModelType.SingularSHA:

@@ -125,8 +125,10 @@ namespace org.apache.commons.math3.ode
 						handler.handleStep(interpolator, stop);
 					if (action == EventHandler.Action.RESET_STATE)
 						first.handler.resetState(tEvent, yEvent);
+					// The handlers are told about the start of an integration only (init), so the
+					// one that stopped it can still report its event.
 					foreach (var es in eventStates)
-						es.Init(tEvent, yEvent, t);
+						es.StepAccepted(tEvent, yEvent);
 					tCurrent = tEvent;
 					Array.Copy(yEvent, current, n);
 					if (stop)
