@@ -23,6 +23,7 @@ namespace Pelrifen.Exploration.Formulas
         Min,
         Sqrt,
         SampleExp,
-        SampleUni
+        SampleUni,
+        DistNormal
     }
 }
