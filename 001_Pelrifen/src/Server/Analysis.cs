@@ -153,10 +153,7 @@ namespace Pelrifen.Server
                 );
                 return null;
             }
-            // The found engine only wraps a toolchain. The component that actually runs is
-            // resolved from the toolchain's AnalysisEngine id.
-            IAnalysisToolchain prismAnalysisEngine = janiAnalysisEngine.Toolchain;
-            IAnalysisEngine engine = (IAnalysisEngine) Components.Instance.GetRequired(prismAnalysisEngine.AnalysisEngine);
+            IAnalysisEngine engine = janiAnalysisEngine.Toolchain;
 
             // Apply parameter values to parameters for the analysis and the engine.
             var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 
@@ -165,7 +162,7 @@ namespace Pelrifen.Server
             // Parameter values are split by the IsGlobal flag of their definition. Global values
             // go to the engine's own parameters, and the rest go to a fresh copy of the analysis
             // defaults. Values whose identifier matches no definition are silently ignored.
-            var combined = prismAnalysisEngine.GetDefaultAnalysisParameters();
+            var combined = engine.GetDefaultAnalysisParameters();
             var ccombined = this.startAnalysisMessage.ParameterValues.Where(pv =>
                 janiAnalysisEngine.Parameters.Any(p => !p.IsGlobal && p.Id == pv.Identifier)
             );
@@ -185,12 +182,12 @@ namespace Pelrifen.Server
             }
 
             // Analyse the model.
-            IAnalysisResults results;
+            Modularity.AnalysisDataSet results;
             try
             {
                 // Any exception from the engine is turned into an error message, so a failing
                 // analysis never ends the worker thread with an exception.
-                results = prismAnalysisEngine.Analyze(combined, model, new IExperiment[0], states[1], this);
+                results = engine.Analyze(combined, model, new IExperiment[0], states[1], this);
             }
             catch (Exception exc)
             {
@@ -216,7 +213,7 @@ namespace Pelrifen.Server
                 return null;
             // When the top data set has no grouping object, the name of the model document is used
             // as its label.
-            return new AnalysisDataSet(results.Results, results.Results.GroupingObject == null ? model.OriginalDocument.Name : null);
+            return new AnalysisDataSet(results, string.IsNullOrEmpty(results.Label ?? results.Property) ? model.OriginalDocument.Name : null);
         }
 
         /// <summary>Handles the <see cref="PropertyChanged" /> event of an <see cref="OperationState" />.</summary>

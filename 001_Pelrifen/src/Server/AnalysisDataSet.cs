@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Pelrifen.Modularity;
 using Pelrifen.Serialization;
 
@@ -44,31 +45,20 @@ namespace Pelrifen.Server
         /// <summary>Initializes a new instance of the <see cref="AnalysisDataSet" /> class.</summary>
         /// <param name="dataSet">The data set to use to create a new <see cref="AnalysisDataSet" />.</param>
         /// <param name="overrideLabel">A label to use instead of the given <paramref name="dataSet" />s label.</param>
-        public AnalysisDataSet(IDataSet dataSet, string overrideLabel = null)
+        public AnalysisDataSet(Modularity.AnalysisDataSet dataSet, string overrideLabel = null)
         {
             // An override label replaces a grouping property too, so property stays null and only
             // the label is serialized.
             if (overrideLabel != null)
                 this.label = overrideLabel;
-            else if (dataSet.GroupingObject == null)
-                this.label = string.Empty;
             else
             {
-                // A grouping object that is a property is sent by name under "property". Any other
-                // grouping object becomes a label through ToString.
-                IProperty p = dataSet.GroupingObject as IProperty;
-                if (p == null)
-                    this.label = dataSet.GroupingObject.ToString();
-                else
-                    this.property = p.Name;
+                this.label = dataSet.Label;
+                this.property = dataSet.Property;
             }
-            // Descriptions is indexed in parallel with Data, so it must have at least as many
-            // entries.
-            this.results = new AnalysisResult[dataSet.Data.Length];
-            for (int i = 0; i < this.results.Length; i++)
-                this.results[i] = new AnalysisResult(dataSet.Descriptions[i], dataSet.Data[i]);
+            this.results = dataSet.Results.Select(r => new AnalysisResult(r.Label, r.Type, r.Value, r.FormattedValue)).ToArray();
             // Child data sets never receive an override label.
-            this.dataSets = dataSet.DataSets.SelectArray(ds => new AnalysisDataSet(ds));
+            this.dataSets = dataSet.DataSets.Select(ds => new AnalysisDataSet(ds)).ToArray();
         }
 
         /// <summary>Initializes a new instance of the <see cref="AnalysisDataSet" /> class.</summary>

@@ -10,7 +10,7 @@ namespace Pelrifen.Server
     /// </summary>
     internal sealed class AnalysisEngine : ISerializable
     {
-        private readonly IAnalysisToolchain toolchain;
+        private readonly IAnalysisEngine toolchain;
         private readonly string id;
         private readonly string name;
         private readonly ToolVersion version;
@@ -18,7 +18,7 @@ namespace Pelrifen.Server
         private readonly ParameterDefinition[] parameters;
 
         /// <summary>Initializes a new instance of the <see cref="AnalysisEngine" /> class.</summary>
-        /// <param name="toolchain">The <see cref="IAnalysisToolchain" /> this <see cref="AnalysisEngine" /> represents.</param>
+        /// <param name="toolchain">The <see cref="IAnalysisEngine" /> this <see cref="AnalysisEngine" /> represents.</param>
         /// <param name="id">The identifier of the <see cref="AnalysisEngine" />.</param>
         /// <param name="name">The name of the <see cref="AnalysisEngine" />.</param>
         /// <param name="version">The version of the <see cref="AnalysisEngine" />.</param>
@@ -32,7 +32,7 @@ namespace Pelrifen.Server
         /// <para><paramref name="name" /> is <c>null</c>.</para>
         /// </exception>
         /// <exception cref="ArgumentException"><paramref name="id" /> is an empty string.</exception>
-        public AnalysisEngine(IAnalysisToolchain toolchain, string id, string name, ToolVersion version, string description, ParameterDefinition[] parameters)
+        public AnalysisEngine(IAnalysisEngine toolchain, string id, string name, ToolVersion version, string description, ParameterDefinition[] parameters)
         {
             if (toolchain == null)
                 throw new ArgumentNullException("toolchain");
@@ -122,9 +122,9 @@ namespace Pelrifen.Server
             throw new InvalidOperationException();
         }
 
-        /// <summary>Gets the <see cref="IAnalysisToolchain" /> instance the <see cref="AnalysisEngine" /> instance represents.</summary>
-        /// <value>The <see cref="IAnalysisToolchain" /> instance.</value>
-        public IAnalysisToolchain Toolchain
+        /// <summary>Gets the <see cref="IAnalysisEngine" /> instance the <see cref="AnalysisEngine" /> instance represents.</summary>
+        /// <value>The <see cref="IAnalysisEngine" /> instance.</value>
+        public IAnalysisEngine Toolchain
         {
             get { return this.toolchain; }
         }

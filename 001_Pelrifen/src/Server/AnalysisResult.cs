@@ -87,6 +87,15 @@ namespace Pelrifen.Server
             }
         }
 
+        /// <summary>Initializes a new instance of the <see cref="AnalysisResult" /> class with an already mapped type.</summary>
+        public AnalysisResult(string label, string type, object value, string formattedValue)
+        {
+            this.label = label;
+            this.type = type;
+            this.value = value;
+            this.formattedValue = formattedValue;
+        }
+
         /// <summary>Initializes a new instance of the <see cref="AnalysisResult" /> class.</summary>
         /// <param name="deserializer">The <see cref="IDeserializer" /> to deserialize from.</param>
         /// <param name="location">The <see cref="Location" /> with the indents of the current scope.</param>

@@ -38,23 +38,23 @@ namespace Pelrifen.Server
         /// <remarks>
         /// <para>
         /// Populates the list of available analysis engines by asking the component model for all registered types which
-        /// implement <see cref="IAnalysisToolchain" />. Also uses the default parameters for determining the available
+        /// implement <see cref="IAnalysisEngine" />. Also uses the default parameters for determining the available
         /// parameter definitions for the analysis and the analysis engine.
         /// </para>
         /// <para>This method needs to be called before the <see cref="Run" /> method in order to initialize the server.</para>
         /// </remarks>
         public void Initialize()
         {
-            List<IAnalysisToolchain> toolchains = Components.Instance.AvailableComponents.OfType<IAnalysisToolchain>().ToList();
+            List<IAnalysisEngine> toolchains = Components.Instance.AvailableComponents.OfType<IAnalysisEngine>().ToList();
             this.analysisEngines = new AnalysisEngine[toolchains.Count];
             for (int i = 0; i < this.analysisEngines.Length; i++)
             {
-                IAnalysisToolchain toolchain = toolchains[i];
+                IAnalysisEngine toolchain = toolchains[i];
                 // The id is formed from the toolchain GUID without dashes ("N" format), so it
                 // stays the same between runs.
                 string engineId = "pelrifenToolsetEngine" + toolchain.Id.ToString("N");
                 ParameterDefinition[] engineParameters = ParameterDefinition.FromParameterObject(
-                    ((IAnalysisEngine) Components.Instance.GetRequired(toolchain.AnalysisEngine)).EngineParameters,
+                    toolchain.EngineParameters,
                     engineId + "engine",
                     true);
                 IParameterObject analysisParameters = toolchain.GetDefaultAnalysisParameters();

@@ -47,16 +47,14 @@ namespace Pelrifen.Server
                     return;
                 }
             }
+            Configuration.Initialize("Pelrifen");
+            Components.Initialize();
             // Plugins must be loaded before the server initializes.
             Components.Instance.LoadPlugin("Pelrifen.Automaton.dll");
             Components.Instance.LoadPlugin("Pelrifen.Exploration.dll");
-            Components.Instance.LoadPlugin("Pelrifen.GuardedCommands.dll");
             Components.Instance.LoadPlugin("Pelrifen.Language.dll");
             Components.Instance.LoadPlugin("Pelrifen.ModelChecking.dll");
             Components.Instance.LoadPlugin("Pelrifen.Simulation.dll");
-            Components.Instance.LoadPlugin("Pelrifen.Uppaal.dll");
-            Components.Instance.LoadPlugin("mcpta.exe");
-            Components.Instance.LoadPlugin("mctau.exe");
             JaniServer server2;
             if (!server)
             {

@@ -43,9 +43,8 @@ namespace Pelrifen.Server
                 var container = new InteractionDocument(null);
                 var part = new TextDocumentPart(container, null, string.Empty, "Model");
                 container.SetParts(new[] { part });
-                deserializer.PushContextValue("document-part", part);
-                this.model = deserializer.GetValue<AutomataNetwork>("model");
-                deserializer.PopContextValue("document-part");
+                using (deserializer.PushContextValue("document-part", part))
+                    this.model = deserializer.GetValue<AutomataNetwork>("model");
                 // Both the document and its part are named after the model, but only after it has
                 // been read, because the name is not known earlier.
                 container.Name = part.Name = this.model.Name;

@@ -34,7 +34,7 @@ namespace Pelrifen.Server
             Dispose();
         }
 
-        private void ClientDisconnected(Object source, WebSocketClientEventArgs e)
+        private void ClientDisconnected(Object source, SocketClientEventArgs e)
         {
             OnDisconnected();
         }

@@ -32,9 +32,9 @@ namespace Pelrifen.Server
             this.webSocketServer.Stop();
         }
 
-        private void ClientConnected(Object source, WebSocketClientEventArgs e)
+        private void ClientConnected(Object source, SocketClientEventArgs e)
         {
-            WebSocketJaniInteraction interaction = new WebSocketJaniInteraction(this, e.Client);
+            WebSocketJaniInteraction interaction = new WebSocketJaniInteraction(this, (WebSocketClient)e.Client);
             lock (clients)
             {
                 clients.AddLast(interaction);
