@@ -22,6 +22,12 @@ namespace Pelrifen.Executable
                 GetResultExpression = new Regex(deserializer.GetString("get"), RegexOptions.CultureInvariant | RegexOptions.Compiled | RegexOptions.Multiline);
             }
 
+            public void GetObjectData(ISerializer serializer)
+            {
+                serializer.AddValue("name", Name);
+                serializer.AddValue("get", GetResultExpression.ToString());
+            }
+
             /// <summary>
             /// Read-only: these objects are only built from configuration and cannot be written
             /// back.
@@ -63,6 +69,19 @@ namespace Pelrifen.Executable
             // ToDictionary throws if two result entries share a name, so result names must be
             // unique per tool.
             ResultSpecifications = deserializer.GetValue<ResultSpecification[]>("results").ToDictionary(rs => rs.Name);
+        }
+
+        public void GetObjectData(ISerializer serializer)
+        {
+            serializer.AddValue("name", Name);
+            serializer.AddValue("engine", Engine);
+            if (Notes != null)
+            {
+                serializer.AddValue("notes", Notes);
+            }
+            serializer.AddValue("exe", Executable);
+            serializer.AddValue("args", Arguments);
+            serializer.AddValue("results", ResultSpecifications.Values.ToArray());
         }
 
         Type ISerializable.SerializationType => null;

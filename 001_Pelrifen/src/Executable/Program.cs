@@ -1,0 +1,40 @@
+using System;
+using System.Globalization;
+using System.Net;
+using System.Threading;
+using Pelrifen.Modularity;
+using Pelrifen.Simulation;
+
+namespace Pelrifen.Executable;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        if (args.Length >= 2 && args.Length <= 3 && args[0] == "scatter-plot" && (args.Length == 2 || args[2] == "--invariant-culture"))
+        {
+            ScatterPlotter.Run(args[1], args.Length == 3);
+            return 0;
+        }
+
+        if (args.Length == 5 && args[0] == "remote-worker")
+        {
+            // "*" listens on every address.
+            var ip = args[1] == "*" ? null : IPAddress.Parse(args[1]);
+            var server = new RemoteWorkerServer(ip, int.Parse(args[2], CultureInfo.InvariantCulture), int.Parse(args[3], CultureInfo.InvariantCulture), args[4],
+                (message, severity) => (severity == Severity.Info ? Console.Out : Console.Error).WriteLine(message));
+            using var cts = new CancellationTokenSource();
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                cts.Cancel();
+                e.Cancel = true;
+            };
+            server.Run(cts.Token);
+            return 0;
+        }
+
+        Console.Error.WriteLine("Usage: Pelrifen.Executable scatter-plot <configuration.json> [--invariant-culture]");
+        Console.Error.WriteLine("       Pelrifen.Executable remote-worker <address|*> <port> <threads (0: all cores)> <password>");
+        return 1;
+    }
+}
