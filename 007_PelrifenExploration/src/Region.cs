@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Text;
-using Pelrifen.Intrinsics;
 
 namespace Pelrifen.Exploration
 {
@@ -276,6 +275,14 @@ namespace Pelrifen.Exploration
 					return result;
 			}
 			return 0;
+		}
+
+		/// <summary>
+		/// Same as <see cref="CompareTo(Region)"/>, for generated code that holds the region by address.
+		/// </summary>
+		public readonly int CompareTo(ref Region other)
+		{
+			return CompareTo(other);
 		}
 
 		public readonly override bool Equals(object? obj)

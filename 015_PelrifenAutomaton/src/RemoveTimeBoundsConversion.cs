@@ -201,7 +201,7 @@ namespace Pelrifen.Automaton
                     // l), so the path must reach the target before the clock exceeds u.
                     if (element.TimeBounds.Upper != null)
                     {
-                        var lower = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive), element.Expression);
+                        var lower = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive, null, false), element.Expression);
                         var upper = this.TransformTimeBound(new ExpressionInterval(null, false, element.TimeBounds.Upper, element.TimeBounds.IsUpperInclusive));
                         var timeBoundConstraint = new Until(upper, lower, element.StepBounds, ExpressionInterval.RealLine, element.RewardBounds, element.Location);
                         try
@@ -331,7 +331,7 @@ namespace Pelrifen.Automaton
                     // Until: the left side holds while clock is below the upper bound, and the
                     // right side must be reached at or after the lower bound.
                     var leftTimeBound = this.TransformTimeBound(new ExpressionInterval(null, false, element.TimeBounds.Upper, element.TimeBounds.IsUpperInclusive), element.Left);
-                    var rightTimeBound = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive), element.Right);
+                    var rightTimeBound = this.TransformTimeBound(new ExpressionInterval(element.TimeBounds.Lower, element.TimeBounds.IsLowerInclusive, null, false), element.Right);
                     element = new Until(leftTimeBound, rightTimeBound, element.StepBounds, ExpressionInterval.RealLine, element.RewardBounds, element.Location);
                 }
 
@@ -408,7 +408,7 @@ namespace Pelrifen.Automaton
                 return null;
 
             // Add global clock, initialise to 0, if required
-            VariableSymbol[] globalVars = needsGlobalClock ? source.AutomataNetwork.GlobalVariables.Append(globalClock) : source.AutomataNetwork.GlobalVariables;
+            VariableSymbol[] globalVars = needsGlobalClock ? source.AutomataNetwork.GlobalVariables.Append(globalClock).ToArray() : source.AutomataNetwork.GlobalVariables;
             // Starting the clock at 0 makes the clock value equal elapsed model time in the
             // rewritten properties.
             var initialState = needsGlobalClock 

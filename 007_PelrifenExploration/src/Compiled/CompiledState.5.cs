@@ -1,7 +1,6 @@
 #pragma warning disable 1591
 
 using Pelrifen.Automaton;
-using Pelrifen.Exploration.Compiled.Functions;
 using Pelrifen.Exploration.Formulas;
 using Pelrifen.Expressions;
 using Pelrifen.Serialization;
@@ -15,6 +14,10 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
 namespace Pelrifen.Exploration.Compiled;
+
+using Automaton = Pelrifen.Automaton.Automaton;
+using Expression = Pelrifen.Expressions.Expression;
+using Location = Pelrifen.Automaton.Location;
 
 public sealed partial class CompiledState {
 
@@ -49,7 +52,7 @@ public sealed partial class CompiledState {
         hc.AlternativeProjectionImpl?.Emit(OpCodes.Mul);
 
         // Int32-sized values and bool serve as their own hash; a bool contributes 0 or 1.
-        if (fieldType.IsInt32StackType() || typeof(bool).Equals(fieldType)) {
+        if (ExpressionCompiler.IsInt32StackType(fieldType) || typeof(bool).Equals(fieldType)) {
             loadField(hc, false);
         }
         else if (fieldType.BaseType.Equals(typeof(DatatypeBase))) {
@@ -367,7 +370,7 @@ public sealed partial class CompiledState {
 
             // Copy methods are created for every member type of the custom type. First throws if
             // no custom type has this .NET name.
-            var ncb = customTypes.Values.First(cb => cb.DotNetName == unwrappedType.Name);
+            var ncb = customTypes.Values.First(cb => cb.CompiledType.Name == unwrappedType.Name);
             foreach (FieldInfo fi in ncb.FieldInfos.Values) {
                 CreateCopyMethod(tb, fi.FieldType);
             }
