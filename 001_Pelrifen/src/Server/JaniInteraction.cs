@@ -73,6 +73,13 @@ namespace Pelrifen.Server
                         break;
                 }
 
+                // A null message marks the end of the input: the client has gone.
+                if (text == null)
+                {
+                    Task.Factory.StartNew(() => this.Dispose());
+                    continue;
+                }
+
                 JaniMessage message = null;
                 try
                 {

@@ -53,6 +53,10 @@ namespace Pelrifen.Server
                             // At end of input ReadLineAsync yields null, and that null is queued
                             // too.
                             IncomingMessages.Add(readTask.Result);
+                            if (readTask.Result == null)
+                            {
+                                break;
+                            }
                         }
                         receiveTaskTermination.Set();
                     }
