@@ -23,6 +23,9 @@ namespace Pelrifen.Server
         /// <summary>The cancellation token source for this analysis.</summary>
         private readonly CancellationTokenSource cts = new CancellationTokenSource();
 
+        /// <summary>The operation state of the running analysis.</summary>
+        private OperationState state;
+
         /// <summary>Initializes a new instance of the <see cref="Analysis" /> class.</summary>
         /// <param name="interaction">The interaction this analysis works with.</param>
         /// <param name="msg">The message which started the analysis.</param>
@@ -53,6 +56,8 @@ namespace Pelrifen.Server
             // wrapped and sent as the result, so the client always gets a result message followed
             // by an end message.
             var result = this.Run();
+            // Run returns early on errors; completing the state stops its progress updates.
+            this.state.MarkCompleted();
             ProvideAnalysisResultsMessage msg = new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result);
             this.interaction.SendMessage(msg);
 
@@ -72,7 +77,7 @@ namespace Pelrifen.Server
         private AnalysisDataSet Run()
         {
             // Get an operation state for progress feedback.
-            OperationState state = new OperationState(this.cts.Token, 500);
+            OperationState state = this.state = new OperationState(this.cts.Token, 500);
             // The bound states split the overall progress between loading the model (states[0])
             // and running the analysis (states[1]). The first argument is assumed to be the
             // loading share and the second the analysis share.

@@ -126,7 +126,7 @@ namespace Pelrifen.Server
                 }
 
                 string[] analysisFeatures = new[] { "analyse" };
-                string[] analysisInputFormalisms = new[] { "pelrifen", "gc" };
+                string[] analysisInputFormalisms = new[] { "pelrifen" };
                 CapabilitiesMessage capMsg = new CapabilitiesMessage(
                     1, 
                     null,
