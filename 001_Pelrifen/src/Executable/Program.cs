@@ -1,8 +1,10 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Threading;
 using Pelrifen.Modularity;
+using Pelrifen.Serialization;
 using Pelrifen.Simulation;
 
 namespace Pelrifen.Executable;
@@ -13,8 +15,16 @@ internal static class Program
     {
         if (args.Length >= 2 && args.Length <= 3 && args[0] == "scatter-plot" && (args.Length == 2 || args[2] == "--invariant-culture"))
         {
-            ScatterPlotter.Run(args[1], args.Length == 3);
-            return 0;
+            try
+            {
+                ScatterPlotter.Run(args[1], args.Length == 3);
+                return 0;
+            }
+            catch (Exception e) when (e is IOException || e is SerializationException)
+            {
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
         }
 
         if (args.Length == 5 && args[0] == "remote-worker")
