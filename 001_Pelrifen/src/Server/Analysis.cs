@@ -23,6 +23,9 @@ namespace Pelrifen.Server
         /// <summary>The cancellation token source for this analysis.</summary>
         private readonly CancellationTokenSource cts = new CancellationTokenSource();
 
+        /// <summary>The operation state of the running analysis.</summary>
+        private OperationState state;
+
         /// <summary>Initializes a new instance of the <see cref="Analysis" /> class.</summary>
         /// <param name="interaction">The interaction this analysis works with.</param>
         /// <param name="msg">The message which started the analysis.</param>
@@ -53,6 +56,8 @@ namespace Pelrifen.Server
             // wrapped and sent as the result, so the client always gets a result message followed
             // by an end message.
             var result = this.Run();
+            // Run returns early on errors; completing the state stops its progress updates.
+            this.state.MarkCompleted();
             ProvideAnalysisResultsMessage msg = new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result);
             this.interaction.SendMessage(msg);
 
@@ -72,7 +77,7 @@ namespace Pelrifen.Server
         private AnalysisDataSet Run()
         {
             // Get an operation state for progress feedback.
-            OperationState state = new OperationState(this.cts.Token, 500);
+            OperationState state = this.state = new OperationState(this.cts.Token, 500);
             // The bound states split the overall progress between loading the model (states[0])
             // and running the analysis (states[1]). The first argument is assumed to be the
             // loading share and the second the analysis share.
@@ -153,10 +158,7 @@ namespace Pelrifen.Server
                 );
                 return null;
             }
-            // The found engine only wraps a toolchain. The component that actually runs is
-            // resolved from the toolchain's AnalysisEngine id.
-            IAnalysisToolchain prismAnalysisEngine = janiAnalysisEngine.Toolchain;
-            IAnalysisEngine engine = (IAnalysisEngine) Components.Instance.GetRequired(prismAnalysisEngine.AnalysisEngine);
+            IAnalysisEngine engine = janiAnalysisEngine.Toolchain;
 
             // Apply parameter values to parameters for the analysis and the engine.
             var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 
@@ -165,7 +167,7 @@ namespace Pelrifen.Server
             // Parameter values are split by the IsGlobal flag of their definition. Global values
             // go to the engine's own parameters, and the rest go to a fresh copy of the analysis
             // defaults. Values whose identifier matches no definition are silently ignored.
-            var combined = prismAnalysisEngine.GetDefaultAnalysisParameters();
+            var combined = engine.GetDefaultAnalysisParameters();
             var ccombined = this.startAnalysisMessage.ParameterValues.Where(pv =>
                 janiAnalysisEngine.Parameters.Any(p => !p.IsGlobal && p.Id == pv.Identifier)
             );
@@ -185,12 +187,12 @@ namespace Pelrifen.Server
             }
 
             // Analyse the model.
-            IAnalysisResults results;
+            Modularity.AnalysisDataSet results;
             try
             {
                 // Any exception from the engine is turned into an error message, so a failing
                 // analysis never ends the worker thread with an exception.
-                results = prismAnalysisEngine.Analyze(combined, model, new IExperiment[0], states[1], this);
+                results = engine.Analyze(combined, model, new IExperiment[0], states[1], this);
             }
             catch (Exception exc)
             {
@@ -216,7 +218,7 @@ namespace Pelrifen.Server
                 return null;
             // When the top data set has no grouping object, the name of the model document is used
             // as its label.
-            return new AnalysisDataSet(results.Results, results.Results.GroupingObject == null ? model.OriginalDocument.Name : null);
+            return new AnalysisDataSet(results, string.IsNullOrEmpty(results.Label ?? results.Property) ? model.OriginalDocument.Name : null);
         }
 
         /// <summary>Handles the <see cref="PropertyChanged" /> event of an <see cref="OperationState" />.</summary>

@@ -73,6 +73,13 @@ namespace Pelrifen.Server
                         break;
                 }
 
+                // A null message marks the end of the input: the client has gone.
+                if (text == null)
+                {
+                    Task.Factory.StartNew(() => this.Dispose());
+                    continue;
+                }
+
                 JaniMessage message = null;
                 try
                 {
@@ -119,7 +126,7 @@ namespace Pelrifen.Server
                 }
 
                 string[] analysisFeatures = new[] { "analyse" };
-                string[] analysisInputFormalisms = new[] { "pelrifen", "gc" };
+                string[] analysisInputFormalisms = new[] { "pelrifen" };
                 CapabilitiesMessage capMsg = new CapabilitiesMessage(
                     1, 
                     null,
