@@ -17,7 +17,7 @@ static class TestSetup
 		{
 			if (initialized) return;
 			Configuration.Initialize("PelrifenTests");
-			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll", "Pelrifen.ModelChecking.dll" })
+			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll", "Pelrifen.ModelChecking.dll", "Pelrifen.Simulation.dll" })
 				Components.Instance.LoadPlugin(plugin);
 			initialized = true;
 		}
@@ -60,12 +60,12 @@ static class Analysis
 	}
 
 	/// <summary>
-	/// The first numeric result ("Probability" or "Value") of the named property.
+	/// The first numeric result (a probability or a value, computed or estimated) of the named property.
 	/// </summary>
 	public static double Value(AnalysisDataSet results, string property)
 	{
 		var set = Find(results, property) ?? throw new KeyNotFoundException(property);
-		return Convert.ToDouble(set.Results.First(r => r.Label is "Probability" or "Value").Value);
+		return Convert.ToDouble(set.Results.First(r => r.Label is "Probability" or "Value" or "Estimated probability" or "Estimated value").Value);
 	}
 
 	static AnalysisDataSet Find(AnalysisDataSet set, string property)
