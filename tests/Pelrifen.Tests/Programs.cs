@@ -20,13 +20,29 @@ static class Programs
 		return Path.Combine(Root, projectFolder, "bin", config, "net10.0", assemblyName + ".dll");
 	}
 
-	public static Process Start(string dll, params string[] args)
+	/// <summary>
+	/// Runs a program to its end in the given folder and returns what it printed on its output
+	/// and error streams.
+	/// </summary>
+	public static string Run(string dll, string folder, params string[] args)
 	{
-		var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+		var errors = new StringBuilder();
+		var process = Start(dll, folder, args, errors);
+		process.StandardInput.Close();
+		var output = process.StandardOutput.ReadToEnd();
+		process.WaitForExit(120000);
+		lock (errors) return output + errors;
+	}
+
+	public static Process Start(string dll, params string[] args) => Start(dll, null, args, new StringBuilder());
+
+	static Process Start(string dll, string folder, string[] args, StringBuilder errors)
+	{
+		var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = folder ?? "" };
 		info.ArgumentList.Add(dll);
 		foreach (var a in args) info.ArgumentList.Add(a);
 		var process = Process.Start(info)!;
-		process.ErrorDataReceived += (s, e) => { };
+		process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
 		process.BeginErrorReadLine();
 		return process;
 	}

@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class MotestTests
+{
+	static readonly string Motest = Programs.Dll("001_Pelrifen/src/Executables/Motest", "motest");
+
+	static string Folder(params (string Name, string Text)[] files)
+	{
+		var folder = Directory.CreateTempSubdirectory("motest").FullName;
+		foreach (var (name, text) in files) File.WriteAllText(Path.Combine(folder, name), text);
+		return folder;
+	}
+
+	[Fact]
+	public void ConformingPassesAndWrongFails()
+	{
+		var folder = Folder(
+			("spec.pelrifen", "binary action coin, coffee, tea;\n\nprocess Machine()\n{\n\tcoin?; alt { :: coffee! :: tea! }; Machine()\n}\n\nMachine()\n"),
+			("ok.pelrifen", "binary action coin, coffee, tea;\n\nprocess Machine()\n{\n\tcoin?; tea!; Machine()\n}\n\nMachine()\n"),
+			("bad.pelrifen", "binary action coin, coffee, water;\n\nprocess Machine()\n{\n\tcoin?; water!; Machine()\n}\n\nMachine()\n"));
+		var output = Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "ok.pelrifen", "-N", "3", "-M", "20", "-P", "0.05", "-O", "ok.txt");
+		Assert.Contains("Result: PASS", output);
+		Assert.DoesNotContain("Result: FAIL", output);
+		Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "bad.pelrifen", "-R", "uioco", "-N", "5", "-M", "20", "-P", "0.05", "-O", "bad.txt");
+		var results = File.ReadAllText(Path.Combine(folder, "bad.txt"));
+		Assert.Contains("result: Fail", results);
+		Assert.Contains("water", results);
+	}
+
+	[Fact]
+	public void MissingFileAndInvalidRelationAreReported()
+	{
+		var folder = Folder(("spec.pelrifen", "binary action coin;\n\nprocess M()\n{\n\tcoin?; M()\n}\n\nM()\n"));
+		Assert.Contains("File \"nope.pelrifen\" not found.", Programs.Run(Motest, folder, "nope.pelrifen", "--simulation-model-file", "spec.pelrifen"));
+		Assert.Contains("The implementation relation must be set to a valid value.", Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "spec.pelrifen", "-R", "xyz"));
+	}
+}
