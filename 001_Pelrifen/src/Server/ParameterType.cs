@@ -72,7 +72,7 @@ namespace Pelrifen.Server
             {
                 pt = BooleanParameterType.Instance;
             }
-            else if (typeof(int).Equals(type))
+            else if (typeof(int).Equals(type) || typeof(long).Equals(type))
             {
                 pt = IntegerParameterType.Instance;
             }
