@@ -149,7 +149,7 @@ namespace Pelrifen.WebSocket
                     tcpClient.Close();
                     return null;
                 }
-            } catch (Exception ex) when (ex is SocketException || ex is OperationCanceledException || ex is ObjectDisposedException) {
+            } catch (Exception ex) when (ex is SocketException || ex is AggregateException { InnerException: SocketException } || ex is OperationCanceledException || ex is ObjectDisposedException) {
                 return null;
             }
 

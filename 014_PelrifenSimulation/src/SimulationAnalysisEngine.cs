@@ -299,7 +299,7 @@ namespace Pelrifen.Simulation
             [DefaultValue(ModelType.Auto)]
             public ModelType ModelType { get; set; } = ModelType.Auto;
 
-            [Browsable(true), Category("Model"), DisplayName("Properties"), Description("The names of the properties to simulate, or none for all.")]
+            [Browsable(false), Category("Model"), DisplayName("Properties"), Description("The names of the properties to simulate, or none for all.")]
             public string[]? Properties { get; set; }
 
             [Browsable(true), Category("Model"), DisplayName("Generate unsafe code"), Description("Compile the model to unsafe code.")]
@@ -453,7 +453,7 @@ namespace Pelrifen.Simulation
             [DefaultValue(0)]
             public int ThreadAllowance { get; set; }
 
-            [Browsable(true), Category("Workers"), DisplayName("Hosts"), Description("Remote workers as host[:port].")]
+            [Browsable(false), Category("Workers"), DisplayName("Hosts"), Description("Remote workers as host[:port].")]
             public string[]? Hosts { get; set; }
 
             [Browsable(true), Category("Workers"), DisplayName("Password"), Description("The password of the remote workers.")]
