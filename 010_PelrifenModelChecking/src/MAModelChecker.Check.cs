@@ -125,6 +125,13 @@ namespace Pelrifen.ModelChecking
             {
                 return null;
             }
+            catch (ExplorationException ex)
+            {
+                // A deadlock or a faulty model found during exploration is reported, as component
+                // exploration does.
+                ceh(string.Empty, ex.Message, Severity.Error, ex.Location ?? this.documentLocation);
+                return null;
+            }
             finally
             {
                 operationState.MarkCompleted();

@@ -7,7 +7,7 @@ public class ModelCheckingTests
 {
 	static readonly Guid Mcsta = ModelCheckingComponents.ModelCheckingAnalysisEngine;
 
-	const string Die = @"option ""dtmc"";
+	public const string Die = @"option ""dtmc"";
 int(0..7) s = 0;
 int(0..6) d = 0;
 transient int(0..1) flip = 0;
