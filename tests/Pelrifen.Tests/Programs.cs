@@ -30,7 +30,8 @@ static class Programs
 		var process = Start(dll, folder, args, errors);
 		process.StandardInput.Close();
 		var output = process.StandardOutput.ReadToEnd();
-		process.WaitForExit(120000);
+		// Without a time-out, WaitForExit also waits for the error stream to be read to its end.
+		if (process.WaitForExit(120000)) process.WaitForExit();
 		lock (errors) return output + errors;
 	}
 
