@@ -10,7 +10,8 @@ namespace Pelrifen.Exploration
         Symbolic,
         Regions,
         Zones,
-        Discrete,
-        Stochastic
+        // Other names of the untimed mode, in which guards are decided by the discrete state alone.
+        Discrete = None,
+        Stochastic = None
     }
 }

@@ -35,6 +35,9 @@ namespace Pelrifen.Exploration
 			OperationState? operationState = null,
 			string? extraStatusString = null)
 		{
+			// Callers that need neither clock bounds nor projections pass null.
+			clockBounds ??= new Dictionary<VariableSymbol, Expression>();
+			projections ??= Array.Empty<StateProjection>();
 			if (operationState != null)
 				operationState.Status = $"Compiling model{extraStatusString ?? string.Empty}...";
 			try
