@@ -17,7 +17,7 @@ static class TestSetup
 		{
 			if (initialized) return;
 			Configuration.Initialize("PelrifenTests");
-			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll", "Pelrifen.ModelChecking.dll", "Pelrifen.Simulation.dll" })
+			foreach (var plugin in new[] { "Pelrifen.Automaton.dll", "Pelrifen.Exploration.dll", "Pelrifen.Language.dll", "Pelrifen.Xsadf.dll", "Pelrifen.ModelChecking.dll", "Pelrifen.Simulation.dll", "Pelrifen.Hybrid.dll", "Pelrifen.Planning.dll" })
 				Components.Instance.LoadPlugin(plugin);
 			initialized = true;
 		}
