@@ -29,13 +29,15 @@ public class AutomatonTests
 		return c.ConvertChecked(c.GetDefaultConversionParameters(), model, TestSetup.NewState(), errors)?.Single();
 	}
 
-	[Fact]
-	public void JaniDtmcRoundTrips()
+	[Theory]
+	[InlineData(Dtmc, ModelType.DTMC)]
+	[InlineData(PlanningAndHybridTests.Pta, ModelType.PTA)]
+	public void JaniRoundTrips(string jani, ModelType type)
 	{
 		var errors = new Errors();
-		var model = LoadJani(Dtmc, errors);
+		var model = LoadJani(jani, errors);
 		Assert.Empty(errors.Real);
-		Assert.Equal(ModelType.DTMC, model.AutomataNetwork.ModelType);
+		Assert.Equal(type, model.AutomataNetwork.ModelType);
 		var written = WriteJani(model, errors);
 		var again = LoadJani(written, errors);
 		Assert.Empty(errors.Real);

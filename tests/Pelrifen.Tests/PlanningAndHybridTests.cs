@@ -27,7 +27,7 @@ public class PlanningAndHybridTests
 		Assert.Contains(errors.Real, e => e.Message == "DTMC models are not supported.");
 	}
 
-	const string Pta = @"{
+	public const string Pta = @"{
  ""jani-version"": 1, ""name"": ""pta1"", ""type"": ""pta"",
  ""variables"": [ {""name"":""x"",""type"":""clock"",""initial-value"":0},
   {""name"":""s"",""type"":{""kind"":""bounded"",""base"":""int"",""lower-bound"":0,""upper-bound"":2},""initial-value"":0} ],
