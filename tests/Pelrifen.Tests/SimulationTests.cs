@@ -61,6 +61,27 @@ public class SimulationTests
 		Assert.InRange(Analysis.Value(results, "Reach"), 0.6875 - 0.02, 0.6875 + 0.02);
 	}
 
+	static string Flow(double bound) => "{\"jani-version\": 1, \"name\": \"flow\", \"type\": \"sha\", \"variables\": [{\"name\": \"x\", \"type\": \"continuous\", \"initial-value\": 0.5}, {\"name\": \"s\", \"type\": {\"kind\": \"bounded\", \"base\": \"int\", \"lower-bound\": 0, \"upper-bound\": 1}, \"initial-value\": 0}]," +
+		" \"properties\": [{\"name\": \"p\", \"expression\": {\"op\": \"filter\", \"fun\": \"max\", \"states\": {\"op\": \"initial\"}, \"values\": {\"op\": \"Pmax\", \"exp\": {\"op\": \"U\", \"left\": true, \"right\": {\"op\": \"=\", \"left\": \"s\", \"right\": 1}, \"time-bounds\": {\"upper\": " + bound.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}}}}}]," +
+		" \"automata\": [{\"name\": \"a\", \"locations\": [{\"name\": \"l\", \"time-progress\": {\"exp\": {\"op\": \"\u2227\", \"left\": {\"op\": \"=\", \"left\": {\"op\": \"der\", \"var\": \"x\"}, \"right\": {\"op\": \"*\", \"left\": 2, \"right\": \"x\"}}, \"right\": {\"op\": \"\u2264\", \"left\": \"x\", \"right\": 5}}}}], \"initial-locations\": [\"l\"]," +
+		" \"edges\": [{\"location\": \"l\", \"guard\": {\"exp\": {\"op\": \"\u2227\", \"left\": {\"op\": \"=\", \"left\": \"s\", \"right\": 0}, \"right\": {\"op\": \"\u2265\", \"left\": \"x\", \"right\": 1}}}, \"destinations\": [{\"location\": \"l\", \"assignments\": [{\"ref\": \"s\", \"value\": 1}]}]}]}], \"system\": {\"elements\": [{\"automaton\": \"a\"}]}}";
+
+	[Theory]
+	[InlineData(0.34, 0.0)]
+	[InlineData(0.35, 1.0)]
+	public void NonlinearFlowCrossesTheGuardAtItsTime(double bound, double probability)
+	{
+		// x' = 2x from 0.5 reaches the guard x >= 1 at ln 2 / 2 = 0.3466, where the edge is taken at once.
+		var errors = new Errors();
+		var model = TestSetup.Load(Pelrifen.Automaton.AutomatonComponents.JaniInputToolchain, "flow.jani", Flow(bound), errors);
+		var engine = Pelrifen.Modularity.Components.GetRequired<Pelrifen.Modularity.IAnalysisEngine>(Modes);
+		var parameters = engine.GetDefaultAnalysisParameters();
+		Configure(parameters, ap => { ap.Scheduler = Scheduler.ASAP; ap.IntegrationSpec = "infinity=100"; });
+		var results = engine.Analyze(parameters, model, Array.Empty<Pelrifen.Modularity.IExperiment>(), TestSetup.NewState(), errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(probability, Analysis.Value(results, "p"), 6);
+	}
+
 	[Fact]
 	public void UnsupportedPropertyIsAnError()
 	{
