@@ -15,14 +15,94 @@ internal static partial class IntervalIteration
     private const string OldIntervalsKey = "OldIntervalQueues";
 
     /// <summary>
-    /// Interval iteration needs an a-priori upper bound on expected rewards, which is not
-    /// computed; such properties are reported instead of being iterated without a sound bound.
+    /// Target states get [0, 0] and the states that cannot reach the target [inf, inf]. All others
+    /// get [0, U], with U an upper bound on every expected reward: after k steps (maximising both),
+    /// X is the reward collected and Y the probability of not having reached the target, so every
+    /// value is at most max X + max Y * U, that is U = max X / (1 - max Y) once max Y &lt; 1. Where
+    /// some scheduler avoids the target forever, Y stays 1 and U is infinite.
     /// </summary>
-    private static void PreProcessExpectedRewards(StateSpace.StateSpace stateSpace, string intervalsKey, string avoidStatesKey, string targetStatesKey, int rewardIndex,
+    private static unsafe void PreProcessExpectedRewards(StateSpace.StateSpace stateSpace, string intervalsKey, string avoidStatesKey, string targetStatesKey, int rewardIndex,
         string statusFormat, OperationState operationState)
     {
-        operationState.MarkCompleted();
-        throw new ErrorException(string.Empty, "Interval iteration for expected rewards is not available; use value iteration or linear programming.", null);
+        try
+        {
+            var n = stateSpace.StateCount;
+            using (stateSpace.GetStates(out var states))
+            using (stateSpace.GetTransitions(out var transitions))
+            using (stateSpace.GetBranches(out var branches))
+            using (stateSpace.GetDoubleProbabilities(out var probabilities))
+            using (stateSpace.GetRewardValues(rewardIndex, out var rewards))
+            using (stateSpace.GetBitmap(avoidStatesKey, out var avoid))
+            using (stateSpace.GetBitmap(targetStatesKey, out var target))
+            using (stateSpace.GetData(intervalsKey, out Interval* intervals))
+            {
+                var canReach = new bool[n];
+                for (long s = 0; s < n; s++)
+                    canReach[s] = target != null && target[s];
+                bool changed;
+                do
+                {
+                    changed = false;
+                    for (long s = 0; s < n; s++)
+                    {
+                        if (canReach[s] || avoid != null && avoid[s]) continue;
+                        for (long b = transitions[states[s].TransitionIndex].BranchIndex, bEnd = transitions[states[s].TransitionIndex + states[s].TransitionCount].BranchIndex; b < bEnd && !canReach[s]; b++)
+                            canReach[s] = canReach[branches[b].TargetStateIndex];
+                        changed |= canReach[s];
+                    }
+                } while (changed);
+
+                var x = new double[n];
+                var y = new double[n];
+                var newX = new double[n];
+                var newY = new double[n];
+                for (long s = 0; s < n; s++)
+                    y[s] = target != null && target[s] ? 0 : 1;
+                double maxX = 0, maxY = 1;
+                for (long k = 0; k <= n && maxY >= 1; k++)
+                {
+                    operationState.CancellationToken.ThrowIfCancellationRequested();
+                    maxX = 0;
+                    maxY = 0;
+                    for (long s = 0; s < n; s++)
+                    {
+                        if (target != null && target[s] || !canReach[s] || avoid != null && avoid[s])
+                            continue;
+                        double bestX = 0, bestY = 0;
+                        for (long t = states[s].TransitionIndex, tEnd = t + states[s].TransitionCount; t < tEnd; t++)
+                        {
+                            double tx = 0, ty = 0;
+                            for (long b = transitions[t].BranchIndex; b < transitions[t + 1].BranchIndex; b++)
+                            {
+                                var ts = branches[b].TargetStateIndex;
+                                tx += probabilities[b] * (rewards[b] + x[ts]);
+                                ty += probabilities[b] * (canReach[ts] ? y[ts] : 1);
+                            }
+                            bestX = Math.Max(bestX, tx);
+                            bestY = Math.Max(bestY, ty);
+                        }
+                        newX[s] = bestX;
+                        newY[s] = bestY;
+                        maxX = Math.Max(maxX, bestX);
+                        maxY = Math.Max(maxY, bestY);
+                    }
+                    (x, newX) = (newX, x);
+                    (y, newY) = (newY, y);
+                }
+                var upper = maxY < 1 ? maxX / (1 - maxY) : double.PositiveInfinity;
+                for (long s = 0; s < n; s++)
+                {
+                    if (target != null && target[s]) intervals[s] = new Interval(0);
+                    else if (!canReach[s] || avoid != null && avoid[s]) intervals[s] = new Interval(double.PositiveInfinity);
+                    else intervals[s] = new Interval(0, upper);
+                }
+            }
+            operationState.Progress = 1;
+        }
+        finally
+        {
+            operationState.MarkCompleted();
+        }
     }
 
     /// <summary>
@@ -114,8 +194,6 @@ internal static partial class IntervalIteration
         var n = stateSpace.StateCount;
         iterationCount = 0;
         error = double.PositiveInfinity;
-        if (!task.IsProbability)
-            throw new NotImplementedException();
 
         using (stateSpace.GetStates(out var states))
         using (stateSpace.GetTransitions(out var transitions))
@@ -124,8 +202,12 @@ internal static partial class IntervalIteration
         using (stateSpace.GetBitmap(task.AvoidStatesKey, out var avoid))
         using (stateSpace.GetBitmap(task.TargetStatesKey, out var target))
         using (stateSpace.GetData("Intervals", out Interval* intervals))
-        using (stateSpace.GetData(ZeroStatesKey, out bool* zeroMin))
         {
+            bool* zeroMin = null;
+            double* rewards = null;
+            using (task.IsProbability ? (IDisposable)stateSpace.GetData(ZeroStatesKey, out zeroMin) : null)
+            using (task.IsExpectedReward ? (IDisposable)stateSpace.GetRewardValues(task.ExpectedRewardIndex, out rewards) : null)
+            {
             double* boundRewards = null;
             Interval* oldIntervals = null;
             int* schedulers = null;
@@ -134,7 +216,7 @@ internal static partial class IntervalIteration
             using (schedulerConfiguration != null ? (IDisposable)stateSpace.GetData(schedulerConfiguration.SchedulerKey, out schedulers) : null)
             {
                 if (schedulers != null && bound >= 0) schedulers += bound * n;
-                if (isMin && rewardBound == null)
+                if (isMin && rewardBound == null && zeroMin != null)
                     for (long s = 0; s < n; s++)
                         if (zeroMin[s] && !(target != null && target[s])) intervals[s] = new Interval(0);
                 while (true)
@@ -164,7 +246,7 @@ internal static partial class IntervalIteration
                         if (target != null && target[s]) continue;
                         if (avoid != null && avoid[s]) continue;
                         var cur = intervals[s];
-                        if (cur.Lower == cur.Upper && (cur.Lower == 0 || cur.Lower == 1)) continue;
+                        if (cur.Lower == cur.Upper && (cur.Lower == 0 || cur.Lower == 1 || double.IsPositiveInfinity(cur.Lower))) continue;
                         var tFirst = states[s].TransitionIndex;
                         var tEnd = tFirst + states[s].TransitionCount;
                         if (tFirst == tEnd) continue;
@@ -184,8 +266,9 @@ internal static partial class IntervalIteration
                                 }
                                 else
                                     v = intervals[ts];
-                                lo += probabilities[b] * v.Lower;
-                                up += probabilities[b] * v.Upper;
+                                var reward = rewards != null ? rewards[b] : 0;
+                                lo += probabilities[b] * (reward + v.Lower);
+                                up += probabilities[b] * (reward + v.Upper);
                             }
                             if (double.IsNaN(bestLower) || IsBetter(task.NondeterminismResolution, lo, bestLower))
                             {
@@ -195,7 +278,8 @@ internal static partial class IntervalIteration
                             if (double.IsNaN(bestUpper) || IsBetter(task.NondeterminismResolution, up, bestUpper))
                                 bestUpper = up;
                         }
-                        CheckProbabilityLessThanOne(task, ref bestLower, leh);
+                        if (task.IsProbability)
+                            CheckProbabilityLessThanOne(task, ref bestLower, leh);
                         // Bounds only ever move towards each other.
                         bestLower = Math.Max(bestLower, cur.Lower);
                         bestUpper = Math.Min(bestUpper, cur.Upper);
@@ -212,6 +296,7 @@ internal static partial class IntervalIteration
                         return new IterationResult(intervals[0], IterationStatus.Stuck);
                     }
                 }
+            }
             }
         }
     }

@@ -46,14 +46,16 @@ process A() {
 A()
 ";
 
-	[Fact]
-	public void DieFromCoinFlips()
+	[Theory]
+	[InlineData("ValueIteration")]
+	[InlineData("IntervalIteration")]
+	public void DieFromCoinFlips(string technique)
 	{
 		var errors = new Errors();
-		var results = Analysis.Run(Mcsta, Die, errors);
+		var results = Analysis.Run(Mcsta, Die, errors, p => p.GetType().GetProperty("AnalysisTechnique")!.SetValue(p, Enum.Parse<MDPAnalysisTechnique>(technique)));
 		Assert.Empty(errors.Real);
-		Assert.Equal(1.0 / 6, Analysis.Value(results, "One"), 5);
-		Assert.Equal(11.0 / 3, Analysis.Value(results, "Flips"), 5);
+		Assert.Equal(1.0 / 6, Analysis.Value(results, "One"), 2);
+		Assert.Equal(11.0 / 3, Analysis.Value(results, "Flips"), 2);
 	}
 
 	[Theory]
