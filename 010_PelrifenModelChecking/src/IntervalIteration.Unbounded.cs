@@ -319,7 +319,7 @@ internal static partial class IntervalIteration
             for (long b = 0; b < stateSpace.BranchCount; b++)
             {
                 if (rewards[b] < 0 || rewards[b] != Math.Floor(rewards[b]))
-                    throw new ErrorException(string.Empty, "Reward-bounded properties require non-negative integer rewards.", null);
+                    throw new NotSupportedException("Reward-bounded properties require non-negative integer rewards.");
                 maxReward = Math.Max(maxReward, (int)rewards[b]);
             }
         }

@@ -98,7 +98,13 @@ namespace Pelrifen.ModelChecking
                                 }
                                 catch (ErrorException ex)
                                 {
-                                    ceh(string.Empty, ex.Message, Severity.Error, ex.Location ?? prop.Property.Location);
+                                    ceh(string.Empty, ex.Message, Severity.Error, ex.Location);
+                                    result = null;
+                                }
+                                catch (NotSupportedException ex)
+                                {
+                                    // Raised where the algorithms meet a property that they cannot handle.
+                                    ceh(string.Empty, ex.Message, Severity.Error, prop.Property.Location);
                                     result = null;
                                 }
                             }

@@ -25,7 +25,7 @@ namespace Pelrifen.ModelChecking
         private static unsafe int GetConvertedGraph(StateSpace.StateSpace stateSpace, string avoidStatesKey, string targetStatesKey, int boundReward, out GraphState[] originalStates, out List<GraphState> keepAsRoot)
         {
             if (stateSpace.StateCount > int.MaxValue / 2)
-                throw new ErrorException(string.Empty, "State elimination is not supported for state spaces with more than " + (int.MaxValue / 2).ToString(System.Globalization.CultureInfo.InvariantCulture) + " states.", null);
+                throw new NotSupportedException("State elimination is not supported for state spaces with more than " + (int.MaxValue / 2).ToString(System.Globalization.CultureInfo.InvariantCulture) + " states.");
             int n = (int)stateSpace.StateCount;
             var nodes = new List<GraphState>(n);
             var sinks = new Dictionary<long, GraphState>();
@@ -52,7 +52,7 @@ namespace Pelrifen.ModelChecking
                     if (rewards == null) return 0;
                     double r = rewards[b];
                     if (r < 0 || r != Math.Floor(r))
-                        throw new ErrorException(string.Empty, "Reward-bounded properties require non-negative integer rewards.", null);
+                        throw new NotSupportedException("Reward-bounded properties require non-negative integer rewards.");
                     return (int)r;
                 }
 

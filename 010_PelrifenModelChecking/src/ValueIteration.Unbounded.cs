@@ -170,7 +170,7 @@ namespace Pelrifen.ModelChecking
                 {
                     var r = rewards[b];
                     if (r < 0 || r != Math.Floor(r))
-                        throw new ErrorException(string.Empty, "Reward-bounded properties require non-negative integer rewards.", null);
+                        throw new NotSupportedException("Reward-bounded properties require non-negative integer rewards.");
                     maxReward = Math.Max(maxReward, (int)r);
                 }
             }
