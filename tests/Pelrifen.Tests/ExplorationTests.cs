@@ -61,6 +61,22 @@ public class ExplorationTests
 	}
 
 	[Fact]
+	public void FormulasOptimiseAndSplitIntoClauses()
+	{
+		var x = new Pelrifen.Exploration.Formulas.Variable(0);
+		var y = new Pelrifen.Exploration.Formulas.Variable(1);
+		var z = new Pelrifen.Exploration.Formulas.Variable(2);
+		var trueAndX = new Pelrifen.Exploration.Formulas.Operation(Pelrifen.Exploration.Formulas.Operator.And, Pelrifen.Exploration.Formulas.Boolean.True, x);
+		Assert.Equal(x, trueAndX.Optimize());
+		// x || (y && z) has the clauses x || y and x || z.
+		var formula = new Pelrifen.Exploration.Formulas.Operation(Pelrifen.Exploration.Formulas.Operator.Or, x, new Pelrifen.Exploration.Formulas.Operation(Pelrifen.Exploration.Formulas.Operator.And, y, z));
+		var clauses = formula.GetConjunctiveClauses();
+		Assert.Equal(2, clauses.Length);
+		Assert.All(clauses, c => Assert.Equal(true, c.Evaluate(i => i == 0)));
+		Assert.Equal(false, formula.Evaluate(i => i == 1));
+	}
+
+	[Fact]
 	public void SynchronisedDtmcIsExplored()
 	{
 		var errors = new Errors();
