@@ -146,6 +146,8 @@ public sealed partial class CompiledState
             ilgen.Emit(OpCodes.Ret); // <empty>
         }
         ilgen.MarkLabel(endLabel);
+        if (createCompareTo)
+            ilgen.Emit(OpCodes.Pop); // <empty>
     }
 
     private void CreateNullableCompareToEquals(ILGenerator ilgen, Type fieldType, bool createCompareTo, Action<ILGenerator> loadField1, Action<ILGenerator> loadField2)
