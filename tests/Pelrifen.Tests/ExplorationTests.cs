@@ -60,6 +60,20 @@ public class ExplorationTests
 		return (seen.Count, initialProbabilities);
 	}
 
+	static int InitialTransitions<T>(Network<T> network) where T : struct, IState<T>
+	{
+		network.GetInitialState(new Random(1), out T state);
+		return network.GetTransitions(ref state, false).Length;
+	}
+
+	[Fact]
+	public void PtaCompiledForRegionsRuns()
+	{
+		var errors = new Errors();
+		var model = (NSHAModel)TestSetup.Load(AutomatonComponents.JaniInputToolchain, "pta.jani", PlanningAndHybridTests.Pta, errors);
+		Assert.Equal(1, (int)WithNetwork(model.AutomataNetwork, nameof(InitialTransitions), ExplorationTimeType.Regions));
+	}
+
 	[Fact]
 	public void FormulasOptimiseAndSplitIntoClauses()
 	{
