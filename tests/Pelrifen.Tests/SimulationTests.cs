@@ -29,6 +29,23 @@ public class SimulationTests
 		Assert.InRange(Analysis.Value(results, "Steps"), 1.875 - 0.1, 1.875 + 0.1);
 	}
 
+	[Theory]
+	[InlineData(EvaluationMethod.SPRT, 0.6, true)]
+	[InlineData(EvaluationMethod.SPRT, 0.75, false)]
+	[InlineData(EvaluationMethod.CI, 0.6, true)]
+	public void StatisticalEvaluationDecidesAComparison(EvaluationMethod method, double bound, bool holds)
+	{
+		var errors = new Errors();
+		var model = Dtmc.Replace("property Steps = Xmax(S(step), s >= 2);", "property Decide = Pmax(<> (s == 2)) >= " + bound.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";");
+		var results = Analysis.Run(Modes, model, errors, p => Configure(p, ap => ap.EvaluationMethod = method));
+		Assert.Empty(errors.Real);
+		var decided = FindResult(results, "Decide");
+		Assert.Equal(holds, Convert.ToBoolean(decided.Value));
+	}
+
+	static Pelrifen.Modularity.AnalysisResult FindResult(Pelrifen.Modularity.AnalysisDataSet set, string property)
+		=> set.Property == property ? set.PropertyResult : set.DataSets.Select(d => FindResult(d, property)).FirstOrDefault(r => r != null);
+
 	[Fact]
 	public void CtmcMdpAndPta()
 	{
