@@ -226,24 +226,22 @@ namespace Pelrifen.ModelBasedTesting
             switch (outputAction)
             {
                 case "STATUS_WORD_CHANGED FSA_STATE_DISCONNECTED;INPUT":
-                    // These labels end in "!", unlike the ones in EnergyBusAdapterCustomEmtas, so
-                    // they only match model actions whose label includes that character.
-                    action = new Action("sw_changed_disconnected!", IoType.Output);
+                    action = new Action("sw_changed_disconnected", IoType.Output);
                     break;
                 case "STATUS_WORD_CHANGED FSA_STATE_CONNECTED;INPUT":
-                    action = new Action("sw_changed_connected!", IoType.Output);
+                    action = new Action("sw_changed_connected", IoType.Output);
                     break;
                 case "STATUS_WORD_CHANGED FSA_STATE_COMPATIBILITY_CHECK;INPUT":
-                    action = new Action("sw_changed_compatibility_check!", IoType.Output);
+                    action = new Action("sw_changed_compatibility_check", IoType.Output);
                     break;
                 case "STATUS_WORD_CHANGED FSA_STATE_LIMITING;INPUT":
-                    action = new Action("sw_changed_limiting!", IoType.Output);
+                    action = new Action("sw_changed_limiting", IoType.Output);
                     break;
                 case "STATUS_WORD_CHANGED FSA_STATE_OPERATING;INPUT":
-                    action = new Action("sw_changed_operating!", IoType.Output);
+                    action = new Action("sw_changed_operating", IoType.Output);
                     break;
                 case "STATUS_WORD_CHANGED FSA_STATE_MASTERLESS_OPERATING;INPUT":
-                    action = new Action("sw_changed_masterless_operating!", IoType.Output);
+                    action = new Action("sw_changed_masterless_operating", IoType.Output);
                     break;
                 default:
                     throw new ArgumentException(outputAction);

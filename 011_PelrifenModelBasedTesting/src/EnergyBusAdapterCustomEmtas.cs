@@ -202,7 +202,7 @@ namespace Pelrifen.ModelBasedTesting
 
 
         /// <summary>
-        /// Output labels here carry no "!" suffix, unlike in EnergyBusAdapter.
+        /// Output labels carry no "!" suffix, as in EnergyBusAdapter.
         /// </summary>
         private Action convertOutputActionForModel(string outputAction)
         {

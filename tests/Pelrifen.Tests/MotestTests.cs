@@ -29,6 +29,17 @@ public class MotestTests
 		Assert.Contains("water", results);
 	}
 
+	[Theory]
+	[InlineData("EnergyBusAdapter")]
+	[InlineData("EnergyBusAdapter_emtas")]
+	public void DeviceAdaptersPassAgainstTheDevice(string adapter)
+	{
+		var folder = Folder(("device.pelrifen", "binary action energybus_connected, energybus_disconnected, sw_changed_connected, sw_changed_disconnected;\n\nprocess Device()\n{\n\tenergybus_connected?; sw_changed_connected!; energybus_disconnected?; sw_changed_disconnected!; Device()\n}\n\nDevice()\n"));
+		var output = Programs.Run(Motest, folder, "device.pelrifen", "-A", adapter, "-Q", "100", "-N", "2", "-M", "10", "-P", "0.05", "-O", "out.txt");
+		Assert.Contains("Result: PASS", output);
+		Assert.DoesNotContain("Result: FAIL", output);
+	}
+
 	[Fact]
 	public void MissingFileAndInvalidRelationAreReported()
 	{
