@@ -26,14 +26,11 @@ public class ExecutableTests
 	[Fact]
 	public void WorkerSessionServesASimulation()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = Programs.FreePort();
 		var worker = Programs.Start(Executable, "remote-worker", "127.0.0.1", port.ToString(), "2", "secret");
 		try
 		{
-			Thread.Sleep(1500);
+			Programs.WaitForPort(port);
 			var errors = new Errors();
 			var results = Analysis.Run(SimulationComponents.SimulationAnalysisEngine, "option \"dtmc\";\nint(0..2) s = 0;\nproperty Reach = Pmax(<> (s == 2));\n\nprocess A() {\n  when(s == 0) tau palt { :1: {= s = 1 =} :3: {= s = 2 =} }\n}\n\nA()\n", errors,
 				p => { var ap = (SimulationAnalysisEngine.AnalysisParams)p; ap.Hosts = new[] { "127.0.0.1:" + port }; ap.Password = "secret"; });

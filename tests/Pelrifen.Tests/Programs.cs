@@ -14,6 +14,37 @@ static class Programs
 	/// </summary>
 	static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
+	/// <summary>
+	/// A port on 127.0.0.1 that is free now.
+	/// </summary>
+	public static int FreePort()
+	{
+		var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	/// <summary>
+	/// Waits until a server accepts connections on the port of 127.0.0.1, for 30 seconds at most.
+	/// </summary>
+	public static void WaitForPort(int port)
+	{
+		for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 30000; Thread.Sleep(100))
+		{
+			try
+			{
+				using var client = new System.Net.Sockets.TcpClient();
+				client.Connect(System.Net.IPAddress.Loopback, port);
+				return;
+			}
+			catch (System.Net.Sockets.SocketException)
+			{
+			}
+		}
+	}
+
 	public static string Dll(string projectFolder, string assemblyName)
 	{
 		var config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;

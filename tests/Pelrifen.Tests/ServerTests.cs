@@ -57,10 +57,7 @@ public class ServerTests
 	[Fact]
 	public void WebSocketSessionAnalysesAModel()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = Programs.FreePort();
 		var process = Programs.Start(Server, "-S", port.ToString());
 		try
 		{

@@ -62,15 +62,12 @@ public class SimulationTests
 	[Fact]
 	public void RemoteWorkerGivesTheSameEstimate()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = Programs.FreePort();
 		using var cts = new CancellationTokenSource();
 		var server = new RemoteWorkerServer(IPAddress.Loopback, port, 2, "secret", (m, s) => { });
 		var thread = new Thread(() => server.Run(cts.Token)) { IsBackground = true };
 		thread.Start();
-		Thread.Sleep(500);
+		Programs.WaitForPort(port);
 		var errors = new Errors();
 		var results = Analysis.Run(Modes, Dtmc, errors, p => Configure(p, ap => { ap.Hosts = new[] { "127.0.0.1:" + port }; ap.Password = "secret"; }));
 		cts.Cancel();
