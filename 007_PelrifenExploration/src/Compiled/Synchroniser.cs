@@ -32,16 +32,15 @@ public sealed class Synchroniser<T>
 
     /// <summary>
     /// Transitions whose discrete guard is false are left out; with excludeCurrentlyDisabledTransitions,
-    /// also those whose complete guard is false in the state, in the time modes that compile it (in
-    /// untimed modes the discrete guard is the complete guard).
+    /// also those whose complete guard is false in the state, in the time modes that compile it as
+    /// a truth value (not the symbolic and zone modes, where a guard constrains time instead).
     /// </summary>
     public Synchronisation[] Synchronise(Network<T> network, SyncIndexVector[] syncIndexVectors, ref T state, bool excludeCurrentlyDisabledTransitions)
     {
         var components = network.Components;
         if (components.Length != componentCount)
             throw new ArgumentException(null, nameof(network));
-        var timeType = network.Configuration.TimeType;
-        excludeCurrentlyDisabledTransitions &= timeType is ExplorationTimeType.Discrete or ExplorationTimeType.Real or ExplorationTimeType.Regions;
+        excludeCurrentlyDisabledTransitions &= network.Configuration.TimeType is not (ExplorationTimeType.Symbolic or ExplorationTimeType.Zones);
 
         for (int c = 0; c < componentCount; c++)
         {
