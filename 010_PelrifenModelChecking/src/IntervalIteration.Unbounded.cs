@@ -205,12 +205,11 @@ internal static partial class IntervalIteration
         {
             bool* zeroMin = null;
             double* rewards = null;
-            using (task.IsProbability ? (IDisposable)stateSpace.GetData(ZeroStatesKey, out zeroMin) : null)
-            using (task.IsExpectedReward ? (IDisposable)stateSpace.GetRewardValues(task.ExpectedRewardIndex, out rewards) : null)
-            {
             double* boundRewards = null;
             Interval* oldIntervals = null;
             int* schedulers = null;
+            using (task.IsProbability ? (IDisposable)stateSpace.GetData(ZeroStatesKey, out zeroMin) : null)
+            using (task.IsExpectedReward ? (IDisposable)stateSpace.GetRewardValues(task.ExpectedRewardIndex, out rewards) : null)
             using (rewardBound != null ? (IDisposable)stateSpace.GetRewardValues(rewardBound.RewardIndex, out boundRewards) : null)
             using (rewardBound != null ? (IDisposable)stateSpace.GetData(OldIntervalsKey, out oldIntervals) : null)
             using (schedulerConfiguration != null ? (IDisposable)stateSpace.GetData(schedulerConfiguration.SchedulerKey, out schedulers) : null)
@@ -296,7 +295,6 @@ internal static partial class IntervalIteration
                         return new IterationResult(intervals[0], IterationStatus.Stuck);
                     }
                 }
-            }
             }
         }
     }
