@@ -93,7 +93,10 @@ namespace Pelrifen.Server
             switch (this.startAnalysisMessage.ModellingFormalism)
             {
                 case "prism":
-                    input = (IInputToolchain) Components.Instance.GetRequired(new Guid("3089683C-350B-4BF4-A025-B5CA37F5BD35"));
+                    // The PRISM input plug-in belongs to the larger toolset; without it, PRISM is unsupported.
+                    input = (IInputToolchain) Components.Instance[new Guid("3089683C-350B-4BF4-A025-B5CA37F5BD35")];
+                    if (input == null)
+                        goto default;
                     break;
                 case "pelrifen":
                     input = (IInputToolchain) Components.Instance.GetRequired(new Guid("41F25138-8099-48C4-AB22-A424F1CC3EBF"));
@@ -101,6 +104,12 @@ namespace Pelrifen.Server
                 // A null formalism means the request already carries a model, so no input
                 // toolchain is looked up and input stays null.
                 case null:
+                    // A model that could not be read is reported as an error, and no analysis runs.
+                    if (this.startAnalysisMessage.ModelError != null)
+                    {
+                        ((IErrorHandler) this).Add(this.startAnalysisMessage.ModelError.ToError(Guid.Empty));
+                        return null;
+                    }
                     // Construct an NSHAModel from the already existing model.
                     IDocument document = this.startAnalysisMessage.Model.Location.Document;
                     model = new NSHAModel(this.startAnalysisMessage.Model, document, document, new Guid[0], new object[0]);
@@ -159,6 +168,10 @@ namespace Pelrifen.Server
                 return null;
             }
             IAnalysisEngine engine = janiAnalysisEngine.Toolchain;
+
+            // When the client names properties, only those are analysed.
+            if (this.startAnalysisMessage.Properties != null)
+                model = (NSHAModel) model.RemoveProperties(model.Properties.Where(p => !this.startAnalysisMessage.Properties.Contains(p.Name)));
 
             // Apply parameter values to parameters for the analysis and the engine.
             var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 

@@ -85,10 +85,11 @@ namespace Pelrifen.Server
                 {
                     message = (JaniMessage) JsonDeserializer.Deserialize(text, typeof(JaniMessage), null);
                 }
-                catch (SerializationException)
+                catch (Exception exc) when (exc is SerializationException || exc is ArgumentOutOfRangeException)
                 {
                     // Dispose is started on another task because it waits for this loop to end;
-                    // calling it inline would deadlock. A message that fails to parse is skipped.
+                    // calling it inline would deadlock. A message that fails to parse or carries a
+                    // negative id is skipped.
                     Task.Factory.StartNew(() => this.Dispose("Received an invalid message."));
                 }
                 if (message == null)

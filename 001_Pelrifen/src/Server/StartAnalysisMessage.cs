@@ -7,7 +7,7 @@ namespace Pelrifen.Server
     /// <summary>
     /// The model arrives in one of two forms. If "modelling-formalism" is present, the model is
     /// text; otherwise it is a parsed automata network. Exactly one of Model and TextModel is
-    /// non-null.
+    /// non-null, unless the automata network has an error, which ModelError then holds.
     /// </summary>
     internal sealed class StartAnalysisMessage : JaniMessage
     {
@@ -15,6 +15,7 @@ namespace Pelrifen.Server
         private readonly string modellingFormalism;
         private readonly TextModel textModel;
         private readonly AutomataNetwork model;
+        private readonly ErrorException modelError;
         private readonly string[] properties;
         private readonly ParameterValue[] parameterValues;
 
@@ -43,11 +44,19 @@ namespace Pelrifen.Server
                 var container = new InteractionDocument(null);
                 var part = new TextDocumentPart(container, null, string.Empty, "Model");
                 container.SetParts(new[] { part });
-                using (deserializer.PushContextValue("document-part", part))
-                    this.model = deserializer.GetValue<AutomataNetwork>("model");
-                // Both the document and its part are named after the model, but only after it has
-                // been read, because the name is not known earlier.
-                container.Name = part.Name = this.model.Name;
+                try
+                {
+                    using (deserializer.PushContextValue("document-part", part))
+                        this.model = deserializer.GetValue<AutomataNetwork>("model");
+                    // Both the document and its part are named after the model, but only after it has
+                    // been read, because the name is not known earlier.
+                    container.Name = part.Name = this.model.Name;
+                }
+                catch (ErrorException exc)
+                {
+                    // An error in the model is kept, and the analysis reports it to the client.
+                    this.modelError = exc;
+                }
             }
 
             // Properties stay null when the field is absent. Null and empty are therefore
@@ -97,6 +106,11 @@ namespace Pelrifen.Server
         public AutomataNetwork Model
         {
             get { return this.model; }
+        }
+
+        public ErrorException ModelError
+        {
+            get { return this.modelError; }
         }
 
         public string[] Properties

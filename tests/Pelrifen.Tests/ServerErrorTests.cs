@@ -1,0 +1,80 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text.Json.Nodes;
+using Pelrifen.WebSocket;
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class ServerErrorTests
+{
+	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+
+	static string Start(int id, string formalism, JsonNode model, params string[] properties)
+	{
+		var start = new JsonObject { ["type"] = "analysis-start", ["id"] = id, ["engine"] = "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a", ["model"] = model, ["parameters"] = new JsonArray() };
+		if (formalism != null) start["modelling-formalism"] = formalism;
+		if (properties.Length > 0) start["properties"] = new JsonArray(properties.Select(p => (JsonNode)p).ToArray());
+		return start.ToJsonString();
+	}
+
+	static JsonNode Model => new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model",
+		["part"] = "int(0..2) s = 0;\nproperty Reach = Pmax(<>(s == 2));\nproperty PminOk = Pmin(<>(s == 1));\ndo {\n:: when(s == 0) palt {\n   :1: {= s = 1 =}\n   :3: {= s = 2 =}\n   }\n}\n" }) };
+
+	/// <summary>
+	/// Sends each faulty request in turn and checks its answer; every answer after the first shows
+	/// that the server went on. Returns the close that the negative id brings.
+	/// </summary>
+	static JsonNode Session(Action<string> send, Func<JsonNode> receive)
+	{
+		JsonNode Analyse(string start)
+		{
+			send(start);
+			var answers = new List<JsonNode>();
+			var watch = System.Diagnostics.Stopwatch.StartNew();
+			for (JsonNode m; (string)(m = receive())["type"] != "analysis-end"; Assert.True(watch.ElapsedMilliseconds < 30000, "no analysis-end"))
+				if ((string)m["type"] != "analysis-progress" && (string)m["type"] != "analysis-status") answers.Add(m);
+			return new JsonArray(answers.ToArray());
+		}
+		send("{\"jani-versions\":[1]}");
+		Assert.Equal("Pelrifen Toolset", (string)receive()["name"]);
+		var error = Analyse(Start(2, null, new JsonObject { ["name"] = "j" }))[0]!;
+		Assert.Equal(("error", "model.model: The model must have a \"jani-version\" attribute."), ((string)error["severity"], (string)error["message"]));
+		Assert.Equal("Unsupported modelling formalism.", (string)Analyse(Start(3, "prism", Model))[0]!["message"]);
+		var results = Analyse(Start(4, "pelrifen", Model, "PminOk")).AsArray().Single(m => (string)m!["type"] == "analysis-results")!;
+		var property = results["results"]!["data-sets"]!.AsArray().Where(d => d!["property"] != null).Single()!;
+		Assert.Equal(("PminOk", 0.25), ((string)property["property"], (double)property["results"]![0]!["value"]!));
+		send("{\"type\":\"analysis-engines\",\"id\":-1}");
+		return receive();
+	}
+
+	[Fact]
+	public void ClientMistakesGetTheirMessagesOverStdioAndWebSocket()
+	{
+		var process = Programs.Start(Server);
+		var close = Session(process.StandardInput.WriteLine, () => JsonNode.Parse(process.StandardOutput.ReadLine()!)!);
+		Assert.Equal("Received an invalid message.", (string)close["reason"]);
+		Assert.True(process.WaitForExit(20000));
+
+		int port = Programs.FreePort();
+		process = Programs.Start(Server, "-S", port.ToString());
+		try
+		{
+			Programs.WaitForPort(port);
+			for (int connection = 0; connection < 2; connection++)
+			{
+				var client = WebSocketClient.Connect(new IPEndPoint(IPAddress.Loopback, port), "/", "localhost", 1000)!;
+				var messages = new BlockingCollection<JsonNode>();
+				client.TextMessageReceived += (c, m) => messages.Add(JsonNode.Parse(m.Message)!);
+				new Thread(client.Listen) { IsBackground = true }.Start();
+				close = Session(m => client.SendMessage(m), () => messages.TryTake(out var m, 60000) ? m : throw new TimeoutException());
+				Assert.Equal("Received an invalid message.", (string)close["reason"]);
+				client.Dispose();
+			}
+		}
+		finally
+		{
+			process.Kill(true);
+		}
+	}
+}
