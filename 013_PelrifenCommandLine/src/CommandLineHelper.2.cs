@@ -11,7 +11,7 @@ namespace Pelrifen.CommandLine
     /// <summary>
     /// Provides static helper methods for command line tools.
     /// </summary>
-    public static class CommandLineHelper
+    public static partial class CommandLineHelper
     {
         /// <summary>
         /// Gets the name of the current executable.

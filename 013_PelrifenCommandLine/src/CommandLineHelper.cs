@@ -6,29 +6,11 @@ using System.Reflection;
 
 namespace Pelrifen.CommandLine
 {
-    public static class CommandLineHelper
+    public static partial class CommandLineHelper
     {
-        public static string ExecutableName
-        {
-            get
-            {
-                return Assembly.GetEntryAssembly().GetName().Name;
-            }
-        }
-
         public static IDisposable BindToOutput(this Modularity.OperationState state, Modularity.Tools.IOutputHandler outputHandler)
         {
             return outputHandler.BindToOutput(state);
-        }
-
-        public static bool CanReadFile(string path)
-        {
-            return Utilities.CanReadFile(path);
-        }
-
-        public static bool CanWriteFile(string path)
-        {
-            return Utilities.CanWriteFile(path);
         }
 
         public static void UsingOutputStreams(Modularity.Tools.IOutputHandler outputHandler, string[] outputFiles, bool overwrite, Action<Stream[]> action)
@@ -101,10 +83,10 @@ namespace Pelrifen.CommandLine
                     {
                         if (set == null)
                         {
-                            set = QComp.BenchmarkSet.Load(null, true, null, false);
+                            set = QComp.BenchmarkSet.Load(null, true, null, false).GetAwaiter().GetResult();
                         }
 
-                        benchmark = set.GetBenchmark(inputFiles[0]);
+                        benchmark = set.GetBenchmark(inputFiles[0]).GetAwaiter().GetResult();
                         var error = benchmark.AreFileParameterValuesEqual(parsedExperiments);
                         if (error != null)
                         {
@@ -169,12 +151,6 @@ namespace Pelrifen.CommandLine
                             inputStreams[i].Dispose();
                         }
                     }
-                }
-                // The benchmark set is disposed after all input streams, including those obtained
-                // from it.
-                if (set != null)
-                {
-                    set.Dispose();
                 }
             }
         }
