@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using OmniSharp.Extensions.LanguageServer.Server;
 using Pelrifen.LanguageServer.LSPExtensions;
+using Pelrifen.LanguageServer.Tools;
 using Pelrifen.Modularity;
 using Pelrifen.Modularity.Tools;
 using OmniSharpLanguageServer = OmniSharp.Extensions.LanguageServer.Server.LanguageServer;
@@ -18,8 +19,8 @@ public static class Program
 		Components.Instance.LoadPlugin("Pelrifen.Automaton.dll");
 		Components.Instance.LoadPlugin("Pelrifen.Language.dll");
 		var documents = new Documents();
-		// None of the engines that ToolsHandler's DefaultParameters name is part of this program.
-		var tools = new List<Tool>();
+		// One tool for each entry of ToolsHandler's DefaultParameters that this program can run.
+		var tools = new List<Tool> { new ModelCheckingTool(), new SymblicitTool(), new ConversionTool(), new DotExportTool(), new ProhverTool(), new SimulationTool(), new PlanningTool() };
 		var server = await OmniSharpLanguageServer.From(options => options
 			.WithInput(Console.OpenStandardInput())
 			.WithOutput(Console.OpenStandardOutput())

@@ -37,10 +37,10 @@ public class LanguageServerTests
 		var hover = client.Request("textDocument/hover", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/none.pelrifen" }, ["position"] = new JsonObject { ["line"] = 0, ["character"] = 0 } });
 		Assert.True(hover["error"] != null || hover["result"] == null);
 
-		// The tools that the editor may run: none of the larger program's tools is part of this one.
+		// The tools that the editor may run.
 		var tools = client.Request("pelrifen/getTools", new JsonObject());
-		Assert.Empty(tools["result"]!["availableTools"]!.AsArray());
-		Assert.NotNull(client.Request("pelrifen/getParameters", new JsonObject { ["toolName"] = "mcsta (check)" })["error"]);
+		Assert.Equal(7, tools["result"]!["availableTools"]!.AsArray().Count);
+		Assert.Null(client.Request("pelrifen/getParameters", new JsonObject { ["toolName"] = "mcsta (check)" })["error"]);
 
 		client.Request("shutdown", null);
 		client.Notify("exit", null);
