@@ -23,8 +23,8 @@ namespace Pelrifen.ModelBasedTesting {
             this.specification = specification;
             this.ioRepresenter = ioRepresenter;
             // Edge labels are cached once; Synchronisation.Label is used as an index into this
-            // array.
-            this.labelArray = specification.EdgeLabels;
+            // array. Unlabelled edges (slot 0 is null) yield the empty string, an internal action.
+            this.labelArray = Array.ConvertAll(specification.EdgeLabels, label => label ?? string.Empty);
         }
 
         public T GetInitialState() {
