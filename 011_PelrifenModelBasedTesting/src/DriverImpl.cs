@@ -160,9 +160,9 @@ namespace Pelrifen.ModelBasedTesting
 				return true;
 			}
 
-			// The draw is uniform over 0 to n-1, with n = 1/p rounded. For p = 0.01 that is 1 in
-			// 100. For p = 1, Next(1) always returns 0, so the run never passes by chance.
-			if (rng.Next(Convert.ToInt32(1 / passPropability)) == 1)
+			// After each action the run ends with probability p, so a run has 1/p actions on
+			// average; no draw is made before the first action.
+			if (trace.Count() > 0 && rng.NextDouble() < passPropability)
 			{
 				return true;
 			}

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Pelrifen.Tests;
@@ -23,6 +24,10 @@ public class MotestTests
 		var output = Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "ok.pelrifen", "-N", "3", "-M", "20", "-P", "0.05", "-O", "ok.txt");
 		Assert.Contains("Result: PASS", output);
 		Assert.DoesNotContain("Result: FAIL", output);
+		// A run ends with probability 0.9 after each action: 1/0.9 actions on average.
+		var lengths = Regex.Matches(Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "ok.pelrifen", "-N", "100", "-M", "20", "-P", "0.9", "-O", "short.txt"), @"Test run length: (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+		Assert.Equal(100, lengths.Count);
+		Assert.InRange(lengths.Average(), 1.0, 1.3);
 		Programs.Run(Motest, folder, "spec.pelrifen", "--simulation-model-file", "bad.pelrifen", "-R", "uioco", "-N", "5", "-M", "20", "-P", "0.05", "-O", "bad.txt");
 		var results = File.ReadAllText(Path.Combine(folder, "bad.txt"));
 		Assert.Contains("result: Fail", results);
