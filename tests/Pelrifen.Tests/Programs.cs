@@ -55,10 +55,15 @@ static class Programs
 	/// Runs a program to its end in the given folder and returns what it printed on its output
 	/// and error streams.
 	/// </summary>
-	public static string Run(string dll, string folder, params string[] args)
+	public static string Run(string dll, string folder, params string[] args) => Run(dll, folder, null, args);
+
+	/// <summary>
+	/// Runs a program as above, with the given environment variables set for it.
+	/// </summary>
+	public static string Run(string dll, string folder, Dictionary<string, string> environment, params string[] args)
 	{
 		var errors = new StringBuilder();
-		var process = Start(dll, folder, args, errors);
+		var process = Start(dll, folder, args, errors, environment);
 		process.StandardInput.Close();
 		var output = process.StandardOutput.ReadToEnd();
 		// Without a time-out, WaitForExit also waits for the error stream to be read to its end.
@@ -66,13 +71,14 @@ static class Programs
 		lock (errors) return output + errors;
 	}
 
-	public static Process Start(string dll, params string[] args) => Start(dll, null, args, new StringBuilder());
+	public static Process Start(string dll, params string[] args) => Start(dll, null, args, new StringBuilder(), null);
 
-	static Process Start(string dll, string folder, string[] args, StringBuilder errors)
+	static Process Start(string dll, string folder, string[] args, StringBuilder errors, Dictionary<string, string> environment)
 	{
 		var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = folder ?? "" };
 		info.ArgumentList.Add(dll);
 		foreach (var a in args) info.ArgumentList.Add(a);
+		foreach (var (name, value) in environment ?? new()) info.Environment[name] = value;
 		var process = Process.Start(info)!;
 		process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
 		process.BeginErrorReadLine();

@@ -197,9 +197,11 @@ namespace Pelrifen.Executables.Motest
 				if (inputFiles != null)
 				{
 					// Stops at the first missing or unreadable file, so only one file error is
-					// reported per call even if several files are bad.
+					// reported per call even if several files are bad. A qcomp:// name is loaded
+					// from the benchmark set, not from a file.
 					foreach (string file in inputFiles)
 					{
+						if (QComp.BenchmarkSet.IsBenchmarkSetUrl(file)) continue;
 						if (!File.Exists(file))
 						{
 							leh(string.Empty, "File \"" + file + "\" not found.", Severity.Error);
@@ -252,12 +254,12 @@ namespace Pelrifen.Executables.Motest
 						{
 							// Both checks run even when the file does not exist, so a missing file
 							// may produce two error lines.
-							if (!File.Exists(simulationModelfile))
+							if (!QComp.BenchmarkSet.IsBenchmarkSetUrl(simulationModelfile) && !File.Exists(simulationModelfile))
 							{
 								leh(string.Empty, "File \"" + simulationModelfile + "\" not found.", Severity.Error);
 								ret = false;
 							}
-							if (!CommandLineHelper.CanReadFile(simulationModelfile))
+							if (!QComp.BenchmarkSet.IsBenchmarkSetUrl(simulationModelfile) && !CommandLineHelper.CanReadFile(simulationModelfile))
 							{
 								leh(string.Empty, "Cannot read file \"" + simulationModelfile + "\".", Severity.Error);
 								ret = false;
