@@ -14,8 +14,8 @@ namespace Pelrifen.Planning
 {
     /// <summary>
     /// Describes a query that MDPPlanner can handle. Equality and hashing cover only a subset of
-    /// the fields, so two infos that differ only in lower time bounds, step bounds, instants or
-    /// computed values count as equal.
+    /// the fields, so two infos that differ only in lower time bounds, instants or computed values
+    /// count as equal.
     /// </summary>
     internal sealed class ReachabilityPropertyInfo : IEquatable<ReachabilityPropertyInfo>
     {
@@ -76,11 +76,13 @@ namespace Pelrifen.Planning
         /// Equals, but it can collide more often.
         /// </summary>
         public override int GetHashCode() => 
-            (((((((((((-415251164 + (MaxMin == NondeterminismResolution.Maximum ? 794513916 : 340894923)) * 31
+            (((((((((((((-415251164 + (MaxMin == NondeterminismResolution.Maximum ? 794513916 : 340894923)) * 31
             + StateProperty?.GetHashCode() ?? 0) * 31
             + AvoidProperty?.GetHashCode() ?? 0) * 31
             + RewardExpression?.GetHashCode() ?? 0) * 31
             + TimeBoundValueExpressionUpper?.GetHashCode() ?? 0) * 31
+            + StepBoundValueExpressionUpper?.GetHashCode() ?? 0) * 31
+            + StepBoundValueExpressionLower?.GetHashCode() ?? 0) * 31
             + BranchRewardBoundRewardExpression?.GetHashCode() ?? 0) * 31
             + BranchRewardBoundLowerInclusive.GetHashCode()) * 31
             + BranchRewardBoundUpperInclusive.GetHashCode()) * 31
@@ -99,6 +101,10 @@ namespace Pelrifen.Planning
                 && Object.Equals(this.AvoidProperty, other.AvoidProperty)
                 && Object.Equals(this.RewardExpression, other.RewardExpression)
                 && Object.Equals(this.TimeBoundValueExpressionUpper, other.TimeBoundValueExpressionUpper)
+                && Object.Equals(this.StepBoundValueExpressionUpper, other.StepBoundValueExpressionUpper)
+                && Object.Equals(this.StepBoundValueExpressionLower, other.StepBoundValueExpressionLower)
+                && this.StepBoundOperatorUpperInclusive == other.StepBoundOperatorUpperInclusive
+                && this.StepBoundOperatorLowerInclusive == other.StepBoundOperatorLowerInclusive
                 && Object.Equals(this.BranchRewardBoundRewardExpression, other.BranchRewardBoundRewardExpression)
                 && this.BranchRewardBoundLowerInclusive == other.BranchRewardBoundLowerInclusive
                 && this.BranchRewardBoundUpperInclusive == other.BranchRewardBoundUpperInclusive
