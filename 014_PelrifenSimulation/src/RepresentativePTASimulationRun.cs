@@ -172,7 +172,7 @@ namespace Pelrifen.Simulation
             // check below skips repeats.
             clockValues.Sort();
 
-            var timeScale = network.GetTimeScale(ref state);
+            double timeScale = network.GetTimeScale(ref state);
 
             var previousClockValue = 0;
             var lastClockValue = 0;
