@@ -17,7 +17,9 @@ namespace Pelrifen.Simulation
         {
             new ProbabilityProperty(),
             new ExpectedReachabilityProperty(),
-            new LongRunAverageValueProperty()
+            // LongRunAverageValueProperty is left out: nothing sets the transient and evaluation
+            // durations that its run evaluator needs, so long-run averages are not supported
+            // (LongRunAverageSimulationMethod: not yet implemented).
         };
 
         /// <summary>

@@ -14,8 +14,8 @@ namespace Pelrifen.Simulation
     using AutomatonModelType = Pelrifen.Automaton.ModelType;
 
     /// <summary>
-    /// The simulation engine "modes": statistical model checking. It estimates the probabilities,
-    /// expected values and long-run averages of a model's properties by simulating runs, on local
+    /// The simulation engine "modes": statistical model checking. It estimates the probabilities
+    /// and expected values of a model's properties by simulating runs, on local
     /// threads and, when hosts are given, on remote workers.
     /// </summary>
     public sealed class SimulationAnalysisEngine : AnalysisEngine<NSHAModel, SimulationAnalysisEngine.AnalysisParams>
