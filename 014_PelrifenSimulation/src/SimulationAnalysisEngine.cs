@@ -137,7 +137,7 @@ namespace Pelrifen.Simulation
                     ceh(string.Empty, "Property \"" + property.Name + "\" is not supported by the simulator.", Severity.Error, property.Location);
                     continue;
                 }
-                propertyConfigs.Add(CreatePropertyConfiguration(ap, property, info));
+                propertyConfigs.Add(CreatePropertyConfiguration(ap, property, info, ceh));
             }
             states[0].MarkCompleted();
             if (propertyConfigs.Count == 0)
@@ -231,7 +231,7 @@ namespace Pelrifen.Simulation
             return result!;
         }
 
-        private static PropertyConfiguration CreatePropertyConfiguration(AnalysisParams ap, Property property, SimulationPropertyInfo info)
+        private static PropertyConfiguration CreatePropertyConfiguration(AnalysisParams ap, Property property, SimulationPropertyInfo info, ComponentErrorHandler ceh)
         {
             var pc = new PropertyConfiguration(property, info)
             {
@@ -271,12 +271,16 @@ namespace Pelrifen.Simulation
                 RootFinding = ap.RootFinding,
                 RootFindingSpec = ap.RootFindingSpec!,
             };
-            // The automatic choice: a test for a bound, a fixed-precision estimate of a
-            // probability, and a confidence interval for any other value.
+            // The automatic choice: a test for a bound on a probability, a fixed-precision estimate
+            // of a probability, and a confidence interval for any other value. Adaptive, Okamoto
+            // and the SPRT apply to probabilities only, so a value gets confidence intervals.
             bool isQualitative = (info.Kind & SimulationPropertyKinds.Qualitative) == SimulationPropertyKinds.Qualitative;
             bool isProbability = (info.Kind & SimulationPropertyKinds.Probability) == SimulationPropertyKinds.Probability;
-            pc.EvaluationMethod = ap.EvaluationMethod != EvaluationMethod.Auto ? ap.EvaluationMethod
-                : isQualitative ? EvaluationMethod.SPRT
+            bool applies = isProbability || ap.EvaluationMethod is EvaluationMethod.Auto or EvaluationMethod.CI;
+            if (!applies)
+                ceh(string.Empty, "The evaluation method " + ap.EvaluationMethod + " does not apply to property \"" + property.Name + "\", which is not a probability; confidence intervals are used instead.", Severity.Warning, property.Location);
+            pc.EvaluationMethod = ap.EvaluationMethod != EvaluationMethod.Auto && applies ? ap.EvaluationMethod
+                : isQualitative && isProbability ? EvaluationMethod.SPRT
                 : isProbability && !ap.IsRelativeWidth ? EvaluationMethod.Okamoto
                 : EvaluationMethod.CI;
             // A given number of runs fixes the effort, and the interval width follows from it.
