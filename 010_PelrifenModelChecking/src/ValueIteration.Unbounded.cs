@@ -179,7 +179,8 @@ namespace Pelrifen.ModelChecking
 
         /// <summary>
         /// Shifts the queues of a partition by one bound and puts the current values in front.
-        /// maxError becomes at least the largest change from the previous bound's values.
+        /// maxError becomes at least the largest difference from the values of the bounds in the
+        /// queues, since the next bounds read all of them.
         /// </summary>
         private static unsafe void UpdateOldValueQueues(StateSpace.StateSpace.Partition partition, int rewardIndex, bool isRelativeEpsilon, ref double maxError)
         {
@@ -191,8 +192,11 @@ namespace Pelrifen.ModelChecking
                 var layers = GetMaximumReward(stateSpace, rewardIndex);
                 for (var s = partition.StateOffset; s < partition.StateOffset + partition.StateCount; s++)
                 {
-                    var e = Math.Abs(ComputeError(oldValues[s], values[s], isRelativeEpsilon));
-                    if (!(e <= maxError)) maxError = e;
+                    for (var j = 0; j < layers; j++)
+                    {
+                        var e = Math.Abs(ComputeError(oldValues[j * n + s], values[s], isRelativeEpsilon));
+                        if (!(e <= maxError)) maxError = e;
+                    }
                     for (var j = layers - 1; j > 0; j--)
                         oldValues[j * n + s] = oldValues[(j - 1) * n + s];
                     oldValues[s] = values[s];
