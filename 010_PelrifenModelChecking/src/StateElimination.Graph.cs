@@ -14,12 +14,14 @@ namespace Pelrifen.ModelChecking
         /// with a non-negative Index (value 1 for targets, 0 otherwise) and leave their slot null
         /// (except for the initial state, which always has a graph state). A branch whose reward
         /// <paramref name="boundReward" /> is r &gt; 0 crosses r reward steps: it leads to a copy
-        /// of a kept graph state (the state entered after the step, or for r &gt; 1 and for sinks a
-        /// delay state appended after the original states with a single transition onwards), so
-        /// elimination, which only reroutes the transitions into graph states, never removes it.
-        /// The copies are returned in <paramref name="keepAsRoot" />; the kept state of a copy sits
-        /// in <paramref name="originalStates" /> at the bitwise complement of the copy's Index, and
-        /// kept states get an Index of their own so that they never compare equal to their copies.
+        /// of a kept graph state, a delay state appended after the original states with a single
+        /// transition onwards, so elimination, which only reroutes the transitions into graph
+        /// states, never removes it. The copies are returned in <paramref name="keepAsRoot" />; the
+        /// kept state of a copy sits in <paramref name="originalStates" /> at the bitwise
+        /// complement of the copy's Index. No branch leads to a kept state itself, so kept states
+        /// get an Index of their own and never compare equal to their copies. A transition that
+        /// only loops back with zero reward leads to a sink with value 0 instead, as a state that
+        /// keeps taking it never reaches the target.
         /// Returns the length of <paramref name="originalStates" />.
         /// </summary>
         private static unsafe int GetConvertedGraph(StateSpace.StateSpace stateSpace, string avoidStatesKey, string targetStatesKey, int boundReward, out GraphState[] originalStates, out List<GraphState> keepAsRoot)
@@ -56,20 +58,12 @@ namespace Pelrifen.ModelChecking
                     return (int)r;
                 }
 
-                // States entered by a reward step keep their transitions.
-                var kept = new HashSet<long>();
-                for (long b = 0; b < stateSpace.BranchCount; b++)
-                {
-                    long s = branches[b].TargetStateIndex;
-                    if (Steps(b) > 0 && !IsSink(s)) kept.Add(s);
-                }
-
                 for (long s = 0; s < n; s++)
                 {
                     if (IsSink(s) && s != 0)
                         nodes.Add(null);
                     else
-                        nodes.Add(new GraphState(kept.Contains(s) ? ~uniqueIndex++ : ~s, IsAvoid(s), IsTarget(s)));
+                        nodes.Add(new GraphState(~s, IsAvoid(s), IsTarget(s)));
                 }
 
                 GraphState Node(long s)
@@ -92,7 +86,6 @@ namespace Pelrifen.ModelChecking
                 // The kept graph state from which q further reward steps lead to s.
                 int Before(long s, int q)
                 {
-                    if (q == 0 && !IsSink(s)) return (int)s;
                     if (!delays.TryGetValue((s, q), out int position))
                     {
                         position = nodes.Count;
@@ -118,6 +111,8 @@ namespace Pelrifen.ModelChecking
                         var transition = new GraphTransition((int)(bEnd - bFirst));
                         for (long b = bFirst; b < bEnd; b++)
                             transition.Add(new GraphBranch(probabilities[b], Entry(branches[b].TargetStateIndex, Steps(b))));
+                        if (transition.Branches.Count == 1 && transition.Branches[0].Target == node)
+                            transition = new GraphTransition { new GraphBranch(1.0, new GraphState(s, false, false)) };
                         node.AddTransition(transition);
                     }
                 }
