@@ -131,7 +131,7 @@ namespace Pelrifen.Automaton
                 // The maximum may name constants, which are relabelled like everything else.
                 var max = maxClockValues.TryGetValue(originalVariable, out var m) && m != null ? TransformExpression(m) : Number(0, location);
                 var result = new VariableSymbol(originalVariable.Name,
-                    new BoundedType(IntegerType.Instance, Number(0, location), new Addition(max, Number(1, location), location)),
+                    new BoundedType(IntegerType.Instance, Number(0, location), new Addition(max, Number(1, location), location).Optimize()),
                     false, location, originalVariable.Comment);
                 symbolRelabeling.Add(originalVariable, result);
                 digitalClockMaxima.Add(result, max);
@@ -183,7 +183,8 @@ namespace Pelrifen.Automaton
             /// <summary>
             /// Rewrites the reward accumulations of a property: rewards over time are taken on the
             /// tick steps (where time_step is 1), rewards over steps only on the other steps, and
-            /// rewards over both on all steps (the tick edges carry the location values).
+            /// rewards over both on all steps (the tick edges carry the location values). A time bound
+            /// of an eventually or until becomes a bound on the time_step reward over the steps.
             /// </summary>
             private Expression ConvertTime(Expression expression, out string? unsupported)
             {
@@ -193,10 +194,18 @@ namespace Pelrifen.Automaton
                     switch (exp)
                     {
                         case PathOperator po:
-                            if (!po.TimeBounds.IsRealLine)
-                                reason = "time bounds are not supported.";
-                            return po.ReplaceRewardBounds(Array.ConvertAll(po.RewardBounds, rb =>
-                                new PathOperator.RewardBound(ConvertReward(rb.Expression, rb.Accumulation, rb.Location), ConvertAccumulation(rb.Accumulation), rb.Bounds, rb.Location)));
+                            var rewardBounds = Array.ConvertAll(po.RewardBounds, rb =>
+                                new PathOperator.RewardBound(ConvertReward(rb.Expression, rb.Accumulation, rb.Location), ConvertAccumulation(rb.Accumulation), rb.Bounds, rb.Location));
+                            if (po.TimeBounds.IsRealLine)
+                                return po.ReplaceRewardBounds(rewardBounds);
+                            // Time passes on the tick steps only, so a time bound bounds the number of ticks.
+                            rewardBounds = rewardBounds.Append(new PathOperator.RewardBound(new VariableReference(timeStep, po.Location), RewardAccumulations.Steps, po.TimeBounds, po.Location)).ToArray();
+                            if (po is Eventually f)
+                                return new Eventually(f.Expression, f.StepBounds, ExpressionInterval.RealLine, rewardBounds, f.Location);
+                            if (po is Until u)
+                                return new Until(u.Left, u.Right, u.StepBounds, ExpressionInterval.RealLine, rewardBounds, u.Location);
+                            reason = "time bounds are only supported on eventually and until.";
+                            return exp;
                         case ExpectedValue ev:
                             if (ev.TimeInstant != null)
                                 reason = "time instants are not supported.";
