@@ -159,6 +159,9 @@ public sealed class HighsLpSolver : IDisposable
 			this.modelStatus = HighsModelStatus.kSolveError;
 			return HighsStatus.kError;
 		}
+		// The options go to HiGHS as its own "name=value" lines (OR-Tools takes them, though it
+		// answers false for HiGHS).
+		solver.SetSolverSpecificParametersAsString(string.Concat(this.options.Select(o => o.Key + "=" + ((bool)o.Value ? "true" : "false") + "\n")));
 		var vars = new Variable[this.numCol];
 		for (var j = 0; j < this.numCol; j++)
 			vars[j] = solver.MakeNumVar(m.collower[j], m.colupper[j], "x" + j);
