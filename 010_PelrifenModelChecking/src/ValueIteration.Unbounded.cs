@@ -127,7 +127,9 @@ namespace Pelrifen.ModelChecking
                             var e = double.IsPositiveInfinity(old) && double.IsPositiveInfinity(best) ? 0 : Math.Abs(ComputeError(old, best, valueIteration.IsRelativeEpsilon));
                             if (!(e <= maxError)) maxError = e;
                             values[s] = best;
-                            if (schedulers != null)
+                            // For a maximum the choice changes only when the value strictly rises:
+                            // a tie may stay in an end component and never reach the target.
+                            if (schedulers != null && (schedulers[s] < 0 || !isMax || best > old))
                                 schedulers[s] = bestTransition;
                         }
                         error = maxError;
