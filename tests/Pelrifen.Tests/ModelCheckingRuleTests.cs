@@ -1,0 +1,117 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class ModelCheckingRuleTests
+{
+	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	const string Mcsta = "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a";
+
+	// Rewards 1 to 3 per step; by hand Pmin 0.4 and Pmax 0.85 within cost 4. State 3 is entered by
+	// a reward step and keeps the deadlock fix's self-loop.
+	const string RewardBounded = @"int(0..3) s = 0;
+transient int(0..3) cost = 0;
+property Min = Pmin(<>[S(cost)<=4] (s == 2));
+property Max = Pmax(<>[S(cost)<=4] (s == 2));
+process A() {
+  do {
+  :: when(s == 0) palt { :1: {= s = 2, cost = 3 =} :1: {= s = 0, cost = 1 =} }
+  :: when(s == 0) palt { :2: {= s = 2, cost = 2 =} :3: {= s = 1, cost = 2 =} }
+  :: when(s == 1) palt { :1: {= s = 0, cost = 1 =} :1: {= s = 3, cost = 1 =} }
+  }
+}
+A()
+";
+
+	// Each try at c >= 1 succeeds with 1/2 and restarts the clock; quitting gives up.
+	const string Pta = @"action go, quit;
+int(0..2) s = 0;
+property Max = Pmax(<> (s == 2));
+property Min = Pmin(<> (s == 2));
+property Time = Xmin(T, s == 2);
+property Bounded = Pmax(<>[T<=3] (s == 2));
+
+process A() {
+  clock c;
+  invariant(s != 0 || c <= 2) alt {
+  :: when(s == 0 && c >= 1) go palt { :1: {= s = 2 =} :1: {= c = 0 =} }
+  :: when(s == 0) quit {= s = 1 =}
+  };
+  A()
+}
+
+A()
+";
+
+	// The first choice stays in an end component forever; the second reaches x == 2 with 3/4.
+	const string EndComponent = @"action stay, go;
+int(0..2) x = 0;
+property Max = Pmax(<> (x == 2));
+
+process A() {
+  do {
+  :: when(x == 0) stay
+  :: when(x == 0) go palt { :1: {= x = 1 =} :3: {= x = 2 =} }
+  }
+}
+
+A()
+";
+
+	[Fact]
+	public void ServerAnswersHandComputedValues()
+	{
+		var schedulerFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+		var process = Programs.Start(Server);
+		try
+		{
+			process.StandardInput.WriteLine("{\"jani-versions\":[1]}");
+			process.StandardOutput.ReadLine();
+			var vi = Analyse(process, RewardBounded);
+			Assert.Equal(0.4, Value(vi, "Min"), 6);
+			Assert.Equal(0.85, Value(vi, "Max"), 6);
+			var se = Analyse(process, RewardBounded, ("RewardBoundedTechnique", "StateElimination"));
+			Assert.Equal(0.4, Value(se, "Min"), 6);
+			Assert.Equal(0.85, Value(se, "Max"), 6);
+			var pta = Analyse(process, Pta);
+			Assert.Equal(1, Value(pta, "Max"), 4);
+			Assert.Equal(0, Value(pta, "Min"), 6);
+			Assert.Equal(2, Value(pta, "Time"), 4);
+			Assert.Equal(0.875, Value(pta, "Bounded"), 6);
+			// Analyse reads every line of the output as JSON.
+			Assert.Equal(0.75, Value(Analyse(process, EndComponent, ("AnalysisTechnique", "LinearProgramming"), ("LPSolver", "HiGHS")), "Max"), 6);
+			Analyse(process, EndComponent, ("SchedulerFile", schedulerFile));
+			var scheduler = File.ReadAllText(schedulerFile);
+			Assert.Contains("x = 0): transition 1", scheduler);
+			Assert.DoesNotContain("transition 0", scheduler);
+			process.StandardInput.WriteLine("{\"type\":\"close\"}");
+			Assert.True(process.WaitForExit(20000));
+		}
+		finally
+		{
+			if (!process.HasExited) process.Kill(true);
+			File.Delete(schedulerFile);
+		}
+	}
+
+	static int analysisId;
+
+	static JsonNode Analyse(System.Diagnostics.Process process, string model, params (string Id, string Value)[] parameters)
+	{
+		var start = new JsonObject
+		{
+			["type"] = "analysis-start", ["id"] = ++analysisId, ["engine"] = Mcsta, ["modelling-formalism"] = "pelrifen",
+			["parameters"] = new JsonArray(parameters.Select(p => (JsonNode)new JsonObject { ["id"] = Mcsta + "analysis__param__" + p.Id, ["value"] = p.Value }).ToArray()),
+			["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) },
+		};
+		process.StandardInput.WriteLine(start.ToJsonString());
+		JsonNode message, results = null;
+		while ((string)(message = JsonNode.Parse(process.StandardOutput.ReadLine()!)!)["type"] != "analysis-end")
+			if ((string)message["type"] == "analysis-results") results = message["results"];
+		return results;
+	}
+
+	static double Value(JsonNode results, string property) =>
+		(double)results["data-sets"]!.AsArray().Single(d => (string)d!["property"] == property)!["results"]!.AsArray().First(r => (string)r!["label"] is "Probability" or "Value")!["value"]!;
+}
