@@ -127,7 +127,9 @@ namespace Pelrifen.ModelChecking
                             var e = double.IsPositiveInfinity(old) && double.IsPositiveInfinity(best) ? 0 : Math.Abs(ComputeError(old, best, valueIteration.IsRelativeEpsilon));
                             if (!(e <= maxError)) maxError = e;
                             values[s] = best;
-                            if (schedulers != null)
+                            // For a maximum the choice changes only when the value strictly rises:
+                            // a tie may stay in an end component and never reach the target.
+                            if (schedulers != null && (schedulers[s] < 0 || !isMax || best > old))
                                 schedulers[s] = bestTransition;
                         }
                         error = maxError;
@@ -179,7 +181,8 @@ namespace Pelrifen.ModelChecking
 
         /// <summary>
         /// Shifts the queues of a partition by one bound and puts the current values in front.
-        /// maxError becomes at least the largest change from the previous bound's values.
+        /// maxError becomes at least the largest difference from the values of the bounds in the
+        /// queues, since the next bounds read all of them.
         /// </summary>
         private static unsafe void UpdateOldValueQueues(StateSpace.StateSpace.Partition partition, int rewardIndex, bool isRelativeEpsilon, ref double maxError)
         {
@@ -191,8 +194,11 @@ namespace Pelrifen.ModelChecking
                 var layers = GetMaximumReward(stateSpace, rewardIndex);
                 for (var s = partition.StateOffset; s < partition.StateOffset + partition.StateCount; s++)
                 {
-                    var e = Math.Abs(ComputeError(oldValues[s], values[s], isRelativeEpsilon));
-                    if (!(e <= maxError)) maxError = e;
+                    for (var j = 0; j < layers; j++)
+                    {
+                        var e = Math.Abs(ComputeError(oldValues[j * n + s], values[s], isRelativeEpsilon));
+                        if (!(e <= maxError)) maxError = e;
+                    }
                     for (var j = layers - 1; j > 0; j--)
                         oldValues[j * n + s] = oldValues[(j - 1) * n + s];
                     oldValues[s] = values[s];
