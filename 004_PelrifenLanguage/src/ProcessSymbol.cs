@@ -351,7 +351,7 @@ namespace Pelrifen.Language
 
             protected internal override Construct Transform(Parallel element)
             {
-                if (element.SynchronizationAlphabet == null)
+                if (!element.HasSynchronisationAlphabet)
                     return element;
                 var alphabet = element.SynchronizationAlphabet.SelectArray(l => RelabelSymbol(l));
                 return alphabet.SequenceEqual(element.SynchronizationAlphabet) ? element : new Parallel(element.FirstBehaviour, element.SecondBehaviour, alphabet, element.Location);
