@@ -52,8 +52,8 @@ public class DocumentFormattingHandler(Documents documents) : DocumentFormatting
 			}
 		}
 
-		//detect statement after opening curly braces
-		lines = Regex.Replace(Regex.Replace(string.Join("\n", lines), @"^\s*{(.*\S.*)$", "{\n$1", RegexOptions.Multiline), @"^([^{\n]*\w[^{\n]*)}", "$1\n}", RegexOptions.Multiline).Split("\n").ToList();
+		//detect statement after opening curly braces (not the braces of {= =})
+		lines = Regex.Replace(Regex.Replace(string.Join("\n", lines), @"^\s*{(?!=)(.*\S.*)$", "{\n$1", RegexOptions.Multiline), @"^([^{\n]*\w[^{\n]*)(?<!=)}", "$1\n}", RegexOptions.Multiline).Split("\n").ToList();
 
 		var tabCount = 0;
 		for (var i = 0; i < lines.Count; i++)

@@ -254,6 +254,10 @@ public partial class Documents
                 }
             }
 
+            // A word that ends the line has no separator after it.
+            if (collect.Equals(word))
+                res.Add(new Range(new Position(row, col - word.Length), new Position(row, col)));
+            collect = "";
             col = 0;
             row++;
         }

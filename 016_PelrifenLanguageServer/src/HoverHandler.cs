@@ -121,7 +121,7 @@ namespace Pelrifen.LanguageServer
             }
 
             response.AddRange(mainProcess.Variables.Select(variable => (variable.Name, variable.Type.ToString(), mainProcess)));
-            response.AddRange(mainProcess.Functions.Select(function => (function.Name, function.Type.ToString(), mainProcess)));
+            response.AddRange(mainProcess.Functions.Select(function => (function.Name, "function", mainProcess)));
             response.AddRange(mainProcess.Constants.Select(constant => (constant.Name, constant.Type.ToString(), mainProcess)));
             response.AddRange(mainProcess.Actions.Select(action => (action.Name, "action", mainProcess)));
             response.AddRange(mainProcess.Properties.Select(property => (property.Name, "property", mainProcess)));
