@@ -228,29 +228,34 @@ namespace Pelrifen.Simulation
             }
             catch (TimelockException e)
             {
-                host!.ProcessError(this, 0, string.Empty, e.Message, Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, e.Message, Severity.Error);
             }
             catch (RunLengthExceededException)
             {
-                host!.ProcessError(this, 0, string.Empty, "Run length exceeded.", Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, "Run length exceeded.", Severity.Error);
             }
             catch (ExplorationException e)
             {
-                host!.ProcessError(this, 0, string.Empty, e.Message, Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, e.Message, Severity.Error);
             }
             catch (TypeInitializationException e) when (e.Message.Contains("NumberIsTooSmallException")) // This is not publicly accessible.
             {
-                host!.ProcessError(this, 0, string.Empty, "Non-linear ODE integration encountered a number that is too small.", Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, "Non-linear ODE integration encountered a number that is too small.", Severity.Error);
             }
             catch (OverflowException)
             {
-                host!.ProcessError(this, 0, string.Empty, "Value out of range (overflow).", Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, "Value out of range (overflow).", Severity.Error);
             }
             catch (IndexOutOfRangeException)
             {
-                host!.ProcessError(this, 0, string.Empty, "Array index out of range.", Severity.Debug);
+                host!.ProcessError(this, 0, string.Empty, "Array index out of range.", Severity.Error);
             }
             catch (OperationCanceledException) { }
+            catch (Exception e)
+            {
+                // Any other failure ends the job as an error, not the worker thread.
+                host!.ProcessError(this, 0, string.Empty, e.ToString(), Severity.Error);
+            }
             finally
             {
                 // Dispose what needs to be disposed.
