@@ -91,7 +91,8 @@ namespace Pelrifen.Simulation
 
     /// <summary>
     /// Runs may be shared only between non-independent properties with identical run-generating
-    /// settings; among the rare-event methods only None and Restart qualify.
+    /// settings; among the rare-event methods only None and Restart qualify, and not under smart or
+    /// interruptible scheduler sampling.
     /// </summary>
     public bool CanShareRunsWith(CompiledPropertyConfiguration other)
     {
@@ -112,6 +113,8 @@ namespace Pelrifen.Simulation
              this.SchedulerId == other.SchedulerId &&
              this.UseSchedulerSampling == other.UseSchedulerSampling &&
              this.SchedulerSamplingStrategy == other.SchedulerSamplingStrategy &&
+             // Smart and interruptible sampling choose a scheduler for their first property only.
+             (!this.UseSchedulerSampling || this.SchedulerSamplingStrategy is not (SchedulerSamplingStrategy.Smart or SchedulerSamplingStrategy.Interruptible)) &&
              this.SchedulerCount == other.SchedulerCount &&
              this.SchedulerIterationBudget == other.SchedulerIterationBudget &&
              object.Equals(this.STASchedulerClass, other.STASchedulerClass) &&

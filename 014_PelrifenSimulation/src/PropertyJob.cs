@@ -1002,7 +1002,8 @@ namespace Pelrifen.Simulation
       int bestId = -1;
       double bestResult = double.NaN;
 
-      var b = property.SchedulerIterationBudget;
+      // A budget of 0 gives each first-round scheduler the 16 runs that sequential sampling uses.
+      var b = property.SchedulerIterationBudget != 0 ? property.SchedulerIterationBudget : 16 * property.SchedulerCount;
       // Exploration runs only for probability properties with no fixed scheduler count, because
       // its best value is used as a probability when the iterations are sized.
       bool doExploration = property.SchedulerCount == 0 && property.PropertyKind.HasFlag(SimulationPropertyKinds.Probability);

@@ -249,12 +249,13 @@ namespace Pelrifen.Simulation
                 Scheduler = ap.Scheduler,
                 SchedulerId = ap.SchedulerId,
                 UseSchedulerSampling = ap.UseSchedulerSampling,
-                SchedulerSamplingStrategy = ap.SchedulerSamplingStrategy,
+                // Auto: smart sampling, which spends its runs on the schedulers that look best.
+                SchedulerSamplingStrategy = ap.SchedulerSamplingStrategy == SchedulerSamplingStrategy.Auto ? SchedulerSamplingStrategy.Smart : ap.SchedulerSamplingStrategy,
                 SchedulerCount = ap.SchedulerCount,
                 SchedulerIterationBudget = ap.SchedulerIterationBudget,
                 CollectSchedulerResults = ap.CollectSchedulerResults,
                 SchedulerSeed = ap.SchedulerSeed,
-                STASchedulerClass = ap.STASchedulerClass == null ? null! : STASchedulerClass.Parse(ap.STASchedulerClass),
+                STASchedulerClass = string.IsNullOrEmpty(ap.STASchedulerClass) ? null! : STASchedulerClass.Parse(ap.STASchedulerClass),
                 UseDistributedSchedulers = ap.UseDistributedSchedulers,
                 UsePartiallyObservingSchedulers = ap.UsePartiallyObservingSchedulers,
                 RareEventSimulationMethod = ap.RareEventSimulationMethod,
@@ -490,7 +491,7 @@ namespace Pelrifen.Simulation
                 if (Width <= 0) { leh(string.Empty, "The width must be positive.", Severity.Error); ok = false; }
                 if (ThreadCount < 0) { leh(string.Empty, "The thread count must be non-negative.", Severity.Error); ok = false; }
                 if (Timeout < 0) { leh(string.Empty, "The timeout must be non-negative.", Severity.Error); ok = false; }
-                if (STASchedulerClass != null && Pelrifen.Simulation.STASchedulerClass.Parse(STASchedulerClass) == null) { leh(string.Empty, "The STA scheduler class is not valid.", Severity.Error); ok = false; }
+                if (!string.IsNullOrEmpty(STASchedulerClass) && Pelrifen.Simulation.STASchedulerClass.Parse(STASchedulerClass) == null) { leh(string.Empty, "The STA scheduler class is not valid.", Severity.Error); ok = false; }
                 return ok;
             }
         }
