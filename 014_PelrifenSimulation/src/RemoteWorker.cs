@@ -205,7 +205,7 @@ namespace Pelrifen.Simulation
                 }
                 else
                 {
-                    leh(string.Empty, "Host " + host + " is running an incompatible version of the Pelrifen Toolset.", Severity.Error);
+                    leh(string.Empty, "Host " + host + " refused the connection: it expects another password or runs an incompatible version of the Pelrifen Toolset.", Severity.Error);
                     onConnected(null);
                 }
             });
@@ -450,6 +450,11 @@ namespace Pelrifen.Simulation
             if (status != ConnectionStatus.Stopped && host != null)
             {
                 host.ProcessError(this, -1, string.Empty, "Host \"" + hostName + "\" disconnected.", Severity.Error);
+            }
+            // A host closes the connection during the handshake when it refuses the password or version.
+            if (status == ConnectionStatus.Handshake && onHandshakeReply != null)
+            {
+                onHandshakeReply(false);
             }
             status = ConnectionStatus.Disconnected;
             // Whatever the cause of the disconnect, the base class is told the worker has stopped.

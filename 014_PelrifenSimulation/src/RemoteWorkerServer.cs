@@ -373,11 +373,21 @@ namespace Pelrifen.Simulation
                     }
 
                     var seed = 0;
-                    RemoteCommunication.ReadCompressedMessage(e.Message, 1, reader =>
+                    try
                     {
-                        seed = reader.ReadInt32();
-                        modelConfig = CompiledModelConfiguration.Deserialize(reader);
-                    });
+                        RemoteCommunication.ReadCompressedMessage(e.Message, 1, reader =>
+                        {
+                            seed = reader.ReadInt32();
+                            modelConfig = CompiledModelConfiguration.Deserialize(reader);
+                        });
+                    }
+                    catch (InvalidDataException ex)
+                    {
+                        // A model this worker cannot compile ends the connection, not the worker.
+                        printMessage(client.RemoteEndPoint.ToString() + ": " + ex.Message, Severity.Error);
+                        client.Dispose();
+                        return;
+                    }
 
                     worker.SetHost(this, seed);
                     if (!worker.SetModel(modelConfig))

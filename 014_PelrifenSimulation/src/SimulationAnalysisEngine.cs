@@ -457,6 +457,14 @@ namespace Pelrifen.Simulation
             [Browsable(false), Category("Workers"), DisplayName("Hosts"), Description("Remote workers as host[:port].")]
             public string[]? Hosts { get; set; }
 
+            // The server cannot describe a list, so clients give the hosts as one string.
+            [Browsable(true), Category("Workers"), DisplayName("Hosts"), Description("Remote workers as host[:port], separated by commas.")]
+            public string? HostList
+            {
+                get => Hosts == null ? null : string.Join(",", Hosts);
+                set => Hosts = string.IsNullOrWhiteSpace(value) ? null : value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            }
+
             [Browsable(true), Category("Workers"), DisplayName("Password"), Description("The password of the remote workers.")]
             public string? Password { get; set; }
 

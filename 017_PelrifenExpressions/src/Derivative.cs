@@ -27,7 +27,7 @@ namespace Pelrifen.Expressions
 
         public override void GetObjectData(ISerializer serializer)
         {
-            serializer.AddValue("op", "ite");
+            serializer.AddValue("op", "der");
             serializer.AddValue("var", this.variable);
         }
 

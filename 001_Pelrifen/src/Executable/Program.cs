@@ -27,11 +27,12 @@ internal static class Program
             }
         }
 
-        if (args.Length == 5 && args[0] == "remote-worker")
+        // "*" listens on every address; an address, port or thread count that does not parse gets the usage text.
+        IPAddress? ip = null;
+        if (args.Length == 5 && args[0] == "remote-worker" && (args[1] == "*" || IPAddress.TryParse(args[1], out ip))
+            && int.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out int port) && port <= IPEndPoint.MaxPort && int.TryParse(args[3], NumberStyles.None, CultureInfo.InvariantCulture, out int threads))
         {
-            // "*" listens on every address.
-            var ip = args[1] == "*" ? null : IPAddress.Parse(args[1]);
-            var server = new RemoteWorkerServer(ip, int.Parse(args[2], CultureInfo.InvariantCulture), int.Parse(args[3], CultureInfo.InvariantCulture), args[4],
+            var server = new RemoteWorkerServer(ip, port, threads, args[4],
                 (message, severity) => (severity == Severity.Info ? Console.Out : Console.Error).WriteLine(message));
             using var cts = new CancellationTokenSource();
             Console.CancelKeyPress += (sender, e) =>
