@@ -118,6 +118,8 @@ namespace Pelrifen.Simulation
              this.SchedulerCount == other.SchedulerCount &&
              this.SchedulerIterationBudget == other.SchedulerIterationBudget &&
              object.Equals(this.STASchedulerClass, other.STASchedulerClass) &&
+             this.LearningMethod == other.LearningMethod &&
+             object.Equals(this.LearningConfiguration, other.LearningConfiguration) &&
              this.UseDistributedSchedulers == other.UseDistributedSchedulers;
     }
   }

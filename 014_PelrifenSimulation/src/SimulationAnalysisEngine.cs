@@ -267,6 +267,9 @@ namespace Pelrifen.Simulation
                 PerSchedulerLevels = ap.PerSchedulerLevels,
                 RareEventSimulationEffort = ap.RareEventSimulationEffort,
                 LearningMethod = ap.LearningMethod,
+                // Learning optimises in the property's direction unless its settings give one.
+                LearningConfiguration = ap.LearningMethod == LearningMethod.None ? null! : LearningConfiguration.FromString(ap.LearningSpec!) is var lc && lc.Optimisation != LearningOptimisation.AsInProperty ? lc
+                    : lc.WithOptimisationDirection(info.NondeterminismResolution == NondeterminismResolution.Minimum ? LearningOptimisation.Minimise : LearningOptimisation.Maximise),
                 Integrator = ap.Integrator,
                 IntegrationSpec = ap.IntegrationSpec!,
                 RootFinding = ap.RootFinding,
@@ -433,6 +436,9 @@ namespace Pelrifen.Simulation
             [Browsable(true), Category("Learning"), DisplayName("Learning method")]
             public LearningMethod LearningMethod { get; set; }
 
+            [Browsable(true), Category("Learning"), DisplayName("Learning settings"), Description("For example \"episodes=10000,rate=0.1,epsilon=0.15,opt=max\".")]
+            public string? LearningSpec { get; set; }
+
             [Browsable(true), Category("Hybrid"), DisplayName("Integrator")]
             [DefaultValue(NonlinearIntegrationMethod.DormandPrince54)]
             public NonlinearIntegrationMethod Integrator { get; set; } = NonlinearIntegrationMethod.DormandPrince54;
@@ -500,6 +506,7 @@ namespace Pelrifen.Simulation
                 if (ThreadCount < 0) { leh(string.Empty, "The thread count must be non-negative.", Severity.Error); ok = false; }
                 if (Timeout < 0) { leh(string.Empty, "The timeout must be non-negative.", Severity.Error); ok = false; }
                 if (!string.IsNullOrEmpty(STASchedulerClass) && Pelrifen.Simulation.STASchedulerClass.Parse(STASchedulerClass) == null) { leh(string.Empty, "The STA scheduler class is not valid.", Severity.Error); ok = false; }
+                if (!string.IsNullOrEmpty(LearningSpec) && Pelrifen.Simulation.LearningConfiguration.FromString(LearningSpec, leh) == null) ok = false;
                 return ok;
             }
         }
