@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -261,11 +262,15 @@ namespace Pelrifen.Simulation
                 RareEventSimulationMethod = ap.RareEventSimulationMethod,
                 RareEventSimulationMethodParameter = ap.RareEventSimulationMethodParameter,
                 ImportanceFunctionCalculation = ap.ImportanceFunctionCalculation,
-                ImportanceFunctionPrecision = ap.ImportanceFunctionPrecision,
+                // 0: whole steps for distances, hundredths for probabilities.
+                ImportanceFunctionPrecision = ap.ImportanceFunctionPrecision != 0 ? ap.ImportanceFunctionPrecision : ap.ImportanceFunctionCalculation == ImportanceFunctionCalculation.Distance ? 1 : 0.01,
                 SplittingLevelCalculation = ap.SplittingLevelCalculation,
-                SplittingLevelCalculationParameter = ap.SplittingLevelCalculationParameter,
+                // 0: sequences of 1000 runs for sequential Monte Carlo, otherwise 1.
+                SplittingLevelCalculationParameter = ap.SplittingLevelCalculationParameter != 0 ? ap.SplittingLevelCalculationParameter : ap.SplittingLevelCalculation == SplittingLevelCalculation.SequentialMonteCarlo ? 1000 : 1,
+                ManualSplittingLevels = ParseManualLevels(ap.ManualSplittingLevels)!,
                 PerSchedulerLevels = ap.PerSchedulerLevels,
-                RareEventSimulationEffort = ap.RareEventSimulationEffort,
+                // 0: RESTART splits each run in 2 at a static level; fixed effort runs 1000 per level.
+                RareEventSimulationEffort = ap.RareEventSimulationEffort != 0 ? ap.RareEventSimulationEffort : ap.RareEventSimulationMethod == RareEventSimulationMethod.Restart ? 2 : 1000,
                 LearningMethod = ap.LearningMethod,
                 // Learning optimises in the property's direction unless its settings give one.
                 LearningConfiguration = ap.LearningMethod == LearningMethod.None ? null! : LearningConfiguration.FromString(ap.LearningSpec!) is var lc && lc.Optimisation != LearningOptimisation.AsInProperty ? lc
@@ -291,6 +296,15 @@ namespace Pelrifen.Simulation
             if (pc.SchedulerTracingFolder != null)
                 Directory.CreateDirectory(pc.SchedulerTracingFolder);
             return pc;
+        }
+
+        /// <summary>
+        /// Reads manual splitting levels "importance:splitting,...", or gives null.
+        /// </summary>
+        private static (int, double)[]? ParseManualLevels(string? levels)
+        {
+            var parsed = levels?.Split(',', StringSplitOptions.TrimEntries).Select(l => l.Split(':')).Select(l => l.Length == 2 && int.TryParse(l[0], NumberStyles.None, CultureInfo.InvariantCulture, out int importance) && double.TryParse(l[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double splitting) ? (importance, splitting) : ((int, double)?)null).ToArray();
+            return parsed == null || parsed.Any(l => l == null) ? null : parsed.Select(l => l!.Value).ToArray();
         }
 
         /// <summary>
@@ -414,14 +428,14 @@ namespace Pelrifen.Simulation
             [Browsable(true), Category("Rare events"), DisplayName("Importance function")]
             public ImportanceFunctionCalculation ImportanceFunctionCalculation { get; set; }
 
-            [Browsable(true), Category("Rare events"), DisplayName("Importance function precision")]
+            [Browsable(true), Category("Rare events"), DisplayName("Importance function precision"), Description("The step to which importance values are rounded, or 0 for 1 with distances and 0.01 with probabilities.")]
             [DefaultValue(0.0)]
             public double ImportanceFunctionPrecision { get; set; }
 
             [Browsable(true), Category("Rare events"), DisplayName("Splitting levels")]
             public SplittingLevelCalculation SplittingLevelCalculation { get; set; }
 
-            [Browsable(true), Category("Rare events"), DisplayName("Splitting level parameter")]
+            [Browsable(true), Category("Rare events"), DisplayName("Splitting level parameter"), Description("The expected successes, sequence runs, level count or level width of the method, or 0 for its default.")]
             [DefaultValue(0)]
             public int SplittingLevelCalculationParameter { get; set; }
 
@@ -429,9 +443,12 @@ namespace Pelrifen.Simulation
             [DefaultValue(false)]
             public bool PerSchedulerLevels { get; set; }
 
-            [Browsable(true), Category("Rare events"), DisplayName("Effort")]
-            [DefaultValue(1000)]
-            public int RareEventSimulationEffort { get; set; } = 1000;
+            [Browsable(true), Category("Rare events"), DisplayName("Manual splitting levels"), Description("For manual levels: importance:splitting for each level, for example \"2:4,4:4\".")]
+            public string? ManualSplittingLevels { get; set; }
+
+            [Browsable(true), Category("Rare events"), DisplayName("Effort"), Description("The runs per level of fixed effort, or the splitting of RESTART at static levels; 0 for 1000 and 2.")]
+            [DefaultValue(0)]
+            public int RareEventSimulationEffort { get; set; }
 
             [Browsable(true), Category("Learning"), DisplayName("Learning method")]
             public LearningMethod LearningMethod { get; set; }
@@ -506,6 +523,7 @@ namespace Pelrifen.Simulation
                 if (ThreadCount < 0) { leh(string.Empty, "The thread count must be non-negative.", Severity.Error); ok = false; }
                 if (Timeout < 0) { leh(string.Empty, "The timeout must be non-negative.", Severity.Error); ok = false; }
                 if (!string.IsNullOrEmpty(STASchedulerClass) && Pelrifen.Simulation.STASchedulerClass.Parse(STASchedulerClass) == null) { leh(string.Empty, "The STA scheduler class is not valid.", Severity.Error); ok = false; }
+                if (SplittingLevelCalculation == SplittingLevelCalculation.Manual && RareEventSimulationMethod != RareEventSimulationMethod.None && ParseManualLevels(ManualSplittingLevels) == null) { leh(string.Empty, "Manual splitting levels must be given as importance:splitting, for example \"2:4,4:4\".", Severity.Error); ok = false; }
                 if (!string.IsNullOrEmpty(LearningSpec) && Pelrifen.Simulation.LearningConfiguration.FromString(LearningSpec, leh) == null) ok = false;
                 return ok;
             }

@@ -351,10 +351,11 @@ namespace Pelrifen.Simulation
                     };
                 
                     // The indices set here follow the layouts built above: global at 0 with
-                    // components at 1..n, or the single observable projection at 0.
+                    // components at 1..n (distributed schedulers and compositional importance
+                    // functions), or the single observable projection at 0.
                     if (projections != null)
                     {
-                        if (usedDistributedSchedulers)
+                        if (cmodelConfig.Source.Projections != CompiledModelSource.ProjectionKind.Observable)
                         {
                             cmodelConfig.GlobalProjection = 0;
                             cmodelConfig.ComponentProjections = new int[projections.Length - 1];

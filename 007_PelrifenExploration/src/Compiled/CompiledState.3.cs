@@ -376,9 +376,9 @@ namespace Pelrifen.Exploration.Compiled
 			// Transient variables get null instead of a projection list, and so does every field
 			// when there are no projections.
 			if (projections.Length > 0 && (sym == null || !sym.IsTransient))
-				fieldProjections = projections
-					.Where(p => sym == null ? p.ContainsAutomaton(automaton) : p.ContainsVariable(sym))
-					.Select((p, i) => i).ToArray();
+				fieldProjections = Enumerable.Range(0, projections.Length)
+					.Where(i => sym == null ? projections[i].ContainsAutomaton(automaton) : projections[i].ContainsVariable(sym))
+					.ToArray();
 
 			CompiledStateVariableType fieldType = GetFieldType(automaton, sym);
 			var (info, typeAction) = CreateField(
