@@ -444,7 +444,10 @@ namespace Pelrifen.Simulation
                 }
                 else
                 {
-                    result = parent.ScheduleQ(ref currentState, index, transitions.Length, rng, out scheduledNonProbabilistically);
+                    // Other threads update the Q-values under this lock; a tie read while they do
+                    // could vanish mid-scan.
+                    lock (parent.states)
+                        result = parent.ScheduleQ(ref currentState, index, transitions.Length, rng, out scheduledNonProbabilistically);
                 }
                 lastChoiceTransitionIndex = result;
                 // The observer sees only the decisions of the learned strategy, not the ones made

@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Pelrifen.Tests;
+
+public class SimulationErrorTests
+{
+	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	static readonly string Executable = Programs.Dll("001_Pelrifen/src/Executable", "Pelrifen.Executable");
+
+	const string Dtmc = "option \"dtmc\";\nint(0..2) s = 0;\nproperty Reach = Pmax(<> (s == 2));\n\nprocess A() {\n  when(s == 0) tau palt { :1: {= s = 1 =} :3: {= s = 2 =} }\n}\n\nA()\n";
+	const string Mdp = "int(0..3) s = 0;\nproperty Max = Pmax(<> (s == 2));\nproperty Min = Pmin(<> (s == 2));\n\nprocess A() {\n  do {\n  :: when(s == 0) tau palt { :1: {= s = 2 =} :1: {= s = 3 =} }\n  :: when(s == 0) tau palt { :3: {= s = 2 =} :1: {= s = 3 =} }\n  }\n}\n\nA()\n";
+	// Six steps up, each with probability 1/4: (1/4)^6 = 2.44140625e-4.
+	const string Rare = "option \"dtmc\";\nint(0..10) s = 0;\nproperty Rare = Pmax(<> (s == 6));\n\nprocess A() {\n  do {\n  :: when(s < 6) tau palt { :1: {= s = s + 1 =} :3: {= s = 10 =} }\n  }\n}\n\nA()\n";
+	const string Pta = "action a, b;\nint(0..2) x = 0;\nproperty Late = Pmax(<> (x == 2));\n\nprocess A() {\n  clock c;\n  invariant(c <= 5) alt {\n  :: when(c >= 2) a {= x = 1 =}\n  :: when(c >= 3) b {= x = 2 =}\n  }\n}\n\nA()\n";
+
+	/// <summary>
+	/// A session with the JANI server on its standard streams, analysing with the engine "modes".
+	/// </summary>
+	sealed class Session : IDisposable
+	{
+		readonly Process process = Programs.Start(Server);
+		readonly string engine;
+		int id = 1;
+
+		public Session()
+		{
+			Send("{\"jani-versions\":[1]}");
+			Read();
+			Send("{\"type\":\"analysis-engines\",\"id\":1}");
+			engine = (string)Read()["engines"]!.AsArray().Single(e => (string)e!["name"] == "modes")!["id"];
+		}
+
+		void Send(string line) => process.StandardInput.WriteLine(line);
+
+		JsonNode Read()
+		{
+			var line = process.StandardOutput.ReadLineAsync();
+			Assert.True(line.Wait(120000), "The server did not answer.");
+			return JsonNode.Parse(line.Result ?? throw new EndOfStreamException("The server ended."))!;
+		}
+
+		/// <summary>
+		/// Runs an analysis to its end and gives its error messages and its results.
+		/// </summary>
+		public (List<string> Errors, JsonNode Results) Analyse(string model, params (string Name, JsonNode Value)[] parameters)
+		{
+			var values = new JsonArray(parameters.Select(p => (JsonNode)new JsonObject { ["id"] = engine + "analysis__param__" + p.Name, ["value"] = p.Value }).ToArray());
+			Send(new JsonObject { ["type"] = "analysis-start", ["id"] = ++id, ["engine"] = engine, ["modelling-formalism"] = "pelrifen", ["parameters"] = values,
+				["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) } }.ToJsonString());
+			var errors = new List<string>();
+			JsonNode message, results = null;
+			while ((string)(message = Read())["type"] != "analysis-end")
+				if ((string)message["type"] == "analysis-results") results = message["results"];
+				else if ((string)message["type"] == "analysis-message" && (string)message["severity"] == "error") errors.Add((string)message["message"]);
+			return (errors, results);
+		}
+
+		public void Dispose()
+		{
+			Send("{\"type\":\"close\"}");
+			if (!process.WaitForExit(20000)) process.Kill(true);
+		}
+	}
+
+	static JsonNode Property(JsonNode set, string name) => set == null ? null
+		: (string)set["property"] == name ? set : set["data-sets"]!.AsArray().Select(d => Property(d, name)).FirstOrDefault(d => d != null);
+
+	static double Estimate(JsonNode results, string property)
+		=> (double)Property(results, property)!["results"]!.AsArray().First(r => ((string)r!["label"]).StartsWith("Estimated"))!["value"]!;
+
+	[Fact]
+	public void RemoteWorkerServesARunNamedByTheJaniClient()
+	{
+		Assert.Contains("Usage:", Programs.Run(Executable, "", "remote-worker", "127.0.0.1", "abc", "2", "secret"));
+		Assert.Contains("Usage:", Programs.Run(Executable, "", "remote-worker", "999.1.1.1", "15293", "2", "secret"));
+		int port = Programs.FreePort();
+		var worker = Programs.Start(Executable, "remote-worker", "127.0.0.1", port.ToString(), "2", "secret");
+		try
+		{
+			Programs.WaitForPort(port);
+			using var session = new Session();
+			var served = session.Analyse(Dtmc, ("HostList", "127.0.0.1:" + port), ("Password", "secret"));
+			Assert.Empty(served.Errors);
+			Assert.InRange(Estimate(served.Results, "Reach"), 0.73, 0.77);
+			var refused = session.Analyse(Dtmc, ("HostList", "127.0.0.1:" + port), ("Password", "wrong"));
+			Assert.Contains(refused.Errors, e => e.Contains("refused the connection"));
+		}
+		finally
+		{
+			worker.Kill(true);
+		}
+	}
+
+	[Fact]
+	public void EachOfferedChoiceEndsWithAResultOrAnError()
+	{
+		using var session = new Session();
+		// Job-ending errors on the workers, and failures that used to end the server process.
+		Assert.Contains("m.pel: Run length exceeded.", session.Analyse(Rare, ("MaxRunLength", 1)).Errors);
+		Assert.NotEmpty(session.Analyse(Dtmc, ("RareEventSimulationMethod", "FixedSuccess")).Errors);
+		Assert.NotEmpty(session.Analyse(Pta, ("ModelType", "ZonePTA")).Errors);
+		// Default and offered choices that give results.
+		var sta = session.Analyse(Dtmc, ("STASchedulerClass", ""));
+		Assert.Empty(sta.Errors);
+		Assert.InRange(Estimate(sta.Results, "Reach"), 0.73, 0.77);
+		foreach (var choice in new (string, JsonNode)[] { ("UseSchedulerSampling", true), ("LearningMethod", "QLearning") })
+		{
+			var (errors, results) = session.Analyse(Mdp, choice, ("SchedulerSamplingStrategy", "Auto"), ("LearningSpec", "final-rate=0.001"));
+			Assert.Empty(errors);
+			Assert.InRange(Estimate(results, "Max"), 0.73, 0.77);
+			Assert.InRange(Estimate(results, "Min"), 0.48, 0.52);
+		}
+		// Each rare-event method and each way of choosing levels: the interval holds the probability.
+		foreach (var (method, levels) in new[] { ("Restart", "ExpectedSuccess"), ("FixedEffort", "SequentialMonteCarlo"), ("WeightedFixedEffort", "StaticNumber"), ("Restart", "StaticWidth"), ("WeightedFixedEffort", "Manual") })
+		{
+			var (errors, results) = session.Analyse(Rare, ("RareEventSimulationMethod", method), ("SplittingLevelCalculation", levels), ("ManualSplittingLevels", "2:4,4:4,6:4"), ("IsRelativeWidth", true), ("Width", 0.1), ("Confidence", 0.999));
+			Assert.Empty(errors);
+			var interval = ((string)Property(results, "Rare")!["results"]!.AsArray().First(r => (string)r!["label"] == "Confidence interval")!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
+			Assert.InRange(Math.Pow(0.25, 6), interval[0], interval[1]);
+		}
+	}
+}
