@@ -615,6 +615,15 @@ namespace Pelrifen.Simulation
                 }
                 return results;
             }
+            catch
+            {
+                // An error that ends the simulation stops the workers too, as the end of a run does.
+                foreach (Worker worker in workers.Keys)
+                {
+                    worker.Stop();
+                }
+                throw;
+            }
             finally
             {
                 // Runs on every exit path, so callers always see the operation completed.

@@ -58,10 +58,18 @@ public class SimulationErrorTests
 			return (errors, results);
 		}
 
-		public void Dispose()
+		/// <summary>
+		/// Closes the session and tells whether the server then ends.
+		/// </summary>
+		public bool Ends()
 		{
 			Send("{\"type\":\"close\"}");
-			if (!process.WaitForExit(20000)) process.Kill(true);
+			return process.WaitForExit(20000);
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited && !Ends()) process.Kill(true);
 		}
 	}
 
@@ -121,5 +129,8 @@ public class SimulationErrorTests
 			var interval = ((string)Property(results, "Rare")!["results"]!.AsArray().First(r => (string)r!["label"] == "Confidence interval")!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
 			Assert.InRange(Math.Pow(0.25, 6), interval[0], interval[1]);
 		}
+		// A combination that the simulation rejects stops its workers, so the server ends at close.
+		Assert.NotEmpty(session.Analyse(Mdp, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Smart"), ("RareEventSimulationMethod", "Restart"), ("PerSchedulerLevels", true)).Errors);
+		Assert.True(session.Ends());
 	}
 }
