@@ -116,7 +116,8 @@ public class SimulationErrorTests
 		Assert.InRange(Estimate(sta.Results, "Reach"), 0.73, 0.77);
 		foreach (var choice in new (string, JsonNode)[] { ("UseSchedulerSampling", true), ("LearningMethod", "QLearning") })
 		{
-			var (errors, results) = session.Analyse(Mdp, choice, ("SchedulerSamplingStrategy", "Auto"), ("LearningSpec", "final-rate=0.001"));
+			// Four threads, whatever the machine: with fewer threads than two per learning property, Q-learning does not end yet.
+			var (errors, results) = session.Analyse(Mdp, choice, ("SchedulerSamplingStrategy", "Auto"), ("LearningSpec", "final-rate=0.001"), ("ThreadCount", 4));
 			Assert.Empty(errors);
 			Assert.InRange(Estimate(results, "Max"), 0.73, 0.77);
 			Assert.InRange(Estimate(results, "Min"), 0.48, 0.52);
