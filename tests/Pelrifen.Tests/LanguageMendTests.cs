@@ -15,14 +15,7 @@ public class LanguageMendTests
 		var process = Programs.Start(Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server"));
 		process.StandardInput.WriteLine("{\"jani-versions\":[1]}");
 		process.StandardOutput.ReadLine();
-		process.StandardInput.WriteLine(new JsonObject
-		{
-			["type"] = "analysis-start", ["id"] = 2, ["engine"] = "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a", ["modelling-formalism"] = "pelrifen", ["parameters"] = new JsonArray(),
-			["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = Par }) },
-		}.ToJsonString());
-		JsonNode message, results = null;
-		while ((string)(message = JsonNode.Parse(process.StandardOutput.ReadLine()!)!)["type"] != "analysis-end")
-			if ((string)message["type"] == "analysis-results") results = message;
+		var results = Programs.Analyse(process, 2, "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a", Par).Last(m => (string)m["type"] == "analysis-results");
 		process.StandardInput.WriteLine("{\"type\":\"close\"}");
 		// B's one "go" lets A take only one of its two, so x never reaches 2.
 		var p = results!["results"]!["data-sets"]!.AsArray().Single(d => (string)d!["property"] == "P")!["results"]!.AsArray().Single(r => (string)r!["label"] == "Probability")!;

@@ -97,20 +97,8 @@ A()
 
 	static int analysisId;
 
-	static JsonNode Analyse(System.Diagnostics.Process process, string model, params (string Id, string Value)[] parameters)
-	{
-		var start = new JsonObject
-		{
-			["type"] = "analysis-start", ["id"] = ++analysisId, ["engine"] = Mcsta, ["modelling-formalism"] = "pelrifen",
-			["parameters"] = new JsonArray(parameters.Select(p => (JsonNode)new JsonObject { ["id"] = Mcsta + "analysis__param__" + p.Id, ["value"] = p.Value }).ToArray()),
-			["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) },
-		};
-		process.StandardInput.WriteLine(start.ToJsonString());
-		JsonNode message, results = null;
-		while ((string)(message = JsonNode.Parse(process.StandardOutput.ReadLine()!)!)["type"] != "analysis-end")
-			if ((string)message["type"] == "analysis-results") results = message["results"];
-		return results;
-	}
+	static JsonNode Analyse(System.Diagnostics.Process process, string model, params (string Name, JsonNode Value)[] parameters)
+		=> Programs.Analyse(process, ++analysisId, Mcsta, model, parameters).Last(m => (string)m["type"] == "analysis-results")["results"];
 
 	static double Value(JsonNode results, string property) =>
 		(double)results["data-sets"]!.AsArray().Single(d => (string)d!["property"] == property)!["results"]!.AsArray().First(r => (string)r!["label"] is "Probability" or "Value")!["value"]!;

@@ -84,6 +84,34 @@ static class Programs
 		process.BeginErrorReadLine();
 		return process;
 	}
+
+	/// <summary>
+	/// Starts an analysis of a model in the Pelrifen language on a JANI server's standard streams
+	/// and returns the messages of the analysis up to its end, analysis-end left out.
+	/// </summary>
+	public static List<JsonNode> Analyse(Process server, int id, string engine, string model, params (string Name, JsonNode Value)[] parameters)
+	{
+		server.StandardInput.WriteLine(new JsonObject
+		{
+			["type"] = "analysis-start", ["id"] = id, ["engine"] = engine, ["modelling-formalism"] = "pelrifen",
+			["parameters"] = new JsonArray(parameters.Select(p => (JsonNode)new JsonObject { ["id"] = engine + "analysis__param__" + p.Name, ["value"] = p.Value }).ToArray()),
+			["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) },
+		}.ToJsonString());
+		var messages = new List<JsonNode>();
+		for (JsonNode message; (string)(message = Receive(server))["type"] != "analysis-end";)
+			messages.Add(message);
+		return messages;
+	}
+
+	/// <summary>
+	/// Reads the next message of a JANI server on its standard output, waiting two minutes at most.
+	/// </summary>
+	public static JsonNode Receive(Process server)
+	{
+		var line = server.StandardOutput.ReadLineAsync();
+		if (!line.Wait(120000)) throw new TimeoutException("The server did not answer.");
+		return JsonNode.Parse(line.Result ?? throw new EndOfStreamException("The server ended."))!;
+	}
 }
 
 /// <summary>

@@ -35,24 +35,16 @@ public class SimulationErrorTests
 
 		void Send(string line) => process.StandardInput.WriteLine(line);
 
-		JsonNode Read()
-		{
-			var line = process.StandardOutput.ReadLineAsync();
-			Assert.True(line.Wait(120000), "The server did not answer.");
-			return JsonNode.Parse(line.Result ?? throw new EndOfStreamException("The server ended."))!;
-		}
+		JsonNode Read() => Programs.Receive(process);
 
 		/// <summary>
 		/// Runs an analysis to its end and gives its error messages and its results.
 		/// </summary>
 		public (List<string> Errors, JsonNode Results) Analyse(string model, params (string Name, JsonNode Value)[] parameters)
 		{
-			var values = new JsonArray(parameters.Select(p => (JsonNode)new JsonObject { ["id"] = engine + "analysis__param__" + p.Name, ["value"] = p.Value }).ToArray());
-			Send(new JsonObject { ["type"] = "analysis-start", ["id"] = ++id, ["engine"] = engine, ["modelling-formalism"] = "pelrifen", ["parameters"] = values,
-				["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) } }.ToJsonString());
 			var errors = new List<string>();
-			JsonNode message, results = null;
-			while ((string)(message = Read())["type"] != "analysis-end")
+			JsonNode results = null;
+			foreach (var message in Programs.Analyse(process, ++id, engine, model, parameters))
 				if ((string)message["type"] == "analysis-results") results = message["results"];
 				else if ((string)message["type"] == "analysis-message" && (string)message["severity"] == "error") errors.Add((string)message["message"]);
 			return (errors, results);

@@ -24,14 +24,6 @@ public class SimulationValueTests
 	/// </summary>
 	static (List<string> Messages, Dictionary<string, JsonNode> Values) Analyse(System.Diagnostics.Process server, string model, params (string Name, JsonNode Value)[] parameters)
 	{
-		var start = new JsonObject
-		{
-			["type"] = "analysis-start", ["id"] = ++lastId, ["engine"] = Modes, ["modelling-formalism"] = "pelrifen",
-			["model"] = new JsonObject { ["name"] = "m", ["parts"] = new JsonArray(new JsonObject { ["name"] = "m.pel", ["role"] = "model", ["part"] = model }) },
-			// A time-out ends a test that never decides.
-			["parameters"] = new JsonArray(parameters.Append(("Timeout", 60)).Select(p => (JsonNode)new JsonObject { ["id"] = Modes + "analysis__param__" + p.Name, ["value"] = p.Value }).ToArray()),
-		};
-		server.StandardInput.WriteLine(start.ToJsonString());
 		var messages = new List<string>();
 		var values = new Dictionary<string, JsonNode>();
 		void Collect(JsonNode set)
@@ -39,8 +31,8 @@ public class SimulationValueTests
 			if (set["property"] != null) values[(string)set["property"]] = set["results"]![0]!["value"];
 			foreach (var inner in set["data-sets"]!.AsArray()) Collect(inner);
 		}
-		JsonNode message;
-		while ((string)(message = JsonNode.Parse(server.StandardOutput.ReadLine()!)!)["type"] != "analysis-end")
+		// A time-out ends a test that never decides.
+		foreach (var message in Programs.Analyse(server, ++lastId, Modes, model, parameters.Append(("Timeout", 60)).ToArray()))
 			if ((string)message["type"] == "analysis-message") messages.Add((string)message["message"]);
 			else if ((string)message["type"] == "analysis-results" && message["results"] != null) Collect(message["results"]);
 		return (messages, values);
