@@ -711,6 +711,7 @@ namespace Pelrifen.Simulation
             where T : struct, IState<T>
         {
             int batchCount = 0;
+            int learningRunCount = 0;
             // Per-run results are kept only when importance bounds are not collected. In that mode
             // the batch reports values held by the wrapping evaluator instead.
             double[][]? importanceBounds = job.CollectImportanceBounds ? null : new double[job.BatchSize][];
@@ -726,10 +727,11 @@ namespace Pelrifen.Simulation
 
                 if (learnerFactory is not null)
                 {
-                    // While the learner is still learning, runs count toward totalRunCount, and so
-                    // toward MaxNeededRunCount, but are left out of batches.
+                    // While the learner is still learning, runs count toward totalRunCount, but
+                    // neither toward MaxNeededRunCount nor into batches.
                     if (learner!.IsLearning)
                     {
+                        ++learningRunCount;
                         if (learnerFactory.IsTimeForDiagnostics())
                         {
                             host!.ProcessError(this, 0, string.Empty, FormattableString.Invariant($"{learnerFactory.Name}: {learnerFactory.EpisodeCount} episodes done, storing {learnerFactory.StateCount} states and {learnerFactory.ValueCount} values with current value {learnerFactory.Value}."), Severity.Info);
@@ -799,7 +801,7 @@ namespace Pelrifen.Simulation
 
                     // MaxNeededRunCount 0 means no limit. The check runs per batch, so the count
                     // can pass the limit by part of a batch.
-                    if (job.MaxNeededRunCount != 0 && totalRunCount >= job.MaxNeededRunCount && !ct.IsCancellationRequested)
+                    if (job.MaxNeededRunCount != 0 && totalRunCount - learningRunCount >= job.MaxNeededRunCount && !ct.IsCancellationRequested)
                     {
                         if (collectDiagnostics)
                         {

@@ -20,7 +20,8 @@ namespace Pelrifen.Simulation
         private const long MinObservations = 8;
         private readonly double unadjustedConfidence, confidence, halfWidth;
         private readonly bool useRelativeWidth, rareEvent;
-        private static double[]? quantiles; // 1-indexed
+        private readonly double[]? quantiles; // 1-indexed
+        private static readonly Dictionary<double, double[]> quantileTables = [];
         private static readonly object staticLockObj = new();
         
         private float lastProgress;
@@ -51,19 +52,22 @@ namespace Pelrifen.Simulation
                 if (numberOfSchedulers != 1)
                     this.confidence = Math.Pow(this.confidence, 1.0 / numberOfSchedulers);
 
-                // The table is static and is built once, under the lock, by the first instance
-                // with a nonzero confidence. Every later instance reads that table.
+                // One table is built for each confidence, under the lock, by the first instance
+                // with that confidence. Every later instance with it reads that table.
                 lock (staticLockObj)
                 {
-                    if (StudentTConfidenceIntervalEvaluator.quantiles is null)
+                    if (!quantileTables.TryGetValue(this.confidence, out this.quantiles))
                     {
-                        StudentTConfidenceIntervalEvaluator.quantiles = new double[400];
+                        this.quantiles = quantileTables[this.confidence] = new double[400];
                         // Index c holds the quantile for c degrees of freedom. Slot 0 holds the
                         // 1000-degree quantile, which is used for 400 or more degrees of freedom.
                         // The two-sided level 0.5 + 0.5c turns 0.95 into the 0.975 quantile.
-                        StudentTConfidenceIntervalEvaluator.quantiles[0] = StudentT.InvCDF(0, 1, 1000, 0.5 + 0.5 * this.confidence);
-                        for (int c = 1; c < StudentTConfidenceIntervalEvaluator.quantiles.Length; ++c)
-                            StudentTConfidenceIntervalEvaluator.quantiles[c] = StudentT.InvCDF(0, 1, c, 0.5 + 0.5 * this.confidence);
+                        this.quantiles[0] = StudentT.InvCDF(0, 1, 1000, 0.5 + 0.5 * this.confidence);
+                        // StudentT.InvCDF seeks the quantile within ±800 only. A larger one, as at
+                        // few degrees of freedom with many schedulers, leaves the interval unbounded.
+                        for (int c = 1; c < this.quantiles.Length; ++c)
+                            try { this.quantiles[c] = StudentT.InvCDF(0, 1, c, 0.5 + 0.5 * this.confidence); }
+                            catch (MathNet.Numerics.NonConvergenceException) { this.quantiles[c] = double.PositiveInfinity; }
                     }
                 }
             }
@@ -138,7 +142,7 @@ namespace Pelrifen.Simulation
             // This is only reached with a nonzero confidence, so the table exists. Degrees of
             // freedom n − 1 of 400 or more read slot 0.
             long observationCount = this.ObservationCount - 1;
-            double quantile = (observationCount < StudentTConfidenceIntervalEvaluator.quantiles!.Length ? StudentTConfidenceIntervalEvaluator.quantiles[observationCount] : StudentTConfidenceIntervalEvaluator.quantiles[0]);
+            double quantile = (observationCount < this.quantiles!.Length ? this.quantiles[observationCount] : this.quantiles[0]);
             return quantile * Math.Sqrt(this.SampleDistribution.Variance / this.ObservationCount);
 		}
 		
@@ -157,16 +161,16 @@ namespace Pelrifen.Simulation
                 if (b.HasValue && this.ndRes.HasValue)
                 {
                     var isUpperBoundComparison = this.comparisonOperator == ComparisonOperator.Less || this.comparisonOperator == ComparisonOperator.LessOrEqual;
-                    // Under Min the estimate only bounds the true max from below, so a verdict
-                    // that the value lies under the bound cannot be concluded. Under Max the
+                    // Under Max the estimate only bounds the true max from below, so a verdict
+                    // that the value lies under the bound cannot be concluded. Under Min the
                     // opposite holds. Such verdicts become undecided.
-                    if ((this.ndRes.Value == NondeterminismResolution.Min && b.Value == isUpperBoundComparison) || (this.ndRes.Value == NondeterminismResolution.Max && b.Value != isUpperBoundComparison))
+                    if ((this.ndRes.Value == NondeterminismResolution.Max && b.Value == isUpperBoundComparison) || (this.ndRes.Value == NondeterminismResolution.Min && b.Value != isUpperBoundComparison))
                         b = null;
                 }
                 return new AnalysisResult("Decision", b.HasValue ? (object)b.Value : "undecided");
             }
             else
-                return new AnalysisResult("Estimated " + (this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Min ? "max. " : "min. ") : String.Empty) + "value", this.SampleDistribution.Mean.ToString(CultureInfo.InvariantCulture));
+                return new AnalysisResult("Estimated " + (this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Max ? "max. " : "min. ") : String.Empty) + "value", this.SampleDistribution.Mean.ToString(CultureInfo.InvariantCulture));
         }
         
         public override IEnumerable<AnalysisResult> GetResults()
@@ -174,7 +178,7 @@ namespace Pelrifen.Simulation
             if (this.ObservationCount != 0)
             {
                 var interval = this.GetCurrentInterval().Item1;
-                yield return new AnalysisResult((this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Min ? "Max. c" : "Min. c") : "C") + "onfidence interval", interval.ToString(CultureInfo.InvariantCulture));
+                yield return new AnalysisResult((this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Max ? "Max. c" : "Min. c") : "C") + "onfidence interval", interval.ToString(CultureInfo.InvariantCulture));
                 // For the unbounded interval this is infinity.
                 yield return new AnalysisResult("Interval half-width", ((interval.UpperBound.Value - interval.LowerBound.Value) / 2.0).ToString(CultureInfo.InvariantCulture));
             }
@@ -191,7 +195,7 @@ namespace Pelrifen.Simulation
             if (this.ObservationCount != 0)
             {
                 var results = new List<AnalysisResult>();
-                if (this.ndRes.HasValue) results.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (this.ndRes.Value == NondeterminismResolution.Min ? " lower" : "n upper") + " bound for the true " + (this.ndRes.Value == NondeterminismResolution.Min ? "max." : "min.") + " value."));
+                if (this.ndRes.HasValue) results.Add(new AnalysisResult("Scheduler sampling", "The result is a" + (this.ndRes.Value == NondeterminismResolution.Max ? " lower" : "n upper") + " bound for the true " + (this.ndRes.Value == NondeterminismResolution.Max ? "max." : "min.") + " value."));
                 var interval = this.GetCurrentInterval();
                 results.Add(new AnalysisResult("Statement", "CI: 100(1 - α)% of intervals contain true value (CLT assumption)"));
                 // Item2 is α, that is, 1 minus the achieved confidence.

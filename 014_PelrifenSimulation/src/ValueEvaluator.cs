@@ -21,7 +21,7 @@ namespace Pelrifen.Simulation
             {
                 var data = this.sampleDistribution.GetResult();
                 if (data is not null)
-                    yield return new AnalysisDataSet((this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Min ? "Max. s" : "Min. s") : "S") + "ample data", data.Results, data.DataSets);
+                    yield return new AnalysisDataSet((this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Max ? "Max. s" : "Min. s") : "S") + "ample data", data.Results, data.DataSets);
             }
             
             foreach (var data in base.GetData())

@@ -68,6 +68,9 @@ public class SimulationErrorTests
 	static JsonNode Property(JsonNode set, string name) => set == null ? null
 		: (string)set["property"] == name ? set : set["data-sets"]!.AsArray().Select(d => Property(d, name)).FirstOrDefault(d => d != null);
 
+	static double[] Interval(JsonNode results, string label)
+		=> ((string)Property(results, "Rare")!["results"]!.AsArray().First(r => (string)r!["label"] == label)!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
+
 	static double Estimate(JsonNode results, string property)
 		=> (double)Property(results, property)!["results"]!.AsArray().First(r => ((string)r!["label"]).StartsWith("Estimated"))!["value"]!;
 
@@ -108,8 +111,8 @@ public class SimulationErrorTests
 		Assert.InRange(Estimate(sta.Results, "Reach"), 0.73, 0.77);
 		foreach (var choice in new (string, JsonNode)[] { ("UseSchedulerSampling", true), ("LearningMethod", "QLearning") })
 		{
-			// Four threads, whatever the machine: with fewer threads than two per learning property, Q-learning does not end yet.
-			var (errors, results) = session.Analyse(Mdp, choice, ("SchedulerSamplingStrategy", "Auto"), ("LearningSpec", "final-rate=0.001"), ("ThreadCount", 4));
+			// One thread: learning runs must not count toward the runs that the estimate needs.
+			var (errors, results) = session.Analyse(Mdp, choice, ("SchedulerSamplingStrategy", "Auto"), ("LearningSpec", "final-rate=0.001"), ("ThreadCount", 1));
 			Assert.Empty(errors);
 			Assert.InRange(Estimate(results, "Max"), 0.73, 0.77);
 			Assert.InRange(Estimate(results, "Min"), 0.48, 0.52);
@@ -119,11 +122,26 @@ public class SimulationErrorTests
 		{
 			var (errors, results) = session.Analyse(Rare, ("RareEventSimulationMethod", method), ("SplittingLevelCalculation", levels), ("ManualSplittingLevels", "2:4,4:4,6:4"), ("IsRelativeWidth", true), ("Width", 0.1), ("Confidence", 0.999));
 			Assert.Empty(errors);
-			var interval = ((string)Property(results, "Rare")!["results"]!.AsArray().First(r => (string)r!["label"] == "Confidence interval")!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
+			var interval = Interval(results, "Confidence interval");
 			Assert.InRange(Math.Pow(0.25, 6), interval[0], interval[1]);
 		}
 		// A combination that the simulation rejects stops its workers, so the server ends at close.
 		Assert.NotEmpty(session.Analyse(Mdp, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Smart"), ("RareEventSimulationMethod", "Restart"), ("PerSchedulerLevels", true)).Errors);
 		Assert.True(session.Ends());
+	}
+
+	[Fact]
+	public void RareEventIntervalsFollowTheConfidenceOfEachAnalysis()
+	{
+		using var session = new Session();
+		// A thousand sampled schedulers ask for quantiles beyond the library's search range; the interval bounds the max.
+		var sampled = session.Analyse(Rare, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Sequential"), ("RareEventSimulationMethod", "Restart"), ("Confidence", 0.6));
+		Assert.Empty(sampled.Errors);
+		var bound = Interval(sampled.Results, "Max. confidence interval");
+		Assert.InRange(Math.Pow(0.25, 6), bound[0], bound[1]);
+		// The same runs at a higher confidence in the same server give a wider interval.
+		var low = Interval(session.Analyse(Rare, ("RareEventSimulationMethod", "Restart"), ("Seed", 7), ("Confidence", 0.6)).Results, "Confidence interval");
+		var high = Interval(session.Analyse(Rare, ("RareEventSimulationMethod", "Restart"), ("Seed", 7), ("Confidence", 0.999)).Results, "Confidence interval");
+		Assert.True(high[0] < low[0] && low[1] < high[1]);
 	}
 }
