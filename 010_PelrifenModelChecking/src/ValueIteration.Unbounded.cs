@@ -128,7 +128,10 @@ namespace Pelrifen.ModelChecking
                             if (!(e <= maxError)) maxError = e;
                             values[s] = best;
                             // For a maximum the choice changes only when the value strictly rises:
-                            // a tie may stay in an end component and never reach the target.
+                            // a tie may stay in an end component and never reach the target. A
+                            // bound starts from the values of the bound below, so from its choices.
+                            if (schedulers != null && bound > 0 && schedulers[s] < 0)
+                                schedulers[s] = schedulers[s - stateSpace.StateCount];
                             if (schedulers != null && (schedulers[s] < 0 || !isMax || best > old))
                                 schedulers[s] = bestTransition;
                         }

@@ -59,6 +59,23 @@ process A() {
 A()
 ";
 
+	// As EndComponent under a reward bound; going costs nothing, so bound 1 starts at the value 3/4
+	// of bound 0 and staying ties with it.
+	const string RewardBoundedEndComponent = @"action stay, go;
+int(0..2) x = 0;
+transient int(0..1) cost = 0;
+property Max = Pmax(<>[S(cost)<=1] (x == 2));
+
+process A() {
+  do {
+  :: when(x == 0) stay
+  :: when(x == 0) go palt { :1: {= x = 1 =} :3: {= x = 2 =} }
+  }
+}
+
+A()
+";
+
 	[Fact]
 	public void ServerAnswersHandComputedValues()
 	{
@@ -84,6 +101,11 @@ A()
 			Analyse(process, EndComponent, ("SchedulerFile", schedulerFile));
 			var scheduler = File.ReadAllText(schedulerFile);
 			Assert.Contains("x = 0): transition 1", scheduler);
+			Assert.DoesNotContain("transition 0", scheduler);
+			File.Delete(schedulerFile);
+			Analyse(process, RewardBoundedEndComponent, ("SchedulerFile", schedulerFile));
+			scheduler = File.ReadAllText(schedulerFile);
+			Assert.Contains("Reward bound 1:", scheduler);
 			Assert.DoesNotContain("transition 0", scheduler);
 			process.StandardInput.WriteLine("{\"type\":\"close\"}");
 			Assert.True(process.WaitForExit(20000));
