@@ -10,8 +10,9 @@ namespace Pelrifen.ModelChecking
         /// <summary>
         /// Builds the elimination graph of a state space. Every state that is neither target,
         /// avoid nor deadlocked becomes a graph state in <paramref name="originalStates" /> at its
-        /// own index with a negative Index; target, avoid and deadlocked states become sink states
-        /// with a non-negative Index (value 1 for targets, 0 otherwise) and leave their slot null
+        /// own index, which is also its Index (~0 for the initial state, which is kept); target,
+        /// avoid and deadlocked states become sink states with their own index as Index too
+        /// (value 1 for targets, 0 otherwise) and leave their slot null
         /// (except for the initial state, which always has a graph state). A branch whose reward
         /// <paramref name="boundReward" /> is r &gt; 0 crosses r reward steps: it leads to a copy
         /// of a kept graph state, a delay state appended after the original states with a single
@@ -19,9 +20,10 @@ namespace Pelrifen.ModelChecking
         /// states, never removes it. The copies are returned in <paramref name="keepAsRoot" />; the
         /// kept state of a copy sits in <paramref name="originalStates" /> at the bitwise
         /// complement of the copy's Index. No branch leads to a kept state itself, so kept states
-        /// get an Index of their own and never compare equal to their copies. A transition that
-        /// only loops back with zero reward leads to a sink with value 0 instead, as a state that
-        /// keeps taking it never reaches the target.
+        /// get an Index of their own and never compare equal to their copies. A state eliminated
+        /// on a cycle of zero-reward steps keeps its self-loop, and branches into it, with a
+        /// non-negative Index, go to the return sink with value 0, as a state that keeps taking
+        /// the cycle never reaches the target.
         /// Returns the length of <paramref name="originalStates" />.
         /// </summary>
         private static unsafe int GetConvertedGraph(StateSpace.StateSpace stateSpace, string avoidStatesKey, string targetStatesKey, int boundReward, out GraphState[] originalStates, out List<GraphState> keepAsRoot)
@@ -63,7 +65,7 @@ namespace Pelrifen.ModelChecking
                     if (IsSink(s) && s != 0)
                         nodes.Add(null);
                     else
-                        nodes.Add(new GraphState(~s, IsAvoid(s), IsTarget(s)));
+                        nodes.Add(new GraphState(s == 0 ? ~s : s, IsAvoid(s), IsTarget(s)));
                 }
 
                 GraphState Node(long s)
@@ -111,8 +113,6 @@ namespace Pelrifen.ModelChecking
                         var transition = new GraphTransition((int)(bEnd - bFirst));
                         for (long b = bFirst; b < bEnd; b++)
                             transition.Add(new GraphBranch(probabilities[b], Entry(branches[b].TargetStateIndex, Steps(b))));
-                        if (transition.Branches.Count == 1 && transition.Branches[0].Target == node)
-                            transition = new GraphTransition { new GraphBranch(1.0, new GraphState(s, false, false)) };
                         node.AddTransition(transition);
                     }
                 }

@@ -24,6 +24,22 @@ process A() {
 A()
 ";
 
+	// After a reward step, states 1 and 2 move between each other with zero reward, and only 2
+	// leaves, with cost 1; state 5 takes cost 3. By hand Pmin 3/4 within cost 4 (1 and 2 may loop
+	// forever) and Pmax 1/4 within cost 2.
+	const string ZeroRewardCycle = @"int(0..5) s = 0;
+transient int(0..3) cost = 0;
+property Min = Pmin(<>[S(cost)<=4] (s == 4));
+property Max = Pmax(<>[S(cost)<=2] (s == 4));
+do {
+:: when(s == 0) palt { :1: {= s = 1, cost = 1 =} :3: {= s = 5, cost = 1 =} }
+:: when(s == 1) {= s = 2 =}
+:: when(s == 2) {= s = 1 =}
+:: when(s == 2) {= s = 4, cost = 1 =}
+:: when(s == 5) {= s = 4, cost = 3 =}
+}
+";
+
 	// Each try at c >= 1 succeeds with 1/2 and restarts the clock; quitting gives up.
 	const string Pta = @"action go, quit;
 int(0..2) s = 0;
@@ -74,6 +90,9 @@ A()
 			var se = Analyse(process, RewardBounded, ("RewardBoundedTechnique", "StateElimination"));
 			Assert.Equal(0.4, Value(se, "Min"), 6);
 			Assert.Equal(0.85, Value(se, "Max"), 6);
+			var cycle = Analyse(process, ZeroRewardCycle, ("RewardBoundedTechnique", "StateElimination"));
+			Assert.Equal(0.75, Value(cycle, "Min"), 6);
+			Assert.Equal(0.25, Value(cycle, "Max"), 6);
 			var pta = Analyse(process, Pta);
 			Assert.Equal(1, Value(pta, "Max"), 4);
 			Assert.Equal(0, Value(pta, "Min"), 6);
