@@ -250,6 +250,10 @@ namespace Pelrifen.ModelChecking
                         for (long s = 0; s < stateSpace.StateCount; s++)
                         {
                             var choice = schedulers[layer * stateSpace.StateCount + s];
+                            // Bounds above the one where bounded value iteration converged are not
+                            // computed: they take the choice of the highest bound below.
+                            for (var below = layer - 1; choice < 0 && below >= 0; below--)
+                                choice = schedulers[below * stateSpace.StateCount + s];
                             if (choice < 0 || states[s].TransitionCount < 2)
                                 continue;
                             var stateText = s < stateSet.Count ? stateSet[(int)s].ToString(null, CultureInfo.InvariantCulture) : s.ToString(CultureInfo.InvariantCulture);

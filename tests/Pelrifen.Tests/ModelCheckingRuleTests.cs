@@ -80,7 +80,7 @@ A()
 	const string RewardBoundedEndComponent = @"action stay, go;
 int(0..2) x = 0;
 transient int(0..1) cost = 0;
-property Max = Pmax(<>[S(cost)<=1] (x == 2));
+property Max = Pmax(<>[S(cost)<=2] (x == 2));
 
 process A() {
   do {
@@ -124,7 +124,8 @@ A()
 			File.Delete(schedulerFile);
 			Analyse(process, RewardBoundedEndComponent, ("SchedulerFile", schedulerFile));
 			scheduler = File.ReadAllText(schedulerFile);
-			Assert.Contains("Reward bound 1:", scheduler);
+			// Iteration converges at bound 1; bound 2 keeps its choices.
+			Assert.Matches(@"Reward bound 2:\s+\(", scheduler);
 			Assert.DoesNotContain("transition 0", scheduler);
 			process.StandardInput.WriteLine("{\"type\":\"close\"}");
 			Assert.True(process.WaitForExit(20000));
