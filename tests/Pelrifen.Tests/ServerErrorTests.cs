@@ -9,6 +9,7 @@ namespace Pelrifen.Tests;
 public class ServerErrorTests
 {
 	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	static readonly string[] Lasts = { Start(10, null, null), "{\"type\":\"analysis-engines\",\"id\":-1}" };
 
 	static string Start(int id, string formalism, JsonNode model, params string[] properties)
 	{
@@ -23,9 +24,9 @@ public class ServerErrorTests
 
 	/// <summary>
 	/// Sends each faulty request in turn and checks its answer; every answer after the first shows
-	/// that the server went on. Returns the close that the negative id brings.
+	/// that the server went on. Returns the close that the last, invalid message brings.
 	/// </summary>
-	static JsonNode Session(Action<string> send, Func<JsonNode> receive)
+	static JsonNode Session(Action<string> send, Func<JsonNode> receive, string last)
 	{
 		JsonNode Analyse(string start)
 		{
@@ -44,20 +45,26 @@ public class ServerErrorTests
 		var results = Analyse(Start(4, "pelrifen", Model, "PminOk")).AsArray().Single(m => (string)m!["type"] == "analysis-results")!;
 		var property = results["results"]!["data-sets"]!.AsArray().Where(d => d!["property"] != null).Single()!;
 		Assert.Equal(("PminOk", 0.25), ((string)property["property"], (double)property["results"]![0]!["value"]!));
-		send("{\"type\":\"analysis-engines\",\"id\":-1}");
+		var none = Analyse(Start(5, "pelrifen", Model, "NoSuch")).AsArray();
+		Assert.Equal(("m.pel: No properties to check.", null), ((string)none[^2]!["message"], none[^1]!["results"]));
+		send(last);
 		return receive();
 	}
 
 	[Fact]
 	public void ClientMistakesGetTheirMessagesOverStdioAndWebSocket()
 	{
-		var process = Programs.Start(Server);
-		var close = Session(process.StandardInput.WriteLine, () => JsonNode.Parse(process.StandardOutput.ReadLine()!)!);
-		Assert.Equal("Received an invalid message.", (string)close["reason"]);
-		Assert.True(process.WaitForExit(20000));
+		JsonNode close;
+		foreach (var last in Lasts)
+		{
+			var stdio = Programs.Start(Server);
+			close = Session(stdio.StandardInput.WriteLine, () => JsonNode.Parse(stdio.StandardOutput.ReadLine()!)!, last);
+			Assert.Equal("Received an invalid message.", (string)close["reason"]);
+			Assert.True(stdio.WaitForExit(20000));
+		}
 
 		int port = Programs.FreePort();
-		process = Programs.Start(Server, "-S", port.ToString());
+		var process = Programs.Start(Server, "-S", port.ToString());
 		try
 		{
 			Programs.WaitForPort(port);
@@ -67,7 +74,7 @@ public class ServerErrorTests
 				var messages = new BlockingCollection<JsonNode>();
 				client.TextMessageReceived += (c, m) => messages.Add(JsonNode.Parse(m.Message)!);
 				new Thread(client.Listen) { IsBackground = true }.Start();
-				close = Session(m => client.SendMessage(m), () => messages.TryTake(out var m, 60000) ? m : throw new TimeoutException());
+				close = Session(m => client.SendMessage(m), () => messages.TryTake(out var m, 60000) ? m : throw new TimeoutException(), Lasts[connection]);
 				Assert.Equal("Received an invalid message.", (string)close["reason"]);
 				client.Dispose();
 			}

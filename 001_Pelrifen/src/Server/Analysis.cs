@@ -171,7 +171,7 @@ namespace Pelrifen.Server
 
             // When the client names properties, only those are analysed.
             if (this.startAnalysisMessage.Properties != null)
-                model = (NSHAModel) model.RemoveProperties(model.Properties.Where(p => !this.startAnalysisMessage.Properties.Contains(p.Name)));
+                model = (NSHAModel) model.RemoveProperties(p => !this.startAnalysisMessage.Properties.Contains(p.Name), new OperationState(this.cts.Token, 0), this);
 
             // Apply parameter values to parameters for the analysis and the engine.
             var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 

@@ -48,6 +48,8 @@ namespace Pelrifen.Server
                 {
                     using (deserializer.PushContextValue("document-part", part))
                         this.model = deserializer.GetValue<AutomataNetwork>("model");
+                    if (this.model == null)
+                        throw new SerializationException();
                     // Both the document and its part are named after the model, but only after it has
                     // been read, because the name is not known earlier.
                     container.Name = part.Name = this.model.Name;
