@@ -336,9 +336,14 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                 result[range2] = IdentifierType.Process;
                 break;
             }
-            case ActionCall:
-                result[behavior.Location.ToRange()] = IdentifierType.Action;
+            case ActionCall actionCall:
+            {
+                // Covers only the action's name, without a following '?' or '!'.
+                var range = actionCall.Location.ToRange();
+                result[new Range(range.Start.Line, range.Start.Character, range.Start.Line,
+                    range.Start.Character + actionCall.Action.Name.Length)] = IdentifierType.Action;
                 break;
+            }
             case Relabeling relabeling:
                 // Recorded at the end of the relabeling, not the start. The backward walk from
                 // there stops at a semicolon.
@@ -785,6 +790,13 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
 
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// A range request is answered with the whole document's tokens, encoded from line 0, which
+    /// the protocol allows; the library's range answer is encoded from the range's first line.
+    /// </summary>
+    public override Task<SemanticTokens?> Handle(SemanticTokensRangeParams request, CancellationToken cancellationToken) =>
+        Handle(new SemanticTokensParams { TextDocument = request.TextDocument }, cancellationToken);
 
     protected override Task<SemanticTokensDocument> GetSemanticTokensDocument(ITextDocumentIdentifierParams @params,
         CancellationToken cancellationToken)

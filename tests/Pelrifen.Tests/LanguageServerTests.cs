@@ -17,7 +17,7 @@ public class LanguageServerTests
 	public void SessionPublishesDiagnosticsAndAnswersRequests()
 	{
 		using var client = new LspClient(Programs.Start(Programs.Dll("016_PelrifenLanguageServer", "Pelrifen.LanguageServer")));
-		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = new JsonObject() });
+		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = JsonNode.Parse("{\"textDocument\":{\"semanticTokens\":{\"tokenTypes\":[\"variable\",\"keyword\"],\"tokenModifiers\":[],\"requests\":{\"full\":true,\"range\":true},\"formats\":[\"relative\"]}}}") });
 		client.Notify("initialized", new JsonObject());
 
 		var bad = Open(client, "file:///tmp/bad.pelrifen", Good.Replace("x = x + 1", "x = true"));
@@ -36,6 +36,22 @@ public class LanguageServerTests
 		// and the session goes on.
 		var hover = client.Request("textDocument/hover", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/none.pelrifen" }, ["position"] = new JsonObject { ["line"] = 0, ["character"] = 0 } });
 		Assert.True(hover["error"] != null || hover["result"] == null);
+
+		// A CRLF document gives the same highlights and rename edits as its LF copy, for a word at
+		// a line end; a range request gives tokens on their own lines (encoded from line 0); an
+		// action written with '?' gets hover, highlight and a rename of the call too.
+		JsonObject At(string uri, int line, int character) => new() { ["textDocument"] = new JsonObject { ["uri"] = uri }, ["position"] = new JsonObject { ["line"] = line, ["character"] = character }, ["newName"] = "y" };
+		string Answers(string uri, int line, int character) => client.Request("textDocument/documentHighlight", At(uri, line, character))["result"]!.ToJsonString() + client.Request("textDocument/rename", At(uri, line, character))["result"]!["changes"]![uri]!.ToJsonString();
+		var text = Good.Replace("x + 1 ", "1 + x\n");
+		Open(client, "file:///tmp/lf.pelrifen", text);
+		Open(client, "file:///tmp/crlf.pelrifen", text.Replace("\n", "\r\n"));
+		Assert.Equal(Answers("file:///tmp/lf.pelrifen", 6, 29), Answers("file:///tmp/crlf.pelrifen", 6, 29));
+		Assert.Equal(5, client.Request("textDocument/documentHighlight", At("file:///tmp/crlf.pelrifen", 6, 29))["result"]!.AsArray().Count);
+		var range = client.Request("textDocument/semanticTokens/range", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/good.pelrifen" }, ["range"] = new JsonObject { ["start"] = new JsonObject { ["line"] = 6, ["character"] = 0 }, ["end"] = new JsonObject { ["line"] = 7, ["character"] = 0 } } });
+		Assert.Equal(client.Request("textDocument/semanticTokens/full", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/good.pelrifen" } })["result"]!["data"]!.ToJsonString(), range["result"]!["data"]!.ToJsonString());
+		Open(client, "file:///tmp/spec.pelrifen", "binary action coin, tea;\n\nprocess Machine()\n{\n\tcoin?; tea!; Machine()\n}\n\nMachine()\n");
+		Assert.Contains("action coin", (string)client.Request("textDocument/hover", At("file:///tmp/spec.pelrifen", 4, 2))["result"]!["contents"]!);
+		Assert.Equal(3, Answers("file:///tmp/spec.pelrifen", 4, 2).Split("\"end\":{\"line\":4,\"character\":5}").Length);
 
 		// The tools that the editor may run.
 		var tools = client.Request("pelrifen/getTools", new JsonObject());
