@@ -107,7 +107,10 @@ public static partial class MAModelChecker
           info.StateProperty = eventuallyExpression.Expression;
           if (eventuallyExpression.StepBounds.Upper is not null)
           {
-            info.StepBoundValueExpression = eventuallyExpression.StepBounds.Upper;
+            // Steps are whole numbers, so "[S<k]" is answered as "[S<=k-1]".
+            info.StepBoundValueExpression = eventuallyExpression.StepBounds.IsUpperInclusive
+                                              ? eventuallyExpression.StepBounds.Upper
+                                              : new Subtraction(eventuallyExpression.StepBounds.Upper, NumericValue.One, eventuallyExpression.StepBounds.Upper.Location);
           }
           if (eventuallyExpression.TimeBounds.Upper is not null)
           {

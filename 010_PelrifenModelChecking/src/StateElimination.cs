@@ -468,8 +468,10 @@ namespace Pelrifen.ModelChecking
                     continue;
                 }
                 var origin = t.State;
-                // p is the probability of entering self through t.
-                var p = t.Branches.Find(br => br.Target == self).Probability;
+                // p is the probability of entering self through t: after an earlier substitution
+                // t may hold several branches into self (GraphTransition.Add merges only equal
+                // ones), so they are summed.
+                var p = t.Branches.Where(br => br.Target == self).Sum(br => br.Probability);
                 foreach (var t2 in self.Transitions)
                 {
                     // Example: t = {self 0.4, X 0.6} and a self transition {A 0.5, B 0.5} give {X

@@ -92,6 +92,29 @@ process A() {
 A()
 ";
 
+	// After cost 1, state 1 loops with 1/2 and reaches 2 with 1/8: by hand Pmax 1/4 within cost 1.
+	// State elimination meets a transition with two branches into one state.
+	const string TwoBranchesIntoOneState = @"int(0..4) s = 0;
+transient int(0..1) cost = 0;
+property Max = Pmax(<>[S(cost)<=1] (s == 2));
+do {
+:: when(s == 0) {= s = 1, cost = 1 =}
+:: when(s == 1) palt { :1: {= s = 2 =} :1: {= s = 3 =} :2: {= s = 4 =} :4: {= s = 1 =} }
+:: when(s == 1) {= s = 3 =}
+:: when(s == 4) {= s = 3 =}
+}
+";
+
+	// By hand 1/2 within one step and 1/2 + 1/2 * 1/4 = 0.625 within two.
+	const string StepBounds = @"int(0..3) s = 0;
+property Lt2 = Pmax(<>[S<2] (s == 2));
+property Le2 = Pmax(<>[S<=2] (s == 2));
+do {
+:: when(s == 0) palt { :1: {= s = 2 =} :1: {= s = 1 =} }
+:: when(s == 1) palt { :1: {= s = 2 =} :3: {= s = 3 =} }
+}
+";
+
 	[Fact]
 	public void ServerAnswersHandComputedValues()
 	{
@@ -110,6 +133,10 @@ A()
 			var cycle = Analyse(process, ZeroRewardCycle, ("RewardBoundedTechnique", "StateElimination"));
 			Assert.Equal(0.75, Value(cycle, "Min"), 6);
 			Assert.Equal(0.25, Value(cycle, "Max"), 6);
+			Assert.Equal(0.25, Value(Analyse(process, TwoBranchesIntoOneState, ("RewardBoundedTechnique", "StateElimination")), "Max"), 6);
+			var steps = Analyse(process, StepBounds);
+			Assert.Equal(0.5, Value(steps, "Lt2"), 6);
+			Assert.Equal(0.625, Value(steps, "Le2"), 6);
 			var pta = Analyse(process, Pta);
 			Assert.Equal(1, Value(pta, "Max"), 4);
 			Assert.Equal(0, Value(pta, "Min"), 6);
