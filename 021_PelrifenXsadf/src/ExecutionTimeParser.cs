@@ -166,9 +166,18 @@ namespace Pelrifen.Xsadf
                 throw new ParsingFailedException("Illegal constant value as a parameter.", location);
             }
 
-            // The lexed double is cast to Rational, so the result is that double value, not the
+            // A whole lexed double becomes exact; any other stays that double value, not the
             // decimal text.
-            return new NumericValue((Rational)lexer.Current.Value, location);
+            return new NumericValue(ToRational(lexer.Current.Value), location);
+        }
+
+        /// <summary>
+        /// A whole double becomes an exact rational, as clock constraints need; any other stays
+        /// non-precise.
+        /// </summary>
+        internal static Rational ToRational(double value)
+        {
+            return (long)value == value ? new Rational((long)value) : new Rational(value);
         }
 
         /// <summary>
@@ -184,7 +193,7 @@ namespace Pelrifen.Xsadf
                 throw new ParsingFailedException("Illegal constant value as a parameter.", location);
             }
 
-            return new NumericValue((Rational)lexer.Current.Value, location);
+            return new NumericValue(ToRational(lexer.Current.Value), location);
         }
 
         /// <summary>

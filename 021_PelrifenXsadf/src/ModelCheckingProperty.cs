@@ -128,7 +128,7 @@ namespace Pelrifen.Xsadf
                 if (bound.HasValue)
                 {
                     // Upper bound closed and no lower bound: completion at or before time_bound.
-                    t = new ExpressionInterval(null, false, new NumericValue(new Rational(bound.Value), Location), true);
+                    t = new ExpressionInterval(null, false, new NumericValue(ExecutionTimeParser.ToRational(bound.Value), Location), true);
                 }
                 else
                 {
@@ -232,7 +232,7 @@ namespace Pelrifen.Xsadf
                 // receives.
                 Expression set = new NumericValue(new Rational(scenarioIds[scenario]), Location);
                 Expression selScenario = new Equal(it, set, Location);
-                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(new Rational((double)bound), Location), true);
+                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(ExecutionTimeParser.ToRational((double)bound), Location), true);
                 var expression = new Eventually(selScenario, ExpressionInterval.RealLine, t, new PathOperator.RewardBound[] { }, Location);
                 switch (type)
                 {
@@ -343,7 +343,7 @@ namespace Pelrifen.Xsadf
                 Expression subScenario = new VariableReference(process.SubscenarioCompletion, Location);
                 Expression setScenario = new NumericValue(subScenarioIds[subscenario], Location);
                 Expression selSubscenario = new Equal(subScenario, setScenario, Location);
-                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(new Rational((double)bound), Location), true);
+                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(ExecutionTimeParser.ToRational((double)bound), Location), true);
                 var expression = new Eventually(selSubscenario, ExpressionInterval.RealLine, t, new PathOperator.RewardBound[] { }, Location);
                 switch (type)
                 {
@@ -441,7 +441,7 @@ namespace Pelrifen.Xsadf
             public override Expression GetExpression(ChannelDataStructure channelDataStructure, Dictionary<ProcessScenario, int> scenarioIds, Dictionary<DetectorSubScenario, int> subScenarioIds)
             {
                 VariableReference cost = new VariableReference(process.CostVariable, Location);
-                NumericValue bound = new NumericValue(new Rational(timeBound), Location);
+                NumericValue bound = new NumericValue(ExecutionTimeParser.ToRational(timeBound), Location);
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:
@@ -485,11 +485,11 @@ namespace Pelrifen.Xsadf
             public override Expression GetExpression(ChannelDataStructure channelDataStructure, Dictionary<ProcessScenario, int> scenarioIds, Dictionary<DetectorSubScenario, int> subScenarioIds)
             {
                 Expression var = GetChannelLengthExpression(channel, channelDataStructure);
-                Expression cap = new NumericValue(new Rational(tokens), Location);
+                Expression cap = new NumericValue(ExecutionTimeParser.ToRational(tokens), Location);
                 // Equal, not at-least, so reaching more tokens without passing through this count
                 // does not satisfy it.
                 Expression maxFilled = new Equal(var, cap, Location);
-                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(new Rational((double)timeBound), Location), true);
+                ExpressionInterval t = new ExpressionInterval(null, false, new NumericValue(ExecutionTimeParser.ToRational((double)timeBound), Location), true);
                 var expression = new Eventually(maxFilled, ExpressionInterval.RealLine, t, new PathOperator.RewardBound[] { }, Location);
                 switch (type)
                 {
@@ -533,7 +533,7 @@ namespace Pelrifen.Xsadf
             public override Expression GetExpression(ChannelDataStructure channelDataStructure, Dictionary<ProcessScenario, int> scenarioIds, Dictionary<DetectorSubScenario, int> subScenarioIds)
             {
                 Expression var = GetChannelLengthExpression(channel, channelDataStructure);
-                NumericValue bound = new NumericValue(new Rational(timeBound), Location);
+                NumericValue bound = new NumericValue(ExecutionTimeParser.ToRational(timeBound), Location);
                 switch (type)
                 {
                     case ModelCheckingTypes.Max:

@@ -12,10 +12,10 @@ public class LanguageServerToolTests
 	/// Runs a tool of the language server on the model in a file, as an editor does, and returns
 	/// the pelrifen/result notification's parameters.
 	/// </summary>
-	static JsonObject RunTool(string tool)
+	internal static JsonObject RunTool(string tool, string name = "mdp.pelrifen", string model = Mdp)
 	{
-		var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "mdp.pelrifen");
-		File.WriteAllText(file, Mdp);
+		var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+		File.WriteAllText(file, model);
 		using var client = new LspClient(Programs.Start(Programs.Dll("016_PelrifenLanguageServer", "Pelrifen.LanguageServer")));
 		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = new JsonObject() });
 		client.Notify("initialized", new JsonObject());

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Pelrifen.Automaton;
 using Pelrifen.Xsadf;
 using Xunit;
@@ -46,6 +47,15 @@ public class XsadfTests
 		Assert.Equal(new[] { "A", "B" }, network.AutomataComposition.Automata.Select(a => a.Automaton.Name));
 		Assert.Contains(network.GlobalVariables, v => v.Name == "c");
 		Assert.All(network.Properties, p => Assert.Equal("bFires", p.Name));
+	}
+
+	[Fact]
+	public void McstaChecksWholeTimesExactly()
+	{
+		// Whole execution times and bounds are exact, so the clock constraints are integer: B ends at 2 + 3 with 1/4, else at 2 + 4.
+		var model = TwoProcesses.Replace("time_bound=\"10\"/>", "time_bound=\"10\"/><firing_prob name=\"b5\" type=\"max\" process=\"B\" time_bound=\"5\"/>");
+		var data = JsonNode.Parse((string)LanguageServerToolTests.RunTool("mcsta (check)", "two.xsadf", model)["data"])!["data"]!.AsArray();
+		Assert.Equal(new[] { 1, 0.25 }, data.Where(d => d!["property"] != null).Select(d => (double)d!["value"]!));
 	}
 
 	[Fact]
