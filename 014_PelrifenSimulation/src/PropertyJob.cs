@@ -647,12 +647,12 @@ namespace Pelrifen.Simulation
       float levelProgressProportion = ((property.ImportanceExpressionIndex == -1 && (property.PerSchedulerLevels || property.SplittingLevelCalculation == SplittingLevelCalculation.StaticNumber || property.SplittingLevelCalculation == SplittingLevelCalculation.StaticWidth)) ? 0.1f : (property.PerSchedulerLevels ? 2.5f : 5.0f));
       var stepOperationStates = operationState.Bind(levelProgressProportion, 100.0f - levelProgressProportion);
 
-      // An index of -1 skips the ad-hoc importance function search. With per-scheduler levels the
-      // levels are computed later, inside scheduler sampling, so this step is simply marked
-      // complete.
+      // An index of -1 skips the ad-hoc importance function search. With per-scheduler levels and
+      // scheduler sampling the levels are computed later, inside scheduler sampling, so this step
+      // is simply marked complete.
       if (properties[0].ImportanceExpressionIndex == -1)
       {
-        if (property.PerSchedulerLevels)
+        if (property.PerSchedulerLevels && property.UseSchedulerSampling)
         {
           stepOperationStates[0].Progress = 1;
           stepOperationStates[0].MarkCompleted();
@@ -675,7 +675,7 @@ namespace Pelrifen.Simulation
         }
 
         //This brings us to the splitting level calculation!
-        if (property.PerSchedulerLevels)
+        if (property.PerSchedulerLevels && property.UseSchedulerSampling)
         {
           monolithicStepOperationStates[1].Progress = 1;
           monolithicStepOperationStates[1].MarkCompleted();

@@ -20,9 +20,9 @@ namespace Pelrifen.Simulation {
 		private readonly ImportanceFunction<T> importanceFunction;
 
 		/// <summary>
-		/// The strategy for evaluating runs.
+		/// The strategies for evaluating runs, one per property that shares the runs.
 		/// </summary>
-		private readonly PropertyRunEvaluator<T> propertyEvaluator;
+		private readonly PropertyRunEvaluator<T>[] propertyEvaluators;
 
 		/// <summary>
 		/// The length of a tail that is considered in restarts as well.
@@ -40,9 +40,9 @@ namespace Pelrifen.Simulation {
 		private readonly long[] levelFactors;
 
 		/// <summary>
-		/// Intermediate storage of results computed during the current run.
+		/// Intermediate storage of results computed during the current run, one per evaluator.
 		/// </summary>
-		private double result;
+		private double[] result;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="RestartRunManager{T}"/> class.
@@ -50,19 +50,19 @@ namespace Pelrifen.Simulation {
 		/// <param name="run">The simulation run to convert into a simulation trajectory.</param>
 		/// <param name="importanceFunction">The function used to compute the current importance.</param>
 		/// <param name="prolongation">The length of a tail that is considered in restarts as well.</param>
-		/// <param name="propertyEvaluator">The strategy for evaluating runs.</param>
+		/// <param name="propertyEvaluators">The strategies for evaluating runs.</param>
 		/// <param name="collectDiagnostics">Whether to compute and store diagnostics.</param>
-		public RestartRunManager(SimulationRun<T> run, ImportanceFunction<T> importanceFunction, PropertyRunEvaluator<T> propertyEvaluator, int prolongation, bool collectDiagnostics) : base(run, collectDiagnostics) {
+		public RestartRunManager(SimulationRun<T> run, ImportanceFunction<T> importanceFunction, PropertyRunEvaluator<T>[] propertyEvaluators, int prolongation, bool collectDiagnostics) : base(run, collectDiagnostics) {
 			if (importanceFunction is null)
 				throw new ArgumentNullException(nameof(importanceFunction));
-			if (propertyEvaluator is null)
-				throw new ArgumentNullException(nameof(propertyEvaluator));
+			if (propertyEvaluators is null)
+				throw new ArgumentNullException(nameof(propertyEvaluators));
 			if (prolongation < 0)
 				throw new ArgumentOutOfRangeException(nameof(prolongation));
 			this.importanceFunction = importanceFunction;
-			this.propertyEvaluator = propertyEvaluator;
+			this.propertyEvaluators = propertyEvaluators;
 			this.prolongation = prolongation;
-			lraPropertyEvaluator = propertyEvaluator as LongRunAverageValueProperty.LongRunAverageValueRunEvaluator<T>;
+			lraPropertyEvaluator = propertyEvaluators[0] as LongRunAverageValueProperty.LongRunAverageValueRunEvaluator<T>;
 			// Products are precomputed only for the first 32 levels. GetWeight derives deeper
 			// levels on demand.
 			levelFactors = new long[Math.Min(MaxPrecomputedWeights, importanceFunction.TargetLevel + 1)];
@@ -79,11 +79,11 @@ namespace Pelrifen.Simulation {
 		/// <returns>The association value-weight pairs encountered.</returns>
 		public override double[] PerformRun() {
 			// initialize
-			result = 0d;
+			result = new double[propertyEvaluators.Length];
 			Run.Start();
 			// A run that ends during Start is returned unweighted, without any restarts.
 			if (Run.IsDone)
-				return new double[] { this.propertyEvaluator.CurrentValue };
+				return Array.ConvertAll(propertyEvaluators, pe => pe.CurrentValue);
 			// For long-run averages, the transient phase is stepped through first and its reward
 			// is discarded by Reset, so only the steady part is counted.
 			if (lraPropertyEvaluator is not null) {
@@ -97,7 +97,7 @@ namespace Pelrifen.Simulation {
 			Restart(0, importanceFunction.GetImportanceLevel(ref Run.CurrentState.State));
 			// For long-run averages, the weighted reward is divided by the total evaluation time
 			// to give an average.
-			return new double[] { result / (lraPropertyEvaluator is null ? 1d : lraPropertyEvaluator.TotalEvaluationTime) };
+			return Array.ConvertAll(result, r => r / (lraPropertyEvaluator is null ? 1d : lraPropertyEvaluator.TotalEvaluationTime));
 		}
 
 		/// <summary>
@@ -134,19 +134,21 @@ namespace Pelrifen.Simulation {
 						if (Run.IsDone) {
 							// termination resolution depends on the property type - LRA properties need special treatment
 							if (lraPropertyEvaluator is null) {
-								// run is done and we got the final value
-								double val = propertyEvaluator.CurrentValue;
-								// A nonzero value is divided by the product of splitting factors
-								// up to the restart level. With factors 2 and 3, a hit at level 1
-								// adds value/6.
-								if (val != 0)
-									result += GetWeight(restartLevel, val);
+								// run is done and we got the final value of each evaluator
+								for (int i = 0; i < propertyEvaluators.Length; i++) {
+									double val = propertyEvaluators[i].CurrentValue;
+									// A nonzero value is divided by the product of splitting
+									// factors up to the restart level. With factors 2 and 3, a hit
+									// at level 1 adds value/6.
+									if (val != 0)
+										result[i] += GetWeight(restartLevel, val);
+								}
 							}
 							else {
 								// take mean-value intermediate result (graph deadlocked)
 								double val = lraPropertyEvaluator.CurrentReward;
 								if (val != 0)
-									result += GetWeight(restartLevel, val);
+									result[0] += GetWeight(restartLevel, val);
 								lraPropertyEvaluator.Reset();
 							}
 							break;
@@ -157,7 +159,7 @@ namespace Pelrifen.Simulation {
 						if (lraPropertyEvaluator is not null && restartLevel != actualLevel) {
 							double val = lraPropertyEvaluator.CurrentReward;
 							if (val != 0)
-								result += GetWeight(restartLevel, val);
+								result[0] += GetWeight(restartLevel, val);
 							lraPropertyEvaluator.Reset();
 						}
 

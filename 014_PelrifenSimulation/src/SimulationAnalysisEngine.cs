@@ -256,7 +256,8 @@ namespace Pelrifen.Simulation
                 SchedulerIterationBudget = ap.SchedulerIterationBudget,
                 CollectSchedulerResults = ap.CollectSchedulerResults,
                 SchedulerSeed = ap.SchedulerSeed,
-                STASchedulerClass = string.IsNullOrEmpty(ap.STASchedulerClass) ? null! : STASchedulerClass.Parse(ap.STASchedulerClass),
+                // "": the empty class, ml().
+                STASchedulerClass = STASchedulerClass.Parse(string.IsNullOrEmpty(ap.STASchedulerClass) ? "ml()" : ap.STASchedulerClass),
                 UseDistributedSchedulers = ap.UseDistributedSchedulers,
                 UsePartiallyObservingSchedulers = ap.UsePartiallyObservingSchedulers,
                 RareEventSimulationMethod = ap.RareEventSimulationMethod,
@@ -282,12 +283,14 @@ namespace Pelrifen.Simulation
             };
             // The automatic choice: a test for a bound on a probability, a fixed-precision estimate
             // of a probability, and a confidence interval for any other value. Adaptive, Okamoto
-            // and the SPRT apply to probabilities only, so a value gets confidence intervals.
+            // and the SPRT apply to probabilities only, so a value gets confidence intervals; the
+            // SPRT decides only a comparison with a bound, so a probability without one gets the
+            // automatic choice.
             bool isQualitative = (info.Kind & SimulationPropertyKinds.Qualitative) == SimulationPropertyKinds.Qualitative;
             bool isProbability = (info.Kind & SimulationPropertyKinds.Probability) == SimulationPropertyKinds.Probability;
-            bool applies = isProbability || ap.EvaluationMethod is EvaluationMethod.Auto or EvaluationMethod.CI;
+            bool applies = isProbability && (isQualitative || ap.EvaluationMethod != EvaluationMethod.SPRT) || ap.EvaluationMethod is EvaluationMethod.Auto or EvaluationMethod.CI;
             if (!applies)
-                ceh(string.Empty, "The evaluation method " + ap.EvaluationMethod + " does not apply to property \"" + property.Name + "\", which is not a probability; confidence intervals are used instead.", Severity.Warning, property.Location);
+                ceh(string.Empty, "The evaluation method " + ap.EvaluationMethod + " does not apply to property \"" + property.Name + "\", which is not a " + (isProbability ? "probability with a bound; the automatic choice is" : "probability; confidence intervals are") + " used instead.", Severity.Warning, property.Location);
             pc.EvaluationMethod = ap.EvaluationMethod != EvaluationMethod.Auto && applies ? ap.EvaluationMethod
                 : isQualitative && isProbability ? EvaluationMethod.SPRT
                 : isProbability && !ap.IsRelativeWidth ? EvaluationMethod.Okamoto

@@ -658,7 +658,7 @@ namespace Pelrifen.Simulation
                     return new MonteCarloRunManager<T>(run, runEvaluators, collectDiagnostics);
             }
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.Restart)
-                return new RestartRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationMethodParameter, collectDiagnostics);
+                return new RestartRunManager<T>(run, importanceFunction, runEvaluators, currentJob.RareEventSimulationMethodParameter, collectDiagnostics);
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.FixedEffort)
                 return new FixedEffortRunManager<T>(run, importanceFunction, runEvaluators[0], currentJob.RareEventSimulationEffort, weighBySplittingFactor: false, collectDiagnostics);
             else if (currentJob.RareEventSimulationMethod == RareEventSimulationMethod.WeightedFixedEffort)

@@ -68,8 +68,8 @@ public class SimulationErrorTests
 	static JsonNode Property(JsonNode set, string name) => set == null ? null
 		: (string)set["property"] == name ? set : set["data-sets"]!.AsArray().Select(d => Property(d, name)).FirstOrDefault(d => d != null);
 
-	static double[] Interval(JsonNode results, string label)
-		=> ((string)Property(results, "Rare")!["results"]!.AsArray().First(r => (string)r!["label"] == label)!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
+	static double[] Interval(JsonNode results, string label, string property = "Rare")
+		=> ((string)Property(results, property)!["results"]!.AsArray().First(r => (string)r!["label"] == label)!["value"]).Trim('[', ']').Split(", ").Select(b => double.Parse(b, CultureInfo.InvariantCulture)).ToArray();
 
 	static double Estimate(JsonNode results, string property)
 		=> (double)Property(results, property)!["results"]!.AsArray().First(r => ((string)r!["label"]).StartsWith("Estimated"))!["value"]!;
@@ -125,6 +125,22 @@ public class SimulationErrorTests
 			var interval = Interval(results, "Confidence interval");
 			Assert.InRange(Math.Pow(0.25, 6), interval[0], interval[1]);
 		}
+		// The SPRT without a bound: the automatic estimate of the uniform choices' 5/8.
+		var sprt = session.Analyse(Mdp, ("EvaluationMethod", "SPRT"), ("Resolver", "Uniform")).Results;
+		Assert.StartsWith("Estimated", (string)Property(sprt, "Max")!["results"]![0]!["label"]);
+		Assert.InRange(Estimate(sprt, "Max"), 0.605, 0.645);
+		// RESTART evaluates each property that shares its runs.
+		var restart = session.Analyse(Mdp, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Sequential"), ("SchedulerCount", 10), ("RareEventSimulationMethod", "Restart"), ("Confidence", 0.999)).Results;
+		foreach (var (property, value) in new[] { ("Max", 0.75), ("Min", 0.5) })
+		{
+			var interval = Interval(restart, property + ". confidence interval", property);
+			Assert.InRange(value, interval[0], interval[1]);
+		}
+		// The empty STA scheduler class: the best blind scheduler takes b after a uniform delay in [2, 5], 2/3.
+		Assert.InRange(Estimate(session.Analyse(Pta, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Sequential"), ("Scheduler", "Uniform"), ("SchedulerCount", 10)).Results, "Late"), 0.63, 0.70);
+		// Per-scheduler levels where no scheduler is sampled: the levels are computed once.
+		var once = Interval(session.Analyse(Rare, ("RareEventSimulationMethod", "Restart"), ("ImportanceFunctionCalculation", "Probability"), ("SplittingLevelCalculation", "StaticNumber"), ("PerSchedulerLevels", true), ("IsRelativeWidth", true), ("Width", 0.1), ("Confidence", 0.999)).Results, "Confidence interval");
+		Assert.InRange(Math.Pow(0.25, 6), once[0], once[1]);
 		// A combination that the simulation rejects stops its workers, so the server ends at close.
 		Assert.NotEmpty(session.Analyse(Mdp, ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Smart"), ("RareEventSimulationMethod", "Restart"), ("PerSchedulerLevels", true)).Errors);
 		Assert.True(session.Ends());
