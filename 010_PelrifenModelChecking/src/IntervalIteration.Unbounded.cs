@@ -179,10 +179,10 @@ internal static partial class IntervalIteration
     private const string UnreachableStatesKey = "IntervalIteration-Unreachable";
 
     /// <summary>
-    /// Gauss-Seidel iteration of both bounds until the initial state's interval is at most twice
-    /// the half-width wide (relative to its centre if so configured). With a bound of -1 the
-    /// property is unbounded; otherwise branches with positive reward r read the intervals of
-    /// bound - r from the old interval queues.
+    /// Gauss-Seidel iteration of both bounds until the initial state's interval (under a reward
+    /// bound, every state's) is at most twice the half-width wide (relative to its centre if so
+    /// configured). With a bound of -1 the property is unbounded; otherwise branches with positive
+    /// reward r read the intervals of bound - r from the old interval queues.
     /// </summary>
     private static unsafe IterationResult PerformUnboundedIntervalIteration(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace, int bound, LocationErrorHandler leh,
         CancellationToken cancellationToken, bool reportCancellation, out long iterationCount, out double error)
@@ -221,11 +221,17 @@ internal static partial class IntervalIteration
                 while (true)
                 {
                     var i0 = intervals[0];
-                    var width = i0.Upper - i0.Lower;
-                    if (configuration.IsRelativeWidth && i0.Upper + i0.Lower != 0)
-                        width /= (i0.Upper + i0.Lower) * 0.5;
-                    error = width;
-                    if (width <= 2 * configuration.HalfWidth)
+                    error = 0;
+                    // Later bounds read the intervals of every state, so under a reward bound all
+                    // of them must be narrow, not only the initial state's.
+                    for (long s = 0; s < (rewardBound != null ? n : 1); s++)
+                    {
+                        var width = intervals[s].Upper - intervals[s].Lower;
+                        if (configuration.IsRelativeWidth && intervals[s].Upper + intervals[s].Lower != 0)
+                            width /= (intervals[s].Upper + intervals[s].Lower) * 0.5;
+                        error = Math.Max(error, width);
+                    }
+                    if (error <= 2 * configuration.HalfWidth)
                     {
                         // The centre is within the half-width of every value in the interval.
                         return new IterationResult(i0, IterationStatus.Finished);

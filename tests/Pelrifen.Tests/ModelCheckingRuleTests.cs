@@ -92,6 +92,35 @@ process A() {
 A()
 ";
 
+	// The second cost step follows a coin flip, so by hand Pmax 0 within cost 1 and 1/2 within 2.
+	const string LaterCost = @"int(0..4) s = 0;
+transient int(0..1) cost = 0;
+property One = Pmax(<>[S(cost)<=1] (s == 4));
+property Two = Pmax(<>[S(cost)<=2] (s == 4));
+do {
+:: when(s == 0) {= s = 1, cost = 1 =}
+:: when(s == 1) palt { :1: {= s = 2 =} :1: {= s = 3 =} }
+:: when(s == 2) {= s = 4, cost = 1 =}
+}
+";
+
+	// Each try succeeds with 1/4 and restarts the clock; trying at once gives Pmax 1/2 within time
+	// 2, waiting a time unit before each try Pmin 1/4.
+	const string Tries = @"action go, tr;
+int(0..3) s = 0;
+property Max = Pmax(<>[T<=2] (s == 2));
+property Min = Pmin(<>[T<=2] (s == 2));
+process A() {
+  clock c;
+  invariant(s >= 2 || c <= 1) alt {
+  :: when(s == 0 && c >= 1) go {= s = 1 =}
+  :: when(s == 1) tr palt { :1: {= s = 2 =} :1: {= s = 3 =} :2: {= s = 1 =} }
+  };
+  A()
+}
+A()
+";
+
 	[Fact]
 	public void ServerAnswersHandComputedValues()
 	{
@@ -115,6 +144,13 @@ A()
 			Assert.Equal(0, Value(pta, "Min"), 6);
 			Assert.Equal(2, Value(pta, "Time"), 4);
 			Assert.Equal(0.875, Value(pta, "Bounded"), 6);
+			// Interval iteration ends a bound only when every state's interval is narrow.
+			var ii = Analyse(process, LaterCost, ("AnalysisTechnique", "IntervalIteration"));
+			Assert.Equal(0, Value(ii, "One"), 2);
+			Assert.Equal(0.5, Value(ii, "Two"), 2);
+			var tries = Analyse(process, Tries, ("AnalysisTechnique", "SequentialIntervalIteration"));
+			Assert.Equal(0.5, Value(tries, "Max"), 2);
+			Assert.Equal(0.25, Value(tries, "Min"), 2);
 			// Analyse reads every line of the output as JSON.
 			Assert.Equal(0.75, Value(Analyse(process, EndComponent, ("AnalysisTechnique", "LinearProgramming"), ("LPSolver", "HiGHS")), "Max"), 6);
 			Analyse(process, EndComponent, ("SchedulerFile", schedulerFile));
