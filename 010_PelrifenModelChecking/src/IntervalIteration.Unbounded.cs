@@ -15,14 +15,15 @@ internal static partial class IntervalIteration
     private const string OldIntervalsKey = "OldIntervalQueues";
 
     /// <summary>
-    /// Target states get [0, 0] and the states that cannot reach the target [inf, inf]. All others
-    /// get [0, U], with U an upper bound on every expected reward: after k steps (maximising both),
-    /// X is the reward collected and Y the probability of not having reached the target, so every
-    /// value is at most max X + max Y * U, that is U = max X / (1 - max Y) once max Y &lt; 1. Where
-    /// some scheduler avoids the target forever, Y stays 1 and U is infinite.
+    /// Target states get [0, 0] and the states outside S1 (whose value is infinite) or that cannot
+    /// reach the target [inf, inf]. All others get [0, U], with U an upper bound on the expected
+    /// reward: after k steps over choices that stay in S1 (maximising both, or for a minimum
+    /// taking the choice of least Y), X is the reward collected and Y the probability of not having
+    /// reached the target, so every value is at most max X + max Y * U, that is
+    /// U = max X / (1 - max Y) once max Y &lt; 1. Where Y stays 1, U is infinite.
     /// </summary>
-    private static unsafe void PreProcessExpectedRewards(StateSpace.StateSpace stateSpace, string intervalsKey, string avoidStatesKey, string targetStatesKey, int rewardIndex,
-        string statusFormat, OperationState operationState)
+    private static unsafe void PreProcessExpectedRewards(StateSpace.StateSpace stateSpace, string intervalsKey, string avoidStatesKey, string targetStatesKey, string s1Key,
+        bool isMin, int rewardIndex, string statusFormat, OperationState operationState)
     {
         try
         {
@@ -34,6 +35,7 @@ internal static partial class IntervalIteration
             using (stateSpace.GetRewardValues(rewardIndex, out var rewards))
             using (stateSpace.GetBitmap(avoidStatesKey, out var avoid))
             using (stateSpace.GetBitmap(targetStatesKey, out var target))
+            using (stateSpace.GetBitmap(s1Key, out var s1))
             using (stateSpace.GetData(intervalsKey, out Interval* intervals))
             {
                 var canReach = new bool[n];
@@ -45,7 +47,7 @@ internal static partial class IntervalIteration
                     changed = false;
                     for (long s = 0; s < n; s++)
                     {
-                        if (canReach[s] || avoid != null && avoid[s]) continue;
+                        if (canReach[s] || avoid != null && avoid[s] || s1 != null && !s1[s]) continue;
                         for (long b = transitions[states[s].TransitionIndex].BranchIndex, bEnd = transitions[states[s].TransitionIndex + states[s].TransitionCount].BranchIndex; b < bEnd && !canReach[s]; b++)
                             canReach[s] = canReach[branches[b].TargetStateIndex];
                         changed |= canReach[s];
@@ -68,7 +70,7 @@ internal static partial class IntervalIteration
                     {
                         if (target != null && target[s] || !canReach[s] || avoid != null && avoid[s])
                             continue;
-                        double bestX = 0, bestY = 0;
+                        double bestX = 0, bestY = isMin ? double.PositiveInfinity : 0;
                         for (long t = states[s].TransitionIndex, tEnd = t + states[s].TransitionCount; t < tEnd; t++)
                         {
                             double tx = 0, ty = 0;
@@ -76,10 +78,13 @@ internal static partial class IntervalIteration
                             {
                                 var ts = branches[b].TargetStateIndex;
                                 tx += probabilities[b] * (rewards[b] + x[ts]);
-                                ty += probabilities[b] * (canReach[ts] ? y[ts] : 1);
+                                ty += probabilities[b] * (canReach[ts] ? y[ts] : double.PositiveInfinity);
                             }
-                            bestX = Math.Max(bestX, tx);
-                            bestY = Math.Max(bestY, ty);
+                            // A choice that leaves S1 has an infinite value, so a minimum never
+                            // takes it (under a maximum, S1 is closed).
+                            if (double.IsPositiveInfinity(ty)) continue;
+                            if (isMin && ty < bestY) (bestX, bestY) = (tx, ty);
+                            if (!isMin) (bestX, bestY) = (Math.Max(bestX, tx), Math.Max(bestY, ty));
                         }
                         newX[s] = bestX;
                         newY[s] = bestY;

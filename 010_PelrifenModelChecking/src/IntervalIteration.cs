@@ -134,7 +134,8 @@ internal static partial class IntervalIteration
             }
             else if (task.IsExpectedReward)
             {
-                PreProcessExpectedRewards(stateSpace, "Intervals", task.AvoidStatesKey, task.TargetStatesKey, task.ExpectedRewardIndex, 
+                PreProcessExpectedRewards(stateSpace, "Intervals", task.AvoidStatesKey, task.TargetStatesKey, Precomputations.GetS1Precomputation(task).S1Key,
+                    task.NondeterminismResolution != NondeterminismResolution.Maximum, task.ExpectedRewardIndex, 
                     Utilities.NestFormatString(statusFormat, "interval iteration ({0})", 1), states[0]);
             }
             else

@@ -178,6 +178,8 @@ A()
 			var tries = Analyse(process, Tries, ("AnalysisTechnique", "SequentialIntervalIteration"));
 			Assert.Equal(0.5, Value(tries, "Max"), 2);
 			Assert.Equal(0.25, Value(tries, "Min"), 2);
+			// The expected time's upper bound follows the tries, not quitting (whose time is infinite).
+			Assert.Equal(2, Value(Analyse(process, Pta, ("AnalysisTechnique", "IntervalIteration")), "Time"), 2);
 			// Analyse reads every line of the output as JSON.
 			Assert.Equal(0.75, Value(Analyse(process, EndComponent, ("AnalysisTechnique", "LinearProgramming"), ("LPSolver", "HiGHS")), "Max"), 6);
 			Analyse(process, EndComponent, ("SchedulerFile", schedulerFile));
