@@ -85,7 +85,7 @@ internal sealed class Stages
 
 					case MDPAnalysisTechnique.IntervalIteration:
 					case MDPAnalysisTechnique.SequentialIntervalIteration:
-						result.DoEndComponents = requestEndComponents;
+						result.DoEndComponents = (nd == NondeterminismResolution.Minimum) | requestEndComponents;
 						result.DoTopological = false;
 						if (requestTopological && leh != null) leh(string.Empty, $"Topological {(mdpAlg == MDPAnalysisTechnique.SequentialIntervalIteration ? "sequential " : string.Empty)}interval iteration is not yet implemented, will use regular {(mdpAlg == MDPAnalysisTechnique.SequentialIntervalIteration ? "sequential " : string.Empty)}interval iteration for property \"{propertyName}\".", Severity.Info);
 						// A scheduler is kept only when neither end-component collapsing nor

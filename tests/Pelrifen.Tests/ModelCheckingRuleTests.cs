@@ -144,6 +144,20 @@ process A() {
 A()
 ";
 
+	// States 1 and 2 move between each other with zero reward, and only 2 leaves, with cost 1;
+	// going straight costs 5. By hand Xmin 1 (looping forever never reaches s == 3).
+	const string ZeroRewardEndComponent = @"int(0..3) s = 0;
+transient int(0..5) cost = 0;
+property Min = Xmin(S(cost), s == 3);
+do {
+:: when(s == 0) {= s = 1 =}
+:: when(s == 0) {= s = 3, cost = 5 =}
+:: when(s == 1) {= s = 2 =}
+:: when(s == 2) {= s = 1 =}
+:: when(s == 2) {= s = 3, cost = 1 =}
+}
+";
+
 	[Fact]
 	public void ServerAnswersHandComputedValues()
 	{
@@ -180,6 +194,8 @@ A()
 			Assert.Equal(0.25, Value(tries, "Min"), 2);
 			// The expected time's upper bound follows the tries, not quitting (whose time is infinite).
 			Assert.Equal(2, Value(Analyse(process, Pta, ("AnalysisTechnique", "IntervalIteration")), "Time"), 2);
+			// Interval iteration collapses zero-reward end components for a minimum expected reward.
+			Assert.Equal(1, Value(Analyse(process, ZeroRewardEndComponent, ("AnalysisTechnique", "IntervalIteration")), "Min"), 6);
 			// Analyse reads every line of the output as JSON.
 			Assert.Equal(0.75, Value(Analyse(process, EndComponent, ("AnalysisTechnique", "LinearProgramming"), ("LPSolver", "HiGHS")), "Max"), 6);
 			Analyse(process, EndComponent, ("SchedulerFile", schedulerFile));
