@@ -227,8 +227,11 @@ internal static partial class IntervalIteration
                     for (long s = 0; s < (rewardBound != null ? n : 1); s++)
                     {
                         var width = intervals[s].Upper - intervals[s].Lower;
-                        if (configuration.IsRelativeWidth && intervals[s].Upper + intervals[s].Lower != 0)
-                            width /= (intervals[s].Upper + intervals[s].Lower) * 0.5;
+                        // Relative to the centre, but to no less than the smallest normal double:
+                        // below it doubles are only absolutely precise, and the upper bound of a
+                        // value 0 stops at a few double.Epsilon, where x * p rounds back to x.
+                        if (configuration.IsRelativeWidth)
+                            width /= Math.Max((intervals[s].Upper + intervals[s].Lower) * 0.5, 2.2250738585072014E-308);
                         error = Math.Max(error, width);
                     }
                     if (error <= 2 * configuration.HalfWidth)

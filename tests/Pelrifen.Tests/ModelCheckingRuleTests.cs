@@ -175,6 +175,8 @@ A()
 			var ii = Analyse(process, LaterCost, ("AnalysisTechnique", "IntervalIteration"));
 			Assert.Equal(0, Value(ii, "One"), 2);
 			Assert.Equal(0.5, Value(ii, "Two"), 2);
+			// Looping at cost bound 0 with value 0 still ends with relative widths.
+			Assert.Equal(1, Value(Analyse(process, LaterCost.Replace(":1: {= s = 3 =}", ":3: {= s = 1 =}"), ("AnalysisTechnique", "IntervalIteration"), ("IsRelativeWidth", true)), "Two"), 2);
 			var tries = Analyse(process, Tries, ("AnalysisTechnique", "SequentialIntervalIteration"));
 			Assert.Equal(0.5, Value(tries, "Max"), 2);
 			Assert.Equal(0.25, Value(tries, "Min"), 2);
