@@ -413,7 +413,8 @@ namespace Pelrifen.ModelChecking
                     {
                         bool targetStateInTargetStates;
                         // Entry 0 of the bitmap is treated as the initial state. If it is already
-                        // a target, the probability is 1 whatever the bounds are.
+                        // a target, the probability is 1, unless a step bound below 0 ("[S<0]")
+                        // leaves no step to reach it in.
                         using (stateSpace.GetBitmap(targetStatesKey, out var bitmap))
                             targetStateInTargetStates = bitmap[0];
 
@@ -421,7 +422,7 @@ namespace Pelrifen.ModelChecking
                         {
                             operationState.Progress = 1;
 
-                            return new PropertyResult(1);
+                            return new PropertyResult(isStepBounded && prop.StepBoundValue < 0 ? 0 : 1);
                         }
                     }
 

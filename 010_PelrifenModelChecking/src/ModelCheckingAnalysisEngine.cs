@@ -497,6 +497,9 @@ namespace Pelrifen.ModelChecking
                 {
                     if (info.StepBoundValueExpression != null)
                         info.StepBoundValue = (long)MAModelChecker.EvaluateBound(info.StepBoundValueExpression, true);
+                    // -1 means "no step bound", so "[S<0]", answered as "[S<=-1]", is kept as -2.
+                    if (info.StepBoundValueExpression != null && info.StepBoundValue == -1)
+                        info.StepBoundValue = -2;
                     if (info.TimeBoundValueExpression != null)
                         info.TimeBoundValue = (double)MAModelChecker.EvaluateBound(info.TimeBoundValueExpression);
                     if (info.BranchRewardBoundValueExpression != null)

@@ -105,10 +105,13 @@ do {
 }
 ";
 
-	// By hand 1/2 within one step and 1/2 + 1/2 * 1/4 = 0.625 within two.
+	// By hand 1/2 within one step and 1/2 + 1/2 * 1/4 = 0.625 within two; no path reaches anything,
+	// not even the initial state, in fewer than 0 steps.
 	const string StepBounds = @"int(0..3) s = 0;
 property Lt2 = Pmax(<>[S<2] (s == 2));
 property Le2 = Pmax(<>[S<=2] (s == 2));
+property Lt0 = Pmax(<>[S<0] (s == 2));
+property Lt0Initial = Pmax(<>[S<0] (s == 0));
 do {
 :: when(s == 0) palt { :1: {= s = 2 =} :1: {= s = 1 =} }
 :: when(s == 1) palt { :1: {= s = 2 =} :3: {= s = 3 =} }
@@ -180,6 +183,8 @@ do {
 			var steps = Analyse(process, StepBounds);
 			Assert.Equal(0.5, Value(steps, "Lt2"), 6);
 			Assert.Equal(0.625, Value(steps, "Le2"), 6);
+			Assert.Equal(0, Value(steps, "Lt0"), 6);
+			Assert.Equal(0, Value(steps, "Lt0Initial"), 6);
 			var pta = Analyse(process, Pta);
 			Assert.Equal(1, Value(pta, "Max"), 4);
 			Assert.Equal(0, Value(pta, "Min"), 6);
