@@ -2042,5 +2042,13 @@ public static class PelrifenParser
         {
             dict.AddDummy(oldDatatype, newDatatype);
         }
+
+        // Only the resolved action has its declared sync mode, so the call's role is checked here.
+        protected internal override Construct Transform(ActionCall element)
+        {
+            var call = (ActionCall)base.Transform(element);
+            call.CheckSyncRole(throwOnError: true);
+            return call;
+        }
     }
 }

@@ -140,6 +140,11 @@ namespace Pelrifen.Language
                 errors(string.Empty, ex.Message, Severity.Error, ex.Location ?? Location);
                 return null;
             }
+            catch (ErrorException ex)
+            {
+                ex.RaiseComponentError(errors);
+                return null;
+            }
         }
 
         private ProcessSymbol Instantiate(ProcessSymbol newEnclosingProcess, ITransformer transformer)

@@ -64,6 +64,8 @@ par {
 	[Theory]
 	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= y = 1 =}\n}\n\nA()\n", 5, "undefined symbol \"y\"")]
 	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= x = 1\n}\n\nA()\n", 6, "Expected \"=}\"")]
+	[InlineData("binary action send, ack;\naction lose;\n\nprocess A() {\n  send!;\n  lose?\n}\n\nA()\n", 6, "Patient, impatient or non-synchronising action calls cannot be sending or receiving.")]
+	[InlineData("binary action send, ack;\naction lose;\n\nprocess A() {\n  send!;\n  ack\n}\n\nA()\n", 6, "Binary or broadcast action calls must be sending or receiving.")]
 	public void ErrorsAreReportedAtTheirLine(string text, int line, string message)
 	{
 		var errors = new Errors();
