@@ -371,13 +371,13 @@ namespace Pelrifen.Executable {
                     var classes = new StringBuilder();
                     int i0 = 0;
                     // Categories are taken in first-seen order, and that index selects the mark,
-                    // size and colour. The style arrays hold five entries each.
+                    // size and colour. The style arrays hold five entries each and are reused in turn.
                     foreach (var category in categories.OrderBy(kvp => kvp.Value).Select(kvp => kvp.Key)) {
                         if (i0 != 0) { legend.Append(", "); classes.Append(", "); }
                         // For correct points "o" maps to an empty name so the mark becomes "*", a
                         // filled circle. The other names become filled variants such as "square*".
-                        var markerType = CategoryMarks[i0] == "o" ? string.Empty : CategoryMarks[i0];
-                        legend.Append(category).Append("={mark=").Append(markerType).Append("*,").Append(CategoryColours[i0]).Append(",mark size=").Append(CategoryMarkSizes[i0]).Append("}");
+                        var markerType = CategoryMarks[i0 % CategoryMarks.Length] == "o" ? string.Empty : CategoryMarks[i0 % CategoryMarks.Length];
+                        legend.Append(category).Append("={mark=").Append(markerType).Append("*,").Append(CategoryColours[i0 % CategoryColours.Length]).Append(",mark size=").Append(CategoryMarkSizes[i0 % CategoryMarkSizes.Length]).Append("}");
                         classes.Append(category.ToUpperInvariant());
                         ++i0;
                     }
@@ -386,7 +386,7 @@ namespace Pelrifen.Executable {
                     if (plot.CorrectnessResultName != null) {
                         i0 = 0;
                         foreach (var category in categories.OrderBy(kvp => kvp.Value).Select(kvp => kvp.Key)) {
-                            legend.Append(", ").Append(category).Append("-incorrect={mark=").Append(CategoryMarks[i0]).Append(",").Append(CategoryColours[i0]).Append(",mark size=").Append(CategoryMarkSizes[i0]).Append("}");
+                            legend.Append(", ").Append(category).Append("-incorrect={mark=").Append(CategoryMarks[i0 % CategoryMarks.Length]).Append(",").Append(CategoryColours[i0 % CategoryColours.Length]).Append(",mark size=").Append(CategoryMarkSizes[i0 % CategoryMarkSizes.Length]).Append("}");
                             ++i0;
                         }
                     }
