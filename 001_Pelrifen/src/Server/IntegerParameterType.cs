@@ -21,7 +21,7 @@ namespace Pelrifen.Server
             return
                 value is long || value is int || value is short ||
                 (value is double && (double)(int)(double)value == (double)value) ||
-                (value is decimal && (decimal)(int)(decimal)value == (decimal)value);
+                (value is decimal && (decimal)value >= int.MinValue && (decimal)value <= int.MaxValue && (decimal)(int)(decimal)value == (decimal)value);
         }
 
         public override object DefaultValue
