@@ -101,7 +101,16 @@ namespace Pelrifen.Server
                     Task.Factory.StartNew(() => this.Dispose());
                 }
                 else
-                    this.HandleMessage(message);
+                {
+                    try
+                    {
+                        this.HandleMessage(message);
+                    }
+                    catch (SerializationException)
+                    {
+                        Task.Factory.StartNew(() => this.Dispose("Received an invalid message."));
+                    }
+                }
             }
             // The server's close message goes out with the reason stored by Dispose, and it is
             // sent before the termination signal.
