@@ -287,6 +287,10 @@ namespace Pelrifen.Server
                             }
                         }
                     }
+                    else if (value.Value == null)
+                    {
+                        convertedValue = null;
+                    }
                     else
                     {
                         try
