@@ -41,6 +41,10 @@ namespace Pelrifen.Server
                             {
                                 break;
                             }
+                            catch (AggregateException)
+                            {
+                                break;
+                            }
                             // A read error also ends the reader.
                             if (readTask.IsFaulted)
                             {
