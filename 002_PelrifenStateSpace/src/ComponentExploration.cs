@@ -281,11 +281,12 @@ namespace Pelrifen.StateSpace
                                         sync.Transitions[componentIndex] = 0;
                                         while (sync.Transitions[componentIndex] < component.GetTransitionCount(ref currentState))
                                         {
-                                            if (component.GetDiscreteGuard(ref currentState, sync.Transitions[componentIndex]))
+                                            if (component.GetDiscreteGuard(ref currentState, sync.Transitions[componentIndex])
+                                                && !double.IsNaN(component.GetRate(ref currentState, sync.Transitions[componentIndex])))
                                             {
                                                 // This pass revisits every enabled transition, but
-                                                // interactive ones return NaN, so their weight is
-                                                // NaN. Rates are read again rather than cached.
+                                                // interactive ones return NaN and are skipped.
+                                                // Rates are read again rather than cached.
                                                 RecordComponentTransition(
                                                     ref currentState,
                                                     sync,
