@@ -124,6 +124,8 @@ namespace Pelrifen.StateSpace
             {
                 var compDisjLeft = ComponentiseExpression(automataComposition, variableProjections, disjunction.Left, literalIndices, literalOwners);
                 var compDisjRight = ComponentiseExpression(automataComposition, variableProjections, disjunction.Right, literalIndices, literalOwners);
+                if (compDisjLeft == null || compDisjRight == null)
+                    return null;
                 return new Operation(Operator.Or, compDisjLeft, compDisjRight);
             }
 
@@ -131,6 +133,8 @@ namespace Pelrifen.StateSpace
             {
                 var compConjLeft = ComponentiseExpression(automataComposition, variableProjections, conjunction.Left, literalIndices, literalOwners);
                 var compConjRight = ComponentiseExpression(automataComposition, variableProjections, conjunction.Right, literalIndices, literalOwners);
+                if (compConjLeft == null || compConjRight == null)
+                    return null;
                 return new Operation(Operator.And, compConjLeft, compConjRight);
             }
 
