@@ -19,7 +19,7 @@ namespace Pelrifen.StateSpace
 
         public Stream WrapWriteStream(Stream stream)
         {
-            return LZ4Stream.Encode(stream, new LZ4EncoderSettings { CompressionLevel = K4os.Compression.LZ4.LZ4Level.L09_HC });
+            return LZ4Stream.Encode(stream, new LZ4EncoderSettings { CompressionLevel = highCompression ? K4os.Compression.LZ4.LZ4Level.L09_HC : K4os.Compression.LZ4.LZ4Level.L00_FAST });
         }
     }
 }
