@@ -229,7 +229,7 @@ namespace Pelrifen.StateSpace
                 file!.Dispose();
 
                 // Resize file
-                long sizeInBytes = checked(count * sizeof(T));
+                long sizeInBytes = Math.Max(checked(count * sizeof(T)), 1);
                 // Only shrinking needs SetLength; creating the mapping with a larger capacity
                 // grows the file itself.
                 if (count < prevCount)
