@@ -227,7 +227,7 @@ public sealed class Memory<T> : Memory
                 }
             }
 
-            file = MemoryMappedFile.CreateFromFile(path!, FileMode.Open, null, byteCount, MemoryMappedFileAccess.ReadWrite);
+            file = MemoryMappedFile.CreateFromFile(path!, FileMode.Open, null, Math.Max(byteCount, 1), MemoryMappedFileAccess.ReadWrite);
 
             if (zeroNewMemory && count > oldCount)
             {
