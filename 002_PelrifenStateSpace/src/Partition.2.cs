@@ -407,7 +407,7 @@ namespace Pelrifen.StateSpace
 				// Arrays grow by doubling from InitialSize. checked makes an overflowing size
 				// throw instead of wrapping.
 				if (states.Length == stateCount)
-					Array.Resize(ref states, checked(states.Length * 2));
+					Array.Resize(ref states, Math.Max(InitialSize, checked(states.Length * 2)));
 
 				ref var state = ref states[stateCount];
 
@@ -446,7 +446,7 @@ namespace Pelrifen.StateSpace
 				// Propositions are stored at stateCount, the slot of the state added next, so they
 				// must be added before their AddState call.
 				if (atomicPropositions[atomicPropositionIndex].Length <= stateCount)
-					atomicPropositions[atomicPropositionIndex].Resize(checked(stateCount * 2));
+					atomicPropositions[atomicPropositionIndex].Resize(Math.Max(InitialSize, checked(stateCount * 2)));
 
 				atomicPropositions[atomicPropositionIndex][stateCount] = value;
 			}
@@ -461,7 +461,7 @@ namespace Pelrifen.StateSpace
 			else
 			{
 				if (transitions.Length == transitionCount)
-					Array.Resize(ref transitions, checked(transitions.Length * 2));
+					Array.Resize(ref transitions, Math.Max(InitialSize, checked(transitions.Length * 2)));
 
 				ref var transition = ref transitions[transitionCount];
 
@@ -510,7 +510,7 @@ namespace Pelrifen.StateSpace
 			else
 			{
 				if (branches.Length == branchCount)
-					Array.Resize(ref branches, checked(branches.Length * 2));
+					Array.Resize(ref branches, Math.Max(InitialSize, checked(branches.Length * 2)));
 
 				ref var branch = ref branches[branchCount];
 
@@ -555,7 +555,7 @@ namespace Pelrifen.StateSpace
 				// Rewards are stored at branchCount, which is the slot of the branch added next,
 				// so they must be added before their AddBranch call.
 				if (branchRewards[rewardIndex].Length <= branchCount)
-					Array.Resize(ref branchRewards[rewardIndex], checked(branchCount * 2));
+					Array.Resize(ref branchRewards[rewardIndex], Math.Max(InitialSize, checked(branchCount * 2)));
 
 				branchRewards[rewardIndex][branchCount] = value;
 			}
