@@ -374,6 +374,9 @@ namespace Pelrifen.StateSpace
                     }
                 }
 
+                backup.Dispose();
+                backupDecompressed.Dispose();
+                backupFile.Dispose();
                 File.Delete(matrixFile.FullName + ".bak");
             }
 
@@ -1151,6 +1154,9 @@ namespace Pelrifen.StateSpace
                     partition?.Dispose();
                 stateMem?.Dispose();
                 exitRateMem?.Dispose();
+                if (apMem != null)
+                    foreach (var mem in apMem)
+                        mem?.Dispose();
                 transitionMem?.Dispose();
                 branchMem?.Dispose();
                 rationalProbabilityMem?.Dispose();
