@@ -207,9 +207,9 @@ namespace Pelrifen.StateSpace {
                     partitionGraphMaxOutDegree = Math.Max(partitionGraphMaxOutDegree, partitions[i].SuccessorIndices.Count());
 
                     foreach (var successorIndex in partitions[i].SuccessorIndices) {
-                        // A successor that is still on the stack lies on the current path, so
-                        // following that edge would close a cycle.
-                        if (visitQueue.Contains(successorIndex))
+                        // A successor that has been visited and is still on the stack lies on the
+                        // current path, so following that edge would close a cycle.
+                        if (visited.Contains(successorIndex) && visitQueue.Contains(successorIndex))
                             partitionGraphIsAcyclic = false;
 
                         if (!visited.Contains(successorIndex))
