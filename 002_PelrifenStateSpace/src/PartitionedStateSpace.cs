@@ -94,7 +94,7 @@ namespace Pelrifen.StateSpace
         {
             foreach (var partition in partitions)
             {
-                partition.Dispose();
+                partition?.Dispose();
             }
 
             if (storageMode != StorageMode.Memory)
@@ -173,8 +173,8 @@ namespace Pelrifen.StateSpace
                     partitionGraphMaxOutDegree = Math.Max(partitionGraphMaxOutDegree, partitions[i].SuccessorIndices.Count());
                     foreach (var x in partitions[i].SuccessorIndices)
                     {
-                        // A successor still on the stack closes a cycle back to an ancestor.
-                        if (stack.Contains(x))
+                        // A visited successor still on the stack closes a cycle back to an ancestor.
+                        if (stack.Contains(x) && @break.Contains(x))
                         {
                             partitionGraphIsAcyclic = false; // contains high-weight back edge!
                         }
