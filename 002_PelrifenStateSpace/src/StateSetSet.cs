@@ -67,6 +67,15 @@ namespace Pelrifen.StateSpace {
         /// <returns>Returns <c>true</c> if the state has been added, otherwise <c>false</c>.</returns>
         public bool LongAddNext (out long index)
         {
+            ref var reserved = ref stateSets[^1].ReserveNext();
+            for (var i = 0; i < stateSets.Length - 1; ++i) {
+                var earlierIndex = stateSets[i].Lookup(ref reserved);
+                if (earlierIndex != -1) {
+                    index = earlierIndex + stateSetOffsets[i];
+                    return false;
+                }
+            }
+
             var addResult = stateSets[^1].AddNext(out var localIndex);
             index = localIndex + stateSetOffsets[^1];
             return addResult;
