@@ -460,11 +460,10 @@ namespace Pelrifen.StateSpace {
     }
 
     /// <summary>
-    /// The key is removed only from the current scope; a key created in an outer scope stays
-    /// recorded there.
+    /// The key is removed from every scope that records it, including outer scopes.
     /// </summary>
     public void DropData(string key) {
-      scopes.Peek().Remove(key);
+      foreach (var scope in scopes) scope.Remove(key);
       data[key].Dispose();
       data.Remove(key);
     }
