@@ -127,7 +127,10 @@ namespace Pelrifen.StateSpace
             if (this.length < offset + length) {
                 throw new IndexOutOfRangeException();
             }
-            // With length zero, endBlock can land before block, so the multi-block path runs.
+            // Length zero returns early, since endBlock could otherwise land before block.
+            if (length == 0) {
+                return;
+            }
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
             ulong lineValue = value ? 0xFFFFFFFFFFFFFFFF : 0x0000000000000000;
@@ -180,6 +183,9 @@ namespace Pelrifen.StateSpace
             if (other.length < offset + length) {
                 throw new IndexOutOfRangeException();
             }
+            if (length == 0) {
+                return;
+            }
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
             if (block == endBlock) {
@@ -219,6 +225,9 @@ namespace Pelrifen.StateSpace
             if (other.length < offset + length) {
                 throw new IndexOutOfRangeException();
             }
+            if (length == 0) {
+                return;
+            }
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
             if (block == endBlock) {
@@ -252,6 +261,9 @@ namespace Pelrifen.StateSpace
             }
             if (this.length < offset + length) {
                 throw new IndexOutOfRangeException();
+            }
+            if (length == 0) {
+                return;
             }
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
@@ -322,13 +334,12 @@ namespace Pelrifen.StateSpace
         }
 
         public override bool Equals(object obj) {
-            // A non-UnsafeBitSet becomes null here, and the overload then throws instead of
-            // returning false.
+            // A non-UnsafeBitSet becomes null here, and the overload then returns false.
             return Equals(obj as UnsafeBitSet);
         }
 
         public bool Equals(UnsafeBitSet other) {
-            return Equals(other, 0, length);
+            return other != null && length == other.length && Equals(other, 0, length);
         }
 
         /// <summary>
@@ -419,6 +430,9 @@ namespace Pelrifen.StateSpace
             }
             if (this.length < offset + length) {
                 throw new IndexOutOfRangeException();
+            }
+            if (length == 0) {
+                return 0;
             }
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
