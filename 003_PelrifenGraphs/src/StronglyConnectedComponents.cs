@@ -52,9 +52,11 @@ namespace Pelrifen.Graphs
 		{
 			TarjanState<NT> state = new TarjanState<NT>();
 			// Only nodes reachable from the initial node are visited; the result is lazy and the
-			// state is created once per call, so enumerating it twice reuses an already filled
-			// state.
-			return StrongConnect<NT, ET, TT>(graph.InitialNode, state);
+			// state is created afresh for each enumeration.
+			foreach ( NT[] component in StrongConnect<NT, ET, TT>(graph.InitialNode, state) )
+			{
+				yield return component;
+			}
 		}
 
 		/// <summary>
