@@ -187,7 +187,7 @@ namespace Pelrifen.Graphs
 		/// <summary>
 		/// Gets the enumerable of the objects representing subgraph targets.
 		/// </summary>
-		public System.Collections.Generic.IEnumerable<SubgraphTarget<NT, ET, TT>> Targets => this.edge.Targets.Where(this.info.TargetFilter).Select(target => new SubgraphTarget<NT, ET, TT>(target, this.info));
+		public System.Collections.Generic.IEnumerable<SubgraphTarget<NT, ET, TT>> Targets => this.edge.Targets.Where(target => this.info.TargetFilter(target) && this.info.NodeFilter(target.TargetNode)).Select(target => new SubgraphTarget<NT, ET, TT>(target, this.info));
 	}
 
 	/// <summary>
