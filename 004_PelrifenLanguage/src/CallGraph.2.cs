@@ -155,7 +155,7 @@ namespace Pelrifen.Language
 
       private void Visit(AuxDo element, CallGraphNode callNode, CallTypes callType, ICollection<ProcessCall> coImmediate, HashSet<VariableSymbol> immediateVars, HashSet<VariableSymbol> staticImmediateVars)
       {
-        Dispatch(element.Behaviour, callNode, callType, coImmediate, immediateVars, staticImmediateVars);
+        Dispatch(element.Behaviour, callNode, callType & ~CallTypes.TailRecursive, coImmediate, immediateVars, staticImmediateVars);
         // The loop body is reached immediately only if the first behaviour is plain termination;
         // otherwise an action comes first, so the loop calls are Guarded and lose the immediate
         // context.
