@@ -31,9 +31,9 @@ namespace Pelrifen.Language
 						switch (atomicConstraint.Operator)
 						{
 							// A strict upper bound "x < c" in the negated deadline is turned into
-							// "x > c", so the clock is kept past the bound rather than below it.
+							// "x <= c", so time may pass until the clock reaches the bound.
 							case ComparisonOperator.LessThan:
-								AtomicClockConstraint flippedAtomicConstraint = new AtomicClockConstraint(atomicConstraint.ClockFreeConstraint, atomicConstraint.ClockOne, atomicConstraint.ClockTwo, ComparisonOperator.GreaterThan, atomicConstraint.Value, atomicConstraint.Location);
+								AtomicClockConstraint flippedAtomicConstraint = new AtomicClockConstraint(atomicConstraint.ClockFreeConstraint, atomicConstraint.ClockOne, atomicConstraint.ClockTwo, ComparisonOperator.LessThanOrEqual, atomicConstraint.Value, atomicConstraint.Location);
 								conjunctionExpression = new BooleanAnd(conjunctionExpression, flippedAtomicConstraint.ToExpression());
 								break;
 							// Non-strict upper bounds and equalities give up on the whole
@@ -340,9 +340,9 @@ namespace Pelrifen.Language
 				
 				if (locationInvariants.Count != 0)
 				{
-					// Several edges' invariants are joined by disjunction: time may pass while any
-					// edge's deadline still allows it.
-					Expression locationInvariant = locationInvariants.ImplodeDNF();
+					// Several edges' invariants are joined by conjunction: time may pass only while
+					// every edge's deadline still allows it.
+					Expression locationInvariant = locationInvariants.ImplodeCNF();
 					locationTimeProgress = new CommentedExpression(new Expression[] { locationTimeProgress.Expression, locationInvariant }.ImplodeCNF(), locationTimeProgress.SourceLocation, locationTimeProgress.Comment);
 				}
 				
@@ -395,9 +395,9 @@ namespace Pelrifen.Language
 			
 			// create new initial states restriction
 			CommentedExpression initialRestiction = new CommentedExpression(
-				newLocalInitialvalues.Select((liv, i) => new Equal(
+				newLocalInitialvalues.Select((liv, i) => liv == null ? null : new Equal(
 					new VariableReference(newLocalVariables[i], liv.Location),
-			        liv, liv.Location)).Concat(new[]{initialStatesRestriction.Expression}).ImplodeCNF(),
+			        liv, liv.Location)).Where(eq => eq != null).Concat(new[]{initialStatesRestriction.Expression}).ImplodeCNF(),
 				ar.Automaton.InitialStatesRestriction.SourceLocation,
 				ar.Automaton.InitialStatesRestriction.Comment);
 				
