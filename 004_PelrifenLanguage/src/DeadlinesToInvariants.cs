@@ -241,7 +241,7 @@ namespace Pelrifen.Language {
 					newRestriction = new CommentedExpression(
 						new BooleanAnd(
 							newRestriction.Expression,
-							newGlobalVariables.Select(ngv => new Equal(new VariableReference(ngv, newInitialValues[ngv].Location), newInitialValues[ngv], newInitialValues[ngv].Location)).ImplodeCNF(),
+							newGlobalVariables.Where(ngv => newInitialValues.ContainsKey(ngv)).Select(ngv => new Equal(new VariableReference(ngv, newInitialValues[ngv].Location), newInitialValues[ngv], newInitialValues[ngv].Location)).ImplodeCNF(),
 							newRestriction.SourceLocation
 							),
 						newRestriction.SourceLocation, newRestriction.Comment
@@ -423,8 +423,8 @@ namespace Pelrifen.Language {
 			// conjoined with the original restriction.
 			var restrictions = NormalForms.ImplodeCNF(
 				stillLocalInitialValues.Select(
-					(liv, i) => new Equal(new VariableReference(newLocalVariables[i], liv.Location), liv, liv.Location)
-				).Concat(new[] { newInitialStatesRestriction.Expression
+					(liv, i) => liv == null ? null : new Equal(new VariableReference(newLocalVariables[i], liv.Location), liv, liv.Location)
+				).Where(e => e != null).Concat(new[] { newInitialStatesRestriction.Expression
 				}));
 
 			var newAutomaton = new Automaton.Automaton(ar.Automaton.Name, newLocalVariables.ToArray(), new CommentedExpression(restrictions, ar.Automaton.InitialStatesRestriction.SourceLocation, ar.Automaton.InitialStatesRestriction.Comment), locMap.Values.SelectArray(p => p.Item1), ar.Automaton.InitialLocations.SelectArray(il => locMap[il].Item1), ar.Automaton.Functions, ar.Automaton.SourceLocation, ar.Automaton.Comment);
