@@ -1009,7 +1009,7 @@ namespace Pelrifen.Language
 			foreach(var clause in NormalForms.ToCNFClauses(condition, 0))
 			{
 				var variableReference = clause as VariableReference;
-				if(variableReference != null && BooleanType.Instance.IsAssignableFrom(variableReference.Variable.Type))
+				if(variableReference != null && variableReference.Variable.IsTransient && BooleanType.Instance.IsAssignableFrom(variableReference.Variable.Type))
 				{
 					assignments.Add(new Assignment(variableReference, new BooleanValue(true, variableReference.Location), withAssignmentsIndex, variableReference.Location, null));
 					continue;
