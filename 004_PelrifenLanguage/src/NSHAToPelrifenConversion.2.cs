@@ -94,11 +94,11 @@ namespace Pelrifen.Language
         operationState.Progress = 0.06f;
         for (int i = 0; i < sourceType.AutomataComposition.Automata.Length; ++i) {
           var automatonRef = sourceType.AutomataComposition.Automata[i];
+          // Checked on every reference to an automaton, including later references to an already
+          // converted automaton.
+          if (automatonRef.InputEnabledLabels.Length != 0)
+            throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automatonRef.Location);
           if (!processLookup.ContainsKey(automatonRef.Automaton)) {
-            // Only checked on the first reference to an automaton, so input-enabled labels on a
-            // later reference to an already converted automaton go unnoticed.
-            if (automatonRef.InputEnabledLabels.Length != 0)
-              throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automatonRef.Location);
             var process = ConvertAutomaton(automatonRef.Automaton, pelrifenProcess, actionLookup);
             processLookup.Add(automatonRef.Automaton, process);
             pelrifenChildren.Add(process);
@@ -253,6 +253,8 @@ namespace Pelrifen.Language
         pelrifenProcess.ChildProcesses[i].Behaviour = behaviour;
       }
       // Designate the process for the initial location as process behaviour, including calling arguments representing the initial values.
+      if (automaton.InitialLocations.Length == 0)
+        throw new ErrorException(string.Empty, "Automata without an initial location cannot be represented in Pelrifen.", automaton.SourceLocation);
       if (automaton.InitialLocations.Length != 1)
         throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations[1].SourceLocation);
       // Initial values are already attached to the process variables, so the call passes no
