@@ -237,7 +237,7 @@ namespace Pelrifen.Language
             // Exactly one initial location is required. The automaton's process starts by calling
             // it.
             if (automaton.InitialLocations.Length != 1)
-                throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations[1].SourceLocation);
+                throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations.Length > 1 ? automaton.InitialLocations[1].SourceLocation : automaton.SourceLocation);
             mainProc.Behaviour = new ProcessCall(childProcessLookup[automaton.InitialLocations[0]], Array.Empty<Expression>(), automaton.SourceLocation);
 
             return mainProc;
