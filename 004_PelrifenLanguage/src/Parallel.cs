@@ -128,10 +128,11 @@ namespace Pelrifen.Language
 			{
 				// Reached only after the explicit-alphabet constructor, so synchronizationAlphabet
 				// is non-null here. The result is true only if every label occurs in both
-				// alphabets; an empty alphabet gives true.
+				// alphabets and every common label occurs in the synchronization alphabet.
 				if (isSharedAlphabet == null)
 					isSharedAlphabet = synchronizationAlphabet.All(act =>
-						firstBehaviour.Alphabet.Contains(act) && secondBehaviour.Alphabet.Contains(act));
+						firstBehaviour.Alphabet.Contains(act) && secondBehaviour.Alphabet.Contains(act))
+						&& firstBehaviour.Alphabet.Intersect(secondBehaviour.Alphabet).All(act => synchronizationAlphabet.Contains(act));
 				return (bool)isSharedAlphabet;
 			}
 		}
