@@ -251,7 +251,7 @@ namespace Pelrifen.Language {
 					else
 						first = true;
 					VisitType(p.Type, state);
-					state.Stream.Write(' ').Write(p.Name);
+					state.Stream.Write(' ').Write(state.Names.GetName(typeof(ValueSymbol), p.Variable));
 				}
 				state.Stream.WriteLine(")");
 				state.Stream.Write(state.Indentation).WriteLine("{");
