@@ -504,7 +504,7 @@ public static class PelrifenParser
     private readonly record struct VariableSymbolModifiers(bool IsTransient, bool IsObservable);
 
     /// <summary>
-    /// Consumes at most one modifier. The parameter lets a caller start from modifiers it has
+    /// Consumes all consecutive modifiers. The parameter lets a caller start from modifiers it has
     /// already gathered.
     /// </summary>
     private static VariableSymbolModifiers ParseVariableSymbolModifiers(State state, VariableSymbolModifiers modifiers = default)
@@ -513,11 +513,11 @@ public static class PelrifenParser
         {
             case PelrifenTokenType.Observable:
                 state.Next();
-                return modifiers with { IsObservable = true };
+                return ParseVariableSymbolModifiers(state, modifiers with { IsObservable = true });
 
             case PelrifenTokenType.Transient:
                 state.Next();
-                return modifiers with { IsTransient = true };
+                return ParseVariableSymbolModifiers(state, modifiers with { IsTransient = true });
 
             default:
                 return modifiers;
