@@ -134,11 +134,16 @@ namespace Pelrifen.Language
 										}
 										searcher.Item2.RemoveAt(searcher.Item2.Count - 1);
 									}
+									else if (searcherStack.Any(s => ReferenceEquals(s.Item1, nextEdge.TargetNode)))
+									{
+										// The target is already on the current path, so this edge
+										// closes a cycle that avoids the start node; drop it.
+										searcher.Item2.RemoveAt(searcher.Item2.Count - 1);
+									}
 									else
 									{
-										// Unguarded-only expansion without a visited set; an
-										// unguarded cycle not through the start node is never
-										// left.
+										// Unguarded-only expansion; nodes already on the current
+										// path are not entered again.
 										searcherStack.Add(Pair.Create(nextEdge.TargetNode,
 											new List<CallGraphEdge>(nextEdge.TargetNode.Edges.Where(e => !e.CallType
 												.HasFlag(CallTypes.Guarded)))));
