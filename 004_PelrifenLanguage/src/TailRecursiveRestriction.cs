@@ -60,6 +60,9 @@ namespace Pelrifen.Language {
                             List<Pair<CallGraphNode, List<CallGraphEdge>>> stack = new();
                             stack.Add(Pair.Create(source, new List<CallGraphEdge>() { edge }));
                             while (stack.Count != 0) {
+                                if (operationState.CancellationToken.IsCancellationRequested) {
+                                    return null;
+                                }
                                 // Each frame holds a node and the edges still to explore from it.
                                 // The last edge is the one currently followed.
                                 var state = stack[^1]; // last
@@ -92,6 +95,9 @@ namespace Pelrifen.Language {
                                     if (reported) {
                                         break;
                                     }
+                                    state.Item2.RemoveAt(state.Item2.Count - 1);
+                                }
+                                else if (stack.Any(f => f.Item1 == current.TargetNode)) {
                                     state.Item2.RemoveAt(state.Item2.Count - 1);
                                 }
                                 else {
