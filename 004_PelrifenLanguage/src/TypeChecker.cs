@@ -203,7 +203,7 @@ namespace Pelrifen.Language
 
                     if (bound.UpperBound is not null)
                     {
-                        result =
+                        result &=
                             bound.UpperBound.IsValid(this.addError) &&
                             this.Assert(
                             (bound.UpperBound.ExpressionClass & ExpressionClasses.ContainsDerivative) !=
