@@ -101,7 +101,8 @@ namespace Pelrifen.Serialization {
 				try {
 					result = (T)val;
 					return true;
-				} catch (InvalidCastException) {}
+				} catch (InvalidCastException) {
+				} catch (NullReferenceException) {}
 			}
 			result = default(T);
 			return false;
@@ -155,7 +156,9 @@ namespace Pelrifen.Serialization {
 			// The root location has no path. Member locations are built by pushing names onto it.
 			currentLocation = new Location(null, fileName);
 			int pos = currentPos;
-			return ReadObject(ref pos, out currentObject) && currentObject != null;
+			if (ReadObject(ref pos, out currentObject) && currentObject != null) return true;
+			currentObject = null;
+			return false;
 		}
 		#endregion
 		#region "Determining the type of the next value."
@@ -449,8 +452,9 @@ namespace Pelrifen.Serialization {
 			if (!EnsureCurrentObject()) return false;
 			if (!currentObject.ContainsKey(name)) return false;
 			var pos = currentObject[name];
-			// ReadString never succeeds with a null result, so a JSON null makes this return false
-			// even when allowNull is true.
+			// ReadString never succeeds with a null result, so a JSON null is tested first and
+			// decided by allowNull.
+			if (ReadNull(ref pos)) return allowNull;
 			return ReadString(ref pos, out result) && (allowNull || result != null);
 		}
 
@@ -634,6 +638,7 @@ namespace Pelrifen.Serialization {
 			var pos = currentObject[name];
 			object objResult;
 			if (!GetValue(ref pos, out objResult, currentLocation.PushOnPath(name), typeof(T)) || (!allowNull && objResult == null)) return false;
+			if (objResult == null && default(T) != null) return false;
 			// Same cast rule as GetValue<T>. Only a non-null result or a reference-typed T is safe
 			// here.
 			result = (T)objResult;
@@ -1254,9 +1259,9 @@ namespace Pelrifen.Serialization {
 							return true;
 						}
 						return false;
-					// An unknown leading character throws instead of returning false. The finally
+					// An unknown leading character returns false. The finally
 					// block still runs.
-					default: throw new SerializationException(null);
+					default: return false;
 				}
 			} finally {
 				// Runs on success and failure alike, so pos is left past trailing whitespace
