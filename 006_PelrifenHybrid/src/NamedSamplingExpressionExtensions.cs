@@ -33,6 +33,8 @@ namespace Pelrifen.Hybrid {
               names.Add(namedExpr.Name);
             expr = expr.ReplaceAll(namedExpr, defaultValue); // make sure there are no later occurrences in this expression
           }
+          else
+            expr = expr.ReplaceAll(namedExpr, namedExpr.Expression);
         }
 
         // Remaining unnamed samplings take their distribution's name.
