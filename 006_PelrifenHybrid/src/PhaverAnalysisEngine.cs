@@ -1105,7 +1105,7 @@ namespace Pelrifen.Hybrid
                 {
                     process.Start();
                 }
-                catch (Win32Exception e) when (e.Message.ToLowerInvariant().Contains("access denied"))
+                catch (Win32Exception e) when (e.Message.ToLowerInvariant().Contains("access denied") || e.Message.ToLowerInvariant().Contains("permission denied"))
                 {
                     if (retry)
                     {
@@ -1279,10 +1279,10 @@ namespace Pelrifen.Hybrid
                             {
                                 lock (lockObj)
                                 {
-                                    // After an error, reading stops and no further output is
-                                    // reported.
+                                    // After an error, output is still read so the pipe is
+                                    // drained, but no further output is reported.
                                     if (phaverHasError)
-                                        return;
+                                        continue;
                                 }
 
                                 // The working set is sampled per character to track the peak
