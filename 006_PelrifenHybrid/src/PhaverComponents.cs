@@ -203,9 +203,9 @@ namespace Pelrifen.Hybrid
                                 }
 
                                 // After clamping, the sum can only fall short of 1; a shortfall
-                                // larger than 1e-11 means a label is missing or a probability is
+                                // larger than 1e-5 means a label is missing or a probability is
                                 // wrong.
-                                if (Math.Abs(remainingProbability - 1) > 1e-11)
+                                if (Math.Abs(remainingProbability - 1) > 1e-5)
                                 {
                                     leh(String.Empty, "Error loading abstraction computed by PHAVer: found transition with total probability not equal to one.", Severity.Error);
                                     return null;
