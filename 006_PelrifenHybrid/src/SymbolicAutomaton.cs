@@ -279,11 +279,11 @@ namespace Pelrifen.Hybrid
                     }
 
                     // The sum is checked only when every probability is a number. An imprecise sum
-                    // with 1 - sum below 1e-12, such as 0.9999999999999998, only warns, and only
+                    // within 1e-12 of 1, such as 0.9999999999999998, only warns, and only
                     // once per exploration. Any other mismatch is an error and yields null.
                     if (!hasSymbolicProbability && probabilitySum != (Rational)1)
                     {
-                        if (!probabilitySum.IsPrecise && 1.0 - (double)probabilitySum < 1e-12)
+                        if (!probabilitySum.IsPrecise && Math.Abs(1.0 - (double)probabilitySum) < 1e-12)
                         {
                             if (!precisionWarningIssued)
                                 leh(String.Empty, "The probabilities for a transition do not sum up to 1 (actual sum: " + ((double)probabilitySum).ToString(CultureInfo.InvariantCulture) + "); the results may be affected by floating-point errors.", Severity.Warning);
