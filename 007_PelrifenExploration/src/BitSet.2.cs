@@ -340,8 +340,8 @@ namespace Pelrifen.Exploration
 		/// <returns>True if both instances are equal.</returns>
 		public bool Equals(BitSet other)
 		{
-			// Compares only the blocks, not length.
-			return other != null && ArrayExtensions.FastEquals(blocks, other.blocks);
+			// Compares length and blocks.
+			return other != null && length == other.length && ArrayExtensions.FastEquals(blocks, other.blocks);
 		}
 
 		/// <summary>
