@@ -75,6 +75,8 @@ namespace Pelrifen.Exploration
 			var subHeap = blocks;
 			blocks = new byte[(newLength + Bits - 1) / Bits];
 			Array.Copy (subHeap, blocks, Math.Min (subHeap.Length, blocks.Length));
+			if (newLength % Bits != 0)
+				blocks [blocks.Length - 1] &= (byte)(AllOnes >> (int)(Bits - newLength % Bits));
 			length = newLength;
 		}
 
@@ -101,6 +103,8 @@ namespace Pelrifen.Exploration
 		{
 			for (long i = 0; i < blocks.Length; ++i)
 				blocks [i] = (byte)~blocks [i];
+			if (length % Bits != 0)
+				blocks [blocks.Length - 1] &= (byte)(AllOnes >> (int)(Bits - length % Bits));
 		}
 
 		public void And (BitSet other)
@@ -134,12 +138,15 @@ namespace Pelrifen.Exploration
 			long firstBlock = firstIndex / Bits;
 			long lastBlock = lastIndex / Bits;
 
-			if (firstBlock == lastBlock)
-				return blocks [firstBlock] == (byte)((AllOnes << (int)(firstIndex % Bits)) & (AllOnes >> (Bits - (int)(lastIndex % (Bits) + 1))));
+			if (firstBlock == lastBlock) {
+				var mask = (byte)((AllOnes << (int)(firstIndex % Bits)) & (AllOnes >> (Bits - (int)(lastIndex % (Bits) + 1))));
+				return (blocks [firstBlock] & mask) == mask;
+			}
 
 			// The shift is done in int and can run past eight bits, so the cast keeps only this
 			// block's byte.
-			if (blocks [firstBlock] != (byte)((AllOnes << (int)(firstIndex % Bits))))
+			var firstMask = (byte)((AllOnes << (int)(firstIndex % Bits)));
+			if ((blocks [firstBlock] & firstMask) != firstMask)
 				return false;
 
 			++firstBlock;
@@ -148,7 +155,8 @@ namespace Pelrifen.Exploration
 					return false;
 			}
 
-			return blocks [lastBlock] == (byte)((AllOnes >> (Bits - (int)(lastIndex % (Bits) + 1))));
+			var lastMask = (byte)((AllOnes >> (Bits - (int)(lastIndex % (Bits) + 1))));
+			return (blocks [lastBlock] & lastMask) == lastMask;
 		}
 
 		public bool None ()
@@ -224,7 +232,7 @@ namespace Pelrifen.Exploration
 		{
 			if (other == null)
 				return false;
-			return blocks.FastEquals (other.blocks);
+			return length == other.length && blocks.FastEquals (other.blocks);
 		}
 
 		public override string ToString ()
