@@ -37,7 +37,11 @@ internal class CompiledAutomata
             return;
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var directory = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
         File.WriteAllBytes(path, GetBytes());
     }
 
