@@ -30,10 +30,10 @@ namespace Pelrifen.Exploration.Compiled
             // the first run.
             if (isCompiled) throw new InvalidOperationException();
 
-            // Maps each variable to the IL that builds its type info. The static constructor later
-            // looks up every state field here, so each state field with a symbol must add an
+            // Maps each state field to the IL that builds its type info. The static constructor later
+            // looks up every state field here, so each state field must add an
             // entry, and the region field adds one too.
-            Dictionary<VariableSymbol, Action<ILGenerator>> stateFieldTypeInfos = new Dictionary<VariableSymbol, Action<ILGenerator>>();
+            Dictionary<Pair<Automaton.Automaton, VariableSymbol>, Action<ILGenerator>> stateFieldTypeInfos = new Dictionary<Pair<Automaton.Automaton, VariableSymbol>, Action<ILGenerator>>();
 
             List<Pair<Automaton.Automaton, VariableSymbol>> clockVariables = new List<Pair<Automaton.Automaton, VariableSymbol>>();
             List<Pair<Automaton.Automaton, VariableSymbol>> continuousVariables = new List<Pair<Automaton.Automaton, VariableSymbol>>();
@@ -266,9 +266,9 @@ namespace Pelrifen.Exploration.Compiled
                 // The order of this map decides the indices used by the name and type arrays, and
                 // by the derivative lookup below.
                 stateFieldInfos.Add(Pair.Create(stateField.Item1, stateField.Item2), fieldInfo.Item1);
-                // Location fields add no type-info entry here. The type-info lookup later reads
-                // this map by the location field's null symbol.
-                if (stateField.Item2 != null) stateFieldTypeInfos.Add(stateField.Item2, fieldInfo.Item2);
+                // Every field, location fields included, adds a type-info entry keyed like the
+                // field map.
+                stateFieldTypeInfos.Add(Pair.Create(stateField.Item1, stateField.Item2), fieldInfo.Item2);
             }
             foreach (Triple<Automaton.Automaton, VariableSymbol, string> transientField in transientFields)
             {
@@ -329,7 +329,7 @@ namespace Pelrifen.Exploration.Compiled
 
                     string clockNames = clockVariables.Select(cvws => (cvws.Item1 == null ? string.Empty : cvws.Item1.Name + ".") + cvws.Item2.Name).Implode(", ", "clockNames: [", "\"", "\"", "]");
 
-                    stateFieldTypeInfos.Add(RegionVariable, ilg =>
+                    stateFieldTypeInfos.Add(Pair.Create<Automaton.Automaton, VariableSymbol>(null, RegionVariable), ilg =>
                     {
                         ilg.Emit(OpCodes.Ldstr, clockNames);
                         ilg.Emit(OpCodes.Newobj, typeof(FormattableTypeInfo<>).MakeGenericType(typeof(Region)).GetConstructor(new[] { typeof(string) }));
@@ -525,7 +525,7 @@ namespace Pelrifen.Exploration.Compiled
 
             // Each type-info provider emits IL that leaves one ITypeInfo on the stack, which is
             // then stored at its index.
-            Action<ILGenerator>[] typeInfoProviders = stateFieldInfos.Keys.SelectArray(p => stateFieldTypeInfos[p.Item2]);
+            Action<ILGenerator>[] typeInfoProviders = stateFieldInfos.Keys.SelectArray(p => stateFieldTypeInfos[p]);
             ilInitialize.Emit(OpCodes.Ldc_I4, typeInfoProviders.Length);
             ilInitialize.Emit(OpCodes.Newarr, typeof(ITypeInfo));
             ilInitialize.Emit(OpCodes.Stsfld, variableTypesField);
