@@ -89,7 +89,7 @@ namespace Pelrifen.Exploration.Compiled {
                                 // result local, and only when it is not already that local, so the
                                 // value left there is the one for the location picked by the case
                                 // table.
-                                if (intConstant != constants[variants.Distinct().Last()]) {
+                                if (intConstant != constants[variants.Last()]) {
                                     ilgen.Emit(OpCodes.Ldloc, intConstant);
                                     ilgen.Emit(OpCodes.Stloc, constants[variants.Last()]);
                                 }
