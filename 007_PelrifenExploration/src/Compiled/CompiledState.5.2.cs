@@ -179,10 +179,10 @@ namespace Pelrifen.Exploration.Compiled
                 (ilgStd, ilgProj, ilgAlt, ilgProjAlt, loadAddress) =>
                 {
                     loadField(ilgStd, ilgProj, ilgAlt, ilgProjAlt, true);
-                    ilgStd.Emit(OpCodes.Ldfld, valueField);
-                    ilgProj?.Emit(OpCodes.Ldfld, valueField);
-                    ilgAlt.Emit(OpCodes.Ldfld, valueField);
-                    ilgProjAlt?.Emit(OpCodes.Ldfld, valueField);
+                    ilgStd.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                    ilgProj?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                    ilgAlt.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                    ilgProjAlt?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
                 });
 
             ilgenStd.MarkLabel(noHasValueLabelStd);
@@ -360,10 +360,10 @@ namespace Pelrifen.Exploration.Compiled
                 // After a plain field copy, both states refer to the same wrapped object. Marking
                 // them shared means a later mutation must copy first instead of changing both
                 // states.
-                GenerateMarkAsShared(ilgenStd, fieldInfo.FieldType, ilg => loadSource(ilg), ilg => loadTarget(ilg));
+                GenerateMarkAsShared(ilgenStd, fieldInfo.FieldType, ilg => { loadSource(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); }, ilg => { loadTarget(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); });
                 if (ilgenProj != null)
                 {
-                    GenerateMarkAsShared(ilgenProj, fieldInfo.FieldType, ilg => loadSource(ilg), ilg => loadTarget(ilg));
+                    GenerateMarkAsShared(ilgenProj, fieldInfo.FieldType, ilg => { loadSource(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); }, ilg => { loadTarget(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); });
                 }
             }
         }
