@@ -178,9 +178,9 @@ public sealed partial class CompiledState {
 
             // Both wrappers now reference the same object. Marking them shared lets the copy
             // methods below clone Object and reset IsShared.
-            GenerateMarkAsShared(ilgenStd, fieldInfo.FieldType, (ilg) => loadSource(ilg), (ilg) => loadTarget(ilg));
+            GenerateMarkAsShared(ilgenStd, fieldInfo.FieldType, (ilg) => { loadSource(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); }, (ilg) => { loadTarget(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); });
             if (ilgenProj != null) {
-                GenerateMarkAsShared(ilgenProj, fieldInfo.FieldType, (ilg) => loadSource(ilg), (ilg) => loadTarget(ilg));
+                GenerateMarkAsShared(ilgenProj, fieldInfo.FieldType, (ilg) => { loadSource(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); }, (ilg) => { loadTarget(ilg); ilg.Emit(OpCodes.Ldflda, fieldInfo); });
             }
         }
     }
