@@ -444,6 +444,11 @@ namespace Pelrifen.Exploration.Compiled
 					// accepted as indexers.
 					if (!typeof(int).Equals(indexerType) && !typeof(long).Equals(indexerType) && !typeof(uint).Equals(indexerType) && !typeof(ulong).Equals(indexerType))
 						throw new ErrorException(string.Empty, "Invalid array indexer type.", aa.Indexer.Location);
+					if (typeof(long).Equals(indexerType) || typeof(ulong).Equals(indexerType))
+					{
+						ilgen.Emit(typeof(long).Equals(indexerType) ? OpCodes.Conv_Ovf_I : OpCodes.Conv_Ovf_I_Un);
+						indexerType = typeof(IntPtr);
+					}
 					var indexerLocal = ilgen.DeclareLocal(indexerType);
 					ilgen.Emit(OpCodes.Stloc, indexerLocal);
 					var labelBoundsCheckedSuccessful = ilgen.DefineLabel();
