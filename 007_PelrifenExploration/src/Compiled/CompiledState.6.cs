@@ -194,7 +194,7 @@ namespace Pelrifen.Exploration.Compiled
 
             if (expression is OptionAccess optionAccess)
             {
-                Type optionType = GenerateLoad(optionAccess.Variable, lstate, rstate, generateCode, unshareWrappedObjects, loadAddress);
+                Type optionType = GenerateLoad(optionAccess.Variable, lstate, rstate, generateCode, unshareWrappedObjects, loadAddress | unshareWrappedObjects);
                 // An option whose type is EmptyOption is known empty when compiling, so this is
                 // reported as a model error.
                 if (typeof(EmptyOption).Equals(optionType))
