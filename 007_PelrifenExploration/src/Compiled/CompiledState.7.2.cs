@@ -68,7 +68,8 @@ namespace Pelrifen.Exploration.Compiled
 				// A missing value on an inner layer jumps to retLabel so the duplicated address
 				// left by the outer layer is still popped and the stack stays balanced.
 				ilgen.Emit(OpCodes.Brfalse, firstNullable ? retLabel : endLabel);
-				loadObjectAddress(ilgen);
+				if (!firstNullable)
+					loadObjectAddress(ilgen);
 				ilgen.Emit(OpCodes.Ldflda, wrappedType.GetField("Value"));
 				wrappedType = wrappedType.GetGenericArguments()[0];
 				if (!firstNullable)
