@@ -925,8 +925,8 @@ namespace Pelrifen.Exploration.Compiled
 				}
 			}
 			else if (element.Function == FunctionSymbol.Floor || element.Function == FunctionSymbol.Ceil || element.Function == FunctionSymbol.Sign) {
-				// Floor, Ceil and Sign always yield int. Only a double argument needs a call. A
-				// long argument is left unconverted, although the declared result is int.
+				// Floor, Ceil and Sign always yield int. A double argument and an integer argument
+				// to Sign need a call. A long argument to Floor or Ceil is narrowed with a check.
 				var paramType = Dispatch(element.Parameters[0], userState);
 				overallType = typeof(int);
 				if (generateCode) {
@@ -934,7 +934,15 @@ namespace Pelrifen.Exploration.Compiled
 						ilGen.Emit(System.Reflection.Emit.OpCodes.Call, typeof(RuntimeLibrary).GetMethod(GetMathFunctionName(element.Function), new[] {typeof(double)}));
 						ilGen.Emit(System.Reflection.Emit.OpCodes.Conv_Ovf_I4);
 					}
-					else if (!typeof(long).Equals(paramType) && !typeof(int).Equals(paramType)) {
+					else if (typeof(long).Equals(paramType) || typeof(int).Equals(paramType)) {
+						if (element.Function == FunctionSymbol.Sign) {
+							ilGen.Emit(System.Reflection.Emit.OpCodes.Call, typeof(System.Math).GetMethod("Sign", new[] {paramType}));
+						}
+						else if (typeof(long).Equals(paramType)) {
+							ilGen.Emit(System.Reflection.Emit.OpCodes.Conv_Ovf_I4);
+						}
+					}
+					else {
 						ErrorUnexpectedType(element);
 					}
 				}
