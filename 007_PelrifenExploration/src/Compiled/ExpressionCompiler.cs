@@ -1472,9 +1472,13 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
 
             if (generateCode)
             {
-                if (typeof(Rational).Equals(result))
+                if (typeof(Rational).Equals(xType))
                 {
                     il.Emit(OpCodes.Call, typeof(Rational).GetMethod(GetRationalFunctionName(element.Function)!, BindingFlags.Public | BindingFlags.Static)!);
+                    if (element.Function != FunctionSymbol.Sign)
+                    {
+                        il.Emit(OpCodes.Conv_Ovf_I4);
+                    }
                 }
                 else if (typeof(double).Equals(xType))
                 {
@@ -1485,6 +1489,14 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
                 }
                 else if (typeof(long).Equals(xType) || typeof(int).Equals(xType))
                 {
+                    if (element.Function == FunctionSymbol.Sign)
+                    {
+                        il.Emit(OpCodes.Call, typeof(Math).GetMethod(nameof(Math.Sign), new Type[] { xType })!);
+                    }
+                    else if (typeof(long).Equals(xType))
+                    {
+                        il.Emit(OpCodes.Conv_Ovf_I4);
+                    }
                 }
                 else
                 {
