@@ -111,6 +111,8 @@ public sealed partial class CompiledState
             ilgen.Emit(OpCodes.Dup); // result result
             ilgen.Emit(OpCodes.Brfalse_S, endLabel); // result
             ilgen.Emit(OpCodes.Ret); // result
+            ilgen.MarkLabel(endLabel); // 0
+            ilgen.Emit(OpCodes.Pop); // <empty>
         }
         else
         {
@@ -120,8 +122,8 @@ public sealed partial class CompiledState
             ilgen.Emit(OpCodes.Brtrue_S, endLabel); // <empty>
             ilgen.Emit(OpCodes.Ldc_I4_0); // 0
             ilgen.Emit(OpCodes.Ret); // <empty>
+            ilgen.MarkLabel(endLabel);
         }
-        ilgen.MarkLabel(endLabel);
     }
 
     private void CreateRegionCompareToEquals(ILGenerator ilgen, bool createCompareTo, Action<ILGenerator> loadField1, Action<ILGenerator> loadField2)
