@@ -607,7 +607,8 @@ namespace Pelrifen.Exploration.Compiled {
       ilgen.Emit(uncheckedConvOpCode ?? OpCodes.Conv_I4);
       ilgen.Emit(OpCodes.Conv_R8);
       ilgen.Emit(OpCodes.Sub);
-      // Tolerance of 1e-16 on the difference from the truncated value.
+      ilgen.Emit(OpCodes.Call, typeof(Math).GetMethod("Abs", new Type[] { typeof(double) }));
+      // Tolerance of 1e-16 on the absolute difference from the truncated value.
       ilgen.Emit(OpCodes.Ldc_R8, 0.0000000000000001);
       ilgen.Emit(OpCodes.Ble_S, endLabel);
       ilgen.Emit(OpCodes.Ldstr, isInClockConstraint ? "Encountered non-integer clock constraint." : "Expected integer value, found non-integer value (error greater than 1e-16).");
