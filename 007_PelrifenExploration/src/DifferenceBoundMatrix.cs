@@ -335,7 +335,7 @@ namespace Pelrifen.Exploration
                 return;
             }
 
-            if (ClockCount <= 1) {
+            if (other.IsEmpty || ClockCount <= 1) {
                 return;
             }
 
@@ -1058,8 +1058,8 @@ namespace Pelrifen.Exploration
             int clock1Index, int clock2Index, int value, bool isStrict
         ) {
             AddConstraint(
-                clock2Index + 1,
                 clock1Index + 1,
+                clock2Index + 1,
                 MakeEntry(value, isStrict)
             );
         }
@@ -1114,8 +1114,8 @@ namespace Pelrifen.Exploration
             int clock1Index, int clock2Index, int value, bool isStrict
         ) {
             return CheckConstraint(
-                clock2Index + 1,
                 clock1Index + 1,
+                clock2Index + 1,
                 MakeEntry(value, isStrict)
             );
         }
@@ -1124,7 +1124,7 @@ namespace Pelrifen.Exploration
             if (IsEmpty) { return false; }
             // The result is true only when the constraint would strictly tighten entry (i, j)
             // without making the zone empty.
-            return GetEntry(i, j) > constraint && !(1 - constraint < GetEntry(j, i));
+            return GetEntry(i, j) > constraint && (1 - constraint < GetEntry(j, i));
         }
         #endregion
 
