@@ -173,6 +173,7 @@ namespace Pelrifen.Exploration.Formulas
                 case Operator.Gte:
                 case Operator.Not:
                 case Operator.Der:
+                case Operator.Max:
                 case Operator.Min:
                 case Operator.Sqrt:
                 case Operator.SampleExp:
