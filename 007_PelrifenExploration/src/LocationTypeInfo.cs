@@ -54,7 +54,7 @@ namespace Pelrifen.Exploration
 			// Names are matched case-insensitively; the first match wins, and a miss returns false
 			// with result -1.
 			int index = locationNames.IndexOf(name => name.Equals(value, StringComparison.OrdinalIgnoreCase));
-			result = index;
+			result = (long)index;
 			return index >= 0;
 		}
 
