@@ -263,6 +263,8 @@ namespace Pelrifen.Exploration
 		public readonly int CompareTo(Region other)
 		{
 			int result = diffNum - other.diffNum;
+			if (result == 0)
+				result = (hasInt ? 1 : 0) - (other.hasInt ? 1 : 0);
 			if (result != 0)
 				return result;
 			for (int i = 0; i < entries.Length; i++)
