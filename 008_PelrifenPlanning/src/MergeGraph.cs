@@ -256,7 +256,7 @@ namespace Pelrifen.Planning
 
 			double value;
 			// With no escaping edge, the merged set can never leave itself, so it becomes a dead
-			// end valued 0 when maximising and +∞ otherwise.
+			// end valued 0 for probabilities and +∞ for expected reward.
 			if (outgoing.Count != 0)
 			{
 				greedyEdge = GetGreedyEdge(outgoing, isGoal);
@@ -264,7 +264,7 @@ namespace Pelrifen.Planning
 			}
 			else
 			{
-				if (this.parameters.calcMax)
+				if (!this.parameters.expReward)
 				{
 					value = 0;
 				}
