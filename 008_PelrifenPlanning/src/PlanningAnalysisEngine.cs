@@ -295,7 +295,7 @@ namespace Pelrifen.Planning
 					// property would add stops the table from overflowing. For example, with 63
 					// entries and one new state property, 63 == 64 - 1, so the property is
 					// skipped.
-					if (expressionsToIndexes.Count == 8 * sizeof(ulong) - numProps)
+					if (expressionsToIndexes.Count >= 8 * sizeof(ulong) - numProps)
 					{
 						errors.Add(new Error(string.Empty, "Cannot check more than 63 different atomic propositions at once, skipping property \"" + property.Name + "\".", Severity.Warning, property.Location, this.Id));
 						continue;
