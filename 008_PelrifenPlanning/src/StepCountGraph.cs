@@ -272,7 +272,7 @@ namespace Pelrifen.Planning
         /// <summary>
         /// Collapses the nodes, which must all share the first node's step count, into one node.
         /// Edges that leave the union are kept. A union with no exit becomes a dead end, with value
-        /// 0 when maximising and infinity otherwise. Every state is then re-keyed to the new node,
+        /// infinity for expected reward and 0 for reachability. Every state is then re-keyed to the new node,
         /// and the old nodes are invalidated and removed from the policy.
         /// </summary>
         public void Merge(HashSet<Node> nodes)
@@ -317,7 +317,7 @@ namespace Pelrifen.Planning
             }
             else 
             {
-                if (this.parameters.calcMax)
+                if (!this.parameters.expReward)
                 {
                     value = 0;
                 }
@@ -430,15 +430,17 @@ namespace Pelrifen.Planning
 
             if (this.parameters.expReward) // == EXPECTED_REWARD
             {
-                int[] exprIndex = new[] { this.parameters.rewardExpressionIndex };
-                double[] values = new double[1];
+                int[] exprIndex = this.parameters.branchRewardBound.boundExpressionIndex != -1
+                    ? new[] { this.parameters.rewardExpressionIndex, this.parameters.branchRewardBound.boundExpressionIndex }
+                    : new[] { this.parameters.rewardExpressionIndex };
+                double[] values = new double[exprIndex.Length];
 
                 foreach (int[] transition in this.parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync()))
                 {
                     this.parameters.network.Jump(ref edge.GetSource(), edge.GetSync(), transition, null, exprIndex, values, out T target);
-                    // In this case the step count always grows by 1, even when a branch-reward
-                    // bound is set.
-                    Node successor = this.GetOrInitializeNode(ref target, stepCounter + 1);
+                    // The step count grows by the bound expression's value when a branch-reward
+                    // bound is set, and by 1 otherwise.
+                    Node successor = this.GetOrInitializeNode(ref target, stepCounter + (exprIndex.Length > 1 ? values[1] : 1));
 
                     // The Q-value is the probability-weighted sum of branch reward plus successor
                     // value. For example, 0.5*(1+2) + 0.5*(0+4) = 3.5.
