@@ -71,7 +71,7 @@ namespace Pelrifen.WebSocket
                     tcpClient.Close();
                     return null;
                 }
-            } catch (Exception ex) when (ex is SocketException || ex is OperationCanceledException || ex is ObjectDisposedException) {
+            } catch (Exception ex) when (ex is SocketException || ex is OperationCanceledException || ex is ObjectDisposedException || ex is AggregateException) {
                 return null;
             }
 
