@@ -225,8 +225,8 @@ internal static class WebSocketHandshake
 
             try
             {
-                // Never asks for more than the space left in the buffer.
-                var read = stream.Read(bytes, i, bytes.Length - i);
+                // Reads one byte at a time so nothing past the terminator is consumed.
+                var read = stream.Read(bytes, i, 1);
                 // Zero bytes read means the peer closed the stream.
                 if (read == 0)
                 {
@@ -420,10 +420,10 @@ internal static class WebSocketHandshake
             if (name.Length == 0)
                 return null;
 
-            // Add throws ArgumentException when a header name repeats after lowercasing, and
-            // nothing in this class catches it. Rejecting empty names keeps headers from colliding
-            // with the request-line key.
-            headers.Add(name, header[(del + 1)..].Trim());
+            // A header name that repeats after lowercasing makes the handshake invalid. Rejecting
+            // empty names keeps headers from colliding with the request-line key.
+            if (!headers.TryAdd(name, header[(del + 1)..].Trim()))
+                return null;
         }
 
         return headers;
