@@ -260,6 +260,7 @@ namespace Pelrifen.ModelChecking
                            compactEcNumbers[oldEcNumber] = newEcCount++;
                         ecNumbers[i1] = compactEcNumbers[oldEcNumber];
                      }
+                     ecCount = newEcCount;
                   }
                   operationState.CancellationToken.ThrowIfCancellationRequested();
                   preparations[1].Progress = 1;
