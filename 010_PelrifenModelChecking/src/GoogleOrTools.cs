@@ -19,9 +19,9 @@ namespace Pelrifen.ModelChecking
         private const string NativeRuntimeFileMacOs64 = "libGoogle.OrTools.runtime.osx-x64.dylib";
         private const string NativeRuntimeFileWindows64 = "Google.OrTools.runtime.win-x64.dll";
 
-        private const string DownloadUrlLinux64 = "http://www.solver-downloads.example/Downloads/Google.OrTools/linux-x64.zip";
-        private const string DownloadUrlMacOs64 = "http://www.solver-downloads.example/Downloads/Google.OrTools/osx-x64.zip";
-        private const string DownloadUrlWindows64 = "http://www.solver-downloads.example/Downloads/Google.OrTools/win-x64.zip";
+        private const string DownloadUrlLinux64 = "https://www.solver-downloads.example/Downloads/Google.OrTools/linux-x64.zip";
+        private const string DownloadUrlMacOs64 = "https://www.solver-downloads.example/Downloads/Google.OrTools/osx-x64.zip";
+        private const string DownloadUrlWindows64 = "https://www.solver-downloads.example/Downloads/Google.OrTools/win-x64.zip";
 
         /// <summary>
         /// Downloads Google OR Tools if not present.
