@@ -444,9 +444,9 @@ namespace Pelrifen.ModelChecking {
 							var newApCount = (rpi.StateProperty == null || atomicPropositions.ContainsKey(rpi.StateProperty) ? 0 : 1) + (rpi.AvoidProperty == null || atomicPropositions.ContainsKey(rpi.AvoidProperty) ? 0 : 1);
 							// Each distinct state or avoid expression takes one index, capped at
 							// 63. newApCount counts only expressions not yet indexed, so with 62
-							// already present a property adding two new ones is skipped: 62 == 64
-							// - 2.
-							if(atomicPropositions.Count == 64 - newApCount) {
+							// already present a property adding two new ones is skipped: 62 + 2 >
+							// 63.
+							if(atomicPropositions.Count + newApCount > 63) {
 								errors.Add(new Error(string.Empty, "Cannot check more than 63 different atomic propositions at once, skipping property \"" + property.Name + "\".", Severity.Warning, property.Location, id));
 								continue;
 							}
