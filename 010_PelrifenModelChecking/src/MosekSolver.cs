@@ -139,6 +139,7 @@ internal sealed class MosekSolver : LinearProgrammingSolver
     public override void StartProblem(int variableCount, long maximumNumberOfConstraints, long maximumNumberOfSummands)
     {
         this.variableCount = variableCount;
+        Dispose();
         // Creates a task with no environment, zero constraints reserved and variableCount
         // variables reserved.
         if (MSK_maketask(nint.Zero, 0, variableCount, out this.task) != 0)
@@ -343,7 +344,7 @@ internal sealed class MosekSolver : LinearProgrammingSolver
     }
 
     /// <summary>
-    /// The task stays alive until Dispose, unlike lp_solve, which frees its handle here.
+    /// The task stays alive until the next StartProblem or Dispose, unlike lp_solve, which frees its handle here.
     /// </summary>
     public override void EndProblem() { }
 
