@@ -164,12 +164,12 @@ namespace Pelrifen.ModelChecking
                 bool shouldContinue()
                 {
                     // Runs continue until all three hold: the minimum run count has been reached,
-                    // the state count has changed since the start, and any time limit has elapsed.
+                    // the state count has not changed during the latest run, and any time limit has elapsed.
                     // A cancellation request always stops the runs.
                     return
                         !(
                             (run >= configuration.SimulationMinRunCount) &&
-                            (previousStateCount != stateSet.Count) &&
+                            (previousStateCount == stateSet.Count) &&
                             (timeoutSource == null || timeoutSource.IsCancellationRequested)
                          ) &&
                         !operationState.CancellationToken.IsCancellationRequested;
@@ -184,6 +184,7 @@ namespace Pelrifen.ModelChecking
                     {
                         do
                         {
+                            previousStateCount = stateSet.Count;
                             var currentIndex = 0;
                             var step = 0;
                             var totalDelta = 0d;
