@@ -113,7 +113,10 @@ namespace Pelrifen.ModelChecking
                     var partition = stateSpace.Partitions[partitionIndex];
 
                     using (stateSpace.GetBitmap(task.AvoidStatesKey, out var avoidStates))
-                        avoidStates.CopyTo(s1States, partition.StateOffset, partition.StateCount);
+                        if (avoidStates == null)
+                            s1States.Clear(false, partition.StateOffset, partition.StateCount);
+                        else
+                            avoidStates.CopyTo(s1States, partition.StateOffset, partition.StateCount);
                     
                     // The seed is every state that is not to be avoided: the avoid bits are
                     // copied, then the range is inverted.
