@@ -105,6 +105,11 @@ namespace Pelrifen.ModelChecking
             // The avoid bitmap is only needed to seed the set, so it is held just for this copy.
             using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoidStates))
             {
+              if (avoidStates == null)
+              {
+                s1States.Clear(true, partition.StateOffset, partition.StateCount);
+                return;
+              }
               avoidStates.CopyTo(s1States, partition.StateOffset, partition.StateCount);
             }
             // Every state not in the avoid set starts in the set. No finalize step follows, so the
