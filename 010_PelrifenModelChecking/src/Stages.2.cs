@@ -90,7 +90,7 @@ namespace Pelrifen.ModelChecking
                         }
                         break;
                     case MDPAnalysisTechnique.IntervalIteration:
-                        stages.DoEndComponents = requestEndComponents;
+                        stages.DoEndComponents = stages.DoPrecompMax | requestEndComponents;
                         // A scheduler is computed only when neither end-component collapsing nor
                         // essential-states reduction changes the model. Otherwise the warnings
                         // below say why it was dropped.
@@ -100,8 +100,7 @@ namespace Pelrifen.ModelChecking
                             if (leh != null)
                             {
                                 // The parenthetical appears when collapsing was not explicitly
-                                // requested. Here DoEndComponents equals requestEndComponents, so
-                                // that text never shows in this branch.
+                                // requested but is implied by minimum resolution.
                                 leh(
                                     String.Empty,
                                     "Collapsing of maximal end components" + (requestEndComponents ? String.Empty : " (implied by interval iteration for minimum expected rewards)") + " is not compatible with computing optimal schedulers. No scheduler will be computed for property \"" + propertyName + "\".",
