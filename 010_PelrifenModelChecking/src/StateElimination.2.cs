@@ -202,7 +202,7 @@ namespace Pelrifen.ModelChecking
                                     minInitialValues[newStateIndex] = state.IsTarget ? 1 : 0;
                                     maxInitialValues[newStateIndex] = state.IsTarget ? 1 : 0;
                                     nativeBranches[newBranchIndex] = new Branch(1.0f, newStateIndex);
-                                    nativeTransitions[newTransitionIndex] = new Transition(1, newBranchIndex++);
+                                    nativeTransitions[newTransitionIndex + (localTransitionCount++)] = new Transition(1, newBranchIndex++);
                                 }
                                 else
                                 {
