@@ -24,6 +24,7 @@ namespace Pelrifen.ModelChecking
             childOperations[1].Status = String.Format(statusFormatString, "enqueueing");
             childOperations[2].Status = String.Format(statusFormatString, "reachability");
             childOperations[3].Status = String.Format(statusFormatString, "compaction");
+            StateSpace.StateSpace zipStateSpace = null;
             try
             {
                 int originalStateCount;
@@ -125,7 +126,7 @@ namespace Pelrifen.ModelChecking
                 var minInitialValuesKey = "MinInitialValues";
                 var maxInitialValuesKey = "MaxInitialValues";
 
-                var zipStateSpace = new StateSpace.StateSpace(stateSpace.Folder, "eliminated", newStateCount, false, stateSpace.AtomicPropositionCount, newTransitionCount, branchCount);
+                zipStateSpace = new StateSpace.StateSpace(stateSpace.Folder, "eliminated", newStateCount, false, stateSpace.AtomicPropositionCount, newTransitionCount, branchCount);
                 unsafe
                 {
                     for (int i = 0; i < stateSpace.AtomicPropositionCount; i++)
@@ -277,10 +278,13 @@ namespace Pelrifen.ModelChecking
                     childOperations[3].MarkCompleted();
                 }
 
-                return new Result(zipStateSpace, minInitialValuesKey, maxInitialValuesKey);
+                var result = new Result(zipStateSpace, minInitialValuesKey, maxInitialValuesKey);
+                zipStateSpace = null;
+                return result;
             }
             finally
             {
+                zipStateSpace?.Dispose();
                 // The parent is marked completed even when cancelled or failing.
                 operationState.MarkCompleted();
             }
