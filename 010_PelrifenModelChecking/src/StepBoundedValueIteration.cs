@@ -270,7 +270,7 @@ namespace Pelrifen.ModelChecking
                     // Stops when no worker flagged a change, when state 0 has reached 1, or when
                     // cancellation was requested. Workers only ever set changed to true, and it is
                     // cleared here for the next step.
-                    if (!changed || *values == 1 || ct.IsCancellationRequested)
+                    if (!changed || *values == 1 || iterationCount.Value >= boundValue || ct.IsCancellationRequested)
                     {
                         end.Cancel();
                     }
@@ -288,11 +288,11 @@ namespace Pelrifen.ModelChecking
                     void ThreadProc(object param)
                     {
                         StateSpace.StateSpace.Partition partition = (StateSpace.StateSpace.Partition)param;
-                        Scheduler scheduler = new Scheduler(states, transitions, branches, probabilities, values, not: true);
 
                         double current = values[partition.FirstIndex];
                         for (; ; )
                         {
+                            Scheduler scheduler = new Scheduler(states, transitions, branches, probabilities, values, not: true);
                             for (int j = 0; j < partition.StateCount; j++)
                             {
                                 new State(states, j + partition.FirstIndex).FindBestScheduler(scheduler, task.Resolution);
@@ -311,7 +311,7 @@ namespace Pelrifen.ModelChecking
                                         newValues[j + partition.FirstIndex] = scheduler.Evaluate();
                                     }
 
-                                    if (current != newValues[j + partition.FirstIndex])
+                                    if (values[j + partition.FirstIndex] != newValues[j + partition.FirstIndex])
                                     {
                                         changed = true;
                                     }
