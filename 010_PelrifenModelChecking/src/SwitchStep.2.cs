@@ -246,17 +246,17 @@ namespace Pelrifen.ModelChecking
                 // timeBound into minimalKmax equal steps keeps the summed error under epsilon.
                 // Example: rate 2, timeBound 1, epsilon 0.02 gives ceil(4/2/0.02)=100 steps, so
                 // minDelta is 0.01.
-                long minimalKmax = (long)Math.Ceiling(maxExitRate * maxExitRate * timeBound * timeBound / 2.0 / epsilon);
-                // With no Markovian states, or a zero maxExitRate, minimalKmax is 0 and minDelta
-                // becomes infinity.
+                long minimalKmax = Math.Max(1L, (long)Math.Ceiling(maxExitRate * maxExitRate * timeBound * timeBound / 2.0 / epsilon));
+                // With no Markovian states, or a zero maxExitRate, minimalKmax is kept at 1 and
+                // minDelta is the whole time bound.
                 minDelta = timeBound / minimalKmax;
 
                 maxErrorMinDelta = maxExitRate * maxExitRate * minDelta * minDelta / 2.0;
 
                 // Each minDelta-sized piece gets a paramW share of the time-proportional error
                 // budget for truncating the Poisson sums.
-                markovianError = paramW * epsilon * minDelta / timeBound;
-                probabilisticError = paramW * epsilon * minDelta / timeBound;
+                markovianError = paramW * epsilon / minimalKmax;
+                probabilisticError = paramW * epsilon / minimalKmax;
 
                 isPSAcyclic = null;
 
@@ -582,7 +582,7 @@ namespace Pelrifen.ModelChecking
                 int i1 = 1;
                 int i2 = int.MaxValue;
 
-                if (Poisson.CDF(qt, i1) >= 1.0 - precision)
+                if (qt == 0 || Poisson.CDF(qt, i1) >= 1.0 - precision)
                 {
                     left = 0;
                     right = i1;
