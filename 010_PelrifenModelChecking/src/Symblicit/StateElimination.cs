@@ -120,7 +120,9 @@ namespace Pelrifen.ModelChecking.Symblicit
                     int branchIndex = ss.GetFirstBranch(incomingTransitionIndex);
                     while (branchIndex != -1)
                     {
-                        oldBranches.Add(ss.Branches[branchIndex].SuccessorStateIndex, ss.Branches[branchIndex].Probability);
+                        int successorIndex = ss.Branches[branchIndex].SuccessorStateIndex;
+                        if (oldBranches.ContainsKey(successorIndex)) oldBranches[successorIndex] += ss.Branches[branchIndex].Probability;
+                        else oldBranches.Add(successorIndex, ss.Branches[branchIndex].Probability);
                         int branchIndex2 = branchIndex;
                         branchIndex = ss.GetNextBranch(branchIndex);
                         ss.DisposeBranch(branchIndex2);
@@ -155,6 +157,7 @@ namespace Pelrifen.ModelChecking.Symblicit
                         }
                     }
                 }
+                else incomingBranchIndex = ss.GetNextIncomingBranch(incomingBranchIndex);
             }
             // A state is kept only when asked to by the caller, or when it turned out to be
             // absorbing.
