@@ -706,6 +706,7 @@ namespace Pelrifen.ModelChecking
                                     if (previousIterationInfo != null)
                                     {
                                         previousIterationInfo.Dispose();
+                                        previousBoundedIterationInfo = null;
                                     }
 
                                     if (task.CollectDiagnostics)
@@ -771,6 +772,10 @@ namespace Pelrifen.ModelChecking
                                 {
                                     // The loop starts at 1 because bound 0 is already covered by
                                     // the initial values.
+                                    if (rewardBound.BoundValue == 0)
+                                    {
+                                        result = iterationBoundsToResult[0].Item2;
+                                    }
                                     for (bound = 1; bound <= rewardBound.BoundValue; ++bound)
                                     {
                                         double error = PerformSingleValueIteration(task, convertedStateSpace);
@@ -812,6 +817,13 @@ namespace Pelrifen.ModelChecking
                             catch (OperationCanceledException)
                             {
                                 wasIterationCancelled = true;
+                                previousBoundedIterationInfo = new BoundedValueIterationInfo
+                                {
+                                    AvoidStatesKey = task.AvoidStatesKey,
+                                    TargetStatesKey = task.TargetStatesKey,
+                                    RewardIndex = rewardBound.RewardIndex,
+                                    Transformed = convertedResult
+                                };
                                 throw;
                             }
                             finally
@@ -821,8 +833,8 @@ namespace Pelrifen.ModelChecking
                                 iterationSteps[1].MarkCompleted();
                             }
 
-                            // The cache is replaced only after the bound loop finishes. A
-                            // cancelled run leaves the reference unchanged.
+                            // The cache is replaced after the bound loop finishes, or when the
+                            // bound loop is cancelled.
                             previousBoundedIterationInfo = new BoundedValueIterationInfo
                             {
                                 AvoidStatesKey = task.AvoidStatesKey,
