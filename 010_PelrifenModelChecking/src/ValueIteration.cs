@@ -612,6 +612,7 @@ namespace Pelrifen.ModelChecking
                             // The old cached result is disposed before it is replaced, because it
                             // no longer matches this task.
                             cachedInfo?.Dispose(); // may contain a different cached result
+                            previousBoundedIterationInfo = null;
 
                             // perform diagnostics
                             if (task.CollectDiagnostics)
@@ -644,9 +645,9 @@ namespace Pelrifen.ModelChecking
                             if (rewardBound.BoundValue == 0) finalValue = cdf[0].Item2;
                         }
 
-                        // copy to old values array, create fresh values array
+                        // copy to old values array and to the values array
                         transformedSS.CloneData<double>(valsKey, "OldValues");
-                        transformedSS.AllocateData<double>("Values", transformedSS.StateCount, true);
+                        transformedSS.CloneData<double>(valsKey, "Values");
 
                         // check cancellation token again
                         cancellationToken = operationState.CancellationToken;
