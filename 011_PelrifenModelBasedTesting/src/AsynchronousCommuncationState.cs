@@ -13,7 +13,7 @@ namespace Pelrifen.ModelBasedTesting
 	public class AsynchronousCommuncationState<T> where T : struct, IState<T>
 	{
 		/// <summary>
-		/// State is left out of Equals but included in GetHashCode. States with equal buffers but
+		/// State is included in both Equals and GetHashCode. States with equal buffers but
 		/// different models are never equal, and equal states hash alike.
 		/// </summary>
 		public T State { get; }
@@ -65,7 +65,7 @@ namespace Pelrifen.ModelBasedTesting
 
             if (obj is AsynchronousCommuncationState<T>)
             {
-               if ((obj as AsynchronousCommuncationState<T>).InputBuffer.Count != InputBuffer.Count)
+               if (!State.Equals((obj as AsynchronousCommuncationState<T>).State) || (obj as AsynchronousCommuncationState<T>).InputBuffer.Count != InputBuffer.Count)
                 {
                     return false;
                 }
