@@ -186,26 +186,28 @@ namespace Pelrifen.ModelBasedTesting {
         /// Only works if the corresponding pelrifen model only has deterministic edges and no clocks.
         /// </summary>
         public void SelfTest() {
-            // Explores level by level; because the set is cleared each round, states are not
-            // remembered across levels and a cyclic model never stops.
+            // Explores level by level; states are remembered across levels, so only states found
+            // for the first time are expanded in the next round.
             HashSet<T?> visitedStates = new HashSet<T?>();
             T initialState = GetInitialState();
             visitedStates.Add(initialState);
             List<Transition<T>> workList = new List<Transition<T>>(GetTransitions(initialState));
             while (workList.Count > 0) {
-                visitedStates.Clear();
+                HashSet<T?> newStates = new HashSet<T?>();
                 Console.WriteLine("Found " + workList.Count + " transitions.");
 
                 foreach (Transition<T> trans in workList) {
                     Console.WriteLine(ioRepresenter.ActionToString(trans.Action));
-                    visitedStates.Add(trans.TargetState);
+                    if (visitedStates.Add(trans.TargetState)) {
+                        newStates.Add(trans.TargetState);
+                    }
                 }
 
                 workList.Clear();
 
-                Console.WriteLine("Found " + visitedStates.Count + " states");
+                Console.WriteLine("Found " + newStates.Count + " states");
 
-                foreach (T? state in visitedStates) {
+                foreach (T? state in newStates) {
                     workList.AddAll(GetTransitions((T)state));
                 }
 
