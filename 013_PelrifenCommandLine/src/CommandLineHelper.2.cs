@@ -139,6 +139,9 @@ namespace Pelrifen.CommandLine
                         BenchmarkSet qcomp = BenchmarkSet.Load().GetAwaiter().GetResult();
                         Benchmark benchmark = qcomp.GetBenchmark(inputFiles[0]).GetAwaiter().GetResult();
 
+                        // No experiment parameters count as one experiment without values.
+                        parsedExperiments ??= new Dictionary<string, string>[1] { new Dictionary<string, string>() };
+
                         // The experiment values for the "file" parameters must be the same across
                         // all experiments, because a single file serves them all. A non-null
                         // result is the error text explaining the mismatch.
