@@ -348,8 +348,9 @@ namespace Pelrifen.CommandLine
                                 throw new ParsingException("Unknown parameter \"" + arg.Substring(1) + "\".");
                             }
                         }
-                        else if (parameters.ContainsKey("@default") && !used.Contains(curParam = parameters["@default"].Item2))
+                        else if (parameters.ContainsKey("@default") && (!used.Contains(curParam = parameters["@default"].Item2) || curParam.AllowMultipleValues))
                         {
+                            used.Add(curParam);
                             curObj = instanceMap[parameters["@default"].Item1];
                             subIndex = 0;
                             continue;
@@ -943,6 +944,16 @@ namespace Pelrifen.CommandLine
                 {
                     // Search for most suitable wordbreak
                     int lastwbi = WordBoundaries.Select(c => line.Substring(0, firstLine ? (columns + firstLineDeviation) : columns).LastIndexOf(c)).Max();
+
+                    if (lastwbi < 0)
+                    {
+                        // No word boundary fits, so the word is cut at the column width.
+                        int cut = Math.Max(1, firstLine ? (columns + firstLineDeviation) : columns);
+                        output.Add(line.Substring(0, cut) + Environment.NewLine);
+                        line = line.Substring(cut);
+                        firstLine = false;
+                        continue;
+                    }
 
                     output.Add(line.Substring(0, lastwbi) + Environment.NewLine);
 
