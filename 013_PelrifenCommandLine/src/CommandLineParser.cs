@@ -811,6 +811,16 @@ public sealed class CommandLineParser
 				var lastIndex = WordBoundaries.Select( c =>
 						s.Substring( 0, firstLine ? columns + firstLineDeviation : columns ).LastIndexOf( c ) )
 				                              .Max();
+				if( lastIndex < 0 )
+				{
+					// No boundary within the limit, so the word is cut at the limit itself.
+					var cut = Math.Max( 1, firstLine ? columns + firstLineDeviation : columns );
+					result.Add( s.Substring( 0, cut ) + Environment.NewLine );
+					s = s[cut..];
+					firstLine = false;
+					continue;
+				}
+
 				result.Add( s.Substring( 0, lastIndex ) + Environment.NewLine );
 				s = s[( lastIndex + 1 )..];
 				firstLine = false;
