@@ -165,7 +165,7 @@ namespace Pelrifen.Simulation
                 bool? result = this.threshold < interval.LowerBound.Value || this.threshold > interval.UpperBound.Value ? (bool?)this.EvaluateComparison(this.ProbabilityEstimate) : null;
                 if (result != null && this.ndRes != null)
                 {
-                    if (this.ndRes == NondeterminismResolution.Maximum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
+                    if (this.ndRes == NondeterminismResolution.Maximum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
                     {
                         result = null;
                     }
