@@ -80,9 +80,8 @@ namespace Pelrifen.Simulation
                     return true;
                 }
 
-                // With relative width and a negative mean the target is negative, so this never
-                // stops.
-                return this.GetCurrentIntervalHalfWidth() >= (this.useRelativeWidth ? this.halfWidth * this.SampleDistribution.Mean : this.halfWidth);
+                // With relative width the target scales with the magnitude of the mean.
+                return this.GetCurrentIntervalHalfWidth() >= (this.useRelativeWidth ? this.halfWidth * Math.Abs(this.SampleDistribution.Mean) : this.halfWidth);
             }
             else
             {
@@ -101,7 +100,7 @@ namespace Pelrifen.Simulation
                         return false;
                     }
 
-                    return this.GetCurrentIntervalHalfWidth() < (this.useRelativeWidth ? this.halfWidth * this.SampleDistribution.Mean : this.halfWidth);
+                    return this.GetCurrentIntervalHalfWidth() < (this.useRelativeWidth ? this.halfWidth * Math.Abs(this.SampleDistribution.Mean) : this.halfWidth);
                 }
                 else
                 {
