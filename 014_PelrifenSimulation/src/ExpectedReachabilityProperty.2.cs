@@ -204,8 +204,8 @@ namespace Pelrifen.Simulation
                 {
                     if (!(ri.Instant.Optimize() is NumericValue i))
                     {
-                        // Returning null here leaves a null entry in RewardInstants rather than
-                        // rejecting the property.
+                        // Returning null here leaves a null entry in RewardInstants; the property
+                        // is then rejected after the conversion.
                         return null;
                     }
 
@@ -214,6 +214,11 @@ namespace Pelrifen.Simulation
 
                 return Tuple.Create(aIdx, sIdx, instant);
             });
+
+            if (data.RewardInstants.Contains(null))
+            {
+                return null;
+            }
 
             // Slots were assigned densely from 0 in insertion order, so each dictionary value is a
             // valid array index.
@@ -541,10 +546,9 @@ namespace Pelrifen.Simulation
 
             public override PropertyRunStatus OnEnd(ref T state, StatePredicates statePredicates)
             {
-                // Uses slot 0 as the target without checking ReachExpressionIndex, relying on the
-                // target occupying slot 0.
-                return EvaluateStatus(EvaluateInstants() &&
-                    network.GetBooleanExpressionValue(ref state, stateExpressionRefs[0]), statePredicates);
+                // Uses the target slot only when a target predicate is present.
+                return EvaluateStatus(EvaluateInstants() ||
+                    data.ReachExpressionIndex != -1 && network.GetBooleanExpressionValue(ref state, stateExpressionRefs[data.ReachExpressionIndex]), statePredicates);
             }
 
             public override PropertyRunStatus OnEnd(ref T state, ref DifferenceBoundMatrix zone, StatePredicates statePredicates)
