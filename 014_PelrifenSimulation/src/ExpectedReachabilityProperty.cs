@@ -277,6 +277,7 @@ namespace Pelrifen.Simulation
                 }
                 return Tuple.Create(jumpRewardIndex, rateRewardIndex, value);
             });
+            if (data.RewardInstants.Any(rit => rit == null)) return null;
 
             // This inverts the expression-to-index maps so that array position equals the index
             // stored in the data.
@@ -605,9 +606,10 @@ namespace Pelrifen.Simulation
 
             public override void OnEnd(ref T state, StatePredicates statePredicates)
             {
-                // At the end, the run counts as reached only if a bound matches exactly and the
-                // expression at state index 0 holds.
-                UpdateStatus(this.EvaluateInstants() && network.GetBooleanExpressionValue(ref state, stateExpressionRefs[0]), statePredicates);
+                // At the end, the run counts as reached if a bound matches exactly or the
+                // target expression holds.
+                UpdateStatus(this.EvaluateInstants() || (data.ReachExpressionIndex != -1 &&
+                    network.GetBooleanExpressionValue(ref state, stateExpressionRefs[data.ReachExpressionIndex])), statePredicates);
                 // A run already finished by UpdateStatus has reported to the learner, so the
                 // episode is not ended twice.
                 if (!myState.IsDone) learner?.EndEpisode(myState.CurrentRateReward);
