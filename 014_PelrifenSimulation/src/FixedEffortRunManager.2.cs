@@ -99,9 +99,9 @@ namespace Pelrifen.Simulation
 
             if (this.Run.IsDone)
             {
-                // A run that ends in its initial state reports 0 without looking at the property
-                // value.
-                return new double[] { 0.0 };
+                // A run that ends in its initial state reports 1 when the property value is
+                // positive and 0 otherwise.
+                return new double[] { this.propertyEvaluator.CurrentValue > 0.0 ? 1.0 : 0.0 };
             }
 
             double p, q;
