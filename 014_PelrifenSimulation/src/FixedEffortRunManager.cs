@@ -192,9 +192,10 @@ namespace Pelrifen.Simulation {
 			// fractions below the start level would be 0/0 and end the estimate early.
 			for (int i = 0; i < initialStateLevel; i++)
 				levels[i].LevelUpCount = 1; // we need to account for the number of "instantly leveling up" runs, including those not starting in level zero
-			// trackProgress is always false here, so a run that is done right after Start yields
+			// A run that is done right after Start yields 1 if the property holds, otherwise
 			// 0.
 			if (Run.IsDone) {
+				trackProgress = propertyEvaluator.CurrentValue > 0;
 				if (trackProgress)
 					return new double[] { 1 };
 				else
