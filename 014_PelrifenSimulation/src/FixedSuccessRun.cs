@@ -200,9 +200,9 @@ namespace Pelrifen.Simulation
                 if (total == 0) break;
 
                 // Uses (k − 1)/(n − 1). Example: 3 targets in 10 runs gives 2/9. A level with
-                // targets adds to the result; a level without targets scales acc.
+                // targets adds to the result; every level scales acc by its level-up fraction.
                 if (levels[i].TargetCount != 0) result += ((double)(levels[i].TargetCount - 1) / (total - 1)) * acc;
-                else acc *= (double)(levels[i].LevelUpCount - 1) / (total - 1);
+                acc *= (double)(levels[i].LevelUpCount - 1) / (total - 1);
             }
 
             resultHandler(0, result);
