@@ -168,6 +168,7 @@ namespace Pelrifen.Simulation
         /// </summary>
         private void OnEnd(ref T state, double result)
         {
+            myState.IsDone = true;
             if (!Double.IsNaN(result) && result != 0.0)
             {
                 int importanceValue = iFun.GetImportanceValue(ref state);
