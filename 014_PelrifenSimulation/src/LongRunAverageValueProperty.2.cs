@@ -49,7 +49,7 @@ namespace Pelrifen.Simulation
                 }
                 // Only simple numeric bounds are currently supported
                 if (comparison.Right is not Expressions.NumericValue numericRight
-                    || comparison.Left is not Expressions.ExpectedValue)
+                    || comparison.Left is not Expressions.SteadyStateValue)
                 {
                     return null;
                 }
@@ -291,9 +291,9 @@ namespace Pelrifen.Simulation
                         {
                             // With a relative epsilon the tolerance scales with the previous mean.
                             // Example: oldMean 2.0 and epsilon 0.01 accept a change of at most
-                            // 0.02. A negative oldMean gives a negative tolerance, so the check
-                            // can never pass.
-                            done = Math.Abs(newMean - oldMean) <= epsilon * (isRelativeEpsilon ? oldMean : 1);
+                            // 0.02. A negative oldMean is taken by its magnitude, so the tolerance
+                            // is never negative.
+                            done = Math.Abs(newMean - oldMean) <= epsilon * (isRelativeEpsilon ? Math.Abs(oldMean) : 1);
                         }
                         else
                         {
