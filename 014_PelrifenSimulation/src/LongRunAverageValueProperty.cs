@@ -46,7 +46,7 @@ namespace Pelrifen.Simulation
 				{
 					comparison = comparison.Flip();
 				}
-				if (!(comparison.Right is NumericValue bound && comparison.Left is ExpectedValue))
+				if (!(comparison.Right is NumericValue bound && comparison.Left is SteadyStateValue))
 				{
 					return null;
 				}
