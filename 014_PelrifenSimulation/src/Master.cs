@@ -877,7 +877,10 @@ namespace Pelrifen.Simulation
                                             // States without transitions keep their initial value.
                                             if (componentStateSpace.States[stateIndex].TransitionCount != 0)
                                             {
-                                                maxChange = Math.Max(maxChange, Math.Abs((slValues[stateIndex] - oldVal) / oldVal));
+                                                if (slValues[stateIndex] != oldVal)
+                                                {
+                                                    maxChange = Math.Max(maxChange, Math.Abs((slValues[stateIndex] - oldVal) / oldVal));
+                                                }
                                                 slValues[stateIndex] = oldVal;
                                             }
                                         }
