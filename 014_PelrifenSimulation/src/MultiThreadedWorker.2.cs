@@ -184,7 +184,8 @@ namespace Pelrifen.Simulation
         }
         catch (OperationCanceledException)
         {
-          return;
+          if (!this.eventQueue.TryTake(out evt))
+            return;
         }
         if (evt is ResultEvent resultEvent)
         {
