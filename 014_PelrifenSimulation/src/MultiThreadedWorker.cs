@@ -178,7 +178,10 @@ namespace Pelrifen.Simulation {
 				try {
 					e = this.eventQueue.Take(this.cancelThread.Token);
 				} catch (OperationCanceledException) {
-					return;
+					if (!this.eventQueue.TryTake(out e!)) {
+						base.Stop();
+						return;
+					}
 				}
 
 				switch (e) {
@@ -220,11 +223,10 @@ namespace Pelrifen.Simulation {
 		}
 
 		public void OnWorkerStopped(Worker worker) {
-			// Once the last child is inactive, the dispatcher is stopped and this worker reports
-			// its own stop.
+			// Once the last child is inactive, the dispatcher is stopped; it forwards the remaining
+			// events and then reports this worker's own stop.
 			if (this.workers.All(w => !w.IsActive)) {
 				this.cancelThread.Cancel();
-				base.Stop();
 			}
 		}
 
