@@ -203,9 +203,9 @@ namespace Pelrifen.Simulation
                 }
                 else
                 {
-                    // A single doubling is enough only while the count is at most twice the
-                    // current capacity; a larger jump would overflow the buffer in the loop below.
-                    if (this.componentTransitionCounts[componentIndex] > this.componentTransitions.Length)
+                    // The buffers keep doubling until they can hold every transition of the
+                    // component, so the loop below never writes past their end.
+                    while (this.componentTransitionCounts[componentIndex] > this.componentTransitions.Length)
                     {
                         Array.Resize(ref this.componentTransitions, this.componentTransitions.Length * 2);
                         Array.Resize(ref this.componentTransitionIndices, this.componentTransitionIndices.Length * 2);
