@@ -1257,6 +1257,7 @@ namespace Pelrifen.Simulation
 				return (0, continuousState);
 
 			double lastDelay = 0;
+			double[] lastState = continuousState;
 			int n;
 			for (n = 0; n < propertyPoints.Count; ++n)
 			{
@@ -1272,15 +1273,16 @@ namespace Pelrifen.Simulation
 				OnAfterDelay(ref state, cp.ContinuousState, ref sp, cp.Time - lastDelay, isNonProbabilistic, false, integrationObserver != null);
 
 				lastDelay = cp.Time;
+				lastState = cp.ContinuousState;
 
 				if (rs.IsDone)
 					// Maximum run length exceeded.
 					break;
 			}
 
-			// The returned state is that of the point after the last processed one, if any, or
-			// else that of the last one.
-			return (lastDelay, propertyPoints[n < propertyPoints.Count ? n : n - 1].ContinuousState);
+			// The returned state is that of the last processed point, or the given state if no
+			// point was processed.
+			return (lastDelay, lastState);
 		}
 
 		private int[] RandomlySelectTargets(ref T state, double[] continuousState, Synchronisation selectedTransition, out bool isNonProbabilistic)
