@@ -242,9 +242,8 @@ namespace Pelrifen.Simulation {
           minValue = minValue.HasValue ? Math.Min(minValue.Value, bounds.InitialStateImportance.Value) : bounds.InitialStateImportance.Value;
         }
         if (bounds.TargetSetImportance.HasValue) {
-          // The target bound is the smallest target-set importance seen across runs, the same way
-          // as the initial bound uses Math.Min.
-          maxValue = maxValue.HasValue ? Math.Min(maxValue.Value, bounds.TargetSetImportance.Value) : bounds.TargetSetImportance.Value;
+          // The target bound is the largest target-set importance seen across runs.
+          maxValue = maxValue.HasValue ? Math.Max(maxValue.Value, bounds.TargetSetImportance.Value) : bounds.TargetSetImportance.Value;
         }
         // The search keeps going until at least 1000 runs are done and both bounds exist with min
         // < max; e.g. with BatchSize 100 it stops after the tenth batch at the earliest.
@@ -807,6 +806,7 @@ namespace Pelrifen.Simulation {
           schedulersToDo = 0;
           m = schedulersInFlight;
         }
+        var bestEvaluator = (PropertyEvaluator)null;
         // Run X runs on previous and current best and see if we find even better parameters.
         var pprg = this.RunSimulations(prpp, bestId, schedulersInFlight);
         // Both schedulers run with schedulerCount equal to the number compared, so their
@@ -833,6 +833,7 @@ namespace Pelrifen.Simulation {
                 currentBestResult = result;
               } else {
                 bestResult = result;
+                bestEvaluator = evaluator;
               }
               inFlightProgressDict.Remove(schedulerId.Value);
               doneRunCount += inFlightStatusDict[schedulerId.Value]();
@@ -840,12 +841,12 @@ namespace Pelrifen.Simulation {
               if (schedulersInFlight == 0) {
                 // The batch best replaces the current best if it is better, or if there was none
                 // yet. Its evaluator output is stored for the final report.
-                if (currentBestId == -1 || (property.NondeterminismResolution == NondeterminismResolution.Maximum && currentBestResult < bestResult || property.NondeterminismResolution == NondeterminismResolution.Minimum && currentBestResult > bestResult)) {
+                if (bestEvaluator != null && (currentBestId == -1 || (property.NondeterminismResolution == NondeterminismResolution.Maximum && currentBestResult < bestResult || property.NondeterminismResolution == NondeterminismResolution.Minimum && currentBestResult > bestResult))) {
                   currentBestResult = bestResult;
                   currentBestId = bestId;
-                  currentBestMetaPropertyResult = evaluator.GetPropertyResult();
-                  currentBestMetaResults = evaluator.GetResults();
-                  currentBestMetaData = evaluator.GetData();
+                  currentBestMetaPropertyResult = bestEvaluator.GetPropertyResult();
+                  currentBestMetaResults = bestEvaluator.GetResults();
+                  currentBestMetaData = bestEvaluator.GetData();
                 }
               }
             }
