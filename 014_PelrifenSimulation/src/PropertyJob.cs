@@ -755,6 +755,7 @@ namespace Pelrifen.Simulation
       
       int bestId = -1;
       double bestResult = double.NaN;
+      PropertyEvaluator bestEvaluator = null;
       
       object statusLock = new object();
 
@@ -919,7 +920,10 @@ namespace Pelrifen.Simulation
             if (schedulerId.Value == currentBestId)
               currentBestResult = currentValue;
             else
+            {
               bestResult = currentValue;
+              bestEvaluator = e;
+            }
             inFlightProgressDict.Remove(schedulerId.Value);
             doneRunCount += inFlightStatusDict[schedulerId.Value]();
             inFlightStatusDict.Remove(schedulerId.Value);
@@ -931,9 +935,9 @@ namespace Pelrifen.Simulation
               {
                 currentBestResult = bestResult;
                 currentBestId = bestId;
-                currentBestMetaPropertyResult = e.GetPropertyResult();
-                currentBestMetaResults = e.GetResults();
-                currentBestMetaData = e.GetData();
+                currentBestMetaPropertyResult = bestEvaluator.GetPropertyResult();
+                currentBestMetaResults = bestEvaluator.GetResults();
+                currentBestMetaData = bestEvaluator.GetData();
               }
             }
           }
