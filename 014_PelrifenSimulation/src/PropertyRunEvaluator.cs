@@ -204,7 +204,7 @@ namespace Pelrifen.Simulation
                 unchecked { hash = hash * 31 + obj.Kind.GetHashCode(); }
                 unchecked { hash = hash * 31 + obj.ComparisonBound.GetHashCode(); }
                 unchecked { hash = hash * 31 + obj.ComparisonOperator.GetHashCode(); }
-                unchecked { hash = hash * 31 + obj.Data.GetHashCode(); }
+                unchecked { hash = hash * 31 + (obj.Data?.GetHashCode() ?? 0); }
 
                 return hash;
             }
