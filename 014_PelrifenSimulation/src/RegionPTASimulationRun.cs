@@ -105,7 +105,6 @@ namespace Pelrifen.Simulation
                     var index = LightweightSchedulers.Schedule(ref state, schedulerIdValue, enabledTransitions.Count);
                     chosenTransition = enabledTransitions[index];
 
-                    strategyObserver?.OnDecision(ref state, chosenTransition, true, null);
                     nondeterministicDecision = true;
                 }
                 else
