@@ -90,8 +90,15 @@ namespace Pelrifen.Simulation
                         if (worker == null)
                         {
                             // A single failed host cancels all the others, because the run needs
-                            // every listed host.
-                            cancelWorkers.Cancel();
+                            // every listed host. The source is already disposed once Connect has
+                            // returned, and then there is nothing left to cancel.
+                            try
+                            {
+                                cancelWorkers.Cancel();
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                            }
                         }
                         else
                         {
@@ -440,7 +447,11 @@ namespace Pelrifen.Simulation
 
         private void InvalidMessage()
         {
-            host.ProcessError(this, -1, string.Empty, "Invalid message from host \"" + hostName + "\".", Severity.Error);
+            // Host can still be null if the message arrives before SetHost has been called.
+            if (host != null)
+            {
+                host.ProcessError(this, -1, string.Empty, "Invalid message from host \"" + hostName + "\".", Severity.Error);
+            }
             client.Dispose();
         }
 
