@@ -96,15 +96,16 @@ namespace Pelrifen.Simulation {
 				sp &= ~StatePredicates.Deadlock;
 				if(OnAfterDelay(ref substate, ref sp, d, isNonProbabilistic, resultHandler))
 					return true;
-				lastDelay += lastSubdelay;
+				lastDelay = lastSubdelay;
 			}
 			{
 				double d = (delay - lastDelay) / timeScale;
 				OnBeforeDelay(ref state, sp, d, isNonProbabilistic, resultHandler);
 				network.Delay(ref state, delay);
+				bool wasDeadlock = (sp & StatePredicates.Deadlock) == StatePredicates.Deadlock;
 				sp &= ~StatePredicates.Deadlock;
-				// This test follows the line that clears Deadlock, so as written it never holds.
-				if((sp & StatePredicates.Deadlock) == StatePredicates.Deadlock) {
+				// This test uses the Deadlock flag as it was before the line that clears it.
+				if(wasDeadlock) {
 					if(delay == int.MaxValue && maxCycleLength != 0) { // do not detect cycles in initial states
 						sp |= StatePredicates.CycleDetected;
 					} else {
