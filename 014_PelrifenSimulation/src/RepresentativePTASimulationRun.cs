@@ -213,8 +213,9 @@ namespace Pelrifen.Simulation
                 var fDelay = (delay - previousClockValue) / timeScale;
                 OnBeforeDelay(ref state, sp, fDelay, isNonProbabilistic);
                 network.Delay(ref state, delay);
+                var wasDeadlock = (sp & StatePredicates.Deadlock) == StatePredicates.Deadlock;
                 sp &= ~StatePredicates.Deadlock;
-                if ((sp & StatePredicates.Deadlock) == StatePredicates.Deadlock)
+                if (wasDeadlock)
                 {
                     if (delay == int.MaxValue && maxCycleLength != 0)
                     {
