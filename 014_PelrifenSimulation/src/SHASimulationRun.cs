@@ -336,7 +336,7 @@ namespace Pelrifen.Simulation
                             throw new ExplorationException("Encountered open clock constraint.");
                         }
 
-                        var bound = Math.Min(tcVal.LowerBound.Value, tcVal.UpperBound.Value);
+                        var bound = tcVal.LowerBound.Value > 0 ? tcVal.LowerBound.Value : tcVal.UpperBound.Value;
 
                         // Only bounds strictly inside (0, remaining delay) split the delay.
                         if (bound > 0 && bound < original)
@@ -366,7 +366,6 @@ namespace Pelrifen.Simulation
 
             OnBeforeDelay(ref state, sp, original, isNonProbabilistic);
             network.Delay(ref state, original);
-            sp &= ~StatePredicates.Deadlock;
             if ((sp & StatePredicates.Deadlock) == StatePredicates.Deadlock)
             {
                 if (double.IsPositiveInfinity(original) && maxCycleLength != 0)
