@@ -357,7 +357,7 @@ namespace Pelrifen.Simulation {
 			public virtual int GetHashCode(SimulationPropertyInfo obj) {
 				// Combines the same fields Equals compares, so equal instances hash equally. The
 				// result depends on element order, and overflow wraps in an unchecked context.
-				// obj, its three arrays and Data are dereferenced, so all must be non-null here.
+				// obj and its three arrays are dereferenced, so all must be non-null here.
 				int hash = -343560045;
 				foreach (Expression expr in obj.StateExpressions)
 					hash = hash * 31 + expr.GetHashCode();
@@ -368,7 +368,7 @@ namespace Pelrifen.Simulation {
 				hash = hash * 31 + obj.Kind.GetHashCode();
 				hash = hash * 31 + obj.ComparisonBound.GetHashCode();
 				hash = hash * 31 + obj.ComparisonOperator.GetHashCode();
-				hash = hash * 31 + obj.Data.GetHashCode();
+				hash = hash * 31 + (obj.Data?.GetHashCode() ?? 0);
 				return hash;
 			}
 		}
