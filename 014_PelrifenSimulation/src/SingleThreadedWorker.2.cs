@@ -113,6 +113,8 @@ namespace Pelrifen.Simulation {
             }
 
             // clean up and we are done
+            if(observer is TraceStreamObserver tso)
+                tso.Dispose();
             base.Stop();
         }
 
@@ -211,9 +213,8 @@ namespace Pelrifen.Simulation {
                         info = $"Collected {streamObserver.TraceCount.ToString(CultureInfo.InvariantCulture)} traces";
                     info += string.IsNullOrEmpty(job.ExperimentString) ? "." : $" for experiment {job.ExperimentString}.";
                     host.ProcessError(this, 0, string.Empty, info, Modularity.Severity.Info);
-                    // The stream observer is disposed after the first job that uses it, while the
-                    // observer field still refers to it.
-                    streamObserver.Dispose();
+                    // The stream observer stays open for later jobs and is disposed when the
+                    // worker loop ends.
                 }
             }
 
@@ -373,7 +374,7 @@ namespace Pelrifen.Simulation {
             // compute mapping from importance values -> levels
             var levels = new int[job.ImportanceFunctionMaxValue + 1];
             // The levels array maps each importance value to a level, increasing the level just
-            // after each threshold; e.g. thresholds (0,2,5) and max 5 give 0,0,0,1,1,1. This
+            // after each threshold; e.g. thresholds (0,2,5) and max 5 give 0,1,1,2,2,2. This
             // assumes thresholds[0] is at least 0.
             for(int val = 0, level = 0; val < levels.Length; ++val) {
                 if(val > thresholds[level])
@@ -525,7 +526,6 @@ namespace Pelrifen.Simulation {
             }
             if(cs != null) {
                 cs.Cancel();
-                cs.Dispose();
             }
         }
 
@@ -540,9 +540,9 @@ namespace Pelrifen.Simulation {
             lock(lockObj) {
                 // Releases for an outdated job id are dropped so that they cannot raise the new
                 // job's allowance.
-                if(currentJob.Id == jobId)
+                if(currentJob != null && currentJob.Id == jobId)
                     // release allowance of one, i.e. distribute one further result
-                    allowance.Release();
+                    allowance?.Release();
                 // else ignore as we ignore computations results of unknown jobs
             }
         }
