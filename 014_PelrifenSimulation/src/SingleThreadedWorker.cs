@@ -114,6 +114,8 @@ namespace Pelrifen.Simulation
                 }
             }
 
+            // The observer is left open: the trace stream belongs to the caller, which closes it
+            // after the run, and each trace is flushed when it ends.
             base.Stop();
         }
 
@@ -270,7 +272,6 @@ namespace Pelrifen.Simulation
                     var reason = GetTraceCount() + (string.IsNullOrEmpty(job.ExperimentString) ? "." : $" for experiment {job.ExperimentString}.");
                     host!.ProcessError(this, 0, string.Empty, reason, Severity.Info);
                 }
-                observer?.Dispose();
                 strategyObserver?.Dispose();
             }
 
@@ -562,7 +563,8 @@ namespace Pelrifen.Simulation
         {
             // The thread is started in the constructor and waits on the initial source. As a
             // foreground thread, it keeps the process alive until Stop.
-            new Thread(() => { Run(cancelCurrentJob!); }).Start();
+            CancellationTokenSource initialCancel = cancelCurrentJob!;
+            new Thread(() => { Run(initialCancel); }).Start();
         }
 
         /// <summary>Enables tracing.</summary>
