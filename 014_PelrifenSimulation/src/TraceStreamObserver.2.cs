@@ -38,12 +38,12 @@ namespace Pelrifen.Simulation
         public abstract void OnStartExperiment(string experiment);
 
         /// <summary>
-        /// Only valid on a fresh observer: once a run has ended or been cancelled the status never
-        /// returns to Empty, so a second call throws.
+        /// Valid on a fresh observer or once the previous run has ended or been cancelled; calling
+        /// it while a run is in progress throws.
         /// </summary>
         public virtual void OnStart(ref T initialState, double[] continuousInitialState)
         {
-            if (this.status != ObserverStatus.Empty) throw new InvalidOperationException();
+            if (this.status == ObserverStatus.TraceInProgress) throw new InvalidOperationException();
             this.status = ObserverStatus.TraceInProgress;
             // Recorded before any run output is written, so Cancel can cut the stream back to
             // exactly this offset.
@@ -61,12 +61,12 @@ namespace Pelrifen.Simulation
         }
 
         /// <summary>
-        /// Drops the run in progress. With nothing started it does nothing; otherwise the status
+        /// Drops the run in progress. With no run in progress it does nothing; otherwise the status
         /// becomes TraceEnded even if the stream cannot seek.
         /// </summary>
         public virtual void Cancel()
         {
-            if (this.status == ObserverStatus.Empty) return;
+            if (this.status != ObserverStatus.TraceInProgress) return;
             this.status = ObserverStatus.TraceEnded;
             // On a non-seekable stream the partial run stays in the output and only the status
             // changes.
