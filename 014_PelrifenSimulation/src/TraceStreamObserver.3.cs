@@ -62,7 +62,7 @@ namespace Pelrifen.Simulation
         {
             // Traces must alternate strictly between start and end; a second start without an end
             // throws.
-            if (status != ObserverStatus.TraceEnded)
+            if (status == ObserverStatus.TraceInProgress)
                 throw new InvalidOperationException();
 
             status = ObserverStatus.TraceInProgress;
@@ -96,7 +96,7 @@ namespace Pelrifen.Simulation
         public virtual void Cancel()
         {
             // Repeated cancels, or a cancel between traces, leave the stream untouched.
-            if (status == ObserverStatus.TraceEnded)
+            if (status != ObserverStatus.TraceInProgress)
                 return;
             status = ObserverStatus.TraceEnded;
             // On a stream that cannot seek, the partial trace stays in the output.
