@@ -25,9 +25,9 @@ namespace Pelrifen.Automaton
             var globalValues = network.GetGlobalInitialValues(out commentedExpression);
             foreach (var variable in network.GlobalVariables)
             {
-                // A null initial value is recorded as null, which later assignments cannot
-                // replace; a declared type is not consulted for it here.
-                if (globalValues[variable] == null)
+                // A null initial value is arbitrary, so it leaves the variable unbounded unless its
+                // declared type bounds it.
+                if (globalValues[variable] == null && !(variable.Type is BoundedType))
                     dictionary.Add(variable, null);
                 else
                     HandleAssignment(dictionary, variable, globalValues[variable], computeMax);
@@ -39,7 +39,7 @@ namespace Pelrifen.Automaton
 
                 foreach (var variable in automaton.Variables)
                 {
-                    if (automata_[variable] == null)
+                    if (automata_[variable] == null && !(variable.Type is BoundedType))
                         dictionary.Add(variable, null);
                     else
                         HandleAssignment(dictionary, variable, automata_[variable], computeMax);
