@@ -309,13 +309,13 @@ namespace Pelrifen.Automaton
             TransformExpression(invariant);
 
         protected override Expression? TransformGuard(Expression? guard, TransformationState state) =>
-            TransformExpression(guard);
+            guard == null ? null : TransformExpression(guard);
 
         protected override Expression? TransformRate(Expression? rate, TransformationState state)
             => rate == null ? null : TransformExpression(rate);
 
         protected override Expression? TransformProbability(Expression? probability, TransformationState state) =>
-            TransformExpression(probability);
+            probability == null ? null : TransformExpression(probability);
 
         protected override Assignment TransformAssignment(Assignment assignment, TransformationState state) =>
             new Assignment((LValue)TransformExpression(assignment.Left), TransformExpression(assignment.Right),
