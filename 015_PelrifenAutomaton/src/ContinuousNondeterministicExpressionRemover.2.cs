@@ -382,7 +382,7 @@ namespace Pelrifen.Automaton
          protected override Expression Transform(Comparison element)
          {
             var rhs = element.Right as VariableReference;
-            if( rhs == null )
+            if( rhs == null || (!replacements.ContainsKey(rhs.Variable) && element.Left is VariableReference lvr && replacements.ContainsKey(lvr.Variable)) )
             {
                // Flip moves the operand to the other side with the operator mirrored, so the
                // variable reference can be looked for on the right. If neither side is a plain
