@@ -341,24 +341,24 @@ namespace Pelrifen.Automaton {
             // the surrounding BooleanNot turns into true.
             var isNonInfFalseOLBLE = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var ltOLBLE = new LessThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundValue : replacement.UpperBoundValue, sourceLocation), sourceLocation);
-            var choiceOLBLE = new Choice(new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundIsInclusive : replacement.UpperBoundIsInclusive, sourceLocation), ltOLBLE.Rebuild(ComparisonOperator.LessThanOrEqual), ltOLBLE, sourceLocation);
+            var choiceOLBLE = new Choice(new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundIsInclusive : replacement.UpperBoundIsInclusive, sourceLocation), ltOLBLE.Rebuild(ComparisonOperator.LessThanOrEqual), this.oddNumberOfNegations ? ltOLBLE.Rebuild(ComparisonOperator.LessThanOrEqual) : (Expression)ltOLBLE, sourceLocation);
             return new Choice(isOLBLEInit, isNonInfFalseOLBLE, choiceOLBLE, sourceLocation).Optimize();
           case ComparisonOperator.LessThan:
             var isCTVInit = new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundIsInfinite : replacement.UpperBoundIsInfinite, sourceLocation);
             var isNonInfFalseCTV = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var choiceCTV = new LessThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundValue : replacement.UpperBoundValue, sourceLocation), sourceLocation);
-            return new Choice(isCTVInit, isNonInfFalseCTV, choiceCTV, sourceLocation).Optimize();
+            return new Choice(isCTVInit, isNonInfFalseCTV, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.LowerBoundIsInclusive, sourceLocation), choiceCTV, choiceCTV.Rebuild(ComparisonOperator.LessThanOrEqual), sourceLocation) : (Expression)choiceCTV, sourceLocation).Optimize();
           case ComparisonOperator.GreaterThanOrEqual:
             var isVIInit = new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundIsInfinite : replacement.LowerBoundIsInfinite, sourceLocation);
             var isNonInfFalseVI = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var gtVI = new GreaterThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundValue : replacement.LowerBoundValue, sourceLocation), sourceLocation);
             var isInclusiveVI = new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundIsInclusive : replacement.LowerBoundIsInclusive, sourceLocation);
-            return new Choice(isVIInit, isNonInfFalseVI, new Choice(isInclusiveVI, gtVI.Rebuild(ComparisonOperator.GreaterThanOrEqual), gtVI, sourceLocation), sourceLocation).Optimize();
+            return new Choice(isVIInit, isNonInfFalseVI, new Choice(isInclusiveVI, gtVI.Rebuild(ComparisonOperator.GreaterThanOrEqual), this.oddNumberOfNegations ? gtVI.Rebuild(ComparisonOperator.GreaterThanOrEqual) : (Expression)gtVI, sourceLocation), sourceLocation).Optimize();
           case ComparisonOperator.GreaterThan:
             var isECInit = new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundIsInfinite : replacement.LowerBoundIsInfinite, sourceLocation);
             var isNonInfFalseEC = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var gtEC = new GreaterThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundValue : replacement.LowerBoundValue, sourceLocation), sourceLocation);
-            return new Choice(isECInit, isNonInfFalseEC, gtEC, sourceLocation).Optimize();
+            return new Choice(isECInit, isNonInfFalseEC, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.UpperBoundIsInclusive, sourceLocation), gtEC, gtEC.Rebuild(ComparisonOperator.GreaterThanOrEqual), sourceLocation) : (Expression)gtEC, sourceLocation).Optimize();
           // Any other comparison operator is not supported and throws.
           default: throw new NotImplementedException();
         }
