@@ -853,7 +853,7 @@ namespace Pelrifen.Automaton
 												lowerBoundValue = 0;
 											cdf = x => MathNet.Numerics.Distributions.Chi.CDF(parameters[0], x);
 										}
-										else if (samplingExp.Distribution == ProbabilityDistributionSymbol.Chi &&
+										else if (samplingExp.Distribution == ProbabilityDistributionSymbol.ChiSquared &&
 										         upperBoundValue != null &&
 										         upperBoundValue.Value >= 0)
 										{
@@ -1099,8 +1099,8 @@ namespace Pelrifen.Automaton
 												return null;
 											}
 
-											if (lowerBoundValue == null || (double)lowerBoundValue.Value < parameters[0])
-												lowerBoundValue = new Rational(parameters[0]);
+											if (lowerBoundValue == null || lowerBoundValue.Value < 0)
+												lowerBoundValue = 0;
 											cdf = x => MathNet.Numerics.Distributions.Weibull.CDF(parameters[0],
 											                                                      parameters[1], x);
 										}
@@ -1192,7 +1192,9 @@ namespace Pelrifen.Automaton
 											// For floor with bounds 0 and 3 the offsets are
 											// cdf(1), cdf(2)-cdf(1), cdf(3)-cdf(2) and 1-cdf(3).
 											// When minVal < maxVal these add up to exactly 1.
-											if (i == minVal)
+											if (minVal == maxVal)
+												offset = 1.0;
+											else if (i == minVal)
 												offset = cdf(i + 1 - (addCeiling ? 1 : 0));
 											else if (i == maxVal)
 												offset = 1.0 - cdf(i - (addCeiling ? 1 : 0));
@@ -1681,10 +1683,16 @@ namespace Pelrifen.Automaton
 							while (rightAssignments[idx].Descendants.OfType<NamedExpression>().FirstOrDefault() is NamedExpression nex)
 							{
 								if (!(nex.Expression is SamplingExpression cSampleExp))
+								{
+									rightAssignments[idx] = rightAssignments[idx].ReplaceAll(nex, nex.Expression);
 									continue;
+								}
 								var pexp = Pair.Create(nex.Name, cSampleExp);
 								if (!disjointSortedIntervals.ContainsKey(nex.Name))
+								{
+									rightAssignments[idx] = rightAssignments[idx].ReplaceAll(nex, nex.Expression);
 									continue;
+								}
 								if (!dcIntrvls.ContainsKey(pexp))
 									dcIntrvls.Add(pexp, Pair.Create(disjointSortedIntervals[nex.Name], cSampleExp.Location));
 								rightAssignments[idx] = rightAssignments[idx].ReplaceAll(nex, NumericValue.Zero);
