@@ -733,8 +733,8 @@ namespace Pelrifen.Automaton {
                                                 sampExp.Parameters[1].Location);
                                             return null;
                                         }
-                                        if (maxLow == null || (double)maxLow.Value < parameters[0]) {
-                                            maxLow = new Rational(parameters[0]);
+                                        if (maxLow == null || maxLow.Value < 0) {
+                                            maxLow = new Rational(0);
                                         }
                                         rawcdf = x => MathNet.Numerics.Distributions.Weibull.CDF(parameters[0], parameters[1], x);
                                     } else {
