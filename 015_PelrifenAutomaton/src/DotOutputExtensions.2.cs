@@ -301,7 +301,7 @@ namespace Pelrifen.Automaton
 					return string.Empty;
 				else if (label is IPelrifenFormattable f)
 					return f.Format(uniqueNames);
-				else if (label is IEnumerable e)
+				else if (label is IEnumerable e && !(label is string))
 					return e.Cast<object>().Select(GetLocationLabel).Implode(", ", "[ ", " ]");
 				else
 					return label.ToString();
