@@ -270,6 +270,10 @@ namespace Pelrifen.Automaton
 				{
 					return mf.Format(this.uniqueNames);
 				}
+				else if (label is string s)
+				{
+					return s;
+				}
 				else if (label is System.Collections.IEnumerable en)
 				{
 					return en.Cast<object>().Select(GetLocationLabel).Implode(", ", "[ ", " ]");
