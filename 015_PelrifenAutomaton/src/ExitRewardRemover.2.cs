@@ -72,9 +72,9 @@ namespace Pelrifen.Automaton
 							Expression valueExpression =
 								ev.Accumulation.HasFlag(RewardAccumulations.Exit) ? (Expression)IncludeExitValue(ev.Expression, ev.Accumulation) : ev.Expression;
 							if (ev is MinimumExpectedValue)
-								return new MinimumExpectedValue(valueExpression, (ev.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps, ev.TargetStates, ev.StepInstant, ev.TimeInstant, rewardInstants, ev.Location);
+								return new MinimumExpectedValue(valueExpression, ev.Accumulation.HasFlag(RewardAccumulations.Exit) ? (ev.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps : ev.Accumulation, ev.TargetStates, ev.StepInstant, ev.TimeInstant, rewardInstants, ev.Location);
 							else
-								return new MaximumExpectedValue(valueExpression, (ev.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps, ev.TargetStates, ev.StepInstant, ev.TimeInstant, rewardInstants, ev.Location);
+								return new MaximumExpectedValue(valueExpression, ev.Accumulation.HasFlag(RewardAccumulations.Exit) ? (ev.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps : ev.Accumulation, ev.TargetStates, ev.StepInstant, ev.TimeInstant, rewardInstants, ev.Location);
 						}
 						// SteadyState operator
 						SteadyStateValue ssv = exp as SteadyStateValue;
@@ -82,8 +82,8 @@ namespace Pelrifen.Automaton
 						{
 							Expression operand = ssv.Accumulation.HasFlag(RewardAccumulations.Exit) ? (Expression)IncludeExitValue(ssv.Expression, ssv.Accumulation) : ssv.Expression;
 							if (ssv is MinimumSteadyStateValue)
-								return new MinimumSteadyStateValue(operand, (ssv.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps, ssv.Location);
-							return new MaximumSteadyStateValue(operand, (ssv.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps, ssv.Location);
+								return new MinimumSteadyStateValue(operand, ssv.Accumulation.HasFlag(RewardAccumulations.Exit) ? (ssv.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps : ssv.Accumulation, ssv.Location);
+							return new MaximumSteadyStateValue(operand, ssv.Accumulation.HasFlag(RewardAccumulations.Exit) ? (ssv.Accumulation & ~RewardAccumulations.Exit) | RewardAccumulations.CumulativeSteps : ssv.Accumulation, ssv.Location);
 						}
 						else
 							return exp;
