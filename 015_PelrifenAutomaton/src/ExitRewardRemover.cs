@@ -129,17 +129,19 @@ namespace Pelrifen.Automaton
                         : ri
                         );
                     var expectedValueExpression = (ev.Accumulation & RewardAccumulations.RemovesExitRewards) == RewardAccumulations.RemovesExitRewards ? WrapExpressionForExitReward(ev.Expression, ev.Accumulation) : ev.Expression;
+                    var expectedValueAccumulation = (ev.Accumulation & RewardAccumulations.RemovesExitRewards) == RewardAccumulations.RemovesExitRewards ? (ev.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps : ev.Accumulation;
 
                     return (ev is MinimumExpectedValue)
-                        ? new MinimumExpectedValue(expectedValueExpression, (ev.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps, ev.TargetStates, ev.StepInstant, ev.TimeInstant, newRewardInstants!, ev.Location)
-                        : new MaximumExpectedValue(expectedValueExpression, (ev.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps, ev.TargetStates, ev.StepInstant, ev.TimeInstant, newRewardInstants!, ev.Location);
+                        ? new MinimumExpectedValue(expectedValueExpression, expectedValueAccumulation, ev.TargetStates, ev.StepInstant, ev.TimeInstant, newRewardInstants!, ev.Location)
+                        : new MaximumExpectedValue(expectedValueExpression, expectedValueAccumulation, ev.TargetStates, ev.StepInstant, ev.TimeInstant, newRewardInstants!, ev.Location);
                 }
                 if (exp is SteadyStateValue ssv)
                 {
                     var ssvExpression = (ssv.Accumulation & RewardAccumulations.RemovesExitRewards) == RewardAccumulations.RemovesExitRewards ? WrapExpressionForExitReward(ssv.Expression, ssv.Accumulation) : ssv.Expression;
+                    var ssvAccumulation = (ssv.Accumulation & RewardAccumulations.RemovesExitRewards) == RewardAccumulations.RemovesExitRewards ? (ssv.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps : ssv.Accumulation;
                     return (ssv is MinimumSteadyStateValue)
-                        ? new MinimumSteadyStateValue(ssvExpression, (ssv.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps, ssv.Location)
-                        : new MaximumSteadyStateValue(ssvExpression, (ssv.Accumulation & ~RewardAccumulations.RemovesExitRewards) | RewardAccumulations.AccumulatesOverSteps, ssv.Location);
+                        ? new MinimumSteadyStateValue(ssvExpression, ssvAccumulation, ssv.Location)
+                        : new MaximumSteadyStateValue(ssvExpression, ssvAccumulation, ssv.Location);
                 }
                 return exp;
             });
