@@ -49,7 +49,7 @@ namespace Pelrifen.Automaton
                 foreach (var v in obj.TransientValues)
                     hash += v.GetHashCode();
                 foreach (var e in obj.Edges)
-                    hash += e.GetHashCode();
+                    hash += Edge.SyntacticalEquality.GetHashCode(e);
                 return hash;
             }
         }
