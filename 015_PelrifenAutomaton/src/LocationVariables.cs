@@ -376,7 +376,7 @@ namespace Pelrifen.Automaton
                     }
                 }
                 currentValue = currentInfo.InitialValue;
-                state.Location = loc;
+                state.Location = newLoc;
                 base.FinaliseTransformLocation(loc, newLoc, state);
                 currentValue = null;
             }
