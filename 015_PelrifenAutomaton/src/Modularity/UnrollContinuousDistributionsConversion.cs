@@ -262,11 +262,12 @@ namespace Pelrifen.Automaton.Modularity
                                 DoubleInterval ov2 = new DoubleInterval(
                                     new DoubleLowerBound(intervals[upper].UpperBound.Value, !intervals[upper].UpperBound.IsInclusive),
                                     intervals[lower].UpperBound);
-                                // The list has grown and indices have shifted, so the scan
+                                // The list has changed and indices have shifted, so the scan
                                 // restarts from the first pair instead of going on with stale
                                 // indices.
                                 intervals[lower] = ov1;
                                 intervals.Add(ov2);
+                                intervals.RemoveAll(x => x.IsEmpty);
                                 restart = true;
                             }
                             else
