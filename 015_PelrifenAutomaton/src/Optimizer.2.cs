@@ -1385,9 +1385,9 @@ namespace Pelrifen.Automaton
                         newEdges);
                 }
 
-                // Initial locations that were merged away are dropped, because their
-                // representative stands in for them.
-                var initialLocations = automaton.InitialLocations.Select(il => !equivalentLocs[il].Item1 ? null : equivalentLocs[il].Item2).WhereNotNull().ToArray();
+                // Initial locations that were merged away are mapped to their representative,
+                // which stands in for them.
+                var initialLocations = automaton.InitialLocations.Select(il => equivalentLocs[il].Item2).Distinct().ToArray();
 
                 return new Automaton(
                     automaton.Name,
