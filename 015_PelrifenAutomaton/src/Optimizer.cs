@@ -1375,7 +1375,7 @@ namespace Pelrifen.Automaton
                     }
 
                     // Initial locations
-                    var newInitialLocs = automaton.InitialLocations.Select(il => equivalentLocs[il].Item1 ? equivalentLocs[il].Item2 : null).WhereNotNull().ToArray();
+                    var newInitialLocs = automaton.InitialLocations.Select(il => equivalentLocs[il].Item2).Distinct().ToArray();
 
                     // mapping holds one fresh location per equivalence class, so merged locations
                     // appear once.
