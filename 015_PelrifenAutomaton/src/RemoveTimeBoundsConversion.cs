@@ -174,7 +174,7 @@ namespace Pelrifen.Automaton
                 if (!element.TimeBounds.IsRealLine)
                 {
                     this.isNested = true;
-                    var timeBoundConstraint = this.TransformAndNegateTimeBound(element.TimeBounds, element.Expression);
+                    var timeBoundConstraint = this.TransformAndNegateTimeBound(element.TimeBounds, element.Expression, true);
                     element = new Always(
                         timeBoundConstraint,
                         element.StepBounds, ExpressionInterval.RealLine,
