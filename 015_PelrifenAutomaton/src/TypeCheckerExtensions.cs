@@ -39,7 +39,7 @@ namespace Pelrifen.Automaton {
                 }
                 // check datatypes
                 foreach (var datatype in network.Datatypes) {
-                    ok &= CheckTypes(datatype);
+                    ok &= datatype.NestedTypes.All(CheckTypes);
                 }
                 // check global variables
                 foreach (var variable in network.GlobalVariables) {
