@@ -216,10 +216,20 @@ namespace Pelrifen.Automaton
                                     // touch the inner interval without overlapping it.
                                     var split1 = new DoubleInterval(allIntervals[lower].LowerBound, new DoubleUpperBound(allIntervals[upper].LowerBound.Value, !allIntervals[upper].LowerBound.IsInclusive));
                                     var split2 = new DoubleInterval(new DoubleLowerBound(allIntervals[upper].UpperBound.Value, !allIntervals[upper].UpperBound.IsInclusive), allIntervals[lower].UpperBound);
-                                    allIntervals[lower] = split1;
-                                    allIntervals.Add(split2);
+                                    if (!split2.IsEmpty)
+                                    {
+                                        allIntervals.Add(split2);
+                                    }
+                                    if (split1.IsEmpty)
+                                    {
+                                        allIntervals.RemoveAt(lower);
+                                    }
+                                    else
+                                    {
+                                        allIntervals[lower] = split1;
+                                    }
 
-                                    // The list has grown, so the scan restarts from the beginning
+                                    // The list has changed, so the scan restarts from the beginning
                                     // instead of continuing with shifted indices.
                                     goto outer; // sic!
                                 }
