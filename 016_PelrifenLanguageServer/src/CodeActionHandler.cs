@@ -437,6 +437,7 @@ public class CodeActionHandler : ICodeActionHandler
 				{
 					skipCount = l.IndexOf("*/", StringComparison.Ordinal) + 2;
 					ranges.Add(new Range(commentStart, new Position(line, skipCount)));
+					inMultiLineComment = false;
 				}
 				else
 				{
