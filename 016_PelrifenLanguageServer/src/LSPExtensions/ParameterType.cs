@@ -176,7 +176,8 @@ public class ParameterType
             pt = GuidType;
         } else if (allowMultipleValues || type.IsArray)
         {
-            pt = new ParameterType(ValueType.Array, FromType(type.GetElementType()!, ref defaultValue, false), null);
+            object? elementDefault = null;
+            pt = new ParameterType(ValueType.Array, FromType(type.IsArray ? type.GetElementType()! : type, ref elementDefault, false), null);
         } else if (typeof(FileInfo) == type)
         {
             pt = PathType;
