@@ -247,6 +247,11 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
             // Function parameters go into a copy, so they are only in scope for this function's
             // body and not for the rest of the process.
             var innerScopeInformation = scopeInformation.Copy();
+
+            foreach (var processParameter in process.Parameters)
+            {
+                innerScopeInformation.VariableTypes[processParameter.Name] = IdentifierType.Parameter;
+            }
             
             foreach (var parameter in function.Parameters)
             {
@@ -560,7 +565,7 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                             UnknownType.ProcessParameter => IdentifierType.Datatype,
                             
                             UnknownType.Relabeling =>
-                                symbolTable.ActionOrExceptionTypes[previous.Text],
+                                symbolTable.ActionOrExceptionTypes.GetValueOrDefault(previous.Text, IdentifierType.Action),
                             _ => throw new ArgumentOutOfRangeException()
                         };
                     }
