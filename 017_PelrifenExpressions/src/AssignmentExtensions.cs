@@ -398,7 +398,7 @@ namespace Pelrifen.Expressions
                     throw new ErrorException(string.Empty, "Unable to sequentialise assignments.", element.Location);
                 }
 
-                return element;
+                return this.TransformInsideLValue(element);
             }
         }
     }
