@@ -94,11 +94,10 @@ namespace Pelrifen.Expressions {
 		}
 
 		/// <summary>
-		/// Assignability is decided by the integer type whatever the base type is. IntegerType
-		/// accepts only int itself or a bounded type whose base type is int.
+		/// Assignability is decided by the base type.
 		/// </summary>
 		public override bool IsAssignableFrom(ValueSymbolType c) {
-			return IntegerType.Instance.IsAssignableFrom(c);
+			return baseType.IsAssignableFrom(c);
 		}
 
 		public override IEnumerable<Expression> Expressions {
