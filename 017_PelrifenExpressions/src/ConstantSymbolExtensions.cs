@@ -42,10 +42,12 @@ namespace Pelrifen.Expressions
       //check for circular dependency
       for(var i = 0; i < list.Count; i++)
       {
+        if(cRefs[list[i]].Contains(list[i]))
+          return null; //circular dependency
         for(var j = i + 1; j < list.Count; j++)
         {
-          // Only cycles between two distinct constants are checked here; a constant that reaches
-          // itself is not caught by this pair test.
+          // Cycles between two distinct constants are checked here; a constant that reaches
+          // itself is caught by the check above.
           if(cRefs[list[i]].Contains(list[j]) && cRefs[list[j]].Contains(list[i]))
             return null; //circular dependency
         }
