@@ -52,7 +52,7 @@ ConvexClockConstraint
             // The atomic constraints are joined by conjunction, and the clock-free part is then
             // joined to that conjunction by a further conjunction.
             var clockConstraints = NormalForms.ImplodeCNF(this.ClockConstraints.Select(acc => acc.ToExpression()), this.ClockFreeConstraint.Location);
-            if (!BooleanValue.False.Equals(this.ClockFreeConstraint))
+            if (!BooleanValue.True.Equals(this.ClockFreeConstraint))
             {
                 return new BooleanAnd(this.ClockFreeConstraint, clockConstraints);
             }
