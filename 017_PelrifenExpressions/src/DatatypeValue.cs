@@ -195,9 +195,9 @@ namespace Pelrifen.Expressions
 
             for (int i = 0; i < this.memberValues.Length; i++)
             {
-                // Only the values are compared here; pairing relies on both arrays being sorted by
+                // Names and values are compared here; pairing relies on both arrays being sorted by
                 // member name.
-                if (!this.memberValues[i].Value.Equals(op.memberValues[i].Value))
+                if (!object.Equals(this.memberValues[i].Member, op.memberValues[i].Member) || !this.memberValues[i].Value.Equals(op.memberValues[i].Value))
                 {
                     return false;
                 }
