@@ -418,6 +418,7 @@ namespace Pelrifen.Expressions
             long exponent = 0;
             bool exponentSign = false;
             bool afterDecimalPoint = false;
+            bool overflow = false;
 
             // Integer or decimal number
             while (true)
@@ -451,9 +452,16 @@ namespace Pelrifen.Expressions
                     case '8':
                     case '9':
                         ReadChar();
-                        integer = integer * 10 + (c - '0');
-                        if (afterDecimalPoint)
-                            fractionDenom *= 10;
+                        try
+                        {
+                            integer = checked(integer * 10 + (c - '0'));
+                            if (afterDecimalPoint)
+                                fractionDenom = checked(fractionDenom * 10);
+                        }
+                        catch (OverflowException)
+                        {
+                            overflow = true;
+                        }
                         break;
                     default:
                         // A letter or other identifier character directly after digits, as in
@@ -516,20 +524,35 @@ namespace Pelrifen.Expressions
         // This keeps the fraction as small as the input allows. "1.5e3" becomes 15/10, then 15/1,
         // then 150/1, then 1500/1.
         Finish:
-            if (exponentSign)
+            try
             {
-                while (exponent-- > 0)
-                    fractionDenom *= 10;
-            }
-            else
-            {
-                while (exponent-- > 0)
+                checked
                 {
-                    if (fractionDenom > 1)
-                        fractionDenom /= 10;
+                    if (exponentSign)
+                    {
+                        while (exponent-- > 0)
+                            fractionDenom *= 10;
+                    }
                     else
-                        integer *= 10;
+                    {
+                        while (exponent-- > 0)
+                        {
+                            if (fractionDenom > 1)
+                                fractionDenom /= 10;
+                            else
+                                integer *= 10;
+                        }
+                    }
                 }
+            }
+            catch (OverflowException)
+            {
+                overflow = true;
+            }
+            if (overflow)
+            {
+                reportError(string.Empty, "Number is out of range.", Severity.Error, Span());
+                return new T { Type = TokenType.Error };
             }
 
             return new T { Type = TokenType.NumericValue, Location = Span(), Numerator = integer, Denominator = fractionDenom };
