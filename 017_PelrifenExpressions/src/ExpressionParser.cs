@@ -1064,6 +1064,9 @@ namespace Pelrifen.Expressions
                     // group path formulas.
                     Expression expr = ParseExpression(state);
 
+                    if (expr == null)
+                        return null;
+
                     if (!EatToken(TokenType.RightBrace, state, ref loc))
                         return null;
 
