@@ -219,7 +219,7 @@ namespace Pelrifen.Expressions
                     functionsSeen.Add(userDefinedFunction);
                     // The function's own parameters are excluded only while classifying its body.
                     // A fresh set leaves the caller's set untouched.
-                    var newExcludeVariables = new HashSet<VariableSymbol>(excludeVariables);
+                    var newExcludeVariables = excludeVariables == null ? new HashSet<VariableSymbol>() : new HashSet<VariableSymbol>(excludeVariables);
                     newExcludeVariables.UnionWith(userDefinedFunction.Parameters.Select(p => p.Variable));
                     result |= userDefinedFunction.Body.ComputeExpressionClass(newExcludeVariables, functionsSeen);
                 }
