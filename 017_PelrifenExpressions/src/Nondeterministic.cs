@@ -123,7 +123,7 @@ namespace Pelrifen.Expressions
                 if (comparisons[i] is not null)
                 {
                     var vr = comparisons[i]!.Left as VariableReference;
-                    if (vr is null)
+                    if (!variable.Equals(vr))
                     {
                         // When the variable is on the right, the comparison is flipped so the
                         // variable is on the left. If neither side is the variable, the Equals
