@@ -158,6 +158,7 @@ namespace Pelrifen.Expressions {
               long baseValue = @base.Value.Numerator;
               if (baseValue > 0) {
                 Rational powConstSum = 0;
+                int powSign = 1;
                 binop = subElement as BinaryOperator;
                 if (binop is Subtraction || binop is Addition) {
                   int mult = binop is Subtraction ? -1 : 1;
@@ -165,7 +166,8 @@ namespace Pelrifen.Expressions {
                   NumericValue rightVal = GetNumericValue(binop.Right);
 
                   if (leftVal != null) {
-                    powConstSum += mult * leftVal.Value;
+                    powConstSum += leftVal.Value;
+                    powSign = mult;
                     subElement = binop.Right;
                   } else if (rightVal != null) {
                     powConstSum += mult * rightVal.Value;
@@ -183,11 +185,10 @@ namespace Pelrifen.Expressions {
                   if (IntegerType.Instance.IsAssignableFrom(var.Type) && value.IsInteger) {
                     int? power = Utilities.Log(baseValue, (int) value);
                     if (power != null) {
-                      Rational con = power.Value - powConstSum;
-                      // The rewrite is produced only when the integer-ness of con matches whether
-                      // an integer cast was removed; otherwise no integer x can satisfy the
-                      // equation and the result is false.
-                      if (con.IsInteger == hasIntCast) {
+                      Rational con = powSign * (power.Value - powConstSum);
+                      // The rewrite is produced only when con is an integer; otherwise no integer
+                      // x can satisfy the equation and the result is false.
+                      if (con.IsInteger) {
                         return new Equal(subElement, hasIntCast ? new NumericValue((Rational) (int) con, element.Location) : new NumericValue(con, element.Location), element.Location);
                       }
                     }
