@@ -173,6 +173,7 @@ namespace Pelrifen.Expressions
                     NumericValue left;
                     if (TryGetPreciseNumericValue(binaryOperator.Left, out left))
                     {
+                        if (unknownExpression is Subtraction) knownValue = -knownValue;
                         constantOffset += add * left.Value;
                         unknownExpression = binaryOperator.Right;
                     }
@@ -190,13 +191,14 @@ namespace Pelrifen.Expressions
                     }
                 }
 
-                // An integer cast can only equal an integer, so a non-integer knownValue makes the
-                // equality false. Otherwise the cast is peeled off and hasCast remembers it.
+                // An integer cast can only equal an integer, so a non-integer knownValue -
+                // constantOffset makes the equality false. Otherwise the cast is peeled off and
+                // hasCast remembers it.
                 var cast = unknownExpression as IntegerCast;
                 bool hasCast = false;
                 if (cast != null)
                 {
-                    if (knownValue.IsInteger)
+                    if ((knownValue - constantOffset).IsInteger)
                     {
                         hasCast = true;
                         unknownExpression = cast.Expression;
@@ -224,6 +226,7 @@ namespace Pelrifen.Expressions
                             if (factorInt > 0)
                             {
                                 Rational add = 0;
+                                var sign = 1;
                                 if (unknownExpression is Subtraction || unknownExpression is Addition)
                                 {
                                     var binaryOperator = unknownExpression as BinaryOperator;
@@ -231,7 +234,8 @@ namespace Pelrifen.Expressions
                                     NumericValue left;
                                     if (TryGetPreciseNumericValue(binaryOperator.Left, out left))
                                     {
-                                        add += addd * left.Value;
+                                        add += left.Value;
+                                        sign = addd;
                                         unknownExpression = binaryOperator.Right;
                                     }
                                     else
@@ -262,12 +266,12 @@ namespace Pelrifen.Expressions
                                         var res = Utilities.Log(factorInt, (int)inputValue);
                                         if (res.HasValue)
                                         {
-                                            // rest = res - add. The rewritten equality is returned
-                                            // only when rest.IsInteger matches hasCast, and the
+                                            // rest = sign * (res - add). The rewritten equality is
+                                            // returned only when rest is an integer, and the
                                             // integer form of rest is used when a cast was peeled
                                             // off.
-                                            rest = res.Value - add;
-                                            if (rest.IsInteger == hasCast)
+                                            rest = sign * (res.Value - add);
+                                            if (rest.IsInteger)
                                             {
                                                 return new Equal(unknownExpression, hasCast ? new NumericValue((int)rest, element.Location) : new NumericValue(rest, element.Location), element.Location);
                                             }
