@@ -448,7 +448,7 @@ namespace Pelrifen.StateSpace
                 {
                     // Doubling growth. checked throws on overflow instead of wrapping, and exit
                     // rates grow with states so both keep the same length.
-                    var newLength = checked(states.Length * 2);
+                    var newLength = Math.Max(InitialSize, checked(states.Length * 2));
                     Array.Resize(ref states, newLength);
                     if (exitRates != null)
                         Array.Resize(ref exitRates, newLength);
@@ -490,7 +490,7 @@ namespace Pelrifen.StateSpace
             if (matrixFile == null)
             {
                 if (atomicPropositions[atomicPropositionIndex].Length <= stateCount)
-                    atomicPropositions[atomicPropositionIndex].Resize(checked(stateCount * 2));
+                    atomicPropositions[atomicPropositionIndex].Resize(Math.Max(InitialSize, checked(stateCount * 2)));
 
                 // Indexed by stateCount, so the value belongs to the state that the next AddState
                 // adds.
@@ -556,7 +556,7 @@ namespace Pelrifen.StateSpace
                 if (branches.Length == branchCount)
                 {
                     // Probabilities grow together with branches so both share one index.
-                    var newLength = checked(branches.Length * 2);
+                    var newLength = Math.Max(InitialSize, checked(branches.Length * 2));
                     Array.Resize(ref branches, newLength);
                     Array.Resize(ref doubleProbabilities, newLength);
                 }
@@ -619,7 +619,7 @@ namespace Pelrifen.StateSpace
             {
                 if (branches.Length == branchCount)
                 {
-                    var newLength = checked(branches.Length * 2);
+                    var newLength = Math.Max(InitialSize, checked(branches.Length * 2));
                     Array.Resize(ref branches, newLength);
                     Array.Resize(ref rationalProbabilities, newLength);
                 }
@@ -674,7 +674,7 @@ namespace Pelrifen.StateSpace
             if (matrixFile == null)
             {
                 if (branchRewards[rewardIndex].Length <= branchCount)
-                    branchRewards[rewardIndex] = branchRewards[rewardIndex].Resize(checked(branchCount * 2));
+                    branchRewards[rewardIndex] = branchRewards[rewardIndex].Resize(Math.Max(InitialSize, checked(branchCount * 2)));
 
                 // Indexed by branchCount, so the reward belongs to the branch that the next
                 // AddBranch adds.
