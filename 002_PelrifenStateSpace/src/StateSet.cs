@@ -120,7 +120,18 @@ namespace Pelrifen.StateSpace
 
         public bool LongAddNext(out long index)
         {
-            // Only the last set is searched here.
+            // A state already in an earlier set keeps its index there.
+            ref var reserved = ref stateSets[^1].ReserveNext();
+            for (var j = 0; j < stateSets.Length - 1; j++)
+            {
+                var earlierIndex = stateSets[j].Lookup(ref reserved);
+                if (earlierIndex != -1)
+                {
+                    index = earlierIndex + stateSetOffsets[j];
+                    return false;
+                }
+            }
+
             var result = stateSets[^1].AddNext(out var i);
             index = i + stateSetOffsets[stateSets.Length - 1];
             return result;
