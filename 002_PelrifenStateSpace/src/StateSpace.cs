@@ -1029,9 +1029,9 @@ namespace Pelrifen.StateSpace
 
         public void DropData(string key)
         {
-            this.scopes.Peek().Remove(key);
-            // The memory is disposed before the key is removed, and the key is removed from the
-            // innermost scope only.
+            // The key is removed from every scope that records it, including outer scopes.
+            foreach (var scope in this.scopes) scope.Remove(key);
+            // The memory is disposed before the key is removed.
             this.data[key].Dispose();
             this.data.Remove(key);
         }
