@@ -870,6 +870,11 @@ namespace Pelrifen.StateSpace
 					part?.Dispose();
 
 				newStatesMemory?.Dispose();
+				if (newAtomicPropositionsMemory != null)
+				{
+					foreach (var newAtomicPropositionMemory in newAtomicPropositionsMemory)
+						newAtomicPropositionMemory?.Dispose();
+				}
 				newTransitionsMemory?.Dispose();
 				newBranchesMemory?.Dispose();
 				if (newRewardsMemories != null)
