@@ -62,6 +62,10 @@ public class PlanningAndHybridTests
 		var results = Prohver("INIT\n1\nUNSAFE\n4\nDISTRIBUTIONS\na0 1 0.5\na1 1 0.5\nb0 2 0.3\nb1 2 0.7\nc0 3 0.6\nc1 3 0.4\nTRANSITIONS\n1 2 a0\n1 4 a1\n1 4 b0\n1 3 b1\n2 4 c0\n2 3 c1\nEND\n", errors);
 		Assert.Empty(errors.Real);
 		Assert.Equal(0.8, Analysis.Value(results, "reach1"), 6);
+		// Three thirds printed with six digits sum to 0.999999, within the rounding of the print.
+		var thirds = Prohver("INIT\n1\nUNSAFE\n2\nDISTRIBUTIONS\na0 1 0.333333\na1 1 0.333333\na2 1 0.333333\nTRANSITIONS\n1 2 a0\n1 3 a1\n1 3 a2\nEND\n", errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(0.333333, Analysis.Value(thirds, "reach1"), 5);
 		Assert.Null(Prohver("INIT\n1\nUNSAFE\n2\nDISTRIBUTIONS\na0 1\nTRANSITIONS\n1 2 a0\nEND\n", errors));
 		Assert.Contains(errors.Real, e => e.Message.Contains("invalid distribution"));
 	}

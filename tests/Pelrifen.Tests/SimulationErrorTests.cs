@@ -14,6 +14,8 @@ public class SimulationErrorTests
 	const string Mdp = "int(0..3) s = 0;\nproperty Max = Pmax(<> (s == 2));\nproperty Min = Pmin(<> (s == 2));\n\nprocess A() {\n  do {\n  :: when(s == 0) tau palt { :1: {= s = 2 =} :1: {= s = 3 =} }\n  :: when(s == 0) tau palt { :3: {= s = 2 =} :1: {= s = 3 =} }\n  }\n}\n\nA()\n";
 	// Six steps up, each with probability 1/4: (1/4)^6 = 2.44140625e-4.
 	const string Rare = "option \"dtmc\";\nint(0..10) s = 0;\nproperty Rare = Pmax(<> (s == 6));\n\nprocess A() {\n  do {\n  :: when(s < 6) tau palt { :1: {= s = s + 1 =} :3: {= s = 10 =} }\n  }\n}\n\nA()\n";
+	const string TwoProcesses = "option \"dtmc\";\nint(0..10) x = 0;\nint(0..10) y = 0;\nproperty Rare = Pmax(<> (x == 6));\nproperty Mixed = Pmax(<> (x + y == 12 || x == 6));\n\nprocess A() {\n  do {\n  :: when(x < 6) tau palt { :1: {= x = x + 1 =} :3: {= x = 10 =} }\n  }\n}\n\nprocess B() {\n  do {\n  :: when(y < 6) tau palt { :1: {= y = y + 1 =} :3: {= y = 10 =} }\n  }\n}\n\npar {\n:: A()\n:: B()\n}\n";
+	const string Ma = "int(0..10) s = 0;\nint(0..1) d = 0;\nproperty Rare = Pmax(<> (s == 6));\n\nprocess A() {\n  do {\n  :: when(s < 6) rate(1) {= s = s + 1 =}\n  :: when(s < 6) rate(3) {= s = 10 =}\n  :: when(s == 2 && d == 0) tau {= d = 1 =}\n  }\n}\n\nA()\n";
 	const string Pta = "action a, b;\nint(0..2) x = 0;\nproperty Late = Pmax(<> (x == 2));\n\nprocess A() {\n  clock c;\n  invariant(c <= 5) alt {\n  :: when(c >= 2) a {= x = 1 =}\n  :: when(c >= 3) b {= x = 2 =}\n  }\n}\n\nA()\n";
 
 	/// <summary>
@@ -125,6 +127,16 @@ public class SimulationErrorTests
 			var interval = Interval(results, "Confidence interval");
 			Assert.InRange(Math.Pow(0.25, 6), interval[0], interval[1]);
 		}
+		// A property over the variables of two processes cannot be split and is skipped; the other is evaluated.
+		var split = session.Analyse(TwoProcesses, ("RareEventSimulationMethod", "Restart"), ("Resolver", "Uniform"), ("IsRelativeWidth", true), ("Width", 0.1), ("Confidence", 0.999));
+		Assert.Empty(split.Errors);
+		var kept = Interval(split.Results, "Confidence interval");
+		Assert.InRange(Math.Pow(0.25, 6), kept[0], kept[1]);
+		// A state with both a tau and rates: the importance function from probabilities still splits into levels.
+		var ma = session.Analyse(Ma, ("RareEventSimulationMethod", "Restart"), ("ImportanceFunctionCalculation", "Probability"), ("IsRelativeWidth", true), ("Width", 0.1), ("Confidence", 0.999));
+		Assert.Empty(ma.Errors);
+		var importance = Property(ma.Results, "Rare")!["data-sets"]!.AsArray().First(d => (string)d!["label"] == "Importance function")!;
+		Assert.True((int)importance["results"]!.AsArray().First(r => (string)r!["label"] == "Levels")!["value"]! > 1);
 		// The SPRT without a bound: the automatic estimate of the uniform choices' 5/8.
 		var sprt = session.Analyse(Mdp, ("EvaluationMethod", "SPRT"), ("Resolver", "Uniform")).Results;
 		Assert.StartsWith("Estimated", (string)Property(sprt, "Max")!["results"]![0]!["label"]);
