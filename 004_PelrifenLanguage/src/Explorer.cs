@@ -1624,7 +1624,7 @@ namespace Pelrifen.Language
                 var conjVarRef = conjunct as VariableReference;
                 // A bare boolean variable reference used as a conjunct is read as "this variable
                 // is true".
-                if (conjVarRef != null && BooleanType.Instance.IsAssignableFrom(conjVarRef.Variable.Type))
+                if (conjVarRef != null && conjVarRef.Variable.IsTransient && BooleanType.Instance.IsAssignableFrom(conjVarRef.Variable.Type))
                 {
                     element_tv.Add(new Assignment(conjVarRef, new BooleanValue(true, conjVarRef.Location), this.withAssignmentsIndex, conjVarRef.Location));
                 }
