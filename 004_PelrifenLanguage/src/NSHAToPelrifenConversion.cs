@@ -91,12 +91,12 @@ namespace Pelrifen.Language
                 for (int a = 0; a < network.AutomataComposition.Automata.Length; a++)
                 {
                     var automRef = network.AutomataComposition.Automata[a];
+                    if (automRef.InputEnabledLabels.Length > 0)
+                        throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automRef.Location);
                     // An automaton referenced several times is converted only once. Each reference
                     // still gets its own ProcessCall when the behaviour is built.
                     if (!childProcessLookup.ContainsKey(automRef.Automaton))
                     {
-                        if (automRef.InputEnabledLabels.Length > 0)
-                            throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automRef.Location);
                         ProcessSymbol proc = ConvertAutomaton(automRef.Automaton, mainProc, actionLookup);
                         childProcessLookup.Add(automRef.Automaton, proc);
                         childProcesses.Add(proc);
