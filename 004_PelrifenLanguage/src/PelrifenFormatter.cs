@@ -173,7 +173,7 @@ namespace Pelrifen.Language
                   started = true;
                }
                VisitType(param.Type, state);
-               state.Stream.Write(' ').Write(param.Name);
+               state.Stream.Write(' ').Write(state.Names.GetName(typeof(ValueSymbol), param.Variable));
             }
             state.Stream.WriteLine(")");
             state.Stream.Write(state.Indentation).WriteLine("{");
