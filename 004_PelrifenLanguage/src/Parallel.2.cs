@@ -108,10 +108,11 @@ namespace Pelrifen.Language
                 // Since computation on whether alphabet is shared is expensive, it is lazy evaluated and cached
                 if (!this.isSharedAlphabet.HasValue)
                 {
-                    // True only if every listed action is in both alphabets; an empty explicit
-                    // alphabet gives true.
+                    // True only if every listed action is in both alphabets and every common
+                    // action is listed.
                     this.isSharedAlphabet = this.synchronizationAlphabet.All(
-                                    act => this.firstBehaviour.Alphabet.Contains(act) && this.secondBehaviour.Alphabet.Contains(act));
+                                    act => this.firstBehaviour.Alphabet.Contains(act) && this.secondBehaviour.Alphabet.Contains(act))
+                                    && this.firstBehaviour.Alphabet.Intersect(this.secondBehaviour.Alphabet).All(act => this.synchronizationAlphabet.Contains(act));
                 }
 
                 return this.isSharedAlphabet.Value;
