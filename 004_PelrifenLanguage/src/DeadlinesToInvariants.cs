@@ -37,10 +37,10 @@ namespace Pelrifen.Language {
 					// conjoined unchanged.
 					if (admittedLessThanConstraint.ClockTwo == null) {
 						switch (admittedLessThanConstraint.Operator) {
-							case ComparisonOperator.GreaterThan: {
-								// A strict greater-than becomes a strict less-than with the same
-								// bound and clock. For example, x > 5 becomes x < 5.
-								var newAdmittedLessThanConstraint = new AtomicClockConstraint(admittedLessThanConstraint.ClockFreeConstraint, admittedLessThanConstraint.ClockOne, admittedLessThanConstraint.ClockTwo, ComparisonOperator.LessThan, admittedLessThanConstraint.Value, admittedLessThanConstraint.Location);
+							case ComparisonOperator.LessThan: {
+								// A strict less-than becomes a non-strict less-than with the same
+								// bound and clock. For example, x < 5 becomes x <= 5.
+								var newAdmittedLessThanConstraint = new AtomicClockConstraint(admittedLessThanConstraint.ClockFreeConstraint, admittedLessThanConstraint.ClockOne, admittedLessThanConstraint.ClockTwo, ComparisonOperator.LessThanOrEqual, admittedLessThanConstraint.Value, admittedLessThanConstraint.Location);
 								cnfClause = BooleanAnd.Combine(cnfClause, newAdmittedLessThanConstraint.ToExpression());
 							} break;
 							case ComparisonOperator.LessThanOrEqual:
@@ -327,7 +327,7 @@ namespace Pelrifen.Language {
 
 					if (!compositional || synchronisingActions != null && !synchronisingActions.Contains(origEdge.Label)) {
 						if (!BooleanValue.True.Equals(deadline)) {
-							// A true deadline adds nothing to the disjunction.
+							// A true deadline adds nothing to the conjunction.
 							newClauses.Add(deadline);
 						}
 					}
@@ -367,9 +367,9 @@ namespace Pelrifen.Language {
 				var tp = origLoc.TimeProgress;
 
 				if (newClauses.Count != 0) {
-					// For local deadlines d1 and d2, the new time progress is tp ∧ (d1 ∨ d2).
-					var dnf = NormalForms.ImplodeDNF(newClauses);
-					tp = new CommentedExpression(NormalForms.ImplodeCNF(new[] { tp.Expression, dnf }), tp.SourceLocation, tp.Comment);
+					// For local deadlines d1 and d2, the new time progress is tp ∧ d1 ∧ d2.
+					var cnf = NormalForms.ImplodeCNF(newClauses);
+					tp = new CommentedExpression(NormalForms.ImplodeCNF(new[] { tp.Expression, cnf }), tp.SourceLocation, tp.Comment);
 				}
 
 				var newTransientValues = origLoc.TransientValues;
