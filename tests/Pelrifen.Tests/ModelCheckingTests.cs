@@ -85,6 +85,27 @@ A()
 	}
 
 	[Fact]
+	public void UrgentActionsStopTimeAtTheirDeadlines()
+	{
+		var errors = new Errors();
+		var results = Analysis.Run(Mcsta, @"action a, b;
+int(0..2) s = 0;
+clock x;
+property First = Pmax(<> (s == 1));
+property Second = Pmax(<> (s == 2));
+
+alt {
+:: urgent(x >= 3) when(x >= 1) a {= s = 1 =}
+:: urgent(x >= 5) when(x >= 4) b {= s = 2 =}
+}
+", errors);
+		Assert.Empty(errors.Real);
+		// Time stops at x == 3, where a is urgent, so b is never enabled.
+		Assert.Equal(1.0, Analysis.Value(results, "First"), 5);
+		Assert.Equal(0.0, Analysis.Value(results, "Second"), 5);
+	}
+
+	[Fact]
 	public void LongRunAverageAndTimeBound()
 	{
 		var errors = new Errors();
