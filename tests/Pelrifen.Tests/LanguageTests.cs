@@ -59,6 +59,13 @@ par {
 		var again = (NSHAModel)TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "again.pelrifen", text, errors);
 		Assert.Empty(errors.Real);
 		Assert.Equal(2, again.AutomataNetwork.AutomataComposition.Automata.Length);
+
+		// A process parameter that shadows a global variable is renamed in its header too.
+		const string shadowing = "action go;\nint(0..2) x = 0;\n\nprocess P(int(0..2) x) {\n  go {= x = x =}\n}\n\nP(1)\n";
+		document = formalism.LoadDocument(new[] { new MemoryStream(System.Text.Encoding.UTF8.GetBytes(shadowing)) }, new[] { "shadowing.pelrifen" }, TestSetup.NewState(), errors);
+		text = TestSetup.Text(((PelrifenModel)document.Parse(TestSetup.NewState(), errors)).ToDocument("again.pelrifen", TestSetup.NewState(), errors));
+		Assert.NotNull(TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "again.pelrifen", text, errors));
+		Assert.Empty(errors.Real);
 	}
 
 	[Theory]
