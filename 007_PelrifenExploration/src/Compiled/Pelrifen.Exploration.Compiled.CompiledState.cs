@@ -545,10 +545,10 @@ public sealed partial class CompiledState
                 // Value is likewise read through the struct's address.
                 loadField(a, true);
                 a.AllTexts?.Write(".Value");
-                a.NormalImpl.Emit(OpCodes.Ldfld, valueField);
-                a.ProjectionImpl?.Emit(OpCodes.Ldfld, valueField);
-                a.AlternativeImpl.Emit(OpCodes.Ldfld, valueField);
-                a.AlternativeProjectionImpl?.Emit(OpCodes.Ldfld, valueField);
+                a.NormalImpl.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.ProjectionImpl?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.AlternativeImpl.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.AlternativeProjectionImpl?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
             }
         );
 
