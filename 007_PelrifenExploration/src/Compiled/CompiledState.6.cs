@@ -315,7 +315,8 @@ namespace Pelrifen.Exploration.Compiled
                 // therefore jumps to endLabel, whose Pop removes it. An empty first level jumps
                 // past the Pop because nothing extra was pushed.
                 ilgen.Emit(OpCodes.Brfalse, isNested ? endLabel : noValueLabel);
-                loadObjectAddress(ilgen);
+                if (!isNested)
+                    loadObjectAddress(ilgen);
                 ilgen.Emit(OpCodes.Ldflda, wrappedType.GetField("Value"));
                 wrappedType = wrappedType.GetGenericArguments()[0];
                 if (!isNested)
