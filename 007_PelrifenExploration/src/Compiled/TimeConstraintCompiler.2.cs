@@ -609,6 +609,7 @@
                          ilgen.Emit(getConvOpCode == null ? OpCodes.Conv_I4 : getConvOpCode(false));
                          ilgen.Emit(OpCodes.Conv_R8);
                          ilgen.Emit(OpCodes.Sub);
+                         ilgen.Emit(OpCodes.Call, typeof(Math).GetMethod("Abs", new Type[] { typeof(double) }));
                          
                          ilgen.Emit(OpCodes.Ldc_R8, 1e-16);
                          ilgen.Emit(OpCodes.Ble_S, normalComputation);
