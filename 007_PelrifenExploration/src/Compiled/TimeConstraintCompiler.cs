@@ -528,8 +528,8 @@ namespace Pelrifen.Exploration.Compiled {
         // >, 0 for <= and >=.
         ilgen.Emit(acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.GreaterThan ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
         // Consumes target, first clock index, second clock index, f and the flag. < and <= map to
-        // AddLowerDiagonal, > and >= to AddUpperDiagonal.
-        ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + (acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Lower" : "Upper") + "Diagonal"));
+        // AddUpperDiagonal, > and >= to AddLowerDiagonal.
+        ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + (acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Upper" : "Lower") + "Diagonal"));
       }
     }
 
