@@ -145,10 +145,10 @@ namespace Pelrifen.Exploration
 		{
 			for (int i = 0; i < blocks.Length; i++)
 			{
-				// Also flips the unused high bits of the last block, which All and None over the
-				// full length then treat differently.
+				// Also flips the unused high bits of the last block; they are cleared again below.
 				blocks[i] = (byte)~blocks[i];
 			}
+			if (length % Bits != 0) blocks[blocks.Length - 1] &= (byte)(AllOnes >> (Bits - length % Bits));
 		}
 
 		/// <summary>
@@ -210,15 +210,16 @@ namespace Pelrifen.Exploration
 			if (firstBlock == lastBlock)
 			{
 				// Both ends in one block: mask is the overlap of bits from firstIndex upward and
-				// bits up to lastIndex; e.g. indices 2..5 give 0xFC & 0x3F = 0x3C. The whole block
-				// must equal it, so a set bit outside the range also gives false.
-				return blocks[firstBlock] == (byte)((AllOnes << (firstIndex % Bits)) & (AllOnes >> (Bits - (lastIndex % Bits + 1))));
+				// bits up to lastIndex; e.g. indices 2..5 give 0xFC & 0x3F = 0x3C. Bits outside the
+				// range are ignored.
+				byte mask = (byte)((AllOnes << (firstIndex % Bits)) & (AllOnes >> (Bits - (lastIndex % Bits + 1))));
+				return (blocks[firstBlock] & mask) == mask;
 			}
 			else
 			{
-				// The first block is compared for equality, so it also fails if bits below
-				// firstIndex are set.
-				if (blocks[firstBlock] != (byte)(AllOnes << (firstIndex % Bits))) return false;
+				// Bits of the first block below firstIndex are ignored.
+				byte firstMask = (byte)(AllOnes << (firstIndex % Bits));
+				if ((blocks[firstBlock] & firstMask) != firstMask) return false;
 				firstBlock++;
 
 				for (; firstBlock < lastBlock; firstBlock++)
@@ -226,9 +227,9 @@ namespace Pelrifen.Exploration
 					if (blocks[firstBlock] != AllOnes) return false;
 				}
 
-				// The last block must hold exactly the bits up to lastIndex, so a set bit above
-				// lastIndex also gives false.
-				return blocks[lastBlock] == (byte)(AllOnes >> (Bits - (lastIndex % Bits + 1)));
+				// Bits of the last block above lastIndex are ignored.
+				byte lastMask = (byte)(AllOnes >> (Bits - (lastIndex % Bits + 1)));
+				return (blocks[lastBlock] & lastMask) == lastMask;
 			}
 		}
 
