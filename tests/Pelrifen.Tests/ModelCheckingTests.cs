@@ -106,6 +106,16 @@ alt {
 	}
 
 	[Fact]
+	public void DatatypeVariableIsChecked()
+	{
+		var errors = new Errors();
+		// The compiled state compares its datatype field when states are stored.
+		var results = Analysis.Run(Mcsta, "datatype pt = { int(0..3) a };\npt p = pt { a: 0 };\nint(0..1) x = 0;\nproperty P = Pmax(<> (x == 1));\n\nprocess A() {\n  tau {= p = pt { a: 1 }, x = 1 =}\n}\n\nA()\n", errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(1.0, Analysis.Value(results, "P"), 5);
+	}
+
+	[Fact]
 	public void LongRunAverageAndTimeBound()
 	{
 		var errors = new Errors();
