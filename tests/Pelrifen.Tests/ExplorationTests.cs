@@ -74,6 +74,34 @@ public class ExplorationTests
 		Assert.Equal(1, (int)WithNetwork(model.AutomataNetwork, nameof(InitialTransitions), ExplorationTimeType.Regions));
 	}
 
+	static bool GuardEmpty<T>(Network<T> network) where T : struct, IState<T>
+	{
+		network.GetInitialState(new Random(1), out T state);
+		network.GetInitialZone(new Random(1), out var zone);
+		network.GetGuard(ref state, network.GetTransitions(ref state, false)[0], ref zone);
+		return zone.IsEmpty;
+	}
+
+	[Theory]
+	[InlineData("≤", -1, true)]
+	[InlineData("≤", 0, false)]
+	[InlineData("≥", 1, true)]
+	[InlineData("≥", 0, false)]
+	public void ZoneGuardsOnClockDifferences(string op, int value, bool empty)
+	{
+		var errors = new Errors();
+		// Initially x - y = 0, so the guard x - y op value holds exactly when 0 op value does.
+		var model = (NSHAModel)TestSetup.Load(AutomatonComponents.JaniInputToolchain, "diagonal.jani", @"{
+ ""jani-version"": 1, ""name"": ""diagonal"", ""type"": ""pta"",
+ ""variables"": [ {""name"":""x"",""type"":""clock"",""initial-value"":0}, {""name"":""y"",""type"":""clock"",""initial-value"":0} ],
+ ""automata"":[{""name"":""A"",""locations"":[{""name"":""l""}],""initial-locations"":[""l""],""edges"":[
+   {""location"":""l"",""guard"":{""exp"":{""op"":""" + op + @""",""left"":{""op"":""-"",""left"":""x"",""right"":""y""},""right"":" + value + @"}},""destinations"":[{""location"":""l""}]} ]}],
+ ""system"":{""elements"":[{""automaton"":""A""}]}
+}", errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(empty, (bool)WithNetwork(model.AutomataNetwork, nameof(GuardEmpty), ExplorationTimeType.Zones));
+	}
+
 	[Fact]
 	public void FormulasOptimiseAndSplitIntoClauses()
 	{
