@@ -555,11 +555,11 @@
                                  }
                                  
                                  // For differences, the flag pushed here is 1 for strict operators
-                                 // and 0 for non-strict ones. "<" and "≤" call AddLowerDiagonal,
-                                 // while ">" and "≥" call AddUpperDiagonal.
+                                 // and 0 for non-strict ones. "<" and "≤" call AddUpperDiagonal,
+                                 // while ">" and "≥" call AddLowerDiagonal.
                                  ilgen.Emit(acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.GreaterThan ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
                                  
-                                 string funcName = acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Lower" : "Upper";
+                                 string funcName = acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Upper" : "Lower";
                                  ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + funcName + "Diagonal"));
                              }
                          }
