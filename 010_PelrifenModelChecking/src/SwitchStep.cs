@@ -304,11 +304,11 @@ namespace Pelrifen.ModelChecking
                 deltaKmax = 0;
 
                 //VI TIME STEP:
-                long tmpStep = (long)Math.Ceiling( maxExitRate * maxExitRate * timeBound * timeBound / 2 / epsilon );
+                long tmpStep = Math.Max( 1L, (long)Math.Ceiling( maxExitRate * maxExitRate * timeBound * timeBound / 2 / epsilon ) );
                 minDelta = timeBound / tmpStep;
                 maxErrorMinDelta = maxExitRate * maxExitRate * minDelta * minDelta / 2;
-                markovianError = paramW * epsilon * minDelta / timeBound;
-                probabilisticError = paramW * epsilon * minDelta / timeBound;
+                markovianError = paramW * epsilon / tmpStep;
+                probabilisticError = paramW * epsilon / tmpStep;
 
 
                 isPSAcyclic = null;
@@ -502,7 +502,7 @@ namespace Pelrifen.ModelChecking
             {
                 int lbound = 1, rbound = int.MaxValue, mid;
 
-                if ( Poisson.CDF( qt, lbound ) >= 1.0 - precision )
+                if ( qt == 0 || Poisson.CDF( qt, lbound ) >= 1.0 - precision )
                 {
                     left = 0;
                     right = lbound;
