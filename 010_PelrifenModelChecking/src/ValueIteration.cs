@@ -715,6 +715,13 @@ namespace Pelrifen.ModelChecking
                     catch (OperationCanceledException)
                     {
                         cancelled = true;
+                        previousBoundedIterationInfo = new BoundedValueIterationInfo()
+                        {
+                            AvoidStatesKey = task.AvoidStatesKey,
+                            TargetStatesKey = task.TargetStatesKey,
+                            RewardIndex = rewardBound.RewardIndex,
+                            Transformed = r
+                        };
                         throw;
                     }
                     finally
@@ -726,7 +733,7 @@ namespace Pelrifen.ModelChecking
                         transformOperationState[1].MarkCompleted();
                     }
 
-                    // The elimination result is cached only after a completed run, so that a later
+                    // The elimination result is cached after a completed or cancelled run, so that a later
                     // call with the same keys can skip Convert.
                     previousBoundedIterationInfo = new BoundedValueIterationInfo()
                     {
