@@ -161,6 +161,18 @@ do {
 }
 ";
 
+	// Nothing is reached within time 0; switch-step must not fail on the zero bound.
+	const string ZeroTimeBound = @"option ""ctmc"";
+int(0..1) x = 0;
+property T0 = Pmax(<>[T<=0] (x == 1));
+
+process A() {
+  rate(2) tau {= x = 1 =}; stop
+}
+
+A()
+";
+
 	[Fact]
 	public void ServerAnswersHandComputedValues()
 	{
@@ -196,6 +208,7 @@ do {
 			Assert.Equal(0.5, Value(ii, "Two"), 2);
 			// Looping at cost bound 0 with value 0 still ends with relative widths.
 			Assert.Equal(1, Value(Analyse(process, LaterCost.Replace(":1: {= s = 3 =}", ":3: {= s = 1 =}"), ("AnalysisTechnique", "IntervalIteration"), ("IsRelativeWidth", true)), "Two"), 2);
+			Assert.Equal(0, Value(Analyse(process, ZeroTimeBound, ("TimeBoundedTechnique", "SwitchStep")), "T0"), 6);
 			var tries = Analyse(process, Tries, ("AnalysisTechnique", "SequentialIntervalIteration"));
 			Assert.Equal(0.5, Value(tries, "Max"), 2);
 			Assert.Equal(0.25, Value(tries, "Min"), 2);
