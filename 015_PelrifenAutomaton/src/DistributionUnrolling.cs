@@ -573,7 +573,7 @@ namespace Pelrifen.Automaton {
                                             maxLow = new Rational(0);
                                         }
                                         rawcdf = x => MathNet.Numerics.Distributions.Chi.CDF(parameters[0], x);
-                                    } else if (sampExp.Distribution == ProbabilityDistributionSymbol.Chi
+                                    } else if (sampExp.Distribution == ProbabilityDistributionSymbol.ChiSquared
                                             && minHigh != null && minHigh.Value >= 0) { // χ²(k)
                                         if (parameters[0] <= 0) {
                                             errors(String.Empty, "The degrees-of-freedom parameter k " +
@@ -797,7 +797,9 @@ namespace Pelrifen.Automaton {
                                     // shifts down by one, e.g. a middle k gets F(k) − F(k − 1).
                                     for (int k = first; k <= last; k++) {
                                         double val;
-                                        if (k == first) {
+                                        if (first == last) {
+                                            val = 1;
+                                        } else if (k == first) {
                                             val = rawcdf(k + 1 - (isCeil ? 1 : 0));
                                         } else if (k == last) {
                                             val = 1 - rawcdf(k - (isCeil ? 1 : 0));
