@@ -310,9 +310,9 @@ namespace Pelrifen.Automaton {
       /// </summary>
       protected override Expression Transform(Comparison element) {
         // Only the right operand is checked for a variable, so the comparison is flipped to move a
-        // left-hand variable there. If both sides are variable references, only the right one is
-        // rewritten.
-        if(!(element.Right as VariableReference is VariableReference vr)) {
+        // left-hand variable there. If both sides are variable references, the right one is
+        // rewritten unless only the left one is replaced.
+        if(!(element.Right as VariableReference is VariableReference vr) || (!this.replacements.ContainsKey(vr.Variable) && element.Left is VariableReference lvr && this.replacements.ContainsKey(lvr.Variable))) {
           element = element.Flip();
           vr = element.Right as VariableReference;
         }
