@@ -441,7 +441,7 @@ namespace Pelrifen.Automaton
                   var cmp_ = new LessThan(element.Left, new VariableReference(oddNumberOfNegations ? replacement.LowerBoundValue : replacement.UpperBoundValue, loc), loc);
                   // An inclusive bound keeps "<=", an exclusive one turns it into "<". Example:
                   // for v in [0, 5) and x = 5, the test "5 < 5" is false.
-                  cmp = new Choice(new VariableReference(oddNumberOfNegations ? replacement.LowerBoundIsInclusive : replacement.UpperBoundIsInclusive, loc), cmp_.Rebuild(ComparisonOperator.LessOrEqual), cmp_, loc);
+                  cmp = new Choice(new VariableReference(oddNumberOfNegations ? replacement.LowerBoundIsInclusive : replacement.UpperBoundIsInclusive, loc), cmp_.Rebuild(ComparisonOperator.LessOrEqual), oddNumberOfNegations ? cmp_.Rebuild(ComparisonOperator.LessOrEqual) : (Expression)cmp_, loc);
                }
                break;
 
@@ -449,6 +449,8 @@ namespace Pelrifen.Automaton
                isInfinite = new VariableReference(oddNumberOfNegations ? replacement.LowerBoundIsInfinite : replacement.UpperBoundIsInfinite, loc);
                isInclusive = new BooleanValue(!oddNumberOfNegations, loc);
                cmp = new LessThan(element.Left, new VariableReference(oddNumberOfNegations ? replacement.LowerBoundValue : replacement.UpperBoundValue, loc), loc);
+               if( oddNumberOfNegations )
+                  cmp = new Choice(new VariableReference(replacement.LowerBoundIsInclusive, loc), cmp, ((Comparison)cmp).Rebuild(ComparisonOperator.LessOrEqual), loc);
                break;
 
             case ComparisonOperator.GreaterOrEqual:
@@ -458,7 +460,7 @@ namespace Pelrifen.Automaton
                   // This mirrors the "<=" case: a lower bound is used without negation and an
                   // upper bound under it.
                   var cmp_ = new GreaterThan(element.Left, new VariableReference(oddNumberOfNegations ? replacement.UpperBoundValue : replacement.LowerBoundValue, loc), loc);
-                  cmp = new Choice(new VariableReference(oddNumberOfNegations ? replacement.UpperBoundIsInclusive : replacement.LowerBoundIsInclusive, loc), cmp_.Rebuild(ComparisonOperator.GreaterOrEqual), cmp_, loc);
+                  cmp = new Choice(new VariableReference(oddNumberOfNegations ? replacement.UpperBoundIsInclusive : replacement.LowerBoundIsInclusive, loc), cmp_.Rebuild(ComparisonOperator.GreaterOrEqual), oddNumberOfNegations ? cmp_.Rebuild(ComparisonOperator.GreaterOrEqual) : (Expression)cmp_, loc);
                }
                break;
 
@@ -466,6 +468,8 @@ namespace Pelrifen.Automaton
                isInfinite = new VariableReference(oddNumberOfNegations ? replacement.UpperBoundIsInfinite : replacement.LowerBoundIsInfinite, loc);
                isInclusive = new BooleanValue(!oddNumberOfNegations, loc);
                cmp = new GreaterThan(element.Left, new VariableReference(oddNumberOfNegations ? replacement.UpperBoundValue : replacement.LowerBoundValue, loc), loc);
+               if( oddNumberOfNegations )
+                  cmp = new Choice(new VariableReference(replacement.UpperBoundIsInclusive, loc), cmp, ((Comparison)cmp).Rebuild(ComparisonOperator.GreaterOrEqual), loc);
                break;
 
             default:
