@@ -77,6 +77,27 @@ public class AutomatonTests
 	}
 
 	[Fact]
+	public void OptimizationKeepsAnInitialLocationMergedIntoAnEarlierOne()
+	{
+		var errors = new Errors();
+		// Location m, listed first and not initial, has the same edge as the initial location l.
+		var edge = @"{ ""location"": ""LOC"", ""guard"": { ""exp"": { ""op"": ""="", ""left"": ""s"", ""right"": 0 } },
+      ""destinations"": [ { ""location"": ""l"", ""probability"": { ""exp"": 0.25 }, ""assignments"": [ { ""ref"": ""s"", ""value"": 1 } ] },
+                          { ""location"": ""l"", ""probability"": { ""exp"": 0.75 }, ""assignments"": [ { ""ref"": ""s"", ""value"": 2 } ] } ] }";
+		var jani = Dtmc.Substring(0, Dtmc.IndexOf(@"""automata""")) + @"""automata"": [ { ""name"": ""A"", ""locations"": [ { ""name"": ""m"" }, { ""name"": ""l"" } ], ""initial-locations"": [ ""l"" ],
+    ""edges"": [ " + edge.Replace("LOC", "m") + ", " + edge.Replace("LOC", "l") + @" ] } ],
+  ""system"": { ""elements"": [ { ""automaton"": ""A"" } ] }
+}";
+		var model = LoadJani(jani, errors);
+		Assert.Empty(errors.Real);
+		var optimized = (NSHAModel)Convert(AutomatonComponents.NSHAOptimizationConversion, model, errors);
+		Assert.Empty(errors.Real);
+		var automaton = optimized.AutomataNetwork.AutomataComposition.Automata[0].Automaton;
+		var initial = Assert.Single(automaton.InitialLocations);
+		Assert.Contains(initial, automaton.Locations);
+	}
+
+	[Fact]
 	public void DotExportOfTwoLocationAutomaton()
 	{
 		var errors = new Errors();
