@@ -98,6 +98,20 @@ public class AutomatonTests
 	}
 
 	[Fact]
+	public void DistributionUnrollingGivesAllMassToASingleValue()
+	{
+		var errors = new Errors();
+		// Both truncation bounds round down to 0, so x becomes 0 with probability 1.
+		var model = (NSHAModel)TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "e.pelrifen",
+			"action go;\nint(0..3) x = 1;\n\nprocess A() {\n  go {= x = floor(max(0.2, min(0.7, Exponential(1)))) =}\n}\n\nA()\n", errors);
+		Assert.Empty(errors.Real);
+		var unrolled = (NSHAModel)Convert(AutomatonComponents.UnrollDistributionsConversion, model, errors);
+		Assert.Empty(errors.Real);
+		var destination = Assert.Single(unrolled.AutomataNetwork.AutomataComposition.Automata[0].Automaton.Locations.SelectMany(l => l.Edges).Single().Destinations);
+		Assert.Equal(NumericValue.One, destination.Probability.Expression.Optimize());
+	}
+
+	[Fact]
 	public void DotExportOfTwoLocationAutomaton()
 	{
 		var errors = new Errors();
