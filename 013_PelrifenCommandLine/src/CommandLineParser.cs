@@ -201,8 +201,9 @@ public sealed class CommandLineParser
 						// assignment inside the condition also selects the parameter for the value
 						// branch.
 						if( this.parameters.ContainsKey( "@default" ) &&
-						    !globals.Contains( parameter = this.parameters["@default"].Item2 ) )
+						    ( !globals.Contains( parameter = this.parameters["@default"].Item2 ) || parameter.AllowMultipleValues ) )
 						{
+							globals.Add( parameter );
 							parameterObj = instanceMap[this.parameters["@default"].Item1];
 						}
 						else
