@@ -188,7 +188,7 @@ namespace Pelrifen.Expressions
                     // fails.
                     var left = comparison.Left as VariableReference;
 
-                    if ( left == null )
+                    if ( !variable.Equals(left) )
                     {
                         comparison = comparison.Flip();
                         left = comparison.Left as VariableReference;
