@@ -125,6 +125,7 @@ namespace Pelrifen.Expressions {
           NumericValue rightVal = GetNumericValue(binop.Right);
 
           if (leftVal != null) {
+            if (binop is Subtraction) constValue = -constValue;
             constSum += mult * leftVal.Value;
             subElement = binop.Right;
           } else if (rightVal != null) {
@@ -139,7 +140,7 @@ namespace Pelrifen.Expressions {
         bool hasIntCast = false;
         IntegerCast intCast = subElement as IntegerCast;
         if (intCast != null) {
-          if (constValue.IsInteger) {
+          if ((constValue - constSum).IsInteger) {
             hasIntCast = true;
             subElement = intCast.Expression;
           } else {
