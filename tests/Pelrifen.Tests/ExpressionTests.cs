@@ -81,6 +81,10 @@ public class ExpressionTests
 	{
 		var errors = new List<(string, ILocation)>();
 		Assert.Equal("3 * x", Parse("(1 + 2) * x", errors).Optimize().Format());
+		// An exact power of the base solves for the integer exponent, also when the power is
+		// subtracted from a constant.
+		Assert.Equal("x == 2", Parse("8 == pow(2, x + 1)", errors).Optimize().Format());
+		Assert.Equal("x == 1", Parse("5 == 9 - pow(2, x + 1)", errors).Optimize().Format());
 		var cnf = Parse("a || (b && c)", errors).ToCNF();
 		Assert.Equal(2, cnf.ToCNFClauses().Count());
 		Assert.Equal("(a || b) && (a || c)", cnf.Format());
