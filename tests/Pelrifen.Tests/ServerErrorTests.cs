@@ -68,6 +68,18 @@ public class ServerErrorTests
 		try
 		{
 			Programs.WaitForPort(port);
+			// A handshake that repeats a header gets a 400, and the server takes the clients below.
+			using (var raw = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+			{
+				var stream = raw.GetStream();
+				var request = System.Text.Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+				stream.Write(request, 0, request.Length);
+				stream.ReadTimeout = 10000;
+				var answer = new byte[64];
+				var length = 0;
+				try { length = stream.Read(answer, 0, answer.Length); } catch (IOException) { }
+				Assert.StartsWith("HTTP/1.1 400", System.Text.Encoding.ASCII.GetString(answer, 0, length));
+			}
 			for (int connection = 0; connection < 2; connection++)
 			{
 				var client = WebSocketClient.Connect(new IPEndPoint(IPAddress.Loopback, port), "/", "localhost", 1000)!;
