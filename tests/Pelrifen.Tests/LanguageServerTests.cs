@@ -49,6 +49,14 @@ public class LanguageServerTests
 		Assert.Equal(5, client.Request("textDocument/documentHighlight", At("file:///tmp/crlf.pelrifen", 6, 29))["result"]!.AsArray().Count);
 		var range = client.Request("textDocument/semanticTokens/range", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/good.pelrifen" }, ["range"] = new JsonObject { ["start"] = new JsonObject { ["line"] = 6, ["character"] = 0 }, ["end"] = new JsonObject { ["line"] = 7, ["character"] = 0 } } });
 		Assert.Equal(client.Request("textDocument/semanticTokens/full", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/good.pelrifen" } })["result"]!["data"]!.ToJsonString(), range["result"]!["data"]!.ToJsonString());
+		// A function of a process may read the process's parameters: the document gets its
+		// diagnostics, before the answer to a request sent after it.
+		client.Notify("textDocument/didOpen", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/fun.pelrifen", ["languageId"] = "pelrifen", ["version"] = 1, ["text"] = "action tick;\nint(0..3) x = 0;\n\nprocess Count(int n)\n{\n\tfunction int inc(int a) = a + n;\n\twhen(x < 3) tick {= x = min(inc(x), 3) =};\n\tCount(n)\n}\n\nCount(1)\n" } });
+		client.Send(new JsonObject { ["id"] = 100, ["method"] = "textDocument/semanticTokens/full", ["params"] = new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = "file:///tmp/fun.pelrifen" } } });
+		var fun = client.WaitFor(m => ((string)m["method"] == "textDocument/publishDiagnostics" && (string)m["params"]!["uri"] == "file:///tmp/fun.pelrifen") || (int?)m["id"] == 100);
+		Assert.Equal("textDocument/publishDiagnostics", (string)fun["method"]);
+		Assert.Empty(fun["params"]!["diagnostics"]!.AsArray());
+		Assert.NotEmpty(client.WaitFor(m => (int?)m["id"] == 100)["result"]!["data"]!.AsArray());
 		Open(client, "file:///tmp/spec.pelrifen", "binary action coin, tea;\n\nprocess Machine()\n{\n\tcoin?; tea!; Machine()\n}\n\nMachine()\n");
 		Assert.Contains("action coin", (string)client.Request("textDocument/hover", At("file:///tmp/spec.pelrifen", 4, 2))["result"]!["contents"]!);
 		Assert.Equal(3, Answers("file:///tmp/spec.pelrifen", 4, 2).Split("\"end\":{\"line\":4,\"character\":5}").Length);
