@@ -162,7 +162,7 @@ namespace Pelrifen.Simulation
                 bool? result = this.threshold < interval.Item1.LowerBound.Value || this.threshold > interval.Item1.UpperBound.Value ? (bool?)this.EvaluateComparison(this.SampleDistribution.Mean) : null;
                 if (result != null && this.ndRes != null)
                 {
-                    if (this.ndRes == NondeterminismResolution.Maximum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
+                    if (this.ndRes == NondeterminismResolution.Maximum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
                     {
                         result = null;
                     }
