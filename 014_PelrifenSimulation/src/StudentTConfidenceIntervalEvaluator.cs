@@ -86,7 +86,7 @@ namespace Pelrifen.Simulation
                 
 				// A relative target scales with the mean. For example, half-width 0.1 and mean
 				// 0.002 give a target of 0.0002.
-				return this.GetCurrentIntervalHalfWidth() >= (this.useRelativeWidth ? this.halfWidth * this.SampleDistribution.Mean : this.halfWidth);
+				return this.GetCurrentIntervalHalfWidth() >= (this.useRelativeWidth ? this.halfWidth * Math.Abs(this.SampleDistribution.Mean) : this.halfWidth);
             }
             else
                 return moreObservationsReady || this.ObservationCount < this.NumberOfRuns;
@@ -102,7 +102,7 @@ namespace Pelrifen.Simulation
                         return false;
                     
                     // This must stay the negation of the width test in Evaluate.
-                    return this.GetCurrentIntervalHalfWidth() < (this.useRelativeWidth ? this.halfWidth * this.SampleDistribution.Mean : this.halfWidth);
+                    return this.GetCurrentIntervalHalfWidth() < (this.useRelativeWidth ? this.halfWidth * Math.Abs(this.SampleDistribution.Mean) : this.halfWidth);
                 }
                 else
                     return this.ObservationCount >= this.NumberOfRuns;
