@@ -879,12 +879,12 @@ namespace Pelrifen.Simulation {
 									// A state with no transitions (a deadlock) keeps its initial
 									// value instead of being overwritten with otherStateValue.
 									if(stateSpace.States[s].TransitionCount != 0) {
-										// The change is relative to the new value; for Distance an
-										// unreached state stays at positive infinity and infinity
-										// over infinity is NaN, which Math.Max with a NaN argument
-										// returns, so maxChange becomes NaN and the comparison
-										// below ends the loop.
-										maxChange = Math.Max(maxChange, Math.Abs((componentValues[s] - stateValue) / stateValue));
+										// The change is relative to the new value; an unchanged
+										// value (such as 0 or positive infinity for a state that
+										// cannot reach the target) adds no change.
+										if(componentValues[s] != stateValue) {
+											maxChange = Math.Max(maxChange, Math.Abs((componentValues[s] - stateValue) / stateValue));
+										}
 										componentValues[s] = stateValue;
 									}
 								}
