@@ -43,6 +43,30 @@ public class SimulationTests
 		Assert.Equal(holds, Convert.ToBoolean(decided.Value));
 	}
 
+	[Theory]
+	[InlineData(EvaluationMethod.CI, 0.2, "True")]
+	[InlineData(EvaluationMethod.Adaptive, 0.2, "True")]
+	[InlineData(EvaluationMethod.CI, 0.9, "undecided")]
+	public void SchedulerSamplingKeepsOnlyTheDecisionItsLowerBoundSupports(EvaluationMethod method, double bound, string decision)
+	{
+		// The sampled max. (0.75) only bounds the true max. from below: above 0.2 is sure, below 0.9 is not.
+		var errors = new Errors();
+		var model = ModelCheckingTests.Mdp.Replace("property Unsupported = Pmin([] (x == 2));\n", "property Decide = Pmax(<> (x == 2)) > " + bound.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";\n");
+		var results = Analysis.Run(Modes, model, errors, p => Configure(p, ap => { ap.EvaluationMethod = method; ap.UseSchedulerSampling = true; ap.SchedulerCount = 10; }));
+		Assert.Empty(errors.Real);
+		Assert.Equal(decision, Convert.ToString(FindResult(results, "Decide").Value));
+	}
+
+	[Fact]
+	public void FixedEffortCountsATargetAtTheInitialState()
+	{
+		var errors = new Errors();
+		var results = Analysis.Run(Modes, "int(0..2) s = 0;\nproperty Initial = Pmax(<> (s == 0));\ndo {\n:: when(s == 0) palt { :1: {= s = 1 =} :1: {= s = 2 =} }\n}\n", errors,
+			p => Configure(p, ap => { ap.RareEventSimulationMethod = RareEventSimulationMethod.FixedEffort; ap.Timeout = 30; }));
+		Assert.Empty(errors.Real);
+		Assert.Equal(1.0, Analysis.Value(results, "Initial"));
+	}
+
 	static Pelrifen.Modularity.AnalysisResult FindResult(Pelrifen.Modularity.AnalysisDataSet set, string property)
 		=> set.Property == property ? set.PropertyResult : set.DataSets.Select(d => FindResult(d, property)).FirstOrDefault(r => r != null);
 
