@@ -199,7 +199,7 @@ namespace Pelrifen.Simulation
         if (rr.InitialStateImportance != null)
           minValue = minValue == null ? rr.InitialStateImportance : Math.Min(minValue.Value, rr.InitialStateImportance.Value);
         if (rr.TargetSetImportance != null)
-          maxValue = maxValue == null ? rr.TargetSetImportance : Math.Min(maxValue.Value, rr.TargetSetImportance.Value);
+          maxValue = maxValue == null ? rr.TargetSetImportance : Math.Max(maxValue.Value, rr.TargetSetImportance.Value);
         // Keeps sampling until at least 1000 runs are counted in whole batches and both bounds are
         // known with the initial importance strictly below the target. With a batch size of 64 the
         // earliest stop is after 16 batches, that is 1024 runs.
