@@ -617,10 +617,10 @@ namespace Pelrifen.Simulation
 
             lock (lockObj)
             {
-                // Increments for a job other than the current one are ignored. A job set with
-                // initialAllowance 0 has no semaphore, so this must not be called for it.
-                if (currentJob!.Id == jobId)
-                    allowance!.Release();
+                // Increments for a job other than the current one, or with no current job or no
+                // semaphore (initialAllowance 0), are ignored.
+                if (currentJob?.Id == jobId)
+                    allowance?.Release();
             }
         }
 
