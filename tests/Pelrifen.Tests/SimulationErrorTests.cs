@@ -16,6 +16,8 @@ public class SimulationErrorTests
 	const string Rare = "option \"dtmc\";\nint(0..10) s = 0;\nproperty Rare = Pmax(<> (s == 6));\n\nprocess A() {\n  do {\n  :: when(s < 6) tau palt { :1: {= s = s + 1 =} :3: {= s = 10 =} }\n  }\n}\n\nA()\n";
 	const string TwoProcesses = "option \"dtmc\";\nint(0..10) x = 0;\nint(0..10) y = 0;\nproperty Rare = Pmax(<> (x == 6));\nproperty Mixed = Pmax(<> (x + y == 12 || x == 6));\n\nprocess A() {\n  do {\n  :: when(x < 6) tau palt { :1: {= x = x + 1 =} :3: {= x = 10 =} }\n  }\n}\n\nprocess B() {\n  do {\n  :: when(y < 6) tau palt { :1: {= y = y + 1 =} :3: {= y = 10 =} }\n  }\n}\n\npar {\n:: A()\n:: B()\n}\n";
 	const string Ma = "int(0..10) s = 0;\nint(0..1) d = 0;\nproperty Rare = Pmax(<> (s == 6));\n\nprocess A() {\n  do {\n  :: when(s < 6) rate(1) {= s = s + 1 =}\n  :: when(s < 6) rate(3) {= s = 10 =}\n  :: when(s == 2 && d == 0) tau {= d = 1 =}\n  }\n}\n\nA()\n";
+	// Nine choices of one component, the best reaching s == 2 with probability 9/10.
+	static readonly string Nine = "int(0..3) s = 0;\nint(0..1) t = 0;\nproperty Max = Pmax(<> (s == 2));\n\nprocess A() {\n  do {\n" + string.Concat(Enumerable.Range(1, 9).Select(i => "  :: when(s == 0) tau palt { :" + i + ": {= s = 2 =} :1: {= s = 3 =} }\n")) + "  }\n}\n\nprocess B() {\n  when(t == 0) tau {= t = 1 =}; stop\n}\n\npar { :: A() :: B() }\n";
 	const string Pta = "action a, b;\nint(0..2) x = 0;\nproperty Late = Pmax(<> (x == 2));\n\nprocess A() {\n  clock c;\n  invariant(c <= 5) alt {\n  :: when(c >= 2) a {= x = 1 =}\n  :: when(c >= 3) b {= x = 2 =}\n  }\n}\n\nA()\n";
 
 	/// <summary>
@@ -118,6 +120,20 @@ public class SimulationErrorTests
 			Assert.Empty(errors);
 			Assert.InRange(Estimate(results, "Max"), 0.73, 0.77);
 			Assert.InRange(Estimate(results, "Min"), 0.48, 0.52);
+		}
+		// Distributed schedulers learnt on two threads, for a component with nine choices.
+		var distributed = session.Analyse(Nine, ("LearningMethod", "QLearning"), ("LearningSpec", "scheduler=distributed,final-rate=0.001"), ("ThreadCount", 2));
+		Assert.Empty(distributed.Errors);
+		Assert.InRange(Estimate(distributed.Results, "Max"), 0.5, 0.92);
+		// A trace file written by each job of scheduler sampling.
+		var traceFile = Path.GetTempFileName();
+		try
+		{
+			Assert.Empty(session.Analyse(Mdp, ("TraceFile", traceFile), ("UseSchedulerSampling", true), ("SchedulerSamplingStrategy", "Sequential"), ("SchedulerCount", 3)).Errors);
+		}
+		finally
+		{
+			File.Delete(traceFile);
 		}
 		// Each rare-event method and each way of choosing levels: the interval holds the probability.
 		foreach (var (method, levels) in new[] { ("Restart", "ExpectedSuccess"), ("FixedEffort", "SequentialMonteCarlo"), ("WeightedFixedEffort", "StaticNumber"), ("Restart", "StaticWidth"), ("WeightedFixedEffort", "Manual") })
