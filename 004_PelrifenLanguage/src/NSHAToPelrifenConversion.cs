@@ -91,12 +91,12 @@ namespace Pelrifen.Language
                 for (int a = 0; a < network.AutomataComposition.Automata.Length; a++)
                 {
                     var automRef = network.AutomataComposition.Automata[a];
+                    if (automRef.InputEnabledLabels.Length > 0)
+                        throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automRef.Location);
                     // An automaton referenced several times is converted only once. Each reference
                     // still gets its own ProcessCall when the behaviour is built.
                     if (!childProcessLookup.ContainsKey(automRef.Automaton))
                     {
-                        if (automRef.InputEnabledLabels.Length > 0)
-                            throw new ErrorException(string.Empty, "Input-enabled labels on automata cannot be represented in Pelrifen.", automRef.Location);
                         ProcessSymbol proc = ConvertAutomaton(automRef.Automaton, mainProc, actionLookup);
                         childProcessLookup.Add(automRef.Automaton, proc);
                         childProcesses.Add(proc);
@@ -237,7 +237,7 @@ namespace Pelrifen.Language
             // Exactly one initial location is required. The automaton's process starts by calling
             // it.
             if (automaton.InitialLocations.Length != 1)
-                throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations[1].SourceLocation);
+                throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations.Length > 1 ? automaton.InitialLocations[1].SourceLocation : automaton.SourceLocation);
             mainProc.Behaviour = new ProcessCall(childProcessLookup[automaton.InitialLocations[0]], Array.Empty<Expression>(), automaton.SourceLocation);
 
             return mainProc;

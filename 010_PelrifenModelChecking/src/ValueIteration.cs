@@ -612,6 +612,7 @@ namespace Pelrifen.ModelChecking
                             // The old cached result is disposed before it is replaced, because it
                             // no longer matches this task.
                             cachedInfo?.Dispose(); // may contain a different cached result
+                            previousBoundedIterationInfo = null;
 
                             // perform diagnostics
                             if (task.CollectDiagnostics)
@@ -644,9 +645,9 @@ namespace Pelrifen.ModelChecking
                             if (rewardBound.BoundValue == 0) finalValue = cdf[0].Item2;
                         }
 
-                        // copy to old values array, create fresh values array
+                        // copy to old values array and to the values array
                         transformedSS.CloneData<double>(valsKey, "OldValues");
-                        transformedSS.AllocateData<double>("Values", transformedSS.StateCount, true);
+                        transformedSS.CloneData<double>(valsKey, "Values");
 
                         // check cancellation token again
                         cancellationToken = operationState.CancellationToken;
@@ -714,6 +715,13 @@ namespace Pelrifen.ModelChecking
                     catch (OperationCanceledException)
                     {
                         cancelled = true;
+                        previousBoundedIterationInfo = new BoundedValueIterationInfo()
+                        {
+                            AvoidStatesKey = task.AvoidStatesKey,
+                            TargetStatesKey = task.TargetStatesKey,
+                            RewardIndex = rewardBound.RewardIndex,
+                            Transformed = r
+                        };
                         throw;
                     }
                     finally
@@ -725,7 +733,7 @@ namespace Pelrifen.ModelChecking
                         transformOperationState[1].MarkCompleted();
                     }
 
-                    // The elimination result is cached only after a completed run, so that a later
+                    // The elimination result is cached after a completed or cancelled run, so that a later
                     // call with the same keys can skip Convert.
                     previousBoundedIterationInfo = new BoundedValueIterationInfo()
                     {

@@ -199,7 +199,7 @@ namespace Pelrifen.Simulation
         if (rr.InitialStateImportance != null)
           minValue = minValue == null ? rr.InitialStateImportance : Math.Min(minValue.Value, rr.InitialStateImportance.Value);
         if (rr.TargetSetImportance != null)
-          maxValue = maxValue == null ? rr.TargetSetImportance : Math.Min(maxValue.Value, rr.TargetSetImportance.Value);
+          maxValue = maxValue == null ? rr.TargetSetImportance : Math.Max(maxValue.Value, rr.TargetSetImportance.Value);
         // Keeps sampling until at least 1000 runs are counted in whole batches and both bounds are
         // known with the initial importance strictly below the target. With a batch size of 64 the
         // earliest stop is after 16 batches, that is 1024 runs.
@@ -755,6 +755,7 @@ namespace Pelrifen.Simulation
       
       int bestId = -1;
       double bestResult = double.NaN;
+      PropertyEvaluator bestEvaluator = null;
       
       object statusLock = new object();
 
@@ -919,7 +920,10 @@ namespace Pelrifen.Simulation
             if (schedulerId.Value == currentBestId)
               currentBestResult = currentValue;
             else
+            {
               bestResult = currentValue;
+              bestEvaluator = e;
+            }
             inFlightProgressDict.Remove(schedulerId.Value);
             doneRunCount += inFlightStatusDict[schedulerId.Value]();
             inFlightStatusDict.Remove(schedulerId.Value);
@@ -931,9 +935,9 @@ namespace Pelrifen.Simulation
               {
                 currentBestResult = bestResult;
                 currentBestId = bestId;
-                currentBestMetaPropertyResult = e.GetPropertyResult();
-                currentBestMetaResults = e.GetResults();
-                currentBestMetaData = e.GetData();
+                currentBestMetaPropertyResult = bestEvaluator.GetPropertyResult();
+                currentBestMetaResults = bestEvaluator.GetResults();
+                currentBestMetaData = bestEvaluator.GetData();
               }
             }
           }

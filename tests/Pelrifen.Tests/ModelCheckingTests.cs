@@ -85,6 +85,37 @@ A()
 	}
 
 	[Fact]
+	public void UrgentActionsStopTimeAtTheirDeadlines()
+	{
+		var errors = new Errors();
+		var results = Analysis.Run(Mcsta, @"action a, b;
+int(0..2) s = 0;
+clock x;
+property First = Pmax(<> (s == 1));
+property Second = Pmax(<> (s == 2));
+
+alt {
+:: urgent(x >= 3) when(x >= 1) a {= s = 1 =}
+:: urgent(x >= 5) when(x >= 4) b {= s = 2 =}
+}
+", errors);
+		Assert.Empty(errors.Real);
+		// Time stops at x == 3, where a is urgent, so b is never enabled.
+		Assert.Equal(1.0, Analysis.Value(results, "First"), 5);
+		Assert.Equal(0.0, Analysis.Value(results, "Second"), 5);
+	}
+
+	[Fact]
+	public void DatatypeVariableIsChecked()
+	{
+		var errors = new Errors();
+		// The compiled state compares its datatype field when states are stored.
+		var results = Analysis.Run(Mcsta, "datatype pt = { int(0..3) a };\npt p = pt { a: 0 };\nint(0..1) x = 0;\nproperty P = Pmax(<> (x == 1));\n\nprocess A() {\n  tau {= p = pt { a: 1 }, x = 1 =}\n}\n\nA()\n", errors);
+		Assert.Empty(errors.Real);
+		Assert.Equal(1.0, Analysis.Value(results, "P"), 5);
+	}
+
+	[Fact]
 	public void LongRunAverageAndTimeBound()
 	{
 		var errors = new Errors();

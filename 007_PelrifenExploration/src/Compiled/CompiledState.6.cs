@@ -194,7 +194,7 @@ namespace Pelrifen.Exploration.Compiled
 
             if (expression is OptionAccess optionAccess)
             {
-                Type optionType = GenerateLoad(optionAccess.Variable, lstate, rstate, generateCode, unshareWrappedObjects, loadAddress);
+                Type optionType = GenerateLoad(optionAccess.Variable, lstate, rstate, generateCode, unshareWrappedObjects, loadAddress | unshareWrappedObjects);
                 // An option whose type is EmptyOption is known empty when compiling, so this is
                 // reported as a model error.
                 if (typeof(EmptyOption).Equals(optionType))
@@ -315,7 +315,8 @@ namespace Pelrifen.Exploration.Compiled
                 // therefore jumps to endLabel, whose Pop removes it. An empty first level jumps
                 // past the Pop because nothing extra was pushed.
                 ilgen.Emit(OpCodes.Brfalse, isNested ? endLabel : noValueLabel);
-                loadObjectAddress(ilgen);
+                if (!isNested)
+                    loadObjectAddress(ilgen);
                 ilgen.Emit(OpCodes.Ldflda, wrappedType.GetField("Value"));
                 wrappedType = wrappedType.GetGenericArguments()[0];
                 if (!isNested)

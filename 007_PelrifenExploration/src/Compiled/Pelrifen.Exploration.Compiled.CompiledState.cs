@@ -111,6 +111,8 @@ public sealed partial class CompiledState
             ilgen.Emit(OpCodes.Dup); // result result
             ilgen.Emit(OpCodes.Brfalse_S, endLabel); // result
             ilgen.Emit(OpCodes.Ret); // result
+            ilgen.MarkLabel(endLabel); // 0
+            ilgen.Emit(OpCodes.Pop); // <empty>
         }
         else
         {
@@ -120,8 +122,8 @@ public sealed partial class CompiledState
             ilgen.Emit(OpCodes.Brtrue_S, endLabel); // <empty>
             ilgen.Emit(OpCodes.Ldc_I4_0); // 0
             ilgen.Emit(OpCodes.Ret); // <empty>
+            ilgen.MarkLabel(endLabel);
         }
-        ilgen.MarkLabel(endLabel);
     }
 
     private void CreateRegionCompareToEquals(ILGenerator ilgen, bool createCompareTo, Action<ILGenerator> loadField1, Action<ILGenerator> loadField2)
@@ -543,10 +545,10 @@ public sealed partial class CompiledState
                 // Value is likewise read through the struct's address.
                 loadField(a, true);
                 a.AllTexts?.Write(".Value");
-                a.NormalImpl.Emit(OpCodes.Ldfld, valueField);
-                a.ProjectionImpl?.Emit(OpCodes.Ldfld, valueField);
-                a.AlternativeImpl.Emit(OpCodes.Ldfld, valueField);
-                a.AlternativeProjectionImpl?.Emit(OpCodes.Ldfld, valueField);
+                a.NormalImpl.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.ProjectionImpl?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.AlternativeImpl.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
+                a.AlternativeProjectionImpl?.Emit(loadAddress ? OpCodes.Ldflda : OpCodes.Ldfld, valueField);
             }
         );
 

@@ -555,11 +555,11 @@
                                  }
                                  
                                  // For differences, the flag pushed here is 1 for strict operators
-                                 // and 0 for non-strict ones. "<" and "≤" call AddLowerDiagonal,
-                                 // while ">" and "≥" call AddUpperDiagonal.
+                                 // and 0 for non-strict ones. "<" and "≤" call AddUpperDiagonal,
+                                 // while ">" and "≥" call AddLowerDiagonal.
                                  ilgen.Emit(acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.GreaterThan ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
                                  
-                                 string funcName = acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Lower" : "Upper";
+                                 string funcName = acc.Operator == ComparisonOperator.LessThan || acc.Operator == ComparisonOperator.LessThanOrEqual ? "Upper" : "Lower";
                                  ilgen.Emit(OpCodes.Call, userState.TimeConstraintType.GetMethod("Add" + funcName + "Diagonal"));
                              }
                          }
@@ -609,6 +609,7 @@
                          ilgen.Emit(getConvOpCode == null ? OpCodes.Conv_I4 : getConvOpCode(false));
                          ilgen.Emit(OpCodes.Conv_R8);
                          ilgen.Emit(OpCodes.Sub);
+                         ilgen.Emit(OpCodes.Call, typeof(Math).GetMethod("Abs", new Type[] { typeof(double) }));
                          
                          ilgen.Emit(OpCodes.Ldc_R8, 1e-16);
                          ilgen.Emit(OpCodes.Ble_S, normalComputation);
