@@ -174,8 +174,8 @@ namespace Pelrifen.Expressions
         }
 
         /// <summary>
-        /// The accumulation flags are not mixed into the hash, and Equals below does not compare
-        /// them either.
+        /// The accumulation flags are not mixed into the hash, though Equals below does compare
+        /// them.
         /// </summary>
         protected virtual int GetHashCode(int result)
         {
@@ -187,6 +187,7 @@ namespace Pelrifen.Expressions
         {
             return
                 other != null &&
+                accumulation == other.accumulation &&
                 expression.Equals(other.expression);
         }
 
