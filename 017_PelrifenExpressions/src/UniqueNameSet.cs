@@ -189,6 +189,10 @@ namespace Pelrifen.Expressions
             if (orig.MappedTo != null)
                 throw new InvalidOperationException();
             orig.MappedTo = actualCategory;
+            while (actual.MappedTo != null)
+            {
+                actual = this.categories[actual.MappedTo];
+            }
             // Names and entries move into the target, so objects named before the mapping keep
             // their names. Duplicate entries between the two categories are handled by
             // Utilities.AddAll.
