@@ -9,8 +9,8 @@ namespace Pelrifen.Expressions
     public static class ValueBoundsExtensions
     {
         /// <summary>
-        /// Created on first use and then shared; each instance serializes its own transformations
-        /// through a lock, but the lazy creation itself is not locked.
+        /// Created on first use and then shared; both instances serialize their transformations
+        /// through one shared lock, but the lazy creation itself is not locked.
         /// </summary>
         private static ValueBounds maxTransformer;
         private static ValueBounds minTransformer;
@@ -136,7 +136,7 @@ namespace Pelrifen.Expressions
         private sealed class ValueBounds : ExpressionTransformer
         {
             private readonly bool getMaximum;
-            private readonly object lockObj = new object();
+            private static readonly object lockObj = new object();
 
             public ValueBounds(bool getMaximum)
             {
@@ -144,8 +144,8 @@ namespace Pelrifen.Expressions
             }
 
             /// <summary>
-            /// The lock is reentrant, so nested calls on the same instance from one thread do not
-            /// deadlock.
+            /// The lock is shared by both instances and reentrant, so nested calls on either
+            /// instance from one thread do not deadlock.
             /// </summary>
             public Expression GetValueBound(Expression exp)
             {
