@@ -86,14 +86,14 @@ public static class ValueBoundsExtensions {
 
     private sealed class ValueBounds : ExpressionTransformer {
         private readonly bool getMaximum;
-        private readonly object lockObj = new object();
+        private static readonly object lockObj = new object();
 
         public ValueBounds(bool getMaximum) {
             this.getMaximum = getMaximum;
         }
 
         /// <summary>
-        /// Calls on the same transformer are serialized. C# lock is reentrant, so recursive calls
+        /// Calls on both transformers are serialized by one shared lock. C# lock is reentrant, so recursive calls
         /// on the same thread do not block.
         /// </summary>
         public Expression GetValueBound(Expression exp) {
