@@ -27,9 +27,9 @@ namespace Pelrifen.Modularity {
       // new label instead.
       if (arr.Length == 1 && string.IsNullOrEmpty((arr[0].Label ?? arr[0].Property)))
         return new AnalysisDataSet(label: label, results: arr[0].Results, dataSets: arr[0].DataSets);
-      // This passes the original sequence, not the array, so a lazy sequence is enumerated a
-      // second time here.
-      return new AnalysisDataSet(label: label ?? string.Empty, dataSets: analysisResults);
+      // This passes the array, not the original sequence, so a lazy sequence is enumerated only
+      // once.
+      return new AnalysisDataSet(label: label ?? string.Empty, dataSets: arr);
     }
   }
 
