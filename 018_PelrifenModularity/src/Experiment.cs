@@ -209,10 +209,10 @@ namespace Pelrifen.Modularity
 
 			for (int i = 0; i < models.Length; ++i)
 			{
-				// Values here are parsed with the invariant culture whatever provider is given.
+				// Values here are parsed with the given provider, or the current culture if none.
 				// Errors are attributed to the model's original document and to the analysis
 				// engine.
-				experiments[i] = CreateExperiments(analysisEngine.GetExperimentParameters(analysisParameters, models[i]), parsedExperiments[i], remove, CultureInfo.InvariantCulture, errors.GetLocationErrorHandler(new DocumentLocation(models[i]!.OriginalDocument), analysisEngine.Id), ignoreExtras, collapseIfAllEmpty);
+				experiments[i] = CreateExperiments(analysisEngine.GetExperimentParameters(analysisParameters, models[i]), parsedExperiments[i], remove, provider ?? CultureInfo.CurrentCulture, errors.GetLocationErrorHandler(new DocumentLocation(models[i]!.OriginalDocument), analysisEngine.Id), ignoreExtras, collapseIfAllEmpty);
 
 				// A failure for any model makes the whole result null; the reason has already gone
 				// to the error handler.
