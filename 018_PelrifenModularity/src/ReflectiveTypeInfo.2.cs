@@ -65,11 +65,11 @@ namespace Pelrifen.Modularity
                             PropertyInfo propertyInfo = objectType.GetProperty(memberNames[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                             // A name that matches neither a field nor a readable property leaves
                             // its slot null. Formatting that member then throws.
-                            if ((propertyInfo != null) && (propertyInfo.GetGetMethod() != null))
+                            if ((propertyInfo != null) && (propertyInfo.GetGetMethod(true) != null))
                             {
                                 memberAccessors[i] = obj =>
                                     {
-                                        return propertyInfo.GetGetMethod().Invoke(obj, null);
+                                        return propertyInfo.GetGetMethod(true).Invoke(obj, null);
                                     };
                             }
                         }
