@@ -73,8 +73,8 @@ namespace Pelrifen.Modularity
                 sb.Append(' ');
                 sb.Append(this.memberNames[i]);
                 sb.Append(": ");
-                // A null type info prints "???" and the member is not read.
-                sb.Append(this.memberTypeInfos[i] is null ? "???" : this.memberTypeInfos[i].FormatValue(accessors[i](value), provider));
+                // A null type info or a missing accessor prints "???" and the member is not read.
+                sb.Append(this.memberTypeInfos[i] is null || accessors[i] is null ? "???" : this.memberTypeInfos[i].FormatValue(accessors[i](value), provider));
                 sb.Append(',');
             }
             // The final comma becomes a space: two members give "{ a: 1, b: 2 }", and no members
