@@ -48,7 +48,7 @@ namespace Pelrifen.Modularity
         {
             // The type tag is read before the value string, mirroring the order in Serialize.
             type = TypeInfo.Deserialize(reader);
-            if (!type.TryParseValue(reader.ReadString(), out value))
+            if (!type.TryParseValue(reader.ReadString(), CultureInfo.InvariantCulture, out value))
                 throw new InvalidOperationException();
         }
 
