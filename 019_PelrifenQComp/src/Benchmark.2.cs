@@ -401,7 +401,7 @@ namespace Pelrifen.QComp
       }
       // The exact invariant-culture format rejects dates such as "2019-1-5"; AssumeUniversal
       // treats the date as UTC.
-      if (!DateTime.TryParseExact(deserializer.GetNonEmptyString("date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var date))
+      if (!DateTime.TryParseExact(deserializer.GetNonEmptyString("date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var date))
       {
         throw new SerializationException("The date of a benchmark must be of the form YYYY-MM-DD.", deserializer.GetValueLocation("date"));
       }
