@@ -94,7 +94,7 @@ namespace Pelrifen.QComp
 				"pta" => BenchmarkType.Pta,
 				_ => throw new SerializationException($"Invalid benchmark type \"{typeName}\".", deserializer.GetValueLocation("type")),
 			};
-			OriginalFormalism = deserializer.GetNonEmptyString("original");
+			OriginalFormalism = deserializer.HasValue("original") ? deserializer.GetNonEmptyString("original") : null;
 			Version = deserializer.GetInt32("version");
 			// Zero and negative versions are rejected, so a loaded benchmark always has a version
 			// of at least 1.
@@ -102,7 +102,7 @@ namespace Pelrifen.QComp
 				throw new SerializationException("The version of a benchmark must be a positive number.", deserializer.GetValueLocation("version"));
 			// Only the exact yyyy-MM-dd form is accepted. A one-digit month or day, or a trailing
 			// time, fails.
-			if (!DateTime.TryParseExact(deserializer.GetNonEmptyString("date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var date))
+			if (!DateTime.TryParseExact(deserializer.GetNonEmptyString("date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var date))
 				throw new SerializationException("The date of a benchmark must be of the form YYYY-MM-DD.", deserializer.GetValueLocation("date"));
 			Date = date;
 			Properties = deserializer.GetNonNullValue<Property[]>("properties");
@@ -137,7 +137,8 @@ namespace Pelrifen.QComp
 				_ => throw new InvalidOperationException(),
 			};
 			serializer.AddValue("type", typeName);
-			serializer.AddValue("original", OriginalFormalism);
+			if (OriginalFormalism != null)
+				serializer.AddValue("original", OriginalFormalism);
 			serializer.AddValue("version", Version);
 			serializer.AddValue("date", Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 			serializer.AddValue("properties", Properties);
@@ -304,6 +305,8 @@ namespace Pelrifen.QComp
 				serializer.AddValue("file", FileName);
 				if (FileParameterValues.Length != 0)
 					serializer.AddValue("file-parameter-values", FileParameterValues);
+				if (OpenParameterConfigurations.Length != 0)
+					serializer.AddValue("open-parameter-values", OpenParameterConfigurations);
 			}
 
 			public Type SerializationType => null;
