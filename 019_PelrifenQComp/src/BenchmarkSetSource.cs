@@ -98,7 +98,7 @@ namespace Pelrifen.QComp
 			// "benchmarks/" plus "index.json" joins correctly.
 			var request = new HttpRequestMessage(HttpMethod.Get, Source + path);
 			// Send reads the whole response body into memory by default before returning.
-			return client.Send(request).Content.ReadAsStream();
+			return client.Send(request).EnsureSuccessStatusCode().Content.ReadAsStream();
 		}
 	}
 
