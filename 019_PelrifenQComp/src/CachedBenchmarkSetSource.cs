@@ -98,6 +98,7 @@ namespace Pelrifen.QComp
 						return source.OpenFile(path);
 					}
 				}
+				stream.Dispose();
 				try
 				{
 					// Overwriting replaces an expired entry.
