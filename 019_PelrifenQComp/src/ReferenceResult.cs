@@ -47,9 +47,8 @@ namespace Pelrifen.QComp
 					$"Property \"{propertyName}\" referenced in result for benchmark \"{benchmark.ShortName}\" does not exist.",
 					location.PushOnPath("property"));
 
-			// The note is read as a required non-null string, although the property is declared
-			// nullable.
-			Note = deserializer.GetNonNullString("note");
+			// The note is optional and stays null when it is missing.
+			Note = deserializer.HasValue("note") ? deserializer.GetString("note") : null;
 			Result = deserializer.GetNonNullValue<ReferenceValue>("value");
 		}
 
