@@ -215,13 +215,13 @@ namespace Pelrifen {
                 throw new ArgumentOutOfRangeException(nameof(value2));
             }
             DoubleLowerBound newLowerBound;
-            if(DoubleValue.IsNegativeInfinity(value1.LowerBound.Value) || DoubleValue.IsNegativeInfinity(value2.LowerBound.Value) || DoubleValue.IsPositiveInfinity(value2.UpperBound.Value)) {
+            if(DoubleValue.IsNegativeInfinity(value1.LowerBound.Value) || DoubleValue.IsPositiveInfinity(value2.UpperBound.Value)) {
                 newLowerBound = new DoubleLowerBound(Double.NegativeInfinity, false);
             } else {
                 newLowerBound = new DoubleLowerBound(value1.LowerBound.Value - value2.UpperBound.Value, (value1.LowerBound.IsInclusive && value2.UpperBound.IsInclusive));
             }
             DoubleUpperBound newUpperBound;
-            if(DoubleValue.IsPositiveInfinity(value1.UpperBound.Value)) {
+            if(DoubleValue.IsPositiveInfinity(value1.UpperBound.Value) || DoubleValue.IsNegativeInfinity(value2.LowerBound.Value)) {
                 newUpperBound = new DoubleUpperBound(Double.PositiveInfinity, false);
             } else {
                 newUpperBound = new DoubleUpperBound(value1.UpperBound.Value - value2.LowerBound.Value, (value1.UpperBound.IsInclusive && value2.LowerBound.IsInclusive));
@@ -257,7 +257,9 @@ namespace Pelrifen {
         }
 
         public static DoubleInterval operator -(DoubleInterval value) {
-            return new DoubleInterval(-1.0) * value;
+            return new DoubleInterval(
+                new DoubleLowerBound(-value.UpperBound.Value, value.UpperBound.IsInclusive),
+                new DoubleUpperBound(-value.LowerBound.Value, value.LowerBound.IsInclusive));
         }
 
         /// <summary>
