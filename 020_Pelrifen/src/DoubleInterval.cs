@@ -281,6 +281,9 @@ namespace Pelrifen
 		{
 			if (DoubleValue.IsInfinity(factor)) throw new ArgumentOutOfRangeException("factor");
 
+			// Scaling a non-empty interval by zero collapses it to the singleton [0,0].
+			if (factor == 0 && !value.IsEmpty) return new DoubleInterval(0);
+
 			// A negative factor swaps the ends along with their flags: [1,3) scaled by -0.5 is
 			// (-1.5,-0.5].
 			if (factor < 0)
