@@ -248,7 +248,6 @@ namespace Pelrifen
 			// The low end is low1 - high2 and the high end is high1 - low2: [5,8] - [1,2) gives
 			// (3,7].
 			if ((Int32Value.IsNegativeInfinity(value1.LowerBound.Value)) ||
-				Int32Value.IsNegativeInfinity(value2.LowerBound.Value) ||
 				Int32Value.IsPositiveInfinity(value2.UpperBound.Value))
 			{
 				lowerBound = new Int32LowerBound(int.MinValue, false);
@@ -262,7 +261,8 @@ namespace Pelrifen
 
 			Int32UpperBound upperBound;
 
-			if (Int32Value.IsPositiveInfinity(value1.UpperBound.Value))
+			if (Int32Value.IsPositiveInfinity(value1.UpperBound.Value) ||
+				Int32Value.IsNegativeInfinity(value2.LowerBound.Value))
 			{
 				upperBound = new Int32UpperBound(int.MaxValue, false);
 			}
@@ -285,13 +285,20 @@ namespace Pelrifen
 			if (factor < 0)
 			{
 				return new Int32Interval(
-					new Int32LowerBound(value.UpperBound.Value * factor, value.UpperBound.IsInclusive),
-					new Int32UpperBound(value.LowerBound.Value * factor, value.LowerBound.IsInclusive));
+					new Int32LowerBound(ScaleValue(value.UpperBound.Value, factor), value.UpperBound.IsInclusive),
+					new Int32UpperBound(ScaleValue(value.LowerBound.Value, factor), value.LowerBound.IsInclusive));
 			}
 
 			return new Int32Interval(
-				new Int32LowerBound(value.LowerBound.Value * factor, value.LowerBound.IsInclusive),
-				new Int32UpperBound(value.UpperBound.Value * factor, value.UpperBound.IsInclusive));
+				new Int32LowerBound(ScaleValue(value.LowerBound.Value, factor), value.LowerBound.IsInclusive),
+				new Int32UpperBound(ScaleValue(value.UpperBound.Value, factor), value.UpperBound.IsInclusive));
+		}
+
+		private static int ScaleValue(int v, int factor)
+		{
+			if (factor != 0 && Int32Value.IsInfinity(v))
+				return (Int32Value.IsPositiveInfinity(v) == (factor > 0)) ? int.MaxValue : int.MinValue;
+			return v * factor;
 		}
 
 		/// <summary>
