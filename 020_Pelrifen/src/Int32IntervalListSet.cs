@@ -68,6 +68,7 @@ namespace Pelrifen {
 
         public void IntersectWith(Int32Interval interval) {
             if(interval.IsEmpty) {
+                intervals.Clear();
                 return;
             }
             IntersectWith(new[] { interval });
@@ -269,6 +270,7 @@ namespace Pelrifen {
 
 		public void IntersectWith(DoubleInterval interval) {
 			if(interval.IsEmpty) {
+				intervals.Clear();
 				return;
 			}
 			this.IntersectWith(new[] { interval });
