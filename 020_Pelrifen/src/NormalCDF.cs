@@ -6,12 +6,12 @@ namespace Pelrifen {
 	/// Calculation of the error function and related functions.
 	/// </summary>
 	public static class NormalCDF {
-		private static readonly double PI_SQRT = Math.Sqrt(Math.PI);
+		private static readonly double PI_SQRT = 1 / Math.Sqrt(Math.PI);
 		private static readonly double THRESHOLD = 0.46875;
 
 		#region Constants used by erf, erfc and erfcx calculations
 
-		private static readonly double X_MIN = double.MinValue;
+		private static readonly double X_MIN = double.Epsilon;
 		private static readonly double X_INF = double.MaxValue;
 		private static readonly double X_NEG = -9.38241396824444;
 
