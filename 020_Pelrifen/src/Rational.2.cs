@@ -81,12 +81,15 @@ namespace Pelrifen {
 
 			doubleValue = double.NaN;
 
-			// Only shared factors of ten are removed: 1.50m has mantissa 150 and scale 2, so
-			// 150/100 becomes 15/10.
+			// Shared factors of ten are removed first: 1.50m has mantissa 150 and scale 2, so
+			// 150/100 becomes 15/10, which the GCD then reduces to 3/2.
 			while (numerator % 10 == 0 && denominator % 10 == 0) {
 				numerator /= 10;
 				denominator /= 10;
 			}
+			var gcd = GCD(numerator, denominator);
+			numerator /= gcd;
+			denominator /= gcd;
 		}
 
 		public Rational(double approximateValue) {
@@ -339,7 +342,10 @@ namespace Pelrifen {
 		}
 
 		public static explicit operator decimal(Rational r) {
-			// An imprecise value has denominator 0, so this throws DivideByZeroException.
+			// An imprecise value has denominator 0, so its stored double is converted instead.
+			if (!r.IsPrecise) {
+				return (decimal)r.doubleValue;
+			}
 			return (decimal)r.numerator / (decimal)r.denominator;
 		}
 
@@ -525,8 +531,7 @@ namespace Pelrifen {
 			int result = 1;
 
 			if (IsPrecise) {
-				result = prime * result + numerator.GetHashCode();
-				result = prime * result + denominator.GetHashCode();
+				result = prime * result + Value.GetHashCode();
 			} else {
 				result = prime * result + doubleValue.GetHashCode();
 			}
@@ -585,9 +590,6 @@ namespace Pelrifen {
 			if(value.IsPrecise) {
 				// A zero base with a negative exponent throws DivideByZeroException in the 1 /
 				// result step. The loop runs |exponent| times.
-				if (exponent < 0 && value < 0) {
-					throw new ArgumentException();
-				}
 				Rational result = 1;
 				for (long i = 0; i < (exponent < 0 ? -exponent : exponent); i++) {
 					result *= value;
