@@ -70,7 +70,7 @@ namespace Pelrifen {
 			denominator = 1;
 			// bits[3] holds the sign in its top bit and the power-of-ten scale in bits 16 to 23.
 			// Example: 1.50m has mantissa 150 and scale 2, so 150/100, then 15/10 after the loop.
-			// Only common factors of ten are removed, and zero ends as 0/1.
+			// Any remaining common factor is then removed (15/10 becomes 3/2), and zero ends as 0/1.
 			for (int i = (bits[3] >> 16) & 0xFF; i > 0; --i)
 				denominator = checked(denominator * 10);
 
@@ -79,6 +79,10 @@ namespace Pelrifen {
 				numerator /= 10;
 				denominator /= 10;
 			}
+
+			long gcd = GCD(numerator, denominator);
+			numerator /= gcd;
+			denominator /= gcd;
 		}
 
 		public Rational(double approximateValue) {
@@ -270,7 +274,7 @@ namespace Pelrifen {
 			if (b.IsPrecise) {
 				// The reciprocal of a reduced fraction is itself reduced, so the fields are
 				// swapped without a GCD pass.
-				if (a == 1) {
+				if (a == 1 && b.Numerator > 0) {
 					return new Rational(b.Denominator, b.Numerator, true);
 				}
 
@@ -340,8 +344,9 @@ namespace Pelrifen {
 				}
 
 				if (num1.Numerator < 0 && num2.Numerator < 0) {
-					num1 = new Rational(checked(0 - num1.Numerator), num1.Denominator, true);
-					num2 = new Rational(checked(0 - num2.Numerator), num2.Denominator, true);
+					var negated1 = num1;
+					num1 = new Rational(checked(0 - num2.Numerator), num2.Denominator, true);
+					num2 = new Rational(checked(0 - negated1.Numerator), negated1.Denominator, true);
 				} else if (num1.Numerator < 0 && num2.Numerator >= 0) {
 					return -1;
 				} else if (num1.Numerator >= 0 && num2.Numerator < 0) {
@@ -431,6 +436,10 @@ namespace Pelrifen {
 		}
 
 		public static explicit operator decimal(Rational r) {
+			if (!r.IsPrecise) {
+				return (decimal)r.DoubleValue;
+			}
+
 			return (decimal)r.numerator / (decimal)r.denominator;
 		}
 		
@@ -536,7 +545,7 @@ namespace Pelrifen {
 			int digits = length.ToString().Length - 1;
 			bool negative = (numerator < 0 && denominator > 0) || (numerator > 0 && denominator < 0);
 			
-			string number = M.Abs(numerator * (length / denominator)).ToString(format).PadLeft(digits + 1, '0');
+			string number = M.Abs((decimal)numerator * (length / denominator)).ToString(format).PadLeft(digits + 1, '0');
 			number = ((negative ? format.NegativeSign : "") + number.Insert(number.Length - digits, format.NumberDecimalSeparator)).TrimEnd('0');
 			
 			// Keeps at least one digit after the separator, as in "5.0".
@@ -575,6 +584,12 @@ namespace Pelrifen {
 			NumberFormatInfo format = (NumberFormatInfo)provider.GetFormat(typeof(NumberFormatInfo));
 			
 			str = str.Trim();
+
+			int slash = str.IndexOf('/');
+
+			if (slash != -1) {
+				return new Rational(long.Parse(str.Substring(0, slash), NumberStyles.AllowLeadingSign, provider), long.Parse(str.Substring(slash + 1), NumberStyles.AllowLeadingSign, provider));
+			}
 
 			long denominatorSign = 1;
 			long denominator = 1;
@@ -640,7 +655,8 @@ namespace Pelrifen {
 		}
 
 		public override int GetHashCode() {
-			return unchecked((int)((602277029L + numerator) * 31 + denominator));
+			double value = Value;
+			return value == 0 ? 0 : value.GetHashCode();
 		}
 
 		#endregion
