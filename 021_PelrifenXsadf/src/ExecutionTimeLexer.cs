@@ -103,9 +103,9 @@ namespace Pelrifen.Xsadf
                                };
 
                 case 'n':
-                    // Substring throws if fewer than six characters remain, so a trailing "n"
-                    // fails with an exception, not an error token.
-                    if (input.Substring(cursor, 6) == "nondet")
+                    // The keyword is only compared when six characters remain, so a trailing "n"
+                    // goes on to the distribution lookup.
+                    if (input.Length >= cursor + 6 && input.Substring(cursor, 6) == "nondet")
                     {
                         cursor += 6;
                         return new ExecutionTimeToken()
@@ -117,7 +117,7 @@ namespace Pelrifen.Xsadf
                     // distribution name can start with n, d or s.
                     break;
                 case 'd':
-                    if (input.Substring(cursor, 3) == "det")
+                    if (input.Length >= cursor + 3 && input.Substring(cursor, 3) == "det")
                     {
                         cursor += 3;
 
@@ -128,7 +128,7 @@ namespace Pelrifen.Xsadf
                     }
                     break;
                 case 's':
-                    if (input.Substring(cursor, 6) == "sample")
+                    if (input.Length >= cursor + 6 && input.Substring(cursor, 6) == "sample")
                     {
                         cursor += 6;
                         return new ExecutionTimeToken()
