@@ -121,6 +121,12 @@ namespace Pelrifen.Xsadf
 
                 return null;
             }
+            catch (XmlException ex)
+            {
+                reportError.Invoke(string.Empty, ex.Message, Severity.Error, new XmlTextLocation(documentPart, ex.LineNumber));
+
+                return null;
+            }
         }
 
         void GenerateStructure(XElement structure, XsadfModel graph)
@@ -513,6 +519,8 @@ namespace Pelrifen.Xsadf
         void GenerateChannelProperties(XElement channel, XsadfModel graph)
         {
             Channel c = graph.GetChannel(channel.Attribute(CHANNEL).Value);
+            if (c == null)
+                throw new ErrorException(string.Empty, "No channel " + channel.Attribute(CHANNEL).Value + " was defined.", GenerateLocation(channel, CHANNEL));
 
             DataChannel dc = c as DataChannel;
             // Initial tokens are only applied to data channels. The attribute is ignored on a
