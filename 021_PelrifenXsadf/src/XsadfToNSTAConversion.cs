@@ -193,10 +193,11 @@ namespace Pelrifen.Xsadf
                 // process's automata after concatenation. Example: with 3 automata in the network
                 // and 2 new ones, the vector is 5 long and the old labels move to indices 3 and 4,
                 // leaving the leading slots empty.
+                var offset = network == null ? 0 : network.Automata.Length;
                 var offsetSyncVectors = Array.ConvertAll(automatonComposition.Synchronisations, sync =>
                 {
-                    var newLabels = new EdgeLabel[network.Automata.Length + automatonComposition.Automata.Length];
-                    Array.Copy(sync.Labels, 0, newLabels, network.Automata.Length, sync.Labels.Length);
+                    var newLabels = new EdgeLabel[offset + automatonComposition.Automata.Length];
+                    Array.Copy(sync.Labels, 0, newLabels, offset, sync.Labels.Length);
                     return new SyncVector(newLabels, sync.Result, sync.SourceLocation, sync.Comment);
                 });
 
