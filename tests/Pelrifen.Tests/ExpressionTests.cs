@@ -91,6 +91,13 @@ public class ExpressionTests
 	}
 
 	[Fact]
+	public void LongRunAveragesDifferByAccumulation()
+	{
+		var x = Parse("x", new());
+		Assert.NotEqual<Expression>(new MaximumSteadyStateValue(x, RewardAccumulations.Steps), new MaximumSteadyStateValue(x, RewardAccumulations.Time));
+	}
+
+	[Fact]
 	public void IllTypedExpressionIsReportedAtItsLocation()
 	{
 		var errors = new List<(string Message, ILocation Location)>();
