@@ -98,6 +98,15 @@ public class ExpressionTests
 	}
 
 	[Fact]
+	public void MaximumAndMinimumBoundsAtOnceDoNotDeadlock()
+	{
+		var exp = Parse("x - (x - (x - (x - x)))", new());
+		var max = Task.Run(() => { for (int i = 0; i < 20000; ++i) exp.GetMaximumValueExpression(); });
+		var min = Task.Run(() => { for (int i = 0; i < 20000; ++i) exp.GetMinimumValueExpression(); });
+		Assert.True(Task.WaitAll(new[] { max, min }, TimeSpan.FromSeconds(10)));
+	}
+
+	[Fact]
 	public void IllTypedExpressionIsReportedAtItsLocation()
 	{
 		var errors = new List<(string Message, ILocation Location)>();
