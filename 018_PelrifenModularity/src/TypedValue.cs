@@ -51,7 +51,7 @@ namespace Pelrifen.Modularity
 			// Reads must mirror Serialize: type info first, then the value string.
 			this.type = TypeInfo.Deserialize(reader);
 			// Throws when the stored string does not parse back for the type.
-			if (!this.type.TryParseValue(reader.ReadString(), out this.value))
+			if (!this.type.TryParseValue(reader.ReadString(), System.Globalization.CultureInfo.InvariantCulture, out this.value))
 				throw new InvalidOperationException();
 		}
 
