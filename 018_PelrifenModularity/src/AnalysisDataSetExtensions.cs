@@ -45,21 +45,21 @@ namespace Pelrifen.Modularity
 				}
 			}
 
-			AnalysisDataSet first = analysisResults.First();
+			AnalysisDataSet first = arr[0];
 			// Sets that share label and property and have no own results add no level, so their
 			// children are lifted into one set.
 			if (label == null || first.Label == label)
 			{
-				if (analysisResults.All(ar => ar.Label == first.Label && ar.Property == first.Property
-				                              && !ar.Results.Any()))
+				if (arr.All(ar => ar.Label == first.Label && ar.Property == first.Property
+				                  && !ar.Results.Any()))
 				{
 					return new AnalysisDataSet(
 						label ?? string.Empty, null,
-						analysisResults.SelectMany(ar => ar.DataSets)
+						arr.SelectMany(ar => ar.DataSets)
 					);
 				}
 			}
-			return new AnalysisDataSet(label ?? string.Empty, null, analysisResults);
+			return new AnalysisDataSet(label ?? string.Empty, null, arr);
 		}
 	}
 }
