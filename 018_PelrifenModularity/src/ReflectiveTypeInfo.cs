@@ -49,11 +49,11 @@ namespace Pelrifen.Modularity
                     else
                     {
                         var propertyInfo = objectType.GetProperty(memberNames[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        // GetGetMethod() returns only a public getter, so a property with a
-                        // non-public getter leaves its accessor slot null.
-                        if (propertyInfo != null && propertyInfo.GetGetMethod() != null)
+                        // GetGetMethod(true) also returns a non-public getter, so only a
+                        // missing name or a property without a getter leaves its accessor slot null.
+                        if (propertyInfo != null && propertyInfo.GetGetMethod(true) != null)
                         {
-                            memberAccessors[i] = obj => propertyInfo.GetGetMethod().Invoke(obj, Array.Empty<Object>());
+                            memberAccessors[i] = obj => propertyInfo.GetGetMethod(true).Invoke(obj, Array.Empty<Object>());
                         }
                     }
                 }
