@@ -64,7 +64,7 @@ namespace Pelrifen.Modularity
                         {
                             PropertyInfo propertyInfo = objectType.GetProperty(memberNames[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                             // A name that matches neither a field nor a readable property leaves
-                            // its slot null. Formatting that member then throws.
+                            // its slot null. Formatting that member then prints "???".
                             if ((propertyInfo != null) && (propertyInfo.GetGetMethod(true) != null))
                             {
                                 memberAccessors[i] = obj =>
@@ -94,8 +94,8 @@ namespace Pelrifen.Modularity
                 sb.Append(' ');
                 sb.Append(memberNames[i]);
                 sb.Append(": ");
-                // A null type info prints "???" and never reads the member.
-                sb.Append((memberTypeInfos[i] == null) ? "???" : memberTypeInfos[i].FormatValue(memberAccessors[i].Invoke(value), provider));
+                // A null type info or a missing accessor prints "???" and never reads the member.
+                sb.Append((memberTypeInfos[i] == null || memberAccessors[i] == null) ? "???" : memberTypeInfos[i].FormatValue(memberAccessors[i].Invoke(value), provider));
                 sb.Append(',');
             }
             // This overwrites the trailing comma with a space, so two members give "{ a: 1, b: 2
