@@ -58,7 +58,7 @@ public class ModularityTests
 	{
 		TestSetup.Initialize();
 		var dir = Directory.CreateTempSubdirectory("qcomp").FullName;
-		File.WriteAllText(Path.Combine(dir, "index.json"), "[{\"short\": \"coin\", \"path\": \"dtmc/coin/\"}]");
+		File.WriteAllText(Path.Combine(dir, "index.json"), "[{\"short\": \"coin\", \"path\": \"dtmc/coin/\"}, {\"short\": \"die\", \"path\": \"dtmc/die/\"}]");
 		Directory.CreateDirectory(Path.Combine(dir, "dtmc", "coin"));
 		File.WriteAllText(Path.Combine(dir, "dtmc", "coin", "index.json"),
 			"{\"name\": \"Coin\", \"short\": \"coin\", \"type\": \"dtmc\", \"original\": \"PRISM\", \"version\": 1, \"date\": \"2026-01-02\"," +
@@ -71,5 +71,14 @@ public class ModularityTests
 		Assert.Equal(BenchmarkType.Dtmc, benchmark.Type);
 		Assert.Equal("heads", benchmark.Properties.Single().Name);
 		Assert.Null(await set.GetBenchmark("qcomp://missing"));
+		// Without "original" and with a result without "note", which both are optional.
+		Directory.CreateDirectory(Path.Combine(dir, "dtmc", "die"));
+		File.WriteAllText(Path.Combine(dir, "dtmc", "die", "index.json"),
+			"{\"name\": \"Die\", \"short\": \"die\", \"type\": \"dtmc\", \"version\": 1, \"date\": \"2026-01-02\"," +
+			" \"properties\": [{\"name\": \"six\", \"type\": \"prob-reach\", \"description\": \"P(six)\"}]," +
+			" \"files\": [{\"file\": \"die.jani\", \"open-parameter-values\": [{\"results\": [{\"property\": \"six\", \"value\": 0.5}]}]}]}");
+		var die = await set.GetBenchmark("qcomp://die");
+		Assert.Null(die.OriginalFormalism);
+		Assert.Null(die.Files.Single().OpenParameterConfigurations.Single().ReferenceResults.Single().Note);
 	}
 }
