@@ -249,7 +249,6 @@ namespace Pelrifen
 			// The low end is low1 - high2 and the high end is high1 - low2: [5,8] - [0.5,2) gives
 			// (3,7.5].
 			if ((DoubleValue.IsNegativeInfinity(value1.LowerBound.Value)) ||
-				DoubleValue.IsNegativeInfinity(value2.LowerBound.Value) ||
 				DoubleValue.IsPositiveInfinity(value2.UpperBound.Value))
 			{
 				lowerBound = new DoubleLowerBound(double.NegativeInfinity, false);
