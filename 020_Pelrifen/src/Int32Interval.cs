@@ -280,6 +280,9 @@ namespace Pelrifen
 		{
 			if (Int32Value.IsInfinity(factor)) throw new ArgumentOutOfRangeException("factor");
 
+			// Scaling a non-empty interval by zero collapses it to the singleton [0,0].
+			if (factor == 0 && !value.IsEmpty) return new Int32Interval(0);
+
 			// A negative factor swaps the ends along with their flags: [1,3) scaled by -2 is
 			// (-6,-2].
 			if (factor < 0)
