@@ -237,6 +237,9 @@ namespace Pelrifen {
             if(DoubleValue.IsInfinity(factor)) {
                 throw new ArgumentOutOfRangeException(nameof(factor));
             }
+            if(factor == 0 && !value.IsEmpty) {
+                return new DoubleInterval(0);
+            }
             return new DoubleInterval(
                 new DoubleLowerBound(value.LowerBound.Value * factor, value.LowerBound.IsInclusive),
                 new DoubleUpperBound(value.UpperBound.Value * factor, value.UpperBound.IsInclusive));
