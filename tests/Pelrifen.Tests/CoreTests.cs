@@ -78,6 +78,19 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void IntervalSetsIntersectedWithEmptyAreEmpty()
+	{
+		var ints = new Int32IntervalSet(new Int32Interval(0));
+		ints.UnionWith(new Int32Interval(2));
+		ints.IntersectWith(Int32Interval.Empty);
+		Assert.True(ints.IsEmpty);
+		var doubles = new DoubleIntervalSet(new DoubleInterval(0));
+		doubles.UnionWith(new DoubleInterval(2));
+		doubles.IntersectWith(DoubleInterval.Empty);
+		Assert.True(doubles.IsEmpty);
+	}
+
+	[Fact]
 	public void UtilitiesNestFormatStrings()
 	{
 		var nested = Utilities.NestFormatString("Property \"{{a}}\": {0}, {1}", "iteration {0} ({1})", 2);
