@@ -91,6 +91,13 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void NormalCdfTailsBeyondFour()
+	{
+		Assert.Equal(1.5374597944280351e-12, NormalCDF.erfc(5), 1e-24);
+		Assert.Equal(0.056140992743822594, NormalCDF.erfcx(10), 1e-14);
+	}
+
+	[Fact]
 	public void UtilitiesNestFormatStrings()
 	{
 		var nested = Utilities.NestFormatString("Property \"{{a}}\": {0}, {1}", "iteration {0} ({1})", 2);
