@@ -723,8 +723,6 @@ namespace Pelrifen {
 
 		public static Rational Pow(Rational value, long exponent) {
 			if (value.IsPrecise) {
-				if (exponent < 0 && value < 0) throw new ArgumentException();
-
 				Rational ret = 1;
 
 				// Takes |exponent| multiplications, and exponent 0 returns 1. Overflow along the
