@@ -446,7 +446,7 @@ namespace Pelrifen {
 			bool isNegative = (numerator < 0 && denominator > 0 || numerator > 0 && denominator < 0);
 			// For 3/8: 3·125000 = 375000, padded to "0375000", then "0.375000" and trimmed to
 			// "0.375".
-			string decimalStr = Math.Abs(numerator * (length / denominator)).ToString(format).PadLeft(decimalLength + 1, '0');
+			string decimalStr = Math.Abs((decimal)numerator * (length / denominator)).ToString(format).PadLeft(decimalLength + 1, '0');
 
 			decimalStr = (isNegative ? format.NegativeSign : "") + decimalStr.Insert(decimalStr.Length - decimalLength, format.NumberDecimalSeparator);
 			decimalStr = decimalStr.TrimEnd('0');
@@ -482,6 +482,10 @@ namespace Pelrifen {
 
 			var format = (NumberFormatInfo)provider.GetFormat(typeof(NumberFormatInfo));
 			str = str.Trim();
+			int slash = str.IndexOf('/');
+			if (slash >= 0) {
+				return new Rational(long.Parse(str.Substring(0, slash), provider), long.Parse(str.Substring(slash + 1), provider));
+			}
 			int decimalLocation = str.IndexOf(format.NumberDecimalSeparator);
 			int decimalMarkLength = format.NumberDecimalSeparator.Length;
 
