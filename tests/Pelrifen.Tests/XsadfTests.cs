@@ -59,10 +59,27 @@ public class XsadfTests
 	}
 
 	[Fact]
+	public void DetectorAloneConverts()
+	{
+		// The detector is the first process, so the network is still empty when its sync vectors are placed.
+		const string model = @"<sdf3><sadf name=""d""><structure><detector name=""D""/></structure><properties>
+<detector_properties detector=""D""><subscenario name=""a""><profile execution_time=""1""/></subscenario>
+<markov_chain initial_state=""s""><state name=""s"" subscenario=""a""><transition destination=""s"" weight=""1""/></state></markov_chain>
+</detector_properties></properties></sadf></sdf3>";
+		var errors = new Errors();
+		var network = ((NSHAModel)TestSetup.Load(XsadfComponents.XsadfInputToolchain, "d.xsadf", model, errors)).AutomataNetwork;
+		Assert.Empty(errors.Real);
+		Assert.NotEmpty(network.AutomataComposition.Automata);
+	}
+
+	[Fact]
 	public void SchemaViolationIsReported()
 	{
 		var errors = new Errors();
 		Assert.Null(TestSetup.Load(XsadfComponents.XsadfInputToolchain, "bad.xsadf", TwoProcesses.Replace("<kernel name=\"B\"/>", "<kernel nom=\"B\"/>"), errors));
 		Assert.Contains(errors.Real, e => e.Message.Contains("name"));
+		Assert.Null(TestSetup.Load(XsadfComponents.XsadfInputToolchain, "bad.xsadf", TwoProcesses.Replace("channel_properties channel=\"c\"", "channel_properties channel=\"x\""), errors));
+		Assert.Contains(errors.Real, e => e.Message.Contains("No channel x"));
+		Assert.Null(TestSetup.Load(XsadfComponents.XsadfInputToolchain, "bad.xsadf", TwoProcesses.Replace("</sdf3>", ""), errors));
 	}
 }
