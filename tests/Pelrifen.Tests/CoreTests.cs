@@ -53,6 +53,18 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void RationalsStayExact()
+	{
+		Assert.True(new Rational(-1, 2) < new Rational(-1, 3));
+		Assert.Equal(new Rational(-1, 2), 1L / new Rational(-2));
+		Assert.Throws<DivideByZeroException>(() => 1L / Rational.Zero);
+		Assert.Equal(new Rational(-8, 27), Rational.Pow(new Rational(-3, 2), -3));
+		Assert.Equal(new Rational(3, 2), new Rational(1.5m));
+		Assert.Equal(new Rational(1, 3), Rational.Parse(new Rational(1, 3).ToString()));
+		Assert.Equal("499999999999999.5", new Rational(999999999999999L, 2).ToString());
+	}
+
+	[Fact]
 	public void ConfigurationReadsDefaultsFile()
 	{
 		TestSetup.Initialize();
