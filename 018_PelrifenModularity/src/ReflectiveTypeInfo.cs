@@ -49,11 +49,11 @@ namespace Pelrifen.Modularity
                     else
                     {
                         var propertyInfo = objectType.GetProperty(memberNames[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        // GetGetMethod() returns only a public getter, so a property with a
-                        // non-public getter leaves its accessor slot null.
-                        if (propertyInfo != null && propertyInfo.GetGetMethod() != null)
+                        // GetGetMethod(true) also returns a non-public getter, so only a
+                        // missing name or a property without a getter leaves its accessor slot null.
+                        if (propertyInfo != null && propertyInfo.GetGetMethod(true) != null)
                         {
-                            memberAccessors[i] = obj => propertyInfo.GetGetMethod().Invoke(obj, Array.Empty<Object>());
+                            memberAccessors[i] = obj => propertyInfo.GetGetMethod(true).Invoke(obj, Array.Empty<Object>());
                         }
                     }
                 }
@@ -73,8 +73,8 @@ namespace Pelrifen.Modularity
                 sb.Append(' ');
                 sb.Append(this.memberNames[i]);
                 sb.Append(": ");
-                // A null type info prints "???" and the member is not read.
-                sb.Append(this.memberTypeInfos[i] is null ? "???" : this.memberTypeInfos[i].FormatValue(accessors[i](value), provider));
+                // A null type info or a missing accessor prints "???" and the member is not read.
+                sb.Append(this.memberTypeInfos[i] is null || accessors[i] is null ? "???" : this.memberTypeInfos[i].FormatValue(accessors[i](value), provider));
                 sb.Append(',');
             }
             // The final comma becomes a space: two members give "{ a: 1, b: 2 }", and no members

@@ -249,7 +249,6 @@ namespace Pelrifen
 			// The low end is low1 - high2 and the high end is high1 - low2: [5,8] - [0.5,2) gives
 			// (3,7.5].
 			if ((DoubleValue.IsNegativeInfinity(value1.LowerBound.Value)) ||
-				DoubleValue.IsNegativeInfinity(value2.LowerBound.Value) ||
 				DoubleValue.IsPositiveInfinity(value2.UpperBound.Value))
 			{
 				lowerBound = new DoubleLowerBound(double.NegativeInfinity, false);
@@ -280,6 +279,9 @@ namespace Pelrifen
 		public static DoubleInterval Scale(DoubleInterval value, double factor)
 		{
 			if (DoubleValue.IsInfinity(factor)) throw new ArgumentOutOfRangeException("factor");
+
+			// Scaling a non-empty interval by zero collapses it to the singleton [0,0].
+			if (factor == 0 && !value.IsEmpty) return new DoubleInterval(0);
 
 			// A negative factor swaps the ends along with their flags: [1,3) scaled by -0.5 is
 			// (-1.5,-0.5].

@@ -53,6 +53,18 @@ public class CoreTests
 	}
 
 	[Fact]
+	public void RationalsStayExact()
+	{
+		Assert.True(new Rational(-1, 2) < new Rational(-1, 3));
+		Assert.Equal(new Rational(-1, 2), 1L / new Rational(-2));
+		Assert.Throws<DivideByZeroException>(() => 1L / Rational.Zero);
+		Assert.Equal(new Rational(-8, 27), Rational.Pow(new Rational(-3, 2), -3));
+		Assert.Equal(new Rational(3, 2), new Rational(1.5m));
+		Assert.Equal(new Rational(1, 3), Rational.Parse(new Rational(1, 3).ToString()));
+		Assert.Equal("499999999999999.5", new Rational(999999999999999L, 2).ToString());
+	}
+
+	[Fact]
 	public void ConfigurationReadsDefaultsFile()
 	{
 		TestSetup.Initialize();
@@ -75,6 +87,26 @@ public class CoreTests
 		Assert.True(new DoubleUpperBound(1, false) < new DoubleLowerBound(1, true));
 		Assert.False(new DoubleUpperBound(1, true) < new DoubleLowerBound(1, true));
 		Assert.Equal("(-∞", new Int32LowerBound(int.MinValue, false).ToString(CultureInfo.InvariantCulture));
+	}
+
+	[Fact]
+	public void IntervalSetsIntersectedWithEmptyAreEmpty()
+	{
+		var ints = new Int32IntervalSet(new Int32Interval(0));
+		ints.UnionWith(new Int32Interval(2));
+		ints.IntersectWith(Int32Interval.Empty);
+		Assert.True(ints.IsEmpty);
+		var doubles = new DoubleIntervalSet(new DoubleInterval(0));
+		doubles.UnionWith(new DoubleInterval(2));
+		doubles.IntersectWith(DoubleInterval.Empty);
+		Assert.True(doubles.IsEmpty);
+	}
+
+	[Fact]
+	public void NormalCdfTailsBeyondFour()
+	{
+		Assert.Equal(1.5374597944280351e-12, NormalCDF.erfc(5), 1e-24);
+		Assert.Equal(0.056140992743822594, NormalCDF.erfcx(10), 1e-14);
 	}
 
 	[Fact]
