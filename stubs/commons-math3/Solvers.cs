@@ -1,6 +1,6 @@
 // Stand-in for Apache Commons Math 3, org.apache.commons.math3.analysis.solvers (and
 // org.apache.commons.math3.analysis.UnivariateFunction): the univariate root solvers that
-// 014_PelrifenSimulation builds, with their constructors (relative, absolute[, function value
+// Pelrifen.Simulation builds, with their constructors (relative, absolute[, function value
 // accuracy[, maximal order]]) and solve. Bisection, Brent and Secant hand on to MathNet.Numerics'
 // RootFinding; the others are written here. Not the Apache code.
 using MathNet.Numerics.RootFinding;

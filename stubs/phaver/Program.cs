@@ -1,4 +1,4 @@
-// Stands in for PHAVer v0.38 (the outside hybrid verifier that 006_PelrifenHybrid, the prohver
+// Stands in for PHAVer v0.38 (the outside hybrid verifier that Pelrifen.Hybrid, the prohver
 // engine, runs as "phaver-64"). Run with no arguments it prints the banner the engine checks.
 // Run on a model file written by SymbolicAutomaton.ToPhaver, it reads the discrete structure
 // (locations, jumps with their palt weights, the error jumps to the forbidden location and the

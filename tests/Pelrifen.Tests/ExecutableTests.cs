@@ -7,7 +7,7 @@ namespace Pelrifen.Tests;
 
 public class ExecutableTests
 {
-	static readonly string Executable = Programs.Dll("001_Pelrifen/src/Executable", "Pelrifen.Executable");
+	static readonly string Executable = Programs.Dll("Pelrifen.Executable", "Pelrifen.Executable");
 
 	[Fact]
 	public void ScatterPlotIsWritten()

@@ -12,7 +12,7 @@ public class LanguageMendTests
 	[Fact]
 	public void ParSynchronisesSharedActions()
 	{
-		var process = Programs.Start(Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server"));
+		var process = Programs.Start(Programs.Dll("Pelrifen.Server", "Pelrifen.Server"));
 		process.StandardInput.WriteLine("{\"jani-versions\":[1]}");
 		process.StandardOutput.ReadLine();
 		var results = Programs.Analyse(process, 2, "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a", Par).Last(m => (string)m["type"] == "analysis-results");
@@ -41,7 +41,7 @@ public class LanguageMendTests
 	[Fact]
 	public void LanguageServerMends()
 	{
-		using var client = new LspClient(Programs.Start(Programs.Dll("016_PelrifenLanguageServer", "Pelrifen.LanguageServer")));
+		using var client = new LspClient(Programs.Start(Programs.Dll("Pelrifen.LanguageServer", "Pelrifen.LanguageServer")));
 		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = new JsonObject() });
 		client.Notify("initialized", new JsonObject());
 

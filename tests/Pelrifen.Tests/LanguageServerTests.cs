@@ -16,7 +16,7 @@ public class LanguageServerTests
 	[Fact]
 	public void SessionPublishesDiagnosticsAndAnswersRequests()
 	{
-		using var client = new LspClient(Programs.Start(Programs.Dll("016_PelrifenLanguageServer", "Pelrifen.LanguageServer")));
+		using var client = new LspClient(Programs.Start(Programs.Dll("Pelrifen.LanguageServer", "Pelrifen.LanguageServer")));
 		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = JsonNode.Parse("{\"textDocument\":{\"semanticTokens\":{\"tokenTypes\":[\"variable\",\"keyword\"],\"tokenModifiers\":[],\"requests\":{\"full\":true,\"range\":true},\"formats\":[\"relative\"]}}}") });
 		client.Notify("initialized", new JsonObject());
 

@@ -16,7 +16,7 @@ public class LanguageServerToolTests
 	{
 		var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
 		File.WriteAllText(file, model);
-		using var client = new LspClient(Programs.Start(Programs.Dll("016_PelrifenLanguageServer", "Pelrifen.LanguageServer")));
+		using var client = new LspClient(Programs.Start(Programs.Dll("Pelrifen.LanguageServer", "Pelrifen.LanguageServer")));
 		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = new JsonObject() });
 		client.Notify("initialized", new JsonObject());
 		var run = new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = new Uri(file).AbsoluteUri }, ["toolName"] = tool, ["constants"] = new JsonArray(), ["parameters"] = new JsonArray(), ["runToken"] = "run1" };

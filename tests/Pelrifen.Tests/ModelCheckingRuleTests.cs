@@ -5,7 +5,7 @@ namespace Pelrifen.Tests;
 
 public class ModelCheckingRuleTests
 {
-	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	static readonly string Server = Programs.Dll("Pelrifen.Server", "Pelrifen.Server");
 	const string Mcsta = "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a";
 
 	// Rewards 1 to 3 per step; by hand Pmin 0.4 and Pmax 0.85 within cost 4. State 3 is entered by

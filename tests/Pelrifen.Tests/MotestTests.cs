@@ -5,7 +5,7 @@ namespace Pelrifen.Tests;
 
 public class MotestTests
 {
-	static readonly string Motest = Programs.Dll("001_Pelrifen/src/Executables/Motest", "motest");
+	static readonly string Motest = Programs.Dll("Pelrifen.Executables.Motest", "motest");
 
 	static string Folder(params (string Name, string Text)[] files)
 	{

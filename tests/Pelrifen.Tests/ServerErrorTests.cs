@@ -8,7 +8,7 @@ namespace Pelrifen.Tests;
 
 public class ServerErrorTests
 {
-	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	static readonly string Server = Programs.Dll("Pelrifen.Server", "Pelrifen.Server");
 	static readonly string[] Lasts = { Start(10, null, null), "{\"type\":\"analysis-engines\",\"id\":-1}" };
 
 	static string Start(int id, string formalism, JsonNode model, params string[] properties)

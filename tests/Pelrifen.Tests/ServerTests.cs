@@ -8,7 +8,7 @@ namespace Pelrifen.Tests;
 
 public class ServerTests
 {
-	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
+	static readonly string Server = Programs.Dll("Pelrifen.Server", "Pelrifen.Server");
 	const string Mcsta = "pelrifenToolsetEnginea25cb97e6eef432eaf599bcd9ab68e8a";
 
 	static readonly string Start = new JsonObject

@@ -7,8 +7,8 @@ namespace Pelrifen.Tests;
 
 public class SimulationErrorTests
 {
-	static readonly string Server = Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server");
-	static readonly string Executable = Programs.Dll("001_Pelrifen/src/Executable", "Pelrifen.Executable");
+	static readonly string Server = Programs.Dll("Pelrifen.Server", "Pelrifen.Server");
+	static readonly string Executable = Programs.Dll("Pelrifen.Executable", "Pelrifen.Executable");
 
 	const string Dtmc = "option \"dtmc\";\nint(0..2) s = 0;\nproperty Reach = Pmax(<> (s == 2));\n\nprocess A() {\n  when(s == 0) tau palt { :1: {= s = 1 =} :3: {= s = 2 =} }\n}\n\nA()\n";
 	const string Mdp = "int(0..3) s = 0;\nproperty Max = Pmax(<> (s == 2));\nproperty Min = Pmin(<> (s == 2));\n\nprocess A() {\n  do {\n  :: when(s == 0) tau palt { :1: {= s = 2 =} :1: {= s = 3 =} }\n  :: when(s == 0) tau palt { :3: {= s = 2 =} :1: {= s = 3 =} }\n  }\n}\n\nA()\n";

@@ -43,7 +43,7 @@ public class SimulationValueTests
 	[Fact]
 	public void ValuesLongRunAveragesAndPtaTimeThroughTheServer()
 	{
-		var server = Programs.Start(Programs.Dll("001_Pelrifen/src/Server", "Pelrifen.Server"));
+		var server = Programs.Start(Programs.Dll("Pelrifen.Server", "Pelrifen.Server"));
 		server.StandardInput.WriteLine("{\"jani-versions\":[1]}");
 		server.StandardOutput.ReadLine();
 
