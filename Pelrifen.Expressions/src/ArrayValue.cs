@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelrifen.Modularity;
@@ -7,186 +6,194 @@ using Pelrifen.Serialization;
 namespace Pelrifen.Expressions
 {
 	/// <summary>
-	/// Represents an array value, which consists of a sequence of element expressions.
+	/// Represents an array value.
 	/// </summary>
 	public sealed class ArrayValue : LValue
 	{
-		/// <summary>
-		/// Kept as passed in and handed out by Elements, not copied, so the array must not be
-		/// changed after construction.
-		/// </summary>
 		private readonly Expression[] elements;
 
 		/// <summary>
-		/// Creates a new array value.
+		/// Initializes a new instance of the <see cref="ArrayValue"/> class with the given elements expressions.
 		/// </summary>
-		/// <param name="elements">The elements of the array.</param>
-		/// <param name="location">The location of the element in the source.</param>
+		/// <param name="elements">A list of expressions each one corresponding to an array element.</param>
+		/// <param name="location">The location at which this instance was defined, if any.</param>
 		public ArrayValue(Expression[] elements, ILocation location)
 			: base(location)
 		{
-			// Only the array itself is checked here. Null entries are rejected by Deserialize, not
-			// by this constructor.
 			if (elements == null)
-			{
-				throw new ArgumentNullException(nameof(elements));
-			}
-
+				throw new System.ArgumentNullException("elements");
+			// The array is kept as given, not copied. Hashing and equality read it, so it must not
+			// change after construction.
 			this.elements = elements;
 		}
-
+		
 		/// <inheritdoc />
 		public override void GetObjectData(ISerializer serializer)
 		{
-			// Written as op "av" with the elements in order. Deserialize reads the same attribute
-			// name back.
 			serializer.AddValue("op", "av");
-			serializer.AddValue("elements", this.elements);
+			serializer.AddValue("elements", (object)elements);
 		}
 
-		/// <summary>
-		/// Attempts to deserializes an array value.
-		/// </summary>
-		/// <param name="deserializer">A <see cref="IDeserializer"/> object from which the data about the operator is read.</param>
-		/// <param name="location">The location from which deserialized data are read.</param>
-		/// <returns>The deserialized expression.</returns>
-		/// <exception cref="ErrorException">If the data is invalid.</exception>
 		internal static ArrayValue Deserialize(IDeserializer deserializer, Location location)
 		{
-			var documentPart = (IDocumentPart)deserializer.GetContextValue("document-part")!;
-			var documentLocation = new SerializationLocation(documentPart, location);
+			var documentPart = (IDocumentPart)deserializer.GetContextValue("document-part");
+			var sourceLocation = new SerializationLocation(documentPart, location);
 
 			if (!deserializer.HasValue("elements"))
-			{
-				throw new ErrorException(string.Empty, "An array value must have an \"elements\" attribute.", documentLocation);
-			}
-
+				throw new ErrorException(string.Empty, "An array value must have an \"elements\" attribute.", sourceLocation);
 			if (!deserializer.TryGetValue<Expression[]>("elements", out var elements))
-			{
 				throw new ErrorException(string.Empty, "Error reading the \"elements\" attribute of an array value.", new SerializationLocation(documentPart, location.PushOnPath("elements")));
-			}
-
 			if (elements == null)
-			{
 				throw new ErrorException(string.Empty, "The \"elements\" attribute of an array value must not be null.", new SerializationLocation(documentPart, location.PushOnPath("elements")));
-			}
-
-			// Checked here because the constructor accepts arrays that hold null.
+			// Null entries are rejected here because Type, IsValid and the hash read every
+			// element.
 			if (elements.Any(ae => ae == null))
-			{
 				throw new ErrorException(string.Empty, "The \"elements\" attribute of an array value must not contain null.", new SerializationLocation(documentPart, location.PushOnPath("elements")));
-			}
-
-			return new ArrayValue(elements, documentLocation);
+			
+			return new ArrayValue(elements, sourceLocation);
+		}
+		
+		/// <inheritdoc/>
+		public override IEnumerable<Expression> Children
+		{
+			get { return elements; }
+		}
+		
+		/// <inheritdoc/>
+		public override VariableSymbol RootVariable
+		{
+			// A literal is not rooted in any variable, and for the same reason it has no prefix.
+			get { return null; }
 		}
 
+		/// <inheritdoc/>
+		public override IEnumerable<Expression> RValueChildren
+		{
+			get { return elements; }
+		}
+		
 		/// <inheritdoc />
-		public override IEnumerable<Expression> Children => this.elements;
-
-		/// <inheritdoc />
-		public override VariableSymbol? RootVariable => null;
-
-		/// <inheritdoc />
-		public override IEnumerable<Expression> RValueChildren => this.elements;
-
-		/// <inheritdoc />
-		public override ValueSymbolType Type => new ArrayType(ValueSymbolType.GetMostGeneralType(this.elements.SelectArray(element => element.Type))!, this.Location);
-
+		public override ValueSymbolType Type
+		{
+			get
+			{
+				// At least one element is needed, and IsValid reports an empty array. Each step
+				// keeps whichever of the running type and the element's type can take the other,
+				// so the widest type wins.
+				var type = elements[0].Type;
+				for (var i = 1; i < elements.Length; i++)
+					type = type == elements[i].Type || type.IsAssignableFrom(elements[i].Type)
+						? type
+						: elements[i].Type.IsAssignableFrom(type)
+							? elements[i].Type
+							: null;
+				return new ArrayType(type, Location);
+			}
+		}
+		
 		/// <inheritdoc />
 		public override bool IsValid(ComponentErrorHandler eh)
 		{
-			var isValid1 = base.IsValid(eh);
-			var isValid2 = true;
+			var baseValid = base.IsValid(eh);
+			var valid = true;
 
-			// The empty check runs even when the children are invalid, so it is always reported.
-			if (this.elements.Length == 0)
+			// The empty check runs even when base validation fails.
+			if (elements.Length == 0)
 			{
-				eh(string.Empty, "An array value must have at least one element.", Severity.Fatal, this.Location);
-				isValid2 = false;
+				eh(string.Empty, "An array value must have at least one element.", Severity.Error, Location);
+				valid = false;
 			}
-			else if (isValid1)
+			else if (baseValid)
 			{
-				// Type suppresses a null result of this same call, so Type should only be read
-				// after this check has passed.
-				if (ValueSymbolType.GetMostGeneralType(this.elements.SelectArray(element => element.Type)) == null)
+				var type = elements[0].Type;
+				for (var i = 1; i < elements.Length; i++)
 				{
-					eh(string.Empty, "Could not determine a common type for the elements of an array value.", Severity.Fatal, this.Location);
-					isValid2 = false;
+					type = type == elements[i].Type || type.IsAssignableFrom(elements[i].Type)
+						? type
+						: elements[i].Type.IsAssignableFrom(type)
+							? elements[i].Type
+							: null;
+					// The loop stops at the first element with no common type and reports a single
+					// error at that element.
+					if (type == null)
+					{
+						eh(string.Empty, "Could not determine a common type for the elements of an array value.", Severity.Error, elements[i].Location);
+						valid = false;
+						break;
+					}
 				}
 			}
 
-			return isValid1 && isValid2;
+			return baseValid && valid;
 		}
-
-		/// <inheritdoc />
+		
+		/// <inheritdoc/>
 		public override int GetHashCode()
 		{
-			// Order-sensitive: each element is folded in as result * 31 + hash, so [a, b] and [b,
-			// a] usually hash differently. This matches the ordered comparison in Equals.
-			var result = 732079156;
-
-			foreach (var element in this.elements)
-			{
-				result = (result * 31) + element.GetHashCode();
-			}
-
+			int result = unchecked((int)0x2BA2A434);
+			// Order matters here, matching the element-wise SequenceEqual in Equals.
+			foreach (var element in elements)
+				result = result * 31 + element.GetHashCode();
 			return result;
 		}
-
-		/// <inheritdoc />
+		
+		/// <inheritdoc/>
 		public override bool Equals(Expression element)
 		{
-			if (this == element)
-			{
+			if (ReferenceEquals(this, element))
 				return true;
-			}
-
-			// Compares element by element, in order, and the lengths must match.
-			return element is ArrayValue element2 && this.elements.SequenceEqual(element2.elements);
+			
+			var oe = element as ArrayValue;
+			return oe != null && elements.SequenceEqual(oe.elements);
 		}
 
 		/// <summary>
-		/// Gets the elements of the array.
+		/// Gets a list of expressions each one corresponding to an array element.
 		/// </summary>
-		public Expression[] Elements => this.elements;
-
-		/// <inheritdoc />
+		public Expression[] Elements
+		{
+			get { return elements; }
+		}
+		
+		/// <inheritdoc/>
 		public override string ToString()
 		{
 			return "[,,]";
 		}
 
-		/// <inheritdoc />
+		/// <inheritdoc/>
 		public override bool SafeEquals(LValue element)
 		{
-			// Safe equality and safe hashing fall back to the structural ones.
-			return this.Equals(element);
+			// A literal has no variable to alias, so safe equality is plain equality, and the safe
+			// hash is the plain hash.
+			return Equals(element);
 		}
 
-		/// <inheritdoc />
+		/// <inheritdoc/>
 		protected override int GetSafeHashCodeValue()
 		{
-			return this.GetHashCode();
+			return GetHashCode();
 		}
 
-		/// <summary>
-		/// Gets always <c>null</c>.
-		/// </summary>
-		public override LValue? Prefix => null;
+		/// <inheritdoc/>
+		public override LValue Prefix
+		{
+			get { return null; }
+		}
 
-		/// <inheritdoc />
+		/// <inheritdoc/>
 		protected internal override TResult Accept<TState, TResult>(ExpressionComputation<TState, TResult> computation, TState state)
 		{
 			return computation.Compute(this, state);
 		}
-
-		/// <inheritdoc />
+		
+		/// <inheritdoc/>
 		protected internal override Expression AcceptTraverse(ExpressionTransformer transformer)
 		{
 			return transformer.Traverse(this);
 		}
-
-		/// <inheritdoc />
+		
+		/// <inheritdoc/>
 		protected internal override Expression AcceptTransform(ExpressionTransformer transformer)
 		{
 			return transformer.Transform(this);

@@ -1,20 +1,22 @@
-using System.Diagnostics.CodeAnalysis;
-
-namespace Pelrifen.Expressions;
-
-/// <summary>
-/// Member names follow the filter function names.
-/// </summary>
-[SuppressMessage("ReSharper", "InconsistentNaming", Justification = "Correct names of filter functions.")]
-public enum FilterFunction {
-    Min,
-    Max,
-    Sum,
-    Avg,
-    Count,
-    ForAll,
-    Exists,
-    ArgMin,
-    ArgMax,
-    Values,
+namespace Pelrifen.Expressions
+{
+    /// <summary>
+    /// Aggregation applied by a filter over a set of values.
+    /// </summary>
+    public enum FilterFunction
+    {
+        // values
+        Min,
+        Max,
+        Sum,
+        Avg,
+        Count,
+        // boolean
+        ForAll,
+        Exists,
+        // comparable
+        ArgMin,
+        ArgMax,
+        Values
+    }
 }

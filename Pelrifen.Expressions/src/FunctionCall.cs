@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Pelrifen.Modularity;
 using Pelrifen.Serialization;
@@ -7,320 +8,400 @@ using Pelrifen.Serialization;
 namespace Pelrifen.Expressions
 {
     /// <summary>
-    /// Represents a function call.
+    /// A function call.
     /// </summary>
     public sealed class FunctionCall : Expression
     {
-        readonly FunctionSymbol function;
-        readonly Expression[] parameters;
+        #region Fields
+        /// <summary>
+        /// Never null; the constructor rejects a null function, and a probability distribution
+        /// symbol is never stored here.
+        /// </summary>
+        private readonly FunctionSymbol function;
+        /// <summary>
+        /// The array is stored as passed, not copied, so a caller that keeps the reference can
+        /// still change the arguments after construction.
+        /// </summary>
+        private readonly Expression[] parameters;
+        #endregion
 
-        public FunctionCall(FunctionSymbol function, Expression[] parameters, ILocation location)
-            : base(location)
+        #region Constructors
+        /// <summary>
+        /// Creates a new function call.
+        /// </summary>
+        /// <param name="function">The function that is called.</param>
+        /// <param name="parameters">The function's parameter expressions.</param>
+        /// <param name="location">The textual location of this element.</param>
+        public FunctionCall(FunctionSymbol function, Expression[] parameters, ILocation location) : base(location)
         {
-            if (function == null)
-                throw new ArgumentNullException(nameof(function));
-            if (parameters == null)
-                throw new ArgumentNullException(nameof(parameters));
+            if ( function == null )
+                throw new ArgumentNullException("function");
+            if ( parameters == null )
+                throw new ArgumentNullException("parameters");
 
-            // Probability distribution symbols are rejected here, so no FunctionCall ever holds
-            // one.
-            if (function is ProbabilityDistributionSymbol)
+            // Distributions are refused here, so every FunctionCall names an ordinary built-in or
+            // a user-defined function.
+            if ( function is ProbabilityDistributionSymbol )
                 throw new ArgumentException("Function calls cannot be used with probability distributions.");
 
             this.function = function;
-            // The array is stored as given, not copied. Hash code and equality read it, so it must
-            // not be changed after construction.
             this.parameters = parameters;
         }
+        #endregion
 
+        #region Serialization
+        /// <summary>
+        /// Reads data from a serializer a prepares serialization of an object.
+        /// </summary>
+        /// <param name="serializer">The serializer that receives the object data.</param>
         public override void GetObjectData(ISerializer serializer)
         {
-            // sqrt(x) is written as pow(x, 0.5) and exp(x) as pow(e, x), so the exchange format
-            // needs no separate operators for them.
-            if (function == FunctionSymbol.Sqrt)
+            // The interchange format is given sqrt(x) as pow(x, 0.5), so the built-in Sqrt symbol
+            // is written with no operator of its own.
+            if ( this.function == FunctionSymbol.Sqrt )
             {
                 serializer.AddValue("op", "pow");
-                // This reads parameters[0] without a length check. It relies on the argument count
-                // matching the symbol, which IsValid checks; an empty array throws
-                // IndexOutOfRangeException.
-                serializer.AddValue("left", parameters[0]);
+                serializer.AddValue("left", this.parameters[0]);
                 serializer.AddValue("right", 0.5m);
             }
-            else if (function == FunctionSymbol.Exp)
+            else if ( this.function == FunctionSymbol.Exp )
             {
+                // exp(x) is written as pow("e", x); the left operand is the named constant "e",
+                // not an expression node.
                 serializer.AddValue("op", "pow");
                 serializer.AddValue("left", "e");
-                serializer.AddValue("right", parameters[0]);
+                serializer.AddValue("right", this.parameters[0]);
             }
-            else if (!(function is UserDefinedFunctionSymbol udf))
+            else if ( !(this.function is UserDefinedFunctionSymbol customFunction) )
             {
-                // Sign is exported as "sgn". Every other built-in uses its own name as the
-                // operator.
-                var functionName = function == FunctionSymbol.Sign ? "sgn" : function.Name;
-                serializer.AddValue("op", functionName);
-                // The layout follows the arity declared by the symbol, not the argument count. A
-                // unary function writes "exp"; any other writes only the first two arguments as
-                // "left" and "right".
-                if (function.Parameters.Length == 1)
+                // Map the symbol to a valid Jani identifier, even if the symbol's name might contain invalid characters.
+                string janiName = this.function == FunctionSymbol.Sign ? "sgn" : this.function.Name;
+
+                serializer.AddValue("op", janiName);
+
+                // Built-ins with one declared parameter use the "exp" key and those with two use
+                // "left" and "right". Arity comes from the symbol, so a call with too few
+                // arguments throws here unless IsValid rejected it first.
+                if ( this.function.Parameters.Length == 1 )
                 {
-                    serializer.AddValue("exp", parameters[0]);
+                    serializer.AddValue("exp", this.parameters[0]);
                 }
                 else
                 {
-                    serializer.AddValue("left", parameters[0]);
-                    serializer.AddValue("right", parameters[1]);
+                    serializer.AddValue("left", this.parameters[0]);
+                    serializer.AddValue("right", this.parameters[1]);
                 }
             }
             else
             {
                 serializer.AddValue("op", "call");
-                // The serializer context must hold a "function-names" delegate. It maps each
-                // user-defined symbol to the name written in the document.
-                serializer.AddValue("function", ((Func<UserDefinedFunctionSymbol, string>)serializer.GetContextValue("function-names"))(udf));
-                serializer.AddValue("args", parameters);
+                // The writer must supply a "function-names" context value that maps each
+                // user-defined symbol to its written name; without it this cast fails.
+                serializer.AddValue("function", ((Func<UserDefinedFunctionSymbol, string>)serializer.GetContextValue("function-names"))(customFunction));
+                serializer.AddValue("args", this.parameters);
             }
         }
+
         /// <summary>
-        /// This reads only the "call" form. The context must provide "document-part" and
-        /// "function-lookup".
+        /// Reads a "call" node: the name is checked as an identifier and resolved through the
+        /// "function-lookup" context before the args are read, so a bad name is reported before any
+        /// arguments.
         /// </summary>
-        internal static FunctionCall Deserialize(IDeserializer deserializer, Serialization.Location location)
+        internal new static FunctionCall Deserialize(IDeserializer deserializer, Location location)
         {
-            var parDocumentPart = (IDocumentPart)deserializer.GetContextValue("document-part");
-            var parLocation = new SerializationLocation(parDocumentPart, location);
+            var context = (IDocumentPart)deserializer.GetContextValue("document-part");
+            var default_loc = new SerializationLocation(context, location);
+            var function_lookup = (Func<string, Location, UserDefinedFunctionSymbol>)deserializer.GetContextValue("function-lookup");
 
-            var parFunctionLookup = (Func<string, Serialization.Location, UserDefinedFunctionSymbol>)deserializer.GetContextValue("function-lookup");
+            if ( !deserializer.HasValue("function") )
+                throw new ErrorException(string.Empty, "A function call must have a \"function\" attribute.", default_loc);
 
-            // Checking HasValue before TryGetString separates a missing attribute from a malformed
-            // one. The first is reported at the call, the second at the attribute path.
-            if (!deserializer.HasValue("function"))
-                throw new ErrorException(string.Empty, "A function call must have a \"function\" attribute.", parLocation);
-            if (!deserializer.TryGetString("function", out var parFunction))
-                throw new ErrorException(string.Empty, "Error reading the \"function\" attribute of a function call.", new SerializationLocation(parDocumentPart, location.PushOnPath("function")));
-            if (!SerializationHelpers.IsIdentifier(parFunction))
-                throw new ErrorException(string.Empty, "Invalid identifier.", new SerializationLocation(parDocumentPart, location.PushOnPath("function")));
-            // Resolving the name is left to the context's lookup delegate, which receives the
-            // unextended location.
-            var parFunctionSymbol = parFunctionLookup(parFunction, location);
+            if ( !deserializer.TryGetString("function", out var function_name) )
+                throw new ErrorException(string.Empty, "Error reading the \"function\" attribute of a function call.", new SerializationLocation(context, location.PushOnPath("function")));
 
-            if (!deserializer.HasValue("args"))
-                throw new ErrorException(string.Empty, "A function call must have an \"args\" attribute.", parLocation);
-            if (!deserializer.TryGetValue<Expression[]>("args", out var parArgs))
-                throw new ErrorException(string.Empty, "Error reading the \"args\" attribute of a function call.", new SerializationLocation(parDocumentPart, location.PushOnPath("args")));
-            if (parArgs == null)
-                throw new ErrorException(string.Empty, "The \"args\" attribute of a function call must not be null.", new SerializationLocation(parDocumentPart, location.PushOnPath("args")));
-            // Null elements are rejected because hashing, equality and traversal dereference every
-            // argument.
-            if (parArgs.Any(ae => ae is null))
-                throw new ErrorException(string.Empty, "The \"args\" attribute of a function call must not contain null.", new SerializationLocation(parDocumentPart, location.PushOnPath("args")));
+            if ( !SerializationHelpers.IsIdentifier(function_name) )
+                throw new ErrorException(string.Empty, "Invalid identifier.", new SerializationLocation(context, location.PushOnPath("function")));
 
-            // The argument count is not compared with the function here; IsValid reports a
-            // mismatch later.
-            return new FunctionCall(parFunctionSymbol, parArgs, parLocation);
+            // The lookup receives the node location so it can report an unknown name itself. Arity
+            // is not checked here and is left to IsValid.
+            var function = function_lookup(function_name, location);
+
+            if ( !deserializer.HasValue("args") )
+                throw new ErrorException(string.Empty, "A function call must have an \"args\" attribute.", default_loc);
+
+            if ( !deserializer.TryGetValue("args", out Expression[] args) )
+                throw new ErrorException(string.Empty, "Error reading the \"args\" attribute of a function call.", new SerializationLocation(context, location.PushOnPath("args")));
+            if ( args == null )
+                throw new ErrorException(string.Empty, "The \"args\" attribute of a function call must not be null.", new SerializationLocation(context, location.PushOnPath("args")));
+            // Null entries are rejected here, so later code can dereference every argument without
+            // a check.
+            if ( args.Any(ae => ae == null) )
+                throw new ErrorException(string.Empty, "The \"args\" attribute of a function call must not contain null.", new SerializationLocation(context, location.PushOnPath("args")));
+
+            return new FunctionCall(function, args, default_loc);
         }
+        #endregion
 
+        #region Properties
         /// <summary>
-        /// Combines two expressions e1 and e2 into the expression max(e1, e2).
-        /// No static type check is performed.
+        /// Gets the subelements of this expression.
         /// </summary>
-        public static Expression CombineMax(Expression e1, Expression e2, ILocation? location = null)
+        public override IEnumerable<Expression> Children
         {
-            // The location is merged before folding, so a folded constant still spans both
-            // operands.
-            location ??= e1.Location.Merge(e2.Location);
-
-            // Two numeric literals fold to one literal, for example CombineMax(3, 5) gives 5.
-            // Equal values yield e2's value.
-            if ((e1 is NumericValue e1m) && (e2 is NumericValue e2m))
+            get
             {
-                return new NumericValue(e1m.Value > e2m.Value ? e1m.Value : e2m.Value, location);
+                return this.parameters;
             }
-
-            return new FunctionCall(FunctionSymbol.Max, new Expression[] { e1, e2 }, location);
         }
 
         /// <summary>
-        /// Combines two expressions e1 and e2 into the expression min(e1, e2).
-        /// No static type check is performed.
+        /// Gets all descendants of this expression, including this expression.
         /// </summary>
-        public static Expression CombineMin(Expression e1, Expression e2, ILocation? location = null)
+        /// <param name="visitedPoints">The points that were previously visited or <c>null</c>.</param>
+        /// <returns>All descendants of this expression.</returns>
+        protected internal override IEnumerable<Expression> GetDescendants(HashSet<UserDefinedFunctionSymbol> visitedPoints)
         {
-            location ??= e1.Location.Merge(e2.Location);
-
-            if ((e1 is NumericValue e1m) && (e2 is NumericValue e2m))
+            // The body of a user-defined function is listed once per walk, before the call node
+            // and its arguments. The shared set stops recursive functions from looping forever.
+            if ( this.function is UserDefinedFunctionSymbol userDefinedFunction )
             {
-                return new NumericValue(e1m.Value < e2m.Value ? e1m.Value : e2m.Value, location);
-            }
+                // This branch makes sure that user-defined functions are visited once only.
+                if ( visitedPoints == null )
+                    visitedPoints = new HashSet<UserDefinedFunctionSymbol>();
 
-            return new FunctionCall(FunctionSymbol.Min, new Expression[] { e1, e2 }, location);
-        }
-
-        public override IEnumerable<Expression> Children => parameters;
-        /// <summary>
-        /// A user-defined function's body is yielded before this call's own descendants. Each
-        /// function body appears at most once per traversal.
-        /// </summary>
-        protected internal override IEnumerable<Expression> GetDescendants(HashSet<UserDefinedFunctionSymbol>? visitedFunctions)
-        {
-            if (function is UserDefinedFunctionSymbol udf)
-            {
-                visitedFunctions ??= new HashSet<UserDefinedFunctionSymbol>();
-                // Add returns false for a function already visited. This stops recursive or
-                // mutually recursive functions from looping, and repeated calls from yielding the
-                // body twice.
-                if (visitedFunctions.Add(udf))
+                // HashSet.Add returns false for a function already in the set, so a second call to
+                // the same function, including a recursive one, adds nothing.
+                if ( visitedPoints.Add(userDefinedFunction) )
                 {
-                    foreach (var item in udf.Body.GetDescendants(visitedFunctions))
-                        yield return item;
+                    foreach ( var exp in userDefinedFunction.Body.GetDescendants(visitedPoints) )
+                        yield return exp;
                 }
             }
-            foreach (var item in base.GetDescendants(visitedFunctions))
-                yield return item;
-        }
-        protected internal override void CollectVariables(HashSet<VariableSymbol> variables, ref HashSet<UserDefinedFunctionSymbol>? visitedFunctions)
-        {
-            // This uses the same visited set as GetDescendants, so each function body is scanned
-            // once. Its variables are added as they occur, with no parameter exclusion.
-            base.CollectVariables(variables, ref visitedFunctions);
 
-            if (function is UserDefinedFunctionSymbol udf)
+            foreach ( var exp in base.GetDescendants(visitedPoints) )
+                yield return exp;
+        }
+
+        /// <summary>
+        /// Gets whether this expression is constant as defined by the overriding classes.
+        /// </summary>
+        public override bool IsConstant
+        {
+            get
             {
-                visitedFunctions ??= new HashSet<UserDefinedFunctionSymbol>();
-                if (visitedFunctions.Add(udf))
-                {
-                    udf.Body.CollectVariables(variables, ref visitedFunctions);
-                }
+                // A call to a user-defined function never counts as constant, even when every
+                // argument is constant.
+                return !(this.function is UserDefinedFunctionSymbol) && base.IsConstant;
             }
         }
+
         /// <summary>
-        /// A call to a user-defined function is never constant, even when all its arguments are
-        /// constant.
+        /// Calculates the expression class of this expression without considering the expression class of any subelement.
         /// </summary>
-        public override bool IsConstant => !(function is UserDefinedFunctionSymbol) && base.IsConstant;
+        /// <param name="excludeVariables">A reference to a set of variables to exclude from the expression class calculation or <c>null</c>.</param>
+        /// <param name="functionsSeen">A reference to a set of functions that have been visited (to break recursion loops).</param>
+        /// <returns>The expression class of this expression ignoring all subelements.</returns>
         protected override ExpressionClasses ComputeLocalExpressionClass(HashSet<VariableSymbol> excludeVariables, HashSet<UserDefinedFunctionSymbol> functionsSeen)
         {
-            ExpressionClasses parRet = ExpressionClasses.ContainsFunctionCall;
-            if (function is UserDefinedFunctionSymbol udf)
+            var result = ExpressionClasses.ContainsFunctionCall;
+
+            if ( this.function is UserDefinedFunctionSymbol userDefinedFunction )
             {
-                parRet |= ExpressionClasses.ContainsUserDefinedFunctionCall;
-                // functionsSeen is shared across the whole computation. A later call to the same
-                // function therefore only adds ContainsUserDefinedFunctionCall.
-                if (!functionsSeen.Contains(udf))
+                result |= ExpressionClasses.ContainsUserDefinedFunctionCall;
+                // The function is marked as seen before its body is classified, so a recursive
+                // call inside the body ends at this check and does not recurse again.
+                if ( !functionsSeen.Contains(userDefinedFunction) )
                 {
-                    functionsSeen.Add(udf);
-                    // This copies the set, so excluding this function's parameters does not leak
-                    // into sibling expressions.
-                    var parExcludeVariables = new HashSet<VariableSymbol>(excludeVariables);
-                    parExcludeVariables.UnionWith(udf.Parameters.Select(p => p.Variable));
-                    parRet |= udf.Body.ComputeExpressionClass(parExcludeVariables, functionsSeen);
+                    // This branch catches function calls and traverses the function,
+                    // whose resulting expression class is added to the current one.
+                    // To avoid infinite loops, the function is added to the visited functions
+                    // before its expression class is computed.
+                    functionsSeen.Add(userDefinedFunction);
+                    // The function's own parameters are excluded only while classifying its body.
+                    // A fresh set leaves the caller's set untouched.
+                    var newExcludeVariables = excludeVariables == null ? new HashSet<VariableSymbol>() : new HashSet<VariableSymbol>(excludeVariables);
+                    newExcludeVariables.UnionWith(userDefinedFunction.Parameters.Select(p => p.Variable));
+                    result |= userDefinedFunction.Body.ComputeExpressionClass(newExcludeVariables, functionsSeen);
                 }
             }
-            return parRet;
+
+            return result;
         }
+        #endregion
+
+        #region Type
         /// <summary>
-        /// max, min and abs are int only when every argument is int-assignable, otherwise real. For
-        /// example, max(1, 2.5) is real and max(1, 2) is int. Other functions use their declared
-        /// type.
+        /// Gets the type of this expression.
         /// </summary>
         public override ValueSymbolType Type
         {
             get
             {
-                if (function == FunctionSymbol.Max || function == FunctionSymbol.Min)
+                // Max, Min and Abs are typed from their arguments: int when every argument is
+                // assignable to int, real otherwise. For example, max(1, 2.5) is real. This reads
+                // parameters 0 and 1 without a length check.
+                if ( this.function == FunctionSymbol.Max || this.function == FunctionSymbol.Min )
                 {
-                    // This reads both arguments and needs at least two, whatever the count.
-                    if (!IntegerType.Instance.IsAssignableFrom(parameters[0].Type) || !IntegerType.Instance.IsAssignableFrom(parameters[1].Type))
+                    if ( !IntegerType.Instance.IsAssignableFrom(this.parameters[0].Type) || !IntegerType.Instance.IsAssignableFrom(this.parameters[1].Type) )
                         return RealType.Instance;
-                    return IntegerType.Instance;
+                    else
+                        return IntegerType.Instance;
                 }
-                else if (function == FunctionSymbol.Abs)
+                else if ( this.function == FunctionSymbol.Abs )
                 {
-                    if (!IntegerType.Instance.IsAssignableFrom(parameters[0].Type))
+                    if ( !IntegerType.Instance.IsAssignableFrom(this.parameters[0].Type) )
                         return RealType.Instance;
-                    return IntegerType.Instance;
+                    else
+                        return IntegerType.Instance;
                 }
-                return function.Type;
+                else
+                {
+                    return this.function.Type;
+                }
             }
         }
+        #endregion
+
+        #region Validation
+        /// <summary>
+        /// Validates this element.
+        /// </summary>
+        /// <param name="eh">A component error handler that collects errors during validation.</param>
+        /// <returns><c>true</c> if this element is valid; otherwise, <c>false</c>.</returns>
         public override bool IsValid(ComponentErrorHandler eh)
         {
-            var validType = base.IsValid(eh);
+            bool success = base.IsValid(eh);
+            bool types_ok = true;
 
-            var valid = true;
-            // An arity mismatch is reported even when the arguments themselves are invalid.
-            if (parameters.Length != function.Parameters.Length)
+            // When the counts differ, the per-argument type checks are skipped, because indexing
+            // by the declared parameters could run past the array.
+            if ( this.parameters.Length != this.function.Parameters.Length )
             {
-                eh(string.Empty, "Wrong number of parameters in function call: Expected " + function.Parameters.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", found " + parameters.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".", Severity.Error, Location);
-                valid = false;
+                eh(string.Empty, "Wrong number of parameters in function call: Expected " + this.function.Parameters.Length.ToString(CultureInfo.InvariantCulture) + ", found " + this.parameters.Length.ToString(CultureInfo.InvariantCulture) + ".", Severity.Error, this.Location);
+                types_ok = false;
             }
-            // Per-argument type checks run only if the children are valid and the counts match,
-            // since indexing function.Parameters[i] needs equal lengths. Every mismatching
-            // argument is reported, not just the first.
-            if (validType && valid)
+
+            if ( success && types_ok )
             {
-                for (int i = 0; i < parameters.Length; ++i)
+                for ( int i = 0; i < this.parameters.Length; i++ )
                 {
-                    if (!function.Parameters[i].Type.IsAssignableFrom(parameters[i].Type))
+                    if ( !this.function.Parameters[i].Type.IsAssignableFrom(this.parameters[i].Type) )
                     {
-                        eh(string.Empty, "Type error: expected \"" + function.Parameters[i].Type.ToString() + "\", found \"" + parameters[i].Type.ToString() + "\".", Severity.Error, parameters[i].Location);
-                        valid = false;
+                        eh(string.Empty, "Type error: expected \"" + this.function.Parameters[i].Type.ToString() + "\", found \"" + this.parameters[i].Type.ToString() + "\".", Severity.Error, this.parameters[i].Location);
+                        types_ok = false;
                     }
                 }
             }
-            return validType && valid;
-        }
 
+            // The non-short-circuit & makes sure both flags are combined after every check has
+            // run.
+            return success & types_ok;
+        }
+        #endregion
+
+        #region Comparisons and Hash Code
         /// <summary>
-        /// The hash is order-sensitive, matching SequenceEqual in Equals: f(a, b) and f(b, a)
-        /// usually hash differently.
+        /// Gets a hash code for this object.
         /// </summary>
+        /// <returns>A hash code for this object.</returns>
         public override int GetHashCode()
         {
-            int result = 988398564;
-            result += function.GetHashCode();
-            foreach (var item in parameters)
-            {
-                result = result * 31 + item.GetHashCode();
-            }
-            return result;
+            // The order of the arguments changes the hash: each step is h*31 + hash, so (a, b) and
+            // (b, a) differ in general, just as SequenceEqual does.
+            int hashCode = 988398564;
+
+            hashCode += this.function.GetHashCode();
+
+            foreach ( var exp in this.parameters )
+                hashCode = hashCode * 31 + exp.GetHashCode();
+
+            return hashCode;
         }
-        public override bool Equals(Expression? element)
+
+        /// <summary>
+        /// Determines equality to a specified expression.
+        /// </summary>
+        /// <param name="element">Any expression.</param>
+        /// <returns><c>true</c> if this expression is the same as the specified expression; otherwise, <c>false</c>.</returns>
+        public override bool Equals(Expression element)
         {
-            if (element == this)
+            if ( (object)element == this )
                 return true;
-            if (!(element is FunctionCall fc))
-                return false;
 
-            // The symbol is compared with ==, and the arguments pairwise with their own Equals.
-            return function == fc.function && parameters.SequenceEqual(fc.parameters);
+            // Symbols are compared by reference, and the arguments are compared in order with
+            // their own Equals.
+            return (element is FunctionCall func) && this.function == func.function 
+                && this.parameters.SequenceEqual(func.parameters);
+        }
+        #endregion
+
+        #region Accessors
+        /// <summary>
+        /// Gets the function.
+        /// </summary>
+        public FunctionSymbol Function
+        {
+            get
+            {
+                return this.function;
+            }
         }
 
         /// <summary>
-        /// The function that is called.
+        /// Gets the function parameters.
         /// </summary>
-        public FunctionSymbol Function => function;
-        /// <summary>
-        /// The arguments to the function.
-        /// </summary>
-        public Expression[] Parameters => parameters;
+        public Expression[] Parameters
+        {
+            get
+            {
+                return this.parameters;
+            }
+        }
 
         /// <summary>
-        /// Only the function name is shown. Calls that differ only in their arguments print the
-        /// same.
+        /// Gets a string representation of this object.
         /// </summary>
-        public override string ToString() => function.Name;
+        /// <returns>A string representation of this object.</returns>
+        public override string ToString()
+        {
+            // Only the function name is returned; the arguments are not printed.
+            return this.function.Name;
+        }
+        #endregion
 
+        #region Expression Computation/Visiting
+        /// <summary>
+        /// Accepts the expression computation with no expression transformation.
+        /// </summary>
+        /// <typeparam name="TState">The state type of the expression computation.</typeparam>
+        /// <typeparam name="TResult">The result type of the expression computation.</typeparam>
+        /// <param name="computation">The expression computation.</param>
+        /// <param name="state">An arbitrary value that is passed on to all node computation operations.</param>
+        /// <returns>The computation result at the root of the expression.</returns>
         protected internal override TResult Accept<TState, TResult>(ExpressionComputation<TState, TResult> computation, TState state)
         {
             return computation.Compute(this, state);
         }
+
+        /// <summary>
+        /// Accepts an expression transformer for a bottom-up transformation of the expression.
+        /// </summary>
+        /// <param name="transformer">The expression transformer.</param>
+        /// <returns>The transformed expression.</returns>
         protected internal override Expression AcceptTraverse(ExpressionTransformer transformer)
         {
             return transformer.Traverse(this);
         }
+
+        /// <summary>
+        /// Accepts an expression transformer for a naive but fast transformation of this expression.
+        /// </summary>
+        /// <param name="transformer">The expression transformer.</param>
+        /// <returns>The transformed expression.</returns>
         protected internal override Expression AcceptTransform(ExpressionTransformer transformer)
         {
             return transformer.Transform(this);
         }
+        #endregion
     }
 }

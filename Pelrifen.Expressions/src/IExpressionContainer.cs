@@ -1,8 +1,16 @@
-namespace Pelrifen.Expressions;
+namespace Pelrifen.Expressions
+{
+    using System;
 
-/// <summary>
-/// Returns the container produced by applying the function to each expression.
-/// </summary>
-public interface IExpressionContainer {
-    IExpressionContainer TransformExpressions(Func<Expression, Expression> transformExpression);
+    /// <summary>
+    /// Implemented by elements that hold expressions and can be rebuilt with changed ones.
+    /// </summary>
+    public interface IExpressionContainer
+    {
+        /// <summary>
+        ///   Returns a new container that contains transformed expressions of this container.
+        /// </summary>
+        /// <param name="transformExpression"></param>
+        IExpressionContainer TransformExpressions(Func<Expression, Expression> transformExpression);
+    }
 }

@@ -1,9 +1,11 @@
-namespace Pelrifen.Expressions;
-
-/// <summary>
-/// The overload with names formats using the given set of unique names.
-/// </summary>
-public interface IPelrifenFormattable {
-    string Format();
-    string Format(UniqueNameSet names);
+namespace Pelrifen.Expressions
+{
+    /// <summary>
+    /// Text form of an element, optionally using a set of unique names.
+    /// </summary>
+    public interface IPelrifenFormattable
+    {
+        string Format();
+        string Format(UniqueNameSet names);
+    }
 }

@@ -1,10 +1,12 @@
-using Pelrifen.Modularity;
+namespace Pelrifen.Expressions
+{
+    using Pelrifen.Modularity;
 
-namespace Pelrifen.Expressions;
-
-/// <summary>
-/// Source location used to report errors.
-/// </summary>
-public interface ISourceElement {
-    ILocation Location { get; }
+    /// <summary>
+    /// An element that can report where it appears in the source.
+    /// </summary>
+    public interface ISourceElement
+    {
+        ILocation Location { get; }
+    }
 }

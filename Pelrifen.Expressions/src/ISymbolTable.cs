@@ -1,13 +1,18 @@
-using Pelrifen.Modularity;
+namespace Pelrifen.Expressions
+{
+    using Pelrifen.Modularity;
 
-namespace Pelrifen.Expressions;
+    /// <summary>
+    /// Name lookup by category; the location is passed along with each name.
+    /// </summary>
+    public interface ISymbolTable
+    {
+        ValueSymbol LookupVariableOrConstant(string name, ILocation loc);
 
-/// <summary>
-/// Each lookup also receives the location of the reference.
-/// </summary>
-public interface ISymbolTable {
-    ValueSymbol LookupVariableOrConstant(string name, ILocation loc);
-    VariableSymbol LookupVariable(string name, ILocation loc);
-    FunctionSymbol LookupFunction(string name, ILocation loc);
-    Datatype LookupDatatype(string name, ILocation loc);
+        VariableSymbol LookupVariable(string name, ILocation loc);
+
+        FunctionSymbol LookupFunction(string name, ILocation loc);
+
+        Datatype LookupDatatype(string name, ILocation loc);
+    }
 }

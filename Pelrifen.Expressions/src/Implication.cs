@@ -3,27 +3,29 @@ using Pelrifen.Modularity;
 namespace Pelrifen.Expressions
 {
     /// <summary>
-    /// A helper class to create implications.
+    /// Provides logical implications.
     /// </summary>
     public static class Implication
     {
+        #region Static Methods
         /// <summary>
-        /// Creates the expression <code>(not antecedent) or consequent</code> for the given expressions <code>antecedent</code> and <code>consequent</code>.
+        /// Creates an implication.
         /// </summary>
-        /// <param name="location">
-        /// An optional location object that denotes the position of the new expression.
-        /// The value <code>null</code> directs the method to use the concatenation of the
-        /// positions of <code>antecedent</code> and <code>consequent</code>.
-        /// The default value is <code>null</code>.
-        /// </param>
-        public static Expression Create(Expression antecedent, Expression consequent, ILocation? location = null)
+        /// <param name="antecedent">The antecedent (left side).</param>
+        /// <param name="consequent">The consequent (right side).</param>
+        /// <param name="location">The textual location of this expression.</param>
+        /// <returns>An expression that represents the implication <paramref name="antecedent"/> ⇒ <paramref name="consequent"/>.</returns>
+        public static Expression Create(Expression antecedent, Expression consequent, ILocation location = null)
         {
-            // Merge runs only when no location is given. The same location is used for both the
-            // negation and the disjunction.
-            location ??= antecedent.Location.Merge(consequent.Location);
+            // Without a location, the node spans both operands. The operands must then be
+            // non-null.
+            if ( location == null )
+                location = antecedent.Location.Merge(consequent.Location);
 
-            // a => c is built as (!a) || c, so no separate implication node exists.
+            // There is no implication node: a ⇒ b is built as ¬a ∨ b, so later code sees only
+            // BooleanOr and BooleanNot.
             return new BooleanOr(new BooleanNot(antecedent, location), consequent, location);
         }
+        #endregion
     }
 }

@@ -1,134 +1,148 @@
+using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using Pelrifen.Modularity;
+using Pelrifen.Serialization;
 
 namespace Pelrifen.Expressions
 {
     /// <summary>
-    /// Represents an expression on the left hand side of an assignment operator.
+    /// An lvalue (representing a storage location).
     /// </summary>
-    [SuppressMessage("Style", "IDE1006", Justification = "Legacy Public API")]
     public abstract class LValue : Expression
     {
         /// <summary>
-        /// Forces the class into safe equality mode at runtime.
+        /// This is a global static switch with no synchronization. Its effect is defined outside
+        /// this class.
         /// </summary>
-        /// <remarks>This field should always be <c>false</c> during normal operation. It facilitates systematic testing.</remarks>
-        [SuppressMessage("Style", "IDE1006", Justification = "Legacy Public API")]
-        public static bool OverrideSafeEquality = false;
+        public static bool OverrideSafeEquality;
 
+        #region Fields
         /// <summary>
-        /// The safe hash is computed lazily on first use and then kept. GetSafeHashCodeValue must
-        /// depend only on state that does not change afterwards.
+        /// The value is computed once on first use and then cached. This assumes the lvalue's
+        /// structure never changes after GetSafeHashCode is first called.
         /// </summary>
-        bool safeHashCodeComputed = false;
-        int safeHashCode;
+        private bool safeHashCodeComputed;
+        private int safeHashCode;
+        #endregion
 
+        #region Constructors
         /// <summary>
-        /// The root variable symbol referenced by the <see cref="LValue"/>, or null if none.
+        /// Creates a new lvalue.
         /// </summary>
-        public abstract VariableSymbol RootVariable { get; }
-
-        /// <summary>
-        /// <see cref="Expression.Children"/> excluding subexpressions that occur on the left-hand side of assignments.
-        /// </summary>
-        public abstract IEnumerable<Expression> RValueChildren { get; }
-
-        /// <summary>
-        /// Checks if the expression is safely equal to another expression in a cross-model setting.
-        /// </summary>
-        /// <remarks>
-        /// Safe equality requires that <c>Left.SafeEquals(Right)</c> implies
-        /// <c>Left.Equals(Right)</c>.
-        /// </remarks>
-        /// <param name="element">The other expression.</param>
-        public abstract bool SafeEquals(LValue element);
-
-        /// <summary>
-        /// <paramref name="location"/> is the location of the expression.
-        /// <paramref name="location"/> may be null.
-        /// </summary>
-        protected LValue(ILocation? location)
-            : base(location)
+        /// <param name="location">The textual location of this element.</param>
+        protected LValue(ILocation location) : base(location)
         {
+            this.safeHashCodeComputed = false;
         }
+        #endregion
 
+        #region Abstract Properties
         /// <summary>
-        /// Returns a hash code such that <c>Left.SafeEquals(Right)</c> implies
-        /// <c>Left.GetSafeHashCode()==Right.GetSafeHashCode()</c>.
+        /// Gets the variable that contains this lvalue.
         /// </summary>
-        /// <returns>A safe hash code.</returns>
-        public int GetSafeHashCode()
-        {
-            // There is no locking. Concurrent first calls may each compute the value, and agree
-            // only if GetSafeHashCodeValue is deterministic.
-            if (!safeHashCodeComputed)
-            {
-                safeHashCode = GetSafeHashCodeValue();
-                safeHashCodeComputed = true;
-            }
-            return safeHashCode;
-        }
-        /// <summary>
-        /// Returns a hash code such that <c>Left.SafeEquals(Right)</c> implies
-        /// <c>Left.GetSafeHashCode()==Right.GetSafeHashCode()</c>.
-        /// </summary>
-        /// <returns>A safe hash code.</returns>
-        protected abstract int GetSafeHashCodeValue();
-
-        /// <summary>
-        /// True if the expression <paramref name="other"/> has a prefix that is
-        /// safely equal to this expression.
-        /// </summary>
-        /// <param name="other">The other expression.</param>
-        /// <returns>Safe prefix test result.</returns>
-        public bool SafeIsPrefixOf(LValue other)
-        {
-            // This walks the prefix chain of other recursively, so it tests strict prefixes only.
-            // An expression is never its own prefix. For a[i].f, both a[i] and a qualify.
-            // Recursion depth equals the chain length.
-            return other.Prefix is not null && (SafeEquals(other.Prefix) || SafeIsPrefixOf(other.Prefix));
-        }
-
-        /// <summary>
-        /// True if the expression <paramref name="other"/> has a prefix that is
-        /// equal to this expression.
-        /// </summary>
-        /// <param name="other">The other expression.</param>
-        /// <returns>Prefix test result.</returns>
-        public bool IsPrefixOf(LValue other)
-        {
-            // Same walk as SafeIsPrefixOf, but using Equals instead of SafeEquals.
-            return other.Prefix is not null && (Equals(other.Prefix) || IsPrefixOf(other.Prefix));
-        }
-
-        /// <summary>
-        /// The prefix of a given expression, or <code>null</code> if the expression has no prefix.
-        /// </summary>
-        public abstract LValue? Prefix
+        public abstract VariableSymbol RootVariable
         {
             get;
         }
 
         /// <summary>
-        /// If the expression contains a variable symbol, the bottom-most variable symbol is returned.
-        /// Otherwise <code>null</code> is returned.
-        /// Prefixes in array value context are not returned.
+        /// Gets the children of this expression that are rvalues.
         /// </summary>
-        [System.Obsolete("Use the RootVariable property instead.")]
-        public VariableSymbol? ExtractVariableSymbol()
+        /// <remarks>
+        /// array[i*i+i].field[j+1] has one rvalue child (i*i+i) and one lvalue child (array[i*i+i].field[j+1]).
+        /// </remarks>
+        public abstract IEnumerable<Expression> RValueChildren
         {
-            // This follows Prefix from this expression down to the first VariableReference.
-            // Meeting an ArrayValue or DatatypeValue on the way ends the walk with null.
-            LValue? current = this;
-            VariableReference? variable;
-            while ((variable = current as VariableReference) == null)
+            get;
+        }
+        #endregion
+
+        #region Abstract Methods
+        /// <summary>
+        /// Determines whether the specified lvalue represents the same location in memory as this one.
+        /// </summary>
+        /// <param name="element">An lvalue to compare against.</param>
+        /// <returns><c>true</c> if the <paramref name="element" /> represents the same storage location; otherwise, <c>false</c>.</returns>
+        public abstract bool SafeEquals(LValue element);
+
+        /// <summary>
+        /// Computes the hash code for this instance. Do not call this directly but use GetSafeHashCode() instead
+        /// to work around a C# bug not allowing to call overridden virtual methods from the base implementation.
+        /// </summary>
+        /// <returns>A hash code for this object.</returns>
+        protected abstract int GetSafeHashCodeValue();
+
+        /// <summary>
+        /// Gets a safe hash code that is guaranteed to model SafeEquals.
+        /// </summary>
+        /// <returns>A hash code for this object.</returns>
+        public int GetSafeHashCode()
+        {
+            if ( !this.safeHashCodeComputed )
             {
-                if (current is ArrayValue || current is DatatypeValue)
-                    return null;
-                current = current.Prefix;
+                // The value comes from the subclass and is stored before the flag is set, so a
+                // throwing subclass leaves the flag false and the next call retries.
+                this.safeHashCode = this.GetSafeHashCodeValue();
+                this.safeHashCodeComputed = true;
             }
-            return variable.Variable;
+
+            return this.safeHashCode;
+        }
+        #endregion
+
+        #region Properties
+        /// <summary>
+        /// Gets the prefix of this lvalue (or <c>null</c> if this lvalue has no prefix).
+        /// </summary>
+        public abstract LValue Prefix
+        {
+            get;
+        }
+        #endregion
+        
+        /// <summary>
+        /// Determines whether this lvalue is a prefix of the specified lvalue, using safe equality.
+        /// </summary>
+        /// <param name="other">An lvalue to compare against.</param>
+        /// <returns><c>true</c> if the <paramref name="other" /> has this lvalue as its prefix or the prefix of its prefix; otherwise, <c>false</c>.</returns>
+        public bool SafeIsPrefixOf(LValue other)
+        {
+            // Walks up other's prefix chain: a is a prefix of a[i].f, because a[i] and then a are
+            // tried. An lvalue is never a prefix of itself.
+            return other.Prefix != null && (this.SafeEquals(other.Prefix) || this.SafeIsPrefixOf(other.Prefix));
+        }
+
+        /// <summary>
+        /// Determines whether this lvalue is a prefix of the specified lvalue.
+        /// </summary>
+        /// <param name="other">An lvalue to compare against.</param>
+        /// <returns><c>true</c> if the <paramref name="other" /> has this lvalue as its prefix or the prefix of its prefix; otherwise, <c>false</c>.</returns>
+        public bool IsPrefixOf(LValue other)
+        {
+            return other.Prefix != null && (this.Equals(other.Prefix) || this.IsPrefixOf(other.Prefix));
+        }
+
+        /// <summary>
+        /// Extracts the variable symbol in this lvalue.
+        /// </summary>
+        /// <returns>The variable symbol referenced by this lvalue.</returns>
+        [Obsolete("Use the RootVariable property instead.")]
+        public VariableSymbol ExtractVariableSymbol()
+        {
+            // Walks the prefix chain until a variable reference is found. An array or datatype
+            // literal on the chain yields null.
+            LValue temp = this;
+            VariableReference varref = null;
+
+            while ( (varref = temp as VariableReference) == null )
+            {
+                if ( temp is ArrayValue || temp is DatatypeValue )
+                    return null;
+                else
+                    temp = temp.Prefix;
+            }
+
+            return varref.Variable;
         }
     }
 }

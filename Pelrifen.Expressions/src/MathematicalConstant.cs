@@ -1,9 +1,11 @@
-namespace Pelrifen.Expressions;
-
-/// <summary>
-/// Named constants that expressions can refer to.
-/// </summary>
-public enum MathematicalConstant {
-    Pi,
-    E,
+namespace Pelrifen.Expressions
+{
+    /// <summary>
+    /// Named mathematical constants; E is given the value 1 explicitly.
+    /// </summary>
+    public enum MathematicalConstant
+    {
+        Pi,
+        E = 1
+    }
 }

@@ -1,123 +1,211 @@
 using System;
 using Pelrifen.Modularity;
+using Pelrifen.Serialization;
 
 namespace Pelrifen.Expressions
 {
     /// <summary>
-    /// Represents an expression <code>e1 % e2</code>.
+    /// A modulo exression.
     /// </summary>
     public sealed class Modulo : NumericBinaryOperator
     {
-        public Modulo(Expression left, Expression right, ILocation location)
-            : base(left, right, location)
+        #region Constructors
+        /// <summary>
+        /// Creates a new modulo operation.
+        /// </summary>
+        /// <param name="left">The left expression.</param>
+        /// <param name="right">The right expression.</param>
+        /// <param name="location">The textual location of this element.</param>
+        public Modulo(Expression left, Expression right, ILocation location = null) : base(left, right, location)
         {
         }
+        #endregion
 
-        /// <summary>
-        /// Combines two expressions into a Modulo expression.
-        /// This method does not perform any simplifaction.
-        /// </summary>
-        /// <param name="left">The left one of the two expressions to be combined.</param>
-        /// <param name="right">The right one of the two expressions to be combined.</param>
-        /// <returns>The combined expression.</returns>
-        /// <exception cref="ArgumentNullException">
-        /// If <code>left</code> or <code>right</code> are null.
-        /// </exception>
-        public static Expression Combine(Expression left, Expression right)
+        #region Operator Strings
+        // This property returns the operator string for the JANI model format.
+        // See the JANI specification for details.
+        protected override string JaniOperator
         {
-            // No simplification happens, not even for literal operands. Only null checks and the
-            // location merge.
-            if (left == null)
-                throw new ArgumentNullException(nameof(left));
-            if (right == null)
-                throw new ArgumentNullException(nameof(right));
-
-            return new Modulo(left, right, left.Location.Merge(right.Location));
+            get
+            {
+                // The operator is written as the interchange "%" even though Calculate gives a
+                // non-negative result, unlike the C# % operator.
+                return "%";
+            }
         }
-        protected override string JaniOperator => "%";
-        /// <summary>
-        /// Operand order matters: 7 % 3 is 1, while 3 % 7 is 3.
-        /// </summary>
-        public override bool IsCommutative => false;
+        #endregion
 
+        #region Flags
         /// <summary>
-        /// Static type of the expression (<code>int</code>).
+        /// Gets whether this operation is commutative (œa,bœ. op(a,b) = op(b,a)).
         /// </summary>
-        public override ValueSymbolType Type => IntegerType.Instance;
+        public override bool IsCommutative
+        {
+            get
+            {
+                // a % b differs from b % a, so operands must never be swapped.
+                return false;
+            }
+        }
+        #endregion
+
+        #region Type
+        /// <summary>
+        /// Gets the type of this expression.
+        /// </summary>
+        public override ValueSymbolType Type
+        {
+            get
+            {
+                // The result is always int; IsValid requires both operands to be assignable to
+                // int.
+                return IntegerType.Instance;
+            }
+        }
+        #endregion
+
+        #region Validation
+        /// <summary>
+        /// Validates this element.
+        /// </summary>
+        /// <param name="eh">A component error handler that collects errors during validation.</param>
+        /// <returns><c>true</c> if this element is valid; otherwise, <c>false</c>.</returns>
         public override bool IsValid(ComponentErrorHandler eh)
         {
-            // Both operand types are checked only after the base validation passes. Both are
-            // checked even when the left one fails, so both errors are reported.
-            var valid = base.IsValid(eh);
+            var success = base.IsValid(eh);
+            bool types_ok = true;
 
-            var leftTypeValid = true;
-            if (valid)
+            if ( success )
             {
-                if (!IntegerType.Instance.IsAssignableFrom(Left.Type))
+                // Both operands are checked so that each type error is reported at its own
+                // location.
+                if ( !IntegerType.Instance.IsAssignableFrom(this.Left.Type) )
                 {
-                    eh(string.Empty, "Type error: expected \"int\", found \"" + Left.Type.ToString() + "\".", Severity.Error, Left.Location);
-                    leftTypeValid = false;
+                    eh(string.Empty, "Type error: expected \"int\", found \"" + this.Left.Type.ToString() + "\".", Severity.Error, this.Left.Location);
+                    types_ok = false;
                 }
 
-                if (!IntegerType.Instance.IsAssignableFrom(Right.Type))
+                if ( !IntegerType.Instance.IsAssignableFrom(this.Right.Type) )
                 {
-                    eh(string.Empty, "Type error: expected \"int\", found \"" + Right.Type.ToString() + "\".", Severity.Error, Right.Location);
-                    leftTypeValid = false;
+                    eh(string.Empty, "Type error: expected \"int\", found \"" + this.Right.Type.ToString() + "\".", Severity.Error, this.Right.Location);
+                    types_ok = false;
                 }
             }
 
-            return valid && leftTypeValid;
+            return success & types_ok;
         }
+        #endregion
+
+        #region Comparisons and Hash Code
+        /// <summary>
+        /// Gets a hash code for this object.
+        /// </summary>
+        /// <returns>A hash code for this object.</returns>
         public override int GetHashCode()
         {
-            // The seed distinguishes this node's hash from other binary operators over the same
-            // operands.
-            return GetHashCode(-673148009);
+            // The seed keeps this node apart from other binary operators over the same operands.
+            return this.GetHashCode(-673148009);
         }
-        public override bool Equals(Expression? element)
-        {
-            return Equals(element as Modulo);
-        }
-        public override string ToString() => "%";
 
+        /// <summary>
+        /// Determines equality to a specified expression.
+        /// </summary>
+        /// <param name="element">Any expression.</param>
+        /// <returns><c>true</c> if this expression is the same as the specified expression; otherwise, <c>false</c>.</returns>
+        public override bool Equals(Expression element)
+        {
+            return this.Equals(element as Modulo);
+        }
+        #endregion
+
+        #region Accessors
+        /// <summary>
+        /// Gets a string representation of this object.
+        /// </summary>
+        /// <returns>A string representation of this object.</returns>
+        public override string ToString()
+        {
+            return "%";
+        }
+        #endregion
+
+        #region Expression Computation/Visiting
+        /// <summary>
+        /// Accepts the expression computation with no expression transformation.
+        /// </summary>
+        /// <typeparam name="TState">The state type of the expression computation.</typeparam>
+        /// <typeparam name="TResult">The result type of the expression computation.</typeparam>
+        /// <param name="computation">The expression computation.</param>
+        /// <param name="state">An arbitrary value that is passed on to all node computation operations.</param>
+        /// <returns>The computation result at the root of the expression.</returns>
         protected internal override TResult Accept<TState, TResult>(ExpressionComputation<TState, TResult> computation, TState state)
         {
             return computation.Compute(this, state);
         }
+
+        /// <summary>
+        /// Accepts an expression transformer for a bottom-up transformation of the expression.
+        /// </summary>
+        /// <param name="transformer">The expression transformer.</param>
+        /// <returns>The transformed expression.</returns>
         protected internal override Expression AcceptTraverse(ExpressionTransformer transformer)
         {
             return transformer.Traverse(this);
         }
+
+        /// <summary>
+        /// Accepts an expression transformer for a naive but fast transformation of this expression.
+        /// </summary>
+        /// <param name="transformer">The expression transformer.</param>
+        /// <returns>The transformed expression.</returns>
         protected internal override Expression AcceptTransform(ExpressionTransformer transformer)
         {
             return transformer.Transform(this);
         }
+        #endregion
 
+        #region Numerical Evaluation
         /// <summary>
-        /// Calculates the mathematical modulo operation (<code>n % m</code>).
-        /// Unlike the C# modulo operator <c>%</c>, the result is always non-negative.
+        /// Calculates the numerical modulo result.
         /// </summary>
+        /// <param name="n">The input number.</param>
+        /// <param name="m">The modulus.</param>
+        /// <returns><paramref name="n" /> mod <paramref name="m" />.</returns>
         public static int Calculate(int n, int m)
         {
-            // Only the magnitude of m is used, so n % -3 equals n % 3. An m of zero throws
-            // DivideByZeroException.
-            if (m < 0)
+            // C# defines the modulo such that it has the same sign as the input number,
+            // e.g. (-7).Modulo(3) = -1.
+            // If m is negative, we use -m instead.
+
+            if ( m < 0 )
                 m = -m;
-            // Adding m lifts a negative C# remainder into range. For example, Calculate(-7, 3)
-            // gives -7 % 3 = -1, then -1 + 3 = 2, then 2 % 3 = 2. Calculate(7, -3) gives 1.
-            return ((n % m) + m) % m;
+
+            // Use (result + m) mod m to make sure the result is never
+            // negative.
+
+            return ( n % m + m ) % m;
         }
 
         /// <summary>
-        /// Calculates the mathematical modulo operation (<code>n % m</code>).
-        /// Unlike the C# modulo operator <c>%</c>, the result is always non-negative.
+        /// Calculates the numerical modulo result.
         /// </summary>
+        /// <param name="n">The input number.</param>
+        /// <param name="m">The modulus.</param>
+        /// <returns><paramref name="n" /> mod <paramref name="m" />.</returns>
         public static long Calculate(long n, long m)
         {
-            if (m < 0)
+            // C# defines the modulo such that it has the same sign as the input number,
+            // e.g. (-7).Modulo(3) = -1.
+            // If m is negative, we use -m instead.
+
+            if ( m < 0 )
                 m = -m;
-            // Same as the int version: Calculate(-7L, 3L) gives -1, then 2, then 2.
-            return ((n % m) + m) % m;
+
+            // Use (result + m) mod m to make sure the result is never
+            // negative.
+
+            return ( n % m + m ) % m;
         }
+        #endregion
     }
 }

@@ -1,358 +1,241 @@
-using Pelrifen.Modularity;
 using System;
 using System.Collections.Generic;
-using System.Linq;
+using Pelrifen.Modularity;
 
-namespace Pelrifen.Expressions
-{
-    public static class NormalForms
-    {
+namespace Pelrifen.Expressions {
+    public static class NormalForms {
         /// <summary>
-        /// Flattens a chain of nested T operators into its operands; any other node, including
-        /// other operators, is kept whole. Operands come out right to left: (a &amp; b) &amp; c
-        /// with T = BooleanAnd gives [c, b, a].
+        /// Flattens nested T nodes into their non-T operands; for example, with T as BooleanAnd, (a
+        /// &amp; b) &amp; c yields a, b and c, though the stack makes the order differ from the
+        /// source order.
         /// </summary>
-        public static Expression[] Explode<T>(this Expression expression)
-            where T : BinaryOperator
-        {
-            var operands = new List<Expression>();
-            expression.Explode<T>(operands);
-            return operands.ToArray();
+        public static Expression[] Explode<T>(this Expression expression) where T : BinaryOperator {
+            List<Expression> clauses = new List<Expression>();
+            Explode<T>(expression, clauses);
+            return clauses.ToArray();
         }
-
-        private static void Explode<T>(this Expression expression, ICollection<Expression> clauses)
-            where T : BinaryOperator
-        {
-            // An explicit stack instead of recursion, so the chain depth is not bounded by the
-            // call stack.
-            var stack = new Stack<Expression>();
+        private static void Explode<T>(Expression expression, ICollection<Expression> clauses) where T : BinaryOperator {
+            Stack<Expression> stack = new Stack<Expression>();
             stack.Push(expression);
-
-            while (stack.Count != 0)
-            {
-                var expr = stack.Pop();
-                if (expr is T op)
-                {
-                    stack.Push(op.Left);
-                    stack.Push(op.Right);
-                }
-                else
-                {
-                    clauses.Add(expr);
+            while(stack.Count != 0) {
+                Expression e = stack.Pop();
+                T operato = e as T;
+                if(operato == null) clauses.Add(e);
+                else {
+                    stack.Push(operato.Left);
+                    stack.Push(operato.Right);
                 }
             }
         }
-
-        #region CNF/DNF
-
-        /// <summary>
-        /// An empty sequence is the empty conjunction, hence true; ImplodeDNF uses false, the empty
-        /// disjunction.
-        /// </summary>
-        public static Expression ImplodeCNF(this IEnumerable<Expression> expressions, ILocation? defaultLocation)
-        {
-            return expressions.Implode(BooleanAnd.Combine) ?? new BooleanValue(true, defaultLocation);
-        }
-
-        public static Expression ImplodeDNF(this IEnumerable<Expression> expressions, ILocation? defaultLocation)
-        {
-            return expressions.Implode(BooleanOr.Combine) ?? new BooleanValue(false, defaultLocation);
-        }
-
-        /// <summary>
-        /// Left fold: [a, b, c] becomes combine(combine(a, b), c). A single item is returned as is;
-        /// an empty sequence gives null.
-        /// </summary>
-        public static Expression? Implode(this IEnumerable<Expression> expressions, Func<Expression, Expression, Expression> combine)
-        {
-            Expression? result = null;
-            foreach (var expr in expressions)
-            {
-                if (result == null)
-                {
-                    result = expr;
+        public static Expression ImplodeCNF(this IEnumerable<Expression> expressions, ILocation defaultLocation = null) {
+            return Implode(
+                expressions,
+                delegate(Expression e1, Expression e2) {
+                    // False absorbs a conjunction and True is its identity, so either can cut the
+                    // result short without building a node.
+                    if(
+                        BooleanValue.False.Equals(e1) ||
+                        BooleanValue.True.Equals(e2)
+                    ) return e1;
+                    if(
+                        BooleanValue.True.Equals(e1) ||
+                        BooleanValue.False.Equals(e2)
+                    ) return e2;
+                    return new BooleanAnd(e1, e2, null);
                 }
-                else
-                {
-                    result = combine(result, expr);
+            ) ?? new BooleanValue(true, defaultLocation);
+        }
+        public static Expression ImplodeDNF(this IEnumerable<Expression> expressions, ILocation defaultLocation = null) {
+            return Implode(
+                expressions,
+                delegate(Expression e1, Expression e2) {
+                    // The dual of the CNF case: True absorbs a disjunction and False is its
+                    // identity.
+                    if(
+                        BooleanValue.True.Equals(e1) ||
+                        BooleanValue.False.Equals(e2)
+                    ) return e1;
+                    if(
+                        BooleanValue.False.Equals(e1) ||
+                        BooleanValue.True.Equals(e2)
+                    ) return e2;
+                    return new BooleanOr(e1, e2, null);
                 }
+            ) ?? new BooleanValue(false, defaultLocation);
+        }
+        /// <summary>
+        /// Left fold without a seed: it returns null for an empty sequence and the single element
+        /// unchanged for one element.
+        /// </summary>
+        public static Expression Implode(this IEnumerable<Expression> expressions, Func<Expression, Expression, Expression> combine) {
+            Expression result = null;
+            foreach(Expression e in expressions) {
+                if(result == null) result = e;
+                else result = combine(result, e);
             }
-
             return result;
         }
-
-        #endregion
-
-        public static Expression ToCNF(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None)
-        {
-            return expression.ToCNFClauses(restrictTo).ImplodeCNF(expression.Location);
+        public static Expression ToCNF(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None) {
+            return ImplodeCNF(ToCNFClauses(expression, restrictTo), expression.Location);
         }
-
-        /// <summary>
-        /// Clauses are collected in a HashSet, so duplicates collapse and order is not kept. A true
-        /// input gives no clauses; a false one gives the single clause false.
-        /// </summary>
-        public static IEnumerable<Expression> ToCNFClauses(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None)
-        {
-            // ConvertToCNF only splits And and Or, so negations must first be pushed down to the
-            // literals.
-            expression = expression.ToNNF();
-
-            var clauses = new HashSet<Expression>();
-
-            if (!expression.ConvertToCNF(clauses, restrictTo))
-            {
-                clauses.Add(new BooleanValue(false, expression.Location));
-            }
-
-            return clauses;
+        public static IEnumerable<Expression> ToCNFClauses(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None) {
+            // The conversion below expects negation only on literals, so NNF must come first.
+            expression = ToNNF(expression);
+            HashSet<Expression> result = new HashSet<Expression>();
+            // A false return means a clause is false, which makes the whole CNF false.
+            if(!ConvertToCNF(expression, result, restrictTo)) result.Add(new BooleanValue(false, expression.Location));
+            return result;
         }
-
         /// <summary>
-        /// Adds the clauses of expression to the shared set and returns true, or clears the set and
-        /// returns false when the expression is false. Because And operands write into the same
-        /// set, a false right operand also wipes the clauses already added by the left one.
+        /// Adds the CNF clauses of expression to clauses and returns false only when the formula is
+        /// false, in which case clauses is left empty. True adds nothing, since it is the empty
+        /// conjunction.
         /// </summary>
-        private static bool ConvertToCNF(this Expression expression, HashSet<Expression> clauses, ExpressionClasses restrictTo)
-        {
-            if (BooleanValue.True.Equals(expression))
-            {
-                return true;
-            }
-
-            if (BooleanValue.False.Equals(expression))
-            {
+        private static bool ConvertToCNF(Expression expression, HashSet<Expression> clauses, ExpressionClasses restrictTo) {
+            if(BooleanValue.True.Equals(expression)) return true;
+            if(BooleanValue.False.Equals(expression)) {
                 clauses.Clear();
                 return false;
             }
-
-            // With a restriction, only expressions whose class meets restrictTo are split;
-            // anything else becomes a single clause as it stands.
-            if (restrictTo == ExpressionClasses.None || (expression.ExpressionClass & restrictTo) != 0)
-            {
-                if (expression is BooleanAnd and)
-                {
-                    // An And is split only when both operands match the restriction; otherwise it
-                    // falls through and is kept as one clause.
-                    if ((restrictTo == ExpressionClasses.None || ((and.Left.ExpressionClass & restrictTo) != 0 && (and.Right.ExpressionClass & restrictTo) != 0)))
-                    {
-                        return and.Left.ConvertToCNF(clauses, restrictTo) && and.Right.ConvertToCNF(clauses, restrictTo);
+            // With a restriction, only nodes in the chosen classes are split; any other node is
+            // kept whole as one clause.
+            if(restrictTo == ExpressionClasses.None || (expression.ExpressionClass & restrictTo) != ExpressionClasses.None) {
+                BooleanAnd and = expression as BooleanAnd;
+                if(and != null) {
+                    // A conjunction is split only if both sides are in the chosen classes;
+                    // otherwise it falls through and becomes one clause.
+                    if(restrictTo == ExpressionClasses.None || (and.Left.ExpressionClass & restrictTo) != ExpressionClasses.None && (and.Right.ExpressionClass & restrictTo) != ExpressionClasses.None) {
+                        return ConvertToCNF(and.Left, clauses, restrictTo) && ConvertToCNF(and.Right, clauses, restrictTo);
                     }
                 }
-
-                if (expression is BooleanOr or)
-                {
-                    var leftClauses = new HashSet<Expression>();
-                    var leftSuccess = or.Left.ConvertToCNF(leftClauses, restrictTo);
-
-                    var rightClauses = new HashSet<Expression>();
-                    var rightSuccess = or.Right.ConvertToCNF(rightClauses, restrictTo);
-
-                    // If one atom is false, the or evaluates to the other clauses directly
-                    // If both atoms are non-empty, the or evaluates to the cross product of the clauses
-                    // If both atoms are true, the or evaluates to true and we add no new clause
-                    if (leftSuccess && rightSuccess)
-                    {
-                        foreach (var leftClause in leftClauses)
-                        {
-                            foreach (var rightClause in rightClauses)
-                            {
-                                // Distributes the or over both clause sets: (a & b) | (c & d)
-                                // gives a | c, a | d, b | c, b | d. The count is the product of
-                                // both sizes.
-                                clauses.Add(BooleanOr.Combine(leftClause, rightClause));
+                BooleanOr or = expression as BooleanOr;
+                // Distributes OR over the clause sets: with {a, b} on the left and {c} on the
+                // right, the result is a|c and b|c. The sizes multiply, so the output can grow
+                // exponentially.
+                if(or != null) {
+                    HashSet<Expression> left = new HashSet<Expression>();
+                    bool cnfLeft = ConvertToCNF(or.Left, left, restrictTo);
+                    HashSet<Expression> right = new HashSet<Expression>();
+                    bool cnfRight = ConvertToCNF(or.Right, right, restrictTo);
+                    if(cnfLeft && cnfRight) {
+                        foreach(Expression l in left) {
+                            foreach(Expression r in right) {
+                                clauses.Add(new BooleanOr(l, r, null));
                             }
                         }
                         return true;
                     }
-                    else if (leftSuccess || rightSuccess)
-                    {
-                        clauses.UnionWith(leftSuccess ? leftClauses : rightClauses);
+                    // One side is false, and false | X is X, so only the other side's clauses are
+                    // kept.
+                    if(cnfLeft | cnfRight) {
+                        clauses.UnionWith(cnfLeft ? left : right);
                         return true;
                     }
-                    else
-                    {
-                        clauses.Clear();
-                        return false;
-                    }
+                    // Both sides are false, so the disjunction is false.
+                    clauses.Clear();
+                    return false;
                 }
             }
-
             clauses.Add(expression);
             return true;
         }
 
-        public static Expression ToDNF(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None)
-        {
-            return expression.ToDNFClauses(restrictTo).ImplodeDNF(expression.Location);
+        public static Expression ToDNF(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None) {
+            return ImplodeDNF(ToDNFClauses(expression, restrictTo), expression.Location);
         }
-
-        public static IEnumerable<Expression> ToDNFClauses(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None)
-        {
-            expression = expression.ToNNF();
-
-            var clauses = new HashSet<Expression>();
-
-            if (!expression.ConvertToDNF(clauses, restrictTo))
-            {
-                clauses.Add(new BooleanValue(true, expression.Location));
-            }
-
-            return clauses;
+        public static IEnumerable<Expression> ToDNFClauses(this Expression expression, ExpressionClasses restrictTo = ExpressionClasses.None) {
+            expression = ToNNF(expression);
+            HashSet<Expression> result = new HashSet<Expression>();
+            if(!ConvertToDNF(expression, result, restrictTo)) result.Add(new BooleanValue(true, expression.Location));
+            return result;
         }
-
         /// <summary>
-        /// Dual of ConvertToCNF: false is the neutral value, true clears the set, Or is split and
-        /// And is distributed.
+        /// Mirror of ConvertToCNF with And and Or swapped: False adds nothing, and True empties the
+        /// set and returns false.
         /// </summary>
-        private static bool ConvertToDNF(this Expression expression, HashSet<Expression> clauses, ExpressionClasses restrictTo)
-        {
-            if (BooleanValue.False.Equals(expression))
-            {
-                return true;
-            }
-
-            if (BooleanValue.True.Equals(expression))
-            {
+        private static bool ConvertToDNF(Expression expression, HashSet<Expression> clauses, ExpressionClasses restrictTo) {
+            if(BooleanValue.False.Equals(expression)) return true;
+            if(BooleanValue.True.Equals(expression)) {
                 clauses.Clear();
                 return false;
             }
-
-            if (restrictTo == ExpressionClasses.None || (expression.ExpressionClass & restrictTo) != 0)
-            {
-                if (expression is BooleanOr orExpression)
-                {
-                    if ((restrictTo == ExpressionClasses.None || ((orExpression.Left.ExpressionClass & restrictTo) != 0 && (orExpression.Right.ExpressionClass & restrictTo) != 0)))
-                    {
-                        return orExpression.Left.ConvertToDNF(clauses, restrictTo) && orExpression.Right.ConvertToDNF(clauses, restrictTo);
+            if(restrictTo == ExpressionClasses.None || (expression.ExpressionClass & restrictTo) != ExpressionClasses.None) {
+                BooleanOr or = expression as BooleanOr;
+                if(or != null) {
+                    if(restrictTo == ExpressionClasses.None || (or.Left.ExpressionClass & restrictTo) != ExpressionClasses.None && (or.Right.ExpressionClass & restrictTo) != ExpressionClasses.None) {
+                        return ConvertToDNF(or.Left, clauses, restrictTo) && ConvertToDNF(or.Right, clauses, restrictTo);
                     }
                 }
-
-                if (expression is BooleanAnd andExpression)
-                {
-                    var leftClauses = new HashSet<Expression>();
-                    var leftSuccess = andExpression.Left.ConvertToDNF(leftClauses, restrictTo);
-
-                    var rightClauses = new HashSet<Expression>();
-                    var rightSuccess = andExpression.Right.ConvertToDNF(rightClauses, restrictTo);
-
-                    // If one atom is true, the and evaluates to the other atom, directly
-                    // If both atoms are non-trivial, the and evaluates to the cross product of the clauses
-                    // If one atom is false, the and evaluates to false, and we add no new clauses
-                    if (leftSuccess && rightSuccess)
-                    {
-                        foreach (var leftClause in leftClauses)
-                        {
-                            foreach (var rightClause in rightClauses)
-                            {
-                                clauses.Add(BooleanAnd.Combine(leftClause, rightClause));
+                BooleanAnd and = expression as BooleanAnd;
+                if(and != null) {
+                    HashSet<Expression> left = new HashSet<Expression>();
+                    bool dnfLeft = ConvertToDNF(and.Left, left, restrictTo);
+                    HashSet<Expression> right = new HashSet<Expression>();
+                    bool dnfRight = ConvertToDNF(and.Right, right, restrictTo);
+                    if(dnfLeft && dnfRight) {
+                        foreach(Expression l in left) {
+                            foreach(Expression r in right) {
+                                // Distributes AND over the disjunct sets; the sizes multiply as in
+                                // the CNF case.
+                                clauses.Add(new BooleanAnd(l, r, null));
                             }
                         }
                         return true;
                     }
-                    else if (leftSuccess || rightSuccess)
-                    {
-                        clauses.UnionWith(leftSuccess ? leftClauses : rightClauses);
+                    if(dnfLeft | dnfRight) {
+                        clauses.UnionWith(dnfLeft ? left : right);
                         return true;
                     }
-                    else
-                    {
-                        clauses.Clear();
-                        return false;
-                    }
+                    clauses.Clear();
+                    return false;
                 }
             }
-
             clauses.Add(expression);
             return true;
         }
 
-        #region NNF
-
-        public static Expression ToNNF(this Expression expression)
-        {
-            return expression.ToNNF(false);
+        public static Expression ToNNF(this Expression expression) {
+            return ToNNF(expression, false);
         }
-
         /// <summary>
-        /// Pushes negation inward by De Morgan: negate swaps And and Or, and each Not flips the
-        /// flag, so double negations cancel. Example: !(a &amp; !b) becomes !a | b.
+        /// negate tracks an odd number of enclosing NOTs. De Morgan swaps And and Or, and double
+        /// negation cancels through the flag toggle.
         /// </summary>
-        private static Expression ToNNF(this Expression expression, bool negate)
-        {
-            if (expression is BooleanAnd and)
-            {
-                var left = and.Left.ToNNF(negate);
-                var right = and.Right.ToNNF(negate);
-
-                if (negate)
-                {
-                    return new BooleanOr(left, right, and.Location);
-                }
-                else
-                {
-                    return new BooleanAnd(left, right, and.Location);
-                }
+        private static Expression ToNNF(this Expression expression, bool negate) {
+            BooleanAnd and = expression as BooleanAnd;
+            if(and != null) {
+                Expression left = ToNNF(and.Left, negate);
+                Expression right = ToNNF(and.Right, negate);
+                if(negate) return new BooleanOr(left, right, and.Location);
+                else return new BooleanAnd(left, right, and.Location);
             }
-            else if (expression is BooleanOr or)
-            {
-                var left = or.Left.ToNNF(negate);
-                var right = or.Right.ToNNF(negate);
-
-                if (negate)
-                {
-                    return new BooleanAnd(left, right, or.Location);
-                }
-                else
-                {
-                    return new BooleanOr(left, right, or.Location);
-                }
+            BooleanOr or = expression as BooleanOr;
+            if(or != null) {
+                Expression left = ToNNF(or.Left, negate);
+                Expression right = ToNNF(or.Right, negate);
+                if(negate) return new BooleanAnd(left, right, or.Location);
+                else return new BooleanOr(left, right, or.Location);
             }
-            else if (expression is BooleanNot not)
-            {
-                return not.Expression.ToNNF(!negate);
-            }
-            else
-            {
-                return negate ? expression.NegatedLiteralToNNF() : expression;
-            }
+            BooleanNot not = expression as BooleanNot;
+            if(not != null) return ToNNF(not.Expression, !negate);
+            if(!negate) return expression;
+            return NegatedLiteralToNNF(expression);
         }
-
-        /// <summary>
-        /// Constants are flipped and comparisons negated in place; any other literal keeps an
-        /// explicit Not.
-        /// </summary>
-        private static Expression NegatedLiteralToNNF(this Expression literal)
-        {
-            if (literal is BooleanValue value)
-            {
-                return new BooleanValue(!value.Value, value.Location);
-            }
-            else if (literal is Comparison comparison)
-            {
-                return comparison.Negate();
-            }
-            else
-            {
-                // Just keep it as a not expression
-                return new BooleanNot(literal, literal.Location);
-            }
+        private static Expression NegatedLiteralToNNF(this Expression literal) {
+            BooleanValue value = literal as BooleanValue;
+            if(value != null) return new BooleanValue(!value.Value, value.Location);
+            Comparison comparison = literal as Comparison;
+            // A comparison is negated by flipping its operator rather than by wrapping it in a
+            // NOT.
+            if(comparison != null) return comparison.Negate();
+            return new BooleanNot(literal, literal.Location);
         }
-
-        #endregion
-
-        #region Utilities
-
-        private static bool IsLeaf(this Expression expression)
-        {
-            return expression.IsAtomic() && expression is not BooleanUnaryOperator;
+        private static bool IsLeaf(this Expression expression) {
+            // A unary boolean operator is atomic for splitting but is not counted as a leaf.
+            return expression.IsAtomic() && !(expression is BooleanUnaryOperator);
         }
-
-        private static bool IsAtomic(this Expression expression)
-        {
-            return expression is not BooleanBinaryOperator;
+        private static bool IsAtomic(this Expression expression) {
+            return !(expression is BooleanBinaryOperator);
         }
-
-        #endregion
     }
 }

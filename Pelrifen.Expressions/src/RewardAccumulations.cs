@@ -1,13 +1,20 @@
-namespace Pelrifen.Expressions;
+namespace Pelrifen.Expressions
+{
+    using System;
 
-/// <summary>
-/// Bit flags; All is the union of the three kinds.
-/// </summary>
-[Flags]
-public enum RewardAccumulations {
-    None = 0,
-    Steps = 1 << 0,
-    Time = 1 << 1,
-    Exit = 1 << 2,
-    All = Steps | Time | Exit,
+    /// <summary>
+    /// Flags for when a reward accumulates; All combines the three single bits.
+    /// </summary>
+    [Flags]
+    public enum RewardAccumulations
+    {
+        None = 0,
+        Steps = 1,
+        Time = 2,
+        Exit = 4,
+        All = 1 | 2 | 4,
+        AccumulatesOverSteps = Steps,
+        AccumulatesOverTime = Time,
+        RemovesExitRewards = Exit
+    }
 }

@@ -1,0 +1,9 @@
+namespace Pelrifen.Expressions;
+
+/// <summary>
+/// Stored in a byte.
+/// </summary>
+public enum NondeterminismResolution : byte {
+    Maximum,
+    Minimum,
+}
