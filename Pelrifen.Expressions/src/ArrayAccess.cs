@@ -36,8 +36,8 @@ namespace Pelrifen.Expressions
 		{
 			// "aa" identifies this node when it is read back. "exp" holds the array l-value.
 			serializer.AddValue("op", "aa");
-			serializer.AddValue("exp", (ISerializable)array);
-			serializer.AddValue("index", (ISerializable)indexer);
+			serializer.AddValue("exp", array);
+			serializer.AddValue("index", indexer);
 		}
 		
 		internal static ArrayAccess Deserialize(IDeserializer deserializer, Location location)

@@ -42,14 +42,14 @@ namespace Pelrifen.Expressions
 			serializer.AddValue("op", "ac");
 			// The length is written before the index variable's scope is entered, so it is named
 			// against the outer name set.
-			serializer.AddValue("length", (ISerializable)length);
+			serializer.AddValue("length", length);
 			// A copy is used so that a name given to the index variable inside this constructor
 			// stays out of the outer name set.
 			var variableNamesSet = ((UniqueNames<ValueSymbol>)serializer.GetContextValue("variable-names-set")).Clone();
 			using (serializer.PushContextValue("variable-names", (Func<VariableSymbol, string>)(sym => variableNamesSet.GetName(sym, sym.Name))))
 			{
-				serializer.AddValue("var", (ISerializable)variable);
-				serializer.AddValue("exp", (ISerializable)expression);
+				serializer.AddValue("var", variable);
+				serializer.AddValue("exp", expression);
 			}
 		}
 

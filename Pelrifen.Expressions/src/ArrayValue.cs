@@ -31,7 +31,7 @@ namespace Pelrifen.Expressions
 		public override void GetObjectData(ISerializer serializer)
 		{
 			serializer.AddValue("op", "av");
-			serializer.AddValue("elements", (object)elements);
+			serializer.AddValue("elements", elements);
 		}
 
 		internal static ArrayValue Deserialize(IDeserializer deserializer, Location location)

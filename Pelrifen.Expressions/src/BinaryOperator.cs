@@ -43,8 +43,8 @@ namespace Pelrifen.Expressions
 			// The concrete operator's symbol is written as "op" so the reader can pick the right
 			// subclass.
 			serializer.AddValue("op", JaniOperator);
-			serializer.AddValue("left", (ISerializable)left);
-			serializer.AddValue("right", (ISerializable)right);
+			serializer.AddValue("left", left);
+			serializer.AddValue("right", right);
 		}
 
 		/// <summary>

@@ -76,7 +76,7 @@ namespace Pelrifen.Expressions {
 				throw new ErrorException(string.Empty, "A bounded type must have a \"lower-bound\" attribute, an \"upper-bound\" attribute, or both.", new SerializationLocation(part, location));
 			// The shared singleton instances are used, so the base type can be compared by
 			// reference.
-			ValueSymbolType baseType = (baseTypeName == "int" ? (ValueSymbolType)IntegerType.Instance : RealType.Instance);
+			ValueSymbolType baseType = (baseTypeName == "int" ? IntegerType.Instance : RealType.Instance);
 			return new BoundedType(baseType, lowerBound, upperBound);
 		}
 

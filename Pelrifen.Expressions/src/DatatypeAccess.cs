@@ -164,7 +164,7 @@ namespace Pelrifen.Expressions
             }
             // The cast makes the call use Expression equality rather than an LValue-specific
             // overload.
-            return this.memberName == c.memberName && this.structure.Equals((Expression)c.structure);
+            return this.memberName == c.memberName && this.structure.Equals(c.structure);
         }
 
         public LValue Structure => this.structure;

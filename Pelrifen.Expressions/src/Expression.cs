@@ -251,7 +251,7 @@ namespace Pelrifen.Expressions
                             // An until whose left operand equals boolean true is read as an
                             // Eventually on the right operand, so "true U x" never produces an
                             // Until node.
-                            return BinaryPathOperator.Deserialize(deserializer, location, (left, right, stepBounds, timeBounds, rewardBounds, loc) => BooleanValue.True.Equals(left) ? (Expression)new Eventually(right, stepBounds, timeBounds, rewardBounds, loc) : new Until(left, right, stepBounds, timeBounds, rewardBounds, loc), string.Empty, "until operator");
+                            return BinaryPathOperator.Deserialize(deserializer, location, (left, right, stepBounds, timeBounds, rewardBounds, loc) => BooleanValue.True.Equals(left) ? new Eventually(right, stepBounds, timeBounds, rewardBounds, loc) : new Until(left, right, stepBounds, timeBounds, rewardBounds, loc), string.Empty, "until operator");
                         case "W":
                             AssertPropertyExpression(deserializer, location);
                             return BinaryPathOperator.Deserialize(deserializer, location, (left, right, stepBounds, timeBounds, rewardBounds, loc) => new WeakUntil(left, right, stepBounds, timeBounds, rewardBounds, loc), string.Empty, "weak until operator");

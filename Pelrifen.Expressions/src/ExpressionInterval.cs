@@ -141,14 +141,14 @@ namespace Pelrifen.Expressions
 			// exists, and the flag only when it is true, so [x, +∞) is written as just "lower".
 			if (lower != null)
 			{
-				serializer.AddValue("lower", (ISerializable)lower);
+				serializer.AddValue("lower", lower);
 				if (!isLowerInclusive)
 					serializer.AddValue("lower-exclusive", true);
 			}
 
 			if (upper != null)
 			{
-				serializer.AddValue("upper", (ISerializable)upper);
+				serializer.AddValue("upper", upper);
 				if (!isUpperInclusive)
 					serializer.AddValue("upper-exclusive", true);
 			}

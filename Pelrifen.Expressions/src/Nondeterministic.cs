@@ -94,7 +94,7 @@ namespace Pelrifen.Expressions
 
             // The scope is pushed only while "exp" is read, so it ends with the using block, even
             // when an error is thrown.
-            using ( deserializer.PushContextValue("variable-lookup", (object)variableLookup) )
+            using ( deserializer.PushContextValue("variable-lookup", variableLookup) )
             {
                 if ( !deserializer.TryGetValue("exp", out exp) )
                     throw new ErrorException(string.Empty, "Error reading the \"exp\" attribute of a nondeterministic selection.", new SerializationLocation(context, location.PushOnPath("exp")));

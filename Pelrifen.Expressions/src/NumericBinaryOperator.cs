@@ -23,7 +23,7 @@ namespace Pelrifen.Expressions
 		{
 			// The result is int only when both operands are assignable to int, otherwise real.
 			// Example: int + int gives int, and int + real gives real.
-			get { return IntegerType.Instance.IsAssignableFrom(left.Type) && IntegerType.Instance.IsAssignableFrom(right.Type) ? (ValueSymbolType)IntegerType.Instance : RealType.Instance; }
+			get { return IntegerType.Instance.IsAssignableFrom(left.Type) && IntegerType.Instance.IsAssignableFrom(right.Type) ? IntegerType.Instance : RealType.Instance; }
 		}
 
 		/// <summary>

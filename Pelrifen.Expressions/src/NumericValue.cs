@@ -113,7 +113,7 @@ namespace Pelrifen.Expressions
             get
             {
                 // A value is typed int only when it is integral; 2/1 is int and 1/2 is real.
-                return this.value.IsInteger ? (ValueSymbolType)IntegerType.Instance : RealType.Instance;
+                return this.value.IsInteger ? IntegerType.Instance : RealType.Instance;
             }
         }
         #endregion

@@ -101,9 +101,9 @@ namespace Pelrifen.Expressions {
         } else if (lbval != null) {
           // Comparing with true yields the other side itself, and comparing with false yields its
           // negation.
-          return lbval.Value ? element.Right : (Expression) new BooleanNot(element.Right, element.Location);
+          return lbval.Value ? element.Right : new BooleanNot(element.Right, element.Location);
         } else if (rbval != null) {
-          return rbval.Value ? element.Left : (Expression) new BooleanNot(element.Left, element.Location);
+          return rbval.Value ? element.Left : new BooleanNot(element.Left, element.Location);
         }
 
         // Beyond this point exactly one side may be a precise number; rval is only ever computed
@@ -219,9 +219,9 @@ namespace Pelrifen.Expressions {
         } else if (lbval != null) {
           // The inverse of the Equal rule: not-equal to true is the negation, and not-equal to
           // false is the expression itself.
-          return lbval.Value ? (Expression) new BooleanNot(element.Right, element.Location) : element.Right;
+          return lbval.Value ? new BooleanNot(element.Right, element.Location) : element.Right;
         } else if (rbval != null) {
-          return rbval.Value ? (Expression) new BooleanNot(element.Left, element.Location) : element.Left;
+          return rbval.Value ? new BooleanNot(element.Left, element.Location) : element.Left;
         } else {
           return element;
         }

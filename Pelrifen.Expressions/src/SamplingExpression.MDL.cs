@@ -13,7 +13,7 @@ namespace Pelrifen.Expressions
         public override void GetObjectData(ISerializer serializer)
         {
             serializer.AddValue("distribution", distribution.Name);
-            serializer.AddValue("args", (object)parameters);
+            serializer.AddValue("args", parameters);
         }
 
         /// <summary>
