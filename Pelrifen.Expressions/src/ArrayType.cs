@@ -63,7 +63,7 @@ namespace Pelrifen.Expressions {
         public override Expression GetDefaultInitialValue(ILocation location) {
             return new ArrayConstructor(
                 new VariableReference(new VariableSymbol("i", IntegerType.Instance, false, location), location),
-                new NumericValue((Rational)0, location),
+                new NumericValue(Rational.Zero, location),
                 elementType.GetDefaultInitialValue(location),
                 location);
         }

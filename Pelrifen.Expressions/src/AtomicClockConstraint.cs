@@ -195,7 +195,7 @@ namespace Pelrifen.Expressions
             if (isClockOne && isClockTwo)
             {
                 // Looks like this is a diagonal constraint with value zero.
-                return new AtomicClockConstraint(clockFreeConstraint, clockOne, clockTwo, comparison.Operator, new NumericValue((Rational)0, element.Location), comparison.Location);
+                return new AtomicClockConstraint(clockFreeConstraint, clockOne, clockTwo, comparison.Operator, new NumericValue(Rational.Zero, element.Location), comparison.Location);
             }
 
             if (isClockOne || isClockTwo)

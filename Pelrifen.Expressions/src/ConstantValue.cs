@@ -26,7 +26,7 @@ namespace Pelrifen.Expressions
         {
             // The underlying value 0 is taken as π and any other as e. ToString and
             // RationalApproximation follow the same rule.
-            serializer.AddValue("constant", (Int32)this.value == 0 ? "π" : "e");
+            serializer.AddValue("constant", this.value == MathematicalConstant.Pi ? "π" : "e");
         }
 
         public static ConstantValue Deserialize(IDeserializer deserializer, Location location)
@@ -93,7 +93,7 @@ namespace Pelrifen.Expressions
         {
             get
             {
-                if ((Int32)this.value == 0)
+                if (this.value == MathematicalConstant.Pi)
                 {
                     return new Rational(355L, 113L);
                 }
@@ -103,7 +103,7 @@ namespace Pelrifen.Expressions
 
         public override String ToString()
         {
-            if ((Int32)this.value != 0)
+            if (this.value != MathematicalConstant.Pi)
             {
                 return "e";
             }

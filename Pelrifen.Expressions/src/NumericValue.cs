@@ -20,12 +20,12 @@ namespace Pelrifen.Expressions
         /// <summary>
         /// Gets the value 0.
         /// </summary>
-        public static readonly NumericValue Zero = new NumericValue((Rational)0, DummyLocation.Instance);
+        public static readonly NumericValue Zero = new NumericValue(Rational.Zero, DummyLocation.Instance);
 
         /// <summary>
         /// Gets the value 1.
         /// </summary>
-        public static readonly NumericValue One = new NumericValue((Rational)1, DummyLocation.Instance);
+        public static readonly NumericValue One = new NumericValue(Rational.One, DummyLocation.Instance);
 
         /// <summary>
         /// Gets the value -1.

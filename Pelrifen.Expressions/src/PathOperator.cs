@@ -295,7 +295,7 @@ namespace Pelrifen.Expressions
 
                 // Accepts any non-empty combination of the three flags, values 1 to 7; None or
                 // unknown bits are errors.
-                if ((int)accumulation <= 0 || (int)accumulation > 7)
+                if (accumulation <= RewardAccumulations.None || accumulation > RewardAccumulations.All)
                 {
                     eh(string.Empty, "Invalid reward accumulation conditions in reward bound.", Severity.Error, location);
                     isValid = false;

@@ -12,7 +12,7 @@ namespace Pelrifen.Expressions
         Steps = 1,
         Time = 2,
         Exit = 4,
-        All = 1 | 2 | 4,
+        All = Steps | Time | Exit,
         AccumulatesOverSteps = Steps,
         AccumulatesOverTime = Time,
         RemovesExitRewards = Exit
