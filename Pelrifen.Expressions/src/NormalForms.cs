@@ -19,11 +19,11 @@ namespace Pelrifen.Expressions {
             stack.Push(expression);
             while(stack.Count != 0) {
                 Expression e = stack.Pop();
-                T operato = e as T;
-                if(operato == null) clauses.Add(e);
+                T op = e as T;
+                if(op == null) clauses.Add(e);
                 else {
-                    stack.Push(operato.Left);
-                    stack.Push(operato.Right);
+                    stack.Push(op.Left);
+                    stack.Push(op.Right);
                 }
             }
         }
