@@ -131,14 +131,14 @@ namespace Pelrifen.Expressions
       if (hasNondeterminism)
       {
         Nondeterministic nd = rhs as Nondeterministic;
-        ExpressionInterval nitv;
-        if (nd == null || nd.IsInterval(out nitv) == false)
+        ExpressionInterval interval;
+        if (nd == null || nd.IsInterval(out interval) == false)
         {
           ceh(String.Empty, "Invalid nondeterministic clock reset.", Severity.Error, rhs.Location);
           return false;
         }
 
-        reset = new ClockReset(vr.Variable, nitv);
+        reset = new ClockReset(vr.Variable, interval);
         return true;
       }
       else
