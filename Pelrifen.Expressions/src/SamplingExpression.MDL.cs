@@ -24,7 +24,7 @@ namespace Pelrifen.Expressions
         internal static SamplingExpression Deserialize(IDeserializer deserializer, Location location)
         {
             var doc = (IDocumentPart)deserializer.GetContextValue("document-part");
-            var loco = new SerializationLocation(doc, location);
+            var sourceLocation = new SerializationLocation(doc, location);
             if (!deserializer.TryGetString("distribution", out var distributionName))
                 throw new ErrorException(string.Empty, "Error reading the \"distribution\" attribute of a probability distribution sampling expression.", new SerializationLocation(doc, location.PushOnPath("distribution")));
             if (distributionName == null)
@@ -35,7 +35,7 @@ namespace Pelrifen.Expressions
             if (distribution == null)
                 throw new ErrorException(string.Empty, "Unsupported probability distribution \"" + distributionName + "\".", new SerializationLocation(doc, location.PushOnPath("distribution")));
             if (!deserializer.HasValue("args"))
-                throw new ErrorException(string.Empty, "A probability distribution sampling expression must have an \"args\" attribute.", loco);
+                throw new ErrorException(string.Empty, "A probability distribution sampling expression must have an \"args\" attribute.", sourceLocation);
             if (!deserializer.TryGetValue<Expression[]>("args", out var args))
                 throw new ErrorException(string.Empty, "Error reading the \"args\" attribute of a probability distribution sampling expression.", new SerializationLocation(doc, location.PushOnPath("args")));
             if (args == null)
@@ -44,7 +44,7 @@ namespace Pelrifen.Expressions
                 throw new ErrorException(string.Empty, "The \"args\" attribute of a probability distribution sampling expression must not contain null.", new SerializationLocation(doc, location.PushOnPath("args")));
             // The argument count is not checked here; IsValid reports a mismatch against the
             // distribution's parameter list.
-            return new SamplingExpression(distribution, args, loco);
+            return new SamplingExpression(distribution, args, sourceLocation);
         }
     }
 }

@@ -37,14 +37,14 @@ namespace Pelrifen.Expressions
         internal static Expression Deserialize(IDeserializer deserializer, Location location, Func<Expression, ILocation, Expression> constructor, string n, string name)
         {
             var doc = (IDocumentPart)deserializer.GetContextValue("document-part");
-            var loco = new SerializationLocation(doc, location);
+            var sourceLocation = new SerializationLocation(doc, location);
             if (!deserializer.HasValue("exp"))
-                throw new ErrorException(string.Empty, "A" + n + " " + name + " must have an \"exp\" attribute.", loco);
+                throw new ErrorException(string.Empty, "A" + n + " " + name + " must have an \"exp\" attribute.", sourceLocation);
             if (!deserializer.TryGetValue<Expression>("exp", out var exp))
                 throw new ErrorException(string.Empty, "Error reading the \"exp\" attribute of a" + n + " " + name + ".", new SerializationLocation(doc, location.PushOnPath("exp")));
             if (exp == null)
                 throw new ErrorException(string.Empty, "The \"exp\" attribute of a" + n + " " + name + " must not be null.", new SerializationLocation(doc, location.PushOnPath("exp")));
-            return constructor(exp, loco);
+            return constructor(exp, sourceLocation);
         }
 
         public override IEnumerable<Expression> Children
