@@ -628,7 +628,7 @@ namespace Pelrifen.Expressions
             {
                 // The operator location is read before the type check. It is only used once the
                 // token has been confirmed as the operator.
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type != TokenType.Implies)
                     break;
@@ -641,7 +641,7 @@ namespace Pelrifen.Expressions
 
                 // Implication goes through a factory rather than a constructor, so the node
                 // created may be something other than a plain implication node.
-                lhs = Implication.Create(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                lhs = Implication.Create(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
             }
 
             return lhs;
@@ -659,7 +659,7 @@ namespace Pelrifen.Expressions
 
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type != TokenType.Or)
                     break;
@@ -671,7 +671,7 @@ namespace Pelrifen.Expressions
                     return null;
 
                 // Or binds more loosely than and. "a | b & c" parses as "a | (b & c)".
-                lhs = new BooleanOr(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                lhs = new BooleanOr(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
             }
 
             return lhs;
@@ -689,7 +689,7 @@ namespace Pelrifen.Expressions
 
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type != TokenType.And)
                     break;
@@ -700,7 +700,7 @@ namespace Pelrifen.Expressions
                 if (rhs == null)
                     return null;
 
-                lhs = new BooleanAnd(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                lhs = new BooleanAnd(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
             }
 
             return lhs;
@@ -720,7 +720,7 @@ namespace Pelrifen.Expressions
             // b" with c.
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type == TokenType.Equal)
                 {
@@ -730,7 +730,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Equal(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Equal(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.NotEqual)
                 {
@@ -740,7 +740,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new NotEqual(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new NotEqual(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else
                     break;
@@ -763,7 +763,7 @@ namespace Pelrifen.Expressions
             // test.
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type == TokenType.Less)
                 {
@@ -773,7 +773,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new LessThan(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new LessThan(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.LessOrEqual)
                 {
@@ -783,7 +783,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new LessThanOrEqual(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new LessThanOrEqual(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.Greater)
                 {
@@ -793,7 +793,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new GreaterThan(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new GreaterThan(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.GreaterOrEqual)
                 {
@@ -803,7 +803,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new GreaterThanOrEqual(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new GreaterThanOrEqual(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else
                     break;
@@ -825,7 +825,7 @@ namespace Pelrifen.Expressions
             // Addition and subtraction are left-associative. "5 - 2 - 1" gives "(5 - 2) - 1" = 2.
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type == TokenType.Plus)
                 {
@@ -835,7 +835,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Addition(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Addition(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.Minus)
                 {
@@ -845,7 +845,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Subtraction(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Subtraction(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else
                     break;
@@ -868,7 +868,7 @@ namespace Pelrifen.Expressions
             // / 4 / 2" gives "(8 / 4) / 2" = 1.
             while (true)
             {
-                var fo = state.Current.Location;
+                var operatorLocation = state.Current.Location;
 
                 if (state.Current.Type == TokenType.Multiply)
                 {
@@ -878,7 +878,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Multiplication(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Multiplication(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.Divide)
                 {
@@ -888,7 +888,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Division(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Division(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else if (state.Current.Type == TokenType.Modulo)
                 {
@@ -898,7 +898,7 @@ namespace Pelrifen.Expressions
                     if (rhs == null)
                         return null;
 
-                    lhs = new Modulo(lhs, rhs, lhs.Location.Merge(fo).Merge(rhs.Location));
+                    lhs = new Modulo(lhs, rhs, lhs.Location.Merge(operatorLocation).Merge(rhs.Location));
                 }
                 else
                     break;
@@ -912,7 +912,7 @@ namespace Pelrifen.Expressions
         /// </summary>
         private static Expression ParseUnary(State state)
         {
-            var fo = state.Current.Location;
+            var operatorLocation = state.Current.Location;
 
             switch (state.Current.Type)
             {
@@ -926,7 +926,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new BooleanNot(expr, fo.Merge(expr.Location));
+                    return new BooleanNot(expr, operatorLocation.Merge(expr.Location));
                 }
                 case TokenType.Minus:
                 {
@@ -936,7 +936,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new UnaryMinus(expr, fo.Merge(expr.Location));
+                    return new UnaryMinus(expr, operatorLocation.Merge(expr.Location));
                 }
                 case TokenType.IntegerCast:
                 {
@@ -946,7 +946,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new IntegerCast(expr, fo.Merge(expr.Location));
+                    return new IntegerCast(expr, operatorLocation.Merge(expr.Location));
                 }
                 default:
                 {
@@ -965,7 +965,7 @@ namespace Pelrifen.Expressions
         /// </summary>
         private static Expression ParsePropertyUnary(State state)
         {
-            ILocation fo = state.Current.Location;
+            ILocation operatorLocation = state.Current.Location;
 
             switch (state.Current.Type)
             {
@@ -979,7 +979,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new ExistsPath(expr, fo.Merge(expr.Location));
+                    return new ExistsPath(expr, operatorLocation.Merge(expr.Location));
                 }
 
                 case TokenType.ForAll:
@@ -990,7 +990,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new ForAllPaths(expr, fo.Merge(expr.Location));
+                    return new ForAllPaths(expr, operatorLocation.Merge(expr.Location));
                 }
 
                 case TokenType.Always:
@@ -1009,7 +1009,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new Always(expr, stepBounds, timeBounds, rewardBounds.ToArray(), fo.Merge(expr.Location));
+                    return new Always(expr, stepBounds, timeBounds, rewardBounds.ToArray(), operatorLocation.Merge(expr.Location));
                 }
 
                 case TokenType.Eventually:
@@ -1026,7 +1026,7 @@ namespace Pelrifen.Expressions
                     if (expr == null)
                         return null;
 
-                    return new Eventually(expr, stepBounds, timeBounds, rewardBounds.ToArray(), fo.Merge(expr.Location));
+                    return new Eventually(expr, stepBounds, timeBounds, rewardBounds.ToArray(), operatorLocation.Merge(expr.Location));
                 }
                 
                 default:
@@ -1316,10 +1316,10 @@ namespace Pelrifen.Expressions
 
             // Calls to probability distributions become sampling nodes. All other functions become
             // plain calls.
-            var psFs = fs as ProbabilityDistributionSymbol;
+            var distribution = fs as ProbabilityDistributionSymbol;
 
-            if (psFs != null)
-                return new SamplingExpression(psFs, args, loc);
+            if (distribution != null)
+                return new SamplingExpression(distribution, args, loc);
 
             return new FunctionCall(fs, args, loc);
         }
