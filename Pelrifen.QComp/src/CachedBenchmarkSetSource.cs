@@ -1,147 +1,174 @@
 using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using System.IO;
 
 namespace Pelrifen.QComp
 {
-	/// <summary>
-	/// Represents a <see cref="BenchmarkSetSource"/> that adds a local cache to another benchmark set source.
-	/// </summary>
-	internal sealed class CachedBenchmarkSetSource : BenchmarkSetSource
-	{
-		/// <summary>
-		/// The wrapped data source.
-		/// </summary>
-		private readonly BenchmarkSetSource source;
+  /// <summary>
+  /// Caches the access to the contents of a backing benchmark set source.
+  /// </summary>
+  internal sealed class CachedBenchmarkSetSource
+    : BenchmarkSetSource
+  {
+    /// <summary>
+    /// Constructs a new instance of <see cref="CachedBenchmarkSetSource"/>.
+    /// </summary>
+    /// <param name="source">The source to cache.</param>
+    /// <param name="cachePath">Path indicating where to cache contents.</param>
+    /// <param name="cacheHours">The time in hours for which cache entries remain valid. Defaults to a (non-leap) month.</param>
+    public CachedBenchmarkSetSource(BenchmarkSetSource source, string cachePath, int cacheHours = 30 * 24)
+      : base(source.Source)
+    {
+      if (source == null)
+      {
+        throw new ArgumentNullException(nameof(source));
+      }
+      if (cachePath == null)
+      {
+        throw new ArgumentNullException(nameof(cachePath));
+      }
+      this.source = source;
+      this.CachePath = cachePath;
+      this.cacheHours = cacheHours;
+    }
 
-		/// <summary>
-		/// The maximum lifetime of a cache entry in hours.
-		/// </summary>
-		private readonly int cacheHours;
+    /// <summary>
+    /// Starts a batch of requests, if this is supported by the backing <see cref="source"/>.
+    /// </summary>
+    public override Disposer StartBatch()
+    {
+      return this.source.StartBatch();
+    }
 
-		/// <summary>
-		/// Gets the cache path, or <see langword="null"/> if the cache directory is not available.
-		/// </summary>
-		public string CachePath { get; }
+    /// <summary>
+    /// Loads a class <c>T</c> from the cache, if possible, or from the backing source.
+    /// </summary>
+    /// <typeparam name="T">The type to load.</typeparam>
+    /// <param name="path">The path to the content to load.</param>
+    /// <param name="readFile">A function to read <c>T</c> from a file.</param>
+    /// <param name="writeFile">A function to write <c>T</c> into a file.</param>
+    /// <param name="loadFromSource">A function to read <c>T</c> from the backing source.</param>
+    /// <returns>The loaded content.</returns>
+    private async Task<T> Load<T>(string path, Func<string, Task<T>> readFile, Func<string, T, Task> writeFile, Func<string, Task<T>> loadFromSource)
+    {
+      // GetCacheFilePath yields null for paths escaping the cache directory, which then bypass the
+      // cache entirely.
+      var fsPath = (this.CachePath == null) ? null : this.GetCacheFilePath(path);
+      if (fsPath != null)
+      {
+        await this.cacheLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+          // Freshness uses creation time: with the default 720 hours an entry created 31 days ago
+          // is reloaded. Replacing a file may keep the older creation time on some file systems.
+          if (fsPath != null && File.Exists(fsPath) && File.GetCreationTimeUtc(fsPath) >= DateTime.UtcNow - new TimeSpan(this.cacheHours, 0, 0))
+          {
+            return await readFile(fsPath).ConfigureAwait(false);
+          }
+        }
+        catch
+        {
+          // A failed cache read disables writing for this request too; the content is then fetched
+          // from the source.
+          fsPath = null;
+        }
+        finally
+        {
+          this.cacheLock.Release();
+        }
+      }
+      // Loading from the source happens outside the lock so slow downloads do not block other
+      // cache reads.
+      var response = await loadFromSource(path).ConfigureAwait(false);
+      if (fsPath != null)
+      {
+        await this.cacheLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+          Directory.CreateDirectory(Path.GetDirectoryName(fsPath));
+          // Content is written to a "~" file first so a failed write never leaves a truncated
+          // entry under the real name.
+          await writeFile(fsPath + "~", response).ConfigureAwait(false);
+          if (File.Exists(fsPath))
+          {
+            // File.Replace needs an existing target, hence the separate Move branch for new
+            // entries.
+            File.Replace(fsPath + "~", fsPath, fsPath + ".bak");
+            File.Delete(fsPath + ".bak");
+          }
+          else
+          {
+            File.Move(fsPath + "~", fsPath);
+          }
+        }
+        catch
+        {
+          // Ignore cache update failure
+        }
+        finally
+        {
+          this.cacheLock.Release();
+        }
+      }
+      return response;
+    }
 
-		/// <summary>
-		/// Constructs a new instance of the <see cref="CachedBenchmarkSetSource"/> class.
-		/// </summary>
-		/// <param name="source">The benchmark set source to be cached.</param>
-		/// <param name="cachePath">The path of the cache directory.</param>
-		/// <param name="cacheHours">The maximum lifetime of a cache entry in hours.</param>
-		public CachedBenchmarkSetSource(BenchmarkSetSource source, string cachePath, int cacheHours = 720)
-			: base(source.Source)
-		{
-			this.source = source ?? throw new ArgumentNullException(nameof(source));
-			this.CachePath = cachePath;
-			// The default of 720 hours is 30 days.
-			this.cacheHours = cacheHours;
-		}
+    /// <summary>
+    /// Maps a benchmark set path to a file below <see cref="CachePath"/>, or returns <c>null</c>
+    /// if the path does not denote a location inside the cache directory.
+    /// </summary>
+    private string GetCacheFilePath(string path)
+    {
+      var root = Path.GetFullPath(this.CachePath);
+      if (!Path.EndsInDirectorySeparator(root))
+      {
+        root += Path.DirectorySeparatorChar;
+      }
+      var fullPath = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
+      // Resolving ".." first and requiring the root prefix keeps, for example, "../x" from mapping
+      // outside the cache.
+      return fullPath.StartsWith(root, StringComparison.Ordinal) ? fullPath : null;
+    }
 
-		/// <summary>
-		/// Releases all resources used by this <see cref="CachedBenchmarkSetSource"/> object.
-		/// </summary>
-		public override void Dispose()
-		{
-			source.Dispose();
-		}
+    /// <summary>
+    /// Loads a text file from the cache or the backing source and updates the cache accordingly.
+    /// </summary>
+    public override Task<string> LoadString(string path)
+    {
+      return this.Load(path, fsPath => File.ReadAllTextAsync(fsPath), async (fsPath, response) => await File.WriteAllTextAsync(fsPath, response), p => source.LoadString(p));
+    }
 
-		/// <summary>
-		/// Opens a file from the data source.
-		/// </summary>
-		/// <param name="path">The path of the file to open, relative to the root of the benchmark source.</param>
-		/// <returns>A readable stream that contains the data of the file.</returns>
-		public override Stream OpenFile(string path)
-		{
-			// GetFullPath resolves ".." segments, so the check below sees where the file would
-			// really go. A path that would leave the cache directory is not cached.
-			var cacheName = CachePath == null ? null : Path.GetFullPath(Path.Combine(CachePath, path.Replace('/', Path.DirectorySeparatorChar)));
-			if (cacheName != null && !IsInsideCachePath(cacheName))
-				cacheName = null;
-			// GetCreationTimeUtc returns a far-past time for a missing file, so a missing entry
-			// counts as expired. Age is measured from creation, so an entry is fetched again once
-			// cacheHours have passed since it was written.
-			if (cacheName == null || File.GetCreationTimeUtc(cacheName) < DateTime.UtcNow - new TimeSpan(cacheHours, 0, 0))
-			{
-				// Read file from data source
-				Stream stream = source.OpenFile(path);
-				if (cacheName == null)
-					return stream;
-				try
-				{
-					Directory.CreateDirectory(Path.GetDirectoryName(cacheName));
-				}
-				catch
-				{
-					return stream;
-				}
-				try
-				{
-					// The file is written under a "~" name and moved into place afterwards, so no
-					// reader sees a half-written entry. CreateNew fails if another writer holds
-					// that name, which sends this call to the fallback.
-					using var cacheFile = File.Open(cacheName + "~", FileMode.CreateNew, FileAccess.Write, FileShare.None);
-					stream.CopyTo(cacheFile);
-				}
-				catch
-				{
-					// The source stream may already be partly consumed, so it is rewound if
-					// possible and otherwise fetched again.
-					if (stream.CanSeek)
-					{
-						stream.Seek(0, SeekOrigin.Begin);
-						return stream;
-					}
-					else
-					{
-						stream.Dispose();
-						return source.OpenFile(path);
-					}
-				}
-				stream.Dispose();
-				try
-				{
-					// Overwriting replaces an expired entry.
-					File.Move(cacheName + "~", cacheName, true);
-				}
-				catch
-				{
-					try
-					{
-						File.Delete(cacheName + "~");
-					}
-					catch
-					{
-					}
-					// The copy consumed the source stream, so the file is fetched again.
-					return source.OpenFile(path);
-				}
-			}
-			try
-			{
-				// This is also reached right after a fresh copy, so a successful copy is served
-				// from the cache file.
-				return File.Open(cacheName, FileMode.Open, FileAccess.Read, FileShare.Read);
-			}
-			catch
-			{
-				return source.OpenFile(path);
-			}
-		}
+    /// <summary>
+    /// Loads a binary file from the cache or the backing source and updates the cache accordingly.
+    /// </summary>
+    public override Task<byte[]> LoadBytes(string path)
+    {
+      return this.Load(path, fsPath => File.ReadAllBytesAsync(fsPath), async (fsPath, response) => await File.WriteAllBytesAsync(fsPath, response), p => source.LoadBytes(p));
+    }
 
-		/// <summary>
-		/// Determines whether a full path lies within the cache directory.
-		/// </summary>
-		/// <param name="fullPath">The full path to check.</param>
-		/// <returns><see langword="true"/> if <paramref name="fullPath"/> is located inside the cache directory.</returns>
-		private bool IsInsideCachePath(string fullPath)
-		{
-			var root = Path.GetFullPath(CachePath);
-			if (!Path.EndsInDirectorySeparator(root))
-				root += Path.DirectorySeparatorChar;
-			// The appended separator keeps a sibling such as "cache2" from passing as inside
-			// "cache". The comparison is ordinal and case-sensitive.
-			return fullPath.StartsWith(root, StringComparison.Ordinal);
-		}
-	}
+    /// <summary>
+    /// Gets the path to the cache backing <see cref="BenchmarkSetSource.Source"/>.
+    /// </summary>
+    public string CachePath
+    {
+      get;
+    }
+
+    /// <summary>
+    /// The original source this is caching.
+    /// </summary>
+    private readonly BenchmarkSetSource source;
+
+    /// <summary>
+    /// Used to access the cache in a thread-safe manner.
+    /// </summary>
+    private readonly SemaphoreSlim cacheLock = new SemaphoreSlim(1, 1);
+
+    /// <summary>
+    /// The number of hours for which cache entries remain valid.
+    /// </summary>
+    private readonly int cacheHours;
+  }
 }
