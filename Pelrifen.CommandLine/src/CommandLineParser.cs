@@ -952,20 +952,20 @@ public sealed class CommandLineParser
 				return result;
 			}
 
-			var qAttribute = (ParameterAttribute?)pdx.Attributes[typeof( ParameterAttribute )];
-			if( qAttribute != null )
+			var xAttribute = (ParameterAttribute?)pdx.Attributes[typeof( ParameterAttribute )];
+			if( xAttribute != null )
 			{
-				var wAttribute = (ParameterAttribute?)pdy.Attributes[typeof( ParameterAttribute )];
-				if( wAttribute != null )
+				var yAttribute = (ParameterAttribute?)pdy.Attributes[typeof( ParameterAttribute )];
+				if( yAttribute != null )
 				{
-					result = string.Compare( qAttribute.ParameterString ?? string.Empty,
-						wAttribute.ParameterString ?? string.Empty );
+					result = string.Compare( xAttribute.ParameterString ?? string.Empty,
+						yAttribute.ParameterString ?? string.Empty );
 					if( result != 0 )
 					{
 						return result;
 					}
 
-					return qAttribute.Index.CompareTo( wAttribute.Index );
+					return xAttribute.Index.CompareTo( yAttribute.Index );
 				}
 			}
 
