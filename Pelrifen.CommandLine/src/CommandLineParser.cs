@@ -35,7 +35,7 @@ public sealed class CommandLineParser
 			          .Aggregate( ( a, b ) => a.Concat( b ) )
 			          .OrderBy( tp => tp.Item2, new PropertyComparer() ) )
 		{
-			var pAttribute = (ParameterAttribute?)descriptor.Attributes.OfType<ParameterAttribute>().FirstOrDefault();
+			var pAttribute = descriptor.Attributes.OfType<ParameterAttribute>().FirstOrDefault();
 			if( pAttribute == null )
 			{
 				continue;

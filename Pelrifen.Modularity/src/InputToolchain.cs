@@ -25,7 +25,7 @@ namespace Pelrifen.Modularity
 
     public IParameterObject GetDefaultInputParameters()
     {
-      return (IParameterObject)new IP();
+      return new IP();
     }
 
     protected abstract IModel Convert(IP inputParameters, IModel model, OperationState operationState, IErrorHandler errors);
