@@ -268,9 +268,8 @@ namespace Pelrifen.Modularity
 		{
 			// The copy has a label and no property, so its former primary result becomes an
 			// ordinary first result.
-			string l = label ?? property;
 			return new AnalysisDataSet(
-				l, results, recursive ? dataSets.Select(ds => ds.MakeLabelledDataSet(true)) : dataSets
+				label ?? property, results, recursive ? dataSets.Select(ds => ds.MakeLabelledDataSet(true)) : dataSets
 			);
 		}
 		

@@ -124,8 +124,7 @@ namespace Pelrifen.Modularity {
         var observed = new ObservedErrorHandler(errors);
         var results = this.Analyze(aps, mod, experiments, operationState, observed);
         if (results != null && !observed.HasError) {
-          var cancel = operationState.CancellationToken.IsCancellationRequested;
-          if (!cancel)
+          if (!operationState.CancellationToken.IsCancellationRequested)
             operationState.Progress = 1.0f;
         }
         return results;

@@ -344,11 +344,9 @@ namespace Pelrifen.Modularity
 			// collapses to a single empty experiment.
 			if (collapseIfAllEmpty && allEmpty)
 			{
-				var experiment = new Experiment();
-
 				return new IExperiment[]
 				{
-					experiment
+					new Experiment()
 				};
 			}
 

@@ -99,8 +99,7 @@ namespace Pelrifen.Modularity
             try
             {
                 // ChangeType() will attempt to do the conversion to type T (type of this instance)
-                Object tempResult = Convert.ChangeType(value, typeof(T), provider);
-                result = (T)tempResult;
+                result = (T)Convert.ChangeType(value, typeof(T), provider);
                 return true;
             }
             catch
@@ -147,8 +146,7 @@ namespace Pelrifen.Modularity
             // formats as "".
             try
             {
-                T tempValue = (T)value;
-                return this.FormatValueImplementation(tempValue, provider);
+                return this.FormatValueImplementation((T)value, provider);
             }
             catch
             {
