@@ -287,7 +287,7 @@ namespace Pelrifen.Modularity
 
 			try
 			{
-				var model_op_states = operationState.Bind(modelConversions.Length);
+				var stageOperationStates = operationState.Bind(modelConversions.Length);
 
 				for (int i = 0; i < modelConversions.Length; ++i)
 				{
@@ -299,7 +299,7 @@ namespace Pelrifen.Modularity
 
 					// Each stage's output becomes the next stage's input, with parameters looked
 					// up by conversion ID.
-					models = modelConversions[i].ConvertChecked(parameters(modelConversions[i].Id), models, model_op_states[i], errors);
+					models = modelConversions[i].ConvertChecked(parameters(modelConversions[i].Id), models, stageOperationStates[i], errors);
 
 					if (models == null)
 						return null;
