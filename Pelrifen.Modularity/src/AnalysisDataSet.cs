@@ -693,18 +693,15 @@ namespace Pelrifen.Modularity
 			}
 			if (value is bool)
 			{
-				bool b = (bool)value;
-				return b ? "true" : "false";
+				return (bool)value ? "true" : "false";
 			}
 			if (value is int)
 			{
-				int i = (int)value;
-				return i.ToString("D", CultureInfo.InvariantCulture);
+				return ((int)value).ToString("D", CultureInfo.InvariantCulture);
 			}
 			if (value is long)
 			{
-				long i = (long)value;
-				return i.ToString("D", CultureInfo.InvariantCulture);
+				return ((long)value).ToString("D", CultureInfo.InvariantCulture);
 			}
 			if (value is string)
 			{
