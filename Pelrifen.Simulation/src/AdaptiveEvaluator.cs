@@ -112,7 +112,7 @@ namespace Pelrifen.Simulation
             {
                 // Decides only when the threshold lies outside estimate ± ε; otherwise the result
                 // is undecided.
-                bool? result = this.threshold < probabilityEstimate - this.epsilon || this.threshold > probabilityEstimate + this.epsilon ? (bool?)this.EvaluateComparison(probabilityEstimate) : null;
+                bool? result = this.threshold < probabilityEstimate - this.epsilon || this.threshold > probabilityEstimate + this.epsilon ? this.EvaluateComparison(probabilityEstimate) : null;
                 if (result != null && this.ndRes != null)
                 {
                     // Under scheduler sampling the estimate bounds the true max from below or the
@@ -122,7 +122,7 @@ namespace Pelrifen.Simulation
                         result = null;
                     }
                 }
-                return new AnalysisResult("Decision", result != null ? (object)result.Value : "undecided");
+                return new AnalysisResult("Decision", result != null ? result.Value : "undecided");
             }
             else
             {

@@ -162,7 +162,7 @@ namespace Pelrifen.Simulation
             {
                 // Decides only when the threshold is outside the clipped interval; the comparison
                 // then uses the plain estimate, not the interval centre.
-                bool? result = this.threshold < interval.LowerBound.Value || this.threshold > interval.UpperBound.Value ? (bool?)this.EvaluateComparison(this.ProbabilityEstimate) : null;
+                bool? result = this.threshold < interval.LowerBound.Value || this.threshold > interval.UpperBound.Value ? this.EvaluateComparison(this.ProbabilityEstimate) : null;
                 if (result != null && this.ndRes != null)
                 {
                     if (this.ndRes == NondeterminismResolution.Maximum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
@@ -170,7 +170,7 @@ namespace Pelrifen.Simulation
                         result = null;
                     }
                 }
-                return new AnalysisResult("Decision", result != null ? (object)result.Value : "undecided");
+                return new AnalysisResult("Decision", result != null ? result.Value : "undecided");
             }
             else
             {

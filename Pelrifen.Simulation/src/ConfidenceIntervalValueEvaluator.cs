@@ -159,7 +159,7 @@ namespace Pelrifen.Simulation
             var interval = this.GetCurrentInterval();
             if (this.isComparison)
             {
-                bool? result = this.threshold < interval.Item1.LowerBound.Value || this.threshold > interval.Item1.UpperBound.Value ? (bool?)this.EvaluateComparison(this.SampleDistribution.Mean) : null;
+                bool? result = this.threshold < interval.Item1.LowerBound.Value || this.threshold > interval.Item1.UpperBound.Value ? this.EvaluateComparison(this.SampleDistribution.Mean) : null;
                 if (result != null && this.ndRes != null)
                 {
                     if (this.ndRes == NondeterminismResolution.Maximum && result != (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual) || this.ndRes == NondeterminismResolution.Minimum && result == (this.comparisonOperator == ComparisonOperator.GreaterThan || this.comparisonOperator == ComparisonOperator.GreaterThanOrEqual))
@@ -167,7 +167,7 @@ namespace Pelrifen.Simulation
                         result = null;
                     }
                 }
-                return new AnalysisResult("Decision", result != null ? (object)result.Value : "undecided");
+                return new AnalysisResult("Decision", result != null ? result.Value : "undecided");
             }
             else
             {

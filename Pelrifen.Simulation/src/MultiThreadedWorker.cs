@@ -158,7 +158,7 @@ namespace Pelrifen.Simulation {
 				learningConfiguration,
 				(int seed) => GetRNG(job.RNGType, job.Seed + 901507630 + seed),
 				true,
-				learningConfiguration.LearnDistributedScheduler ? (int[]?)this.modelConfig!.ComponentProjections : null,
+				learningConfiguration.LearnDistributedScheduler ? this.modelConfig!.ComponentProjections : null,
 				learningConfiguration.LearnPartiallyObservingScheduler ? this.modelConfig!.ObservableProjection : null);
 
 			return learnerFactory;

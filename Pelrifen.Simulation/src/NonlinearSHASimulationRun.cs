@@ -978,7 +978,7 @@ namespace Pelrifen.Simulation
 							selectedConstraintInterval = rng.Next(firstSelectedConstraintInterval, lastSelectedConstraintInterval + 1);
 							selectedTransitionIndex = guardIntervals[selectedConstraintInterval].Index;
 						}
-						else if (isInLearningPhase && rng.NextDouble() < FinalGreedyEpsilon + ((double) remainingLearningRuns / (double) totalLearningRuns) * (InitialGreedyEpsilon - FinalGreedyEpsilon))
+						else if (isInLearningPhase && rng.NextDouble() < FinalGreedyEpsilon + ((double) remainingLearningRuns / totalLearningRuns) * (InitialGreedyEpsilon - FinalGreedyEpsilon))
 						{
 							// explore
 							selectedConstraintInterval = rng.Next(firstSelectedConstraintInterval, lastSelectedConstraintInterval + 1);
@@ -1211,7 +1211,7 @@ namespace Pelrifen.Simulation
 					outcome = -1;
 				if (!ComputeMax)
 					outcome = -outcome;
-				double currentLearningRate = FinalLearningRate + ((double) remainingLearningRuns / (double) totalLearningRuns) * (InitialLearningRate - FinalLearningRate);
+				double currentLearningRate = FinalLearningRate + ((double) remainingLearningRuns / totalLearningRuns) * (InitialLearningRate - FinalLearningRate);
 
 				// This walks the episode backwards. The last decision learns from the outcome, and
 				// each earlier one learns from the discounted best Q-value of the following state.

@@ -125,7 +125,7 @@ namespace Pelrifen.Simulation {
 
             if (isComparison) {
                 // A verdict is given only when the threshold lies outside the interval.
-                bool? res = threshold >= ci.Item1.LowerBound.Value && threshold <= ci.Item1.UpperBound.Value ? null : (bool?)EvaluateComparison(SampleDistribution.Mean);
+                bool? res = threshold >= ci.Item1.LowerBound.Value && threshold <= ci.Item1.UpperBound.Value ? null : EvaluateComparison(SampleDistribution.Mean);
                 if (res.HasValue && ndRes.HasValue) {
                     // With scheduler sampling the estimate can only understate a maximum or
                     // overstate a minimum. Verdicts that rely on the other direction are therefore
@@ -135,7 +135,7 @@ namespace Pelrifen.Simulation {
 
                         res = null;
                 }
-                return new AnalysisResult("Decision", res.HasValue ? (object)res.Value : "undecided");
+                return new AnalysisResult("Decision", res.HasValue ? res.Value : "undecided");
             }
             else
                 return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "max. " : "min. ") : String.Empty) + "value",

@@ -79,14 +79,14 @@ namespace Pelrifen.Simulation {
 
             if (isComparison) {
                 // Undecided while the threshold lies within ±ε of the estimate.
-                bool? res = threshold >= est - epsilon && threshold <= est + epsilon ? null : (bool?)EvaluateComparison(est);
+                bool? res = threshold >= est - epsilon && threshold <= est + epsilon ? null : EvaluateComparison(est);
                 if (res.HasValue && ndRes.HasValue) {
                     if ((ndRes.Value == NondeterminismResolution.Maximum && res.Value == (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)) ||
                         (ndRes.Value == NondeterminismResolution.Minimum && res.Value != (comparisonOperator == ComparisonOperator.Less || comparisonOperator == ComparisonOperator.LessEqual)))
 
                         res = null;
                 }
-                return new AnalysisResult("Decision", res.HasValue ? (object)res.Value : "undecided");
+                return new AnalysisResult("Decision", res.HasValue ? res.Value : "undecided");
             } else
                 return new AnalysisResult("Estimated " + (ndRes.HasValue ? (ndRes.Value == NondeterminismResolution.Maximum ? "max. " : "min. ") : String.Empty) + "probability", est);
         }

@@ -1050,7 +1050,7 @@ namespace Pelrifen.Simulation
             // a round.
             float localDoneSchedulers = m - schedulersToDo - schedulersInFlight;
             localDoneSchedulers += (inFlightProgressDict.Values.Sum(vc => vc()));
-            var ret = ((float)localIteration + ((float)localDoneSchedulers / (float)localTotalSchedulers)) / (float)totalIterations;
+            var ret = (localIteration + (localDoneSchedulers / localTotalSchedulers)) / totalIterations;
             return ret; 
           }
         }
@@ -1178,7 +1178,7 @@ namespace Pelrifen.Simulation
           schedulersInFlight = 1;
         }
 
-        Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? (Func<SimulationJob, SimulationJob>)null : job =>
+        Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? null : job =>
         {
           job.SchedulerTracingFolder = properties[0].SchedulerTracingFolder;
           return job;
@@ -1433,7 +1433,7 @@ namespace Pelrifen.Simulation
         }
         // Phase two adds one unit per property to the total. For example, 20 schedulers and 3
         // properties give a denominator of 23.
-        return value / (float)(propertySchedulerCount + (twoPhase ? properties.Length : 0));
+        return value / (propertySchedulerCount + (twoPhase ? properties.Length : 0));
       });
       IDisposable statusCallbackDisposer = operationState.SetStatusCallback(() =>
       {
@@ -1725,7 +1725,7 @@ namespace Pelrifen.Simulation
     {
       System.IDisposable progressCallbackDisposer = null;
       System.IDisposable statusCallbackDisposer = null;
-      Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? (Func<SimulationJob, SimulationJob>)null : job =>
+      Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? null : job =>
       {
         job.SchedulerTracingFolder = properties[0].SchedulerTracingFolder;
         return job;

@@ -167,7 +167,7 @@ namespace Pelrifen.Simulation
                     if ((this.ndRes.Value == NondeterminismResolution.Max && b.Value == isUpperBoundComparison) || (this.ndRes.Value == NondeterminismResolution.Min && b.Value != isUpperBoundComparison))
                         b = null;
                 }
-                return new AnalysisResult("Decision", b.HasValue ? (object)b.Value : "undecided");
+                return new AnalysisResult("Decision", b.HasValue ? b.Value : "undecided");
             }
             else
                 return new AnalysisResult("Estimated " + (this.ndRes.HasValue ? (this.ndRes.Value == NondeterminismResolution.Max ? "max. " : "min. ") : String.Empty) + "value", this.SampleDistribution.Mean.ToString(CultureInfo.InvariantCulture));
