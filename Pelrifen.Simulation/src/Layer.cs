@@ -41,8 +41,7 @@ internal class Layer
             {
                 return Convert.ToSingle(item);
             });
-            var neuron = new Neuron(neuron_size, ref w, Bias[i]);
-            Neurons[i] = neuron;
+            Neurons[i] = new Neuron(neuron_size, ref w, Bias[i]);
         }
     }
 

@@ -1033,8 +1033,7 @@ namespace Pelrifen.Simulation
                         continue;
                     }
 
-                    AdHocImportanceFunction<T> aieif = new(cpc.ImportanceExpressionIndex, null, null);
-                    cpc.IncompleteImportanceFunction = aieif;
+                    cpc.IncompleteImportanceFunction = new AdHocImportanceFunction<T>(cpc.ImportanceExpressionIndex, null, null);
                 }
             }
             return true;

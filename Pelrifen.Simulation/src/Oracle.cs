@@ -167,16 +167,14 @@ internal class Oracle
         var dist_walls_start_index = 4;
         foreach (int wall in WallDist[Current_Y, Current_X])
         {
-            float wall_float = wall;
-            floatVars[dist_walls_start_index] = wall_float;
+            floatVars[dist_walls_start_index] = wall;
             dist_walls_start_index += 1;
         }
 
         var dist_goal_start_index = 12;
         foreach (int goal in GoalDist[Current_Y, Current_X])
         {
-            float goal_float = goal;
-            floatVars[dist_goal_start_index] = goal_float;
+            floatVars[dist_goal_start_index] = goal;
             dist_goal_start_index += 1;
         }
         
@@ -186,8 +184,7 @@ internal class Oracle
         var x = nn.Forward(floatVars);
         var max = x.Max();
         // Returns the index of the first highest score, an action number in 0..8.
-        int maxIndex = x.IndexOf(max);
-        return maxIndex;
+        return x.IndexOf(max);
     }
 
     public static int OracleDelay(Dictionary<string, object> vars, string[] acts, int delayCount)

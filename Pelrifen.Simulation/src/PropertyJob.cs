@@ -593,8 +593,7 @@ namespace Pelrifen.Simulation
       int[] splits = null;
       var runCount = 0;
 
-      OperationState statusState = operationState;
-      var statusCallbackDisposer = statusState.SetStatusCallback(() => string.Format(statusFormat, "determining levels" + (runCount == 0 ? string.Empty : ": " + runCount.ToString(CultureInfo.InvariantCulture) + " sequence" + (runCount == 1 ? string.Empty : "s") + " done")));
+      var statusCallbackDisposer = operationState.SetStatusCallback(() => string.Format(statusFormat, "determining levels" + (runCount == 0 ? string.Empty : ": " + runCount.ToString(CultureInfo.InvariantCulture) + " sequence" + (runCount == 1 ? string.Empty : "s") + " done")));
 
       PostJob(importantStatesJob, new PropertyTask(result =>
       {
@@ -1050,8 +1049,7 @@ namespace Pelrifen.Simulation
             // a round.
             float localDoneSchedulers = m - schedulersToDo - schedulersInFlight;
             localDoneSchedulers += (inFlightProgressDict.Values.Sum(vc => vc()));
-            var ret = (localIteration + (localDoneSchedulers / localTotalSchedulers)) / totalIterations;
-            return ret; 
+            return (localIteration + (localDoneSchedulers / localTotalSchedulers)) / totalIterations;
           }
         }
       });

@@ -204,8 +204,7 @@ public sealed class Trace : IFormattable
             case TraceEnd.Error: return "error" + apd;
             default:
                 if (apd.Length == 0) return apd;
-                var tmp = apd;
-                return tmp.Substring(2, tmp.Length - 2);
+                return apd.Substring(2, apd.Length - 2);
         }
     }
 }
