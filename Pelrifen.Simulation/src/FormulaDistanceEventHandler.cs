@@ -70,20 +70,20 @@ namespace Pelrifen.Simulation
 						return -Distance(op.Operands[0], y);
 					case Operator.Lt:
 					case Operator.Lte:
-						return NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y) - NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y);
+						return NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y) - NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y);
 					case Operator.Gt:
 					case Operator.Gte:
-						return NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y) - NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y);
+						return NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y) - NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y);
 					case Operator.Eq:
 					case Operator.Neq:
-						if (NonlinerSHASimulationRunHelpers.IsBoolean(op.Operands[0]) || NonlinerSHASimulationRunHelpers.IsBoolean(op.Operands[1]))
+						if (NonlinearSHASimulationRunHelpers.IsBoolean(op.Operands[0]) || NonlinearSHASimulationRunHelpers.IsBoolean(op.Operands[1]))
 							break;
-						double difference = Math.Abs(NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y) - NonlinerSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y));
+						double difference = Math.Abs(NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[0], y) - NonlinearSHASimulationRunHelpers.EvaluateNumeric(op.Operands[1], y));
 						return op.Operator == Operator.Eq ? -difference : difference;
 				}
 			}
 			// Other Boolean formulas have no distance: only their value counts.
-			return NonlinerSHASimulationRunHelpers.EvaluateBoolean(formula, y) ? 1 : -1;
+			return NonlinearSHASimulationRunHelpers.EvaluateBoolean(formula, y) ? 1 : -1;
 		}
 	}
 }

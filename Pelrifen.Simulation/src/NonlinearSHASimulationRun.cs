@@ -587,7 +587,7 @@ namespace Pelrifen.Simulation
 			int numTrueGuards = 0;
 			for (int n = 0; n < currentStateInfo.TransitionGuards.Length; ++n)
 			{
-				if (NonlinerSHASimulationRunHelpers.EvaluateBoolean(currentStateInfo.TransitionGuards[n].Formula, continuousState))
+				if (NonlinearSHASimulationRunHelpers.EvaluateBoolean(currentStateInfo.TransitionGuards[n].Formula, continuousState))
 				{
 					lastTransitionConstraints[n] = guardIntervals.Count;
 					guardIntervals.Add(new ConstraintInterval(0, double.PositiveInfinity, continuousState, n));
@@ -600,7 +600,7 @@ namespace Pelrifen.Simulation
 			// ASAP with an immediately enabled guard needs no integration, since the delay is 0.
 			if (scheduler != Scheduler.ASAP || numTrueGuards == 0)
 			{
-				if (NonlinerSHASimulationRunHelpers.EvaluateBoolean(timeProgressCondition.Formula, continuousState))
+				if (NonlinearSHASimulationRunHelpers.EvaluateBoolean(timeProgressCondition.Formula, continuousState))
 				{
 					// can delay
 
@@ -610,7 +610,7 @@ namespace Pelrifen.Simulation
 					// Probe a tiny step of length IntegrationEpsilon ahead. If the invariant
 					// already fails there, time cannot really progress and the step is treated as
 					// an immediate, zero-length delay.
-					if (NonlinerSHASimulationRunHelpers.EvaluateBoolean(timeProgressCondition.Formula, continuousTempState))
+					if (NonlinearSHASimulationRunHelpers.EvaluateBoolean(timeProgressCondition.Formula, continuousTempState))
 					{
 						if (this.integrationObserver != null)
 							integrator.addStepHandler(integrationObserver);
@@ -1118,7 +1118,7 @@ namespace Pelrifen.Simulation
 					if (update.ExecutionIndex != 0)
 						throw new ExplorationException("Indexed assignments are not yet supported.", null);
 
-					continuousTempState[update.VariableIndex] = NonlinerSHASimulationRunHelpers.EvaluateNumeric(update.NewValue, continuousState, watchedRng);
+					continuousTempState[update.VariableIndex] = NonlinearSHASimulationRunHelpers.EvaluateNumeric(update.NewValue, continuousState, watchedRng);
 				}
 				network.Jump(ref currentState, selectedTransition, transitionTargets, watchedRng, jumpExpressions, jumpExpressionValues, out nextState);
 				sp = sp & ~StatePredicates.RestartIntermediate;
@@ -1315,7 +1315,7 @@ namespace Pelrifen.Simulation
 
 					for (i = 0; i < targetCount; ++i)
 					{
-						double p = NonlinerSHASimulationRunHelpers.EvaluateNumeric(automaton.GetSymbolicProbability(ref state, selectedTransition.Transitions[n], i), continuousState, null);
+						double p = NonlinearSHASimulationRunHelpers.EvaluateNumeric(automaton.GetSymbolicProbability(ref state, selectedTransition.Transitions[n], i), continuousState, null);
 						sum += p;
 
 						if (sum >= threshold)

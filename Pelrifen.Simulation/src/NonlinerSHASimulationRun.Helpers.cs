@@ -27,7 +27,7 @@ namespace Pelrifen.Simulation
             {
                 // Each flow is evaluated at the current continuous state y only; the time t is not
                 // passed, so the flows do not depend on time directly.
-                yDot[index] = NonlinerSHASimulationRunHelpers.EvaluateNumeric(this.flows[index], y, null);
+                yDot[index] = NonlinearSHASimulationRunHelpers.EvaluateNumeric(this.flows[index], y, null);
             }
         }
 

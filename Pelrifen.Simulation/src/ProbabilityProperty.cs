@@ -281,7 +281,7 @@ namespace Pelrifen.Simulation
             {
                 return continuousState == null
                     ? network.GetBooleanExpressionValue(ref state, stateExpressionRefs[i])
-                    : NonlinerSHASimulationRunHelpers.EvaluateBoolean(network.GetSymbolicExpressionValue(ref state, stateExpressionRefs[i]), continuousState);
+                    : NonlinearSHASimulationRunHelpers.EvaluateBoolean(network.GetSymbolicExpressionValue(ref state, stateExpressionRefs[i]), continuousState);
             }
 
             public override void OnStart(ref T initialState, StatePredicates statePredicates) => OnStart(ref initialState, null, statePredicates);

@@ -9,7 +9,7 @@ namespace Pelrifen.Simulation
 	/// Evaluates symbolic formulas over the continuous state in double precision: variable n is
 	/// continuousState[n].
 	/// </summary>
-	internal static class NonlinerSHASimulationRunHelpers
+	internal static class NonlinearSHASimulationRunHelpers
 	{
 		public static double EvaluateNumeric(Formula formula, double[] continuousState, Random rng = null)
 		{
