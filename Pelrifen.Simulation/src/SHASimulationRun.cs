@@ -314,7 +314,7 @@ namespace Pelrifen.Simulation
         /// </summary>
         private void PerformDelay(ref T state, double delay, ref StatePredicates sp, bool isNonProbabilistic)
         {
-            var original = delay;
+            var remainingDelay = delay;
 
             while (true)
             {
@@ -339,7 +339,7 @@ namespace Pelrifen.Simulation
                         var bound = tcVal.LowerBound.Value > 0 ? tcVal.LowerBound.Value : tcVal.UpperBound.Value;
 
                         // Only bounds strictly inside (0, remaining delay) split the delay.
-                        if (bound > 0 && bound < original)
+                        if (bound > 0 && bound < remainingDelay)
                         {
                             next = Math.Min(next, bound);
                         }
@@ -361,14 +361,14 @@ namespace Pelrifen.Simulation
                     return;
                 }
 
-                original -= next;
+                remainingDelay -= next;
             }
 
-            OnBeforeDelay(ref state, sp, original, isNonProbabilistic);
-            network.Delay(ref state, original);
+            OnBeforeDelay(ref state, sp, remainingDelay, isNonProbabilistic);
+            network.Delay(ref state, remainingDelay);
             if ((sp & StatePredicates.Deadlock) == StatePredicates.Deadlock)
             {
-                if (double.IsPositiveInfinity(original) && maxCycleLength != 0)
+                if (double.IsPositiveInfinity(remainingDelay) && maxCycleLength != 0)
                 {
                     sp |= StatePredicates.CycleDetected;
                 }
@@ -377,7 +377,7 @@ namespace Pelrifen.Simulation
                     sp |= StatePredicates.DeadlockAndTimelock;
                 }
             }
-            OnAfterDelay(ref state, ref sp, original, isNonProbabilistic);
+            OnAfterDelay(ref state, ref sp, remainingDelay, isNonProbabilistic);
         }
 
         /// <summary>
