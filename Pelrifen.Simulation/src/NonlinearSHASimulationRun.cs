@@ -99,8 +99,8 @@ namespace Pelrifen.Simulation
 					switch (param1val1[0].ToLowerInvariant())
 					{
 						case "infinity":
-							if (double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double infitinity_) && infitinity_ > 0)
-								IntegrationInfinity_ = infitinity_;
+							if (double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double infinity_) && infinity_ > 0)
+								IntegrationInfinity_ = infinity_;
 							else
 								throw new ExplorationException($"Invalid integration parameters: Unsupported value \"{val}\" for parameter \"{param1val1[0]}\".", null);
 							break;
