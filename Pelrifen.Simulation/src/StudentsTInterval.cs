@@ -22,9 +22,9 @@ namespace Pelrifen.Simulation
             // quantiles[k] holds the quantile for k degrees of freedom and quantiles[0] the
             // near-limit one used once the table runs out; for n = 5, quantiles[4] is scaled by
             // sqrt(variance / 5).
-            double quantile = (observations - 1 < quantiles.Length ? quantiles[observations - 1] : quantiles[0]) * Math.Sqrt(variance/observations);
+            double halfWidth = (observations - 1 < quantiles.Length ? quantiles[observations - 1] : quantiles[0]) * Math.Sqrt(variance/observations);
 
-            return new(new DoubleLowerBound(mean - quantile, true), new DoubleUpperBound(mean + quantile, true));
+            return new(new DoubleLowerBound(mean - halfWidth, true), new DoubleUpperBound(mean + halfWidth, true));
         }
     }
 }
