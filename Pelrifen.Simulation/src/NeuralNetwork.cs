@@ -46,12 +46,12 @@ internal class NeuralNetwork
 
         for (var i = 0; i < Layer_Number; i++)
         {
-            var wis = weightIndizes[i];
-            var wise = weightIndizes[i + 1];
-            var w = Array.ConvertAll(new ArrayList(weights).GetRange(wis, wise - wis).ToArray(), item => { return Convert.ToSingle(item); });
-            var bis = biasIndizes[i];
-            var bise = biasIndizes[i + 1];
-            var b = Array.ConvertAll(new ArrayList(bias).GetRange(bis, bise - bis).ToArray(), item => { return Convert.ToSingle(item); });
+            var weightStart = weightIndizes[i];
+            var weightEnd = weightIndizes[i + 1];
+            var w = Array.ConvertAll(new ArrayList(weights).GetRange(weightStart, weightEnd - weightStart).ToArray(), item => { return Convert.ToSingle(item); });
+            var biasStart = biasIndizes[i];
+            var biasEnd = biasIndizes[i + 1];
+            var b = Array.ConvertAll(new ArrayList(bias).GetRange(biasStart, biasEnd - biasStart).ToArray(), item => { return Convert.ToSingle(item); });
             Layers[i] = new Layer(Dimensions[i].Item1, Dimensions[i].Item2, ref w, ref b);
         }
     }
