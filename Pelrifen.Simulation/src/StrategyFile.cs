@@ -22,8 +22,8 @@ static partial class StrategyFile<T> where T : struct, IState<T>
         try
         {
             bool success = true;
-            var sw1 = Stopwatch.StartNew();
-            var as0 = new AnalysisDataSet("Strategy file");
+            var stopwatch = Stopwatch.StartNew();
+            var dataSet = new AnalysisDataSet("Strategy file");
             // Append mode keeps existing file content, and FileShare.Read lets other readers open
             // the file while it is being written.
             using (var fs = schedulerFile.Open(FileMode.Append, FileAccess.Write, FileShare.Read))
@@ -47,20 +47,20 @@ static partial class StrategyFile<T> where T : struct, IState<T>
                     var ops = opss[i];
                     ops.Status = $"Writing scheduler file (\"{pc!.Name}\"){(experimentString is null ? string.Empty : " for " + experimentString)}...";
                     sw.WriteLine("+ Property: " + pc.Name);
-                    var as1 = SortAndMergeSchedulerTraces(pc.SchedulerTracingFolder, EntryHandler, experimentString, pc.Name, observableProjection, collectDiagnostics, opss[i], leh);
+                    var propertyDataSet = SortAndMergeSchedulerTraces(pc.SchedulerTracingFolder, EntryHandler, experimentString, pc.Name, observableProjection, collectDiagnostics, opss[i], leh);
                     // The tracing folder is deleted recursively even when merging returned null.
                     Directory.Delete(pc.SchedulerTracingFolder, true);
-                    if (as1 is null) success = false;
-                    else as0.AddDataSet(as1);
+                    if (propertyDataSet is null) success = false;
+                    else dataSet.AddDataSet(propertyDataSet);
                 }
             }
-            sw1.Stop();
+            stopwatch.Stop();
             if (success)
             {
                 // The time covers every property, including merging and folder deletion.
-                as0.AddResult(new AnalysisResult("Time", sw1.Elapsed.TotalSeconds, "s"));
+                dataSet.AddResult(new AnalysisResult("Time", stopwatch.Elapsed.TotalSeconds, "s"));
                 operationState.Progress = 1;
-                return as0;
+                return dataSet;
             }
             else return null;
         }
