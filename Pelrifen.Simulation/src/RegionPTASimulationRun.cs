@@ -195,9 +195,9 @@ namespace Pelrifen.Simulation
             {
                 // Target indices are drawn at random; the out flag narrows the decision flag given
                 // to OnJump.
-                var index = RandomlySelectTargets(ref state, chosenTransition, out var isNonProbabilistic);
+                var targets = RandomlySelectTargets(ref state, chosenTransition, out var isNonProbabilistic);
 
-                network.Jump(ref state, chosenTransition, index, electricRandom, this.jumpExpressions, this.jumpExpressionValues, out nextState);
+                network.Jump(ref state, chosenTransition, targets, electricRandom, this.jumpExpressions, this.jumpExpressionValues, out nextState);
 
                 sp &= ~StatePredicates.Deadlock;
 
