@@ -5,170 +5,170 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
+using State = Pelrifen.StateSpace.State;
+using Transition = Pelrifen.StateSpace.Transition;
+
 namespace Pelrifen.ModelChecking
 {
+    /// <summary>
+    /// Provides operations for step-bounded value iteration.
+    /// </summary>
     public static partial class StepBoundedValueIteration
     {
         /// <summary>
-        /// Settings for one step-bounded run. A ThreadCount of 0 means one thread per processor,
-        /// and 1 selects the sequential path.
+        /// Adds propperties for step-bounded value iteration to the solver configuration.
         /// </summary>
-        public sealed class StepBoundedValueIterationConfiguration
-        {
-            public long BoundValue { get; }
-            public bool ReportCancellation { get; }
-            public bool ReturnPartialResults { get; }
-            public int ThreadCount { get; }
-
-            public StepBoundedValueIterationConfiguration(long boundValue, bool returnPartialResults, bool reportCancellation, int threadCount = 0)
-            {
-                BoundValue = boundValue;
-                ReturnPartialResults = returnPartialResults;
-                ReportCancellation = reportCancellation;
-                ThreadCount = threadCount;
-            }
-        }
-
-        /// <summary>
-        /// Lambdas cannot capture out parameters, so counters that the progress and status
-        /// callbacks read live in these heap holders. A field of a class instance can still be
-        /// passed as out.
-        /// </summary>
-        private sealed class LongRef
-        {
-            public long Value;
-        }
-
-        private sealed class DoubleRef
-        {
-            public double Value;
-        }
-
-        /// <summary>
-        /// Registers under the same key that GetStepBoundedValueIteration reads, so both strings
-        /// must stay equal.
-        /// </summary>
+        /// <param name="task">The property analysis task.</param>
+        /// <param name="boundValue">The bound on the number of steps.</param>
+        /// <param name="returnPartialResults">
+        /// If <see langword="true"/>, a partial result is returned when the model checking operation is aborted before the specified number of steps have been performed.
+        /// </param>
+        /// <param name="reportCancellation">
+        /// If <see langword="true"/>, model checking operations that are aborted are reported via the error handler before the analysis method returns.
+        /// </param>
+        /// <param name="threadCount">
+        /// The number of threads to be used by multithreaded operations. If this argument is zero,
+        /// the number of processors as returned by <see cref="Environment.ProcessorCount"/> is used.
+        /// </param>
+        /// <returns>The configuration object for the solver.</returns>
+        /// <exception cref="ArgumentNullException"><paramref name="task"/> is <see langword="null"/>.</exception>
         public static StepBoundedValueIterationConfiguration AddStepBoundedValueIteration(this PropertyAnalysisTask task, long boundValue, bool returnPartialResults, bool reportCancellation, int threadCount = 0)
         {
-            if (task == null)
-            {
-                throw new ArgumentNullException(nameof(task));
-            }
-            StepBoundedValueIterationConfiguration result = new StepBoundedValueIterationConfiguration(boundValue, returnPartialResults, reportCancellation, threadCount);
-            task.AddConfiguration("Step-bounded value iteration", result);
-            return result;
-        }
+            if (task == null) throw new ArgumentNullException(nameof(task));
 
-        public static StepBoundedValueIterationConfiguration GetStepBoundedValueIteration(this PropertyAnalysisTask task)
-        {
-            return (StepBoundedValueIterationConfiguration)task.GetConfiguration("Step-bounded value iteration");
+            StepBoundedValueIterationConfiguration config = new StepBoundedValueIterationConfiguration(boundValue, returnPartialResults, reportCancellation, threadCount);
+            task.AddConfiguration("Step-bounded value iteration", config);
+            return config;
         }
 
         /// <summary>
-        /// Only probability properties are supported; anything else throws NotSupportedException.
-        /// The result is Interval.None unless the run finished or partial results were requested.
+        /// Gets the configuration object for the step-bounded value iteration solver.
         /// </summary>
-        public static Interval Solve(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace, AnalysisDataSet dataSet, string statusFormat, OperationState operationState, LocationErrorHandler leh)
+        /// <param name="task">The property analysis task.</param>
+        /// <returns>The configuration object for the solver, or <see langword="null"/> if step-bounded value iteration is not enabled.</returns>
+        public static StepBoundedValueIterationConfiguration GetStepBoundedValueIteration(this PropertyAnalysisTask task) => (StepBoundedValueIterationConfiguration)task.GetConfiguration("Step-bounded value iteration");
+
+        /// <summary>
+        /// Solves a model-checking problem using <a href="https://doi.org/10.1007/978-3-540-31980-1_20">step-bounded value iteration.</a>
+        /// </summary>
+        /// <param name="task">The property analysis task.</param>
+        /// <param name="stateSpace">The state space.</param>
+        /// <param name="dataSet">A container for the result. If this argument is <see langword="null"/>, no result is reported.</param>
+        /// <param name="statusFormat">A format string for status messages, or <see langword="null"/>. Must contain placeholders <c>{0}</c> for additional text that gets inserted at the position of the placeholder.</param>
+        /// <param name="operationState">An object allowing to track and abort the operation.</param>
+        /// <param name="leh">The error handler to report any errors to.</param>
+        /// <returns>
+        /// An interval containing the probability that the given property is satisfied, or <see cref="Interval.None"/> if the operation is aborted before the configured number of steps have been performed and partial results are not enabled.
+        /// </returns>
+        public static unsafe Interval Solve(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace, AnalysisDataSet dataSet, string statusFormat, OperationState operationState, LocationErrorHandler leh)
         {
-            StepBoundedValueIterationConfiguration configuration = task.GetStepBoundedValueIteration();
-            int numberOfThreads = configuration.ThreadCount;
-            if (numberOfThreads == 0)
+            StepBoundedValueIterationConfiguration sbviConfig = task.GetStepBoundedValueIteration();
+            int threadCount = sbviConfig.ThreadCount;
+            if (threadCount == 0)
             {
-                numberOfThreads = Environment.ProcessorCount;
+                // A configured count of zero means one thread per processor; every later step,
+                // including partition sizing, assumes at least one thread.
+                threadCount = Environment.ProcessorCount;
             }
+            Debug.Assert(threadCount > 0);
 
             try
             {
-                Stopwatch sw = Stopwatch.StartNew();
-
-                // substates[0] tracks initialization and substates[1] tracks the iteration.
-                OperationState[] substates = operationState.Bind(1f, 99f);
-
-                // Two buffers of one double per state. Each step reads one and writes the other,
-                // then the two swap roles.
+                Stopwatch watch = Stopwatch.StartNew();
+                // Step one of the bound operation tracks initialization and step two tracks the
+                // iteration itself, so progress and completion are reported separately for each.
+                var states = operationState.Bind(1, 99);
+                // Both arrays hold one value per state; the iteration reads from one and writes
+                // the other, then swaps the roles each step.
                 stateSpace.AllocateData<double>("Values", stateSpace.StateCount, false);
                 stateSpace.AllocateData<double>("NewValues", stateSpace.StateCount, false);
+
                 if (task.IsProbability)
                 {
-                    Initialize(stateSpace, task.AvoidStatesKey, task.TargetStatesKey, substates[0]);
+                    // Only reachability probabilities are handled; any other kind of property is
+                    // rejected below.
+                    Initialize(stateSpace, task.AvoidStatesKey, task.TargetStatesKey, states[0]);
                 }
                 else
                 {
                     throw new NotSupportedException();
                 }
 
-                // The nested format takes three arguments: an empty string, the step count and the
-                // current value.
+                // Prepare the status callback method.
                 statusFormat = Utilities.NestFormatString(statusFormat, "step-bounded value iteration ({1}, p\u2009=\u2009{2})", 3);
+                // These values live in reference objects so the progress and status callbacks
+                // always read the counters as they are at that moment, including while the
+                // parallel path is updating them.
                 LongRef iterationCount = new LongRef();
                 DoubleRef currentValue = new DoubleRef();
                 List<Pair<long, double>> distribution = new List<Pair<long, double>>();
 
-                IterationResult iterationResult;
+                // Iterate until the model's states have converged.
+                IterationResult result;
                 try
                 {
-                    // For example, 250 steps done with a bound of 1000 reports 0.25.
-                    using (substates[1].SetProgressCallback(() => (float)iterationCount.Value / (float)configuration.BoundValue))
-                    using (substates[1].SetStatusCallback(() => string.Format(statusFormat, string.Empty, iterationCount.Value.ToString(CultureInfo.InvariantCulture), currentValue.Value.ToString("G3", CultureInfo.InvariantCulture))))
+                    using (states[1].SetProgressCallback(() => (float)iterationCount.Value / (float)sbviConfig.BoundValue))
+                    using (states[1].SetStatusCallback(() => string.Format(statusFormat, string.Empty, iterationCount.Value.ToString(CultureInfo.InvariantCulture), currentValue.Value.ToString("G3", CultureInfo.InvariantCulture))))
                     {
-                        if (numberOfThreads == 1)
+                        if (threadCount == 1)
                         {
-                            iterationResult = IterateSequential(task, stateSpace, configuration.BoundValue, distribution, configuration.ReportCancellation, out iterationCount.Value, out currentValue.Value, leh, substates[1].CancellationToken);
+                            result = IterateSequential(task, stateSpace, sbviConfig.BoundValue, distribution, sbviConfig.ReportCancellation, out iterationCount.Value, out currentValue.Value, leh, states[1].CancellationToken);
                         }
                         else
                         {
-                            iterationResult = IterateParallel(task, stateSpace, configuration.BoundValue, distribution, numberOfThreads, configuration.ReportCancellation, iterationCount, currentValue, leh, substates[1].CancellationToken);
+                            result = IterateParallel(task, stateSpace, sbviConfig.BoundValue, distribution, threadCount, sbviConfig.ReportCancellation, iterationCount, currentValue, leh, states[1].CancellationToken);
                         }
                     }
-                    // A run can stop early, with the step count below the bound, so progress is
-                    // set to 1 only when it finished.
-                    if (iterationResult.Status == IterationStatus.Finished)
+
+                    // Progress is forced to complete only on a finished run, so a cancelled run
+                    // keeps showing how far it got.
+                    if (result.Status == IterationStatus.Finished)
                     {
-                        substates[1].Progress = 1f;
+                        states[1].Progress = 1;
                     }
                 }
                 finally
                 {
-                    // In a finally block so the substate is completed even when the iteration
-                    // throws.
-                    substates[1].MarkCompleted();
+                    states[1].MarkCompleted();
                 }
 
-                sw.Stop();
-
+                watch.Stop();
                 if (dataSet != null)
                 {
+                    // The distribution is empty only if iteration never started, and then no CDF
+                    // entry is reported.
                     if (distribution.Count != 0)
                     {
-                        dataSet.AddResult(new AnalysisResult("CDF", FunctionToString(distribution)), AnalysisDataSet.Position.First);
+                        dataSet.AddResult(new AnalysisResult("CDF", FunctionToString(distribution)), AnalysisDataSet.Position.BeforeDataSets);
                     }
 
-                    AnalysisDataSet iterationDataSet = new AnalysisDataSet("Step-bounded value iteration");
-                    if (iterationResult.Status == IterationStatus.Cancelled)
+                    AnalysisDataSet solverResults = new AnalysisDataSet("Step-bounded value iteration");
+                    if (result.Status == IterationStatus.Cancelled)
                     {
-                        iterationDataSet.AddResult(new AnalysisResult("Status", "Cancelled"), AnalysisDataSet.Position.First);
+                        solverResults.AddResult(new AnalysisResult("Status", "Cancelled"), AnalysisDataSet.Position.BeforeDataSets);
                     }
-                    else if (iterationResult.Status == IterationStatus.Error)
+                    if (result.Status == IterationStatus.Error)
                     {
-                        iterationDataSet.AddResult(new AnalysisResult("Status", "Error"), AnalysisDataSet.Position.First);
+                        solverResults.AddResult(new AnalysisResult("Status", "Error"), AnalysisDataSet.Position.BeforeDataSets);
                     }
-                    iterationDataSet.AddResult(new AnalysisResult("Iterations", iterationCount.Value), AnalysisDataSet.Position.First);
+
+                    solverResults.AddResult(new AnalysisResult("Iterations", iterationCount.Value), AnalysisDataSet.Position.BeforeDataSets);
                     if (task.CollectDiagnostics)
                     {
-                        iterationDataSet.AddResult(new AnalysisResult("Threads", numberOfThreads), AnalysisDataSet.Position.First);
+                        solverResults.AddResult(new AnalysisResult("Threads", threadCount), AnalysisDataSet.Position.BeforeDataSets);
                     }
-                    iterationDataSet.AddResult(new AnalysisResult("Time", sw.Elapsed.TotalSeconds, "s"), AnalysisDataSet.Position.First);
-                    dataSet.AddDataSet(iterationDataSet, AnalysisDataSet.Position.First);
+
+                    solverResults.AddResult(new AnalysisResult("Time", watch.Elapsed.TotalSeconds, "s"), AnalysisDataSet.Position.BeforeDataSets);
+                    dataSet.AddDataSet(solverResults, AnalysisDataSet.Position.BeforeDataSets);
                 }
 
-                // A cancelled or failed run yields its interval only when ReturnPartialResults is
-                // set.
-                return iterationResult.Status == IterationStatus.Finished || configuration.ReturnPartialResults ? iterationResult.Interval : Interval.None;
+                // A cancelled run returns the interval from its last values to 1 only when partial
+                // results are enabled; otherwise it returns Interval.None.
+                return result.Status == IterationStatus.Finished || sbviConfig.ReturnPartialResults ? result.Interval : Interval.None;
             }
             finally
             {
@@ -177,52 +177,62 @@ namespace Pelrifen.ModelChecking
         }
 
         /// <summary>
-        /// Values starts as 1 for target states and 0 everywhere else. In NewValues only target and
-        /// avoid states get their fixed values, so those states hold them in whichever buffer is
-        /// current after a swap.
+        /// Wraps a long so lambdas and worker threads share one mutable counter.
+        /// </summary>
+        private sealed class LongRef
+        {
+            public long Value;
+        }
+
+        /// <summary>
+        /// Wraps a double so the status callback sees the latest value that worker threads wrote.
+        /// </summary>
+        private sealed class DoubleRef
+        {
+            public double Value;
+        }
+
+        /// <summary>
+        /// Seeds both arrays: target states get 1 and all others 0 in "Values", while in
+        /// "NewValues" only target and avoid states are fixed. Those fixed entries are never
+        /// rewritten, so they must already hold correct values before the first swap.
         /// </summary>
         private static unsafe void Initialize(StateSpace.StateSpace stateSpace, string avoidStatesKey, string targetStatesKey, OperationState operationState)
         {
             try
             {
-                UnsafeBitSet targetStates;
-                using (stateSpace.GetBitmap(targetStatesKey, out targetStates))
+                using (stateSpace.GetBitmap(targetStatesKey, out UnsafeBitSet target))
                 {
-                    State* states;
-                    double* values;
-                    using (stateSpace.GetStates(out states))
-                    using (stateSpace.GetData<double>("Values", out values))
+                    using (Disposer states = stateSpace.GetStates(out State* pStates))
+                    using (Disposer values = stateSpace.GetData("Values", out double* pValues))
                     {
-                        for (long j = 0; j < stateSpace.StateCount; j++)
+                        for (long i = 0; i < stateSpace.StateCount; i++)
                         {
-                            values[j] = targetStates[j] ? 1.0 : 0.0;
+                            pValues[i] = target[i] ? 1 : 0;
                         }
                     }
 
                     operationState.Progress = 0.67f;
 
-                    UnsafeBitSet avoidStates;
-                    using (stateSpace.GetBitmap(avoidStatesKey, out avoidStates))
+                    using (stateSpace.GetBitmap(avoidStatesKey, out UnsafeBitSet avoid))
+                    using (Disposer values = stateSpace.GetData("NewValues", out double* pValues))
                     {
-                        double* alternativeValues;
-                        using (stateSpace.GetData<double>("NewValues", out alternativeValues))
+                        for (long i = 0; i < stateSpace.StateCount; i++)
                         {
-                            for (long j = 0; j < stateSpace.StateCount; j++)
+                            // Target takes precedence over avoid when a state is in both sets.
+                            if (target[i])
                             {
-                                if (targetStates[j])
-                                {
-                                    alternativeValues[j] = 1.0;
-                                }
-                                else if (avoidStates != null && avoidStates[j])
-                                {
-                                    alternativeValues[j] = 0.0;
-                                }
+                                pValues[i] = 1;
+                            }
+                            else if (avoid != null && avoid[i])
+                            {
+                                pValues[i] = 0;
                             }
                         }
                     }
                 }
 
-                operationState.Progress = 1.0f;
+                operationState.Progress = 1;
             }
             finally
             {
@@ -230,159 +240,292 @@ namespace Pelrifen.ModelChecking
             }
         }
 
-        private unsafe static IterationResult IterateParallel(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace, long boundValue, List<Pair<long, double>> distribution, int threadCount, bool reportCancellation, LongRef iterationCount, DoubleRef currentValue, LocationErrorHandler leh, CancellationToken ct)
+        /// <summary>
+        /// Performs value iteration without using any additional threads. While this method uses unsafe pointers, it
+        /// does not access the state space concurrently.
+        /// </summary>
+        /// <param name="task">The property analysis task.</param>
+        /// <param name="stateSpace">The state space.</param>
+        /// <param name="boundValue">The bound on the number of steps.</param>
+        /// <param name="distribution">A list receiving the computed distribution.</param>
+        /// <param name="reportCancellation">Determines whether a cancellation is reported as a warning.</param>
+        /// <param name="leh">The error handler.</param>
+        /// <param name="ct">The cancellation token given to the operation.</param>
+        /// <returns>An iteration result that contains the computed interval as well as the outcome status.</returns>
+        private static unsafe IterationResult IterateSequential(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace,
+            long boundValue, List<Pair<long, double>> distribution, bool reportCancellation,
+            out long iterationCount, out double currentValue, LocationErrorHandler leh, CancellationToken ct)
         {
-            State* states;
-            Transition* transitions;
-            Branch* branches;
-            double* probabilities;
-            UnsafeBitSet avoid, target;
-            double* values, newValues;
-            using (stateSpace.GetStates(out states))
-            using (stateSpace.GetTransitions(out transitions))
-            using (stateSpace.GetBranches(out branches))
-            using (stateSpace.GetDoubleProbabilities(out probabilities))
-            using (stateSpace.GetBitmap(task.AvoidStatesKey, out avoid))
-            using (stateSpace.GetBitmap(task.TargetStatesKey, out target))
-            using (stateSpace.GetData<double>("Values", out values))
-            using (stateSpace.GetData<double>("NewValues", out newValues))
+            currentValue = 0;
+            using (stateSpace.GetStates(out State* states))
+            using (stateSpace.GetTransitions(out Transition* transitions))
+            using (stateSpace.GetBranches(out Branch* branches))
+            using (stateSpace.GetDoubleProbabilities(out double* probabilities))
+            using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
+            using (stateSpace.GetBitmap(task.TargetStatesKey, out UnsafeBitSet target))
+            using (stateSpace.GetData("Values", out double* values))
+            using (stateSpace.GetData("NewValues", out double* newValues))
             {
-                // The value of state 0 is what is recorded, reported and returned.
-                distribution.Add(Pair.Create<long, double>(0, *values));
+                // Step 0 of the distribution is the value of state 0, which is treated as the
+                // initial state here and below.
+                distribution.Add(Pair.Create(0L, *values));
 
-                bool changed = false;
-
-                CancellationTokenSource end = new CancellationTokenSource();
-                CancellationToken endCt = end.Token;
-                // The post-phase action runs on one thread after all participants arrive and
-                // before any is released. Recording the point, counting the step and swapping the
-                // buffers therefore happen between steps, never during one.
-                Barrier barrier = new Barrier(threadCount, delegate (Barrier b)
+                bool changed = true;
+                for (iterationCount = 0; iterationCount < boundValue; iterationCount++)
                 {
-                    distribution.Add(Pair.Create<long, double>(iterationCount.Value + 1, *newValues));
-                    currentValue.Value = *newValues;
-                    ++iterationCount.Value;
-
-                    double* temp = newValues;
-                    newValues = values;
-                    values = temp;
-
-                    // Stops when no worker flagged a change, when state 0 has reached 1, or when
-                    // cancellation was requested. Workers only ever set changed to true, and it is
-                    // cleared here for the next step.
-                    if (!changed || *values == 1 || iterationCount.Value >= boundValue || ct.IsCancellationRequested)
+                    // If no value changed in the last step, further steps would give the same
+                    // result, so iteration stops early and still counts as finished.
+                    if (!changed)
                     {
-                        end.Cancel();
-                    }
-                    changed = false;
-                });
-
-                // If cancellation was already requested, no step runs and the result comes from
-                // the initialized values.
-                if (!ct.IsCancellationRequested)
-                {
-                    // Integer division, with the remainder going to the last partition. For
-                    // example, 10 states and 3 threads give 0–2, 3–5 and 6–9.
-                    long partitionSize = stateSpace.StateCount / threadCount;
-
-                    void ThreadProc(object param)
-                    {
-                        StateSpace.StateSpace.Partition partition = (StateSpace.StateSpace.Partition)param;
-
-                        double current = values[partition.FirstIndex];
-                        for (; ; )
+                        // After an odd number of swaps the local pointers are the reverse of the
+                        // stored names, so the names are swapped back so that "Values" holds the
+                        // result.
+                        if (iterationCount % 2 == 1)
                         {
-                            Scheduler scheduler = new Scheduler(states, transitions, branches, probabilities, values, not: true);
-                            for (int j = 0; j < partition.StateCount; j++)
-                            {
-                                new State(states, j + partition.FirstIndex).FindBestScheduler(scheduler, task.Resolution);
-                                if (!endCt.IsCancellationRequested)
-                                {
-                                    if (target[j + partition.FirstIndex])
-                                    {
-                                        newValues[j + partition.FirstIndex] = 1.0;
-                                    }
-                                    else if (avoid != null && avoid[j + partition.FirstIndex])
-                                    {
-                                        newValues[j + partition.FirstIndex] = 0.0;
-                                    }
-                                    else
-                                    {
-                                        newValues[j + partition.FirstIndex] = scheduler.Evaluate();
-                                    }
+                            // The result values are currently stored in "NewValues".
+                            stateSpace.SwapData("NewValues", "Values");
+                        }
 
-                                    if (values[j + partition.FirstIndex] != newValues[j + partition.FirstIndex])
-                                    {
-                                        changed = true;
-                                    }
-                                    current = newValues[j + partition.FirstIndex];
+                        return new IterationResult(new Interval(*values), IterationStatus.Finished);
+                    }
+
+                    changed = false;
+                    // A value of 1 in the initial state cannot improve, so later steps are
+                    // skipped.
+                    if (*values == 1)
+                    {
+                        // If the initial value of Pr(pi) was 1, we cannot find a better one.
+                        if (iterationCount % 2 == 1)
+                        {
+                            // The result values are currently stored in "NewValues".
+                            stateSpace.SwapData("NewValues", "Values");
+                        }
+
+                        return new IterationResult(new Interval(1), IterationStatus.Finished);
+                    }
+
+                    if (ct.IsCancellationRequested)
+                    {
+                        if (reportCancellation)
+                        {
+                            leh(string.Empty, FormattableString.Invariant($"Step-bounded value iteration for property \"{task.PropertyName}\" was aborted with {boundValue - iterationCount} of {boundValue} iterations remaining."), Severity.Warning);
+                        }
+
+                        if (iterationCount % 2 == 1)
+                        {
+                            // The result values are currently stored in "NewValues".
+                            stateSpace.SwapData("NewValues", "Values");
+                        }
+
+                        // On cancellation the true bounded probability lies between the current
+                        // lower value and 1.
+                        return new IterationResult(new Interval(*values, 1), IterationStatus.Cancelled);
+                    }
+
+                    for (long state = 0; state < stateSpace.StateCount; state++)
+                    {
+                        // Target and avoid states keep their fixed values and are never
+                        // recomputed.
+                        if (!target[state] && (avoid == null || !avoid[state]))
+                        {
+                            // Initialize the value to the first successor.
+                            Multiply(transitions, states[state].TransitionIndex, branches, probabilities, values, out double value);
+
+                            // Determine the new value taking the nondeterministic choice into account.
+                            for (long transition = states[state].TransitionIndex + 1, limit = states[state].TransitionIndex + states[state].TransitionCount; transition < limit; transition++)
+                            {
+                                Multiply(transitions, transition, branches, probabilities, values, out double newValue);
+                                if (IsBetter(task.NondeterminismResolution, newValue, value))
+                                {
+                                    value = newValue;
                                 }
                             }
-                            barrier.SignalAndWait();
-                            // Checked only after the barrier, so every participant sees the same
-                            // decision and all leave together. A thread leaving earlier would
-                            // leave the others waiting at the barrier forever.
-                            if (endCt.IsCancellationRequested)
+
+                            // Values above 1 can only arise from rounding; they are clamped so the
+                            // error cannot build up over the steps.
+                            CheckProbabilityLessThanOne(task, ref value, leh);
+                            if (newValues[state] != value)
                             {
-                                break;
+                                // New values means we need to do another iteration.
+                                changed = true;
+                                newValues[state] = value;
                             }
                         }
                     }
 
-                    // The calling thread takes the last partition itself, so only threadCount − 1
-                    // threads are started and the barrier counts all threadCount participants.
-                    for (int i = 0; i < (threadCount - 1); i++)
-                    {
-                        new Thread(ThreadProc).Start(new StateSpace.StateSpace.Partition(i, i * partitionSize, partitionSize, null, stateSpace));
-                    }
-                    ThreadProc(new StateSpace.StateSpace.Partition(threadCount - 1, (threadCount - 1) * partitionSize, stateSpace.StateCount - ((threadCount - 1) * partitionSize), null, stateSpace));
+                    distribution.Add(Pair.Create(iterationCount + 1, newValues[0]));
+                    currentValue = newValues[0];
+                    // Only the local pointers are swapped here; the stored names are corrected
+                    // once, at exit.
+                    double* swap = newValues;
+                    newValues = values;
+                    values = swap;
                 }
-                // After an odd number of swaps the local pointers are reversed relative to the
-                // names. For example, after 3 steps values points at the buffer allocated as
-                // "NewValues", so the names are swapped to match.
-                if ((iterationCount.Value % 2) == 1)
+
+                if (iterationCount % 2 == 1)
+                {
+                    // The result values are currently stored in "NewValues".
+                    stateSpace.SwapData("NewValues", "Values");
+                }
+
+                return new IterationResult(new Interval(*values, *values), IterationStatus.Finished);
+            }
+        }
+
+        /// <summary>
+        /// Runs each step over fixed state partitions on separate threads, joined by a barrier. The
+        /// calling thread works the last partition itself.
+        /// </summary>
+        private static unsafe IterationResult IterateParallel(PropertyAnalysisTask task, StateSpace.StateSpace stateSpace,
+            long boundValue, List<Pair<long, double>> distribution, int threadCount, bool reportCancellation,
+            LongRef iterationCount, DoubleRef currentValue, LocationErrorHandler leh, CancellationToken ct)
+        {
+            using (stateSpace.GetStates(out State* states))
+            using (stateSpace.GetTransitions(out Transition* transitions))
+            using (stateSpace.GetBranches(out Branch* branches))
+            using (stateSpace.GetDoubleProbabilities(out double* probabilities))
+            using (stateSpace.GetBitmap(task.AvoidStatesKey, out UnsafeBitSet avoid))
+            using (stateSpace.GetBitmap(task.TargetStatesKey, out UnsafeBitSet target))
+            using (stateSpace.GetData("Values", out double* values))
+            using (stateSpace.GetData("NewValues", out double* newValues))
+            {
+                distribution.Add(Pair.Create(0L, *values));
+
+                // Local variable captured in lambdas.
+                bool changed = false;
+
+                // Cancellation source to cancel after the last iteration, and corresponding cancellation token.
+                CancellationTokenSource end = new CancellationTokenSource();
+                CancellationToken endCt = end.Token;
+
+                // Execute the last task, then swap the working arrays, terminate when no useful progress is made.
+                Barrier barrier = new Barrier(threadCount, b =>
+                {
+                    // The task in the barrier is only executed by one thread, and all other threads are waiting.
+
+                    distribution.Add(Pair.Create(iterationCount.Value + 1, newValues[0]));
+                    currentValue.Value = newValues[0];
+                    ++iterationCount.Value;
+                    double* swap = newValues;
+                    newValues = values;
+                    values = swap;
+
+                    // Ending the run here lets every thread see endCt after the same barrier, so
+                    // all stop after the same step.
+                    if (!changed || *values == 1 || ct.IsCancellationRequested)
+                    {
+                        end.Cancel();
+                    }
+
+                    // Reset after the check so the next step starts tracking changes afresh; the
+                    // threads only set this flag to true.
+                    changed = false;
+                });
+
+                // Start the threads on a region of the set.
+                void ThreadBody(object partitionObj)
+                {
+                    var partition = (StateSpace.StateSpace.Partition)partitionObj;
+                    long offset = partition.StateOffset;
+                    long end = offset + partition.StateCount;
+                    // This bound ends the loop when no early stop occurs. All threads run the same
+                    // number of steps, so the barrier's participant count stays valid.
+                    for (long iterations = 0; iterations < boundValue; iterations++)
+                    {
+                        for (long state = offset; state < end; state++)
+                        {
+                            if (!target[state] && (avoid == null || !avoid[state]))
+                            {
+                                // Initialize the value to the first successor.
+                                Multiply(transitions, states[state].TransitionIndex, branches, probabilities, values, out double value);
+
+                                for (long transition = states[state].TransitionIndex + 1, limit = states[state].TransitionIndex + states[state].TransitionCount; transition < limit; transition++)
+                                {
+                                    // Determine the new value taking the nondeterministic choice into account.
+                                    Multiply(transitions, transition, branches, probabilities, values, out double newValue);
+                                    if (IsBetter(task.NondeterminismResolution, newValue, value))
+                                    {
+                                        value = newValue;
+                                    }
+                                }
+
+                                CheckProbabilityLessThanOne(task, ref value, leh);
+                                if (newValues[state] != value)
+                                {
+                                    // New values means we need to do another iteration.
+                                    changed = true;
+                                    newValues[state] = value;
+                                }
+                            }
+                        }
+
+                        barrier.SignalAndWait();
+                        if (endCt.IsCancellationRequested)
+                        {
+                            return;
+                        }
+                    }
+                }
+
+                if (!ct.IsCancellationRequested)
+                {
+                    // The last partition takes the remainder: with 10 states and 3 threads the
+                    // partitions hold 3, 3 and 4 states.
+                    long partitionSize = stateSpace.StateCount / threadCount;
+
+                    for (int thr = 0; thr < threadCount - 1; thr++)
+                    {
+                        Thread thread = new Thread(new ParameterizedThreadStart(ThreadBody));
+                        thread.Start(new StateSpace.StateSpace.Partition(thr, thr * partitionSize, partitionSize, null, stateSpace));
+                    }
+
+                    ThreadBody(new StateSpace.StateSpace.Partition(threadCount - 1, (threadCount - 1) * partitionSize, stateSpace.StateCount - (threadCount - 1) * partitionSize, null, stateSpace));
+                }
+
+                // The result value is stored in "NewValues".
+                if (iterationCount.Value % 2 == 1)
                 {
                     stateSpace.SwapData("NewValues", "Values");
                 }
 
-                // A probability cannot exceed 1, so a run cancelled with steps remaining returns
-                // [current value, 1].
+                // A cancellation that arrives after the last step has run still counts as
+                // finished.
                 if (ct.IsCancellationRequested && iterationCount.Value < boundValue)
                 {
                     if (reportCancellation)
                     {
                         leh(string.Empty, FormattableString.Invariant($"Step-bounded value iteration for property \"{task.PropertyName}\" was aborted with {boundValue - iterationCount.Value} of {boundValue} iterations remaining."), Severity.Warning);
                     }
-                    return new IterationResult(new Interval(*values, 1.0), IterationStatus.Cancelled);
+
+                    return new IterationResult(new Interval(*values, 1), IterationStatus.Cancelled);
                 }
-                else
-                {
-                    return new IterationResult(new Interval(*values, *values), IterationStatus.Finished);
-                }
+
+                return new IterationResult(new Interval(*values, *values), IterationStatus.Finished);
             }
         }
 
-        /// <summary>
-        /// The comparison is strict, so an equal value is never better.
-        /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static bool IsBetter(NondeterminismResolution nd, double a, double b)
         {
-            return nd == NondeterminismResolution.Minimum ? a < b : a > b;
+            switch (nd)
+            {
+                case NondeterminismResolution.Maximum:
+                    return a > b;
+                default:
+                    return a < b;
+            }
         }
 
-        /// <summary>
-        /// Clamps values above 1 to exactly 1. The warning is issued at most once per task, but the
-        /// clamp happens every time.
-        /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static void CheckProbabilityLessThanOne(PropertyAnalysisTask task, ref double v, LocationErrorHandler leh)
         {
             if (v > 1)
             {
+                // The warning is given once per task, but the value is clamped every time.
                 if (!task.FloatingPointErrorReported)
                 {
-                    leh(string.Empty, "Encountered a value greater than 1 during step-bounded value iteration. The final result for property \"" + task.PropertyName + "\" is likely affected by floating-point errors.", Severity.Warning);
+                    leh(string.Empty, "Encountered a value greater than 1 during step-bounded value iteration. " +
+                        "The final result for property \"" + task.PropertyName + "\" is likely affected by floating-point errors.", Severity.Warning);
                 }
                 v = 1;
                 task.FloatingPointErrorReported = true;
@@ -390,45 +533,101 @@ namespace Pelrifen.ModelChecking
         }
 
         /// <summary>
-        /// Interior points whose value equals both neighbours collapse into one "...". The first
-        /// and last points always print, and output stops after the first value of at least 1. For
-        /// example, (0,0),(1,0.5),(2,0.5),(3,0.5),(4,0.5),(5,0.7) prints as (0, 0), (1, 0.5), ...,
-        /// (4, 0.5), (5, 0.7).
+        /// Writes the distribution as a list of points, replacing a run of equal values with "...".
+        /// It stops after the first point that reaches 1, because the cumulative values cannot rise
+        /// past that.
         /// </summary>
         private static string FunctionToString(List<Pair<long, double>> sortedPoints)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("{ ");
-            bool ellipsis = false;
+
+            bool everyOtherWasElided = false;
             for (int i = 0; i < sortedPoints.Count; i++)
             {
-                if (i != 0 && i != sortedPoints.Count - 1 && sortedPoints[i].Item2 == sortedPoints[i - 1].Item2 && sortedPoints[i].Item2 == sortedPoints[i + 1].Item2)
+                if (i != 0 && i != sortedPoints.Count - 1)
                 {
-                    if (!ellipsis)
+                    // A point is left out only when it equals both of its neighbours, so the first
+                    // and last points of each run stay visible. For example, values 0, 0.5, 0.5,
+                    // 0.5, 0.7 print as points 0, 1, "...", 3, 4.
+                    if (sortedPoints[i].Item2 == sortedPoints[i - 1].Item2 && sortedPoints[i].Item2 == sortedPoints[i + 1].Item2)
                     {
-                        sb.Append("..., ");
-                        ellipsis = true;
+                        if (!everyOtherWasElided)
+                        {
+                            sb.Append("..., ");
+                            everyOtherWasElided = true;
+                        }
+
+                        continue;
                     }
                 }
-                else
-                {
-                    ellipsis = false;
-                    // G17 keeps enough digits for the double to round-trip.
-                    sb.Append('(').Append(sortedPoints[i].Item1.ToString(CultureInfo.InvariantCulture)).Append(",\u202F").Append(sortedPoints[i].Item2.ToString("G17", CultureInfo.InvariantCulture)).Append("), ");
-                }
+
+                everyOtherWasElided = false;
+                sb.Append('(').Append(sortedPoints[i].Item1.ToString(CultureInfo.InvariantCulture)).Append(",\u202F").
+                    Append(sortedPoints[i].Item2.ToString("G17", CultureInfo.InvariantCulture)).Append("), ");
+
                 if (sortedPoints[i].Item2 >= 1)
                 {
                     break;
                 }
             }
+
             if (sortedPoints.Count != 0)
             {
-                // Drops the trailing ", " left by the last point or ellipsis. An empty list gives
-                // "{  }".
+                // Removes the trailing ", " left by the last appended item.
                 sb.Remove(sb.Length - 2, 2);
             }
             sb.Append(" }");
+
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The configuration for the step-bounded value iteration solver.
+        /// </summary>
+        public sealed class StepBoundedValueIterationConfiguration
+        {
+            /// <summary>
+            /// Gets the bound value (normally, number of time steps).
+            /// </summary>
+            public long BoundValue { get; }
+
+            /// <summary>
+            /// Gets a value indicating whether model checking operations that are aborted are reported as warnings.
+            /// </summary>
+            public bool ReportCancellation { get; }
+
+            /// <summary>
+            /// Gets a value indicating whether a partial result is returned when a model checking operation is aborted before the specified number of steps have been performed.
+            /// </summary>
+            public bool ReturnPartialResults { get; }
+
+            /// <summary>
+            /// Gets the number of threads to be used by multithreaded operations.
+            /// </summary>
+            public int ThreadCount { get; }
+
+            /// <summary>
+            /// Creates a new step-bounded value iteration configuration.
+            /// </summary>
+            /// <param name="boundValue">The bound on the number of steps.</param>
+            /// <param name="returnPartialResults">
+            /// If <see langword="true"/>, a partial result is returned when the model checking operation is aborted before the specified number of steps have been performed.
+            /// </param>
+            /// <param name="reportCancellation">
+            /// If <see langword="true"/>, model checking operations that are aborted are reported via the error handler before the analysis method returns.
+            /// </param>
+            /// <param name="threadCount">
+            /// The number of threads to be used by multithreaded operations. If this argument is zero,
+            /// the number of processors as returned by <see cref="Environment.ProcessorCount"/> is used.
+            /// </param>
+            public StepBoundedValueIterationConfiguration(long boundValue, bool returnPartialResults, bool reportCancellation, int threadCount = 0)
+            {
+                this.BoundValue = boundValue;
+                this.ReturnPartialResults = returnPartialResults;
+                this.ReportCancellation = reportCancellation;
+                this.ThreadCount = threadCount;
+            }
         }
     }
 }
