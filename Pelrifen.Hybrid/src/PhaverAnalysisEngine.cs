@@ -145,7 +145,7 @@ namespace Pelrifen.Hybrid
                     }
 
                     processedModels = preprocessing.Execute(
-                        (IModel)processedModels2[i],
+                        processedModels2[i],
                         preprocessingParameters,
                         state[0],
                         errors);

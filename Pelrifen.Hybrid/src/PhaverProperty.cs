@@ -169,7 +169,7 @@ namespace Pelrifen.Hybrid
         /// </summary>
         public override int GetHashCode()
         {
-            return ((456249279 + ((object)avoidExpression).GetHashCode() + ((object)targetExpression).GetHashCode()) * 31 + timeBound.GetHashCode()) * 31 + minMax.GetHashCode();
+            return ((456249279 + avoidExpression.GetHashCode() + targetExpression.GetHashCode()) * 31 + timeBound.GetHashCode()) * 31 + minMax.GetHashCode();
         }
 
         public override bool Equals(object obj)

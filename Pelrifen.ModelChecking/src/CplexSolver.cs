@@ -221,7 +221,7 @@ namespace Pelrifen.ModelChecking
 
             if (CPXchgobjsen(this.env, this.lp, maximize ? CplexObjectiveSense.Maximize : CplexObjectiveSense.Minimize))
                 ThrowOnError();
-            if (CPXchgobj(this.env, this.lp, 1, [variable], [(double)1.0]))
+            if (CPXchgobj(this.env, this.lp, 1, [variable], [1.0]))
                 ThrowOnError();
         }
 

@@ -171,7 +171,7 @@ internal sealed class MosekSolver : LinearProgrammingSolver
         // in lp_solve.
         if (MSK_putclist(this.task, count, variables, coefficients) != 0)
             ThrowOnError();
-        if (MSK_putobjsense(this.task, (int)(maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0)) != 0)
+        if (MSK_putobjsense(this.task, maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0) != 0)
             ThrowOnError();
     }
 
@@ -179,7 +179,7 @@ internal sealed class MosekSolver : LinearProgrammingSolver
     {
         if (MSK_putcj(this.task, variable, 1.0) != 0)
             ThrowOnError();
-        if (MSK_putobjsense(this.task, (int)(maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0)) != 0)
+        if (MSK_putobjsense(this.task, maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0) != 0)
             ThrowOnError();
     }
 
@@ -192,7 +192,7 @@ internal sealed class MosekSolver : LinearProgrammingSolver
             ones[i] = 1.0;
         if (MSK_putcslice(this.task, 0, numberOfVariables, ones) != 0)
             ThrowOnError();
-        if (MSK_putobjsense(this.task, (int)(maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0)) != 0)
+        if (MSK_putobjsense(this.task, maximize ? /* MSK_OBJECTIVE_SENSE_MAXIMIZE = */ 1 : /* MSK_OBJECTIVE_SENSE_MINIMIZE = */ 0) != 0)
             ThrowOnError();
     }
 

@@ -141,7 +141,7 @@ namespace Pelrifen.ModelChecking
                             transitions,
                             checked((UInt64)stateSpace.BranchCount),
                             branches,
-                            stateSpace.UseRationalValues ? rationalProbabilities : (void*)preprocessedProbabilities,
+                            stateSpace.UseRationalValues ? rationalProbabilities : preprocessedProbabilities,
                             stateSpace.UseRationalValues);
                 }
             }

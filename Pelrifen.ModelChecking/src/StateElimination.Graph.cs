@@ -79,7 +79,7 @@ namespace Pelrifen.ModelChecking
                 {
                     if (!copies.TryGetValue(position, out var copy))
                     {
-                        copies[position] = copy = new GraphState(~(long)position, false, false);
+                        copies[position] = copy = new GraphState(~position, false, false);
                         roots.Add(copy);
                     }
                     return copy;

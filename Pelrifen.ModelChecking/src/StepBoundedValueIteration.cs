@@ -111,7 +111,7 @@ namespace Pelrifen.ModelChecking
                 IterationResult result;
                 try
                 {
-                    using (states[1].SetProgressCallback(() => (float)iterationCount.Value / (float)sbviConfig.BoundValue))
+                    using (states[1].SetProgressCallback(() => (float)iterationCount.Value / sbviConfig.BoundValue))
                     using (states[1].SetStatusCallback(() => string.Format(statusFormat, string.Empty, iterationCount.Value.ToString(CultureInfo.InvariantCulture), currentValue.Value.ToString("G3", CultureInfo.InvariantCulture))))
                     {
                         if (threadCount == 1)

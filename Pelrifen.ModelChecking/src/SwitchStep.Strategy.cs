@@ -150,8 +150,8 @@ namespace Pelrifen.ModelChecking
             private unsafe bool GetDiffCoefficients( int k, LocationErrorHandler leh )
             {
                 bool diffNegativity = true;
-                long row = (long)k * N;
-                long transitionRow = (long)k * stateSpace.TransitionCount;
+                long row = k * N;
+                long transitionRow = k * stateSpace.TransitionCount;
                 for ( int i = 0; i < probabilisticN; i++ )
                 {
                     long j = probabilisticStates[i];
@@ -217,8 +217,8 @@ namespace Pelrifen.ModelChecking
                 for ( int d = 0; !unique && d < paramDerivNMax; d++ )
                 {
                     int nxt = 1 - cur;
-                    long curRow = (long)cur * N;
-                    long nxtRow = (long)nxt * N;
+                    long curRow = cur * N;
+                    long nxtRow = nxt * N;
                     for ( long i = 0; i < N; i++ )
                     {
                         derivatives[nxtRow + i] = 0;

@@ -827,7 +827,7 @@ namespace Pelrifen.ModelChecking
                     err1 = Poisson.PMF( expR1, tmp );
                     err2 = Poisson.PMF( expR2, tmp );
 
-                    tmp1 = tmp * (long)stateSpace.TransitionCount;
+                    tmp1 = tmp * stateSpace.TransitionCount;
                     tmp2 = 0;
                     while ( maxima[tmp2] != maximaListEndValue )
                     {

@@ -419,7 +419,7 @@ namespace Pelrifen.ModelChecking
                         }
                         // Records one CDF point per completed bound, in increasing bound order,
                         // which FunctionToString expects.
-                        cdf.Add(Pair.Create((int)data.bound, currentValue));
+                        cdf.Add(Pair.Create(data.bound, currentValue));
                         if (data.bound == rewardBound.BoundValue)
                             finalValue = currentValue;
                         else
