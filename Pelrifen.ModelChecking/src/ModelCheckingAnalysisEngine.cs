@@ -93,7 +93,7 @@ namespace Pelrifen.ModelChecking
             };
             
             // The interval iteration algorithms rely on special code in the native support library that must be enabled
-            var hawatEnabled = false;
+            var nativeLibraryEnabled = false;
             var nativeLibraryUnsupported = false;
             var nativeLibraryInconsistent = false;
             if (parameters.AnalysisTechnique == MDPAnalysisTechnique.IntervalIteration
@@ -102,7 +102,7 @@ namespace Pelrifen.ModelChecking
                 // Only the support flags are used; the second tuple element is discarded.
                 var (support, _) = Native.GetSupport();
                 // Without basic native support, interval iteration still runs, but only with
-                // default floating-point settings, and hawatEnabled stays false.
+                // default floating-point settings, and nativeLibraryEnabled stays false.
                 if (!support.HasFlag(NativeSupport.Basic)) {
                     if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double) {
                         errors.Add(new Error(string.Empty, "Accelerated algorithms library unavailable: Non-default floating-point precision, instruction sets, and rounding behaviours are not supported.", Severity.Error, new DocumentLocation(models[0].OriginalDocument), this.Id));
@@ -116,10 +116,10 @@ namespace Pelrifen.ModelChecking
                     }
 
                     // Both flags take a value only when basic native support is present, and they
-                    // are read only when hawatEnabled is true.
+                    // are read only when nativeLibraryEnabled is true.
                     nativeLibraryInconsistent = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double;
                     nativeLibraryUnsupported = parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double || parameters.AnalysisTechnique == MDPAnalysisTechnique.SequentialIntervalIteration;
-                    hawatEnabled = true;
+                    nativeLibraryEnabled = true;
                 }
             } else if (parameters.Fpu != Fpu.Default || parameters.FpRounding != FpRounding.Default || parameters.FpPrecision != FpPrecision.Double) {
                 // Without interval iteration, any non-default floating-point setting is an error
@@ -162,7 +162,7 @@ namespace Pelrifen.ModelChecking
                     parameters.SchedulerFile = null;
                 }
                 
-                if (hawatEnabled) {
+                if (nativeLibraryEnabled) {
                     if (nativeLibraryUnsupported) {
                         // The unsupported flag also covers sequential interval iteration, while
                         // the inconsistent flag covers only non-default floating-point settings.
