@@ -789,7 +789,7 @@ namespace Pelrifen.ModelChecking
                 return st.TransitionCount > 0 && double.IsNaN(st.ExitRate);
             }
 
-            private double ComputeExitRateFotStrategy(long[] strategy)
+            private double ComputeExitRateForStrategy(long[] strategy)
             {
                 return maxExitRate;
             }
@@ -1496,7 +1496,7 @@ namespace Pelrifen.ModelChecking
                             }
 
                             FindOptimalStrategy(strategy, leh);
-                            maxStratExitRate = ComputeExitRateFotStrategy(strategy);
+                            maxStratExitRate = ComputeExitRateForStrategy(strategy);
                             ResetMaximalTransitions();
 
                             int curI;

@@ -696,7 +696,7 @@ namespace Pelrifen.ModelChecking
                 computeTotalReward( gt, 0, 0, false, false, out unif );
             }
 
-            private double ComputeExitRateFotStrategy( long[] strategy )
+            private double ComputeExitRateForStrategy( long[] strategy )
             {
                 return maxExitRate;
             }
@@ -705,21 +705,21 @@ namespace Pelrifen.ModelChecking
             {
                 // Row k of a bound holds state i at k * N + i. Row k is built from row k - 1, so
                 // rows must be filled in increasing k.
-                long rowAppr = ( k - 1 ) * N;
-                long rowFaze = ( k ) * N;
+                long previousRow = ( k - 1 ) * N;
+                long currentRow = ( k ) * N;
                 vdiff[k] = double.MinValue;
 
                 for ( int i = 0; i < goalN; i++ )
                 {
                     long index = goalStates[i];
-                    dProbLower[rowFaze + index] = 1;
-                    dProbUpper[rowFaze + index] = 1;
+                    dProbLower[currentRow + index] = 1;
+                    dProbUpper[currentRow + index] = 1;
                 }
                 for ( int i = 0; i < zeroN; i++ )
                 {
                     long index = zeroStates[i];
-                    dProbLower[rowFaze + index] = 0;
-                    dProbUpper[rowFaze + index] = 0;
+                    dProbLower[currentRow + index] = 0;
+                    dProbUpper[currentRow + index] = 0;
                 }
                 for ( int i = 0; i < markovianN; i++ )
                 {
@@ -730,17 +730,17 @@ namespace Pelrifen.ModelChecking
                     // Uniformisation with rate maxStratExitRate. The state keeps weight 1 - E/Λ
                     // and passes E/Λ along its branches. For example, E 2 and Λ 4 keep half and
                     // spread half. This needs Λ >= every exit rate, which holds because
-                    // ComputeExitRateFotStrategy returns maxExitRate.
-                    double tmp = dProbLower[rowAppr + stateI] * ( ( -1 * ( exitR ) / maxStratExitRate ) + 1 );
+                    // ComputeExitRateForStrategy returns maxExitRate.
+                    double tmp = dProbLower[previousRow + stateI] * ( ( -1 * ( exitR ) / maxStratExitRate ) + 1 );
                     // A Markovian state is read as one transition. Its branches span from that
                     // transition's start to the next transition's start.
                     for ( long j = (long)transitions[sIndex.TransitionIndex]; j < (long)transitions[sIndex.TransitionIndex + 1]; j++ )
                     {
                         Branch branch = branches[j];
-                        tmp += ( probabilities[j] * exitR * dProbLower[rowAppr + branch.TargetStateIndex] / maxStratExitRate );
+                        tmp += ( probabilities[j] * exitR * dProbLower[previousRow + branch.TargetStateIndex] / maxStratExitRate );
                     }
-                    dProbLower[rowFaze + stateI] = tmp;
-                    dProbUpper[rowFaze + stateI] = tmp;
+                    dProbLower[currentRow + stateI] = tmp;
+                    dProbUpper[currentRow + stateI] = tmp;
                 }
 
                 Boolean unif;
@@ -748,9 +748,9 @@ namespace Pelrifen.ModelChecking
                 // the upper row then enables all of them.
                 SetMaskToStrategy( states, strategy );
                 // The row offset is cast to int, so k * N must stay within int.MaxValue.
-                computeTotalReward( dProbLower, (int)rowFaze, (int)rowFaze, false, false, out unif );
+                computeTotalReward( dProbLower, (int)currentRow, (int)currentRow, false, false, out unif );
                 SetMaskTo( true );
-                computeTotalReward( dProbUpper, (int)rowFaze, (int)rowFaze, false, false, out unif );
+                computeTotalReward( dProbUpper, (int)currentRow, (int)currentRow, false, false, out unif );
             }
 
             private unsafe void SetMaskToStrategy( State* states, long[] strategy )
@@ -1003,7 +1003,7 @@ namespace Pelrifen.ModelChecking
                 double left = interv.Lower, right = interv.Upper;
                 double mid = right;
                 double minerr = 1;
-                Boolean foln = true;
+                Boolean isFirstPass = true;
                 Boolean feasible = false;
 
                 while (true)
@@ -1045,13 +1045,13 @@ namespace Pelrifen.ModelChecking
                         else
                         {
                             // The verification check failed.
-                            if (!foln)
+                            if (!isFirstPass)
                             {
                                 right = mid;
                             }
                         }
                     }
-                    if (foln && feasible)
+                    if (isFirstPass && feasible)
                     {
                         accErr = mixedErr;
                         maxDelta = interv.Upper;
@@ -1067,13 +1067,13 @@ namespace Pelrifen.ModelChecking
                     }
 
                     //Begin to search near the longest feasible time bound.
-                    if (foln)
+                    if (isFirstPass)
                     {
                         // Candidates are pruned only once, before the first bisection step.
                         FindMaximalTransitions(states, pmax);
 
                     }
-                    foln = false;
+                    isFirstPass = false;
                     mid = (right + left) / 2;
                 }
             }
@@ -1335,7 +1335,7 @@ namespace Pelrifen.ModelChecking
                                 }
 
                                 this.FindOptimalStrategy(strategy, leh);
-                                maxStratExitRate = ComputeExitRateFotStrategy(strategy);
+                                maxStratExitRate = ComputeExitRateForStrategy(strategy);
                                 ResetMaximalTransitions();
 
                                 delta = FindNextSwitchingPoint(curTime, factAccErr, abstrVal, concrVal, leh, out err, out minI);
