@@ -27,9 +27,9 @@ namespace Pelrifen.Hybrid
         {
             // Sampling expressions whose distribution does not have finite support become extra
             // experiment parameters. They take intervals instead of single values.
-            string[] prabParameterNames = model.AutomataNetwork
+            string[] samplingParameterNames = model.AutomataNetwork
                 .GetSamplingExpressionNames(pd => !pd.IsFiniteSupport);
-            return model.Parameters.Concat(prabParameterNames
+            return model.Parameters.Concat(samplingParameterNames
                 .Select(s => new ExperimentParameter(s, IntervalAbstractionTypeInfo.Instance)));
         }
 
@@ -571,11 +571,11 @@ namespace Pelrifen.Hybrid
             LocationErrorHandler leh = ceh.GetLocationErrorHandler(documentLocation);
             // Each call uses its own uniquely named temporary folder, so concurrent runs never
             // share PHAVer's input or output files.
-            string tempTempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
             try
             {
-                Directory.CreateDirectory(tempTempFile);
+                Directory.CreateDirectory(tempFolder);
             }
             catch 
             { 
@@ -591,8 +591,8 @@ namespace Pelrifen.Hybrid
                 // the graph file that PHAVer writes.
                 string modelName = outputModelFile == null ? "model" : Path.GetFileNameWithoutExtension(outputModelFile.FullName).Replace(' ', '_');
 
-                string phaverModelFile = Path.Combine(tempTempFile, modelName + ".phaver");
-                string phaverGraphFile = Path.Combine(tempTempFile, modelName + ".graph");
+                string phaverModelFile = Path.Combine(tempFolder, modelName + ".phaver");
+                string phaverGraphFile = Path.Combine(tempFolder, modelName + ".graph");
 
                 if (outputModelFile != null || inputGraphFile == null)
                 {
@@ -858,7 +858,7 @@ namespace Pelrifen.Hybrid
                 {
                     // Cleanup errors are ignored so that they cannot replace the actual result or
                     // exception.
-                    Directory.Delete(tempTempFile, true);
+                    Directory.Delete(tempFolder, true);
                 }
                 catch { }
 
