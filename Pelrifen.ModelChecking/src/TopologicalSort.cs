@@ -27,10 +27,9 @@ namespace Pelrifen.ModelChecking
 				readonly get => (long)(entry & ~(SccStartBit | MarkBit));
 				set
 				{
-					var vulong = (ulong)value;
 					// Keeps both flags and ORs in the new index, so the value must not use bits 62
 					// or 63.
-					entry = (entry & (SccStartBit | MarkBit)) | vulong;
+					entry = (entry & (SccStartBit | MarkBit)) | (ulong)value;
 				}
 			}
 
@@ -66,9 +65,8 @@ namespace Pelrifen.ModelChecking
 
 			public void Mark(long newStateIndex)
 			{
-				var vulong = (ulong)newStateIndex;
 				// Keeps the SCC-start flag, sets the mark and replaces the index in one step.
-				entry = (entry & SccStartBit) | MarkBit | vulong;
+				entry = (entry & SccStartBit) | MarkBit | (ulong)newStateIndex;
 			}
 
 			public override readonly string ToString()
