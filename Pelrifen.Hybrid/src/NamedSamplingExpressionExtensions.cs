@@ -12,7 +12,7 @@ namespace Pelrifen.Hybrid
         {
             // A set keeps names distinct when several expressions share a sampling.
             var symbols = new HashSet<string>();
-            var time = new NumericValue(0, network.Location);
+            var zero = new NumericValue(0, network.Location);
 
             foreach (var expr in network.AllExpressions)
             {
@@ -23,7 +23,7 @@ namespace Pelrifen.Hybrid
                 {
                     if (filter == null || filter(((SamplingExpression)namedExpr.Expression).Distribution))
                         symbols.Add(namedExpr.Name);
-                    rest = rest.ReplaceAll(namedExpr, time);
+                    rest = rest.ReplaceAll(namedExpr, zero);
                 }
                 // Runs after named samplings are removed, so anonymous samplings are keyed by
                 // their distribution's name instead of a sampling name.
@@ -31,7 +31,7 @@ namespace Pelrifen.Hybrid
                 {
                     if (filter == null || filter(samplingExpr.Distribution))
                         symbols.Add(samplingExpr.Distribution.Name);
-                    rest = rest.ReplaceAll(samplingExpr, time);
+                    rest = rest.ReplaceAll(samplingExpr, zero);
                 }
             }
 
