@@ -652,10 +652,9 @@ namespace Pelrifen.ModelChecking
 							                                                 (double.IsPositiveInfinity(subTaskWidth) ? string.Empty : ", width " + (subTaskWidth * 0.5).ToString("G2", CultureInfo.InvariantCulture)));
 							
 							StateSpace.StateSpace collapsedStateSpace = CollapseEndComponents(out long copyOfInitialState);
-							double temp2 = 2 * halfWidthECs;
 							// The per-MEC values and their range are passed to the collapsed
-							// problem with the larger width allowance, temp2.
-							double? totalReward = ComputeTotalReward(collapsedStateSpace, copyOfInitialState, lowerBound, upperBound, lraForMECs, leh, cancellationToken, ref subTaskWidth, temp2);
+							// problem with the larger width allowance, 2 * halfWidthECs.
+							double? totalReward = ComputeTotalReward(collapsedStateSpace, copyOfInitialState, lowerBound, upperBound, lraForMECs, leh, cancellationToken, ref subTaskWidth, 2 * halfWidthECs);
 							
 							// Failing after the MEC phase still reports the MEC bounds, which are
 							// in bound by now.

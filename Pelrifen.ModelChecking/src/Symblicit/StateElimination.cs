@@ -32,10 +32,9 @@ namespace Pelrifen.ModelChecking.Symblicit
             var newTransitions = new List<Dictionary<int, double>>();
 
             // For each outgoing transition...
-            int firstOutgoingTransitionIndex = ss.GetFirstTransition(stateIndex);
             // Outgoing transitions are rewritten into a list first, so that incoming branches can
             // then be replaced by each of them.
-            int outgoingTransitionIndex = firstOutgoingTransitionIndex;
+            int outgoingTransitionIndex = ss.GetFirstTransition(stateIndex);
             while (outgoingTransitionIndex != -1)
             {
                 // For each branch, dispose the outgoing self-loops, which are incoming branches as well, and that way dealt with ;)
