@@ -308,7 +308,7 @@ public static class PelrifenParser
         }
     }
 
-    private static void TryErrorRecoveryForCurlkyBracesDeclaration(State state)
+    private static void TryErrorRecoveryForCurlyBracesDeclaration(State state)
     {
         // Skips to the first "}" found and consumes it, without tracking nested braces.
         if (FindToken(state, TokenType.RightCurly))
@@ -673,7 +673,7 @@ public static class PelrifenParser
             // Each process collects its own derivative assignments. The finally block restores the
             // enclosing process and its list even when the body throws, so recovery continues in
             // the right scope.
-            var oldDerivativeAssingments = state.DerivativeAssignments;
+            var oldDerivativeAssignments = state.DerivativeAssignments;
             state.DerivativeAssignments = [];
 
             try
@@ -683,7 +683,7 @@ public static class PelrifenParser
             finally
             {
                 state.Process = state.Process.EnclosingProcess!;
-                state.DerivativeAssignments = oldDerivativeAssingments;
+                state.DerivativeAssignments = oldDerivativeAssignments;
             }
             // ParseProcessBody stops at "}" without consuming it, so it is eaten here.
             EatToken(TokenType.RightCurly, state, ref loc);
@@ -692,7 +692,7 @@ public static class PelrifenParser
         {
             if (!string.IsNullOrEmpty(ex.Message))
                 state.ReportError(string.Empty, ex.Message, Severity.Error, ex.Location ?? state.Current.Location);
-            TryErrorRecoveryForCurlkyBracesDeclaration(state);
+            TryErrorRecoveryForCurlyBracesDeclaration(state);
         }
     }
 
