@@ -36,7 +36,7 @@ namespace Pelrifen.Language
         while (true)
         {
           // Get not processed node.
-          var nodeEntry = nodes.FirstOrDefault(kvpp => !kvpp.Value.Item2);
+          var nodeEntry = nodes.FirstOrDefault(entry => !entry.Value.Item2);
           // A default KeyValuePair has a null key, which is how an empty search result shows up
           // here.
           if (nodeEntry.Key == null)

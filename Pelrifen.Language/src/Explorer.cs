@@ -851,8 +851,8 @@ namespace Pelrifen.Language
                             // they are on the first iteration.
                             if (d.TargetNode.IsSuccessfullyTerminated())
                             {
-                                var lep = element.LoopBehaviour;
-                                return new Destination(this.GetLocation(lep), d.Probability, d.Assignments.Concat(lep.GetAssignments(this.targetAssignmentsIndex)).ToArray(), d.SourceLocation, d.Comment);
+                                var loopBehaviour = element.LoopBehaviour;
+                                return new Destination(this.GetLocation(loopBehaviour), d.Probability, d.Assignments.Concat(loopBehaviour.GetAssignments(this.targetAssignmentsIndex)).ToArray(), d.SourceLocation, d.Comment);
                             }
                             // The AuxDo is re-created around each non-terminated successor, always
                             // pointing at the original loop and never at this AuxDo.
@@ -1044,7 +1044,7 @@ namespace Pelrifen.Language
 
             foreach (var wAlt in element.WeightedAlternatives)
             {
-                var awl = this.GetLocation(wAlt.Behaviour);
+                var targetLocation = this.GetLocation(wAlt.Behaviour);
 
                 // Example: weights 1 and 3 give numericPart 4, so the probabilities become 1/4 and
                 // 3/4. Symbolic weights x and 2 give the denominator 2 + 1*x.
@@ -1075,7 +1075,7 @@ namespace Pelrifen.Language
                 var existingIndex = -1;
                 for (var i = 0; i < successors.Count; i++)
                 {
-                    if (successors[i].TargetNode.Equals(awl) &&
+                    if (successors[i].TargetNode.Equals(targetLocation) &&
                         successors[i].Assignments.UnsequencedEquals(assignments))
                     {
                         existingIndex = i;
@@ -1085,7 +1085,7 @@ namespace Pelrifen.Language
 
                 if (existingIndex >= 0)
                 {
-                    successors[existingIndex] = new Destination(awl, new CommentedExpression(new Addition(wAltProb, successors[existingIndex].Probability.Expression, element.Location), null), assignments, 
+                    successors[existingIndex] = new Destination(targetLocation, new CommentedExpression(new Addition(wAltProb, successors[existingIndex].Probability.Expression, element.Location), null), assignments, 
                         successors[existingIndex].SourceLocation.Merge(wAlt.Location));
                 }
                 else
@@ -1093,7 +1093,7 @@ namespace Pelrifen.Language
                     // Only a newly created destination gets the target-index assignments of the
                     // alternative's behaviour appended.
                     var resultingAssignments = wAlt.Behaviour.GetAssignments(this.targetAssignmentsIndex).ToList();
-                    successors.Add(new Destination(awl, new CommentedExpression(wAltProb, null), assignments.Concat(resultingAssignments).ToArray(), wAlt.Location));
+                    successors.Add(new Destination(targetLocation, new CommentedExpression(wAltProb, null), assignments.Concat(resultingAssignments).ToArray(), wAlt.Location));
                 }
             }
 
@@ -1137,11 +1137,11 @@ namespace Pelrifen.Language
                     }
                     else
                     {
-                        var relbl = new List<PelrifenEdgeLabel>(processSymbol.Actions.Length + processSymbol.Exceptions.Length);
-                        relbl.AddRange(processSymbol.Actions);
-                        relbl.AddRange(processSymbol.Exceptions);
+                        var hiddenLabels = new List<PelrifenEdgeLabel>(processSymbol.Actions.Length + processSymbol.Exceptions.Length);
+                        hiddenLabels.AddRange(processSymbol.Actions);
+                        hiddenLabels.AddRange(processSymbol.Exceptions);
 
-                        dsts[j] = new Destination(this.GetLocation(new Relabeling(relbl.ToArray(), Lookup(d.TargetNode), element.Location)), d.Probability, d.Assignments, d.SourceLocation, d.Comment);
+                        dsts[j] = new Destination(this.GetLocation(new Relabeling(hiddenLabels.ToArray(), Lookup(d.TargetNode), element.Location)), d.Probability, d.Assignments, d.SourceLocation, d.Comment);
                     }
                 }
 

@@ -144,7 +144,7 @@ namespace Pelrifen.Language
                 initialValueDict[localVar] ?? throw new ErrorException(string.Empty, "Variables with unrestricted initial values are not supported in Pelrifen.", localVar.Location)
             );
 
-            var mainProc = new ProcessSymbol(automaton.Name,
+            var automatonProcess = new ProcessSymbol(automaton.Name,
                 enclosingProcess,
                 Array.Empty<PelrifenEdgeLabel>(),
                 Array.Empty<ExceptionSymbol>(),
@@ -162,13 +162,13 @@ namespace Pelrifen.Language
 
             // All location processes are created before any behaviour, so edges can call any
             // location, including ones later in the array or the location itself.
-            mainProc.ChildProcesses = new ProcessSymbol[automaton.Locations.Length];
+            automatonProcess.ChildProcesses = new ProcessSymbol[automaton.Locations.Length];
             var childProcessLookup = new Dictionary<Location, ProcessSymbol>();
             for (int l = 0; l < automaton.Locations.Length; l++)
             {
-                mainProc.ChildProcesses[l] = new ProcessSymbol(
+                automatonProcess.ChildProcesses[l] = new ProcessSymbol(
                     automaton.Locations[l].Name,
-                    mainProc,
+                    automatonProcess,
                     Array.Empty<PelrifenEdgeLabel>(),
                     Array.Empty<ExceptionSymbol>(),
                     Array.Empty<ConstantSymbol>(),
@@ -182,7 +182,7 @@ namespace Pelrifen.Language
                     null,
                     Array.Empty<PelrifenOption>(),
                     automaton.Locations[l].SourceLocation);
-                childProcessLookup.Add(automaton.Locations[l], mainProc.ChildProcesses[l]);
+                childProcessLookup.Add(automaton.Locations[l], automatonProcess.ChildProcesses[l]);
             }
 
             for (int l = 0; l < automaton.Locations.Length; l++)
@@ -231,16 +231,16 @@ namespace Pelrifen.Language
                     var constraintExpr = NormalForms.ImplodeCNF(Array.ConvertAll(location.TransientValues, tv => new Equal((Expression)tv.Left, tv.Right, tv.Location)), null);
                     behaviour = new With(constraintExpr, behaviour, constraintExpr.Location);
                 }
-                mainProc.ChildProcesses[l].Behaviour = behaviour;
+                automatonProcess.ChildProcesses[l].Behaviour = behaviour;
             }
 
             // Exactly one initial location is required. The automaton's process starts by calling
             // it.
             if (automaton.InitialLocations.Length != 1)
                 throw new ErrorException(string.Empty, "Automata with multiple initial locations cannot be represented in Pelrifen.", automaton.InitialLocations.Length > 1 ? automaton.InitialLocations[1].SourceLocation : automaton.SourceLocation);
-            mainProc.Behaviour = new ProcessCall(childProcessLookup[automaton.InitialLocations[0]], Array.Empty<Expression>(), automaton.SourceLocation);
+            automatonProcess.Behaviour = new ProcessCall(childProcessLookup[automaton.InitialLocations[0]], Array.Empty<Expression>(), automaton.SourceLocation);
 
-            return mainProc;
+            return automatonProcess;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Pelrifen.Language
                 process.GetCallGraph()
                 .GetDisconnectedSubgraph(_ => true, edge => !edge.CallType.HasFlag(CallTypes.Guarded), _ => true)
                 .GetStronglyConnectedComponents()
-                .FirstOrDefault(sccc => sccc.Length > 1 || sccc[0].Edges.Any(edge => edge.Edge.TargetNode == sccc[0].Node));
+                .FirstOrDefault(component => component.Length > 1 || component[0].Edges.Any(edge => edge.Edge.TargetNode == component[0].Node));
             if (circularSubgraph != null)
             {
                 // Only the first edge of the first such cycle is reported, so one error is raised

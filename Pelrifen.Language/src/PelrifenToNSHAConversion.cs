@@ -121,7 +121,7 @@ namespace Pelrifen.Language {
                 process = process.CreateInstance(null, null);
 
                 // collect actions, constants, and types
-                List<ConstantSymbol> actions = new List<ConstantSymbol>(process.Constants.Length);
+                List<ConstantSymbol> constants = new List<ConstantSymbol>(process.Constants.Length);
                 List<Datatype> datatypes = new List<Datatype>(process.Datatypes.Length);
 
                 Dictionary<PelrifenEdgeLabel, PelrifenEdgeLabelMapping> edgeLabels = new Dictionary<PelrifenEdgeLabel, PelrifenEdgeLabelMapping>(process.Actions.Length * 2 + process.Exceptions.Length);
@@ -151,7 +151,7 @@ namespace Pelrifen.Language {
                     processSet.Add(entryPoint);
 
                     // add constants, datatypes
-                    actions.AddRange(entryPoint.Constants);
+                    constants.AddRange(entryPoint.Constants);
                     datatypes.AddRange(entryPoint.Datatypes);
 
                     // add actions, exceptions
@@ -167,11 +167,11 @@ namespace Pelrifen.Language {
                     processQueue.AddAll(entryPoint.ChildProcesses);
                 }
                 // order constants
-                IEnumerable<ConstantSymbol> orderedActions = actions.OrderByConstantReferences();
+                IEnumerable<ConstantSymbol> orderedConstants = constants.OrderByConstantReferences();
                 // OrderByConstantReferences returns null when the constants reference each other
                 // in a cycle, and that aborts the conversion.
-                actions = orderedActions == null ? null : orderedActions.ToList();
-                if (actions == null) {
+                constants = orderedConstants == null ? null : orderedConstants.ToList();
+                if (constants == null) {
                     errors(String.Empty, "Found cyclic references among constants.", Modularity.Severity.Error, process.Location);
                     return null;
                 }
@@ -260,7 +260,7 @@ namespace Pelrifen.Language {
 
                 // combine to model
                 AutomataNetwork nshaModel = new AutomataNetwork(1, name, new Metadata(), modelType, ModelFeatures.All, actionLabels,
-                    actions.ToArray(), globalVariables, new CommentedExpression(NormalForms.ImplodeCNF(globalVariableInitialValues, process.Location)), datatypes.ToArray(),
+                    constants.ToArray(), globalVariables, new CommentedExpression(NormalForms.ImplodeCNF(globalVariableInitialValues, process.Location)), datatypes.ToArray(),
                     functions, process.Properties, network, process.Location);
 
                 // add deadlines as invariants if required

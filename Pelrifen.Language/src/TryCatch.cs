@@ -212,12 +212,12 @@ namespace Pelrifen.Language
                 return false;
             }
 
-            TryCatch expression = element as TryCatch;
+            TryCatch other = element as TryCatch;
             // Exceptions and blocks are compared as an unordered collection of (exception, block)
             // pairs, so reordering the catch clauses keeps two nodes equal.
-            return expression != null &&
-                expression.behaviour.Equals(behaviour) &&
-                ArrayExtensions.PairWith(expression.caughtExceptions, expression.catchBlocks).UnsequencedEquals(
+            return other != null &&
+                other.behaviour.Equals(behaviour) &&
+                ArrayExtensions.PairWith(other.caughtExceptions, other.catchBlocks).UnsequencedEquals(
                     ArrayExtensions.PairWith(caughtExceptions, catchBlocks));
         }
 
