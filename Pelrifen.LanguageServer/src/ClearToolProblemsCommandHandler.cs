@@ -65,12 +65,12 @@ namespace Pelrifen.LanguageServer
                     // publishDiagnostics replaces the editor's whole list for a URI, so the
                     // document's own diagnostics are merged with the remaining tool ones, and the
                     // set drops entries present in both.
-                    HashSet<Diagnostic> diagnostics1 = new HashSet<Diagnostic>(document.Diagnostics);
-                    diagnostics1.AddAll(document.AdditionalDiagnostics);
+                    HashSet<Diagnostic> mergedDiagnostics = new HashSet<Diagnostic>(document.Diagnostics);
+                    mergedDiagnostics.AddAll(document.AdditionalDiagnostics);
                     documents.Server.PublishDiagnostics(new PublishDiagnosticsParams()
                     {
                         Uri = uri,
-                        Diagnostics = diagnostics1.ToList()
+                        Diagnostics = mergedDiagnostics.ToList()
                     });
                 }
             }

@@ -243,7 +243,7 @@ public class CodeActionHandler : ICodeActionHandler
 
 				var processRange = Documents.GetProcessRange(startProcess, lines);
 				// New processes go at the end of the enclosing process's range.
-				var processEssId = processRange.End;
+				var processEnd = processRange.End;
 
 				// In "Main", declarations go at the top of the file after the leading comment
 				// lines; otherwise at the start of the enclosing process.
@@ -261,7 +261,7 @@ public class CodeActionHandler : ICodeActionHandler
 						CreateWorkspaceEdit(new List<(Range, string)>
 						{
 							(request.Range, "newProcess()"),
-							(new Range(processEssId.Line, processEssId.Character, processEssId.Line, processEssId.Character), $"\n{indentation}process newProcess() \n{indentation}{{\n{Format(selection, tabSize, indentCount)}{indentation}}}\n")
+							(new Range(processEnd.Line, processEnd.Character, processEnd.Line, processEnd.Character), $"\n{indentation}process newProcess() \n{indentation}{{\n{Format(selection, tabSize, indentCount)}{indentation}}}\n")
 						}, uri)
 					)
 				);

@@ -82,9 +82,9 @@ public partial class Documents
         // For a nested process the search begins after its declaration; the root process instead
         // spans the whole file, from (0,0) to the end of the last line.
         var startPos = process.Location.ToRange().End;
-        var endPos = process.Location.ToRange().Start;
+        var bodyStart = process.Location.ToRange().Start;
         
-        var prevScope = 0;
+        var braceDepth = 0;
         // The first line is scanned from the end of the process's own location, so braces in its
         // header or name are not counted; later lines restart at column 0 (see below).
         var j = startPos.Character;
@@ -97,17 +97,17 @@ public partial class Documents
                 {
                     // Only the outermost '{' sets the start, one past the brace, so the range
                     // holds the body without the braces themselves.
-                    if (prevScope == 0)
-                        endPos = new Position(i, j + 1);
-                    prevScope += 1;
+                    if (braceDepth == 0)
+                        bodyStart = new Position(i, j + 1);
+                    braceDepth += 1;
                 }
                 else if (letter == '}')
                 {
-                    prevScope -= 1;
+                    braceDepth -= 1;
                     // Returning when depth drops back to zero ends the range at the matching '}',
                     // so closed inner blocks do not end it early.
-                    if (prevScope == 0)
-                        return new Range(endPos, new Position(i, j));
+                    if (braceDepth == 0)
+                        return new Range(bodyStart, new Position(i, j));
                 }
             }
             // Resetting here keeps the column offset of the declaration from applying to any later
@@ -189,23 +189,23 @@ public partial class Documents
                 continue;
             }
 
-            var oldLine = TrimComments(lines[i - 1]);
-            var prevLine = TrimComments(lines[i]);
+            var previousLine = TrimComments(lines[i - 1]);
+            var currentLine = TrimComments(lines[i]);
 
             // A line ending in '{' indents the next one; a line that is only '}' or '};' is itself
             // dedented, so the closing brace lines up with its opener.
-            if (oldLine.EndsWith(LeftCurly))
+            if (previousLine.EndsWith(LeftCurly))
                 indent += 1;
 
-            if (prevLine.Equals(RightCurly) || prevLine.Equals(RightCurly + ";"))
+            if (currentLine.Equals(RightCurly) || currentLine.Equals(RightCurly + ";"))
                 indent -= 1;
 
             // A run of lines starting with ':' is indented one level deeper than the line before
             // it, and the level drops back when the run ends.
-            if (oldLine.StartsWith(Colon) && !prevLine.StartsWith(Colon))
+            if (previousLine.StartsWith(Colon) && !currentLine.StartsWith(Colon))
                 indent += 1;
 
-            if (!oldLine.StartsWith(Colon) && prevLine.StartsWith(Colon))
+            if (!previousLine.StartsWith(Colon) && currentLine.StartsWith(Colon))
                 indent -= 1;
         }
 
@@ -333,17 +333,17 @@ public partial class Documents
         }
 
         //keep the occurrences inside the process that are not redefined in subprocesses and have the focus type
-        foreach (var add in FindOccurrences(focusWord, lines))
+        foreach (var occurrence in FindOccurrences(focusWord, lines))
         {
             // StrictContains is used for both the process range and the exclusions, and an
             // occurrence must also have the same identifier type as the one selected.
-            if (!range.StrictContains(add)) continue;
-            if (exclusionRange.Where(exclRange => exclRange.StrictContains(add)).Any()) continue;
-            if (!idType.Equals(documentDictionary[documentUri].IdentifierTypes.GetValueOrDefault(add,
+            if (!range.StrictContains(occurrence)) continue;
+            if (exclusionRange.Where(exclRange => exclRange.StrictContains(occurrence)).Any()) continue;
+            if (!idType.Equals(documentDictionary[documentUri].IdentifierTypes.GetValueOrDefault(occurrence,
                         SemanticTokensHandler.IdentifierType.Nothing)))
                 continue;
         
-            res.Add(add);
+            res.Add(occurrence);
         }
 
         return res;

@@ -226,13 +226,13 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
             // for the length of the name on the same line. For example, a start of (4,2) and name
             // "p1" give (4,2)-(4,4).
             var range = property.Location.ToRange();
-            var range2 = new Range(
+            var nameRange = new Range(
                 range.Start.Line,
                 range.Start.Character,
                 range.Start.Line,
                 range.Start.Character + property.Name.Length
             );
-            result[range2] = IdentifierType.Property;
+            result[nameRange] = IdentifierType.Property;
             expressions.Add(property.Expression);
         }
         
@@ -331,14 +331,14 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                 var range = processCall.Location.ToRange();
                 // Covers only the called process's name at the start of the call, on a single
                 // line.
-                var range2 = new Range(
+                var nameRange = new Range(
                     range.Start.Line,
                     range.Start.Character,
                     range.Start.Line,
                     range.Start.Character + processCall.Process.Name.Length
                 );
             
-                result[range2] = IdentifierType.Process;
+                result[nameRange] = IdentifierType.Process;
                 break;
             }
             case ActionCall actionCall:
@@ -400,14 +400,14 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                 var range = functionCall.Location.ToRange();
                 // Covers only the function name at the start of the call. The arguments are
                 // labelled by recursion.
-                var range2 = new Range(
+                var nameRange = new Range(
                     range.Start.Line,
                     range.Start.Character,
                     range.Start.Line,
                     range.Start.Character + functionCall.Function.Name.Length
                 );
             
-                result[range2] = IdentifierType.Function;
+                result[nameRange] = IdentifierType.Function;
 
                 foreach (var parameter in functionCall.Parameters)
                 {
@@ -418,14 +418,14 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
             case DatatypeValue datatype:
             {
                 var range = datatype.Location.ToRange();
-                var range2 = new Range(
+                var nameRange = new Range(
                     range.Start.Line,
                     range.Start.Character,
                     range.Start.Line,
                     range.Start.Character + datatype.Datatype.Name.Length
                 );
             
-                result[range2] = IdentifierType.Datatype;
+                result[nameRange] = IdentifierType.Datatype;
 
                 // Each member of a datatype value is recorded so the second pass can label the
                 // member name written before its value.
@@ -442,28 +442,28 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
                 var range = datatypeAccess.Location.ToRange();
                 // Counts back from the end of the access by the member name's length. For example,
                 // an end of (7,15) and member "len" give (7,12)-(7,15).
-                var range2 = new Range(
+                var nameRange = new Range(
                     range.End.Line,
                     range.End.Character - datatypeAccess.MemberName.Length,
                     range.End.Line,
                     range.End.Character
                 );
             
-                result[range2] = IdentifierType.Parameter;
+                result[nameRange] = IdentifierType.Parameter;
             
                 result.AddAllWithReplace(MarkExpression(datatypeAccess.Prefix, unknownPositions, scopeInformation));
                 break;
             }
-            case ArrayConstructor indexedAccess:
+            case ArrayConstructor arrayConstructor:
             {
-                result[indexedAccess.Variable.Location.ToRange()] = IdentifierType.Parameter;
+                result[arrayConstructor.Variable.Location.ToRange()] = IdentifierType.Parameter;
 
                 // The bound variable gets its own scope copy, so it is labelled Parameter only
                 // inside this expression.
                 var newScope = scopeInformation.Copy();
-                newScope.VariableTypes[indexedAccess.Variable.Variable.Name] = IdentifierType.Parameter;
+                newScope.VariableTypes[arrayConstructor.Variable.Variable.Name] = IdentifierType.Parameter;
             
-                result.AddAllWithReplace(MarkExpression(indexedAccess.Expression, unknownPositions, newScope));
+                result.AddAllWithReplace(MarkExpression(arrayConstructor.Expression, unknownPositions, newScope));
                 break;
             }
             case Nondeterministic nondeterministic:
@@ -549,13 +549,13 @@ public class SemanticTokensHandler : SemanticTokensHandlerBase
 
                 if (previous.Type == TokenType.Identifier)
                 {
-                    var range2 = previous.Location.ToRange();
+                    var previousRange = previous.Location.ToRange();
 
-                    if (!knownIdentifierTypes.ContainsKey(range2))
+                    if (!knownIdentifierTypes.ContainsKey(previousRange))
                     {
                         // A relabeling takes its label from the action or exception table of the
                         // scope stored with the position, not from the token text alone.
-                        knownIdentifierTypes[range2] = unknownType switch
+                        knownIdentifierTypes[previousRange] = unknownType switch
                         {
                             UnknownType.VariableDeclaration => IdentifierType.Datatype,
                             UnknownType.FunctionType => IdentifierType.Datatype,

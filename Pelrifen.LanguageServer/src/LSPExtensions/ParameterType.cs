@@ -111,7 +111,7 @@ public class ParameterType
         ValueType.Real => double.TryParse(serialized, NumberStyles.Any, CultureInfo.InvariantCulture, out var value) ? value : null,
         ValueType.String => serialized,
         ValueType.Long => long.TryParse(serialized, NumberStyles.Any, CultureInfo.InvariantCulture, out var value) ? value : null,
-        ValueType.Enum => Enum_(serialized),
+        ValueType.Enum => DeserializeEnum(serialized),
         ValueType.Array => GetDefaultValue(),
         ValueType.Guid => Guid.TryParse(serialized, out var value) ? value : null,
         ValueType.Path => serialized,
@@ -121,7 +121,7 @@ public class ParameterType
     /// <summary>
     /// Names match case-sensitively. An unknown name yields the first value rather than null.
     /// </summary>
-    private object? Enum_(string serialized)
+    private object? DeserializeEnum(string serialized)
     {
         var names = EnumType!.GetEnumNames();
         for(var i = 0; i < names.Length; ++i)

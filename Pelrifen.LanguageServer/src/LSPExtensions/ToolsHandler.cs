@@ -82,12 +82,12 @@ namespace Pelrifen.LanguageServer.LSPExtensions
             var tool = tools[request.ToolName];
             // These names are filled in by the server itself from the document, the request's
             // constants and DefaultParameters, so they are hidden from the client's settings list.
-            var strings = new[] { "InputFiles", "InputFormalism", "OutputFormalism", "ShowHelp", "OutputFormat",
+            var hiddenParameters = new[] { "InputFiles", "InputFormalism", "OutputFormalism", "ShowHelp", "OutputFormat",
                 "Experiments", "Experiment", "OverwriteOutput", "OverwriteTraceFile", "OutputFile", "OutputFiles" };
             var parameterObject = (IParameterObject)Activator.CreateInstance(tool.ParameterType)!;
             var parameterDefinitions =
                 ParameterDefinition.FromParameterObject(parameterObject)
-                .Where(kvp => !strings.Contains(kvp.Key))
+                .Where(kvp => !hiddenParameters.Contains(kvp.Key))
                 .Select(kvp => kvp.Value);
             return Task.FromResult(new Parameters()
             {
