@@ -23,8 +23,7 @@ namespace Pelrifen.Language
 
 		protected Construct(ILocation location)
 		{
-			// The cast forces a reference comparison with null.
-			if ((Object)location == null)
+			if (location == null)
 				throw new ArgumentNullException("location");
 			this.location = location;
 		}

@@ -107,7 +107,7 @@ namespace Pelrifen.Language
         public DummySymbolDictionary ForFunction(UserDefinedFunctionSymbol function)
         {
             var newDict = new Dictionary<object, object?>(this.dict);
-            CollectParameters(newDict, ((FunctionSymbol)function).Parameters);
+            CollectParameters(newDict, function.Parameters);
             return new DummySymbolDictionary(this.dummies) { dict = newDict };
         }
 

@@ -1459,10 +1459,10 @@ namespace Pelrifen.Language
                 // An edge labelled with a caught exception is turned into a silent edge to the
                 // handler. It has probability 1, and its original destinations (the error location
                 // set up by Throw) are dropped. Rate, guard and deadline are kept.
-                if (edgeLabel != null && exceptionHandlers.ContainsKey((Symbol)edgeLabel))
+                if (edgeLabel != null && exceptionHandlers.ContainsKey(edgeLabel))
                 {
                     // Jump to exception handler
-                    var handler = exceptionHandlers[(Symbol)edgeLabel];
+                    var handler = exceptionHandlers[edgeLabel];
                     var euState = this.GetLocation(handler);
                     var ehAssignment = handler.GetAssignments(this.targetAssignmentsIndex);
 

@@ -228,7 +228,7 @@ namespace Pelrifen.Language
                 // outermost, around the invariant.
                 if (location.TransientValues.Length != 0)
                 {
-                    var constraintExpr = NormalForms.ImplodeCNF(Array.ConvertAll(location.TransientValues, tv => new Equal((Expression)tv.Left, tv.Right, tv.Location)), null);
+                    var constraintExpr = NormalForms.ImplodeCNF(Array.ConvertAll(location.TransientValues, tv => new Equal(tv.Left, tv.Right, tv.Location)), null);
                     behaviour = new With(constraintExpr, behaviour, constraintExpr.Location);
                 }
                 automatonProcess.ChildProcesses[l].Behaviour = behaviour;

@@ -57,7 +57,7 @@ namespace Pelrifen.Language {
                 // The static flag is read at conversion time, so changing it affects every model
                 // converted afterwards.
                 conversionParams.KeepLocationConstructLabels = KeepLocationConstructLabels;
-                IModel[] converted1 = ((IModelConversion)toNSHAConversion).ConvertChecked(conversionParams, this, opStates[0], errors);
+                IModel[] converted1 = toNSHAConversion.ConvertChecked(conversionParams, this, opStates[0], errors);
                 if (converted1 == null) {
                     return null;
                 }

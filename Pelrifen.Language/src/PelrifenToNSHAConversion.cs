@@ -502,7 +502,7 @@ namespace Pelrifen.Language {
             // Any initial assignment that is neither a local variable's value nor an accepted
             // global value stops the conversion.
             if (initialAssignments.Count != 0) {
-                errors(String.Empty, "Unsupported initial assignments.", Modularity.Severity.Error, ((Expression)initialAssignments.First().Key).Location);
+                errors(String.Empty, "Unsupported initial assignments.", Modularity.Severity.Error, initialAssignments.First().Key.Location);
                 return null; // unsupported initial assignments
             }
 

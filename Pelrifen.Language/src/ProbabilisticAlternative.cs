@@ -86,7 +86,7 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this)
+			if(element == this)
 				return true;
 			// Hash codes are compared first as a cheap rejection, so equal constructs must hash
 			// alike.

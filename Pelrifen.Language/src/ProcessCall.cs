@@ -17,7 +17,7 @@ namespace Pelrifen.Language
 		                   ILocation location)
 			: base(location)
 		{
-			if((object)process == null)throw new ArgumentNullException("process");
+			if(process == null)throw new ArgumentNullException("process");
 			if(parameters == null)throw new ArgumentNullException("parameters");
 			
 			this.process = process;
@@ -84,15 +84,14 @@ namespace Pelrifen.Language
 			List<Assignment> iva = new List<Assignment>(process.InitialValues.Length);
 			for(int i = 0; i < process.InitialValues.Length; ++i)
 			{
-				// A null initial value falls back to the type's default. The cast requires every
-				// process variable to be a ValueSymbol.
-				if((object)process.InitialValues[i] != null)
+				// A null initial value falls back to the type's default.
+				if(process.InitialValues[i] != null)
 						iva.Add(new Assignment(
 							new VariableReference(process.Variables[i], process.InitialValues[i].Location),
 							process.InitialValues[i], index, process.InitialValues[i].Location));
 				else		// Perform a default initialization
 					iva.Add(new Assignment(new VariableReference(process.Variables[i], Location),
-					                       ((ValueSymbol)process.Variables[i]).Type.GetDefaultInitialValue(Location), index, Location));
+					                       process.Variables[i].Type.GetDefaultInitialValue(Location), index, Location));
 			}
 
 			return pa.Sequence(iva).Sequence(process.Behaviour.GetAssignments(index));
@@ -109,7 +108,7 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this)
+			if(element == this)
 				return true;
 			if(element == null || element.GetHashCode() != this.GetHashCode())
 				return false;
@@ -119,7 +118,7 @@ namespace Pelrifen.Language
 			// The process is compared by reference and the arguments in order. The hash covers
 			// only the process, so calls differing only in arguments share a hash and are told
 			// apart here.
-			return other != null && (object)Process == (object)other.Process && Parameters.SequenceEqual(other.Parameters);
+			return other != null && Process == other.Process && Parameters.SequenceEqual(other.Parameters);
 		}
 		
 		protected override int GetSyntaxHashCodeValue ()

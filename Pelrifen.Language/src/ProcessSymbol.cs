@@ -213,7 +213,7 @@ namespace Pelrifen.Language
                 {
                     var oldFunction = old.functions[i];
                     var functionScope = scope.ForFunction(oldFunction);
-                    var oldFunctionParameters = ((FunctionSymbol)oldFunction).Parameters;
+                    var oldFunctionParameters = oldFunction.Parameters;
                     var newFunctionParameters = oldFunctionParameters.SelectArray(p => new NamedParameter(p.Name, functionScope.Relabel(p.Type), p.Location));
                     for (int j = 0; j < newFunctionParameters.Length; j++)
                         functionScope.Add(oldFunctionParameters[j].Variable, newFunctionParameters[j].Variable);

@@ -15,7 +15,7 @@ namespace Pelrifen.Language
 		public Rate(Expression rateExpression, Construct behaviour, ILocation location)
 			: base(location)
 		{
-			if((object)rateExpression == null)
+			if(rateExpression == null)
 				throw new ArgumentNullException("rateExpression");
 			if(behaviour == null)
 				throw new ArgumentNullException("behaviour");

@@ -54,7 +54,7 @@ namespace Pelrifen.Language
 				// which hides them.
 				if((!(srcLabels[i] is ExceptionSymbol) && destLabels[i] is ExceptionSymbol) ||
 				   (srcLabels[i] is ExceptionSymbol && !(destLabels[i] is ExceptionSymbol) &&
-				    (object)destLabels[i] != (object)PelrifenEdgeLabel.Silent)) {
+				    destLabels[i] != PelrifenEdgeLabel.Silent)) {
 					throw new ConsistencyException(location, "Relabeling: Cannot relabel actions to " +
 					                              "exceptions and vice-versa.");
 				}
@@ -84,7 +84,7 @@ namespace Pelrifen.Language
 			foreach(var p in map)
 			{
 				if((!(p.Key is ExceptionSymbol) && p.Value is ExceptionSymbol) ||
-				   (p.Key is ExceptionSymbol && !(p.Value is ExceptionSymbol) && (object)p.Value != (object)PelrifenEdgeLabel.Silent)) {
+				   (p.Key is ExceptionSymbol && !(p.Value is ExceptionSymbol) && p.Value != PelrifenEdgeLabel.Silent)) {
 					throw new ConsistencyException(location, "Relabeling: Cannot relabel actions to " +
 					                              "exceptions and vice-versa.");
 				}
@@ -155,7 +155,7 @@ namespace Pelrifen.Language
 					if(labelMap.ContainsKey(e))
 					{
 						PelrifenEdgeLabel newLabel = labelMap[e];
-						if((object)newLabel != (object)PelrifenEdgeLabel.Silent)
+						if(newLabel != PelrifenEdgeLabel.Silent)
 							r = edgeLabels.Add(newLabel) || r;
 					}
 					else r = edgeLabels.Add(e) || r;

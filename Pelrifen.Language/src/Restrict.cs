@@ -52,7 +52,7 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this)
+			if(element == this)
 				return true;
 			if(element == null || element.GetHashCode() != this.GetHashCode())
 				return false;

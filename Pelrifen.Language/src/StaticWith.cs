@@ -14,7 +14,7 @@ namespace Pelrifen.Language
 		public StaticWith(Expression condition, Construct behaviour, ILocation location)
 			: base(location)
 		{
-			if((object)condition == null)		throw new ArgumentNullException("condition");
+			if(condition == null)		throw new ArgumentNullException("condition");
 			if(behaviour == null)		throw new ArgumentNullException("behaviour");
 			
 			this.condition = condition;

@@ -73,7 +73,7 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this) return true;
+			if(element == this) return true;
 			if(element == null || this.GetHashCode() != element.GetHashCode()) return false;
 			
 			var other = element as SyncVectorParallel;

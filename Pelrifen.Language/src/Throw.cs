@@ -15,7 +15,7 @@ namespace Pelrifen.Language
 		/// </summary>
 		public Throw(ExceptionSymbol exception, ILocation location) : base(location)
 		{
-			if((object)exception == null)	throw new ArgumentNullException("exception");
+			if(exception == null)	throw new ArgumentNullException("exception");
 			
 			this.exception = exception;
 		}
@@ -43,14 +43,14 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this)
+			if(element == this)
 				return true;
 			if(element == null || element.GetHashCode() != this.GetHashCode())
 				return false;
 			
 			var other = element as Throw;
 			// Exceptions compare by reference, and the hash is extended with the same symbol.
-			return other != null && (object)other.exception == (object)exception;
+			return other != null && other.exception == exception;
 		}
 		
 		protected override int GetSyntaxHashCodeValue ()
