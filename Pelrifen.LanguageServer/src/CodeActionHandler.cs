@@ -53,7 +53,7 @@ public class CodeActionHandler : ICodeActionHandler
 
 		var mainProcess = model.Process;
 
-		var lines = document.SourceText.Lines.Select(x => x.ToString()).ToList();
+		var lines = document.SourceText.Lines.ToList();
 		var codeActionKinds = request.Context.Only;
 		var diagnostics = request.Context.Diagnostics;
 

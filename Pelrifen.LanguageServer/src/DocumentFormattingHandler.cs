@@ -28,13 +28,13 @@ public class DocumentFormattingHandler(Documents documents) : DocumentFormatting
 
 		var process = document.PelrifenModel?.Process;
 
-		var lines = document.SourceText.Lines.Select(x => x.ToString()).ToList();
+		var lines = document.SourceText.Lines.ToList();
 
 		// Range is taken from the text before reformatting, because the edit replaces what the
 		// client holds now.
 		var wholeFileRange = new Range(0, 0, lines.Count - 1, lines.Last().Length);
 
-		var tabSize = (int)request.Options.TabSize;
+		var tabSize = request.Options.TabSize;
 		var useSpace = request.Options.InsertSpaces;
 		var trimTrailingWhitespaceOption = request.Options.TrimTrailingWhitespace;
 		var insertFinalNewlineOption = request.Options.InsertFinalNewline;

@@ -274,7 +274,7 @@ public partial class Documents
         if (model == null)
             return res;
         var rootProcess = model.Process;
-        var lines = documentDictionary[documentUri].SourceText.Lines.Select(x => x.ToString()).ToList();
+        var lines = documentDictionary[documentUri].SourceText.Lines.ToList();
         
         //find word at position
         var line = lines[position.Line];

@@ -23,7 +23,7 @@ namespace Pelrifen.LanguageServer
         {
             // Each folding kind is scanned independently over the same lines, so the ranges may
             // overlap.
-            List<string> lines = documents.GetDocument(request.TextDocument.Uri).SourceText.Lines.Select(x => x.ToString()).ToList();
+            List<string> lines = documents.GetDocument(request.TextDocument.Uri).SourceText.Lines.ToList();
             var container = new List<FoldingRange>();
 
             GetImports(container, lines);

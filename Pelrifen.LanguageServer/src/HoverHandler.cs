@@ -34,7 +34,7 @@ namespace Pelrifen.LanguageServer
 
             ProcessSymbol mainProcess = model.Process;
 
-            List<string> lines = documents.GetDocument(request.TextDocument.Uri).SourceText.Lines.Select(x => x.ToString()).ToList();
+            List<string> lines = documents.GetDocument(request.TextDocument.Uri).SourceText.Lines.ToList();
             Position position = request.Position;
 
             string currentLine = lines[position.Line];
