@@ -268,13 +268,11 @@ namespace Pelrifen.Language {
 		}
 
 		private static ConvertedAutomatonInfo TransformFlatAutomaton(AutomataComposition.AutomatonReference ar, Dictionary<Edge, Expression> transformedDeadlines) {
-			var info = TransformAutomaton(ar, transformedDeadlines, null, false);
-			return info;
+			return TransformAutomaton(ar, transformedDeadlines, null, false);
 		}
 
 		private static ConvertedAutomatonInfo TransformCompositionalAutomaton(AutomataComposition.AutomatonReference ar, Dictionary<Edge, Expression> transformedDeadlines, HashSet<EdgeLabel> synchronisingActions) {
-			var info = TransformAutomaton(ar, transformedDeadlines, synchronisingActions, true);
-			return info;
+			return TransformAutomaton(ar, transformedDeadlines, synchronisingActions, true);
 		}
 
 		/// <summary>

@@ -73,8 +73,7 @@ namespace Pelrifen.LanguageServer.LSPExtensions
             var parameters = conversion.GetDefaultConversionParameters();
             var hybridModel = (NSHAModel)
                 conversion.ConvertChecked(parameters, pelrifenModel, new OperationState(default, 500), IgnoringErrorHandler.Instance)[0];
-            var distributions = hybridModel.AutomataNetwork.GetSamplingExpressionNames(null).ToList();
-            return distributions;
+            return hybridModel.AutomataNetwork.GetSamplingExpressionNames(null).ToList();
         }
 
         public Task<Parameters> Handle(GetParameters request, CancellationToken cancellationToken)
