@@ -149,9 +149,9 @@ namespace Pelrifen.Language {
 							}
 						}
 
-						// A vector with no participating label, or with mode value 0, is thrown as
+						// A vector with no participating label, or with mode None, is thrown as
 						// an exception instead of being reported.
-						if (!syncMode.HasValue || syncMode.Value == 0) {
+						if (!syncMode.HasValue || syncMode.Value == SyncMode.None) {
 							throw new ErrorException(string.Empty, "Invalid synchronisation.", sync.SourceLocation);
 						}
 

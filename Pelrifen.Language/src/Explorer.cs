@@ -1066,7 +1066,7 @@ namespace Pelrifen.Language
                             var which = element.Action.Action.SyncMode == SyncMode.Binary ? "binary" : element.Action.Action.SyncMode == SyncMode.Broadcast ? "broadcast" : throw new NotSupportedException();
                             this.errorHandler(string.Empty, "Indexed assignments cannot be used with " + which + " actions.", Severity.Error, assgn.Location);
                         }
-                        return new Assignment(assgn.Left, assgn.Right, (element.Action.SyncRole == SyncRole.Receive) ? +1 : -1, assgn.Location, assgn.Comment);
+                        return new Assignment(assgn.Left, assgn.Right, (element.Action.SyncRole == SyncRole.Receive) ? ReceiveAssignmentsIndex : SendAssignmentsIndex, assgn.Location, assgn.Comment);
                     });
 
                 // A later alternative whose target location and assignment set match an earlier

@@ -86,7 +86,7 @@ namespace Pelrifen.Language
 		public override int GetHashCode()
 		{
 			unchecked {
-				return (-39056296 + this.name.GetHashCode()) * 31 + behaviour.GetHashCode();
+				return (-39056296 + this.name.GetHashCode()) * Prime + behaviour.GetHashCode();
 			}
 		}
 		public override bool Equals(Construct element)

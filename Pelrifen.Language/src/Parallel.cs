@@ -180,7 +180,7 @@ namespace Pelrifen.Language
 
 		protected override int GetSyntaxHashCodeValue()
 		{
-			int prefix = GetType().GetHashCode() * 31;
+			int prefix = GetType().GetHashCode() * Prime;
 			// An unordered bag hash gives swapped operands the same hash, as Equals requires.
 			int constructsHash = Hashing.GetHashCodeUnorderedBag(firstBehaviour, secondBehaviour);
 			// Reading SynchronizationAlphabet here may compute and cache it, so hashing can

@@ -52,7 +52,7 @@ namespace Pelrifen.Language {
             operationState.Status = "Computing Pelrifen symbolic semantics...";
             try {
                 OperationState[] opStates = operationState.Bind(2);
-                var toNSHAConversion = Components.GetRequired<PelrifenToNSHAConversion>(new Guid("EE9B756F-4AD5-4321-AEE7-A7CE562A73F2"));
+                var toNSHAConversion = Components.GetRequired<PelrifenToNSHAConversion>(PelrifenComponents.PelrifenToNSHAConversion);
                 PelrifenToNSHAConversion.ConversionParams conversionParams = (PelrifenToNSHAConversion.ConversionParams)toNSHAConversion.GetDefaultConversionParameters();
                 // The static flag is read at conversion time, so changing it affects every model
                 // converted afterwards.
@@ -61,7 +61,7 @@ namespace Pelrifen.Language {
                 if (converted1 == null) {
                     return null;
                 }
-                var optimize = Components.GetRequired<IModelConversion>(new Guid("10D9051D-FA26-468F-B138-60F26C729037"));
+                var optimize = Components.GetRequired<IModelConversion>(AutomatonComponents.NSHAOptimizationConversion);
                 var conversionParams2 = optimize.GetDefaultConversionParameters();
                 conversionParams2.SetValue("OptimizeVariables", false);
                 var converted2 = optimize.ConvertChecked(conversionParams2, converted1[0], opStates[1], errors);

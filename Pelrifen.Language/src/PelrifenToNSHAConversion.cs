@@ -207,12 +207,12 @@ namespace Pelrifen.Language {
                 int minAssignmentIndex = 0, maxAssignmentIndex = 0;
                 foreach (ProbabilisticAlternative alternative in processSet.SelectMany(p => p.Behaviour.Descendants).OfType<ProbabilisticAlternative>()) {
                     if (alternative.Action.SyncRole == SyncRole.Receive) {
-                        minAssignmentIndex = Math.Min(minAssignmentIndex, 1);
-                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, 1);
+                        minAssignmentIndex = Math.Min(minAssignmentIndex, Explorer.ReceiveAssignmentsIndex);
+                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, Explorer.ReceiveAssignmentsIndex);
                     }
                     else if (alternative.Action.SyncRole == SyncRole.Send) {
-                        minAssignmentIndex = Math.Min(minAssignmentIndex, -1);
-                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, -1);
+                        minAssignmentIndex = Math.Min(minAssignmentIndex, Explorer.SendAssignmentsIndex);
+                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, Explorer.SendAssignmentsIndex);
                     }
                     else {
                         foreach (WeightedAlternative weightedAlternative in alternative.WeightedAlternatives) {

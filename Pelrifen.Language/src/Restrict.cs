@@ -71,7 +71,7 @@ namespace Pelrifen.Language
 			int h = 752789969;
 			h += behaviour.GetHashCode();
 			foreach(PelrifenEdgeLabel label in labels)	h+= label.GetHashCode();
-			h *= 31;
+			h *= Prime;
 			foreach(SyncRole role in syncRoles)	h += role.GetHashCode();
 			return h;
 		}

@@ -87,7 +87,7 @@ namespace Pelrifen.Language
 		{
 			int h = 752789969;
 			
-			foreach(Construct child in this.behaviours)	h = h * 31 + child.GetHashCode();
+			foreach(Construct child in this.behaviours)	h = h * Prime + child.GetHashCode();
 			foreach(PelrifenSyncVector s in this.syncVectors) h += s.GetHashCode();
 			
 			return h;

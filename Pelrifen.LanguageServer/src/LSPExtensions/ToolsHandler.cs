@@ -69,7 +69,7 @@ namespace Pelrifen.LanguageServer.LSPExtensions
             // The model is converted with default parameters and conversion errors are ignored.
             // Element 0 of the result is cast to NSHAModel, and a different result type throws
             // InvalidCastException.
-            var conversion = (IModelConversion)Components.GetRequired(new Guid("EE9B756F-4AD5-4321-AEE7-A7CE562A73F2"))!;
+            var conversion = (IModelConversion)Components.GetRequired(Language.PelrifenComponents.PelrifenToNSHAConversion)!;
             var parameters = conversion.GetDefaultConversionParameters();
             var hybridModel = (NSHAModel)
                 conversion.ConvertChecked(parameters, pelrifenModel, new OperationState(default, 500), IgnoringErrorHandler.Instance)[0];
@@ -235,7 +235,7 @@ namespace Pelrifen.LanguageServer.LSPExtensions
             },
             { "moconv (convert)", new Dictionary<string, object?> {
                 { "OverwriteOutput", true},
-                { "OutputFormalism",  new Guid("5AB4382B-8DE9-416A-97BC-B5CBAC4D1F04") } }
+                { "OutputFormalism",  AutomatonComponents.JaniOutputToolchain } }
             },
             { "mosta (export-to-dot)", new Dictionary<string, object?> {
                 { "OverwriteOutput", true},
