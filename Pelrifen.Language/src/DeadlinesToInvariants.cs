@@ -149,9 +149,9 @@ namespace Pelrifen.Language {
 							}
 						}
 
-						// A vector with no participating label, or with mode value 0, is thrown as
+						// A vector with no participating label, or with mode None, is thrown as
 						// an exception instead of being reported.
-						if (!syncMode.HasValue || syncMode.Value == 0) {
+						if (!syncMode.HasValue || syncMode.Value == SyncMode.None) {
 							throw new ErrorException(string.Empty, "Invalid synchronisation.", sync.SourceLocation);
 						}
 
@@ -268,13 +268,11 @@ namespace Pelrifen.Language {
 		}
 
 		private static ConvertedAutomatonInfo TransformFlatAutomaton(AutomataComposition.AutomatonReference ar, Dictionary<Edge, Expression> transformedDeadlines) {
-			var info = TransformAutomaton(ar, transformedDeadlines, null, false);
-			return info;
+			return TransformAutomaton(ar, transformedDeadlines, null, false);
 		}
 
 		private static ConvertedAutomatonInfo TransformCompositionalAutomaton(AutomataComposition.AutomatonReference ar, Dictionary<Edge, Expression> transformedDeadlines, HashSet<EdgeLabel> synchronisingActions) {
-			var info = TransformAutomaton(ar, transformedDeadlines, synchronisingActions, true);
-			return info;
+			return TransformAutomaton(ar, transformedDeadlines, synchronisingActions, true);
 		}
 
 		/// <summary>
