@@ -393,7 +393,7 @@ namespace Pelrifen.Xsadf
                         switch (numberIncomingControlChannels)
                         {
                             case 0:
-                                ps = d.GetScenario("default");
+                                ps = d.GetScenario(ProcessScenario.DEFAULT);
                                 break;
                             // With exactly one incoming control channel, the scenario is created
                             // here from the chain's scenario attribute. Its control token on that
@@ -459,7 +459,7 @@ namespace Pelrifen.Xsadf
                         switch (numberIncomingControlChannels)
                         {
                             case 0:
-                                ps = d.GetScenario("default");
+                                ps = d.GetScenario(ProcessScenario.DEFAULT);
                                 break;
                             case 1:
                                 string psname = lts.Attribute(SCENARIO).Value;
