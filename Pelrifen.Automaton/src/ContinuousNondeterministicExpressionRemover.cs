@@ -347,7 +347,7 @@ namespace Pelrifen.Automaton {
             var isCTVInit = new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundIsInfinite : replacement.UpperBoundIsInfinite, sourceLocation);
             var isNonInfFalseCTV = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var choiceCTV = new LessThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.LowerBoundValue : replacement.UpperBoundValue, sourceLocation), sourceLocation);
-            return new Choice(isCTVInit, isNonInfFalseCTV, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.LowerBoundIsInclusive, sourceLocation), choiceCTV, choiceCTV.Rebuild(ComparisonOperator.LessThanOrEqual), sourceLocation) : (Expression)choiceCTV, sourceLocation).Optimize();
+            return new Choice(isCTVInit, isNonInfFalseCTV, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.LowerBoundIsInclusive, sourceLocation), choiceCTV, choiceCTV.Rebuild(ComparisonOperator.LessThanOrEqual), sourceLocation) : choiceCTV, sourceLocation).Optimize();
           case ComparisonOperator.GreaterThanOrEqual:
             var isVIInit = new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundIsInfinite : replacement.LowerBoundIsInfinite, sourceLocation);
             var isNonInfFalseVI = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
@@ -358,7 +358,7 @@ namespace Pelrifen.Automaton {
             var isECInit = new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundIsInfinite : replacement.LowerBoundIsInfinite, sourceLocation);
             var isNonInfFalseEC = new BooleanValue(!this.oddNumberOfNegations, sourceLocation);
             var gtEC = new GreaterThan(element.Left, new VariableReference(this.oddNumberOfNegations ? replacement.UpperBoundValue : replacement.LowerBoundValue, sourceLocation), sourceLocation);
-            return new Choice(isECInit, isNonInfFalseEC, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.UpperBoundIsInclusive, sourceLocation), gtEC, gtEC.Rebuild(ComparisonOperator.GreaterThanOrEqual), sourceLocation) : (Expression)gtEC, sourceLocation).Optimize();
+            return new Choice(isECInit, isNonInfFalseEC, this.oddNumberOfNegations ? new Choice(new VariableReference(replacement.UpperBoundIsInclusive, sourceLocation), gtEC, gtEC.Rebuild(ComparisonOperator.GreaterThanOrEqual), sourceLocation) : gtEC, sourceLocation).Optimize();
           // Any other comparison operator is not supported and throws.
           default: throw new NotImplementedException();
         }

@@ -78,7 +78,7 @@ namespace Pelrifen.Automaton
 				// A null entry stays a null slot.
 				if (labels[i] != null)
 				{
-					this.labels[i] = actionLookup(labels[i], (Pelrifen.Serialization.Location)labelLocation);
+					this.labels[i] = actionLookup(labels[i], labelLocation);
 				}
 			}
 
