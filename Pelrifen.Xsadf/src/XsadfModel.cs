@@ -240,7 +240,7 @@ namespace Pelrifen.Xsadf
         {
             // Compares references as objects, so only the exact process instance matches, not one
             // with an equal name.
-            return (Channels.OfType<ControlChannel>().Where(ch => (object)ch.Destination == (object)process)).ToList();
+            return (Channels.OfType<ControlChannel>().Where(ch => ch.Destination == process)).ToList();
         }
 
         #endregion
