@@ -8,12 +8,12 @@ namespace Pelrifen.Exploration;
 public sealed class SamplingException : ExplorationException
 {
     public SamplingException(string message)
-        : base(message, (Modularity.ILocation?)null)
+        : base(message, null)
     {
     }
 
     public SamplingException(string message, Exception? innerException)
-        : base(message, innerException, (Modularity.ILocation?)null)
+        : base(message, innerException, null)
     {
     }
 }

@@ -549,13 +549,13 @@ namespace Pelrifen.Exploration.Compiled
                             var guard = edge.Guard.Expression;
                             // A real-typed variable is one whose type accepts real values but not
                             // integer ones. Integer-typed variables are kept.
-                            if (guard.Variables.Any(v => ((ValueSymbolType)RealType.Instance).IsAssignableFrom(v.Type) && !((ValueSymbolType)IntegerType.Instance).IsAssignableFrom(v.Type)))
+                            if (guard.Variables.Any(v => RealType.Instance.IsAssignableFrom(v.Type) && !IntegerType.Instance.IsAssignableFrom(v.Type)))
                             {
                                 // The guard is converted to CNF, and every clause that mentions a
                                 // real-typed variable is dropped. Dropping conjuncts only weakens
                                 // the guard, so the result holds whenever the full guard holds.
                                 // For example, x >= 1 && r < 0.5 with a real r becomes x >= 1.
-                                guard = NormalForms.ImplodeCNF(NormalForms.ToCNFClauses(edge.Guard.Expression, ExpressionClasses.None).Where(clause => !clause.Variables.Any(v => ((ValueSymbolType)RealType.Instance).IsAssignableFrom(v.Type) && !((ValueSymbolType)IntegerType.Instance).IsAssignableFrom(v.Type))), edge.Guard.SourceLocation);
+                                guard = NormalForms.ImplodeCNF(NormalForms.ToCNFClauses(edge.Guard.Expression, ExpressionClasses.None).Where(clause => !clause.Variables.Any(v => RealType.Instance.IsAssignableFrom(v.Type) && !IntegerType.Instance.IsAssignableFrom(v.Type))), edge.Guard.SourceLocation);
                             }
 
                             this.compiledState.CompileExpression(guard, cState);
@@ -923,15 +923,15 @@ namespace Pelrifen.Exploration.Compiled
                 // In Regions, Zones and Symbolic modes, clocks and continuous variables get no
                 // initial value in the state here. In Symbolic mode they are covered by
                 // GetSymbolicInitialStates.
-                if(this.compiledState.Configuration.TimeType == ExplorationTimeType.Regions && (((ValueSymbolType)ClockType.Instance).Equals(this.automaton.Variables[variableIndex].Type) || ((ValueSymbolType)ContinuousType.Instance).Equals(this.automaton.Variables[variableIndex].Type)))
+                if(this.compiledState.Configuration.TimeType == ExplorationTimeType.Regions && (ClockType.Instance.Equals(this.automaton.Variables[variableIndex].Type) || ContinuousType.Instance.Equals(this.automaton.Variables[variableIndex].Type)))
                 {
                     continue;
                 }
-                if (this.compiledState.Configuration.TimeType == ExplorationTimeType.Zones && (((ValueSymbolType)ClockType.Instance).Equals(this.automaton.Variables[variableIndex].Type) || ((ValueSymbolType)ContinuousType.Instance).Equals(this.automaton.Variables[variableIndex].Type)))
+                if (this.compiledState.Configuration.TimeType == ExplorationTimeType.Zones && (ClockType.Instance.Equals(this.automaton.Variables[variableIndex].Type) || ContinuousType.Instance.Equals(this.automaton.Variables[variableIndex].Type)))
                 {
                     continue;
                 }
-                else if (this.compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic && (((ValueSymbolType)ClockType.Instance).Equals(this.automaton.Variables[variableIndex].Type) || ((ValueSymbolType)ContinuousType.Instance).Equals(this.automaton.Variables[variableIndex].Type)))
+                else if (this.compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic && (ClockType.Instance.Equals(this.automaton.Variables[variableIndex].Type) || ContinuousType.Instance.Equals(this.automaton.Variables[variableIndex].Type)))
                 {
                     continue;
                 }
@@ -1007,7 +1007,7 @@ namespace Pelrifen.Exploration.Compiled
 				{
 					var variable = this.automaton.Variables[variableIndex];
 					var initialValue = initialValues[variable];
-					if(((ValueSymbolType)ClockType.Instance).Equals(variable.Type) || ((ValueSymbolType)ContinuousType.Instance).Equals(variable.Type))
+					if(ClockType.Instance.Equals(variable.Type) || ContinuousType.Instance.Equals(variable.Type))
 					{
 						var nondeterministic = initialValue as Nondeterministic;
 						if (nondeterministic != null)
@@ -1225,7 +1225,7 @@ namespace Pelrifen.Exploration.Compiled
                                                 // In symbolic mode, clock and continuous assignments
                                                 // are not executed here. GetSymbolicUpdates returns
                                                 // them as Update objects instead.
-                                                if(this.compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic && (((ValueSymbol)(assgn.Left.RootVariable)).Type == ClockType.Instance || ((ValueSymbol)(assgn.Left.RootVariable)).Type == ContinuousType.Instance))
+                                                if(this.compiledState.Configuration.TimeType == ExplorationTimeType.Symbolic && (assgn.Left.RootVariable.Type == ClockType.Instance || assgn.Left.RootVariable.Type == ContinuousType.Instance))
                                                 {
                                                     continue;
                                                 }
@@ -1245,13 +1245,13 @@ namespace Pelrifen.Exploration.Compiled
                                                         // base, get the consistency check. Element accesses,
                                                         // transients and other types fall through to the
                                                         // unchecked assignment below.
-                                                        if (!variableReference.Variable.IsTransient && (((ValueSymbol)variableReference.Variable).Type is AtomicType || (((ValueSymbol)variableReference.Variable).Type is BoundedType && ((BoundedType)((ValueSymbol)variableReference.Variable).Type).BaseType is AtomicType)))
+                                                        if (!variableReference.Variable.IsTransient && (variableReference.Variable.Type is AtomicType || (variableReference.Variable.Type is BoundedType && ((BoundedType)variableReference.Variable.Type).BaseType is AtomicType)))
                                                         {
                                                             // && binds tighter than ||. The check therefore runs
                                                             // in every mode other than Regions and Zones. In
                                                             // those two modes it runs only for variables that
                                                             // are neither clocks nor continuous.
-                                                            if(this.compiledState.Configuration.TimeType != ExplorationTimeType.Regions && this.compiledState.Configuration.TimeType != ExplorationTimeType.Zones || (((ValueSymbol)variableReference.Variable).Type != ClockType.Instance && ((ValueSymbol)variableReference.Variable).Type != ContinuousType.Instance))
+                                                            if(this.compiledState.Configuration.TimeType != ExplorationTimeType.Regions && this.compiledState.Configuration.TimeType != ExplorationTimeType.Zones || (variableReference.Variable.Type != ClockType.Instance && variableReference.Variable.Type != ContinuousType.Instance))
                                                             {
                                                                 var idx = this.compiledState.GetStateVariableIndex(this.automaton, variableReference.Variable);
 

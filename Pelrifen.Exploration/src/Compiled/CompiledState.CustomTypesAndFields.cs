@@ -392,7 +392,7 @@ namespace Pelrifen.Exploration.Compiled
 			if (sym != null)
 				TrackFieldBounds(info, sym.Type);
 
-			return ((StateVariableType)fieldType, info, typeAction);
+			return (fieldType, info, typeAction);
 		}
 
 		/// <summary>

@@ -520,14 +520,14 @@ namespace Pelrifen.Exploration.Formulas
                     {
                         // Ties return the left number: max(3, 3) returns the left node.
                         if (operands[0] is Number left && operands[1] is Number right)
-                            return ((left.Value >= right.Value) ? left : ((Formula)right));
+                            return ((left.Value >= right.Value) ? left : right);
                         break;
                     }
 
                 case Operator.Min:
                     {
                         if (operands[0] is Number left && operands[1] is Number right)
-                            return ((left.Value <= right.Value) ? left : ((Formula)right));
+                            return ((left.Value <= right.Value) ? left : right);
                         break;
                     }
 
