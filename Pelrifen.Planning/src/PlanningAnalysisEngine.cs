@@ -205,7 +205,7 @@ namespace Pelrifen.Planning
 
 			// Experiment tags become a comma-separated suffix for status text; the suffix is empty
 			// when the model has no experiments.
-			var experimentsString = ((Model)model).Tags.OfType<IExperiment>().Select(experiment => experiment.ToString(CultureInfo.InvariantCulture)).Implode(",");
+			var experimentsString = model.Tags.OfType<IExperiment>().Select(experiment => experiment.ToString(CultureInfo.InvariantCulture)).Implode(",");
 			var experimentsDisplay = string.IsNullOrEmpty(experimentsString) ? string.Empty : " for " + experimentsString;
 
 			var location = new DocumentLocation(model.OriginalDocument);
@@ -227,7 +227,7 @@ namespace Pelrifen.Planning
 
 			// Every property is screened in turn. Unsupported or unanswerable ones only produce a
 			// diagnostic and are skipped, so one bad property does not stop the rest.
-			foreach (var property0 in ((Model)model).Properties)
+			foreach (var property0 in model.Properties)
 			{
 				var property = (Property)property0;
 		        // check if property is a state property or probabilistic bound property
