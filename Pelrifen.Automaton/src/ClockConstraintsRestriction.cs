@@ -315,8 +315,7 @@ namespace Pelrifen.Automaton
             {
                 // Item1 is the condition with the differential equations removed; only that part
                 // is checked as a clock constraint.
-                var result = exp.ExtractDifferentialEquations();
-                return base.CheckTimeProgressCondition(result.Item1, ceh);
+                return base.CheckTimeProgressCondition(exp.ExtractDifferentialEquations().Item1, ceh);
             }
             catch (ErrorException e)
             {

@@ -1272,8 +1272,7 @@ namespace Pelrifen.Automaton {
             var left = new Division(new Subtraction(xLit, lower, loc), new Subtraction(upper, lower, loc), loc);
             var inner = new LessThanOrEqual(xLit, lower, loc);
             var inner2 = new GreaterThanOrEqual(xLit, upper, loc);
-            var cdf = new Choice(inner, new NumericValue(0, loc), new Choice(inner2, new NumericValue(1, loc), left, loc), loc);
-            return cdf;
+            return new Choice(inner, new NumericValue(0, loc), new Choice(inner2, new NumericValue(1, loc), left, loc), loc);
         }
 
         /// <summary>

@@ -93,8 +93,7 @@ namespace Pelrifen.Automaton
 			while (change);
 
 			// Replaces every reference to a substituted constant throughout the network.
-			var trwr = new ConstantRemover(newConstants.ToArray(), replacementDictionary);
-			return trwr.Transform(network);
+			return new ConstantRemover(newConstants.ToArray(), replacementDictionary).Transform(network);
 		}
 
 		private static Expression ReplaceConstants(Expression expression, Dictionary<ConstantSymbol, Expression> replacement)

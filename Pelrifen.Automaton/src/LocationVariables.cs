@@ -75,8 +75,7 @@ namespace Pelrifen.Automaton
                 // globals with computed or non-integer initial values are dropped.
                 if (globalInits[kvp.Key] is NumericValue nv && nv.Value.IsInteger)
                 {
-                    long val = (long)nv.Value;
-                    kvp.Value.InitialValue = val;
+                    kvp.Value.InitialValue = (long)nv.Value;
                 }
                 else
                     globalCandidateInfos.Remove(kvp.Key);

@@ -109,8 +109,7 @@ namespace Pelrifen.Automaton
 
             public override bool IsValid(LocationErrorHandler leh)
             {
-                var valid = base.IsValid(leh);
-                return valid;
+                return base.IsValid(leh);
             }
         }
     }
