@@ -97,8 +97,7 @@ public static class NetworkExtensions
 
             if(syn != -1)
             {
-                var tgtCount = network.Components[i].GetTargetCount(ref sourceState, syn);
-                total *= tgtCount;
+                total *= network.Components[i].GetTargetCount(ref sourceState, syn);
             }
         }
 
@@ -120,8 +119,7 @@ public static class NetworkExtensions
 
             if(targetCombination[i] != -1)
             {
-                var p = network.Components[i].GetProbability(ref sourceState, syn, targetCombination[i]);
-                probability *= p;
+                probability *= network.Components[i].GetProbability(ref sourceState, syn, targetCombination[i]);
             }
         }
 
@@ -138,8 +136,7 @@ public static class NetworkExtensions
 
             if(targetCombination[i] != -1)
             {
-                var p = network.Components[i].GetRationalProbability(ref sourceState, syn, targetCombination[i]);
-                probability *= p;
+                probability *= network.Components[i].GetRationalProbability(ref sourceState, syn, targetCombination[i]);
             }
         }
 

@@ -291,8 +291,7 @@ namespace Pelrifen.Exploration
 		{
 			if (obj is Region)
 			{
-				Region other = (Region)obj;
-				return Equals(other);
+				return Equals((Region)obj);
 			}
 			return false;
 		}

@@ -750,8 +750,7 @@ namespace Pelrifen.Exploration.Compiled
 			// texts are only complete after this loop, so they are read afterwards.
 			for (int i = usingDisposer.Count - 1; i >= 0; --i)
 			{
-				var d = usingDisposer[i];
-				d.Dispose();
+				usingDisposer[i].Dispose();
 			}
 
 			CodeForHashCode = hashCodeTextBuilder?.ToString();

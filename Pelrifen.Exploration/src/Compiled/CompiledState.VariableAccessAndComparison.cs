@@ -129,8 +129,7 @@ namespace Pelrifen.Exploration.Compiled
         {
           ilgen.Emit(OpCodes.Ldarg_0);
           ilgen.Emit(OpCodes.Ldarg_2);
-          var fi = GetFieldInfo(automaton, variable);
-          ilgen.Emit(OpCodes.Stfld, fi);
+          ilgen.Emit(OpCodes.Stfld, GetFieldInfo(automaton, variable));
           ilgen.Emit(OpCodes.Ret);
         }
       }, null);

@@ -140,8 +140,7 @@ internal sealed class ExpressionCompiler : ExpressionComputation<ExpressionCompi
                 // and the result is rank(type1) minus rank(type2). For example, CompareTypes(long,
                 // int) is 4 - 3 = 1, so an int can be widened to a long. CompareTypes(byte,
                 // double) is 1 - 5 = -4.
-                var result = (typeof(Rational).Equals(type1) ? 6 : typeof(double).Equals(type1) ? 5 : typeof(long).Equals(type1) ? 4 : typeof(int).Equals(type1) ? 3 : typeof(short).Equals(type1) ? 2 : 1) - (typeof(Rational).Equals(type2) ? 6 : typeof(double).Equals(type2) ? 5 : typeof(long).Equals(type2) ? 4 : typeof(int).Equals(type2) ? 3 : typeof(short).Equals(type2) ? 2 : 1);
-                return result;
+                return (typeof(Rational).Equals(type1) ? 6 : typeof(double).Equals(type1) ? 5 : typeof(long).Equals(type1) ? 4 : typeof(int).Equals(type1) ? 3 : typeof(short).Equals(type1) ? 2 : 1) - (typeof(Rational).Equals(type2) ? 6 : typeof(double).Equals(type2) ? 5 : typeof(long).Equals(type2) ? 4 : typeof(int).Equals(type2) ? 3 : typeof(short).Equals(type2) ? 2 : 1);
             }
         }
 
