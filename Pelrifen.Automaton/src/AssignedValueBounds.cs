@@ -35,14 +35,14 @@ namespace Pelrifen.Automaton
 
             foreach (var automaton in network.AutomataComposition.Automata.Select(ar => ar.Automaton))
             {
-                var automata_ = automaton.GetInitialValues(out commentedExpression);
+                var localValues = automaton.GetInitialValues(out commentedExpression);
 
                 foreach (var variable in automaton.Variables)
                 {
-                    if (automata_[variable] == null && !(variable.Type is BoundedType))
+                    if (localValues[variable] == null && !(variable.Type is BoundedType))
                         dictionary.Add(variable, null);
                     else
-                        HandleAssignment(dictionary, variable, automata_[variable], computeMax);
+                        HandleAssignment(dictionary, variable, localValues[variable], computeMax);
                 }
 
                 foreach (var location in automaton.Locations)

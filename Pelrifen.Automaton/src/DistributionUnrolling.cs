@@ -1775,17 +1775,17 @@ namespace Pelrifen.Automaton {
                                     if (curIntervalPair.Item2 == null) {
                                         // User intervals are relative to Uniform(0, 1). A bound t
                                         // maps to lower + (upper − lower)·t.
-                                        var loq = (drawExp.Parameters[0]);
+                                        var lower = (drawExp.Parameters[0]);
                                         var diff = new Subtraction(drawExp.Parameters[1], drawExp.Parameters[0], drawExp.Location);
-                                        var opExp = new Addition(loq, new Multiplication(diff, curIntervalPair.Item1.Lower, drawExp.Location), drawExp.Location);
+                                        var opExp = new Addition(lower, new Multiplication(diff, curIntervalPair.Item1.Lower, drawExp.Location), drawExp.Location);
                                         if (curIntervalPair.Item1.IsLowerInclusive) {
                                             left = new GreaterThanOrEqual(nondetVar, opExp, drawExp.Location);
                                         } else {
                                             left = new GreaterThan(nondetVar, opExp, drawExp.Location);
                                         }
-                                        loq = (drawExp.Parameters[0]);
+                                        lower = (drawExp.Parameters[0]);
                                         diff = new Subtraction(drawExp.Parameters[1], drawExp.Parameters[0], drawExp.Location);
-                                        opExp = new Addition(loq, new Multiplication(diff, curIntervalPair.Item1.Upper, drawExp.Location), drawExp.Location);
+                                        opExp = new Addition(lower, new Multiplication(diff, curIntervalPair.Item1.Upper, drawExp.Location), drawExp.Location);
                                         if (curIntervalPair.Item1.IsUpperInclusive) {
                                             right = new LessThanOrEqual(nondetVar, opExp, drawExp.Location);
                                         } else {

@@ -85,15 +85,15 @@ namespace Pelrifen.Automaton
                 return new IModel[] { nstaModel };
             }
 
-            bool hasGlobalNnondet = false;
+            bool hasGlobalNondet = false;
             // Every nondeterministic expression in the global scope is reported before giving up,
             // so the user sees all of them at once.
             foreach (var nondExp in nstaModel.AutomataNetwork.GlobalExpressions.SelectMany(exp => exp.Descendants).OfType<Nondeterministic>())
             {
                 ceh.Invoke(String.Empty, "Nondeterministic expressions in the global scope are not supported.", Severity.Error, nondExp.Location);
-                hasGlobalNnondet = true;
+                hasGlobalNondet = true;
             }
-            if (hasGlobalNnondet)
+            if (hasGlobalNondet)
             {
                 return null;
             }

@@ -89,13 +89,13 @@ namespace Pelrifen.Automaton
             // cause failure.
             if (!parameters.IgnoreGlobalNondeterminism)
             {
-                bool hasGlobalNnondet = false;
+                bool hasGlobalNondet = false;
                 foreach (var nondExp in nstaModel.AutomataNetwork.GlobalExpressions.SelectMany(exp => exp.Descendants).OfType<Nondeterministic>())
                 {
                     ceh.Invoke(String.Empty, "Nondeterministic expressions in the global scope are not supported.", Severity.Error, nondExp.Location);
-                    hasGlobalNnondet = true;
+                    hasGlobalNondet = true;
                 }
-                if (hasGlobalNnondet) { return null; }
+                if (hasGlobalNondet) { return null; }
             }
 
             IModel ret = null;
