@@ -65,9 +65,9 @@ namespace Pelrifen.Exploration
                     .SelectMany(ar => ar.Automaton.Variables
                         .Where(v => ContinuousType.Instance.Equals(v.Type))))
                 .ToArray();
-            var continousVariableIndices = new Dictionary<VariableSymbol, int>();
+            var continuousVariableIndices = new Dictionary<VariableSymbol, int>();
             for (int i = 0; i < continuousVariables.Length; i++)
-                continousVariableIndices.Add(continuousVariables[i], i);
+                continuousVariableIndices.Add(continuousVariables[i], i);
 
             var detected = new bool?[continuousVariables.Length];
 
@@ -84,7 +84,7 @@ namespace Pelrifen.Exploration
 						var diffEq = location.TimeProgress.Expression.ExtractDifferentialEquations(DifferentialEquationClass.Timed);
 						foreach (var eq in diffEq.Item2)
 						{
-							int index = continousVariableIndices[eq.Variable];
+							int index = continuousVariableIndices[eq.Variable];
 							if (declared[index] >= 0)
 								declared[index]++;
 						}

@@ -324,11 +324,11 @@ namespace Pelrifen.Exploration.Compiled
 			if (type is ArrayType arrayType)
 			{
 				var elementType = GetRuntimeType(arrayType.ElementType, createCustomTypes);
-				var ruVt = elementType.CompiledType.MakeArrayType();
+				var wrappedType = elementType.CompiledType.MakeArrayType();
 
 				// Arrays and datatypes are held through StateObjectWrapper<T> rather than stored
 				// directly.
-				return new CompiledStateVariableType(typeof(StateObjectWrapper<>).MakeGenericType(ruVt), null);
+				return new CompiledStateVariableType(typeof(StateObjectWrapper<>).MakeGenericType(wrappedType), null);
 			}
 
 			if (type is Datatype datatype)
@@ -336,9 +336,9 @@ namespace Pelrifen.Exploration.Compiled
 				// Without createCustomTypes the datatype must already be compiled, or the lookup
 				// throws.
 				var cdt = createCustomTypes ? CreateCustomType(datatype) : customTypes[datatype];
-				var ruVt = cdt.CompiledType;
+				var wrappedType = cdt.CompiledType;
 
-				return new CompiledStateVariableType(typeof(StateObjectWrapper<>).MakeGenericType(ruVt), null);
+				return new CompiledStateVariableType(typeof(StateObjectWrapper<>).MakeGenericType(wrappedType), null);
 			}
 
 			if (type is OptionType optionType)

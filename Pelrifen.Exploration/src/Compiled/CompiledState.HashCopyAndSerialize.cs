@@ -415,23 +415,23 @@ public sealed partial class CompiledState {
 
     private static void CreateSerialize(ILGenerator ilgen, FieldInfo fieldInfo) {
         Type fieldType = fieldInfo.FieldType;
-        Action nga;
+        Action loadValue;
 
         // stack: target, source
         if (fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(StateObjectWrapper<>)) {
-            var ffi = GetField(fieldType, "Object");
+            var objectField = GetField(fieldType, "Object");
             // unwrap
             fieldType = fieldType.GetGenericArguments()[0];
             // For wrapped fields only the unwrapped Object is written, so IsShared never reaches
             // the stream. CreateDeserialize rebuilds the wrapper.
-            nga = () => {
+            loadValue = () => {
                 ilgen.Emit(OpCodes.Ldarg_0);
                 ilgen.Emit(OpCodes.Ldflda, fieldInfo);
-                ilgen.Emit(OpCodes.Ldfld, ffi);
+                ilgen.Emit(OpCodes.Ldfld, objectField);
             };
         }
         else {
-            nga = () => {
+            loadValue = () => {
                 ilgen.Emit(OpCodes.Ldarg_0);
                 ilgen.Emit(OpCodes.Ldfld, fieldInfo);
             };
@@ -441,7 +441,7 @@ public sealed partial class CompiledState {
         if (typeof(byte[]).Equals(fieldType) || typeof(short[]).Equals(fieldType) || typeof(int[]).Equals(fieldType) || typeof(uint[]).Equals(fieldType) || typeof(double[]).Equals(fieldType) || typeof(bool[]).Equals(fieldType)) {
             // optimized serialize for certain arrays
             ilgen.Emit(OpCodes.Ldarg_1);
-            nga();
+            loadValue();
             ilgen.Emit(OpCodes.Call, typeof(BinarySerializable).GetMethod("Serialize", BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(BinaryWriter), fieldType }, null));
         }
         else {
@@ -457,12 +457,12 @@ public sealed partial class CompiledState {
             if (mi != null) {
                 // get and write data
                 ilgen.Emit(OpCodes.Ldarg_1);
-                nga();
+                loadValue();
                 ilgen.Emit(OpCodes.Callvirt, mi);
             }
             else {
                 ilgen.Emit(OpCodes.Ldarg_1);
-                nga();
+                loadValue();
                 // Serialize takes object, so value types are boxed first.
                 if (fieldType.IsValueType) {
                     ilgen.Emit(OpCodes.Box, fieldType);
