@@ -1178,7 +1178,7 @@ namespace Pelrifen.Automaton {
                 return new NumericValue(0, loc);
             }
             // Euler's number as a rational literal.
-            var e = new NumericValue(new Rational(2.718281828459045), loc);
+            var e = new NumericValue(new Rational(Math.E), loc);
             var pow = new Multiplication(new UnaryMinus(rate, rate.Location), new NumericValue(x, loc), loc);
             var fc = new FunctionCall(FunctionSymbol.Pow, new Expression[] { e, pow }, loc);
             return new Subtraction(new NumericValue(1, loc), fc, loc);
