@@ -227,9 +227,8 @@ namespace Pelrifen.Planning
 
 			// Every property is screened in turn. Unsupported or unanswerable ones only produce a
 			// diagnostic and are skipped, so one bad property does not stop the rest.
-			foreach (var property0 in model.Properties)
+			foreach (Property property in model.Properties)
 			{
-				var property = (Property)property0;
 		        // check if property is a state property or probabilistic bound property
 		        var info = MDPPlanner.IsCompatible(property);
                 // The warnings set keys on name and location, so a property seen more than once is
