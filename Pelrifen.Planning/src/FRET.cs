@@ -518,8 +518,8 @@ public static class FRET<T> where T : struct, IState<T>
                     foreach (MergeGraph<T>.Node node in scc)
                     {
                         MergeGraph<T>.Edge edge = mergeGraph.GetGreedyEdge(node);
-                        var currentState = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
-                        foreach (int[] indexArray in currentState)
+                        var targetCombinations = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
+                        foreach (int[] indexArray in targetCombinations)
                         {
                             T target;
                             parameters.network.Jump(ref edge.GetSource(), edge.GetSync(), indexArray, null,
@@ -574,8 +574,8 @@ public static class FRET<T> where T : struct, IState<T>
                         if (!tempEliminate)
                             break;
                         MergeGraph<T>.Edge edge = mergeGraph.GetGreedyEdge(node);
-                        var currentState = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
-                        foreach (int[] indexArray in currentState)
+                        var targetCombinations = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
+                        foreach (int[] indexArray in targetCombinations)
                         {
                             T target;
                             parameters.network.Jump(ref edge.GetSource(), edge.GetSync(), indexArray, null,
@@ -677,8 +677,8 @@ public static class FRET<T> where T : struct, IState<T>
                     foreach (StepCountGraph<T>.Node node in scc)
                     {
                         StepCountGraph<T>.Edge edge = stepCountGraph.GetGreedyEdge(node);
-                        var currentState = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
-                        foreach (int[] indexArray in currentState)
+                        var targetCombinations = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
+                        foreach (int[] indexArray in targetCombinations)
                         {
                             T target;
                             parameters.network.Jump(ref edge.GetSource(), edge.GetSync(), indexArray, null,
@@ -731,8 +731,8 @@ public static class FRET<T> where T : struct, IState<T>
                         if (!tempEliminate)
                             break;
                         StepCountGraph<T>.Edge edge = stepCountGraph.GetGreedyEdge(node);
-                        var currentState = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
-                        foreach (int[] indexArray in currentState)
+                        var targetCombinations = parameters.network.GetTargetCombinations(ref edge.GetSource(), edge.GetSync());
+                        foreach (int[] indexArray in targetCombinations)
                         {
                             T target;
                             parameters.network.Jump(ref edge.GetSource(), edge.GetSync(), indexArray, null,
