@@ -118,30 +118,27 @@ namespace Pelrifen.Planning
                 subops[0].MarkCompleted();
             }
             // pipeline of transformations
-            var queryInputEliminationTool = new Guid("EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278");
-            var variableReductionTool = new Guid("938E85C2-166C-4F42-BD1A-AF9B3F6608FC");
-            var variableRemapTool = new Guid("10D9051D-FA26-468F-B138-60F26C729037");
-            // The order matters: variable reduction runs twice, once before and once after the two
-            // middle tools, and remapping runs last over the final variable set.
+            // The order matters: distribution unrolling runs twice, once before and once after the
+            // two nondeterminism removals, and the optimization runs last over the final variable set.
             var graph = new TransformationGraph(new Guid[]
             {
-                queryInputEliminationTool,
-                analysisParameters.ExpandLocationVariables ? new Guid("14323163-B374-4AEC-976A-49EBDFE9D458") : Guid.Empty,
-                variableReductionTool,
-                new Guid("1368A6D0-059C-4268-AA13-D9F6FAF45C0C"),
-                new Guid("48CB372F-922C-4637-AC2A-25BD436D2233"),
-                variableReductionTool,
-                new Guid("7889940B-1581-4F79-9EF5-23F080483EAF"),
-                new Guid("CBBE1BF4-B8A4-469F-850C-10788D3A8157"),
-                variableRemapTool
+                AutomatonComponents.ExperimentInstantiationConversion,
+                analysisParameters.ExpandLocationVariables ? AutomatonComponents.VariablesToLocationsConversion : Guid.Empty,
+                AutomatonComponents.UnrollDistributionsConversion,
+                AutomatonComponents.RemoveDiscreteNondeterministicExpressionsConversion,
+                AutomatonComponents.RemoveContinuousNondeterministicExpressionsConversion,
+                AutomatonComponents.UnrollDistributionsConversion,
+                AutomatonComponents.RemoveInputEnablingsConversion,
+                AutomatonComponents.RemoveExitRewardsConversion,
+                AutomatonComponents.NSHAOptimizationConversion
             });
-            var lib = graph.GetDefaultParameters();
+            var defaultParameters = graph.GetDefaultParameters();
             // Experiment values are handed to the first tool so it can substitute them into the
             // model.
-            lib(queryInputEliminationTool).SetValue("Experiments", modelParameters);
-            lib(variableReductionTool).SetValue("IgnoreUnsupportedPatterns", true);
-            lib(variableRemapTool).SetValue("OptimizeVariables", analysisParameters.OptimizeVariables);
-            var transformed = graph.Execute(model, lib, subops[1], errors);
+            defaultParameters(AutomatonComponents.ExperimentInstantiationConversion).SetValue("Experiments", modelParameters);
+            defaultParameters(AutomatonComponents.UnrollDistributionsConversion).SetValue("IgnoreUnsupportedPatterns", true);
+            defaultParameters(AutomatonComponents.NSHAOptimizationConversion).SetValue("OptimizeVariables", analysisParameters.OptimizeVariables);
+            var transformed = graph.Execute(model, defaultParameters, subops[1], errors);
             // A null result means the pipeline failed and has already recorded its errors.
             if (transformed == null) return null;
             var models = Array.ConvertAll(transformed, m => (NSHAModel)m);
