@@ -73,7 +73,7 @@ namespace Pelrifen.Xsadf
         /// originalDocument.
         /// </summary>
         public XsadfModel(string name, IDocument document, IDocument originalDocument, IEnumerable<object> tags)
-            : base(document, originalDocument, new[] { new Guid("B4CB48A3-77EC-4365-B53F-7009687EBC9C") }, tags)
+            : base(document, originalDocument, new[] { Automaton.AutomatonComponents.NoInputEnablingsRestriction }, tags)
         {
             Name = name;
             Location = new DocumentLocation(document ?? originalDocument );
