@@ -1178,7 +1178,7 @@ namespace Pelrifen.Automaton {
                 return new NumericValue(0, loc);
             }
             // Euler's number as a rational literal.
-            var e = new NumericValue(new Rational(2.718281828459045), loc);
+            var e = new NumericValue(new Rational(Math.E), loc);
             var pow = new Multiplication(new UnaryMinus(rate, rate.Location), new NumericValue(x, loc), loc);
             var fc = new FunctionCall(FunctionSymbol.Pow, new Expression[] { e, pow }, loc);
             return new Subtraction(new NumericValue(1, loc), fc, loc);
@@ -1272,8 +1272,7 @@ namespace Pelrifen.Automaton {
             var left = new Division(new Subtraction(xLit, lower, loc), new Subtraction(upper, lower, loc), loc);
             var inner = new LessThanOrEqual(xLit, lower, loc);
             var inner2 = new GreaterThanOrEqual(xLit, upper, loc);
-            var cdf = new Choice(inner, new NumericValue(0, loc), new Choice(inner2, new NumericValue(1, loc), left, loc), loc);
-            return cdf;
+            return new Choice(inner, new NumericValue(0, loc), new Choice(inner2, new NumericValue(1, loc), left, loc), loc);
         }
 
         /// <summary>
@@ -1776,17 +1775,17 @@ namespace Pelrifen.Automaton {
                                     if (curIntervalPair.Item2 == null) {
                                         // User intervals are relative to Uniform(0, 1). A bound t
                                         // maps to lower + (upper − lower)·t.
-                                        var loq = (drawExp.Parameters[0]);
+                                        var lower = (drawExp.Parameters[0]);
                                         var diff = new Subtraction(drawExp.Parameters[1], drawExp.Parameters[0], drawExp.Location);
-                                        var opExp = new Addition(loq, new Multiplication(diff, curIntervalPair.Item1.Lower, drawExp.Location), drawExp.Location);
+                                        var opExp = new Addition(lower, new Multiplication(diff, curIntervalPair.Item1.Lower, drawExp.Location), drawExp.Location);
                                         if (curIntervalPair.Item1.IsLowerInclusive) {
                                             left = new GreaterThanOrEqual(nondetVar, opExp, drawExp.Location);
                                         } else {
                                             left = new GreaterThan(nondetVar, opExp, drawExp.Location);
                                         }
-                                        loq = (drawExp.Parameters[0]);
+                                        lower = (drawExp.Parameters[0]);
                                         diff = new Subtraction(drawExp.Parameters[1], drawExp.Parameters[0], drawExp.Location);
-                                        opExp = new Addition(loq, new Multiplication(diff, curIntervalPair.Item1.Upper, drawExp.Location), drawExp.Location);
+                                        opExp = new Addition(lower, new Multiplication(diff, curIntervalPair.Item1.Upper, drawExp.Location), drawExp.Location);
                                         if (curIntervalPair.Item1.IsUpperInclusive) {
                                             right = new LessThanOrEqual(nondetVar, opExp, drawExp.Location);
                                         } else {

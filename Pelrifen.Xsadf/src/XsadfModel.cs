@@ -73,7 +73,7 @@ namespace Pelrifen.Xsadf
         /// originalDocument.
         /// </summary>
         public XsadfModel(string name, IDocument document, IDocument originalDocument, IEnumerable<object> tags)
-            : base(document, originalDocument, new[] { new Guid("B4CB48A3-77EC-4365-B53F-7009687EBC9C") }, tags)
+            : base(document, originalDocument, new[] { Automaton.AutomatonComponents.NoInputEnablingsRestriction }, tags)
         {
             Name = name;
             Location = new DocumentLocation(document ?? originalDocument );
@@ -240,7 +240,7 @@ namespace Pelrifen.Xsadf
         {
             // Compares references as objects, so only the exact process instance matches, not one
             // with an equal name.
-            return (Channels.OfType<ControlChannel>().Where(ch => (object)ch.Destination == (object)process)).ToList();
+            return (Channels.OfType<ControlChannel>().Where(ch => ch.Destination == process)).ToList();
         }
 
         #endregion
