@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Pelrifen.Tests;
 
-public class LanguageMendTests
+public class ParAndLanguageServerEditingTests
 {
 	const string Par = "action go;\nint(0..2) x = 0;\nproperty P = Pmax(<> (x == 2));\n\nprocess A() {\n  go {= x = x + 1 =};\n  go {= x = x + 1 =}\n}\n\nprocess B() {\n  go\n}\n\npar {\n:: A()\n:: B()\n}\n";
 
@@ -39,7 +39,7 @@ public class LanguageMendTests
 		new() { ["textDocument"] = new JsonObject { ["uri"] = uri }, ["position"] = new JsonObject { ["line"] = line, ["character"] = character } };
 
 	[Fact]
-	public void LanguageServerMends()
+	public void LanguageServerAnswersEditingRequests()
 	{
 		using var client = new LspClient(Programs.Start(Programs.Dll("Pelrifen.LanguageServer", "Pelrifen.LanguageServer")));
 		client.Request("initialize", new JsonObject { ["processId"] = Environment.ProcessId, ["rootUri"] = "file:///tmp", ["capabilities"] = new JsonObject() });
@@ -52,7 +52,7 @@ public class LanguageMendTests
 		var calls = client.WaitFor(m => (string)m["method"] == "textDocument/publishDiagnostics" || (int?)m["id"] == 100);
 		Assert.Equal(8, (int)calls["params"]!["diagnostics"]!.AsArray().Single()!["range"]!["start"]!["line"]!);
 
-		const string uri = "file:///tmp/mends.pelrifen";
+		const string uri = "file:///tmp/editing.pelrifen";
 		var text = "action tick;\nint(0..3) x = 0;\nfunction int inc(int a) = a + 1;\nproperty Reach = Pmax(<> (x == 3));\n\ndo {\n:: tick\n{= x = 0,\n   x = inc(x) =}\n:: when(x < 3) tick\n}\n";
 		Assert.Empty(Open(client, uri, text)["params"]!["diagnostics"]!.AsArray());
 

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Pelrifen.Tests;
 
-public class MotestMendTests
+public class MotestAndPlanningTests
 {
 	static readonly string Motest = Programs.Dll("Pelrifen.Executables.Motest", "motest");
 
