@@ -192,7 +192,7 @@ internal sealed class BenchmarkScript : ISerializable
             // false.
             if (Epsilon is not null)
             {
-                serializer.AddValue("epsilon", (object)Epsilon);
+                serializer.AddValue("epsilon", Epsilon);
                 serializer.AddValue("relative", IsRelativeEpsilon);
             }
 

@@ -682,8 +682,8 @@ $COLORS$TABLES
             // Both exponents come from the padded data range before the TO/ERR/n/a bands are
             // added. This keeps the regular ticks inside the data area. For example, with base 2,
             // min 0.27 gives floor(-1.89) = -2, and max 110 gives floor(6.78) = 6.
-            int exponentMin = (int)Math.Floor(Math.Log(min, (double)plot.Exponent));
-            int exponentMax = (int)Math.Floor(Math.Log(max, (double)plot.Exponent));
+            int exponentMin = (int)Math.Floor(Math.Log(min, plot.Exponent));
+            int exponentMax = (int)Math.Floor(Math.Log(max, plot.Exponent));
 
             // Without an explicit minimum, the lower corner is snapped down to a power of the
             // base, so the first tick sits exactly on it. For example, 0.27 becomes 2^-2 = 0.25.
@@ -1233,7 +1233,7 @@ $COLORS$TABLES
             this.Plots = deserializer.GetValue<Plot[]>("plots");
             // Colour set names are matched case-insensitively. An unknown name makes Enum.Parse
             // throw.
-            this.ColorSet = (ColorSet)(deserializer.HasValue("colors") ? Enum.Parse<ColorSet>(deserializer.GetString("colors"), true) : ColorSet.Default);
+            this.ColorSet = deserializer.HasValue("colors") ? Enum.Parse<ColorSet>(deserializer.GetString("colors"), true) : ColorSet.Default;
         }
 
         /// <inheritdoc/>

@@ -20,8 +20,8 @@ namespace Pelrifen.Server
             // For example, 3.0 passes and 3.5 does not.
             return
                 value is long || value is int || value is short ||
-                (value is double && (double)(int)(double)value == (double)value) ||
-                (value is decimal && (decimal)value >= int.MinValue && (decimal)value <= int.MaxValue && (decimal)(int)(decimal)value == (decimal)value);
+                (value is double && (int)(double)value == (double)value) ||
+                (value is decimal && (decimal)value >= int.MinValue && (decimal)value <= int.MaxValue && (int)(decimal)value == (decimal)value);
         }
 
         public override object DefaultValue

@@ -129,11 +129,11 @@ public sealed class Memory<T> : Memory
             // bytes go as 4,294,967,295 then 705,032,705.
             while (n > uint.MaxValue)
             {
-                Unsafe.InitBlock(p, (byte)0, uint.MaxValue);
+                Unsafe.InitBlock(p, 0, uint.MaxValue);
                 n -= uint.MaxValue;
                 p += uint.MaxValue;
             }
-            Unsafe.InitBlock(p, (byte)0, (uint)n);
+            Unsafe.InitBlock(p, 0, (uint)n);
         }
     }
 

@@ -112,7 +112,7 @@ namespace Pelrifen.StateSpace
 
         public int PartitionCount => partitions.Count;
 
-        public long StateCount => partitions.Sum(p => (p == null) ? 0 : (long)p.StateCount);
+        public long StateCount => partitions.Sum(p => (p == null) ? 0 : p.StateCount);
 
         public long TransitionCount => partitions.Sum(p => (p == null) ? 0 : p.TransitionCount);
 

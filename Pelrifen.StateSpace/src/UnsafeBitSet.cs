@@ -437,14 +437,14 @@ namespace Pelrifen.StateSpace
             long block = offset / 64;
             long endBlock = (offset + length - 1) / 64;
             if (block == endBlock) {
-                return HammingWeight((ulong)blocks[block] & GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length));
+                return HammingWeight(blocks[block] & GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length));
             }
             else {
                 long count = HammingWeight(blocks[block] & GetFirstBlockPattern(offset));
                 for (ulong* pointer = blocks + block + 1; pointer < blocks + endBlock; pointer++) {
                     count += HammingWeight(*pointer);
                 }
-                count += HammingWeight((ulong)blocks[endBlock] & GetLastBlockPattern(offset, length));
+                count += HammingWeight(blocks[endBlock] & GetLastBlockPattern(offset, length));
                 return count;
             }
         }

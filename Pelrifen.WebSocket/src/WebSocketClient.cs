@@ -539,7 +539,7 @@ namespace Pelrifen.WebSocket
                         stream.WriteByte((byte)(len | payloadLength));
                     } else if (payloadLength < (1 << 16)) {
                         stream.WriteByte((byte)(len | 126));
-                        var pl16 = BitConverter.GetBytes((UInt16) (UInt16) payloadLength);
+                        var pl16 = BitConverter.GetBytes((UInt16) payloadLength);
                         if (BitConverter.IsLittleEndian) {
                             Array.Reverse(pl16);
                         }

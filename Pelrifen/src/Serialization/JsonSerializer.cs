@@ -460,7 +460,7 @@ namespace Pelrifen.Serialization
 				isNotFirst = true;
 				WriteValue(k);
 				stream.Write(':');
-				WriteValue((object)v);
+				WriteValue(v);
 			}
 			EndBlock();
 			stream.Write('}');
