@@ -89,7 +89,7 @@ namespace Pelrifen.Executables.Motest
 				get { return testCaseCount; }
 				set { testCaseCount = value; }
 			}
-			private int testCaseCount = 1;
+			private int testCaseCount = Controller.defaultTestCaseCount;
 
 			[Category("Configuration")]
 			[Browsable(true)]
@@ -111,7 +111,7 @@ namespace Pelrifen.Executables.Motest
 				get { return adapterName; }
 				set { adapterName = value; }
 			}
-			private string adapterName = "Simulator";
+			private string adapterName = Controller.defaultAdapterName;
 
 			[Description("Path of the model file used for the simulator adaptor.")]
 			[Category("Configuration")]
@@ -419,7 +419,7 @@ namespace Pelrifen.Executables.Motest
 			Console.WriteLine();
 			Console.WriteLine("[-M maxTestCaseLength]: Natural number. Is the maximum number of steps a test case can perform. When this limit is reached, the test case terminates as successfull. 0 means no limit. Default value: 0");
 			Console.WriteLine();
-			Console.WriteLine("[-P passProbability]: Floating-Point Number. Is the probability that a test case is terminated as successfull after performing a step. Default value: " + 0.01.ToString().Replace( ',', '.') + ".");
+			Console.WriteLine("[-P passProbability]: Floating-Point Number. Is the probability that a test case is terminated as successfull after performing a step. Default value: " + Controller.defaultPassProbability.ToString().Replace( ',', '.') + ".");
 			Console.WriteLine();
 			Console.WriteLine("[-O outputfilePath]: Path of the outputfile including the filename. Default value: C:\\Users\\Username\\Desktop\\Outputfile.txt for Windows and ~/Desktop/Outputfile.txt for Linux and OS X");
 			Console.WriteLine();
@@ -491,7 +491,7 @@ namespace Pelrifen.Executables.Motest
 			// Zero, which is also the field's default, stands for the documented 2000 ms default.
 			if (timeout == 0) timeout = 2000;
 			if (adapterName == null)
-				adapterName = "Simulator";
+				adapterName = Controller.defaultAdapterName;
 
 			if (adapterName.Equals("EnergyBusAdapter"))
 			{

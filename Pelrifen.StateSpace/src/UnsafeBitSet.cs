@@ -51,7 +51,7 @@ namespace Pelrifen.StateSpace
         /// Reads a bit without constructing a set; index is not range-checked.
         /// </summary>
         public static bool GetValue(byte* blocks, long index) {
-            return (((ulong*)blocks)[index / 64] & GetPattern(index % 64)) != 0;
+            return (((ulong*)blocks)[index / Bits] & GetPattern(index % Bits)) != 0;
         }
 
         #endregion
@@ -63,11 +63,11 @@ namespace Pelrifen.StateSpace
         /// </summary>
         public bool this[long index] {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            get { return (blocks[index / 64] & GetPattern(index % 64)) != 0; }
+            get { return (blocks[index / Bits] & GetPattern(index % Bits)) != 0; }
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             set {
-                long block = index / 64;
-                ulong pattern = GetPattern(index % 64);
+                long block = index / Bits;
+                ulong pattern = GetPattern(index % Bits);
                 if (value) {
                     blocks[block] |= pattern; // set 1 bit
                 }
@@ -94,9 +94,9 @@ namespace Pelrifen.StateSpace
             if (this.length < offset + length || other.length < offset + length) {
                 throw new IndexOutOfRangeException();
             }
-            long block = offset / 64;
+            long block = offset / Bits;
             // Index of the block holding the last bit: offset 60, length 10 gives blocks 0 to 1.
-            long endBlock = (offset + length - 1) / 64;
+            long endBlock = (offset + length - 1) / Bits;
             // A range inside one block needs both masks at once, or bits outside it would be
             // overwritten.
             if (block == endBlock) {
@@ -131,8 +131,8 @@ namespace Pelrifen.StateSpace
             if (length == 0) {
                 return;
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             ulong lineValue = value ? 0xFFFFFFFFFFFFFFFF : 0x0000000000000000;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
@@ -186,8 +186,8 @@ namespace Pelrifen.StateSpace
             if (length == 0) {
                 return;
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
                 // ORing in ~pattern makes out-of-range bits AND with 1, so they are kept.
@@ -228,8 +228,8 @@ namespace Pelrifen.StateSpace
             if (length == 0) {
                 return;
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
                 // Masking the other set limits the OR to the range.
@@ -265,8 +265,8 @@ namespace Pelrifen.StateSpace
             if (length == 0) {
                 return;
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
                 // XOR with the mask flips only in-range bits.
@@ -312,8 +312,8 @@ namespace Pelrifen.StateSpace
                 throw new IndexOutOfRangeException();
             }
             int hash = -876114004;
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
                 // Folds the 64-bit block into 32 bits by XORing its halves before mixing.
@@ -359,8 +359,8 @@ namespace Pelrifen.StateSpace
             if (this.length < offset + length || other.length < offset + length) {
                 throw new IndexOutOfRangeException();
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 ulong pattern = GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length);
                 return (blocks[block] & pattern) == (other.blocks[block] & pattern);
@@ -434,8 +434,8 @@ namespace Pelrifen.StateSpace
             if (length == 0) {
                 return 0;
             }
-            long block = offset / 64;
-            long endBlock = (offset + length - 1) / 64;
+            long block = offset / Bits;
+            long endBlock = (offset + length - 1) / Bits;
             if (block == endBlock) {
                 return HammingWeight(blocks[block] & GetFirstBlockPattern(offset) & GetLastBlockPattern(offset, length));
             }
@@ -492,7 +492,7 @@ namespace Pelrifen.StateSpace
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static ulong GetFirstBlockPattern(long offset) {
             // Ones from the offset's bit position upward: offset 3 gives ...11111000.
-            return AllOnes << (int)(offset % 64);
+            return AllOnes << (int)(offset % Bits);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -500,7 +500,7 @@ namespace Pelrifen.StateSpace
             // Ones up to and including the last bit in range. When (offset + length) % 64 is 0 the
             // shift is 64, which C# masks to 0, giving all ones for a range ending exactly on a
             // block boundary.
-            return AllOnes >> Bits - (int)((offset + length) % 64);
+            return AllOnes >> Bits - (int)((offset + length) % Bits);
         }
 
         #endregion
