@@ -174,20 +174,20 @@ namespace Pelrifen.Server
                 model = (NSHAModel) model.RemoveProperties(p => !this.startAnalysisMessage.Properties.Contains(p.Name), new OperationState(this.cts.Token, 0), this);
 
             // Apply parameter values to parameters for the analysis and the engine.
-            var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 
+            var engineParameterValues = this.startAnalysisMessage.ParameterValues.Where(pv => 
                 janiAnalysisEngine.Parameters.Any(p => p.IsGlobal && p.Id == pv.Identifier)
             );
             // Parameter values are split by the IsGlobal flag of their definition. Global values
             // go to the engine's own parameters, and the rest go to a fresh copy of the analysis
             // defaults. Values whose identifier matches no definition are silently ignored.
             var combined = engine.GetDefaultAnalysisParameters();
-            var ccombined = this.startAnalysisMessage.ParameterValues.Where(pv =>
+            var analysisParameterValues = this.startAnalysisMessage.ParameterValues.Where(pv =>
                 janiAnalysisEngine.Parameters.Any(p => !p.IsGlobal && p.Id == pv.Identifier)
             );
             try
             {
-                ParameterDefinition.Apply(ecombined, engine.EngineParameters);
-                ParameterDefinition.Apply(ccombined, combined);
+                ParameterDefinition.Apply(engineParameterValues, engine.EngineParameters);
+                ParameterDefinition.Apply(analysisParameterValues, combined);
             }
             catch (InvalidParameterValueException exc)
             {

@@ -180,10 +180,10 @@ namespace Pelrifen.Server
                 return;
             }
 
-            QueryAnalysisEnginesMessage queryAnWork = message as QueryAnalysisEnginesMessage;
-            if (queryAnWork != null)
+            QueryAnalysisEnginesMessage queryEngines = message as QueryAnalysisEnginesMessage;
+            if (queryEngines != null)
             {
-                ReplyAnalysisEnginesMessage rep = new ReplyAnalysisEnginesMessage(queryAnWork.Id, this.server.AnalysisEngines);
+                ReplyAnalysisEnginesMessage rep = new ReplyAnalysisEnginesMessage(queryEngines.Id, this.server.AnalysisEngines);
                 this.SendMessage(rep);
                 return;
             }

@@ -55,24 +55,24 @@ namespace Pelrifen.Server
             Components.Instance.LoadPlugin("Pelrifen.Language.dll");
             Components.Instance.LoadPlugin("Pelrifen.ModelChecking.dll");
             Components.Instance.LoadPlugin("Pelrifen.Simulation.dll");
-            JaniServer server2;
+            JaniServer janiServer;
             if (!server)
             {
-                server2 = new StandardStreamsJaniServer();
+                janiServer = new StandardStreamsJaniServer();
             }
             else
             {
-                server2 = new WebSocketJaniServer(port);
+                janiServer = new WebSocketJaniServer(port);
             }
-            server2.Initialize();
+            janiServer.Initialize();
             // Ctrl+C stops the server instead of killing the process. Setting e.Cancel lets Run
             // return normally.
             Console.CancelKeyPress += (sender, e) =>
             {
-                server2.Stop();
+                janiServer.Stop();
                 e.Cancel = true;
             };
-            server2.Run();
+            janiServer.Run();
         }
     }
 }

@@ -124,9 +124,9 @@ namespace Pelrifen.ModelBasedTesting
                     actionHistory.Add(actionToPerform);
 
                     // Analyse new action.
-                    var evolBayResult = primer.EvolveSystemWith(actionToPerform);
-                    verdict = evolBayResult.Item1;
-                    exhibitionResult = evolBayResult.Item2;
+                    var evolution = primer.EvolveSystemWith(actionToPerform);
+                    verdict = evolution.Item1;
+                    exhibitionResult = evolution.Item2;
                 }
             }
             catch (ArgumentException e)

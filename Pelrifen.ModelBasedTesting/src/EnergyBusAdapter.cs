@@ -78,7 +78,7 @@ namespace Pelrifen.ModelBasedTesting
             if (actionFromIut.Equals("TIMEOUT;INPUT")) {
                 return new Quiescence();
             } else if (actionFromIut.EndsWith("OUTPUT", StringComparison.Ordinal)) {
-                return convertInputActionfForModel(actionFromIut);
+                return convertInputActionForModel(actionFromIut);
             } else {
                 return convertOutputActionForModel(actionFromIut);
             }
@@ -103,7 +103,7 @@ namespace Pelrifen.ModelBasedTesting
         /// <summary>
         /// Inverse of convertInputActionForIUT; any string not listed throws ArgumentException.
         /// </summary>
-        private Action convertInputActionfForModel(string inputAction)
+        private Action convertInputActionForModel(string inputAction)
         {
             string actionString = "";
             switch (inputAction)

@@ -69,7 +69,7 @@ namespace Pelrifen.ModelBasedTesting
             if (actionFromIut.Equals("TIMEOUT;INPUT")) {
                 return new Quiescence();
             } else if (actionFromIut.EndsWith("OUTPUT", StringComparison.Ordinal)) {
-                return convertInputActionfForModel(actionFromIut);
+                return convertInputActionForModel(actionFromIut);
             } else {
                 return convertOutputActionForModel(actionFromIut);
             }
@@ -94,7 +94,7 @@ namespace Pelrifen.ModelBasedTesting
         /// <summary>
         /// Any string not listed throws ArgumentException.
         /// </summary>
-        private Action convertInputActionfForModel(string inputAction)
+        private Action convertInputActionForModel(string inputAction)
         {
             string actionString = "";
             switch (inputAction)

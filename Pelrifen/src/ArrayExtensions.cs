@@ -61,14 +61,14 @@ namespace Pelrifen
 		{
 			// fixed pins both arrays so the garbage collector cannot move them while they are read
 			// through raw pointers.
-			fixed (byte* bate1 = array1, bate2 = array2)
+			fixed (byte* bytes1 = array1, bytes2 = array2)
 			{
-				if (bate1 == bate2)
+				if (bytes1 == bytes2)
 				{
 					return true;
 				}
 
-				if (bate1 == null || bate2 == null)
+				if (bytes1 == null || bytes2 == null)
 				{
 					return false;
 				}
@@ -82,12 +82,12 @@ namespace Pelrifen
 
 				// NOTE: compares 128 bytes per iteration in an unrolled loop
 				var c = count % 128;
-				var u = (ulong*)bate1;
-				var v = (ulong*)bate2;
+				var u = (ulong*)bytes1;
+				var v = (ulong*)bytes2;
 				// w marks the end of the whole 128-byte blocks. With 300 bytes, c is 44: the block
 				// loop covers 256 bytes in two rounds, and the tail loop checks the last 44 bytes
 				// from the end.
-				var w = (ulong*)(bate1 + (count - c));
+				var w = (ulong*)(bytes1 + (count - c));
 				while (u < w)
 				{
 					if (*u != *v ||
