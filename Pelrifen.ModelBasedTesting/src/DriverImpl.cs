@@ -199,10 +199,7 @@ namespace Pelrifen.ModelBasedTesting
                 return null;
             }
 
-			var rand = rng.Next(options.Count);
-            var action = options.ElementAt(rand);
-
-            return action;
+            return options.ElementAt(rng.Next(options.Count));
 		}
 
         #endregion

@@ -466,8 +466,7 @@ namespace Pelrifen.WebSocket
 
         private void SendPong(byte[] data)
         {
-            var a = new MessageInfo() { IsFinal = true, OpCode = OpCode.Pong };
-            var msg = Mask(a);
+            var msg = Mask(new MessageInfo() { IsFinal = true, OpCode = OpCode.Pong });
             if (msg.IsMasked) {
                 Mask(data, msg.MaskingKey);
             }

@@ -178,8 +178,7 @@ namespace Pelrifen
 		public override bool Equals(object obj)
 		{
 			if (!(obj is DoubleInterval)) return false;
-			DoubleInterval mask = (DoubleInterval)obj;
-			return (this == mask);
+			return (this == (DoubleInterval)obj);
 		}
 
 		public override int GetHashCode()

@@ -178,8 +178,7 @@ namespace Pelrifen
 		public override bool Equals(object obj)
 		{
 			if (!(obj is Int32Interval)) return false;
-			Int32Interval mask = (Int32Interval)obj;
-			return (this == mask);
+			return (this == (Int32Interval)obj);
 		}
 
 		public override int GetHashCode()

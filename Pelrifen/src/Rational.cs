@@ -400,8 +400,7 @@ namespace Pelrifen {
 
 		int IComparable.CompareTo(object obj) {
 			if (obj is Rational) {
-				Rational objR = (Rational)obj;
-				return Compare(this, objR);
+				return Compare(this, (Rational)obj);
 			} else {
 				throw new ArgumentException("Object is not of type Rational", "obj");
 			}
