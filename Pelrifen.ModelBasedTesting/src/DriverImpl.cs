@@ -43,10 +43,10 @@ namespace Pelrifen.ModelBasedTesting
 		/// Generates and executes a test case.
 		/// </summary>
 		/// <param name="maxTestCaseLength">The maximum number of actions to perform. If set to 0, there is no limit to the length.</param>
-		/// <param name="passPropability">Propability of a test case terminating with a pass, after each new action performed on the iut</param>
+		/// <param name="passProbability">Probability of a test case terminating with a pass, after each new action performed on the iut</param>
 		/// <param name="randomSeed">Seed used for initializing the internal random number generator. Overrides results in specific decisions.</param>
 		/// <returns>A TestResult, containing a TestVerdict pass, fail, or error, and the actions of the test case as traces.</returns>
-		public TestResult Run(int maxTestCaseLength, double passPropability, int? randomSeed = null)
+		public TestResult Run(int maxTestCaseLength, double passProbability, int? randomSeed = null)
 		{
             // Create a clean random seed of the internal RNG to overwrite.
             this.randomSeed = randomSeed ?? new Random().Next();
@@ -54,14 +54,14 @@ namespace Pelrifen.ModelBasedTesting
             // repeated from the report.
             rng = new Random(this.randomSeed);
 
-			return GenerateAndPerformTestCases(maxTestCaseLength, passPropability);
+			return GenerateAndPerformTestCases(maxTestCaseLength, passProbability);
 		}
 
 		#endregion
 
 		#region Private members
 
-		private TestResult GenerateAndPerformTestCases(int maxTestCaseLength, double passPropability)
+		private TestResult GenerateAndPerformTestCases(int maxTestCaseLength, double passProbability)
 		{
             // Verdict of a single test run, default, no conclusion.
 			var verdict = TestVerdict.None;
@@ -85,7 +85,7 @@ namespace Pelrifen.ModelBasedTesting
                 while (verdict == TestVerdict.None)
                 {
                     // Perhaps terminate before sending new input
-                    if (DecidePassed(actionHistory, maxTestCaseLength, passPropability))
+                    if (DecidePassed(actionHistory, maxTestCaseLength, passProbability))
                     {
                         verdict = TestVerdict.Pass;
                         break;
@@ -150,8 +150,8 @@ namespace Pelrifen.ModelBasedTesting
 		/// <summary>
 		/// Decides wether the test should terminate with a pass.
 		/// </summary>
-		/// <param name="passPropability">The propability of termination before the next step, as part of quiescence.</param>
-		private bool DecidePassed(List<Action> trace, int maxRunLength, double passPropability)
+		/// <param name="passProbability">The probability of termination before the next step, as part of quiescence.</param>
+		private bool DecidePassed(List<Action> trace, int maxRunLength, double passProbability)
 		{
 			// A maximum of 0 or less means no length limit. Otherwise the run passes once the
 			// trace reaches the maximum.
@@ -162,7 +162,7 @@ namespace Pelrifen.ModelBasedTesting
 
 			// After each action the run ends with probability p, so a run has 1/p actions on
 			// average; no draw is made before the first action.
-			if (trace.Count() > 0 && rng.NextDouble() < passPropability)
+			if (trace.Count() > 0 && rng.NextDouble() < passProbability)
 			{
 				return true;
 			}

@@ -24,7 +24,7 @@ namespace Pelrifen.ModelBasedTesting
         /// <summary>
         /// randomSeed is optional; TestResult stores the seed used so the run can be repeated.
         /// </summary>
-        TestResult Run(int maxTestCaseLength, double passPropability, int? randomSeed = null);
+        TestResult Run(int maxTestCaseLength, double passProbability, int? randomSeed = null);
         void Shutdown();
     }
 }
