@@ -123,7 +123,7 @@ namespace Pelrifen.Server
             }
             if (input != null)
             {
-                var toolChain = input.GetDefaultInputParameters();
+                var inputParameters = input.GetDefaultInputParameters();
 
                 // Select is lazy, so this builds a query and not a list of streams. Enumerating it
                 // again creates new MemoryStream objects each time.
@@ -131,7 +131,7 @@ namespace Pelrifen.Server
                 try
                 {
                     model = (NSHAModel) input.Load(
-                        toolChain, 
+                        inputParameters, 
                         textModelParts, 
                         this.startAnalysisMessage.TextModel.Parts.Select(p => p.Name), 
                         states[0], 
@@ -180,14 +180,14 @@ namespace Pelrifen.Server
             // Parameter values are split by the IsGlobal flag of their definition. Global values
             // go to the engine's own parameters, and the rest go to a fresh copy of the analysis
             // defaults. Values whose identifier matches no definition are silently ignored.
-            var combined = engine.GetDefaultAnalysisParameters();
+            var analysisParameters = engine.GetDefaultAnalysisParameters();
             var analysisParameterValues = this.startAnalysisMessage.ParameterValues.Where(pv =>
                 janiAnalysisEngine.Parameters.Any(p => !p.IsGlobal && p.Id == pv.Identifier)
             );
             try
             {
                 ParameterDefinition.Apply(engineParameterValues, engine.EngineParameters);
-                ParameterDefinition.Apply(analysisParameterValues, combined);
+                ParameterDefinition.Apply(analysisParameterValues, analysisParameters);
             }
             catch (InvalidParameterValueException exc)
             {
@@ -205,7 +205,7 @@ namespace Pelrifen.Server
             {
                 // Any exception from the engine is turned into an error message, so a failing
                 // analysis never ends the worker thread with an exception.
-                results = engine.Analyze(combined, model, new IExperiment[0], states[1], this);
+                results = engine.Analyze(analysisParameters, model, new IExperiment[0], states[1], this);
             }
             catch (Exception exc)
             {
