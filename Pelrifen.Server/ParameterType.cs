@@ -108,9 +108,9 @@ namespace Pelrifen.Server
             {
                 // The recursive call below fills in the inner type's default when the default is
                 // null. It is reset afterwards so that an absent optional default stays null.
-                bool defValBefore = defaultValue == null;
+                bool defaultWasNull = defaultValue == null;
                 pt = new OptionParameterType(FromType(type.GetGenericArguments()[0], ref defaultValue));
-                if (defValBefore)
+                if (defaultWasNull)
                 {
                     defaultValue = null;
                 }

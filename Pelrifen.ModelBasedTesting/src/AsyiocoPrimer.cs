@@ -33,22 +33,22 @@ namespace Pelrifen.ModelBasedTesting
 
         public override List<Action> GetAvailableOutputActions()
         {
-            var inputActions = new HashSet<Action>();
+            var outputActions = new HashSet<Action>();
 
             foreach (var state in states)
             {
                 var outActions = explorer.GetOutputActions(state.State);
-                inputActions.AddAll(outActions);
+                outputActions.AddAll(outActions);
 
                 // A state with no outputs and no internal actions is quiescent, so Quiescence
                 // counts as an observable output for it.
                 if (outActions.Length == 0 && explorer.GetInternalActions(state.State).Length == 0)
                 {
-                    inputActions.Add(new Quiescence());
+                    outputActions.Add(new Quiescence());
                 }
             }
 
-            return new List<Action>(inputActions);
+            return new List<Action>(outputActions);
         }
 
         public override void Reset()
@@ -220,7 +220,7 @@ namespace Pelrifen.ModelBasedTesting
                 // be queued twice before its first visit.
                 visitedStates.Add(state);
 
-                var autoCompletedLabel = false;
+                var hasNonTauTransition = false;
 
                 var stateTransitions = explorer.GetTransitions(state.State);
 
@@ -239,7 +239,7 @@ namespace Pelrifen.ModelBasedTesting
                     else
                     {
                         // Indicating that the state has an outgoing not tau transition.
-                        autoCompletedLabel = true;
+                        hasNonTauTransition = true;
 
                         // Enqueue resulting state of completing the immediate label, if
                         // the label is the next input in the queue.
@@ -267,7 +267,7 @@ namespace Pelrifen.ModelBasedTesting
 
                 // The state has no tau outgoing transitions or a not tau transitions,
                 // although it has outgoing transitions. Add it to the new states.
-                if (autoCompletedLabel || stateTransitions.Length == 0)
+                if (hasNonTauTransition || stateTransitions.Length == 0)
                 {
                     // A state that matches its buffer head is still kept itself, because the input
                     // may not yet have been consumed.
@@ -303,7 +303,7 @@ namespace Pelrifen.ModelBasedTesting
 
                 visitedStates.Add(state);
 
-                var autoCompletedLabel = false;
+                var hasNonTauTransition = false;
 
                 // Unlike the output closure, buffered inputs are never consumed here. Only
                 // internal steps are followed.
@@ -324,13 +324,13 @@ namespace Pelrifen.ModelBasedTesting
                     else
                     {
                         // Indicating that the state has an outgoing not tau transition.
-                        autoCompletedLabel = true;
+                        hasNonTauTransition = true;
                     }
                 }
 
                 // The state has no tau outgoing transitions or a not tau transitions,
                 // although it has outgoing transitions. Add it to the new states.
-                if (autoCompletedLabel || stateTransitions.Length == 0)
+                if (hasNonTauTransition || stateTransitions.Length == 0)
                 {
                     newStates.Add(state);
                 }
