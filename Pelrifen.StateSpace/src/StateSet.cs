@@ -246,7 +246,7 @@ namespace Pelrifen.StateSpace
         /// 2048 chunks × 1048576 slots = 2^31, one more than int.MaxValue. The limit therefore
         /// leaves the last slot unused. The same value is also the largest bucket count.
         /// </summary>
-        private const int MaxStateCount = 2147483647;
+        private const int MaxStateCount = int.MaxValue;
 
         private const int InvalidPosition = -1;
 
