@@ -58,13 +58,11 @@ namespace Pelrifen.Server
             var result = this.Run();
             // Run returns early on errors; completing the state stops its progress updates.
             this.state.MarkCompleted();
-            ProvideAnalysisResultsMessage msg = new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result);
-            this.interaction.SendMessage(msg);
+            this.interaction.SendMessage(new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result));
 
             // The end message is sent last, after the results, so the client can treat it as the
             // close of that analysis id.
-            AnalysisEndedMessage endMsg = new AnalysisEndedMessage(this.startAnalysisMessage.Id);
-            this.interaction.SendMessage(endMsg);
+            this.interaction.SendMessage(new AnalysisEndedMessage(this.startAnalysisMessage.Id));
         }
 
         /// <summary>Runs the analysis to completion and returns the results of the analysis.</summary>
@@ -243,14 +241,12 @@ namespace Pelrifen.Server
             {
                 // A null status is sent as an empty string.
                 string message = ((OperationState) sender).Status ?? string.Empty;
-                ProvideAnalysisStatusMessage msg = new ProvideAnalysisStatusMessage(this.startAnalysisMessage.Id, message);
-                this.interaction.SendMessage(msg);
+                this.interaction.SendMessage(new ProvideAnalysisStatusMessage(this.startAnalysisMessage.Id, message));
             }
             else if (e.PropertyName == "Progress")
             {
                 OperationState state = (OperationState) sender;
-                ProvideAnalysisProgressMessage msg = new ProvideAnalysisProgressMessage(this.startAnalysisMessage.Id, state.Progress);
-                this.interaction.SendMessage(msg);
+                this.interaction.SendMessage(new ProvideAnalysisProgressMessage(this.startAnalysisMessage.Id, state.Progress));
             }
         }
 
@@ -271,11 +267,10 @@ namespace Pelrifen.Server
                 error.Severity == Severity.Information ? "info" :
                 error.Severity == Severity.Warning ? "warning" :
                 "error";
-            ProvideAnalysisMessageMessage msg = new ProvideAnalysisMessageMessage(
+            this.interaction.SendMessage(new ProvideAnalysisMessageMessage(
                 this.startAnalysisMessage.Id, severity, 
                 (error.Location == null ? string.Empty : error.Location.ToString() + ": ") + error.Message
-            );
-            this.interaction.SendMessage(msg);
+            ));
         }
     }
 }

@@ -183,8 +183,7 @@ namespace Pelrifen.Server
             QueryAnalysisEnginesMessage queryEngines = message as QueryAnalysisEnginesMessage;
             if (queryEngines != null)
             {
-                ReplyAnalysisEnginesMessage rep = new ReplyAnalysisEnginesMessage(queryEngines.Id, this.server.AnalysisEngines);
-                this.SendMessage(rep);
+                this.SendMessage(new ReplyAnalysisEnginesMessage(queryEngines.Id, this.server.AnalysisEngines));
                 return;
             }
 
