@@ -466,8 +466,7 @@ namespace Pelrifen.WebSocket
 
         private void SendPong(byte[] data)
         {
-            var a = new MessageInfo() { IsFinal = true, OpCode = OpCode.Pong };
-            var msg = Mask(a);
+            var msg = Mask(new MessageInfo() { IsFinal = true, OpCode = OpCode.Pong });
             if (msg.IsMasked) {
                 Mask(data, msg.MaskingKey);
             }
@@ -539,7 +538,7 @@ namespace Pelrifen.WebSocket
                         stream.WriteByte((byte)(len | payloadLength));
                     } else if (payloadLength < (1 << 16)) {
                         stream.WriteByte((byte)(len | 126));
-                        var pl16 = BitConverter.GetBytes((UInt16) (UInt16) payloadLength);
+                        var pl16 = BitConverter.GetBytes((UInt16) payloadLength);
                         if (BitConverter.IsLittleEndian) {
                             Array.Reverse(pl16);
                         }
