@@ -58,13 +58,11 @@ namespace Pelrifen.Server
             var result = this.Run();
             // Run returns early on errors; completing the state stops its progress updates.
             this.state.MarkCompleted();
-            ProvideAnalysisResultsMessage msg = new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result);
-            this.interaction.SendMessage(msg);
+            this.interaction.SendMessage(new ProvideAnalysisResultsMessage(this.startAnalysisMessage.Id, result));
 
             // The end message is sent last, after the results, so the client can treat it as the
             // close of that analysis id.
-            AnalysisEndedMessage endMsg = new AnalysisEndedMessage(this.startAnalysisMessage.Id);
-            this.interaction.SendMessage(endMsg);
+            this.interaction.SendMessage(new AnalysisEndedMessage(this.startAnalysisMessage.Id));
         }
 
         /// <summary>Runs the analysis to completion and returns the results of the analysis.</summary>
@@ -123,7 +121,7 @@ namespace Pelrifen.Server
             }
             if (input != null)
             {
-                var toolChain = input.GetDefaultInputParameters();
+                var inputParameters = input.GetDefaultInputParameters();
 
                 // Select is lazy, so this builds a query and not a list of streams. Enumerating it
                 // again creates new MemoryStream objects each time.
@@ -131,7 +129,7 @@ namespace Pelrifen.Server
                 try
                 {
                     model = (NSHAModel) input.Load(
-                        toolChain, 
+                        inputParameters, 
                         textModelParts, 
                         this.startAnalysisMessage.TextModel.Parts.Select(p => p.Name), 
                         states[0], 
@@ -174,20 +172,20 @@ namespace Pelrifen.Server
                 model = (NSHAModel) model.RemoveProperties(p => !this.startAnalysisMessage.Properties.Contains(p.Name), new OperationState(this.cts.Token, 0), this);
 
             // Apply parameter values to parameters for the analysis and the engine.
-            var ecombined = this.startAnalysisMessage.ParameterValues.Where(pv => 
+            var engineParameterValues = this.startAnalysisMessage.ParameterValues.Where(pv => 
                 janiAnalysisEngine.Parameters.Any(p => p.IsGlobal && p.Id == pv.Identifier)
             );
             // Parameter values are split by the IsGlobal flag of their definition. Global values
             // go to the engine's own parameters, and the rest go to a fresh copy of the analysis
             // defaults. Values whose identifier matches no definition are silently ignored.
-            var combined = engine.GetDefaultAnalysisParameters();
-            var ccombined = this.startAnalysisMessage.ParameterValues.Where(pv =>
+            var analysisParameters = engine.GetDefaultAnalysisParameters();
+            var analysisParameterValues = this.startAnalysisMessage.ParameterValues.Where(pv =>
                 janiAnalysisEngine.Parameters.Any(p => !p.IsGlobal && p.Id == pv.Identifier)
             );
             try
             {
-                ParameterDefinition.Apply(ecombined, engine.EngineParameters);
-                ParameterDefinition.Apply(ccombined, combined);
+                ParameterDefinition.Apply(engineParameterValues, engine.EngineParameters);
+                ParameterDefinition.Apply(analysisParameterValues, analysisParameters);
             }
             catch (InvalidParameterValueException exc)
             {
@@ -205,7 +203,7 @@ namespace Pelrifen.Server
             {
                 // Any exception from the engine is turned into an error message, so a failing
                 // analysis never ends the worker thread with an exception.
-                results = engine.Analyze(combined, model, new IExperiment[0], states[1], this);
+                results = engine.Analyze(analysisParameters, model, new IExperiment[0], states[1], this);
             }
             catch (Exception exc)
             {
@@ -243,14 +241,12 @@ namespace Pelrifen.Server
             {
                 // A null status is sent as an empty string.
                 string message = ((OperationState) sender).Status ?? string.Empty;
-                ProvideAnalysisStatusMessage msg = new ProvideAnalysisStatusMessage(this.startAnalysisMessage.Id, message);
-                this.interaction.SendMessage(msg);
+                this.interaction.SendMessage(new ProvideAnalysisStatusMessage(this.startAnalysisMessage.Id, message));
             }
             else if (e.PropertyName == "Progress")
             {
                 OperationState state = (OperationState) sender;
-                ProvideAnalysisProgressMessage msg = new ProvideAnalysisProgressMessage(this.startAnalysisMessage.Id, state.Progress);
-                this.interaction.SendMessage(msg);
+                this.interaction.SendMessage(new ProvideAnalysisProgressMessage(this.startAnalysisMessage.Id, state.Progress));
             }
         }
 
@@ -271,11 +267,10 @@ namespace Pelrifen.Server
                 error.Severity == Severity.Information ? "info" :
                 error.Severity == Severity.Warning ? "warning" :
                 "error";
-            ProvideAnalysisMessageMessage msg = new ProvideAnalysisMessageMessage(
+            this.interaction.SendMessage(new ProvideAnalysisMessageMessage(
                 this.startAnalysisMessage.Id, severity, 
                 (error.Location == null ? string.Empty : error.Location.ToString() + ": ") + error.Message
-            );
-            this.interaction.SendMessage(msg);
+            ));
         }
     }
 }

@@ -20,12 +20,12 @@ namespace Pelrifen.Expressions
         /// <summary>
         /// Gets the value 0.
         /// </summary>
-        public static readonly NumericValue Zero = new NumericValue((Rational)0, DummyLocation.Instance);
+        public static readonly NumericValue Zero = new NumericValue(Rational.Zero, DummyLocation.Instance);
 
         /// <summary>
         /// Gets the value 1.
         /// </summary>
-        public static readonly NumericValue One = new NumericValue((Rational)1, DummyLocation.Instance);
+        public static readonly NumericValue One = new NumericValue(Rational.One, DummyLocation.Instance);
 
         /// <summary>
         /// Gets the value -1.
@@ -113,7 +113,7 @@ namespace Pelrifen.Expressions
             get
             {
                 // A value is typed int only when it is integral; 2/1 is int and 1/2 is real.
-                return this.value.IsInteger ? (ValueSymbolType)IntegerType.Instance : RealType.Instance;
+                return this.value.IsInteger ? IntegerType.Instance : RealType.Instance;
             }
         }
         #endregion

@@ -121,7 +121,7 @@ namespace Pelrifen.Language {
                 process = process.CreateInstance(null, null);
 
                 // collect actions, constants, and types
-                List<ConstantSymbol> actions = new List<ConstantSymbol>(process.Constants.Length);
+                List<ConstantSymbol> constants = new List<ConstantSymbol>(process.Constants.Length);
                 List<Datatype> datatypes = new List<Datatype>(process.Datatypes.Length);
 
                 Dictionary<PelrifenEdgeLabel, PelrifenEdgeLabelMapping> edgeLabels = new Dictionary<PelrifenEdgeLabel, PelrifenEdgeLabelMapping>(process.Actions.Length * 2 + process.Exceptions.Length);
@@ -151,7 +151,7 @@ namespace Pelrifen.Language {
                     processSet.Add(entryPoint);
 
                     // add constants, datatypes
-                    actions.AddRange(entryPoint.Constants);
+                    constants.AddRange(entryPoint.Constants);
                     datatypes.AddRange(entryPoint.Datatypes);
 
                     // add actions, exceptions
@@ -167,11 +167,11 @@ namespace Pelrifen.Language {
                     processQueue.AddAll(entryPoint.ChildProcesses);
                 }
                 // order constants
-                IEnumerable<ConstantSymbol> orderedActions = actions.OrderByConstantReferences();
+                IEnumerable<ConstantSymbol> orderedConstants = constants.OrderByConstantReferences();
                 // OrderByConstantReferences returns null when the constants reference each other
                 // in a cycle, and that aborts the conversion.
-                actions = orderedActions == null ? null : orderedActions.ToList();
-                if (actions == null) {
+                constants = orderedConstants == null ? null : orderedConstants.ToList();
+                if (constants == null) {
                     errors(String.Empty, "Found cyclic references among constants.", Modularity.Severity.Error, process.Location);
                     return null;
                 }
@@ -207,12 +207,12 @@ namespace Pelrifen.Language {
                 int minAssignmentIndex = 0, maxAssignmentIndex = 0;
                 foreach (ProbabilisticAlternative alternative in processSet.SelectMany(p => p.Behaviour.Descendants).OfType<ProbabilisticAlternative>()) {
                     if (alternative.Action.SyncRole == SyncRole.Receive) {
-                        minAssignmentIndex = Math.Min(minAssignmentIndex, 1);
-                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, 1);
+                        minAssignmentIndex = Math.Min(minAssignmentIndex, Explorer.ReceiveAssignmentsIndex);
+                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, Explorer.ReceiveAssignmentsIndex);
                     }
                     else if (alternative.Action.SyncRole == SyncRole.Send) {
-                        minAssignmentIndex = Math.Min(minAssignmentIndex, -1);
-                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, -1);
+                        minAssignmentIndex = Math.Min(minAssignmentIndex, Explorer.SendAssignmentsIndex);
+                        maxAssignmentIndex = Math.Max(maxAssignmentIndex, Explorer.SendAssignmentsIndex);
                     }
                     else {
                         foreach (WeightedAlternative weightedAlternative in alternative.WeightedAlternatives) {
@@ -260,7 +260,7 @@ namespace Pelrifen.Language {
 
                 // combine to model
                 AutomataNetwork nshaModel = new AutomataNetwork(1, name, new Metadata(), modelType, ModelFeatures.All, actionLabels,
-                    actions.ToArray(), globalVariables, new CommentedExpression(NormalForms.ImplodeCNF(globalVariableInitialValues, process.Location)), datatypes.ToArray(),
+                    constants.ToArray(), globalVariables, new CommentedExpression(NormalForms.ImplodeCNF(globalVariableInitialValues, process.Location)), datatypes.ToArray(),
                     functions, process.Properties, network, process.Location);
 
                 // add deadlines as invariants if required
@@ -502,7 +502,7 @@ namespace Pelrifen.Language {
             // Any initial assignment that is neither a local variable's value nor an accepted
             // global value stops the conversion.
             if (initialAssignments.Count != 0) {
-                errors(String.Empty, "Unsupported initial assignments.", Modularity.Severity.Error, ((Expression)initialAssignments.First().Key).Location);
+                errors(String.Empty, "Unsupported initial assignments.", Modularity.Severity.Error, initialAssignments.First().Key.Location);
                 return null; // unsupported initial assignments
             }
 

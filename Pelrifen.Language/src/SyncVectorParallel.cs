@@ -73,7 +73,7 @@ namespace Pelrifen.Language
 		
 		public override bool Equals(Construct element)
 		{
-			if((object)element == (object)this) return true;
+			if(element == this) return true;
 			if(element == null || this.GetHashCode() != element.GetHashCode()) return false;
 			
 			var other = element as SyncVectorParallel;
@@ -87,7 +87,7 @@ namespace Pelrifen.Language
 		{
 			int h = 752789969;
 			
-			foreach(Construct child in this.behaviours)	h = h * 31 + child.GetHashCode();
+			foreach(Construct child in this.behaviours)	h = h * Prime + child.GetHashCode();
 			foreach(PelrifenSyncVector s in this.syncVectors) h += s.GetHashCode();
 			
 			return h;

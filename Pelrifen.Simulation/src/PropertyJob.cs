@@ -593,8 +593,7 @@ namespace Pelrifen.Simulation
       int[] splits = null;
       var runCount = 0;
 
-      OperationState statusState = operationState;
-      var statusCallbackDisposer = statusState.SetStatusCallback(() => string.Format(statusFormat, "determining levels" + (runCount == 0 ? string.Empty : ": " + runCount.ToString(CultureInfo.InvariantCulture) + " sequence" + (runCount == 1 ? string.Empty : "s") + " done")));
+      var statusCallbackDisposer = operationState.SetStatusCallback(() => string.Format(statusFormat, "determining levels" + (runCount == 0 ? string.Empty : ": " + runCount.ToString(CultureInfo.InvariantCulture) + " sequence" + (runCount == 1 ? string.Empty : "s") + " done")));
 
       PostJob(importantStatesJob, new PropertyTask(result =>
       {
@@ -1050,8 +1049,7 @@ namespace Pelrifen.Simulation
             // a round.
             float localDoneSchedulers = m - schedulersToDo - schedulersInFlight;
             localDoneSchedulers += (inFlightProgressDict.Values.Sum(vc => vc()));
-            var ret = ((float)localIteration + ((float)localDoneSchedulers / (float)localTotalSchedulers)) / (float)totalIterations;
-            return ret; 
+            return (localIteration + (localDoneSchedulers / localTotalSchedulers)) / totalIterations;
           }
         }
       });
@@ -1178,7 +1176,7 @@ namespace Pelrifen.Simulation
           schedulersInFlight = 1;
         }
 
-        Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? (Func<SimulationJob, SimulationJob>)null : job =>
+        Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? null : job =>
         {
           job.SchedulerTracingFolder = properties[0].SchedulerTracingFolder;
           return job;
@@ -1433,7 +1431,7 @@ namespace Pelrifen.Simulation
         }
         // Phase two adds one unit per property to the total. For example, 20 schedulers and 3
         // properties give a denominator of 23.
-        return value / (float)(propertySchedulerCount + (twoPhase ? properties.Length : 0));
+        return value / (propertySchedulerCount + (twoPhase ? properties.Length : 0));
       });
       IDisposable statusCallbackDisposer = operationState.SetStatusCallback(() =>
       {
@@ -1725,7 +1723,7 @@ namespace Pelrifen.Simulation
     {
       System.IDisposable progressCallbackDisposer = null;
       System.IDisposable statusCallbackDisposer = null;
-      Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? (Func<SimulationJob, SimulationJob>)null : job =>
+      Func<SimulationJob, SimulationJob> overrideJob = properties[0].SchedulerTracingFolder == null ? null : job =>
       {
         job.SchedulerTracingFolder = properties[0].SchedulerTracingFolder;
         return job;
