@@ -318,8 +318,8 @@ namespace Pelrifen.Exploration.Compiled
                 // together.
                 if (automataProjections != null) throw new InvalidOperationException();
 
-                // With no clocks there is no region field. Delay then does nothing, and Region has
-                // no body.
+                // With no clocks there is no region field. Delay then does nothing, and Region
+                // throws.
                 if (clockVariables.Count > 0)
                 {
                     regionField = stateTypeBuilder.DefineField("clockRegion", typeof(Region), FieldAttributes.Assembly);
@@ -359,6 +359,8 @@ namespace Pelrifen.Exploration.Compiled
                     delayMethodIntIL.Emit(OpCodes.Call, typeof(Region).GetMethod("Delay", new Type[] { typeof(int) }));
 
                 }
+                else
+                    regionMethodIL.ThrowException(typeof(NotSupportedException));
                 // The void delays need a return in the regions branch whether or not there were
                 // clocks. A delay by a real amount has no meaning for regions.
                 delayMethodIL.Emit(OpCodes.Ret);

@@ -600,6 +600,11 @@ namespace Pelrifen.Exploration.Compiled
 						intDelayIlg.Emit(OpCodes.Ldarg_1);
 						intDelayIlg.Emit(OpCodes.Call, typeof(Region).GetMethod("Delay", new Type[] { typeof(int) }));
 					}
+					else
+					{
+						// With no clocks there is no region to return.
+						getRegionIlg.ThrowException(typeof(NotSupportedException));
+					}
 
 					// With no clocks, Delay() and Delay(int) only return.
 					delayIlg.Emit(OpCodes.Ret);
