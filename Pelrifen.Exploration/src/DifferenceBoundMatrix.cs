@@ -796,9 +796,13 @@ namespace Pelrifen.Exploration
                                     throw new InvalidOperationException();
                             }
                         }
-                        else if (chance > 0) {
+                        else if (chance > 0
+                            && (IsStrict(store[io * ClockCount]) || store[io * ClockCount] + store[io] != LessOrEqualThanZero + LessOrEqualThanZero)
+                            && (IsStrict(store[jo * ClockCount]) || store[jo * ClockCount] + store[jo] != LessOrEqualThanZero + LessOrEqualThanZero)) {
                             // With an exact value on either clock the ordering is fixed, so only
-                            // one of the three random choices is kept.
+                            // one of the three random choices is kept. A clock pinned to an exact
+                            // value by the zone itself fixes the ordering in every attempt, so its
+                            // pairs reject nothing.
                             goto reject;
                         }
                     }

@@ -103,6 +103,16 @@ public class ExplorationTests
 	}
 
 	[Fact]
+	public void UniformRegionOfZeroZoneIsSelected()
+	{
+		// The zero zone is a single region, so every attempt has to be accepted.
+		var zone = new DifferenceBoundMatrix(new[] { 3, 3, 3, 3, 3, 3 }, InitialDBMValue.Zero, false);
+		int[] store = null;
+		zone.SelectRegionUniform2(new Random(1), ref store);
+		Assert.True(zone.IsRegion());
+	}
+
+	[Fact]
 	public void FormulasOptimiseAndSplitIntoClauses()
 	{
 		var x = new Pelrifen.Exploration.Formulas.Variable(0);
