@@ -416,7 +416,7 @@ namespace Pelrifen.ModelChecking
                     throw new ArgumentNullException(nameof(taskConfig));
                 this.HalfWidth = taskConfig.HalfWidth;
                 this.MaximumIterationCount = (taskConfig.MaximumIterationCount);
-                this.Maximize = (Byte)(task.NondeterminismResolution == NondeterminismResolution.Minimum ? 1 : 0);
+                this.Maximize = (Byte)(task.NondeterminismResolution == NondeterminismResolution.Maximum ? 1 : 0);
                 this.IsRelativeWidth = (Byte)(taskConfig.IsRelativeWidth ? 1 : 0);
                 this.ReportCancellation = (Byte)(taskConfig.ReportCancellation ? 1 : 0);
                 this.ReturnPartialResults = (Byte)(taskConfig.ReturnPartialResults ? 1 : 0);
