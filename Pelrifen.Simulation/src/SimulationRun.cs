@@ -653,9 +653,10 @@ namespace Pelrifen.Simulation
         /// <summary>
         /// Results are handed on in the order of the schedule, a round-robin queue of thread ids.
         /// If the result's thread is at the head, it is released at once, the thread goes back to
-        /// the tail, and any buffered results of the threads now at the head are flushed until one
-        /// has nothing waiting. Otherwise the result is buffered. This is an iterator, so none of
-        /// it runs, not even the buffering, until the caller enumerates the returned sequence.
+        /// the tail, and any buffered results of the threads now at the head are flushed, each such
+        /// thread going back to the tail too, until one has nothing waiting. Otherwise the result
+        /// is buffered. This is an iterator, so none of it runs, not even the buffering, until the
+        /// caller enumerates the returned sequence.
         /// </summary>
         public IEnumerable<Pair<int, BatchResult>> AddResult(int thread, BatchResult result)
         {
@@ -672,14 +673,13 @@ namespace Pelrifen.Simulation
                     if (this.buffers[thread].Count == 0)
                         break;
                     this.schedule.Dequeue();
+                    this.schedule.Enqueue(thread);
                     yield return Pair.Create(thread, this.buffers[thread].Dequeue());
                 }
             }
             else
             {
                 this.buffers[thread].Enqueue(result);
-                // Each buffered result also gets its own place in the schedule.
-                this.schedule.Enqueue(thread);
             }
         }
 

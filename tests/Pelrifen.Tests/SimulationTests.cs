@@ -67,6 +67,23 @@ public class SimulationTests
 		Assert.Equal(1.0, Analysis.Value(results, "Initial"));
 	}
 
+	[Fact]
+	public void SequentializerReleasesResultsRoundRobin()
+	{
+		// Threads 0, 1, 2; results arrive from 1, 0, 1, 2, 0 and must come out as 0, 1, 2, 0, 1.
+		var assembly = typeof(SimulationComponents).Assembly;
+		var master = Activator.CreateInstance(assembly.GetType("Pelrifen.Simulation.Master")!, 0, false, string.Empty, string.Empty);
+		var type = assembly.GetType("Pelrifen.Simulation.Sequentializer")!;
+		var sequentializer = Activator.CreateInstance(type, master)!;
+		for (int thread = 0; thread < 3; thread++)
+			type.GetMethod("AddThread")!.Invoke(sequentializer, new object[] { thread });
+		var released = new List<int>();
+		foreach (int thread in new[] { 1, 0, 1, 2, 0 })
+			foreach (object pair in (System.Collections.IEnumerable)type.GetMethod("AddResult")!.Invoke(sequentializer, new object[] { thread, null })!)
+				released.Add((int)pair.GetType().GetProperty("Item1")!.GetValue(pair)!);
+		Assert.Equal(new[] { 0, 1, 2, 0, 1 }, released);
+	}
+
 	static Pelrifen.Modularity.AnalysisResult FindResult(Pelrifen.Modularity.AnalysisDataSet set, string property)
 		=> set.Property == property ? set.PropertyResult : set.DataSets.Select(d => FindResult(d, property)).FirstOrDefault(r => r != null);
 
