@@ -40,11 +40,11 @@ namespace Pelrifen.StateSpace
         #region Static Methods
 
         /// <summary>
-        /// Bytes needed for length bits, rounded up to whole ulongs: 65 bits gives (65 + 63) / 8 =
-        /// 16 bytes.
+        /// Bytes needed for length bits, rounded up to whole ulongs: 65 bits gives (65 + 63) / 64 * 8
+        /// = 16 bytes.
         /// </summary>
         public static long SizeOf(long length) {
-            return (length + 63) / 8; // 8 bits per byte, rounded up to nearest 64 bits = 64 bits per ulong
+            return (length + 63) / 64 * 8; // 8 bits per byte, rounded up to nearest 64 bits = 64 bits per ulong
         }
 
         /// <summary>

@@ -40,4 +40,14 @@ public class StateSpaceTests
 		Explore(p => p.FixDeadlocks = false, errors);
 		Assert.Contains(errors.Real, e => e.Message.Contains("eadlock"));
 	}
+
+	[Theory]
+	[InlineData(1, 8)]
+	[InlineData(64, 8)]
+	[InlineData(65, 16)]
+	[InlineData(128, 16)]
+	public void BitSetSizeIsWholeUlongs(long bits, long bytes)
+	{
+		Assert.Equal(bytes, UnsafeBitSet.SizeOf(bits));
+	}
 }
