@@ -493,9 +493,10 @@ namespace Pelrifen.StateSpace
                     }
                 }
             }
-            if (this.transitionCount < this.transitions.Count)
+            // The sentinel after the last transition is kept, since GetBranchCount reads it.
+            if (this.transitionCount + 1 < this.transitions.Count)
             {
-                this.transitions.Resize(this.transitionCount);
+                this.transitions.Resize(this.transitionCount + 1);
             }
             // Probabilities and reward values are indexed by branch, so they shrink together with
             // the branch array.

@@ -50,4 +50,18 @@ public class StateSpaceTests
 	{
 		Assert.Equal(bytes, UnsafeBitSet.SizeOf(bits));
 	}
+
+	[Fact]
+	public unsafe void TrimmingKeepsTheTransitionSentinel()
+	{
+		var folder = Directory.CreateTempSubdirectory("statespace");
+		using var space = new StateSpace.StateSpace(folder, null, 1, false, 0, 1, 2);
+		using (var expand = space.StartExpand())
+		{
+			expand.Transitions[0] = 0;
+			expand.Transitions[1] = 2;
+		}
+		using var accessor = new StateSpace.StateSpace.Accessor(space);
+		Assert.Equal(2, accessor.GetBranchCount(0));
+	}
 }
