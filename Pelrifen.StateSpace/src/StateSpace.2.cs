@@ -474,7 +474,7 @@ namespace Pelrifen.StateSpace {
     public void MoveData(string oldKey, string newKey) {
       data.Add(newKey, data[oldKey]);
       data.Remove(oldKey);
-      scopes.Peek().Remove(oldKey);
+      foreach (var scope in scopes) scope.Remove(oldKey);
       scopes.Peek().Add(newKey);
     }
 

@@ -1041,7 +1041,7 @@ namespace Pelrifen.StateSpace
         {
             this.data.Add(newKey, this.data[oldKey]);
             this.data.Remove(oldKey);
-            this.scopes.Peek().Remove(oldKey);
+            foreach (var scope in this.scopes) scope.Remove(oldKey);
             // The moved data is registered in the innermost scope, whichever scope held the old
             // key.
             this.scopes.Peek().Add(newKey);

@@ -64,4 +64,17 @@ public class StateSpaceTests
 		using var accessor = new StateSpace.StateSpace.Accessor(space);
 		Assert.Equal(2, accessor.GetBranchCount(0));
 	}
+
+	[Fact]
+	public void MovingDataOutOfAnOuterScopeLetsItClose()
+	{
+		using var space = new StateSpace.StateSpace(0);
+		var outer = space.OpenDataScope();
+		space.AllocateData<byte>("a", 8);
+		using (space.OpenDataScope())
+		{
+			space.MoveData("a", "b");
+		}
+		outer.Dispose();
+	}
 }
