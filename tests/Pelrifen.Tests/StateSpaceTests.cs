@@ -40,4 +40,41 @@ public class StateSpaceTests
 		Explore(p => p.FixDeadlocks = false, errors);
 		Assert.Contains(errors.Real, e => e.Message.Contains("eadlock"));
 	}
+
+	[Theory]
+	[InlineData(1, 8)]
+	[InlineData(64, 8)]
+	[InlineData(65, 16)]
+	[InlineData(128, 16)]
+	public void BitSetSizeIsWholeUlongs(long bits, long bytes)
+	{
+		Assert.Equal(bytes, UnsafeBitSet.SizeOf(bits));
+	}
+
+	[Fact]
+	public unsafe void TrimmingKeepsTheTransitionSentinel()
+	{
+		var folder = Directory.CreateTempSubdirectory("statespace");
+		using var space = new StateSpace.StateSpace(folder, null, 1, false, 0, 1, 2);
+		using (var expand = space.StartExpand())
+		{
+			expand.Transitions[0] = 0;
+			expand.Transitions[1] = 2;
+		}
+		using var accessor = new StateSpace.StateSpace.Accessor(space);
+		Assert.Equal(2, accessor.GetBranchCount(0));
+	}
+
+	[Fact]
+	public void MovingDataOutOfAnOuterScopeLetsItClose()
+	{
+		using var space = new StateSpace.StateSpace(0);
+		var outer = space.OpenDataScope();
+		space.AllocateData<byte>("a", 8);
+		using (space.OpenDataScope())
+		{
+			space.MoveData("a", "b");
+		}
+		outer.Dispose();
+	}
 }
