@@ -408,7 +408,7 @@ namespace Pelrifen.Language {
                     // Restriction pairs each label with the role at the same index, and removes
                     // every sync vector whose result matches one of those pairs.
                     var restrictedActions = new HashSet<Pair<PelrifenEdgeLabel, SyncRole>>(restrict.Labels.Select((l, i) => Pair.Create(l, restrict.Roles[i])));
-                    var synchronisations = composition.Synchronisations.Where(sv => !restrictedActions.Contains(reverseEdgeLabels[sv.Result])).ToArray();
+                    var synchronisations = composition.Synchronisations.Where(sv => sv.Result == null || !restrictedActions.Contains(reverseEdgeLabels[sv.Result])).ToArray();
                     return new AutomataComposition(composition.Automata, synchronisations, restrict.Location);
                 }
 

@@ -44,6 +44,11 @@ par {
 		Assert.Equal(2, go.Destinations.Length);
 		Assert.Equal("Reach", network.Properties.Single().Name);
 		Assert.Contains(network.AutomataComposition.Automata[1].Automaton.Variables, v => v.Type is Pelrifen.Expressions.ClockType);
+
+		// A restriction keeps the silent sync vectors that hiding leaves in the composition.
+		var hidden = ((NSHAModel)TestSetup.Load(PelrifenComponents.PelrifenInputToolchain, "hidden.pelrifen", Model.Replace("par {", "restrict { done } { hide { go } { par {") + "}}\n", errors)).AutomataNetwork;
+		Assert.Empty(errors.Real);
+		Assert.Null(hidden.AutomataComposition.Synchronisations.Single().Result);
 	}
 
 	[Fact]
