@@ -493,9 +493,10 @@ namespace Pelrifen.StateSpace
                     }
                 }
             }
-            if (this.transitionCount < this.transitions.Count)
+            // The sentinel after the last transition is kept, since GetBranchCount reads it.
+            if (this.transitionCount + 1 < this.transitions.Count)
             {
-                this.transitions.Resize(this.transitionCount);
+                this.transitions.Resize(this.transitionCount + 1);
             }
             // Probabilities and reward values are indexed by branch, so they shrink together with
             // the branch array.
@@ -1040,7 +1041,7 @@ namespace Pelrifen.StateSpace
         {
             this.data.Add(newKey, this.data[oldKey]);
             this.data.Remove(oldKey);
-            this.scopes.Peek().Remove(oldKey);
+            foreach (var scope in this.scopes) scope.Remove(oldKey);
             // The moved data is registered in the innermost scope, whichever scope held the old
             // key.
             this.scopes.Peek().Add(newKey);
