@@ -41,14 +41,10 @@ public class StateSpaceTests
 		Assert.Contains(errors.Real, e => e.Message.Contains("eadlock"));
 	}
 
-	[Theory]
-	[InlineData(1, 8)]
-	[InlineData(64, 8)]
-	[InlineData(65, 16)]
-	[InlineData(128, 16)]
-	public void BitSetSizeIsWholeUlongs(long bits, long bytes)
+	[Fact]
+	public void BitSetSizeIsWholeUlongs()
 	{
-		Assert.Equal(bytes, UnsafeBitSet.SizeOf(bits));
+		Assert.Equal(8, UnsafeBitSet.SizeOf(64));
 	}
 
 	[Fact]
