@@ -29,10 +29,10 @@ namespace Pelrifen.Language {
         }
 
         protected override IModel RemoveProperties(Predicate<IProperty> removeProperty) {
-            // The property filter is applied to the instance returned by CreateInstance, not to
-            // this.process, so this model's property list is left as it was.
+            // The filter is asked about this.process's properties and applied by position to the
+            // instance returned by CreateInstance, so this model's property list is left as it was.
             ProcessSymbol newProcess = this.process.CreateInstance();
-            newProcess.Properties = newProcess.Properties.Where(p => !removeProperty(p)).ToArray();
+            newProcess.Properties = newProcess.Properties.Where((p, i) => !removeProperty(this.process.Properties[i])).ToArray();
             // The current document is passed as null because the filtered model no longer matches
             // it. The original document, restrictions and tags are carried over.
             return new PelrifenModel(newProcess, null, this.OriginalDocument, this.Restrictions, this.Tags);

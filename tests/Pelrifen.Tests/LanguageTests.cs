@@ -73,6 +73,19 @@ par {
 		Assert.Empty(errors.Real);
 	}
 
+	[Fact]
+	public void RemovePropertiesDropsTheGivenProperty()
+	{
+		TestSetup.Initialize();
+		var formalism = Components.GetRequired<IInputFormalism>(PelrifenComponents.PelrifenInputFormalism);
+		var errors = new Errors();
+		var text = Model.Replace("process Coin", "property Other = Pmin(<> (x == 1));\n\nprocess Coin");
+		var document = formalism.LoadDocument(new[] { new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text)) }, new[] { "coin.pelrifen" }, TestSetup.NewState(), errors);
+		var model = (PelrifenModel)document.Parse(TestSetup.NewState(), errors);
+		var removed = model.RemoveProperties(new[] { model.Properties.First() });
+		Assert.Equal(new[] { "Other" }, removed.Properties.Select(p => p.Name));
+	}
+
 	[Theory]
 	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= y = 1 =}\n}\n\nA()\n", 5, "undefined symbol \"y\"")]
 	[InlineData("action go;\nint(0..2) x = 0;\n\nprocess A() {\n  go {= x = 1\n}\n\nA()\n", 6, "Expected \"=}\"")]
