@@ -357,9 +357,11 @@ namespace Pelrifen.ModelChecking
 			double res = 0.0;
 			// Weights the k-th entry counted from the end of t by the Poisson probability of k
 			// jumps, with mean rate times bound. For example, rate 2 and bound 1.5 give mean 3,
-			// and k = 0 uses the last entry. The sum has exactly t.Length terms.
+			// and k = 0 uses the last entry. The sum has exactly t.Length terms. A mean of 0 (time
+			// bound 0) gives a single entry, weighted 1, since Poisson.PMF rejects a mean of 0.
+			double mean = unifLambda * config.BoundValue;
 			for (int k = 0; k < t.Length; ++k)
-				res += Poisson.PMF(unifLambda * config.BoundValue, k) * t[t.Length - k - 1];
+				res += (mean > 0.0 ? Poisson.PMF(mean, k) : 1.0) * t[t.Length - k - 1];
 			return res;
 		}
 
