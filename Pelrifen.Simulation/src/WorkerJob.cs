@@ -48,7 +48,8 @@ namespace Pelrifen.Simulation {
         /// and RunEvaluatorData and LearningConfiguration must be set.
         /// </summary>
         public void Serialize(BinaryWriter writer) {
-            if (LearnerFactory != null) throw new InvalidOperationException(); // Learner factories are only used for single-threaded learning. Hence, no need to serialise this.
+            // LearnerFactory is not sent: a local MultiThreadedWorker may have attached its own to
+            // this shared job, and the receiving worker builds one for itself.
             writer.Write(id);
             writer.Write(BatchSize);
             writer.Write(MaxNeededRunCount);
