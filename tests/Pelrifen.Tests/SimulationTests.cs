@@ -111,28 +111,15 @@ public class SimulationTests
 		Programs.WaitForPort(port);
 		var errors = new Errors();
 		var results = Analysis.Run(Modes, Dtmc, errors, p => Configure(p, ap => { ap.Hosts = new[] { "127.0.0.1:" + port }; ap.Password = "secret"; }));
-		cts.Cancel();
 		Assert.Empty(errors.Real);
 		Assert.InRange(Analysis.Value(results, "Reach"), 0.6875 - 0.02, 0.6875 + 0.02);
-	}
-
-	[Fact]
-	public void LocalThreadsLearnNextToARemoteWorker()
-	{
-		int port = Programs.FreePort();
-		using var cts = new CancellationTokenSource();
-		var server = new RemoteWorkerServer(IPAddress.Loopback, port, 2, "secret", (m, s) => { });
-		var thread = new Thread(() => server.Run(cts.Token)) { IsBackground = true };
-		thread.Start();
-		Programs.WaitForPort(port);
-		var errors = new Errors();
-		// Far runs long on the local threads; Near ends first, and the remote threads then take Far's job.
+		// Learning with local threads too: Far runs long on the local threads; Near ends first, and the remote threads then take Far's job.
 		var model = "action go;\nint(0..200) c = 0;\nproperty Far = Pmax(<> (c == 200));\nproperty Near = Pmin(<> (c >= 1));\n\nprocess A() {\n  do {\n  :: when(c < 200) go {= c = c + 1 =}\n  :: when(c < 200) go palt { :1: {= c = c + 1 =} :1: {= c = c =} }\n  }\n}\n\nA()\n";
-		var results = Analysis.Run(Modes, model, errors, p => Configure(p, ap => { ap.Hosts = new[] { "127.0.0.1:" + port }; ap.Password = "secret"; ap.UseLocalThreadsToo = true; ap.ThreadCount = 2; ap.LearningMethod = LearningMethod.QLearning; ap.LearningSpec = "final-rate=0.001"; ap.Width = 0.05; }));
+		var learned = Analysis.Run(Modes, model, errors, p => Configure(p, ap => { ap.Hosts = new[] { "127.0.0.1:" + port }; ap.Password = "secret"; ap.UseLocalThreadsToo = true; ap.ThreadCount = 2; ap.LearningMethod = LearningMethod.QLearning; ap.LearningSpec = "final-rate=0.001"; ap.Width = 0.05; }));
 		cts.Cancel();
 		Assert.Empty(errors.Real);
-		Assert.Equal(1.0, Analysis.Value(results, "Near"));
-		Assert.Equal(1.0, Analysis.Value(results, "Far"));
+		Assert.Equal(1.0, Analysis.Value(learned, "Near"));
+		Assert.Equal(1.0, Analysis.Value(learned, "Far"));
 	}
 
 	static string Flow(double bound) => "{\"jani-version\": 1, \"name\": \"flow\", \"type\": \"sha\", \"variables\": [{\"name\": \"x\", \"type\": \"continuous\", \"initial-value\": 0.5}, {\"name\": \"s\", \"type\": {\"kind\": \"bounded\", \"base\": \"int\", \"lower-bound\": 0, \"upper-bound\": 1}, \"initial-value\": 0}]," +
