@@ -133,17 +133,9 @@ process A() {
 A()
 ", errors);
 		Assert.Equal(0.375, Analysis.Value(lra, "Lra"), 5);
-		var ctmc = Analysis.Run(Mcsta, "option \"ctmc\";\nint(0..1) x = 0;\nproperty T1 = Pmax(<>[T<=1] (x == 1));\n\nprocess A() {\n  rate(2) tau {= x = 1 =}; stop\n}\n\nA()\n", errors);
+		var ctmc = Analysis.Run(Mcsta, "option \"ctmc\";\nint(0..1) x = 0;\nproperty T1 = Pmax(<>[T<=1] (x == 1));\nproperty T0 = Pmax(<>[T<=0] (x == 1));\n\nprocess A() {\n  rate(2) tau {= x = 1 =}; stop\n}\n\nA()\n", errors);
 		Assert.Empty(errors.Real);
 		Assert.InRange(Analysis.Value(ctmc, "T1"), 1 - Math.Exp(-2) - 1e-4, 1 - Math.Exp(-2) + 1e-4);
-	}
-
-	[Fact]
-	public void TimeBoundZero()
-	{
-		var errors = new Errors();
-		var ctmc = Analysis.Run(Mcsta, "option \"ctmc\";\nint(0..1) x = 0;\nproperty T0 = Pmax(<>[T<=0] (x == 1));\n\nprocess A() {\n  rate(2) tau {= x = 1 =}; stop\n}\n\nA()\n", errors);
-		Assert.Empty(errors.Real);
 		Assert.InRange(Analysis.Value(ctmc, "T0"), 0.0, 1e-4);
 	}
 }
